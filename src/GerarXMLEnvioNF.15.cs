@@ -113,17 +113,17 @@ namespace ObdeVo
         private static string NFeNamespace = "http://www.portalfiscal.inf.br/nfe";
 
         // ================= Helpers =================
-        private static string F2(double? v) => (v ?? 0).ToString("0.00").Replace(",", ".");
+        private string F2(double? v) => (v ?? 0).ToString("0.00").Replace(",", ".");
         /// <summary>
         /// Both F2 overloads write null as zero with two decimals and a dot: 1234.5 gives "1234.50"
         /// even where the culture writes "1234,50"; "0.00" adds no group separator, so only the
         /// decimal mark is replaced.
         /// </summary>
-        private static string F2(decimal v) => v.ToString("0.00").Replace(",", ".");
+        private string F2(decimal v) => v.ToString("0.00").Replace(",", ".");
         /// <summary>
         /// Null becomes 0m.
         /// </summary>
-        private static decimal D(double? v) => Convert.ToDecimal(v ?? 0);
+        private decimal D(double? v) => Convert.ToDecimal(v ?? 0);
 
         // ===== Detecta se a NF possui qualquer dado de reforma tributária (IBS/CBS) =====
         private bool TemDadosReformaIBSCBS(ProjetoWeb.business.NotaFiscalItem it)

@@ -11,7 +11,7 @@ using System.Security.Cryptography.Xml;
 
 namespace ObdeVo
 {
-    public class GerarXMLEnvioNF
+    public partial class GerarXMLEnvioNF
     {
         /// <summary>        
         /// Formatar o xml da nota fiscal para envio.

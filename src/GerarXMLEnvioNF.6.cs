@@ -8,7 +8,7 @@ using System.Linq;
 
 namespace ObdeVo
 {
-    public class GerarXMLEnvioNF
+    public partial class GerarXMLEnvioNF
     {
         public string GerarArquivosEnvioNFEIndividual_V3_1(Nullable<DateTime> dInicial, Nullable<DateTime> dFinal, string sCaminhoGravarXML, Int32 iEmpresa, Nullable<Int32> iNumr_NF, ref Int32 iArquivosGerados, ref string sArquivoGerado, string sSerieNF, int iFkAdmCli)
         {

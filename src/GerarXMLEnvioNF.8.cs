@@ -12,7 +12,7 @@ using ProjetoWeb.controller;
 namespace ObdeVo
 {
 
-    public class GerarXMLEnvioNF
+    public partial class GerarXMLEnvioNF
     {
 
         /// <summary>

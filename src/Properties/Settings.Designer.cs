@@ -21,5 +21,14 @@ namespace ObdeVo.Properties {
                 return ((string)(this["ObdeVo_br_com_jallemex_nfe_wsNFe"]));
             }
         }
+
+        [global::System.Configuration.ApplicationScopedSettingAttribute()]
+        [global::System.Configuration.DefaultSettingValueAttribute("EnvNF")]
+        [global::System.Diagnostics.DebuggerNonUserCodeAttribute()]
+        public string vPastaXMLEnvio {
+            get {
+                return ((string)(this["vPastaXMLEnvio"]));
+            }
+        }
     }
 }

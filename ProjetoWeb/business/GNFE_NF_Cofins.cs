@@ -1,0 +1,17 @@
+namespace ProjetoWeb.business
+{
+    /// <summary>COFINS tax of an invoice line (table gnfe_nf_cofins).</summary>
+    public class GNFE_NF_Cofins
+    {
+        public decimal base_cofins { get; set; }
+        public int? cod_empresa { get; set; }
+        public string cst { get; set; }
+        public int? fk_adm_cli { get; set; }
+        public int? item { get; set; }
+        public int? numr_nf { get; set; }
+        public string numr_serie { get; set; }
+        public decimal percentual_cofins { get; set; }
+        public decimal? vAliqProd { get; set; }
+        public decimal vlr_cofins { get; set; }
+    }
+}
