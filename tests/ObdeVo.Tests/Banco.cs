@@ -39,14 +39,19 @@ namespace ObdeVo.Tests
                 cmd.ExecuteNonQuery();
         }
 
-        /// <summary>Empties every table.</summary>
-        public static void Limpar()
+        public static void Executar(string sql)
         {
             using (NpgsqlConnection con = new NpgsqlConnection(StringConexao))
             {
                 con.Open();
-                Executar(con, "DO $$ DECLARE t text; BEGIN FOR t IN SELECT tablename FROM pg_tables WHERE schemaname = 'public' LOOP EXECUTE 'TRUNCATE ' || t; END LOOP; END $$");
+                Executar(con, sql);
             }
+        }
+
+        /// <summary>Empties every table.</summary>
+        public static void Limpar()
+        {
+            Executar("DO $$ DECLARE t text; BEGIN FOR t IN SELECT tablename FROM pg_tables WHERE schemaname = 'public' LOOP EXECUTE 'TRUNCATE ' || t; END LOOP; END $$");
         }
 
         /// <summary>Inserts each entity into its table, with the members that are set.</summary>
