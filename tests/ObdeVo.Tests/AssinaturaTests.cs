@@ -8,16 +8,6 @@ namespace ObdeVo.Tests
 {
     public class AssinaturaTests
     {
-        public static bool AssinaturaConfere(string arquivo)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.PreserveWhitespace = true;
-            doc.Load(arquivo.Replace('\\', '/'));
-            SignedXml signedXml = new SignedXml(doc);
-            signedXml.LoadXml((XmlElement)doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl)[0]);
-            return signedXml.CheckSignature();
-        }
-
         [Fact]
         public void AssinaANFeComOCertificadoDaEmpresa()
         {
@@ -33,7 +23,7 @@ namespace ObdeVo.Tests
             doc.Load(arquivo);
             Assert.Equal("Signature", doc.DocumentElement.LastChild.LocalName);
             Assert.Equal("#NFe35240112345678000195550010000001231000001234", doc.GetElementsByTagName("Reference", SignedXml.XmlDsigNamespaceUrl)[0].Attributes["URI"].Value);
-            Assert.True(AssinaturaConfere(arquivo));
+            Assert.True(Xml.AssinaturaConfere(arquivo));
 
             Assert.Throws<Exception>(() => new Auxiliar().AssinarXML(arquivo, ref erro, "99999999000199"));
             Assert.Contains("99999999000199", erro);

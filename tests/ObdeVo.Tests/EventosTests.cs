@@ -17,18 +17,6 @@ namespace ObdeVo.Tests
             Banco.Limpar();
         }
 
-        public static XmlDocument Ler(string arquivo)
-        {
-            XmlDocument doc = new XmlDocument();
-            doc.Load(arquivo.Replace('\\', '/'));
-            return doc;
-        }
-
-        public static string Valor(XmlDocument doc, string tag, int i = 0)
-        {
-            return doc.GetElementsByTagName(tag)[i].InnerText;
-        }
-
         private static GNFE_NF_Carta_Correcao Correcao(int seq, int fkAdmCli, string autorizada = null)
         {
             return new GNFE_NF_Carta_Correcao
@@ -49,12 +37,12 @@ namespace ObdeVo.Tests
             new GerarXMLCCe().GerarArquivoEnvioCCe(123, 1, "1", 1, ref arquivo, Chave);
 
             Assert.Equal(ConfiguracaoApp.vPastaXMLEnvio + @"\ID110110" + Chave + "01-NFe.xml", arquivo);
-            XmlDocument doc = Ler(arquivo);
+            XmlDocument doc = Xml.Ler(arquivo);
             Assert.Equal("envEvento", doc.DocumentElement.Name);
-            Assert.Equal("000000000000123", Valor(doc, "idLote"));
-            Assert.Equal(Chave, Valor(doc, "chNFe"));
-            Assert.Equal("Corrige o endereco <rua> & numero", Valor(doc, "xCorrecao"));
-            Assert.StartsWith("2024-01-15T10:30:00", Valor(doc, "dhEvento"));
+            Assert.Equal("000000000000123", Xml.Valor(doc, "idLote"));
+            Assert.Equal(Chave, Xml.Valor(doc, "chNFe"));
+            Assert.Equal("Corrige o endereco <rua> & numero", Xml.Valor(doc, "xCorrecao"));
+            Assert.StartsWith("2024-01-15T10:30:00", Xml.Valor(doc, "dhEvento"));
         }
 
         [Fact]
@@ -64,12 +52,11 @@ namespace ObdeVo.Tests
             string arquivo = null;
 
             new GerarXMLCCe().GerarArquivoEnvioCCe(123, 1, "1", 2, ref arquivo, Chave, 8);
-            Assert.Equal("2", Valor(Ler(arquivo), "nSeqEvento"));
+            Assert.Equal("2", Xml.Valor(Xml.Ler(arquivo), "nSeqEvento"));
 
             string texto = new GerarXMLCCe().GerarArquivoEnvioCCe(123, 1, "1", 1, Chave, 7);
-            XmlDocument doc = new XmlDocument();
-            doc.LoadXml(texto);
-            Assert.Equal("1", Valor(doc, "nSeqEvento"));
+            XmlDocument doc = Xml.Texto(texto);
+            Assert.Equal("1", Xml.Valor(doc, "nSeqEvento"));
 
             Banco.Executar("UPDATE gnfe_nf_carta_correcao SET autorizada = 'S' WHERE seq_evento = 1");
             Assert.Throws<ArgumentOutOfRangeException>(() => new GerarXMLCCe().GerarArquivoEnvioCCe(123, 1, "1", 1, Chave, 7));
