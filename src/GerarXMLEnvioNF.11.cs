@@ -602,11 +602,9 @@ namespace ObdeVo
                                     builder.Append("</DI>");
                                 }
                                 // detExport is written for CFOPs starting with "7" and for 3503.
-                                // exportacao_quantidade must have a value, because .Value is read
-                                // directly.
                                 if ((list6[num16].cod_cfop.Substring(0, 1) == "7") || (list6[num16].cod_cfop == "3503"))
                                 {
-                                    double num33 = list6[num16].exportacao_quantidade.Value;
+                                    double num33 = list6[num16].exportacao_quantidade;
                                     builder.Append("<detExport>");
                                     if (!string.IsNullOrEmpty(list6[num16].exportacao_drawback) && (list6[num16].exportacao_drawback.Trim() != "0"))
                                     {

@@ -45,7 +45,7 @@ namespace ProjetoWeb.business
         public string exportacao_drawback { get; set; }
         public string exportacao_registro { get; set; }
         public string exportacao_chave_acesso { get; set; }
-        public double? exportacao_quantidade { get; set; }
+        public double exportacao_quantidade { get; set; }
         public string xPed { get; set; }
         public int nItemPed { get; set; }
         public string cod_prod_anp { get; set; }
