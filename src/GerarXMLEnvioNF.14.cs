@@ -166,6 +166,7 @@ namespace ObdeVo
             try
             {
                 XmlDocument doc = new XmlDocument();
+                doc.PreserveWhitespace = true;
 
                 #region "Gerando o XML"
 
