@@ -1,0 +1,249 @@
+using System;
+using System.IO;
+using System.Xml;
+using ProjetoWeb.business;
+using Xunit;
+
+namespace ObdeVo.Tests
+{
+    /// <summary>Layout 3.10 invoices: send folder, export signed, text, and with receipt.</summary>
+    [Collection("Banco")]
+    public class Layout3Tests : IDisposable
+    {
+        private readonly string _pasta = Path.Combine(Path.GetTempPath(), "obdevo-l3-" + Guid.NewGuid().ToString("N"));
+
+        public Layout3Tests()
+        {
+            Banco.Limpar();
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(_pasta))
+                Directory.Delete(_pasta, true);
+        }
+
+        /// <summary>The 44-digit key of company 1's invoice of series 1, issued in January 2024.</summary>
+        private static string Chave(int numero)
+        {
+            string corpo = "35" + "2401" + Certificado.Cnpj + "55" + "001" + numero.ToString("000000000") + "1" + numero.ToString("00000000");
+            int soma = 0;
+            for (int i = 0; i < corpo.Length; i++)
+                soma += (corpo[corpo.Length - 1 - i] - '0') * (2 + i % 8);
+            int resto = soma % 11;
+            return corpo + (resto < 2 ? 0 : 11 - resto);
+        }
+
+        /// <summary>Invoice 123 of an industry, its service line taxed apart from the product line.</summary>
+        private static Nota Nota123()
+        {
+            Nota nota = new Nota();
+            nota.Empresa.industria = "S";
+            nota.Icms[1].base_icms = 100;
+            nota.Icms[1].vlr_icms = 18;
+            nota.Ipi[1].vlr_ipi = 5;
+            nota.Pis[1].vlr_pis = 1.65m;
+            nota.Cofins[1].vlr_cofins = 7.6m;
+            return nota;
+        }
+
+        private static void ConfereNota(XmlDocument doc, int numero)
+        {
+            string chave = Chave(numero);
+            Assert.Equal("NFe" + chave, ((XmlElement)doc.GetElementsByTagName("infNFe")[0]).GetAttribute("Id"));
+            Assert.Equal("3.10", ((XmlElement)doc.GetElementsByTagName("infNFe")[0]).GetAttribute("versao"));
+            Assert.Equal(chave.Substring(43), Xml.Valor(doc, "cDV"));
+            Assert.Equal(numero.ToString("00000000"), Xml.Valor(doc, "cNF"));
+            Assert.Equal(numero.ToString(), Xml.Valor(doc, "nNF"));
+            Assert.StartsWith("2024-01-15T10:30:00", Xml.Valor(doc, "dhEmi"));
+            XmlDocument ecf = Xml.Texto(doc.GetElementsByTagName("refECF")[0].OuterXml);
+            Assert.Equal("2D", Xml.Valor(ecf, "mod"));
+            Assert.Equal("001", Xml.Valor(ecf, "nECF"));
+            Assert.Equal("000456", Xml.Valor(ecf, "nCOO"));
+            Assert.Equal(2, doc.GetElementsByTagName("det").Count);
+            Assert.Equal("P1", Xml.Valor(doc, "cProd", 0));
+            Assert.Equal("PRODUTO 1", Xml.Valor(doc, "xProd", 0));
+            Assert.Equal("150.0000", Xml.Valor(doc, "vUnCom", 0));
+            Assert.Equal("INSTALACAO", Xml.Valor(doc, "xProd", 1));
+            Assert.Equal("5933", Xml.Valor(doc, "CFOP", 1));
+            Assert.Equal("100.00", Xml.Valor(doc, "vProd", 1));
+            Assert.Equal("54.00", Xml.Valor(doc, "vICMS", 0));
+            Assert.Equal("18.00", Xml.Valor(doc, "vICMS", 1));
+            Assert.Equal("15.00", Xml.Valor(doc, "vIPI", 0));
+            Assert.Equal("5.00", Xml.Valor(doc, "vIPI", 1));
+            Assert.Equal("4.95", Xml.Valor(doc, "vPIS", 0));
+            Assert.Equal("1.65", Xml.Valor(doc, "vPIS", 1));
+            Assert.Equal("7.60", Xml.Valor(doc, "vCOFINS", 1));
+            XmlNodeList issqn = doc.GetElementsByTagName("ISSQN");
+            Assert.Equal(1, issqn.Count);
+            Assert.Equal("2", ((XmlElement)issqn[0].ParentNode.ParentNode).GetAttribute("nItem"));
+            XmlDocument iss = Xml.Texto(issqn[0].OuterXml);
+            Assert.Equal("100.00", Xml.Valor(iss, "vBC"));
+            Assert.Equal("5.00", Xml.Valor(iss, "vAliq"));
+            Assert.Equal("5.00", Xml.Valor(iss, "vISSQN"));
+            Assert.Equal("3550308", Xml.Valor(iss, "cMunFG"));
+            Assert.Equal("14.01", Xml.Valor(iss, "cListServ"));
+            Assert.Equal("N", Xml.Valor(iss, "cSitTrib"));
+            XmlDocument tot = Xml.Texto(doc.GetElementsByTagName("total")[0].OuterXml);
+            Assert.Equal("300.00", Xml.Valor(tot, "vProd"));
+            Assert.Equal("415.00", Xml.Valor(tot, "vNF"));
+            Assert.Equal("100.00", Xml.Valor(tot, "vServ"));
+            Assert.Equal("5.00", Xml.Valor(tot, "vISS"));
+            Assert.Equal(2, doc.GetElementsByTagName("dup").Count);
+            Assert.Equal("2024-03-15", Xml.Valor(doc, "dVenc", 1));
+            Assert.Equal("207.50", Xml.Valor(doc, "vDup", 1));
+        }
+
+        private static void Controle(string chave)
+        {
+            Banco.Inserir(new GNFE_NF_Control
+            {
+                chave_acesso = chave, cod_acao = "100", numr_protocolo = "135240000012345", situacao = "Autorizado o uso da NF-e",
+                versao_aplic = "SP_NFE_PL_008i2", data_process = new DateTime(2024, 1, 15, 12, 0, 0)
+            });
+        }
+
+        [Fact]
+        public void NFe310GravadaNaPastaDeEnvioSemAssinatura()
+        {
+            Nota123().Inserir();
+            int gerados = 0;
+            string arquivo = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V3_1(true, null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1");
+
+            Assert.Equal(ConfiguracaoApp.vPastaXMLEnvio + @"\" + Chave(123) + "-NFe.xml", arquivo);
+            Assert.Equal(0, gerados);
+            XmlDocument doc = Xml.Ler(arquivo);
+            ConfereNota(doc, 123);
+            Assert.Empty(doc.GetElementsByTagName("Signature"));
+        }
+
+        [Fact]
+        public void NFe310DoClienteExportadaEAssinada()
+        {
+            Certificado.Instalar();
+            Nota123().Inserir();
+            int gerados = 0;
+            string arquivo = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V3_1(false, null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1", 7);
+
+            Assert.Equal(_pasta + @"\" + Chave(123) + "-proc-NFe.xml", arquivo);
+            Assert.Equal(1, gerados);
+            ConfereNota(Xml.Ler(arquivo), 123);
+            Assert.True(Xml.AssinaturaConfere(arquivo));
+        }
+
+        [Fact]
+        public void NFe310DevolvidaComoTexto()
+        {
+            Nota123().Inserir();
+            int gerados = 0;
+            string arquivo = null;
+
+            string texto = new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V3_1(null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1", 7);
+
+            ConfereNota(Xml.Texto(texto), 123);
+            Assert.Null(arquivo);
+        }
+
+        [Fact]
+        public void NFe310EnvioSoNaoEnviadasExportacaoTodasEClienteFiltrado()
+        {
+            Certificado.Instalar();
+            Nota123().Inserir();
+            Nota enviada = new Nota(124);
+            enviada.Header.flag_enviado = "S";
+            Banco.Inserir(enviada.Header, enviada.Linhas[0], enviada.Linhas[1], enviada.Icms[0], enviada.Icms[1],
+                enviada.Pis[0], enviada.Pis[1], enviada.Cofins[0], enviada.Cofins[1]);
+            GerarXMLEnvioNF gerar = new GerarXMLEnvioNF();
+            int gerados = 0;
+            string arquivo = null;
+
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1(true, null, null, _pasta, 1, null, ref gerados, ref arquivo, "");
+            Assert.EndsWith(Chave(123) + "-NFe.xml", arquivo);
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1(true, null, null, _pasta, 1, null, ref gerados, ref arquivo, "", 7);
+            Assert.EndsWith(Chave(123) + "-NFe.xml", arquivo);
+
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1(false, null, null, _pasta, 1, null, ref gerados, ref arquivo, "");
+            Assert.Equal(2, gerados);
+            Assert.EndsWith(Chave(124) + "-proc-NFe.xml", arquivo);
+            Assert.True(Xml.AssinaturaConfere(arquivo));
+
+            arquivo = null;
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1(false, null, null, _pasta, 1, null, ref gerados, ref arquivo, "", 8);
+            Assert.Equal(2, gerados);
+            Assert.Null(arquivo);
+            Assert.Equal("Erro ao obter dados", gerar.GerarArquivosEnvioNFEIndividual_V3_1(null, null, _pasta, 1, 124, ref gerados, ref arquivo, "1", 7));
+            Assert.Equal("Erro ao obter dados", gerar.GerarArquivosEnvioNFEIndividual_V3_1(null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1", 8));
+        }
+
+        [Fact]
+        public void NFe310ComReciboGravaDistribuicaoAssinadaComProtocolo()
+        {
+            Certificado.Instalar();
+            Nota123().Inserir();
+            Controle(Chave(123));
+            int gerados = 0;
+            string arquivo = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(new DateTime(2024, 1, 15), new DateTime(2024, 1, 15), _pasta, 1, 123, ref gerados, ref arquivo, "1");
+
+            Assert.Equal(_pasta + @"\" + Chave(123) + "-procNFe.xml", arquivo);
+            Assert.Equal(1, gerados);
+            XmlDocument doc = Xml.Ler(arquivo);
+            Assert.Equal("nfeProc", doc.DocumentElement.Name);
+            ConfereNota(doc, 123);
+            Assert.Equal(Chave(123), Xml.Valor(doc, "chNFe"));
+            Assert.Equal("135240000012345", Xml.Valor(doc, "nProt"));
+            Assert.Equal("100", Xml.Valor(doc, "cStat"));
+            Assert.Equal(Xml.Valor(doc, "DigestValue"), Xml.Valor(doc, "digVal"));
+            Assert.True(Xml.AssinaturaConfere(arquivo));
+            Assert.False(File.Exists(Path.Combine(_pasta, "temp.xml")));
+        }
+
+        [Fact]
+        public void NFe310ComReciboDoClienteGravaReciboGuardado()
+        {
+            Nota nota = new Nota();
+            nota.Header.conteudo_xml_recibo = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><protNFe versao=\"3.10\"><infProt><chNFe>" + Chave(123) + "</chNFe><nProt>135240000099999</nProt><xMotivo>Autorizado & conferido</xMotivo></infProt></protNFe>";
+            nota.Inserir();
+            int gerados = 0;
+            string arquivo = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1", 7);
+
+            Assert.Equal(_pasta + @"\" + Chave(123) + "-procNFe.xml", arquivo);
+            Assert.Equal(1, gerados);
+            XmlDocument doc = Xml.Ler(arquivo);
+            Assert.Equal("protNFe", doc.DocumentElement.Name);
+            Assert.Equal("135240000099999", Xml.Valor(doc, "nProt"));
+            Assert.Equal("Autorizado & conferido", Xml.Valor(doc, "xMotivo"));
+        }
+
+        [Fact]
+        public void NFe310ComReciboFiltraDataDeEmissaoECliente()
+        {
+            Certificado.Instalar();
+            Nota123().Inserir();
+            Controle(Chave(123));
+            GerarXMLEnvioNF gerar = new GerarXMLEnvioNF();
+            int gerados = 0;
+            string arquivo = null;
+
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(new DateTime(2024, 1, 16), null, _pasta, 1, null, ref gerados, ref arquivo, "");
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, new DateTime(2024, 1, 14), _pasta, 1, null, ref gerados, ref arquivo, "", 7);
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, null, _pasta, 1, null, ref gerados, ref arquivo, "", 8);
+            Assert.Equal(0, gerados);
+            Assert.Null(arquivo);
+
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(new DateTime(2024, 1, 1), new DateTime(2024, 1, 15), _pasta, 1, null, ref gerados, ref arquivo, "", 7);
+            Assert.Equal(1, gerados);
+            XmlDocument doc = Xml.Ler(arquivo);
+            ConfereNota(doc, 123);
+            Assert.Equal("135240000012345", Xml.Valor(doc, "nProt"));
+            Assert.True(Xml.AssinaturaConfere(arquivo));
+        }
+    }
+}
