@@ -30,6 +30,7 @@ namespace ObdeVo
             try
             {
                 XmlDocument doc = new XmlDocument();
+                doc.PreserveWhitespace = true;
 
                 #region "Gerando o XML"
 
@@ -106,6 +107,7 @@ namespace ObdeVo
             {
 
                 XmlDocument doc = new XmlDocument();
+                doc.PreserveWhitespace = true;
 
                 #region "Gerando o XML"
                 

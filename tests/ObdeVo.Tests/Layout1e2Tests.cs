@@ -1,0 +1,202 @@
+using System;
+using System.IO;
+using System.Security.Cryptography.Xml;
+using System.Xml;
+using ProjetoWeb.business;
+using Xunit;
+
+namespace ObdeVo.Tests
+{
+    /// <summary>NF-e layouts 1.10 and 2.00: send file, signed file, and distribution file with its receipt.</summary>
+    [Collection("Banco")]
+    public class Layout1e2Tests
+    {
+        // Keys of invoice 124 (series 1, January 2024), check digit worked out by hand (modulus 11,
+        // weights 2 to 9 from the right). 1.10: nNF twice; 2.00: nNF, tpEmis 1 and cNF of 8 digits.
+        private const string Chave124V1 = "35240112345678000195550010000001240000001246";
+        private const string Chave124V2 = "35240112345678000195550010000001241000001244";
+        private const string Chave125V2Serie2 = "35240112345678000195550020000001251000001256";
+
+        private readonly string _pasta = Path.Combine(Path.GetTempPath(), "obdevo-layout12", Guid.NewGuid().ToString("N"));
+
+        public Layout1e2Tests()
+        {
+            Banco.Limpar();
+        }
+
+        private static Nota Inserir(int numero, string flag = "N", string serie = "1")
+        {
+            Nota nota = new Nota(numero);
+            nota.Empresa.industria = "S";
+            nota.Header.flag_enviado = flag;
+            nota.Inserir();
+            if (serie != "1")
+                foreach (string tabela in new[] { "gnfe_nf_header", "gnfe_nf_lines", "gnfe_nf_icms", "gnfe_nf_ipi", "gnfe_nf_pis", "gnfe_nf_cofins", "gnfe_nf_duplicatas" })
+                    Banco.Executar("UPDATE " + tabela + " SET numr_serie = '" + serie + "' WHERE numr_nf = " + numero);
+            return nota;
+        }
+
+        private static GNFE_NF_Control Controle(string chave)
+        {
+            return new GNFE_NF_Control
+            {
+                chave_acesso = chave, cod_acao = "100", numr_protocolo = "135240000012345", situacao = "Autorizado o uso da NF-e",
+                versao_aplic = "SP_NFE_PL_006q", data_process = new DateTime(2024, 1, 15, 10, 35, 20)
+            };
+        }
+
+        private static string EmEnvio(string chave)
+        {
+            string arquivo = ConfiguracaoApp.vPastaXMLEnvio + @"\" + chave + "-NFe.xml";
+            File.Delete(arquivo.Replace('\\', '/'));
+            return arquivo;
+        }
+
+        /// <summary>The invoice as rows of Nota give it: key, two lines with their taxes, totals, two installments.</summary>
+        private static void ConfereNota(XmlDocument doc, string chave, string versao)
+        {
+            XmlElement inf = (XmlElement)doc.GetElementsByTagName("infNFe")[0];
+            Assert.Equal(versao, inf.GetAttribute("versao"));
+            Assert.Equal("NFe" + chave, inf.GetAttribute("Id"));
+            Assert.Equal(chave.Substring(43), Xml.Valor(doc, "cDV"));
+            Assert.Equal("124", Xml.Valor(doc, "nNF"));
+            Assert.Equal("12345678000195", Xml.Valor(doc, "CNPJ"));
+            Assert.Equal(2, doc.GetElementsByTagName("det").Count);
+            Assert.Equal("P1", Xml.Valor(doc, "cProd", 0));
+            Assert.Equal("INSTALACAO", Xml.Valor(doc, "xProd", 1));
+            Assert.Equal("150.0000", Xml.Valor(doc, "vUnCom", 0));
+            Assert.Equal("300.00", Xml.Valor(doc, "vProd", 0));
+            Assert.Equal("100.00", Xml.Valor(doc, "vProd", 1));
+            Assert.Equal("54.00", Xml.Valor(doc, "vICMS", 1));
+            Assert.Equal("15.00", Xml.Valor(doc, "vIPI", 1));
+            Assert.Equal("4.95", Xml.Valor(doc, "vPIS", 1));
+            Assert.Equal("22.80", Xml.Valor(doc, "vCOFINS", 1));
+            Assert.Equal("300.00", Xml.Valor(doc, "vProd", 2));
+            Assert.Equal("54.00", Xml.Valor(doc, "vICMS", 2));
+            Assert.Equal("415.00", Xml.Valor(doc, "vNF"));
+            Assert.Equal(2, doc.GetElementsByTagName("dup").Count);
+            Assert.Equal("124/2", Xml.Valor(doc, "nDup", 1));
+            Assert.Equal("2024-03-15", Xml.Valor(doc, "dVenc", 1));
+            Assert.Equal("207.50", Xml.Valor(doc, "vDup", 1));
+        }
+
+        private static void ConfereRecibo(XmlDocument doc, string chave)
+        {
+            Assert.Equal(chave, Xml.Valor(doc, "chNFe"));
+            Assert.Equal("135240000012345", Xml.Valor(doc, "nProt"));
+            Assert.Equal("100", Xml.Valor(doc, "cStat"));
+            Assert.Equal("Autorizado o uso da NF-e", Xml.Valor(doc, "xMotivo"));
+            Assert.StartsWith("2024-01-15T10:35:20", Xml.Valor(doc, "dhRecbto"));
+            Assert.Equal(Xml.Valor(doc, "DigestValue"), Xml.Valor(doc, "digVal"));
+        }
+
+        [Fact]
+        public void V1_1EnvioGravaSoAsNaoEnviadasSemAssinar()
+        {
+            Inserir(124);
+            Inserir(125, "S");
+            string arquivo = EmEnvio(Chave124V1);
+            string enviada = EmEnvio("35240112345678000195550010000001250000001251");
+            int gerados = 0;
+            string gerado = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V1_1(true, null, null, _pasta, 1, null, ref gerados, ref gerado);
+
+            Assert.Equal(arquivo, gerado);
+            Assert.Equal(0, gerados);
+            XmlDocument doc = Xml.Ler(arquivo);
+            ConfereNota(doc, Chave124V1, "1.10");
+            Assert.Equal(0, doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).Count);
+            Assert.False(File.Exists(enviada.Replace('\\', '/')));
+        }
+
+        [Fact]
+        public void V1_1ExportacaoAssinaTodasEConta()
+        {
+            Certificado.Instalar();
+            Inserir(124, "S");
+            Inserir(125);
+            int gerados = 0;
+            string gerado = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V1_1(false, null, null, _pasta, 1, 124, ref gerados, ref gerado);
+
+            Assert.Equal(_pasta + @"\" + Chave124V1 + "-proc-NFe.xml", gerado);
+            Assert.Equal(1, gerados);
+            Assert.True(Xml.AssinaturaConfere(gerado));
+            XmlDocument doc = Xml.Ler(gerado);
+            ConfereNota(doc, Chave124V1, "1.10");
+            Assert.Equal("#NFe" + Chave124V1, doc.GetElementsByTagName("Reference", SignedXml.XmlDsigNamespaceUrl)[0].Attributes["URI"].Value);
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V1_1(false, null, null, _pasta, 1, null, ref gerados, ref gerado);
+            Assert.Equal(3, gerados);
+            Assert.EndsWith("0000001250000001251-proc-NFe.xml", gerado);
+        }
+
+        [Fact]
+        public void V1_1ComReciboJuntaNotaAssinadaEProtocolo()
+        {
+            Certificado.Instalar();
+            Inserir(124);
+            Banco.Inserir(Controle(Chave124V1));
+            int gerados = 0;
+            string gerado = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V1_1_ComRecibo(null, null, _pasta, 1, 124, ref gerados, ref gerado);
+
+            Assert.Equal(_pasta + @"\" + Chave124V1 + "-procNFe.xml", gerado);
+            Assert.Equal(1, gerados);
+            XmlDocument doc = Xml.Ler(gerado);
+            Assert.Equal("nfeProc", doc.DocumentElement.Name);
+            Assert.Equal("1.10", doc.DocumentElement.GetAttribute("versao"));
+            ConfereNota(doc, Chave124V1, "1.10");
+            ConfereRecibo(doc, Chave124V1);
+            Assert.Equal("SP_NFE_PL_006q", Xml.Valor(doc, "verAplic"));
+            Assert.True(Xml.AssinaturaConfere(gerado));
+            Assert.False(File.Exists(_pasta + "/temp.xml"));
+        }
+
+        [Fact]
+        public void V2_0ExportacaoAssinaSoASerieInformada()
+        {
+            Certificado.Instalar();
+            Inserir(124);
+            Inserir(125, "N", "2");
+            int gerados = 0;
+            string gerado = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V2_0(false, null, null, _pasta, 1, null, ref gerados, ref gerado, "1");
+
+            Assert.Equal(_pasta + @"\" + Chave124V2 + "-proc-NFe.xml", gerado);
+            Assert.Equal(1, gerados);
+            Assert.True(Xml.AssinaturaConfere(gerado));
+            XmlDocument doc = Xml.Ler(gerado);
+            ConfereNota(doc, Chave124V2, "2.00");
+            Assert.Equal("00000124", Xml.Valor(doc, "cNF"));
+            Assert.Equal("14.01", Xml.Valor(doc, "cListServ"));
+            Assert.Equal("5.00", Xml.Valor(doc, "vISS"));
+        }
+
+        [Fact]
+        public void V2_0ComReciboJuntaNotaAssinadaEProtocolo()
+        {
+            Certificado.Instalar();
+            Inserir(124);
+            Banco.Inserir(Controle(Chave124V2));
+            int gerados = 0;
+            string gerado = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V2_0_ComRecibo(null, null, _pasta, 1, 124, ref gerados, ref gerado, "1");
+
+            Assert.Equal(_pasta + @"\" + Chave124V2 + "-procNFe.xml", gerado);
+            Assert.Equal(1, gerados);
+            XmlDocument doc = Xml.Ler(gerado);
+            Assert.Equal("nfeProc", doc.DocumentElement.Name);
+            Assert.Equal("2.00", doc.DocumentElement.GetAttribute("versao"));
+            ConfereNota(doc, Chave124V2, "2.00");
+            ConfereRecibo(doc, Chave124V2);
+            Assert.True(Xml.AssinaturaConfere(gerado));
+            Assert.False(File.Exists(_pasta + "/temp.xml"));
+        }
+    }
+}
