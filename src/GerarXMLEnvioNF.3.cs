@@ -48,6 +48,7 @@ namespace ObdeVo
             {
                 foreach (GNFE_NF_Header nota_header in lis)
                 {
+                    bTemISSQN = false;
                     // A new converter per invoice. It is used here only to compute the check
                     // digit.
                     UnitxtTOxmlClass tellaVia = new UnitxtTOxmlClass();
@@ -167,9 +168,8 @@ namespace ObdeVo
                     #region dados_emitente
                     txtXML.Append("<emit>");
                     txtXML.Append("<CNPJ>" + nota_header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    // Names escape "&" here.
-                    txtXML.Append("<xNome>" + nota_header.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");
-                    txtXML.Append("<xFant>" + nota_header.nome_fantasia_emitente.Replace("&", "&amp;") + "</xFant>");
+                    txtXML.Append("<xNome>" + nota_header.nome_razao_emitente + "</xNome>");
+                    txtXML.Append("<xFant>" + nota_header.nome_fantasia_emitente + "</xFant>");
 
                     txtXML.Append("<enderEmit>");
                     txtXML.Append("<xLgr>" + nota_header.logradouro_emitente + "</xLgr>");

@@ -42,6 +42,7 @@ namespace ObdeVo
             {
                 foreach (GNFE_NF_Header header in headers)
                 {
+                    hasServiceItem = false;
                     UnitxtTOxmlClass converter = new UnitxtTOxmlClass();
                     // The 43-character access key is built from these parts in this order: 2-digit
                     // state code taken from the municipality code, emission year and month as
@@ -161,8 +162,8 @@ namespace ObdeVo
                     builder.Append("</ide>");
                     builder.Append("<emit>");
                     builder.Append("<CNPJ>" + header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    builder.Append("<xNome>" + header.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");
-                    builder.Append("<xFant>" + header.nome_fantasia_emitente.Replace("&", "&amp;") + "</xFant>");
+                    builder.Append("<xNome>" + header.nome_razao_emitente + "</xNome>");
+                    builder.Append("<xFant>" + header.nome_fantasia_emitente + "</xFant>");
                     builder.Append("<enderEmit>");
                     builder.Append("<xLgr>" + header.logradouro_emitente + "</xLgr>");
                     builder.Append("<nro>" + header.numero_emitente + "</nro>");
@@ -841,8 +842,8 @@ namespace ObdeVo
                             }
                             builder.Append("</COFINS>");
                             // Any service line sets the flag that adds ISSQNtot to the totals. The
-                            // flag is declared outside the header loop and is never reset, so it
-                            // carries over to later invoices.
+                            // flag is reset for each header, so it does not carry over to later
+                            // invoices.
                             if ((lines[i].item_servico != null) && (lines[i].item_servico.ToString().ToUpper() == "S"))
                             {
                                 hasServiceItem = true;

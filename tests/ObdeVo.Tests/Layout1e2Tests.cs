@@ -24,11 +24,12 @@ namespace ObdeVo.Tests
             Banco.Limpar();
         }
 
-        private static Nota Inserir(int numero, string flag = "N", string serie = "1")
+        private static Nota Inserir(int numero, string flag = "N", string serie = "1", Action<Nota> ajuste = null)
         {
             Nota nota = new Nota(numero);
             nota.Empresa.industria = "S";
             nota.Header.flag_enviado = flag;
+            ajuste?.Invoke(nota);
             nota.Inserir();
             if (serie != "1")
                 foreach (string tabela in new[] { "gnfe_nf_header", "gnfe_nf_lines", "gnfe_nf_icms", "gnfe_nf_ipi", "gnfe_nf_pis", "gnfe_nf_cofins", "gnfe_nf_duplicatas" })
@@ -197,6 +198,66 @@ namespace ObdeVo.Tests
             ConfereRecibo(doc, Chave124V2);
             Assert.True(Xml.AssinaturaConfere(gerado));
             Assert.False(File.Exists(_pasta + "/temp.xml"));
+        }
+
+        [Fact]
+        public void V2_0EnvioSemSerieGravaAsNaoEnviadasDeTodasAsSeries()
+        {
+            Inserir(124);
+            Inserir(125, "N", "2");
+            Inserir(126, "S");
+            string arquivo124 = EmEnvio(Chave124V2), arquivo125 = EmEnvio(Chave125V2Serie2);
+            string arquivo126 = EmEnvio("35240112345678000195550010000001261000001265");
+            int gerados = 0;
+            string gerado = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V2_0(true, null, null, _pasta, 1, null, ref gerados, ref gerado, "9");
+            Assert.Null(gerado);
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V2_0(true, null, null, _pasta, 1, null, ref gerados, ref gerado, "");
+
+            Assert.Equal(arquivo125, gerado);
+            Assert.Equal(0, gerados);
+            Assert.Equal("2", Xml.Valor(Xml.Ler(arquivo125), "serie"));
+            XmlDocument doc = Xml.Ler(arquivo124);
+            Assert.Equal("NFe" + Chave124V2, ((XmlElement)doc.GetElementsByTagName("infNFe")[0]).GetAttribute("Id"));
+            Assert.Equal(0, doc.GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).Count);
+            Assert.False(File.Exists(arquivo126.Replace('\\', '/')));
+        }
+
+        [Fact]
+        public void V2_0EscapaOEComercialUmaVezENaoLevaOISSQNParaANotaSeguinte()
+        {
+            Inserir(124, "N", "1", n => n.Header.nome_razao_emitente = "SILVA & FILHOS LTDA");
+            Inserir(125, "N", "1", n => n.Linhas[1].item_servico = "N");
+            string arquivo124 = EmEnvio(Chave124V2), arquivo125 = EmEnvio("35240112345678000195550010000001251000001250");
+            int gerados = 0;
+            string gerado = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V2_0(true, null, null, _pasta, 1, null, ref gerados, ref gerado, "1");
+
+            XmlDocument doc = Xml.Ler(arquivo124);
+            Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(doc, "xNome"));
+            Assert.Equal(1, doc.GetElementsByTagName("ISSQNtot").Count);
+            Assert.Equal(0, Xml.Ler(arquivo125).GetElementsByTagName("ISSQNtot").Count);
+        }
+
+        [Fact]
+        public void V2_0ComReciboEscapaOEComercialUmaVezENaoLevaOISSQNParaANotaSeguinte()
+        {
+            Certificado.Instalar();
+            Inserir(124, "N", "1", n => n.Header.nome_razao_emitente = "SILVA & FILHOS LTDA");
+            Inserir(125, "N", "1", n => n.Linhas[1].item_servico = "N");
+            int gerados = 0;
+            string gerado = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V2_0_ComRecibo(null, null, _pasta, 1, null, ref gerados, ref gerado, "1");
+
+            Assert.Equal(2, gerados);
+            XmlDocument doc = Xml.Ler(_pasta + @"\" + Chave124V2 + "-procNFe.xml");
+            Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(doc, "xNome"));
+            Assert.Equal(1, doc.GetElementsByTagName("ISSQNtot").Count);
+            Assert.Equal(0, Xml.Ler(gerado).GetElementsByTagName("ISSQNtot").Count);
         }
     }
 }
