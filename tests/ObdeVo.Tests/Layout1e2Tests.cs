@@ -9,7 +9,7 @@ namespace ObdeVo.Tests
 {
     /// <summary>NF-e layouts 1.10 and 2.00: send file, signed file, and distribution file with its receipt.</summary>
     [Collection("Banco")]
-    public class Layout1e2Tests
+    public class Layout1e2Tests : IDisposable
     {
         // Keys of invoice 124 (series 1, January 2024), check digit worked out by hand (modulus 11,
         // weights 2 to 9 from the right). 1.10: nNF twice; 2.00: nNF, tpEmis 1 and cNF of 8 digits.
@@ -24,7 +24,13 @@ namespace ObdeVo.Tests
             Banco.Limpar();
         }
 
-        private static Nota Inserir(int numero, string flag = "N", string serie = "1", Action<Nota> ajuste = null)
+        public void Dispose()
+        {
+            if (Directory.Exists(_pasta))
+                Directory.Delete(_pasta, true);
+        }
+
+        private static void Inserir(int numero, string flag = "N", string serie = "1", Action<Nota> ajuste = null)
         {
             Nota nota = new Nota(numero);
             nota.Empresa.industria = "S";
@@ -34,7 +40,6 @@ namespace ObdeVo.Tests
             if (serie != "1")
                 foreach (string tabela in new[] { "gnfe_nf_header", "gnfe_nf_lines", "gnfe_nf_icms", "gnfe_nf_ipi", "gnfe_nf_pis", "gnfe_nf_cofins", "gnfe_nf_duplicatas" })
                     Banco.Executar("UPDATE " + tabela + " SET numr_serie = '" + serie + "' WHERE numr_nf = " + numero);
-            return nota;
         }
 
         private static GNFE_NF_Control Controle(string chave)
@@ -258,6 +263,61 @@ namespace ObdeVo.Tests
             Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(doc, "xNome"));
             Assert.Equal(1, doc.GetElementsByTagName("ISSQNtot").Count);
             Assert.Equal(0, Xml.Ler(gerado).GetElementsByTagName("ISSQNtot").Count);
+        }
+
+        [Fact]
+        public void V1_1ExportacaoSemCertificadoDaEmpresaFalhaDepoisDeGravar()
+        {
+            Inserir(124, "N", "1", n => n.Empresa.cnpj_emp = "99999999000199");
+            int gerados = 0;
+            string gerado = null;
+
+            Exception erro = Assert.Throws<Exception>(() => new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V1_1(false, null, null, _pasta, 1, 124, ref gerados, ref gerado));
+
+            Assert.StartsWith("Erro ao criar o arquivo: ", erro.Message);
+            Assert.Contains("99999999000199", erro.Message);
+            Assert.Equal(1, gerados);
+            Assert.Equal(0, Xml.Ler(gerado).GetElementsByTagName("Signature", SignedXml.XmlDsigNamespaceUrl).Count);
+        }
+
+        [Fact]
+        public void V1_1ComReciboSoDoPeriodoESemControleFicaSemProtocolo()
+        {
+            Certificado.Instalar();
+            Inserir(124);
+            Inserir(125, "N", "1", n => n.Header.data_emissao = new DateTime(2024, 2, 10));
+            int gerados = 0;
+            string gerado = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V1_1_ComRecibo(new DateTime(2024, 1, 1), new DateTime(2024, 1, 31), _pasta, 1, null, ref gerados, ref gerado);
+
+            Assert.Equal(1, gerados);
+            Assert.Equal(_pasta + @"\" + Chave124V1 + "-procNFe.xml", gerado);
+            XmlDocument doc = Xml.Ler(gerado);
+            Assert.Equal("NFe" + Chave124V1, ((XmlElement)doc.GetElementsByTagName("infNFe")[0]).GetAttribute("Id"));
+            Assert.Equal(0, doc.GetElementsByTagName("protNFe").Count);
+            Assert.False(File.Exists(_pasta + "/35240212345678000195550010000001250000001255-procNFe.xml"));
+        }
+
+        [Fact]
+        public void V2_0ComReciboGravaOReciboGuardadoSoDasNotasDoPeriodo()
+        {
+            string recibo = "<?xml version=\"1.0\" encoding=\"UTF-8\"?><protNFe versao=\"2.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\"><infProt>" +
+                "<chNFe>" + Chave124V2 + "</chNFe><nProt>135240000099999</nProt><cStat>100</cStat></infProt></protNFe>";
+            Inserir(124, "N", "1", n => n.Header.conteudo_xml_recibo = recibo);
+            Inserir(125, "N", "1", n => { n.Header.data_emissao = new DateTime(2024, 2, 10); n.Header.conteudo_xml_recibo = recibo; });
+            int gerados = 0;
+            string gerado = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V2_0_ComRecibo(new DateTime(2024, 1, 1), new DateTime(2024, 1, 31), _pasta, 1, null, ref gerados, ref gerado, "1");
+
+            Assert.Equal(1, gerados);
+            Assert.Equal(_pasta + @"\" + Chave124V2 + "-procNFe.xml", gerado);
+            XmlDocument doc = Xml.Ler(gerado);
+            Assert.Equal("protNFe", doc.DocumentElement.Name);
+            Assert.Equal("135240000099999", Xml.Valor(doc, "nProt"));
+            Assert.Equal(0, doc.GetElementsByTagName("NFe").Count);
+            Assert.False(File.Exists(_pasta + "/35240212345678000195550010000001251000001253-procNFe.xml"));
         }
     }
 }
