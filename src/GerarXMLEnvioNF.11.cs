@@ -46,6 +46,7 @@ namespace ObdeVo
             {
                 foreach (GNFE_NF_Header header2 in list)
                 {
+                    flag3 = false;
                     UnitxtTOxmlClass class2 = new UnitxtTOxmlClass();
                     // cNF is the 8-digit numeric code placed in the access key and in the ide
                     // group. For example, a generated code of 4521 is written as "00004521".
@@ -1561,6 +1562,16 @@ namespace ObdeVo
                                 builder.Append("<vTotTrib>" + ((header2.tot_impostos.ToString() != string.Empty) ? header2.tot_impostos.ToString("0.00").Replace(",", ".") : "0.00") + "</vTotTrib>");
                             }
                             builder.Append("</ICMSTot>");
+                            if (flag3)
+                            {
+                                builder.Append("<ISSQNtot>");
+                                builder.Append("<vServ>" + header2.tot_servicos.ToString("0.00").Replace(",", ".") + "</vServ>");
+                                builder.Append("<vBC>" + header2.bc_servicos.ToString("0.00").Replace(",", ".") + "</vBC>");
+                                builder.Append("<vISS>" + header2.tot_iss.ToString("0.00").Replace(",", ".") + "</vISS>");
+                                builder.Append("<vPIS>" + header2.tot_pis_ss.ToString("0.00").Replace(",", ".") + "</vPIS>");
+                                builder.Append("<vCOFINS>" + header2.tot_cofins_ss.ToString("0.00").Replace(",", ".") + "</vCOFINS>");
+                                builder.Append("</ISSQNtot>");
+                            }
                             // IBSCBSTot is written only when at least one accumulated amount is
                             // positive. The gIBS, gIBSUF, gIBSMun and gCBS subgroups follow the
                             // same rule for their own amounts.
@@ -1637,16 +1648,6 @@ namespace ObdeVo
                                     builder.Append("</gCBS>");
                                 }
                                 builder.Append("</IBSCBSTot>");
-                            }
-                            if (flag3)
-                            {
-                                builder.Append("<ISSQNtot>");
-                                builder.Append("<vServ>" + header2.tot_servicos.ToString("0.00").Replace(",", ".") + "</vServ>");
-                                builder.Append("<vBC>" + header2.bc_servicos.ToString("0.00").Replace(",", ".") + "</vBC>");
-                                builder.Append("<vISS>" + header2.tot_iss.ToString("0.00").Replace(",", ".") + "</vISS>");
-                                builder.Append("<vPIS>" + header2.tot_pis_ss.ToString("0.00").Replace(",", ".") + "</vPIS>");
-                                builder.Append("<vCOFINS>" + header2.tot_cofins_ss.ToString("0.00").Replace(",", ".") + "</vCOFINS>");
-                                builder.Append("</ISSQNtot>");
                             }
                             builder.Append("</total>");
                             builder.Append("<transp>");

@@ -40,6 +40,7 @@ namespace ObdeVo
             {
                 foreach (var item in listagnfe_nf_header)
                 {
+                    preenche_issqn = false;
                     UnitxtTOxmlClass unitxt = new UnitxtTOxmlClass();
 
                     string cCodigoNumerico = unitxt.GerarCodigoNumerico((int)item.numr_nf).ToString("00000000");
@@ -1072,6 +1073,7 @@ namespace ObdeVo
                                 ipid.numr_nf = int.Parse(item.numr_nf.ToString());
                                 ipid.numr_serie = item.numr_serie;
                                 ipid.item = listagnfe_nf_lines[i].item;
+                                ipid.fk_adm_cli = iFkAdmCli;
                                 var listagnfe_nf_ipid = GNFE_NF_IpiFacade.Instance.ListGNFE_NF_Ipi(ipid);
                                 if (listagnfe_nf_ipid.Count > 0)
                                 {
@@ -1269,7 +1271,7 @@ namespace ObdeVo
                         }
 
                         // ESCREVE TAG PAG -- FORMA DE PAGAMENTO
-                        GNFE_NF_Duplicatas filtroGformapgto = new GNFE_NF_Duplicatas { cod_empresa = item.cod_empresa, numr_nf = int.Parse(item.numr_nf.ToString()), numr_serie = item.numr_serie };
+                        GNFE_NF_Duplicatas filtroGformapgto = new GNFE_NF_Duplicatas { cod_empresa = item.cod_empresa, numr_nf = int.Parse(item.numr_nf.ToString()), numr_serie = item.numr_serie, fk_adm_cli = iFkAdmCli };
                         var listagnfeformapgto = GNFE_NF_DuplicatasFacade.Instance.ListGNFE_NF_Lines(filtroGformapgto);
                         if (listagnfeformapgto.Count > 0)
                         {

@@ -228,6 +228,7 @@ namespace ObdeVo
             try
             {
                 XmlDocument doc = new XmlDocument();
+                doc.PreserveWhitespace = true;
 
                 #region "Gerando o XML"
 

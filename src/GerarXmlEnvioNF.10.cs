@@ -56,6 +56,7 @@ namespace ObdeVo
                 // whole loop.
                 foreach (GNFE_NF_Header oGNF_Header in lstNF)
                 {
+                    flagGrupoAuxiliar = false;
                     UnitxtTOxmlClass oFunc = new UnitxtTOxmlClass();
 
                     string cCodigo_Numerico;
@@ -1355,9 +1356,8 @@ namespace ObdeVo
 
                             sNfe.Append("</COFINS>");
 
-                            // flagGrupoAuxiliar is declared once before the header loop and is
-                            // never reset. After one service item sets it, every later invoice in
-                            // the same call also gets an <ISSQNtot> group.
+                            // flagGrupoAuxiliar is reset for each header, so only an invoice
+                            // with a service item gets an <ISSQNtot> group.
                             if (lNf_Lines[i].item_servico != null && lNf_Lines[i].item_servico.ToString().ToUpper() == "S")
                             {
                                 flagGrupoAuxiliar = true;

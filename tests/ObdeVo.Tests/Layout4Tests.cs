@@ -1,0 +1,317 @@
+using System;
+using System.IO;
+using System.Linq;
+using System.Xml;
+using ProjetoWeb.business;
+using Xunit;
+
+namespace ObdeVo.Tests
+{
+    /// <summary>NF-e layout 4.00: send and export files, and the distribution file with receipt.</summary>
+    [Collection("Banco")]
+    public class Layout4Tests : IDisposable
+    {
+        private readonly string pasta = Path.Combine(Path.GetTempPath(), "obdevo-l4-" + Guid.NewGuid().ToString("N"));
+
+        public Layout4Tests()
+        {
+            Banco.Limpar();
+        }
+
+        public void Dispose()
+        {
+            if (Directory.Exists(pasta))
+                Directory.Delete(pasta, true);
+        }
+
+        /// <summary>Modulus-11 digit: weights 2..9 from the right; remainder 0 or 1 gives 0.</summary>
+        private static int Dv(string chave43)
+        {
+            int soma = 0;
+            for (int i = 0; i < 43; i++)
+                soma += (chave43[i] - '0') * (2 + (42 - i) % 8);
+            return soma % 11 < 2 ? 0 : 11 - soma % 11;
+        }
+
+        /// <summary>The 44-digit key of Nota(numero) as the receipt step looks it up.</summary>
+        private static string Chave(int numero)
+        {
+            string chave43 = "352401" + Certificado.Cnpj + "55001" + numero.ToString("000000000") + "1" + new UnitxtTOxmlClass().GerarCodigoNumerico(numero).ToString("00000000");
+            return chave43 + Dv(chave43);
+        }
+
+        private static XmlElement Det(XmlDocument doc, int i)
+        {
+            return (XmlElement)doc.GetElementsByTagName("det")[i];
+        }
+
+        private static string V4_0(bool envio, string caminho, int numero, ref int gerados)
+        {
+            string arquivo = null;
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V4_0(envio, null, null, caminho, 1, numero, ref gerados, ref arquivo, "1");
+            return arquivo;
+        }
+
+        /// <summary>Inserts only the invoice's own rows, for a second invoice of the same company.</summary>
+        private static void InserirOutraNota(Nota nota)
+        {
+            Banco.Inserir(nota.Linhas.Cast<object>().Concat(nota.Icms).Concat(nota.Pis).Concat(nota.Cofins).Append(nota.Header).ToArray());
+        }
+
+        private static NotaFiscalItem Reforma(int numero, int item, string completo)
+        {
+            return new NotaFiscalItem
+            {
+                fk_cod_emp = 1, nf = numero, serie_nf = "1", item = item, completo = completo, cst_ibscbs = "000", cclasstrib_ibscbs = "000001",
+                base_ibscbs = 300, perc_ibs_uf = 0.1, vlr_ibs_uf = 0.3, perc_ibs_munic = 0.05, vlr_ibs_munic = 0.15, perc_cbs = 0.9, vlr_cbs = 2.7
+            };
+        }
+
+        [Fact]
+        public void V4_0ModoEnvioGravaNFeSemAssinarNaPastaDeEnvio()
+        {
+            new Nota().Inserir();
+            int gerados = 0;
+
+            string arquivo = V4_0(true, null, 123, ref gerados);
+
+            XmlDocument doc = Xml.Ler(arquivo);
+            string id = ((XmlElement)doc.GetElementsByTagName("infNFe")[0]).GetAttribute("Id");
+            string chave = id.Substring(3);
+            Assert.Equal(ConfiguracaoApp.vPastaXMLEnvio + @"\" + chave + "-NFe.xml", arquivo);
+            Assert.Equal("352401" + Certificado.Cnpj + "550010000001231" + Xml.Valor(doc, "cNF"), chave.Substring(0, 43));
+            Assert.Equal(Dv(chave.Substring(0, 43)).ToString(), Xml.Valor(doc, "cDV"));
+            Assert.Equal(chave.Substring(43), Xml.Valor(doc, "cDV"));
+            Assert.NotEqual("00000123", Xml.Valor(doc, "cNF"));
+            Assert.Equal("123", Xml.Valor(doc, "nNF"));
+            Assert.Equal(2, doc.GetElementsByTagName("det").Count);
+            Assert.Equal("54.00", Xml.Valor(doc, "vICMS"));
+            Assert.Equal("5.00", Xml.Valor(doc, "vISSQN"));
+            Assert.Equal("415.00", Xml.Valor(doc, "vNF"));
+            Assert.Equal(2, doc.GetElementsByTagName("dup").Count);
+            Assert.Equal("2024-03-15", Xml.Valor(doc, "dVenc", 1));
+            Assert.Equal(0, doc.GetElementsByTagName("Signature").Count);
+            Assert.Equal(0, doc.GetElementsByTagName("infRespTec").Count);
+            Assert.Equal(0, doc.GetElementsByTagName("retirada").Count + doc.GetElementsByTagName("entrega").Count);
+            Assert.Equal(0, doc.GetElementsByTagName("IBSCBS").Count + doc.GetElementsByTagName("IBSCBSTot").Count);
+            Assert.Equal(0, gerados);
+        }
+
+        [Fact]
+        public void V4_0ModoExportacaoAssinaEContaOArquivo()
+        {
+            Certificado.Instalar();
+            Nota nota = new Nota();
+            nota.Header.uf_emitente = "PR";
+            nota.Inserir();
+            int gerados = 0;
+
+            string arquivo = V4_0(false, pasta, 123, ref gerados);
+
+            Assert.Equal(pasta + @"\" + Chave(123) + "-proc-NFe.xml", arquivo);
+            Assert.Equal(1, gerados);
+            Assert.True(Xml.AssinaturaConfere(arquivo));
+            XmlElement responsavel = (XmlElement)Xml.Ler(arquivo).GetElementsByTagName("infRespTec")[0];
+            Assert.Equal("00000000000000", responsavel["CNPJ"].InnerText);
+            Assert.Equal("infNFe", responsavel.ParentNode.Name);
+        }
+
+        [Fact]
+        public void V4_0SoOModoEnvioDeixaDeForaAsNotasJaEnviadas()
+        {
+            Certificado.Instalar();
+            Nota nota = new Nota();
+            nota.Header.flag_enviado = "S";
+            nota.Inserir();
+            int gerados = 0;
+
+            Assert.Null(V4_0(true, null, 123, ref gerados));
+            Assert.NotNull(V4_0(false, pasta, 123, ref gerados));
+            Assert.Null(V4_0(false, pasta, 999, ref gerados));
+            Assert.Equal(1, gerados);
+        }
+
+        [Fact]
+        public void V4_0LocalDeRetiradaTiraOLugarDaEntrega()
+        {
+            Nota nota = new Nota();
+            nota.Header.logradouro_entrega = "RUA ENTREGA"; nota.Header.nome_razao_entrega = "DEPOSITO"; nota.Header.cnpj_entrega = "22222222000122";
+            nota.Header.nome_cida_entrega = "CAMPINAS"; nota.Header.uf_entrega = "SP"; nota.Header.ibge_municipio_entrega = "3509502";
+            Nota comRetirada = new Nota(124);
+            comRetirada.Header.logradouro_entrega = "RUA ENTREGA"; comRetirada.Header.nome_razao_entrega = "DEPOSITO"; comRetirada.Header.nome_cida_entrega = "CAMPINAS";
+            comRetirada.Header.logradouro_retirada = "RUA RETIRADA"; comRetirada.Header.nome_razao_retirada = "FABRICA"; comRetirada.Header.cnpj_retirada = "33333333000133";
+            comRetirada.Header.nome_cida_retirada = "SANTOS"; comRetirada.Header.uf_retirada = "SP"; comRetirada.Header.inscr_est_retirada = "444555";
+            nota.Inserir();
+            InserirOutraNota(comRetirada);
+            int gerados = 0;
+
+            XmlDocument doc = Xml.Ler(V4_0(true, null, 123, ref gerados));
+            XmlElement entrega = (XmlElement)doc.GetElementsByTagName("entrega")[0];
+            Assert.Equal("22222222000122", entrega["CNPJ"].InnerText);
+            Assert.Equal("RUA ENTREGA", entrega["xLgr"].InnerText);
+            Assert.Equal("3509502", entrega["cMun"].InnerText);
+            Assert.Equal("ISENTO", entrega["IE"].InnerText);
+
+            doc = Xml.Ler(V4_0(true, null, 124, ref gerados));
+            XmlElement retirada = (XmlElement)doc.GetElementsByTagName("retirada")[0];
+            Assert.Equal("33333333000133", retirada["CNPJ"].InnerText);
+            Assert.Equal("FABRICA", retirada["xNome"].InnerText);
+            Assert.Equal("SANTOS", retirada["xMun"].InnerText);
+            Assert.Equal("444555", retirada["IE"].InnerText);
+            Assert.Equal(0, doc.GetElementsByTagName("entrega").Count);
+        }
+
+        [Fact]
+        public void V4_0GrupoIBSCBSSoNaLinhaComDadosCompletos()
+        {
+            new Nota().Inserir();
+            Banco.Inserir(Reforma(123, 1, "S"), Reforma(123, 2, "N"));
+            int gerados = 0;
+
+            XmlDocument doc = Xml.Ler(V4_0(true, null, 123, ref gerados));
+
+            XmlElement grupo = Det(doc, 0)["imposto"]["IBSCBS"];
+            Assert.Equal("000", grupo["CST"].InnerText);
+            Assert.Equal("000001", grupo["cClassTrib"].InnerText);
+            Assert.Equal("300.00", grupo["gIBSCBS"]["vBC"].InnerText);
+            Assert.Equal("0.30", grupo["gIBSCBS"]["gIBSUF"]["vIBSUF"].InnerText);
+            Assert.Equal("0.45", grupo["gIBSCBS"]["vIBS"].InnerText);
+            Assert.Equal("2.70", grupo["gIBSCBS"]["gCBS"]["vCBS"].InnerText);
+            Assert.Null(Det(doc, 1)["imposto"]["IBSCBS"]);
+            XmlElement total = (XmlElement)doc.GetElementsByTagName("IBSCBSTot")[0];
+            Assert.Equal("300.00", total["vBCIBSCBS"].InnerText);
+            Assert.Equal("0.15", total["gIBS"]["gIBSMun"]["vIBSMun"].InnerText);
+            Assert.Equal("0.45", total["gIBS"]["vIBS"].InnerText);
+            Assert.Equal("2.70", total["gCBS"]["vCBS"].InnerText);
+            Assert.Equal(new[] { "ICMSTot", "ISSQNtot", "IBSCBSTot" }, total.ParentNode.ChildNodes.OfType<XmlElement>().Select(e => e.Name));
+        }
+
+        [Fact]
+        public void V4_0ComReciboJuntaNFeAssinadaEProtocoloNaDistribuicao()
+        {
+            Certificado.Instalar();
+            Nota nota = new Nota();
+            nota.Empresa.industria = "S";
+            nota.Ipi[0].perc_ipi_devolvido = 100; nota.Ipi[0].vlr_ipi_devolvido = 15;
+            nota.Inserir();
+            string chave = Chave(123);
+            Banco.Inserir(Reforma(123, 2, "S"), new GNFE_NF_Control
+            {
+                chave_acesso = chave, cod_acao = "100", numr_protocolo = "135240000012345", situacao = "Autorizado o uso da NF-e",
+                versao_aplic = "SP_NFE_PL", data_process = new DateTime(2024, 1, 15, 12, 0, 0)
+            });
+            int gerados = 0;
+            string arquivo = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V4_0_ComRecibo(null, null, pasta, 1, 123, ref gerados, ref arquivo, "1");
+
+            Assert.Equal(pasta + @"\" + chave + "-procNFe.xml", arquivo);
+            Assert.Equal(1, gerados);
+            Assert.False(File.Exists(Path.Combine(pasta, "temp.xml")));
+            Assert.True(Xml.AssinaturaConfere(arquivo));
+            XmlDocument doc = Xml.Ler(arquivo);
+            Assert.Equal("nfeProc", doc.DocumentElement.Name);
+            Assert.Equal("NFe" + chave, ((XmlElement)doc.GetElementsByTagName("infNFe")[0]).GetAttribute("Id"));
+            Assert.Equal(chave, Xml.Valor(doc, "chNFe"));
+            Assert.Equal("135240000012345", Xml.Valor(doc, "nProt"));
+            Assert.Equal("100", Xml.Valor(doc, "cStat"));
+            Assert.Equal("Autorizado o uso da NF-e", Xml.Valor(doc, "xMotivo"));
+            Assert.Equal(Xml.Valor(doc, "DigestValue"), Xml.Valor(doc, "digVal"));
+            Assert.Equal("100.00", Xml.Valor(doc, "pDevol"));
+            Assert.Equal("15.00", Det(doc, 0)["impostoDevol"]["IPI"]["vIPIDevol"].InnerText);
+            Assert.Null(Det(doc, 1)["impostoDevol"]);
+            Assert.Null(Det(doc, 0)["imposto"]["IBSCBS"]);
+            Assert.Equal("0.45", Det(doc, 1)["imposto"]["IBSCBS"]["gIBSCBS"]["vIBS"].InnerText);
+            Assert.Equal("2.70", ((XmlElement)doc.GetElementsByTagName("IBSCBSTot")[0])["gCBS"]["vCBS"].InnerText);
+            Assert.Equal(new[] { "ICMSTot", "ISSQNtot", "IBSCBSTot" }, doc.GetElementsByTagName("total")[0].ChildNodes.OfType<XmlElement>().Select(e => e.Name));
+        }
+
+        [Fact]
+        public void V4_0ComReciboDoClienteSoLeAsLinhasDoCliente()
+        {
+            Certificado.Instalar();
+            Nota outro = new Nota();
+            foreach (object o in new object[] { outro.Empresa, outro.Header }.Concat(outro.Linhas).Concat(outro.Icms).Concat(outro.Ipi)
+                .Concat(outro.Pis).Concat(outro.Cofins).Concat(outro.Duplicatas).Concat(outro.Outros))
+                o.GetType().GetProperty("fk_adm_cli").SetValue(o, 8);
+            outro.Empresa.industria = "S";
+            outro.Ipi[0].perc_ipi_devolvido = 50; outro.Ipi[0].vlr_ipi_devolvido = 7.5m;
+            outro.Duplicatas.ForEach(d => d.vlr_dupl = 999);
+            outro.Inserir();
+            Nota nota = new Nota();
+            nota.Empresa.industria = "S";
+            nota.Ipi[0].perc_ipi_devolvido = 100; nota.Ipi[0].vlr_ipi_devolvido = 15;
+            nota.Inserir();
+            string chave = Chave(123);
+            Banco.Inserir(new GNFE_NF_Control { chave_acesso = chave, cod_acao = "100", numr_protocolo = "135240000054321", situacao = "Autorizado", versao_aplic = "X", data_process = DateTime.Now });
+            int gerados = 0;
+            string arquivo = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V4_0_ComRecibo(null, null, pasta, 1, 123, ref gerados, ref arquivo, "1", 7);
+
+            Assert.Equal(pasta + @"\" + chave + "-procNFe.xml", arquivo);
+            Assert.Equal(1, gerados);
+            Assert.True(Xml.AssinaturaConfere(arquivo));
+            XmlDocument doc = Xml.Ler(arquivo);
+            Assert.Equal("135240000054321", Xml.Valor(doc, "nProt"));
+            Assert.Equal(2, doc.GetElementsByTagName("det").Count);
+            Assert.Equal(2, doc.GetElementsByTagName("dup").Count);
+            Assert.Equal(new[] { "207.50", "207.50" }, doc.GetElementsByTagName("vPag").Cast<XmlNode>().Select(v => v.InnerText));
+            Assert.Equal("100.00", Xml.Valor(doc, "pDevol"));
+            Assert.Equal("15.00", Xml.Valor(doc, "vIPIDevol"));
+            Assert.Equal(1, doc.GetElementsByTagName("impostoDevol").Count);
+        }
+
+        [Fact]
+        public void TodasAsNotasDaEmpresaCadaUmaComSeuGrupoDeServico()
+        {
+            Certificado.Instalar();
+            new Nota().Inserir();
+            Nota semServico = new Nota(124);
+            semServico.Linhas[1].item_servico = "N";
+            InserirOutraNota(semServico);
+            int gerados = 0;
+            string arquivo = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V4_0(true, null, null, null, 1, null, ref gerados, ref arquivo, "1");
+            Assert.Equal(1, Xml.Ler(ConfiguracaoApp.vPastaXMLEnvio + @"\" + Chave(123) + "-NFe.xml").GetElementsByTagName("ISSQNtot").Count);
+            Assert.Equal(0, Xml.Ler(arquivo).GetElementsByTagName("ISSQNtot").Count);
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V4_0_ComRecibo(null, null, pasta, 1, null, ref gerados, ref arquivo, "1");
+            Assert.Equal(1, Xml.Ler(pasta + @"\" + Chave(123) + "-procNFe.xml").GetElementsByTagName("ISSQNtot").Count);
+            XmlDocument doc = Xml.Ler(arquivo);
+            Assert.Equal("124", Xml.Valor(doc, "nNF"));
+            Assert.Equal(0, doc.GetElementsByTagName("ISSQNtot").Count);
+            Assert.Equal(0, doc.GetElementsByTagName("protNFe").Count);
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V4_0_ComRecibo(null, null, pasta, 1, null, ref gerados, ref arquivo, "1", 7);
+            Assert.Equal(0, Xml.Ler(arquivo).GetElementsByTagName("ISSQNtot").Count);
+            Assert.Equal(4, gerados);
+        }
+
+        [Fact]
+        public void V4_0ComReciboGravaORetornoGuardadoSemRemontar()
+        {
+            Nota nota = new Nota();
+            nota.Header.conteudo_xml_recibo = "<nfeProc versao=\"4.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\"><NFe><infNFe><ide><xNome>A & B</xNome></ide></infNFe></NFe>"
+                + "<?xml version=\"1.0\" encoding=\"UTF-8\"?><protNFe versao=\"4.00\"><infProt><nProt>135240000099999</nProt></infProt></protNFe></nfeProc>";
+            nota.Inserir();
+            string chave = Chave(123);
+            int gerados = 0;
+            string arquivo = null;
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V4_0_ComRecibo(null, null, pasta, 1, 123, ref gerados, ref arquivo, "1");
+            Assert.Equal(pasta + @"\" + chave + "-procNFe.xml", arquivo);
+            XmlDocument doc = Xml.Ler(arquivo);
+            Assert.Equal("135240000099999", Xml.Valor(doc, "nProt"));
+            Assert.Equal("A & B", Xml.Valor(doc, "xNome"));
+            Assert.Equal(0, doc.GetElementsByTagName("det").Count);
+            File.Delete(arquivo.Replace('\\', '/'));
+
+            new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V4_0_ComRecibo(null, null, pasta, 1, 123, ref gerados, ref arquivo, "1", 7);
+            Assert.Equal(pasta + @"\" + chave + "-procNFe.xml", arquivo);
+            Assert.Equal("135240000099999", Xml.Valor(Xml.Ler(arquivo), "nProt"));
+            Assert.Equal(2, gerados);
+        }
+    }
+}
