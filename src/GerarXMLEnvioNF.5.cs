@@ -57,6 +57,7 @@ namespace ObdeVo
             {
                 foreach (GNFE_NF_Header gnfe_nf_header in lstHeaderEnvio)
                 {
+                    temItemServico = false;
                     UnitxtTOxmlClass convert = new UnitxtTOxmlClass();
                     // The access key is built from fixed-width parts and must come out as 43
                     // digits before the check digit is added. The parts are: state code (first 2
@@ -1055,9 +1056,8 @@ namespace ObdeVo
                             }
                             elementos.Append("</COFINS>");
 
-                            // Any service item sets temItemServico. The flag is declared outside
-                            // the invoice loop, so once it is true it stays true for the later
-                            // invoices in the same call.
+                            // Any service item sets temItemServico, which is reset for each
+                            // invoice.
                             if (_lstItensGerarXML[i].item_servico != null && _lstItensGerarXML[i].item_servico.ToString().ToUpper() == "S")
                             {
                                 temItemServico = true;

@@ -54,6 +54,7 @@ namespace ObdeVo
                     // match the filter, the returned string holds only the last header's XML.
                     foreach (GNFE_NF_Header xNF_Header in xNFeHeader_NF)
                     {
+                        bISSQN = false;
                         UnitxtTOxmlClass outt = new UnitxtTOxmlClass();
                         
                         //geração da chave de acesso
@@ -1182,9 +1183,7 @@ namespace ObdeVo
                                 #endregion
 
                                 // Any service line sets bISSQN, which later adds the ISSQNtot
-                                // totals. The flag is declared outside the header loop and is
-                                // never reset, so once it is set it stays set for every later
-                                // header.
+                                // totals. The flag is reset for each header.
                                 if (xLstLinhas[i].item_servico != null && xLstLinhas[i].item_servico.ToString().ToUpper() == "S")
                                 {
                                     bISSQN = true;

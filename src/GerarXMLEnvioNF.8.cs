@@ -50,6 +50,7 @@ namespace ObdeVo
             {
                 foreach (GNFE_NF_Header item in lstNotas)
                 {
+                    bIndTOT = false;
                     // A fresh helper per invoice; only its check-digit routine is used.
                     UnitxtTOxmlClass funcoes = new UnitxtTOxmlClass();
 
@@ -1172,9 +1173,8 @@ namespace ObdeVo
                         }
                         xml.Append("</ICMSTot>");
 
-                        // bIndTOT is declared outside the invoice loop and is never reset. Once
-                        // any service line has been seen, every later invoice in the same call
-                        // also writes <ISSQNtot>.
+                        // bIndTOT is reset for each invoice, so only an invoice with a service
+                        // line writes <ISSQNtot>.
                         if (bIndTOT)
                         {
                             xml.Append("<ISSQNtot>");

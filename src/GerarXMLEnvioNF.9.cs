@@ -65,6 +65,7 @@ namespace ObdeVo
             {
                 foreach (GNFE_NF_Header header in colecao)
                 {
+                    bISSQN = false;
                     UnitxtTOxmlClass classe = new UnitxtTOxmlClass();
                     // The access key is composed from these parts: 2-digit UF code, issue yyMM,
                     // 14-digit CNPJ without punctuation, "55", 3-digit series, 9-digit number,

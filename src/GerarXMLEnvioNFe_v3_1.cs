@@ -45,6 +45,7 @@ namespace ObdeVo
             {
                 foreach (GNFE_NF_Header ent in senderl)
                 {
+                    bISSQN = false;
                     UnitxtTOxmlClass fGeraChaveNFe = new UnitxtTOxmlClass();
                     // Builds the 43-digit access key without its check digit, in this order:
                     // 2-digit state code, yyMM of issue, 14-digit issuer CNPJ with punctuation

@@ -155,8 +155,7 @@ namespace ObdeVo.Tests
             Nota123().Inserir();
             Nota enviada = new Nota(124);
             enviada.Header.flag_enviado = "S";
-            Banco.Inserir(enviada.Header, enviada.Linhas[0], enviada.Linhas[1], enviada.Icms[0], enviada.Icms[1],
-                enviada.Pis[0], enviada.Pis[1], enviada.Cofins[0], enviada.Cofins[1]);
+            Banco.Inserir(enviada.Header, enviada.Linhas[0], enviada.Icms[0], enviada.Pis[0], enviada.Cofins[0]);
             GerarXMLEnvioNF gerar = new GerarXMLEnvioNF();
             int gerados = 0;
             string arquivo = null;
@@ -170,6 +169,7 @@ namespace ObdeVo.Tests
             Assert.Equal(2, gerados);
             Assert.EndsWith(Chave(124) + "-proc-NFe.xml", arquivo);
             Assert.True(Xml.AssinaturaConfere(arquivo));
+            Assert.Empty(Xml.Ler(arquivo).GetElementsByTagName("ISSQNtot"));
 
             arquivo = null;
             gerar.GerarArquivosEnvioNFEIndividual_V3_1(false, null, null, _pasta, 1, null, ref gerados, ref arquivo, "", 8);
