@@ -265,10 +265,8 @@ namespace ObdeVo
                         // Punctuation is removed from the CNPJ here as well, matching the 14
                         // digits used in the key.
                         builder.Append("<CNPJ>" + header2.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                        // "&" is escaped in the names. The whole string is escaped again before
-                        // parsing further down.
-                        builder.Append("<xNome>" + header2.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");
-                        builder.Append("<xFant>" + header2.nome_fantasia_emitente.Replace("&", "&amp;") + "</xFant>");
+                        builder.Append("<xNome>" + header2.nome_razao_emitente + "</xNome>");
+                        builder.Append("<xFant>" + header2.nome_fantasia_emitente + "</xFant>");
                         builder.Append("<enderEmit>");
                         builder.Append("<xLgr>" + header2.logradouro_emitente + "</xLgr>");
                         builder.Append("<nro>" + header2.numero_emitente + "</nro>");

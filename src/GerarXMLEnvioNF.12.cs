@@ -193,8 +193,8 @@ namespace ObdeVo
 
                     linha.Append("<emit>");
                     linha.Append("<CNPJ>" + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    linha.Append("<xNome>" + item.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");
-                    linha.Append("<xFant>" + item.nome_fantasia_emitente.Replace("&", "&amp;") + "</xFant>");
+                    linha.Append("<xNome>" + item.nome_razao_emitente + "</xNome>");
+                    linha.Append("<xFant>" + item.nome_fantasia_emitente + "</xFant>");
                     linha.Append("<enderEmit>");
                     linha.Append("<xLgr>" + item.logradouro_emitente + "</xLgr>");
                     linha.Append("<nro>" + item.numero_emitente + "</nro>");

@@ -266,10 +266,8 @@ namespace ObdeVo
                     // The CNPJ loses its mask characters here, the same way as in the access key.
                     // Other places that print cnpj_emitente use it unchanged.
                     elementos.Append("<CNPJ>" + gnfe_nf_header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    // Names get '&' escaped here. The finished text is escaped again before it is
-                    // loaded, so any change to escaping has to look at both places.
-                    elementos.Append("<xNome>" + gnfe_nf_header.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");
-                    elementos.Append("<xFant>" + gnfe_nf_header.nome_fantasia_emitente.Replace("&", "&amp;") + "</xFant>");
+                    elementos.Append("<xNome>" + gnfe_nf_header.nome_razao_emitente + "</xNome>");
+                    elementos.Append("<xFant>" + gnfe_nf_header.nome_fantasia_emitente + "</xFant>");
                     elementos.Append("<enderEmit>");
                     elementos.Append("<xLgr>" + gnfe_nf_header.logradouro_emitente + "</xLgr>");
                     elementos.Append("<nro>" + gnfe_nf_header.numero_emitente + "</nro>");

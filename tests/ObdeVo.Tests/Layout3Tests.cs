@@ -183,7 +183,9 @@ namespace ObdeVo.Tests
         public void NFe310ComReciboGravaDistribuicaoAssinadaComProtocolo()
         {
             Certificado.Instalar();
-            Nota123().Inserir();
+            Nota nota = Nota123();
+            nota.Header.nome_razao_emitente = "SILVA & FILHOS LTDA";
+            nota.Inserir();
             Controle(Chave(123));
             int gerados = 0;
             string arquivo = null;
@@ -199,6 +201,7 @@ namespace ObdeVo.Tests
             Assert.Equal("135240000012345", Xml.Valor(doc, "nProt"));
             Assert.Equal("100", Xml.Valor(doc, "cStat"));
             Assert.Equal(Xml.Valor(doc, "DigestValue"), Xml.Valor(doc, "digVal"));
+            Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(doc, "xNome"));
             Assert.True(Xml.AssinaturaConfere(arquivo));
             Assert.False(File.Exists(Path.Combine(_pasta, "temp.xml")));
         }

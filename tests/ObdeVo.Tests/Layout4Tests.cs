@@ -193,6 +193,7 @@ namespace ObdeVo.Tests
             Nota nota = new Nota();
             nota.Empresa.industria = "S";
             nota.Ipi[0].perc_ipi_devolvido = 100; nota.Ipi[0].vlr_ipi_devolvido = 15;
+            nota.Header.nome_razao_emitente = "SILVA & FILHOS LTDA";
             nota.Inserir();
             string chave = Chave(123);
             Banco.Inserir(Reforma(123, 2, "S"), new GNFE_NF_Control
@@ -216,6 +217,7 @@ namespace ObdeVo.Tests
             Assert.Equal("135240000012345", Xml.Valor(doc, "nProt"));
             Assert.Equal("100", Xml.Valor(doc, "cStat"));
             Assert.Equal("Autorizado o uso da NF-e", Xml.Valor(doc, "xMotivo"));
+            Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(doc, "xNome"));
             Assert.Equal(Xml.Valor(doc, "DigestValue"), Xml.Valor(doc, "digVal"));
             Assert.Equal("100.00", Xml.Valor(doc, "pDevol"));
             Assert.Equal("15.00", Det(doc, 0)["impostoDevol"]["IPI"]["vIPIDevol"].InnerText);
@@ -241,6 +243,7 @@ namespace ObdeVo.Tests
             Nota nota = new Nota();
             nota.Empresa.industria = "S";
             nota.Ipi[0].perc_ipi_devolvido = 100; nota.Ipi[0].vlr_ipi_devolvido = 15;
+            nota.Header.nome_razao_emitente = "SILVA & FILHOS LTDA";
             nota.Inserir();
             string chave = Chave(123);
             Banco.Inserir(new GNFE_NF_Control { chave_acesso = chave, cod_acao = "100", numr_protocolo = "135240000054321", situacao = "Autorizado", versao_aplic = "X", data_process = DateTime.Now });
@@ -260,6 +263,7 @@ namespace ObdeVo.Tests
             Assert.Equal("100.00", Xml.Valor(doc, "pDevol"));
             Assert.Equal("15.00", Xml.Valor(doc, "vIPIDevol"));
             Assert.Equal(1, doc.GetElementsByTagName("impostoDevol").Count);
+            Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(doc, "xNome"));
         }
 
         [Fact]
