@@ -60,7 +60,7 @@ namespace WsNFeStub
                 filtro.fk_adm_cli = int.Parse(chamada.SelectSingleNode("t:iFkAdmCli", nsm).InnerText);
                 List<GNFE_NF_Header> headers = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(filtro);
                 List<GNFE_NF_Control> controles = new List<GNFE_NF_Control>();
-                if (headers.Count > 0)
+                if (headers.Count > 0 && !string.IsNullOrEmpty(headers[0].chave_acesso))
                 {
                     GNFE_NF_Control filtroControle = new GNFE_NF_Control();
                     filtroControle.chave_acesso = headers[0].chave_acesso;
