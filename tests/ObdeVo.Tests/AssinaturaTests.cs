@@ -6,6 +6,7 @@ using Xunit;
 
 namespace ObdeVo.Tests
 {
+    [Collection("Banco")]
     public class AssinaturaTests
     {
         [Fact]
