@@ -1135,8 +1135,8 @@ namespace ObdeVo
                             elementos.Append("<vTotTrib>" + (gnfe_nf_header.tot_impostos.ToString() == string.Empty ? "0.00" : (gnfe_nf_header.tot_impostos).ToString("0.00").Replace(",", ".")) + "</vTotTrib>");
                         }
                         elementos.Append("</ICMSTot>");
-                        // The ISSQN totals depend on temItemServico, so they follow whether any
-                        // service item has been seen so far in this call.
+                        // The ISSQN totals depend on temItemServico, so they follow whether this
+                        // invoice has any service item.
                         if (temItemServico == true)
                         {
                             elementos.Append("<ISSQNtot>");

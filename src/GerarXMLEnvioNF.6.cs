@@ -239,8 +239,8 @@ namespace ObdeVo
                         #region EMITENTE
                         xDados.Append("<emit>");
                         xDados.Append("<CNPJ>" + xNF_Header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                        xDados.Append("<xNome>" + xNF_Header.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");
-                        xDados.Append("<xFant>" + xNF_Header.nome_fantasia_emitente.Replace("&", "&amp;") + "</xFant>");
+                        xDados.Append("<xNome>" + xNF_Header.nome_razao_emitente + "</xNome>");
+                        xDados.Append("<xFant>" + xNF_Header.nome_fantasia_emitente + "</xFant>");
                         xDados.Append("<enderEmit>");
 
                         xDados.Append("<xLgr>" + xNF_Header.logradouro_emitente + "</xLgr>");
@@ -1445,8 +1445,8 @@ namespace ObdeVo
                     return "Erro ao obter dados";
                 }
 
-                // Every '&' in the finished document, including those already written as "&amp;"
-                // in the issuer names, goes through this replacement before the text is returned.
+                // Every '&' in the finished document, the issuer names included, is escaped
+                // here before the text is returned.
                 return xDados.ToString().Replace("&", "&amp;");
             }
 

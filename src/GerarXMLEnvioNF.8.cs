@@ -222,10 +222,8 @@ namespace ObdeVo
                     // The CNPJ is written with '.', '-' and '/' removed, the same cleaning used
                     // when building the key.
                     xml.Append("<CNPJ>" + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    // '&' is escaped here, and the final Replace before LoadXml runs over this
-                    // text again.
-                    xml.Append("<xNome>" + item.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");
-                    xml.Append("<xFant>" + item.nome_fantasia_emitente.Replace("&", "&amp;") + "</xFant>");
+                    xml.Append("<xNome>" + item.nome_razao_emitente + "</xNome>");
+                    xml.Append("<xFant>" + item.nome_fantasia_emitente + "</xFant>");
                     xml.Append("<enderEmit>");
                     xml.Append("<xLgr>" + item.logradouro_emitente + "</xLgr>");
                     xml.Append("<nro>" + item.numero_emitente + "</nro>");

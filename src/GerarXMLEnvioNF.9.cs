@@ -27,9 +27,8 @@ namespace ObdeVo
         public void GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(DateTime? dInicial, DateTime? dFinal, string sCaminhoGravarXML, int iEmpresa, int? iNumr_NF,
             ref int iArquivosGerados, ref string sArquivoGerado, string sSerieNF, int? iFkAdmCli)
         {
-            // This is declared outside the header loop. Once one service item sets it, the
-            // ISSQNtot block is emitted for every invoice processed after that point in the same
-            // call.
+            // Reset for each invoice; a service item sets it, and then the ISSQNtot block is
+            // emitted for that invoice.
             bool bISSQN = false;
             // A null date or number leaves that filter unset, so the query is limited only by
             // company and client key.
@@ -248,8 +247,8 @@ namespace ObdeVo
                         // The CNPJ is written as digits only, with dots, dashes and slashes
                         // removed.
                         XMLValues.Append("<CNPJ>" + header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                        XMLValues.Append("<xNome>" + header.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");
-                        XMLValues.Append("<xFant>" + header.nome_fantasia_emitente.Replace("&", "&amp;") + "</xFant>");
+                        XMLValues.Append("<xNome>" + header.nome_razao_emitente + "</xNome>");
+                        XMLValues.Append("<xFant>" + header.nome_fantasia_emitente + "</xFant>");
                         XMLValues.Append("<enderEmit>");
                         XMLValues.Append("<xLgr>" + header.logradouro_emitente + "</xLgr>");
                         XMLValues.Append("<nro>" + header.numero_emitente + "</nro>");

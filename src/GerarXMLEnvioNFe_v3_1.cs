@@ -179,10 +179,8 @@ namespace ObdeVo
                     // CNPJ punctuation is stripped, so a stored "12.345.678/0001-90" is written as
                     // "12345678000190".
                     sbXML.Append("<CNPJ>" + ent.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    // Ampersands are escaped here for the name fields. Other fields are raw, and
-                    // the whole string is escaped again before loading.
-                    sbXML.Append("<xNome>" + ent.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");
-                    sbXML.Append("<xFant>" + ent.nome_fantasia_emitente.Replace("&", "&amp;") + "</xFant>");
+                    sbXML.Append("<xNome>" + ent.nome_razao_emitente + "</xNome>");
+                    sbXML.Append("<xFant>" + ent.nome_fantasia_emitente + "</xFant>");
                     sbXML.Append("<enderEmit>");
                     sbXML.Append("<xLgr>" + ent.logradouro_emitente + "</xLgr>");
                     sbXML.Append("<nro>" + ent.numero_emitente + "</nro>");

@@ -255,10 +255,8 @@ namespace ObdeVo
                     // Dots, dashes and slashes are stripped. For example, "12.345.678/0001-90"
                     // becomes "12345678000190".
                     sNfe.Append("<CNPJ>" + oGNF_Header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    // The emitter names are escaped here, and the whole document is escaped again
-                    // before parsing.
-                    sNfe.Append("<xNome>" + oGNF_Header.nome_razao_emitente.Replace("&", @"&amp;") + "</xNome>");
-                    sNfe.Append("<xFant>" + oGNF_Header.nome_fantasia_emitente.Replace("&", @"&amp;") + "</xFant>");
+                    sNfe.Append("<xNome>" + oGNF_Header.nome_razao_emitente + "</xNome>");
+                    sNfe.Append("<xFant>" + oGNF_Header.nome_fantasia_emitente + "</xFant>");
                     sNfe.Append("<enderEmit>");
                     sNfe.Append("<xLgr>" + oGNF_Header.logradouro_emitente + "</xLgr>");
                     sNfe.Append("<nro>" + oGNF_Header.numero_emitente + "</nro>");

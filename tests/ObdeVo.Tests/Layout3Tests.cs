@@ -39,6 +39,7 @@ namespace ObdeVo.Tests
         {
             Nota nota = new Nota();
             nota.Empresa.industria = "S";
+            nota.Header.nome_razao_emitente = "SILVA & FILHOS LTDA";
             nota.Icms[1].base_icms = 100;
             nota.Icms[1].vlr_icms = 18;
             nota.Ipi[1].vlr_ipi = 5;
@@ -55,6 +56,7 @@ namespace ObdeVo.Tests
             Assert.Equal(chave.Substring(43), Xml.Valor(doc, "cDV"));
             Assert.Equal(numero.ToString("00000000"), Xml.Valor(doc, "cNF"));
             Assert.Equal(numero.ToString(), Xml.Valor(doc, "nNF"));
+            Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(doc, "xNome"));
             Assert.StartsWith("2024-01-15T10:30:00", Xml.Valor(doc, "dhEmi"));
             XmlDocument ecf = Xml.Texto(doc.GetElementsByTagName("refECF")[0].OuterXml);
             Assert.Equal("2D", Xml.Valor(ecf, "mod"));
@@ -183,9 +185,7 @@ namespace ObdeVo.Tests
         public void NFe310ComReciboGravaDistribuicaoAssinadaComProtocolo()
         {
             Certificado.Instalar();
-            Nota nota = Nota123();
-            nota.Header.nome_razao_emitente = "SILVA & FILHOS LTDA";
-            nota.Inserir();
+            Nota123().Inserir();
             Controle(Chave(123));
             int gerados = 0;
             string arquivo = null;
@@ -201,7 +201,6 @@ namespace ObdeVo.Tests
             Assert.Equal("135240000012345", Xml.Valor(doc, "nProt"));
             Assert.Equal("100", Xml.Valor(doc, "cStat"));
             Assert.Equal(Xml.Valor(doc, "DigestValue"), Xml.Valor(doc, "digVal"));
-            Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(doc, "xNome"));
             Assert.True(Xml.AssinaturaConfere(arquivo));
             Assert.False(File.Exists(Path.Combine(_pasta, "temp.xml")));
         }

@@ -70,7 +70,9 @@ namespace ObdeVo.Tests
         [Fact]
         public void V4_0ModoEnvioGravaNFeSemAssinarNaPastaDeEnvio()
         {
-            new Nota().Inserir();
+            Nota nota = new Nota();
+            nota.Header.nome_razao_emitente = "SILVA & FILHOS LTDA";
+            nota.Inserir();
             int gerados = 0;
 
             string arquivo = V4_0(true, null, 123, ref gerados);
@@ -84,6 +86,7 @@ namespace ObdeVo.Tests
             Assert.Equal(chave.Substring(43), Xml.Valor(doc, "cDV"));
             Assert.NotEqual("00000123", Xml.Valor(doc, "cNF"));
             Assert.Equal("123", Xml.Valor(doc, "nNF"));
+            Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(doc, "xNome"));
             Assert.Equal(2, doc.GetElementsByTagName("det").Count);
             Assert.Equal("54.00", Xml.Valor(doc, "vICMS"));
             Assert.Equal("5.00", Xml.Valor(doc, "vISSQN"));
