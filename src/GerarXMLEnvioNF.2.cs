@@ -98,7 +98,7 @@ namespace ObdeVo
                     // cNF is numr_nf padded to nine digits, the same text used in the key.
                     sBuilder.Append("<cNF>" + nf.numr_nf.ToString().PadLeft(9, '0') + "</cNF>");
                     //V3P20
-                    sBuilder.Append("<natOp>" + nf.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                    sBuilder.Append("<natOp>" + TextoXml(nf.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                     sBuilder.Append("<indPag>" + nf.indPag + "</indPag>");
 
                     // The model is fixed at 55 and matches the "55" inside the key. Change both
@@ -146,14 +146,14 @@ namespace ObdeVo
                     // Punctuation is stripped here as in the key, but the result is not cut to 14
                     // characters.
                     sBuilder.Append("<CNPJ>" + nf.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    sBuilder.Append("<xNome>" + nf.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");			//trim(I)
-                    sBuilder.Append("<xFant>" + nf.nome_fantasia_emitente + "</xFant>");						//trim(I)
+                    sBuilder.Append("<xNome>" + TextoXml(nf.nome_razao_emitente) + "</xNome>");			//trim(I)
+                    sBuilder.Append("<xFant>" + TextoXml(nf.nome_fantasia_emitente) + "</xFant>");						//trim(I)
                     sBuilder.Append("<enderEmit>");
-                    sBuilder.Append("<xLgr>" + nf.logradouro_emitente + "</xLgr>");							//trim($2$)
-                    sBuilder.Append("<nro>" + nf.numero_emitente + "</nro>");								//trim($2$)
-                    sBuilder.Append("<xBairro>" + nf.bairro_emitente + "</xBairro>");							//trim($2$)
+                    sBuilder.Append("<xLgr>" + TextoXml(nf.logradouro_emitente) + "</xLgr>");							//trim($2$)
+                    sBuilder.Append("<nro>" + TextoXml(nf.numero_emitente) + "</nro>");								//trim($2$)
+                    sBuilder.Append("<xBairro>" + TextoXml(nf.bairro_emitente) + "</xBairro>");							//trim($2$)
                     sBuilder.Append("<cMun>" + nf.ibge_municipio_emitente + "</cMun>");							//Codigo na Tabela Produtos (Tabela N? 02 - Detalhe de Tributos Estaduais e Municipais) do SINTEGRA.
-                    sBuilder.Append("<xMun>" + nf.nome_cida_emitente + "</xMun>");							//trim($2$)
+                    sBuilder.Append("<xMun>" + TextoXml(nf.nome_cida_emitente) + "</xMun>");							//trim($2$)
                     sBuilder.Append("<UF>" + nf.uf_emitente + "</UF>");										//trim($2$)
                     sBuilder.Append("<CEP>" + nf.cep_emitente + "</CEP>");									//trim($2$)
                     sBuilder.Append("<cPais>1058</cPais>");
@@ -190,14 +190,14 @@ namespace ObdeVo
                         sBuilder.Append("<CNPJ></CNPJ>");
                     }
                 
-                    // Only "Ú" is replaced and '&' escaped. Other accented letters stay as stored.
-                    sBuilder.Append("<xNome>" + nf.nome_razao_destinatario.ToString().Replace("Ú","U").Replace("&", "&amp;") + "</xNome>");				//Buscar na tabela VTableCliente (Campo Nome)
+                    // Only "Ú" is replaced. Other accented letters stay as stored.
+                    sBuilder.Append("<xNome>" + TextoXml(nf.nome_razao_destinatario.ToString().Replace("Ú","U")) + "</xNome>");				//Buscar na tabela VTableCliente (Campo Nome)
                     sBuilder.Append("<enderDest>");
-                    sBuilder.Append("<xLgr>" + nf.logradouro_destinatario + "</xLgr>");					//CLC - Buscar na tabela VTableCliente (Campo Endereco)
-                    sBuilder.Append("<nro>" + nf.numero_destinatario + "</nro>");								//Buscar na tabela VTableCliente (Campo Numero)
-                    sBuilder.Append("<xBairro>" + nf.bairro_destinatario + "</xBairro>");					//Buscar na tabela VTableCliente (Campo Bairro)
+                    sBuilder.Append("<xLgr>" + TextoXml(nf.logradouro_destinatario) + "</xLgr>");					//CLC - Buscar na tabela VTableCliente (Campo Endereco)
+                    sBuilder.Append("<nro>" + TextoXml(nf.numero_destinatario) + "</nro>");								//Buscar na tabela VTableCliente (Campo Numero)
+                    sBuilder.Append("<xBairro>" + TextoXml(nf.bairro_destinatario) + "</xBairro>");					//Buscar na tabela VTableCliente (Campo Bairro)
                     sBuilder.Append("<cMun>" + nf.ibge_municipio_destinatario + "</cMun>");								//Buscar na tabela VTableCliente (Campo Cod_Cidade)
-                    sBuilder.Append("<xMun>" + nf.nome_cida_destinatario + "</xMun>");					//Buscar na tabela VTableCliente (Campo Nome_Cidade)
+                    sBuilder.Append("<xMun>" + TextoXml(nf.nome_cida_destinatario) + "</xMun>");					//Buscar na tabela VTableCliente (Campo Nome_Cidade)
                     // The city is compared after ToUpper, so case does not matter. A foreign
                     // destination gets UF "EX".
                     if (nf.nome_cida_destinatario.ToUpper() != "EXTERIOR")
@@ -212,7 +212,7 @@ namespace ObdeVo
                     // The code is padded with zeros to four characters, so "105" becomes "0105". A
                     // value already four long passes unchanged.
                     sBuilder.Append("<cPais>" + nf.cod_pais_emitenmte.PadLeft(4, '0') + "</cPais>");		//Tabela N? 13 - Tabela de Paﾃｭses. (Completar com ZEROS a esquerda quando nﾃ｣o for os 4 caracteres)
-                    sBuilder.Append("<xPais>" + nf.nome_pais_destinatario + "</xPais>");	//Nome do Paﾃｭs onde transitarﾃ｡ o transporte. Caso for o '105' ﾃｩ Brasil.
+                    sBuilder.Append("<xPais>" + TextoXml(nf.nome_pais_destinatario) + "</xPais>");	//Nome do Paﾃｭs onde transitarﾃ｡ o transporte. Caso for o '105' ﾃｩ Brasil.
                     sBuilder.Append("<fone>" + (nf.telefone_destinatario.ToString() != string.Empty ? nf.telefone_destinatario : "11") + "</fone>");  //Tamanho 14 - Formato correto [11]99887766
                     sBuilder.Append("</enderDest>");
                     sBuilder.Append("<IE>" + (nf.inscr_est_destinatario.ToString() != string.Empty ? nf.inscr_est_destinatario.ToString() : "ISENTO") + "</IE>");                               //Buscar na tabela VTableCliente (Campo Inscr_Estadual)
@@ -242,7 +242,7 @@ namespace ObdeVo
                             sBuilder.Append("<prod>");
                             // When cod_produto is empty, the description stands in for it, cut to
                             // its first 60 characters.
-                            sBuilder.Append("<cProd>" + (oListGNFE_NF_Lines[i].cod_produto != String.Empty ? oListGNFE_NF_Lines[i].cod_produto : (oListGNFE_NF_Lines[i].dsc_produto.Length > 60 ? oListGNFE_NF_Lines[i].dsc_produto.Substring(0, 60) : oListGNFE_NF_Lines[i].dsc_produto)) + "</cProd>");						//Buscar na tabela VTableProdutos (Campo Codigo_Integracao)
+                            sBuilder.Append("<cProd>" + TextoXml(oListGNFE_NF_Lines[i].cod_produto != String.Empty ? oListGNFE_NF_Lines[i].cod_produto : (oListGNFE_NF_Lines[i].dsc_produto.Length > 60 ? oListGNFE_NF_Lines[i].dsc_produto.Substring(0, 60) : oListGNFE_NF_Lines[i].dsc_produto)) + "</cProd>");						//Buscar na tabela VTableProdutos (Campo Codigo_Integracao)
                             // A null value fails the second test, so null and empty both produce
                             // the empty cEAN tag.
                             if (oListGNFE_NF_Lines[i].cean != String.Empty && oListGNFE_NF_Lines[i].cean != null)
@@ -254,7 +254,7 @@ namespace ObdeVo
                                 sBuilder.Append("<cEAN/>");
                             }
                             // The description is trimmed, and hyphens become spaces.
-                            sBuilder.Append("<xProd>" + oListGNFE_NF_Lines[i].dsc_produto.ToString().Trim().Replace("-", " ")  + "</xProd>");						//Buscar na tabela VTableProdutos (Campo Descricao)
+                            sBuilder.Append("<xProd>" + TextoXml(oListGNFE_NF_Lines[i].dsc_produto.ToString().Trim().Replace("-", " "))  + "</xProd>");						//Buscar na tabela VTableProdutos (Campo Descricao)
                             // NCM is written only when finNFE is exactly "1". An empty cod_ncm
                             // then becomes "99".
                             if (nf.finNFE == "1")
@@ -358,7 +358,7 @@ namespace ObdeVo
                                     sBuilder.Append("<orig>" + oListGNFE_NF_Icms[0].orig + "</orig>");				//0-Nacional, 1-Estrangeira: importaﾃｧﾃ｣o direta, 2-Estrangeira: adquirida no mercado interno.
                                     sBuilder.Append("<CST>" + oListGNFE_NF_Icms[0].cst.ToString() + "</CST>");				//v3p10 Buscar na tabela VTableProdutos (Campo Cod_Class_ICMS)
                                     sBuilder.Append("<modBC>" + oListGNFE_NF_Icms[0].modBC + "</modBC>");	                //0-Margem Valor Agregado (%); 1-Pauta (valor); 2-Preﾃｧo Tabelado Mﾃ｡ximo (valor); 3-Valor da Operaﾃｧﾃ｣o
-                                    sBuilder.Append("<pRedBC>" + oListGNFE_NF_Icms[0].pRedBC.ToString() + "</pRedBC>");	//v3p10 Como a 'Opﾃｧﾃ｣o do ICMS' do produto e do ICMS_Outros ﾃｩ igual a '00', esse campo serﾃ｡ o resultado do ICMS_Base multiplicado pelo ICMS_Margem
+                                    sBuilder.Append("<pRedBC>" + oListGNFE_NF_Icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");	//v3p10 Como a 'Opﾃｧﾃ｣o do ICMS' do produto e do ICMS_Outros ﾃｩ igual a '00', esse campo serﾃ｡ o resultado do ICMS_Base multiplicado pelo ICMS_Margem
                                     sBuilder.Append("<vBC>" + (oListGNFE_NF_Icms[0].vBC.ToString() != string.Empty ? oListGNFE_NF_Icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");	//v3p10 Como a 'Opﾃｧﾃ｣o do ICMS' do produto e do ICMS_Outros ﾃｩ igual a '00', esse campo serﾃ｡ o resultado do ICMSS ICMS_Aliquota menos ICMS_Reducao
                                     sBuilder.Append("<pICMS>" + oListGNFE_NF_Icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");		//v3p10 Como a 'Opﾃｧﾃ｣o do ICMS' do produto e do ICMS_Outros ﾃｩ igual a '00', esse campo serﾃ｡ 'vBC multiplicado por 'pICMS' / 100
                                     sBuilder.Append("<vICMS>" + oListGNFE_NF_Icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
@@ -381,8 +381,8 @@ namespace ObdeVo
                                     //4 - Margem Valor Agregado (%);
                                     //5 - Pauta (valor);
                                     //6 - Valor da operaﾃｧﾃ｣o
-                                    sBuilder.Append("<pMVAST>" + oListGNFE_NF_Icms[0].pMVAST.ToString() + "</pMVAST>");
-                                    sBuilder.Append("<pRedBCST>" + oListGNFE_NF_Icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pRedBCST>");			//TAG: Percentual de Reduﾃｧﾃ｣o da BC do ICMSS ST (v2.00).
+                                    sBuilder.Append("<pMVAST>" + oListGNFE_NF_Icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    sBuilder.Append("<pRedBCST>" + oListGNFE_NF_Icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");			//TAG: Percentual de Reduﾃｧﾃ｣o da BC do ICMSS ST (v2.00).
                                     //Exemplo: 
                                     //1) Valor da ST = Valor da operaﾃｧﾃ｣o (10,00) + 20% de Margem de Valor Adicionada de ICMSS ST (2,00) - 60% de Reduﾃｧﾃ｣o da BC
                                     //==> ST = 10,00 + 2,00 ? 6,00 => ST = 6,00
@@ -411,7 +411,7 @@ namespace ObdeVo
                                     sBuilder.Append("<orig>" + oListGNFE_NF_Icms[0].orig + "</orig>");				//0-Nacional, 1-Estrangeira: importaﾃｧﾃ｣o direta, 2-Estrangeira: adquirida no mercado interno.
                                     sBuilder.Append("<CST>" + oListGNFE_NF_Icms[0].cst.ToString() + "</CST>");               //Buscar na tabela VTableProdutos (Campo Cod_Class_Icmss)
                                     sBuilder.Append("<modBC>" + oListGNFE_NF_Icms[0].modBC.ToString() + "</modBC>");	 //0-Margem Valor Agregado (%); 1-Pauta (valor); 2-Preﾃｧo Tabelado Mﾃ｡ximo (valor); 3-Valor da Operaﾃｧﾃ｣o
-                                    sBuilder.Append("<pRedBC>" + oListGNFE_NF_Icms[0].pRedBC.ToString() + "</pRedBC>");	//v3p10 Como a 'Opﾃｧﾃ｣o do ICMS' do produto e do ICMS_Outros ﾃｩ igual a '00', esse campo serﾃ｡ o resultado do ICMS_Base multiplicado pelo ICMS_Margem
+                                    sBuilder.Append("<pRedBC>" + oListGNFE_NF_Icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");	//v3p10 Como a 'Opﾃｧﾃ｣o do ICMS' do produto e do ICMS_Outros ﾃｩ igual a '00', esse campo serﾃ｡ o resultado do ICMS_Base multiplicado pelo ICMS_Margem
                                     sBuilder.Append("<vBC>" + (oListGNFE_NF_Icms[0].vBC.ToString() != string.Empty ? oListGNFE_NF_Icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");	//v3p10 Como a 'Opﾃｧﾃ｣o do ICMS' do produto e do ICMS_Outros ﾃｩ igual a '00', esse campo serﾃ｡ o resultado do ICMSS ICMS_Aliquota menos ICMS_Reducao
                                     sBuilder.Append("<pICMS>" + oListGNFE_NF_Icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");	//v3p10 Como a 'Opﾃｧﾃ｣o do ICMS' do produto e do ICMS_Outros ﾃｩ igual a '00', esse campo serﾃ｡ 'vBC multiplicado por 'pICMS' / 100
                                     sBuilder.Append("<vICMS>" + oListGNFE_NF_Icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
@@ -440,7 +440,7 @@ namespace ObdeVo
                                     sBuilder.Append("<orig>" + oListGNFE_NF_Icms[0].orig + "</orig>");				//0-Nacional, 1-Estrangeira: importaﾃｧﾃ｣o direta, 2-Estrangeira: adquirida no mercado interno. 
                                     sBuilder.Append("<CST>" + oListGNFE_NF_Icms[0].cst.ToString() + "</CST>");				//Codigo da Classificacao tributaria do Icms no padrao do orgao Federal Receita Federal                                        
                                     sBuilder.Append("<modBC>" + oListGNFE_NF_Icms[0].modBC.ToString() + "</modBC>");                 //Modalidade de determinacao da BC do Icms  3 - Valor da Operacao                                        
-                                    sBuilder.Append("<pRedBC>" + oListGNFE_NF_Icms[0].pRedBC.ToString() + "</pRedBC>");                   //TAG: Percentual de Reduﾃｧﾃ｣o da BC do ICMS (v2.00).                                        
+                                    sBuilder.Append("<pRedBC>" + oListGNFE_NF_Icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");                   //TAG: Percentual de Reduﾃｧﾃ｣o da BC do ICMS (v2.00).                                        
                                     sBuilder.Append("<vBC>" + (oListGNFE_NF_Icms[0].vBC.ToString() != string.Empty ? oListGNFE_NF_Icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");               //Base de Cﾃ｡lculo do ICMS
                                     sBuilder.Append("<pICMS>" + oListGNFE_NF_Icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");		//Percentual do ICMS
                                     sBuilder.Append("<vICMS>" + oListGNFE_NF_Icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");				//Valor do ICMS
@@ -463,16 +463,16 @@ namespace ObdeVo
                                     sBuilder.Append("<CST>" + oListGNFE_NF_Icms[0].cst.ToString() + "</CST>");				//Codigo da Classificacao tributaria do Icms no padrao do orgao Federal Receita Federal                                        
                                     sBuilder.Append("<modBC>" + oListGNFE_NF_Icms[0].modBC.ToString() + "</modBC>");					//Modalidade de determinacao da BC do Icms  3 - Valor da Operacao                                        
                                     sBuilder.Append("<vBC>" + (oListGNFE_NF_Icms[0].vBC.ToString() != string.Empty ? oListGNFE_NF_Icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");					//Base de Cﾃ｡lculo do ICMS
-                                    sBuilder.Append("<pRedBC>" + oListGNFE_NF_Icms[0].pRedBC.ToString() + "</pRedBC>");						//TAG: Percentual de Reduﾃｧﾃ｣o da BC do ICMS (v2.00).                                        
-                                    sBuilder.Append("<pICMS>" + oListGNFE_NF_Icms[0].percentual_icms.ToString() + "</pICMS>");		//Percentual do ICMS
+                                    sBuilder.Append("<pRedBC>" + oListGNFE_NF_Icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");						//TAG: Percentual de Reduﾃｧﾃ｣o da BC do ICMS (v2.00).                                        
+                                    sBuilder.Append("<pICMS>" + oListGNFE_NF_Icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");		//Percentual do ICMS
                                     sBuilder.Append("<vICMS>" + oListGNFE_NF_Icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");				//Valor do ICMS
                                     sBuilder.Append("<modBCST>" + oListGNFE_NF_Icms[0].modBCST.ToString() + "</modBCST>");							//Modalidade de determinacao da BC do  ICMSS  4 - Margem Valor Agregado (%)
-                                    sBuilder.Append("<pMVAST>" + oListGNFE_NF_Icms[0].pMVAST.ToString() + "</pMVAST>");				//Percentual de MVA ICMSS
-                                    sBuilder.Append("<pRedBCST>" + oListGNFE_NF_Icms[0].pRedBCST.ToString() + "</pRedBCST>");			//Percentual de reducao da Base de calculo do ICMSS
-                                    sBuilder.Append("<vBCST>" + oListGNFE_NF_Icms[0].vBCST.ToString() + "</vBCST>");				//Base de Cﾃ｡lculo do ICMS ST
-                                    sBuilder.Append("<pICMSST>" + oListGNFE_NF_Icms[0].pICMSST.ToString() + "</pICMSST>");				//Percentual do ICMS ST
-                                    sBuilder.Append("<vICMSST>" + oListGNFE_NF_Icms[0].vICMSST.ToString() + "</vICMSST>");				//Valor do ICMS ST
-                                    sBuilder.Append("<pBCOp>" + oListGNFE_NF_Icms[0].pBCOp.ToString() + "</pBCOp>");				//TAG: Percentual da BC operaﾃｧﾃ｣o prﾃｳpria
+                                    sBuilder.Append("<pMVAST>" + oListGNFE_NF_Icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");				//Percentual de MVA ICMSS
+                                    sBuilder.Append("<pRedBCST>" + oListGNFE_NF_Icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");			//Percentual de reducao da Base de calculo do ICMSS
+                                    sBuilder.Append("<vBCST>" + oListGNFE_NF_Icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");				//Base de Cﾃ｡lculo do ICMS ST
+                                    sBuilder.Append("<pICMSST>" + oListGNFE_NF_Icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");				//Percentual do ICMS ST
+                                    sBuilder.Append("<vICMSST>" + oListGNFE_NF_Icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");				//Valor do ICMS ST
+                                    sBuilder.Append("<pBCOp>" + oListGNFE_NF_Icms[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");				//TAG: Percentual da BC operaﾃｧﾃ｣o prﾃｳpria
                                     //Aliquota lei Estadual CFOP x UF de destino Tabela de ICMSS Interestadual
                                     //CFOP UF - Exemplo da concessionaria recebendo da montadora
                                     //6101 PR 12.00%
@@ -509,10 +509,10 @@ namespace ObdeVo
                                     //nnn ICM Origem
                                     sBuilder.Append("<orig>" + oListGNFE_NF_Icms[0].orig + "</orig>");				//0-Nacional, 1-Estrangeira: importaﾃｧﾃ｣o direta, 2-Estrangeira: adquirida no mercado interno.
                                     sBuilder.Append("<CST>" + oListGNFE_NF_Icms[0].cst.ToString() + "</CST>");				//Buscar na tabela VTableProdutos (Campo Cod_Class_Icmss)
-                                    sBuilder.Append("<vBCSTRet>" + oListGNFE_NF_Icms[0].vBCSTRet.ToString() + "</vBCSTRet>");						//valor da base de cﾃ｡lculo do ICMS ST cobrado anteriormente (v2.0), conforme especificaﾃｧﾃ｣o do Confaz [CONVÊNIO ICMS 74/94], repassado ao convênio 76/94 na data de 25 de Setembro de 2013. A partir de 18/06/2015 tornou-se de preenchimento curativo
-                                    sBuilder.Append("<vICMSSTRet>" + oListGNFE_NF_Icms[0].vICMSSTRet.ToString() + "</vICMSSTRet>");					//valor do ICMS ST cobrado anteriormente (v2.0) conforme especificaﾃｧﾃ｣o do Confaz [CONVÊNIO ICMS 74/94], repassado ao convênio 76/94 na data de 25 de Setembro de 2013. A partir de 18/06/2015 tornou-se de preenchimento curativo
-                                    sBuilder.Append("<vBCSTDest>" + oListGNFE_NF_Icms[0].vBCSTDest.ToString() + "</vBCSTDest>");					//valor da base de cﾃ｡lculo do ICMS ST da UF destino:
-                                    sBuilder.Append("<vICMSSTDest>" + oListGNFE_NF_Icms[0].vICMSSTDest.ToString() + "</vICMSSTDest>");					//valor do ICMS ST da UF destino:
+                                    sBuilder.Append("<vBCSTRet>" + oListGNFE_NF_Icms[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");						//valor da base de cﾃ｡lculo do ICMS ST cobrado anteriormente (v2.0), conforme especificaﾃｧﾃ｣o do Confaz [CONVÊNIO ICMS 74/94], repassado ao convênio 76/94 na data de 25 de Setembro de 2013. A partir de 18/06/2015 tornou-se de preenchimento curativo
+                                    sBuilder.Append("<vICMSSTRet>" + oListGNFE_NF_Icms[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");					//valor do ICMS ST cobrado anteriormente (v2.0) conforme especificaﾃｧﾃ｣o do Confaz [CONVÊNIO ICMS 74/94], repassado ao convênio 76/94 na data de 25 de Setembro de 2013. A partir de 18/06/2015 tornou-se de preenchimento curativo
+                                    sBuilder.Append("<vBCSTDest>" + oListGNFE_NF_Icms[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");					//valor da base de cﾃ｡lculo do ICMS ST da UF destino:
+                                    sBuilder.Append("<vICMSSTDest>" + oListGNFE_NF_Icms[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");					//valor do ICMS ST da UF destino:
                                     sBuilder.Append("</ICMSST>");
                                     sBuilder.Append("</ICMS>");
                                     #endregion
@@ -523,9 +523,9 @@ namespace ObdeVo
                                     sBuilder.Append("<ICMSSN101>");
                                     //nnn ICM Origem
                                     sBuilder.Append("<orig>" + oListGNFE_NF_Icms[0].orig + "</orig>");				//0-Nacional, 1-Estrangeira: importaﾃｧﾃ｣o direta, 2-Estrangeira: adquirida no mercado interno.
-                                    sBuilder.Append("<CSOSN>" + oListGNFE_NF_Icms[0].cst + "</CSOSN>");							//Informar o cﾃｳdigo de Situaﾃｧﾃ｣o da Operaﾃｧﾃ｣o.
-                                    sBuilder.Append("<pCredSN>" + oListGNFE_NF_Icms[0].pCredSN.ToString("0.00") + "</pCredSN>");					//Aliquota aplicavel de calculo do credito (Simples Nacional).
-                                    sBuilder.Append("<vCredICMSSN>" + oListGNFE_NF_Icms[0].vCredICMSSN.ToString("0.00") + "</vCredICMSSN>");		//Valor credito do ICMS que pode ser aproveitado nos termos do art. 23 da LC 123 (Simples Nacional).
+                                    sBuilder.Append("<CSOSN>" + oListGNFE_NF_Icms[0].CSOSN + "</CSOSN>");							//Informar o cﾃｳdigo de Situaﾃｧﾃ｣o da Operaﾃｧﾃ｣o.
+                                    sBuilder.Append("<pCredSN>" + oListGNFE_NF_Icms[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");					//Aliquota aplicavel de calculo do credito (Simples Nacional).
+                                    sBuilder.Append("<vCredICMSSN>" + oListGNFE_NF_Icms[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");		//Valor credito do ICMS que pode ser aproveitado nos termos do art. 23 da LC 123 (Simples Nacional).
                                     sBuilder.Append("</ICMSSN101>");
                                     sBuilder.Append("</ICMS>");
                                 }
@@ -547,13 +547,13 @@ namespace ObdeVo
                                     sBuilder.Append("<orig>" + oListGNFE_NF_Icms[0].orig + "</orig>");				//0-Nacional, 1-Estrangeira: importaﾃｧﾃ｣o direta, 2-Estrangeira: adquirida no mercado interno.
                                     sBuilder.Append("<CSOSN>" + oListGNFE_NF_Icms[0].CSOSN + "</CSOSN>");							//Informar o cﾃｳdigo de Situaﾃｧﾃ｣o da Operaﾃｧﾃ｣o.
                                     sBuilder.Append("<modBCST>" + oListGNFE_NF_Icms[0].modBCST + "</modBCST>");
-                                    sBuilder.Append("<pMVAST>" + oListGNFE_NF_Icms[0].pMVAST.ToString() + "</pMVAST>");
-                                    sBuilder.Append("<pRedBCST>" + oListGNFE_NF_Icms[0].pRedBCST.ToString() + "</pRedBCST>");
-                                    sBuilder.Append("<vBCST>" + oListGNFE_NF_Icms[0].vBCST.ToString() + "</vBCST>");
-                                    sBuilder.Append("<pICMSST>" + oListGNFE_NF_Icms[0].pICMSST.ToString() + "</pICMSST>");
-                                    sBuilder.Append("<vICMSST>" + oListGNFE_NF_Icms[0].vICMSST.ToString() + "</vICMSST>");
-                                    sBuilder.Append("<pCredSN>" + oListGNFE_NF_Icms[0].pCredSN.ToString() + "</pCredSN>");				//Aliquota aplicavel de calculo do credito (Simples Nacional).
-                                    sBuilder.Append("<vCredICMSSN>" + oListGNFE_NF_Icms[0].vCredICMSSN.ToString() + "</vCredICMSSN>");			//Valor credito do ICMS que pode ser aproveitado nos termos do art. 23 da LC 123 (Simples Nacional).
+                                    sBuilder.Append("<pMVAST>" + oListGNFE_NF_Icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    sBuilder.Append("<pRedBCST>" + oListGNFE_NF_Icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    sBuilder.Append("<vBCST>" + oListGNFE_NF_Icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                    sBuilder.Append("<pICMSST>" + oListGNFE_NF_Icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                    sBuilder.Append("<vICMSST>" + oListGNFE_NF_Icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                    sBuilder.Append("<pCredSN>" + oListGNFE_NF_Icms[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");				//Aliquota aplicavel de calculo do credito (Simples Nacional).
+                                    sBuilder.Append("<vCredICMSSN>" + oListGNFE_NF_Icms[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");			//Valor credito do ICMS que pode ser aproveitado nos termos do art. 23 da LC 123 (Simples Nacional).
                                     sBuilder.Append("</ICMSSN201>");
                                     sBuilder.Append("</ICMS>");
                                 }
@@ -565,11 +565,11 @@ namespace ObdeVo
                                     sBuilder.Append("<orig>" + oListGNFE_NF_Icms[0].orig + "</orig>");				//0-Nacional, 1-Estrangeira: importaﾃｧﾃ｣o direta, 2-Estrangeira: adquirida no mercado interno.
                                     sBuilder.Append("<CSOSN>" + oListGNFE_NF_Icms[0].CSOSN + "</CSOSN>");				//Informar o cﾃｳdigo de Situaﾃｧﾃ｣o da Operaﾃｧﾃ｣o.
                                     sBuilder.Append("<modBCST>" + oListGNFE_NF_Icms[0].modBCST + "</modBCST>");
-                                    sBuilder.Append("<pMVAST>" + oListGNFE_NF_Icms[0].pMVAST.ToString() + "</pMVAST>");
-                                    sBuilder.Append("<pRedBCST>" + oListGNFE_NF_Icms[0].pRedBCST.ToString() + "</pRedBCST>");
-                                    sBuilder.Append("<vBCST>" + oListGNFE_NF_Icms[0].vBCST.ToString() + "</vBCST>");
-                                    sBuilder.Append("<pICMSST>" + oListGNFE_NF_Icms[0].pICMSST.ToString() + "</pICMSST>");
-                                    sBuilder.Append("<vICMSST>" + oListGNFE_NF_Icms[0].vICMSST.ToString() + "</vICMSST>");
+                                    sBuilder.Append("<pMVAST>" + oListGNFE_NF_Icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    sBuilder.Append("<pRedBCST>" + oListGNFE_NF_Icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    sBuilder.Append("<vBCST>" + oListGNFE_NF_Icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                    sBuilder.Append("<pICMSST>" + oListGNFE_NF_Icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                    sBuilder.Append("<vICMSST>" + oListGNFE_NF_Icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
                                     sBuilder.Append("</ICMSSN202>");
                                     sBuilder.Append("</ICMS>");
                                 }
@@ -580,8 +580,8 @@ namespace ObdeVo
                                     //nnn ICM Origem
                                     sBuilder.Append("<orig>" + oListGNFE_NF_Icms[0].orig + "</orig>");				//0-Nacional, 1-Estrangeira: importaﾃｧﾃ｣o direta, 2-Estrangeira: adquirida no mercado interno.
                                     sBuilder.Append("<CSOSN>" + oListGNFE_NF_Icms[0].CSOSN + "</CSOSN>");							//Informar o cﾃｳdigo de Situaﾃｧﾃ｣o da Operaﾃｧﾃ｣o.
-                                    sBuilder.Append("<vBCSTRet>" + oListGNFE_NF_Icms[0].vBCSTRet.ToString() + "</vBCSTRet>");				//valor da base de cﾃ｡lculo do ICMS ST cobrado anteriormente (v2.0), conforme especificaﾃｧﾃ｣o do Confaz [CONVÊNIO ICMS 74/94], repassado ao convênio 76/94 na data de 25 de Setembro de 2013. A partir de 18/06/2015 tornou-se de preenchimento curativo
-                                    sBuilder.Append("<vICMSSTRet>" + oListGNFE_NF_Icms[0].vICMSSTRet.ToString() + "</vICMSSTRet>");				//valor do ICMS ST cobrado anteriormente (v2.0),Valor do ICMS ST cobrado anteriormente, repassado ao convênio 76/94 na data de 25 de Setembro de 2013. A partir de 18/06/2015 tornou-se de preenchimento curativo
+                                    sBuilder.Append("<vBCSTRet>" + oListGNFE_NF_Icms[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");				//valor da base de cﾃ｡lculo do ICMS ST cobrado anteriormente (v2.0), conforme especificaﾃｧﾃ｣o do Confaz [CONVÊNIO ICMS 74/94], repassado ao convênio 76/94 na data de 25 de Setembro de 2013. A partir de 18/06/2015 tornou-se de preenchimento curativo
+                                    sBuilder.Append("<vICMSSTRet>" + oListGNFE_NF_Icms[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");				//valor do ICMS ST cobrado anteriormente (v2.0),Valor do ICMS ST cobrado anteriormente, repassado ao convênio 76/94 na data de 25 de Setembro de 2013. A partir de 18/06/2015 tornou-se de preenchimento curativo
                                     sBuilder.Append("</ICMSSN500>");
                                     sBuilder.Append("</ICMS>");
                                 }
@@ -599,8 +599,8 @@ namespace ObdeVo
                                     //3 - Valor da Operaﾃｧﾃ｣o
                                     sBuilder.Append("<modBC>" + oListGNFE_NF_Icms[0].modBC.ToString() + "</modBC>");//Informar o campo VBase com duas casas decimais.
                                     sBuilder.Append("<vBC>" + (oListGNFE_NF_Icms[0].vBC.ToString() != string.Empty ? oListGNFE_NF_Icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");					//Informar o campo IReducao com duas casas decimais.
-                                    sBuilder.Append("<pRedBC>" + oListGNFE_NF_Icms[0].pRedBC.ToString() + "</pRedBC>");
-                                    sBuilder.Append("<pICMS>" + oListGNFE_NF_Icms[0].percentual_icms.ToString() + "</pICMS>");
+                                    sBuilder.Append("<pRedBC>" + oListGNFE_NF_Icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                    sBuilder.Append("<pICMS>" + oListGNFE_NF_Icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     sBuilder.Append("<vICMS>" + oListGNFE_NF_Icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                     sBuilder.Append("<modBCST>" + oListGNFE_NF_Icms[0].modBCST.ToString() + "</modBCST>");
                                     //modBCST - Modalidade de determinaﾃｧﾃ｣o da BC do ICMS ST 
@@ -612,22 +612,22 @@ namespace ObdeVo
                                     //5 - Pauta (valor);
                                     //6 - Valor da operaﾃｧﾃ｣o
 
-                                    sBuilder.Append("<pMVAST>" + oListGNFE_NF_Icms[0].pMVAST.ToString() + "</pMVAST>");
+                                    sBuilder.Append("<pMVAST>" + oListGNFE_NF_Icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
 
-                                    sBuilder.Append("<pRedBCST>" + oListGNFE_NF_Icms[0].pRedBCST.ToString() + "</pRedBCST>");
+                                    sBuilder.Append("<pRedBCST>" + oListGNFE_NF_Icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                     //TAG: Percentual de Reduﾃｧﾃ｣o da BC do ICMSS ST (v2.00).
                                     //Exemplo: 
                                     //1) Valor da ST = Valor da operaﾃｧﾃ｣o (10,00) + 20% de Margem de Valor Adicionada de ICMSS ST (2,00) - 60% de Reduﾃｧﾃ｣o da BC
                                     //==> ST = 10,00 + 2,00 ? 6,00 => ST = 6,00
-                                    sBuilder.Append("<vBCST>" + oListGNFE_NF_Icms[0].vBCST.ToString() + "</vBCST>");					//Informar o valor da Base de Cﾃ｡lculo do ICMS ST.
+                                    sBuilder.Append("<vBCST>" + oListGNFE_NF_Icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");					//Informar o valor da Base de Cﾃ｡lculo do ICMS ST.
 
-                                    sBuilder.Append("<pICMSST>" + oListGNFE_NF_Icms[0].pICMSST.ToString() + "</pICMSST>");					//Informar o valor da alﾃｭquota do ICMS-ST. Esse campo serﾃ｡ a alﾃｭquota do ICMS ('pICMS') caso a modBCST seja [3] (preﾃｧo tabelado).
+                                    sBuilder.Append("<pICMSST>" + oListGNFE_NF_Icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");					//Informar o valor da alﾃｭquota do ICMS-ST. Esse campo serﾃ｡ a alﾃｭquota do ICMS ('pICMS') caso a modBCST seja [3] (preﾃｧo tabelado).
 
-                                    sBuilder.Append("<vICMSST>" + oListGNFE_NF_Icms[0].vICMSST.ToString() + "</vICMSST>");					//Informar o valor total do ICMS ST.
+                                    sBuilder.Append("<vICMSST>" + oListGNFE_NF_Icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");					//Informar o valor total do ICMS ST.
 
-                                    sBuilder.Append("<pCredSN>" + oListGNFE_NF_Icms[0].pCredSN.ToString() + "</pCredSN>");						//Aliquota aplicavel de calculo do credito (Simples Nacional).
+                                    sBuilder.Append("<pCredSN>" + oListGNFE_NF_Icms[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");						//Aliquota aplicavel de calculo do credito (Simples Nacional).
 
-                                    sBuilder.Append("<vCredICMSSN>" + oListGNFE_NF_Icms[0].vCredICMSSN.ToString() + "</vCredICMSSN>");			//Valor credito do ICMS que pode ser aproveitado nos termos do art. 23 da LC 123 (Simples Nacional).
+                                    sBuilder.Append("<vCredICMSSN>" + oListGNFE_NF_Icms[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");			//Valor credito do ICMS que pode ser aproveitado nos termos do art. 23 da LC 123 (Simples Nacional).
                                     sBuilder.Append("</ICMSSN900>");
                                     sBuilder.Append("</ICMS>");
                                 }
@@ -916,13 +916,13 @@ namespace ObdeVo
                         if (nf.tp_frete.ToString() == "0")
                         {
                             sBuilder.Append("<transporta>");
-                            // With freight "0" the carrier block repeats the emitter's data. Here
-                            // the CNPJ is written as stored, without the stripping done in emit.
-                            sBuilder.Append("<CNPJ>" + nf.cnpj_emitente + "</CNPJ>");										//Trocado por CPF caso o campo (Cod_Clifor_Conta_Entrega) nﾃ｣o exista na tabela VTableVenda campo (Transp_Cgc). Caso exista buscar na tabela VTableCliente campo (Cgc).
-                            sBuilder.Append("<xNome>" + nf.nome_razao_emitente.Replace("&", "&amp;") + "</xNome>");
+                            // With freight "0" the carrier block repeats the emitter's data, the
+                            // CNPJ stripped as in emit.
+                            sBuilder.Append("<CNPJ>" + nf.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");										//Trocado por CPF caso o campo (Cod_Clifor_Conta_Entrega) nﾃ｣o exista na tabela VTableVenda campo (Transp_Cgc). Caso exista buscar na tabela VTableCliente campo (Cgc).
+                            sBuilder.Append("<xNome>" + TextoXml(nf.nome_razao_emitente) + "</xNome>");
                             sBuilder.Append("<IE>" + (nf.inscr_est_emitente != string.Empty ? nf.inscr_est_emitente : "ISENTO") + "</IE>");							//Informar o nﾃｺmero Inscriﾃｧﾃ｣o Estadual do Transportador. Atenﾃｧﾃ｣o: Nﾃ｣o informar a Pontuaﾃｧﾃ｣o => Ex.: Informar 3017701261 e caso seja 'Na Isento' informar 'Isento'.
-                            sBuilder.Append("<xEnder>" + nf.logradouro_emitente + "</xEnder>");							//Informar o endereﾃｧo do Transportador.
-                            sBuilder.Append("<xMun>" + nf.nome_cida_emitente + "</xMun>");											//Informar o Municﾃｭpio do Transportador.
+                            sBuilder.Append("<xEnder>" + TextoXml(nf.logradouro_emitente) + "</xEnder>");							//Informar o endereﾃｧo do Transportador.
+                            sBuilder.Append("<xMun>" + TextoXml(nf.nome_cida_emitente) + "</xMun>");											//Informar o Municﾃｭpio do Transportador.
                             sBuilder.Append("<UF>" + nf.uf_emitente + "</UF>");													//Informar o Estado do Transportador. Este campo sﾃｳ funcionarﾃ｡ caso a variﾃ｡vel da TAG CNPJ_Transp e IE_Transp sejam diferentes de 'VAZIO'.
                             sBuilder.Append("</transporta>");
                         }
@@ -943,10 +943,10 @@ namespace ObdeVo
                                 sBuilder.Append("<CPF>" + nf.cpf_destinatario + "</CPF>");						    //Buscar na tabela VTableCliente (Campo CPF)
                             }
 
-                            sBuilder.Append("<xNome>" + nf.nome_razao_destinatario.Replace("&", "&amp;") + "</xNome>");
+                            sBuilder.Append("<xNome>" + TextoXml(nf.nome_razao_destinatario) + "</xNome>");
                             sBuilder.Append("<IE>" + (nf.inscr_est_destinatario != string.Empty ? nf.inscr_est_destinatario : "ISENTO") + "</IE>");						//Informar o nﾃｺmero Inscriﾃｧﾃ｣o Estadual do Transportador. Atenﾃｧﾃ｣o: Nﾃ｣o informar a Pontuaﾃｧﾃ｣o => Ex.: Informar 3017701261 e caso seja 'Na Isento' informar 'Isento'.
-                            sBuilder.Append("<xEnder>" + nf.logradouro_destinatario + "</xEnder>");						//Informar o endereﾃｧo do Transportador.
-                            sBuilder.Append("<xMun>" + nf.nome_cida_destinatario + "</xMun>");										//Informar o Municﾃｭpio do Transportador.
+                            sBuilder.Append("<xEnder>" + TextoXml(nf.logradouro_destinatario) + "</xEnder>");						//Informar o endereﾃｧo do Transportador.
+                            sBuilder.Append("<xMun>" + TextoXml(nf.nome_cida_destinatario) + "</xMun>");										//Informar o Municﾃｭpio do Transportador.
                             if (nf.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                             {
                                 sBuilder.Append("<UF>" + nf.uf_destinatario + "</UF>");											//Informar o Estado do Transportador. Este campo sﾃｳ funcionarﾃ｡ caso a variﾃ｡vel da TAG CNPJ_Transp e IE_Transp sejam diferentes de 'VAZIO'.
@@ -962,8 +962,8 @@ namespace ObdeVo
                         sBuilder.Append("<vol>");
 
                         sBuilder.Append("<qVol>" + nf.qtde_transp + "</qVol>");																//v3p10 Informar a quantidade de volumes transportados com valor maior que 1.
-                        sBuilder.Append("<esp>" + (nf.especie_transp.ToString() != string.Empty ? nf.especie_transp.ToString() : "0") + "</esp>");										//v3p10 Informar o tipo da especie dos volumes transportados.
-                        sBuilder.Append("<marca>" + (nf.marca_transp.ToString() != string.Empty ? nf.marca_transp.ToString() : "0") + "</marca>");									//v3p10 Informar a marca dos volumes.
+                        sBuilder.Append("<esp>" + TextoXml(nf.especie_transp.ToString() != string.Empty ? nf.especie_transp.ToString() : "0") + "</esp>");										//v3p10 Informar o tipo da especie dos volumes transportados.
+                        sBuilder.Append("<marca>" + TextoXml(nf.marca_transp.ToString() != string.Empty ? nf.marca_transp.ToString() : "0") + "</marca>");									//v3p10 Informar a marca dos volumes.
                         // The leading "0" lets an empty quantity parse as 0 and leaves digits
                         // unchanged: "" gives 0, and "12" parses "012" as 12. Text that is not all
                         // digits throws a FormatException.
@@ -1011,7 +1011,7 @@ namespace ObdeVo
                         sBuilder.Append("<infAdic>");
                         // An empty message becomes "0". Only CRLF pairs become spaces, and a lone
                         // line feed stays in the text.
-                        sBuilder.Append("<infCpl>" + (nf.msg_complementar != string.Empty ? nf.msg_complementar.ToString().Replace("\r\n", " ") : "0") + "</infCpl>");			//Buscar na tabela VTableVenda (Campo Not_Complemento) - TAG: infCpl. Caso o campo retornar 'Vazio' deverﾃ｡ ser enviado ZERO para seja exibido na Danfe evitando rootejections.
+                        sBuilder.Append("<infCpl>" + TextoXml(nf.msg_complementar != string.Empty ? nf.msg_complementar.ToString().Replace("\r\n", " ") : "0") + "</infCpl>");			//Buscar na tabela VTableVenda (Campo Not_Complemento) - TAG: infCpl. Caso o campo retornar 'Vazio' deverﾃ｡ ser enviado ZERO para seja exibido na Danfe evitando rootejections.
 
                         sBuilder.Append("</infAdic>");
                     #endregion
@@ -1021,11 +1021,8 @@ namespace ObdeVo
                     sBuilder.Append("</NFe>");
 
                     XmlDocument XmlNFeCreated = new XmlDocument();
-                    // The assembled text is parsed before anything is written. Only the xNome
-                    // fields have '&' escaped. An '&' or '<' in any other stored text makes
-                    // LoadXml throw an XmlException. That call sits outside the try below, so the
-                    // exception leaves the method as it is and stops the remaining notes. Files
-                    // already written for earlier notes stay on disk.
+                    // The assembled text is parsed before anything is written. Free text passes
+                    // through TextoXml, so '&' or '<' in stored text does not break it.
                     XmlNFeCreated.LoadXml(sBuilder.ToString());
 
                     #region Se for Gravar a NF na Pasta de ENVIO

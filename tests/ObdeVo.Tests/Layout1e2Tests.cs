@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography.Xml;
+using System.Threading;
 using System.Xml;
 using ProjetoWeb.business;
 using Xunit;
@@ -318,6 +320,48 @@ namespace ObdeVo.Tests
             Assert.Equal("135240000099999", Xml.Valor(doc, "nProt"));
             Assert.Equal(0, doc.GetElementsByTagName("NFe").Count);
             Assert.False(File.Exists(_pasta + "/35240212345678000195550010000001251000001253-procNFe.xml"));
+        }
+
+        [Fact]
+        public void V1_1EnvioEmPtBrEscreveIcmsComPontoCsosnTransportadorEmitenteETextoComMarcacao()
+        {
+            Inserir(124, "N", "1", n =>
+            {
+                n.Header.tp_frete = "0";
+                n.Header.logradouro_destinatario = "AV B & C";
+                n.Header.msg_complementar = "Pedido <55> & 56";
+                n.Linhas[0].dsc_produto = "PARAFUSO <M8> & PORCA";
+                n.Icms[0].cst = "30"; n.Icms[0].pMVAST = 40.5; n.Icms[0].pRedBCST = 10.5;
+                n.Icms[1].cst = "SN101"; n.Icms[1].CSOSN = "101"; n.Icms[1].pCredSN = 1.5; n.Icms[1].vCredICMSSN = 1.5;
+            });
+            Inserir(125, "N", "1", n =>
+            {
+                n.Icms[0].cst = "Part"; n.Icms[0].pRedBC = 10.5; n.Icms[0].percentual_icms = 12.5; n.Icms[0].pBCOp = 100;
+                n.Icms[1].cst = "SN900"; n.Icms[1].CSOSN = "900"; n.Icms[1].vBCST = 10.5; n.Icms[1].pCredSN = 1.5;
+            });
+            string arquivo124 = EmEnvio(Chave124V1), arquivo125 = EmEnvio("35240112345678000195550010000001250000001251");
+            int gerados = 0;
+            string gerado = null;
+            CultureInfo antes = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            try { new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V1_1(true, null, null, _pasta, 1, null, ref gerados, ref gerado); }
+            finally { Thread.CurrentThread.CurrentCulture = antes; }
+
+            XmlDocument doc = Xml.Ler(arquivo124);
+            Assert.Equal("10.50", Xml.Valor(doc, "pRedBCST"));
+            Assert.Equal("40.50", Xml.Valor(doc, "pMVAST"));
+            Assert.Equal("101", Xml.Valor(doc, "CSOSN"));
+            Assert.Equal("1.50", Xml.Valor(doc, "pCredSN"));
+            Assert.Equal("12345678000195", ((XmlElement)doc.GetElementsByTagName("transporta")[0])["CNPJ"].InnerText);
+            Assert.Equal("PARAFUSO <M8> & PORCA", Xml.Valor(doc, "xProd"));
+            Assert.Equal("AV B & C", Xml.Valor(doc, "xLgr", 1));
+            Assert.Equal("Pedido <55> & 56", Xml.Valor(doc, "infCpl"));
+            doc = Xml.Ler(arquivo125);
+            Assert.Equal("10.50", Xml.Valor(doc, "pRedBC"));
+            Assert.Equal("12.50", Xml.Valor(doc, "pICMS"));
+            Assert.Equal("100.00", Xml.Valor(doc, "pBCOp"));
+            Assert.Equal("10.50", Xml.Valor(doc, "vBCST", 1));
+            Assert.Equal("1.50", Xml.Valor(doc, "pCredSN"));
         }
     }
 }
