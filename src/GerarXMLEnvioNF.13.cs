@@ -278,7 +278,7 @@ namespace ObdeVo
                                 oSbBuffer.Append("<orig>" + oIc[0].orig + "</orig>");
                                 oSbBuffer.Append("<CST>" + oIc[0].cst.ToString() + "</CST>");
                                 oSbBuffer.Append("<modBC>" + oIc[0].modBC + "</modBC>");
-                                oSbBuffer.Append("<pRedBC>" + oIc[0].pRedBC.ToString() + "</pRedBC>");
+                                oSbBuffer.Append("<pRedBC>" + oIc[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                 oSbBuffer.Append("<vBC>" + (oIc[0].vBC.ToString() != string.Empty ? oIc[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                 oSbBuffer.Append("<pICMS>" + oIc[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                 oSbBuffer.Append("<vICMS>" + oIc[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
@@ -292,8 +292,8 @@ namespace ObdeVo
                                 oSbBuffer.Append("<orig>" + oIc[0].orig + "</orig>");
                                 oSbBuffer.Append("<CST>" + oIc[0].cst.ToString() + "</CST>");
                                 oSbBuffer.Append("<modBCST>" + oIc[0].modBCST.ToString() + "</modBCST>");
-                                oSbBuffer.Append("<pMVAST>" + oIc[0].pMVAST.ToString() + "</pMVAST>");
-                                oSbBuffer.Append("<pRedBCST>" + oIc[0].pRedBCST.ToString() + "</pRedBCST>");
+                                oSbBuffer.Append("<pMVAST>" + oIc[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                oSbBuffer.Append("<pRedBCST>" + oIc[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                 oSbBuffer.Append("<vBCST>" + (oIc[0].vBCST.ToString() != string.Empty ? oIc[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
                                 oSbBuffer.Append("<pICMSST>" + oIc[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                 oSbBuffer.Append("<vICMSST>" + oIc[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -316,7 +316,7 @@ namespace ObdeVo
                                 oSbBuffer.Append("<orig>" + oIc[0].orig + "</orig>");
                                 oSbBuffer.Append("<CST>" + oIc[0].cst.ToString() + "</CST>");
                                 oSbBuffer.Append("<modBC>" + oIc[0].modBC.ToString() + "</modBC>");
-                                oSbBuffer.Append("<pRedBC>" + oIc[0].pRedBC.ToString() + "</pRedBC>");
+                                oSbBuffer.Append("<pRedBC>" + oIc[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                 oSbBuffer.Append("<vBC>" + (oIc[0].vBC.ToString() != string.Empty ? oIc[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                 oSbBuffer.Append("<pICMS>" + oIc[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                 oSbBuffer.Append("<vICMS>" + oIc[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
@@ -341,7 +341,7 @@ namespace ObdeVo
                                 oSbBuffer.Append("<orig>" + oIc[0].orig + "</orig>");
                                 oSbBuffer.Append("<CST>" + oIc[0].cst.ToString() + "</CST>");
                                 oSbBuffer.Append("<modBC>" + oIc[0].modBC.ToString() + "</modBC>");
-                                oSbBuffer.Append("<pRedBC>" + oIc[0].pRedBC.ToString() + "</pRedBC>");
+                                oSbBuffer.Append("<pRedBC>" + oIc[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                 oSbBuffer.Append("<vBC>" + (oIc[0].vBC.ToString() != string.Empty ? oIc[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                 oSbBuffer.Append("<pICMS>" + oIc[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                 oSbBuffer.Append("<vICMS>" + oIc[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
@@ -362,19 +362,16 @@ namespace ObdeVo
                                 oSbBuffer.Append("<CST>" + oIc[0].cst.ToString() + "</CST>");
                                 oSbBuffer.Append("<modBC>" + oIc[0].modBC.ToString() + "</modBC>");
                                 oSbBuffer.Append("<vBC>" + (oIc[0].vBC.ToString() != string.Empty ? oIc[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                oSbBuffer.Append("<pRedBC>" + oIc[0].pRedBC.ToString() + "</pRedBC>");
-                                // Unlike most groups, several values here and in the ST and SN
-                                // groups are written with plain ToString, so their decimal
-                                // separator and precision follow the culture.
-                                oSbBuffer.Append("<pICMS>" + oIc[0].percentual_icms.ToString() + "</pICMS>");
+                                oSbBuffer.Append("<pRedBC>" + oIc[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                oSbBuffer.Append("<pICMS>" + oIc[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                 oSbBuffer.Append("<vICMS>" + oIc[0].vlr_icms.ToString("0.00").Replace(",",".") + "</vICMS>");
                                 oSbBuffer.Append("<modBCST>" + oIc[0].modBCST.ToString() + "</modBCST>");
-                                oSbBuffer.Append("<pMVAST>" + oIc[0].pMVAST.ToString() + "</pMVAST>");
-                                oSbBuffer.Append("<pRedBCST>" + oIc[0].pRedBCST.ToString() + "</pRedBCST>");
-                                oSbBuffer.Append("<vBCST>" + oIc[0].vBCST.ToString() + "</vBCST>");
-                                oSbBuffer.Append("<pICMSST>" + oIc[0].pICMSST.ToString() + "</pICMSST>");
-                                oSbBuffer.Append("<vICMSST>" + oIc[0].vICMSST.ToString() + "</vICMSST>");
-                                oSbBuffer.Append("<pBCOp>" + oIc[0].pBCOp.ToString() + "</pBCOp>");
+                                oSbBuffer.Append("<pMVAST>" + oIc[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                oSbBuffer.Append("<pRedBCST>" + oIc[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                oSbBuffer.Append("<vBCST>" + oIc[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                oSbBuffer.Append("<pICMSST>" + oIc[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                oSbBuffer.Append("<vICMSST>" + oIc[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                oSbBuffer.Append("<pBCOp>" + oIc[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                 oSbBuffer.Append("<UFST>" + oIc[0].UFST.ToString() + "</UFST>");
                                 oSbBuffer.Append("</ICMSPart>");
                                 oSbBuffer.Append("</ICMS>");
@@ -385,10 +382,10 @@ namespace ObdeVo
                                 oSbBuffer.Append("<ICMSST>");
                                 oSbBuffer.Append("<orig>" + oIc[0].orig + "</orig>");
                                 oSbBuffer.Append("<CST>" + oIc[0].cst.ToString() + "</CST>");
-                                oSbBuffer.Append("<vBCSTRet>" + oIc[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                oSbBuffer.Append("<vICMSSTRet>" + oIc[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
-                                oSbBuffer.Append("<vBCSTDest>" + oIc[0].vBCSTDest.ToString() + "</vBCSTDest>");
-                                oSbBuffer.Append("<vICMSSTDest>" + oIc[0].vICMSSTDest.ToString() + "</vICMSSTDest>");
+                                oSbBuffer.Append("<vBCSTRet>" + oIc[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                oSbBuffer.Append("<vICMSSTRet>" + oIc[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                oSbBuffer.Append("<vBCSTDest>" + oIc[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                oSbBuffer.Append("<vICMSSTDest>" + oIc[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                 oSbBuffer.Append("</ICMSST>");
                                 oSbBuffer.Append("</ICMS>");
                             }
@@ -398,8 +395,8 @@ namespace ObdeVo
                                 oSbBuffer.Append("<ICMSSN101>");
                                 oSbBuffer.Append("<orig>" + oIc[0].orig + "</orig>");
                                 oSbBuffer.Append("<CSOSN>" + oIc[0].CSOSN + "</CSOSN>");
-                                oSbBuffer.Append("<pCredSN>" + oIc[0].pCredSN.ToString() + "</pCredSN>");
-                                oSbBuffer.Append("<vCredICMSSN>" + oIc[0].vCredICMSSN.ToString() + "</vCredICMSSN>");
+                                oSbBuffer.Append("<pCredSN>" + oIc[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");
+                                oSbBuffer.Append("<vCredICMSSN>" + oIc[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");
                                 oSbBuffer.Append("</ICMSSN101>");
                                 oSbBuffer.Append("</ICMS>");
                             }
@@ -419,13 +416,13 @@ namespace ObdeVo
                                 oSbBuffer.Append("<orig>" + oIc[0].orig + "</orig>");
                                 oSbBuffer.Append("<CSOSN>" + oIc[0].CSOSN + "</CSOSN>");
                                 oSbBuffer.Append("<modBCST>" + oIc[0].modBCST + "</modBCST>");
-                                oSbBuffer.Append("<pMVAST>" + oIc[0].pMVAST.ToString() + "</pMVAST>");
-                                oSbBuffer.Append("<pRedBCST>" + oIc[0].pRedBCST.ToString() + "</pRedBCST>");
-                                oSbBuffer.Append("<vBCST>" + oIc[0].vBCST.ToString() + "</vBCST>");
-                                oSbBuffer.Append("<pICMSST>" + oIc[0].pICMSST.ToString() + "</pICMSST>");
-                                oSbBuffer.Append("<vICMSST>" + oIc[0].vICMSST.ToString() + "</vICMSST>");
-                                oSbBuffer.Append("<pCredSN>" + oIc[0].pCredSN.ToString() + "</pCredSN>");
-                                oSbBuffer.Append("<vCredICMSSN>" + oIc[0].vCredICMSSN.ToString() + "</vCredICMSSN>");
+                                oSbBuffer.Append("<pMVAST>" + oIc[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                oSbBuffer.Append("<pRedBCST>" + oIc[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                oSbBuffer.Append("<vBCST>" + oIc[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                oSbBuffer.Append("<pICMSST>" + oIc[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                oSbBuffer.Append("<vICMSST>" + oIc[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                oSbBuffer.Append("<pCredSN>" + oIc[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");
+                                oSbBuffer.Append("<vCredICMSSN>" + oIc[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");
                                 oSbBuffer.Append("</ICMSSN201>");
                                 oSbBuffer.Append("</ICMS>");
                             }
@@ -436,11 +433,11 @@ namespace ObdeVo
                                 oSbBuffer.Append("<orig>" + oIc[0].orig + "</orig>");
                                 oSbBuffer.Append("<CSOSN>" + oIc[0].CSOSN + "</CSOSN>");
                                 oSbBuffer.Append("<modBCST>" + oIc[0].modBCST + "</modBCST>");
-                                oSbBuffer.Append("<pMVAST>" + oIc[0].pMVAST.ToString() + "</pMVAST>");
-                                oSbBuffer.Append("<pRedBCST>" + oIc[0].pRedBCST.ToString() + "</pRedBCST>");
-                                oSbBuffer.Append("<vBCST>" + oIc[0].vBCST.ToString() + "</vBCST>");
-                                oSbBuffer.Append("<pICMSST>" + oIc[0].pICMSST.ToString() + "</pICMSST>");
-                                oSbBuffer.Append("<vICMSST>" + oIc[0].vICMSST.ToString() + "</vICMSST>");
+                                oSbBuffer.Append("<pMVAST>" + oIc[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                oSbBuffer.Append("<pRedBCST>" + oIc[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                oSbBuffer.Append("<vBCST>" + oIc[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                oSbBuffer.Append("<pICMSST>" + oIc[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                oSbBuffer.Append("<vICMSST>" + oIc[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
                                 oSbBuffer.Append("</ICMSSN202>");
                                 oSbBuffer.Append("</ICMS>");
                             }
@@ -450,8 +447,8 @@ namespace ObdeVo
                                 oSbBuffer.Append("<ICMSSN500>");
                                 oSbBuffer.Append("<orig>" + oIc[0].orig + "</orig>");
                                 oSbBuffer.Append("<CSOSN>" + oIc[0].CSOSN + "</CSOSN>");
-                                oSbBuffer.Append("<vBCSTRet>" + oIc[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                oSbBuffer.Append("<vICMSSTRet>" + oIc[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
+                                oSbBuffer.Append("<vBCSTRet>" + oIc[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                oSbBuffer.Append("<vICMSSTRet>" + oIc[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
                                 oSbBuffer.Append("</ICMSSN500>");
                                 oSbBuffer.Append("</ICMS>");
                             }
@@ -463,17 +460,17 @@ namespace ObdeVo
                                 oSbBuffer.Append("<CSOSN>" + oIc[0].CSOSN + "</CSOSN>");
                                 oSbBuffer.Append("<modBC>" + oIc[0].modBC.ToString() + "</modBC>");
                                 oSbBuffer.Append("<vBC>" + (oIc[0].vBC.ToString() != string.Empty ? oIc[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                oSbBuffer.Append("<pRedBC>" + oIc[0].pRedBC.ToString() + "</pRedBC>");
-                                oSbBuffer.Append("<pICMS>" + oIc[0].percentual_icms.ToString()+ "</pICMS>");
+                                oSbBuffer.Append("<pRedBC>" + oIc[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                oSbBuffer.Append("<pICMS>" + oIc[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                 oSbBuffer.Append("<vICMS>" + oIc[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                 oSbBuffer.Append("<modBCST>" + oIc[0].modBCST.ToString() + "</modBCST>");
-                                oSbBuffer.Append("<pMVAST>" + oIc[0].pMVAST.ToString() + "</pMVAST>");
-                                oSbBuffer.Append("<pRedBCST>" + oIc[0].pRedBCST.ToString() + "</pRedBCST>");
-                                oSbBuffer.Append("<vBCST>" + oIc[0].vBCST.ToString() + "</vBCST>");
-                                oSbBuffer.Append("<pICMSST>" + oIc[0].pICMSST.ToString() + "</pICMSST>");
-                                oSbBuffer.Append("<vICMSST>" + oIc[0].vICMSST.ToString() + "</vICMSST>");
-                                oSbBuffer.Append("<pCredSN>" + oIc[0].pCredSN.ToString() + "</pCredSN>");
-                                oSbBuffer.Append("<vCredICMSSN>" + oIc[0].vCredICMSSN.ToString() + "</vCredICMSSN>");
+                                oSbBuffer.Append("<pMVAST>" + oIc[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                oSbBuffer.Append("<pRedBCST>" + oIc[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                oSbBuffer.Append("<vBCST>" + oIc[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                oSbBuffer.Append("<pICMSST>" + oIc[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                oSbBuffer.Append("<vICMSST>" + oIc[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                oSbBuffer.Append("<pCredSN>" + oIc[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");
+                                oSbBuffer.Append("<vCredICMSSN>" + oIc[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");
                                 oSbBuffer.Append("</ICMSSN900>");
                                 oSbBuffer.Append("</ICMS>");
                             }
@@ -658,9 +655,8 @@ namespace ObdeVo
                 if (oItem.tp_frete.ToString() == "0")
                 {
                     oSbBuffer.Append("<transporta>");
-                    // The carrier CNPJ is written with its punctuation kept, unlike the issuer
-                    // CNPJ in emit.
-                    oSbBuffer.Append("<CNPJ>" + TextoXml(oItem.cnpj_emitente) + "</CNPJ>");
+                    // The carrier CNPJ is stripped of its punctuation as the issuer CNPJ in emit.
+                    oSbBuffer.Append("<CNPJ>" + oItem.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
                     oSbBuffer.Append("<xNome>" + TextoXml(oItem.nome_razao_emitente) + "</xNome>");
                     oSbBuffer.Append("<IE>" + TextoXml(oItem.inscr_est_emitente != string.Empty ? oItem.inscr_est_emitente : "ISENTO") + "</IE>");
                     oSbBuffer.Append("<xEnder>" + TextoXml(oItem.logradouro_emitente) + "</xEnder>");
@@ -743,7 +739,7 @@ namespace ObdeVo
                 oXml.LoadXml(oSbBuffer.ToString());
 
                 // Any exception from saving, signing, the receipt or the distribution step is
-                // swallowed, and the loop moves on to the next invoice.
+                // rethrown with its message, which ends the run.
                 try
                 {
                     if (!Directory.Exists(sCaminhoGravarXML))
@@ -790,8 +786,9 @@ namespace ObdeVo
                     }
                     catch { }                    
                 }
-                catch
+                catch (Exception ex)
                 {
+                    throw new Exception("Erro ao criar o arquivo: " + ex.Message);
                 }
             }
         }

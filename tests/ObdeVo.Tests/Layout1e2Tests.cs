@@ -363,5 +363,43 @@ namespace ObdeVo.Tests
             Assert.Equal("10.50", Xml.Valor(doc, "vBCST", 1));
             Assert.Equal("1.50", Xml.Valor(doc, "pCredSN"));
         }
+
+        [Fact]
+        public void V1_1ComReciboEmPtBrEscreveIcmsComPontoETransportadorEmitenteSoComDigitos()
+        {
+            Certificado.Instalar();
+            Inserir(124, "N", "1", n =>
+            {
+                n.Header.tp_frete = "0";
+                n.Icms[0].cst = "20"; n.Icms[0].pRedBC = 33.33;
+                n.Icms[1].cst = "Part"; n.Icms[1].percentual_icms = 12.5; n.Icms[1].vBCST = 10.5;
+            });
+            int gerados = 0;
+            string gerado = null;
+            CultureInfo antes = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            try { new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V1_1_ComRecibo(null, null, _pasta, 1, 124, ref gerados, ref gerado); }
+            finally { Thread.CurrentThread.CurrentCulture = antes; }
+
+            XmlDocument doc = Xml.Ler(gerado);
+            Assert.Equal("33.33", Xml.Valor(doc, "pRedBC"));
+            Assert.Equal("12.50", Xml.Valor(doc, "pICMS", 1));
+            Assert.Equal("10.50", Xml.Valor(doc, "vBCST"));
+            Assert.Equal("12345678000195", ((XmlElement)doc.GetElementsByTagName("transporta")[0])["CNPJ"].InnerText);
+            Assert.True(Xml.AssinaturaConfere(gerado));
+        }
+
+        [Fact]
+        public void V1_1ComReciboSemCertificadoDaEmpresaFalha()
+        {
+            Inserir(124, "N", "1", n => n.Empresa.cnpj_emp = "99999999000199");
+            int gerados = 0;
+            string gerado = null;
+
+            Exception erro = Assert.Throws<Exception>(() => new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V1_1_ComRecibo(null, null, _pasta, 1, 124, ref gerados, ref gerado));
+
+            Assert.StartsWith("Erro ao criar o arquivo: ", erro.Message);
+            Assert.Contains("99999999000199", erro.Message);
+        }
     }
 }
