@@ -1050,8 +1050,9 @@ namespace ObdeVo
                             {
                             }
                         }
-                        catch
+                        catch (Exception exception)
                         {
+                            throw new Exception("Erro ao criar o arquivo: " + exception.Message);
                         }
                     }
                 }

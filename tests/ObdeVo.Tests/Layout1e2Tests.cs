@@ -319,5 +319,18 @@ namespace ObdeVo.Tests
             Assert.Equal(0, doc.GetElementsByTagName("NFe").Count);
             Assert.False(File.Exists(_pasta + "/35240212345678000195550010000001251000001253-procNFe.xml"));
         }
+
+        [Fact]
+        public void V2_0ComReciboSemCertificadoDaEmpresaFalha()
+        {
+            Inserir(124, "N", "1", n => n.Empresa.cnpj_emp = "99999999000199");
+            int gerados = 0;
+            string gerado = null;
+
+            Exception erro = Assert.Throws<Exception>(() => new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V2_0_ComRecibo(null, null, _pasta, 1, 124, ref gerados, ref gerado, "1"));
+
+            Assert.StartsWith("Erro ao criar o arquivo: ", erro.Message);
+            Assert.Contains("99999999000199", erro.Message);
+        }
     }
 }
