@@ -90,7 +90,7 @@ namespace ObdeVo
                     // that closes the access key, so the tag and the key must be changed together.
                     txtXML.Append("<cNF>" + nota_header.numr_nf.ToString().PadLeft(8, '0') + "</cNF>");
                     // Only "ç" and "ã" are folded to plain letters in the operation nature.
-                    txtXML.Append("<natOp>" + nota_header.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                    txtXML.Append("<natOp>" + TextoXml(nota_header.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                     txtXML.Append("<indPag>" + nota_header.indPag + "</indPag>");
 
                     txtXML.Append("<mod>55</mod>");
@@ -116,33 +116,34 @@ namespace ObdeVo
                     txtXML.Append("<cMunFG>" + nota_header.cod_cidade_ibge.ToString() + "</cMunFG>");
 
                     // For finality "2", the referenced invoice is looked up by its number, by the
-                    // series passed in as a parameter and by the company. The method assumes that
-                    // lookup returns at least one row, since listaNF[0] is read with no count
-                    // check.
+                    // series passed in as a parameter and by the company. When the lookup finds
+                    // no row, NFref is left out.
                     if (nota_header.finNFE.Equals("2"))
                     {
                         GNFE_NF_HeaderFacade nfNota = GNFE_NF_HeaderFacade.Instance;
                         GNFE_NF_Header notaFiscal = new GNFE_NF_Header();
                         notaFiscal.numr_nf = nota_header.nf_referenciada;
                         // The lookup uses the sSerieNF argument, not the series of the current
-                        // header. With an empty argument, the filter's numr_serie is set to that
-                        // empty string.
+                        // header. An empty argument filters no series.
                         notaFiscal.numr_serie = sSerieNF;
                         notaFiscal.cod_empresa = nota_header.cod_empresa;
                         List<GNFE_NF_Header> listaNF = nfNota.ListGNFE_NF_Header(notaFiscal);
 
-                        txtXML.Append("<NFref>");
-                        txtXML.Append("<refNF>");
-                        txtXML.Append("<cUF>" + nota_header.cod_municio_uf.Substring(0, 2) + "</cUF>");
-                        txtXML.Append("<AAMM>" + listaNF[0].data_emissao.ToString("yyMM") + "</AAMM>");
-                        txtXML.Append("<CNPJ>" + listaNF[0].cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                        // The reference block always declares model "01" and series "1". Only the
-                        // UF, year and month, CNPJ and number come from data.
-                        txtXML.Append("<mod>01</mod>");
-                        txtXML.Append("<serie>1</serie>");
-                        txtXML.Append("<nNF>" + nota_header.nf_referenciada.ToString() + "</nNF>");
-                        txtXML.Append("</refNF>");
-                        txtXML.Append("</NFref>");
+                        if (listaNF.Count > 0)
+                        {
+                            txtXML.Append("<NFref>");
+                            txtXML.Append("<refNF>");
+                            txtXML.Append("<cUF>" + nota_header.cod_municio_uf.Substring(0, 2) + "</cUF>");
+                            txtXML.Append("<AAMM>" + listaNF[0].data_emissao.ToString("yyMM") + "</AAMM>");
+                            txtXML.Append("<CNPJ>" + listaNF[0].cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                            // The reference block always declares model "01" and series "1". Only the
+                            // UF, year and month, CNPJ and number come from data.
+                            txtXML.Append("<mod>01</mod>");
+                            txtXML.Append("<serie>1</serie>");
+                            txtXML.Append("<nNF>" + nota_header.nf_referenciada.ToString() + "</nNF>");
+                            txtXML.Append("</refNF>");
+                            txtXML.Append("</NFref>");
+                        }
                     }
 
                     // Layout "R" selects print type 1. Every other value, including an unknown
@@ -168,15 +169,15 @@ namespace ObdeVo
                     #region dados_emitente
                     txtXML.Append("<emit>");
                     txtXML.Append("<CNPJ>" + nota_header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    txtXML.Append("<xNome>" + nota_header.nome_razao_emitente + "</xNome>");
-                    txtXML.Append("<xFant>" + nota_header.nome_fantasia_emitente + "</xFant>");
+                    txtXML.Append("<xNome>" + TextoXml(nota_header.nome_razao_emitente) + "</xNome>");
+                    txtXML.Append("<xFant>" + TextoXml(nota_header.nome_fantasia_emitente) + "</xFant>");
 
                     txtXML.Append("<enderEmit>");
-                    txtXML.Append("<xLgr>" + nota_header.logradouro_emitente + "</xLgr>");
-                    txtXML.Append("<nro>" + nota_header.numero_emitente + "</nro>");
-                    txtXML.Append("<xBairro>" + nota_header.bairro_emitente + "</xBairro>");
+                    txtXML.Append("<xLgr>" + TextoXml(nota_header.logradouro_emitente) + "</xLgr>");
+                    txtXML.Append("<nro>" + TextoXml(nota_header.numero_emitente) + "</nro>");
+                    txtXML.Append("<xBairro>" + TextoXml(nota_header.bairro_emitente) + "</xBairro>");
                     txtXML.Append("<cMun>" + nota_header.ibge_municipio_emitente + "</cMun>");
-                    txtXML.Append("<xMun>" + nota_header.nome_cida_emitente + "</xMun>");
+                    txtXML.Append("<xMun>" + TextoXml(nota_header.nome_cida_emitente) + "</xMun>");
                     txtXML.Append("<UF>" + nota_header.uf_emitente + "</UF>");
                     txtXML.Append("<CEP>" + nota_header.cep_emitente + "</CEP>");
                     txtXML.Append("<cPais>1058</cPais>");
@@ -221,21 +222,21 @@ namespace ObdeVo
 
                     // Only "Ú" is replaced in the recipient name. Other accented characters pass
                     // through unchanged.
-                    txtXML.Append("<xNome>" + nota_header.nome_razao_destinatario.ToString().Replace("Ú", "U") + "</xNome>");
+                    txtXML.Append("<xNome>" + TextoXml(nota_header.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
 
                     txtXML.Append("<enderDest>");
-                    txtXML.Append("<xLgr>" + nota_header.logradouro_destinatario + "</xLgr>");
-                    txtXML.Append("<nro>" + nota_header.numero_destinatario + "</nro>");
+                    txtXML.Append("<xLgr>" + TextoXml(nota_header.logradouro_destinatario) + "</xLgr>");
+                    txtXML.Append("<nro>" + TextoXml(nota_header.numero_destinatario) + "</nro>");
 
                     // For a city named "EXTERIOR" (compared case-insensitively), the district and
                     // UF are forced to "EX", whatever is stored on the header.
                     if (nota_header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
-                        txtXML.Append("<xBairro>" + nota_header.bairro_destinatario + "</xBairro>");
+                        txtXML.Append("<xBairro>" + TextoXml(nota_header.bairro_destinatario) + "</xBairro>");
                     else
                         txtXML.Append("<xBairro>EX</xBairro>");
 
                     txtXML.Append("<cMun>" + nota_header.ibge_municipio_destinatario + "</cMun>");
-                    txtXML.Append("<xMun>" + nota_header.nome_cida_destinatario + "</xMun>");
+                    txtXML.Append("<xMun>" + TextoXml(nota_header.nome_cida_destinatario) + "</xMun>");
 
                     if (nota_header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         txtXML.Append("<UF>" + nota_header.uf_destinatario + "</UF>");
@@ -247,7 +248,7 @@ namespace ObdeVo
                     // cPais is taken from the cod_pais_emitenmte field, while xPais comes from the
                     // recipient's country name.
                     txtXML.Append("<cPais>" + nota_header.cod_pais_emitenmte + "</cPais>");
-                    txtXML.Append("<xPais>" + nota_header.nome_pais_destinatario + "</xPais>");
+                    txtXML.Append("<xPais>" + TextoXml(nota_header.nome_pais_destinatario) + "</xPais>");
 
                     txtXML.Append("<fone>" + ((nota_header.telefone_destinatario.ToString() == String.Empty) ? "." : nota_header.telefone_destinatario) + "</fone>");
                     txtXML.Append("</enderDest>");
@@ -290,7 +291,7 @@ namespace ObdeVo
                             // When there is no product code, the description is used instead, cut
                             // to at most 60 characters. For example, an 80-character description
                             // keeps its first 60.
-                            txtXML.Append("<cProd>" + ((lisNotaFiscal[intLoop].cod_produto != String.Empty) ? lisNotaFiscal[intLoop].cod_produto : ((lisNotaFiscal[intLoop].dsc_produto.Length <= 60) ? lisNotaFiscal[intLoop].dsc_produto : lisNotaFiscal[intLoop].dsc_produto.Substring(0, 60))) + "</cProd>");
+                            txtXML.Append("<cProd>" + TextoXml((lisNotaFiscal[intLoop].cod_produto != String.Empty) ? lisNotaFiscal[intLoop].cod_produto : ((lisNotaFiscal[intLoop].dsc_produto.Length <= 60) ? lisNotaFiscal[intLoop].dsc_produto : lisNotaFiscal[intLoop].dsc_produto.Substring(0, 60))) + "</cProd>");
 
                             // The EAN is sent only when the company enables it and the line has
                             // one. Otherwise an empty cEAN element is sent.
@@ -306,7 +307,7 @@ namespace ObdeVo
 
                             // Hyphens in the description become spaces, and surrounding whitespace
                             // is trimmed.
-                            txtXML.Append("<xProd>" + lisNotaFiscal[intLoop].dsc_produto.ToString().Trim().Replace("-", " ") + "</xProd>");
+                            txtXML.Append("<xProd>" + TextoXml(lisNotaFiscal[intLoop].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
 
                             // An empty NCM is replaced with "99".
                             txtXML.Append("<NCM>" + ((lisNotaFiscal[intLoop].cod_ncm != String.Empty) ? lisNotaFiscal[intLoop].cod_ncm : "99") + "</NCM>");
@@ -392,7 +393,7 @@ namespace ObdeVo
                                 // data_di goes through ToString and Parse, so its text must be
                                 // parseable in the current culture.
                                 txtXML.Append("<dDI>" + DateTime.Parse(lisNotaFiscal[intLoop].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                txtXML.Append("<xLocDesemb>" + lisNotaFiscal[intLoop].xLocDesemb + "</xLocDesemb>");
+                                txtXML.Append("<xLocDesemb>" + TextoXml(lisNotaFiscal[intLoop].xLocDesemb) + "</xLocDesemb>");
                                 txtXML.Append("<UFDesemb>" + lisNotaFiscal[intLoop].UFDesemb + "</UFDesemb>");
                                 txtXML.Append("<dDesemb>" + lisNotaFiscal[intLoop].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                 txtXML.Append("<cExportador>" + lisNotaFiscal[intLoop].cExportador + "</cExportador>");
@@ -419,7 +420,7 @@ namespace ObdeVo
                             // xPed is not empty.
                             if (lisNotaFiscal[intLoop].xPed != string.Empty)
                             {
-                                txtXML.Append("<xPed>" + lisNotaFiscal[intLoop].xPed + "</xPed>");
+                                txtXML.Append("<xPed>" + TextoXml(lisNotaFiscal[intLoop].xPed) + "</xPed>");
                                 txtXML.Append("<nItemPed>" + lisNotaFiscal[intLoop].nItemPed.ToString() + "</nItemPed>");
                             }
                             txtXML.Append("</prod>");
@@ -498,9 +499,8 @@ namespace ObdeVo
                                     txtXML.Append("<orig>" + lisIcms[0].orig + "</orig>");
                                     txtXML.Append("<CST>" + lisIcms[0].cst.ToString() + "</CST>");
                                     txtXML.Append("<modBCST>" + lisIcms[0].modBCST.ToString() + "</modBCST>");
-                                    txtXML.Append("<pMVAST>" + lisIcms[0].pMVAST.ToString() + "</pMVAST>");
-                                    // For CST 30, pRedBCST is filled from percentual_icms.
-                                    txtXML.Append("<pRedBCST>" + lisIcms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    txtXML.Append("<pMVAST>" + lisIcms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    txtXML.Append("<pRedBCST>" + lisIcms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                     txtXML.Append("<vBCST>" + ((lisIcms[0].vBCST.ToString() == string.Empty) ? "0.00" : lisIcms[0].vBCST.ToString("0.00").Replace(",", ".")) + "</vBCST>");
                                     txtXML.Append("<pICMSST>" + lisIcms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                     txtXML.Append("<vICMSST>" + lisIcms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -523,7 +523,7 @@ namespace ObdeVo
                                     txtXML.Append("<orig>" + lisIcms[0].orig + "</orig>");
                                     txtXML.Append("<CST>" + lisIcms[0].cst.ToString() + "</CST>");
                                     txtXML.Append("<modBC>" + lisIcms[0].modBC.ToString() + "</modBC>");
-                                    txtXML.Append("<pRedBC>" + lisIcms[0].pRedBC.ToString() + "</pRedBC>");
+                                    txtXML.Append("<pRedBC>" + lisIcms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                     txtXML.Append("<vBC>" + ((lisIcms[0].vBC.ToString() == string.Empty) ? "0.00" : lisIcms[0].vBC.ToString("0.00").Replace(",", ".")) + "</vBC>");
                                     txtXML.Append("<pICMS>" + lisIcms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     txtXML.Append("<vICMS>" + lisIcms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
@@ -576,16 +576,16 @@ namespace ObdeVo
                                     txtXML.Append("<CST>" + lisIcms[0].cst.ToString() + "</CST>");
                                     txtXML.Append("<modBC>" + lisIcms[0].modBC.ToString() + "</modBC>");
                                     txtXML.Append("<vBC>" + ((lisIcms[0].vBC.ToString() == string.Empty) ? "0.00" : lisIcms[0].vBC.ToString("0.00").Replace(",", ".")) + "</vBC>");
-                                    txtXML.Append("<pRedBC>" + lisIcms[0].pRedBC.ToString() + "</pRedBC>");
-                                    txtXML.Append("<pICMS>" + lisIcms[0].percentual_icms.ToString() + "</pICMS>");
+                                    txtXML.Append("<pRedBC>" + lisIcms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                    txtXML.Append("<pICMS>" + lisIcms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     txtXML.Append("<vICMS>" + lisIcms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                     txtXML.Append("<modBCST>" + lisIcms[0].modBCST.ToString() + "</modBCST>");
-                                    txtXML.Append("<pMVAST>" + lisIcms[0].pMVAST.ToString() + "</pMVAST>");
-                                    txtXML.Append("<pRedBCST>" + lisIcms[0].pRedBCST.ToString() + "</pRedBCST>");
-                                    txtXML.Append("<vBCST>" + lisIcms[0].vBCST.ToString() + "</vBCST>");
-                                    txtXML.Append("<pICMSST>" + lisIcms[0].pICMSST.ToString() + "</pICMSST>");
-                                    txtXML.Append("<vICMSST>" + lisIcms[0].vICMSST.ToString() + "</vICMSST>");
-                                    txtXML.Append("<pBCOp>" + lisIcms[0].pBCOp.ToString() + "</pBCOp>");
+                                    txtXML.Append("<pMVAST>" + lisIcms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    txtXML.Append("<pRedBCST>" + lisIcms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    txtXML.Append("<vBCST>" + lisIcms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                    txtXML.Append("<pICMSST>" + lisIcms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                    txtXML.Append("<vICMSST>" + lisIcms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                    txtXML.Append("<pBCOp>" + lisIcms[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                     txtXML.Append("<UFST>" + lisIcms[0].UFST.ToString() + "</UFST>");
                                     txtXML.Append("</ICMSPart>");
                                     txtXML.Append("</ICMS>");
@@ -596,10 +596,10 @@ namespace ObdeVo
                                     txtXML.Append("<ICMSST>");
                                     txtXML.Append("<orig>" + lisIcms[0].orig + "</orig>");
                                     txtXML.Append("<CST>" + lisIcms[0].cst.ToString() + "</CST>");
-                                    txtXML.Append("<vBCSTRet>" + lisIcms[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                    txtXML.Append("<vICMSSTRet>" + lisIcms[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
-                                    txtXML.Append("<vBCSTDest>" + lisIcms[0].vBCSTDest.ToString() + "</vBCSTDest>");
-                                    txtXML.Append("<vICMSSTDest>" + lisIcms[0].vICMSSTDest.ToString() + "</vICMSSTDest>");
+                                    txtXML.Append("<vBCSTRet>" + lisIcms[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                    txtXML.Append("<vICMSSTRet>" + lisIcms[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                    txtXML.Append("<vBCSTDest>" + lisIcms[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                    txtXML.Append("<vICMSSTDest>" + lisIcms[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                     txtXML.Append("</ICMSST>");
                                     txtXML.Append("</ICMS>");
                                 }
@@ -899,7 +899,7 @@ namespace ObdeVo
 
                             // Additional item info is written only when it is non-empty.
                             if (lisNotaFiscal[intLoop].infAdProd != string.Empty)
-                                txtXML.Append("<infAdProd>" + lisNotaFiscal[intLoop].infAdProd + "</infAdProd>");
+                                txtXML.Append("<infAdProd>" + TextoXml(lisNotaFiscal[intLoop].infAdProd) + "</infAdProd>");
 
                             txtXML.Append("</det>");
                         }
@@ -954,20 +954,20 @@ namespace ObdeVo
                         {
                             txtXML.Append("<transporta>");
                             txtXML.Append("<CNPJ>" + nota_header.cnpj_transp + "</CNPJ>");
-                            txtXML.Append("<xNome>" + nota_header.nome_transp + "</xNome>");
+                            txtXML.Append("<xNome>" + TextoXml(nota_header.nome_transp) + "</xNome>");
                             txtXML.Append("<IE>" + ((nota_header.inscr_est_transp == string.Empty) ? "ISENTO" : nota_header.inscr_est_transp) + "</IE>");
-                            txtXML.Append("<xEnder>" + nota_header.endereco_transp + "</xEnder>");
+                            txtXML.Append("<xEnder>" + TextoXml(nota_header.endereco_transp) + "</xEnder>");
                             txtXML.Append("<UF>" + nota_header.uf_transp + "</UF>");
                             txtXML.Append("</transporta>");
                         }
                         else if (nota_header.tp_frete.ToString() == "0")//Remetente
                         {
                             txtXML.Append("<transporta>");
-                            txtXML.Append("<CNPJ>" + nota_header.cnpj_emitente + "</CNPJ>");
-                            txtXML.Append("<xNome>" + nota_header.nome_razao_emitente + "</xNome>");
+                            txtXML.Append("<CNPJ>" + nota_header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                            txtXML.Append("<xNome>" + TextoXml(nota_header.nome_razao_emitente) + "</xNome>");
                             txtXML.Append("<IE>" + ((nota_header.inscr_est_emitente == string.Empty) ? "ISENTO" : nota_header.inscr_est_emitente) + "</IE>");
-                            txtXML.Append("<xEnder>" + nota_header.logradouro_emitente + "</xEnder>");
-                            txtXML.Append("<xMun>" + nota_header.nome_cida_emitente + "</xMun>");
+                            txtXML.Append("<xEnder>" + TextoXml(nota_header.logradouro_emitente) + "</xEnder>");
+                            txtXML.Append("<xMun>" + TextoXml(nota_header.nome_cida_emitente) + "</xMun>");
                             txtXML.Append("<UF>" + nota_header.uf_emitente + "</UF>");
                             txtXML.Append("</transporta>");
                         }
@@ -980,10 +980,10 @@ namespace ObdeVo
                             else if ((nota_header.cpf_destinatario != null) && !(nota_header.cpf_destinatario.Equals(string.Empty)))
                                 txtXML.Append("<CPF>" + nota_header.cpf_destinatario + "</CPF>");
 
-                            txtXML.Append("<xNome>" + nota_header.nome_razao_destinatario + "</xNome>");
+                            txtXML.Append("<xNome>" + TextoXml(nota_header.nome_razao_destinatario) + "</xNome>");
                             txtXML.Append("<IE>" + ((nota_header.inscr_est_destinatario == string.Empty) ? "ISENTO" : nota_header.inscr_est_destinatario) + "</IE>");
-                            txtXML.Append("<xEnder>" + nota_header.logradouro_destinatario + "</xEnder>");
-                            txtXML.Append("<xMun>" + nota_header.nome_cida_destinatario + "</xMun>");
+                            txtXML.Append("<xEnder>" + TextoXml(nota_header.logradouro_destinatario) + "</xEnder>");
+                            txtXML.Append("<xMun>" + TextoXml(nota_header.nome_cida_destinatario) + "</xMun>");
 
                             if (nota_header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                                 txtXML.Append("<UF>" + nota_header.uf_destinatario + "</UF>");
@@ -996,9 +996,9 @@ namespace ObdeVo
                         {
                             txtXML.Append("<transporta>");
                             txtXML.Append("<CNPJ>" + nota_header.cnpj_transp + "</CNPJ>");
-                            txtXML.Append("<xNome>" + nota_header.nome_transp + "</xNome>");
+                            txtXML.Append("<xNome>" + TextoXml(nota_header.nome_transp) + "</xNome>");
                             txtXML.Append("<IE>" + ((nota_header.inscr_est_transp == string.Empty) ? "ISENTO" : nota_header.inscr_est_transp) + "</IE>");
-                            txtXML.Append("<xEnder>" + nota_header.endereco_transp + "</xEnder>");
+                            txtXML.Append("<xEnder>" + TextoXml(nota_header.endereco_transp) + "</xEnder>");
                             txtXML.Append("<UF>" + nota_header.uf_transp + "</UF>");
                             txtXML.Append("</transporta>");
                         }
@@ -1007,8 +1007,8 @@ namespace ObdeVo
                         // number. Empty species or brand become ".". Weights have 3 decimals.
                         txtXML.Append("<vol>");
                         txtXML.Append("<qVol>" + nota_header.qtde_transp.ToString() + "</qVol>");
-                        txtXML.Append("<esp>" + ((nota_header.especie_transp.ToString() == String.Empty) ? "." : nota_header.especie_transp.ToString()) + "</esp>");
-                        txtXML.Append("<marca>" + ((nota_header.marca_transp.ToString() == String.Empty) ? "." : nota_header.marca_transp.ToString()) + "</marca>");
+                        txtXML.Append("<esp>" + TextoXml((nota_header.especie_transp.ToString() == String.Empty) ? "." : nota_header.especie_transp.ToString()) + "</esp>");
+                        txtXML.Append("<marca>" + TextoXml((nota_header.marca_transp.ToString() == String.Empty) ? "." : nota_header.marca_transp.ToString()) + "</marca>");
                         txtXML.Append("<nVol>" + nota_header.qtde_transp.ToString() + "</nVol>");
                         txtXML.Append("<pesoL>" + nota_header.peso_liquido_transp.ToString("0.000").Replace(",", ".") + "</pesoL>");
                         txtXML.Append("<pesoB>" + nota_header.peso_bruto_transp.ToString("0.000").Replace(",", ".") + "</pesoB>");
@@ -1057,7 +1057,7 @@ namespace ObdeVo
                         if (nota_header.msg_complementar.Trim() != string.Empty)
                         {
                             txtXML.Append("<infAdic>");
-                            txtXML.Append("<infCpl>" + nota_header.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                            txtXML.Append("<infCpl>" + TextoXml(nota_header.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                             txtXML.Append("</infAdic>");
                         }
 
@@ -1067,14 +1067,14 @@ namespace ObdeVo
                         {
                             txtXML.Append("<exporta>");
                             txtXML.Append("<UFEmbarq>" + nota_header.uf_embarque.Trim() + "</UFEmbarq>");
-                            txtXML.Append("<xLocEmbarq>" + nota_header.local_embarque.Trim() + "</xLocEmbarq>");
+                            txtXML.Append("<xLocEmbarq>" + TextoXml(nota_header.local_embarque.Trim()) + "</xLocEmbarq>");
                             txtXML.Append("</exporta>");
                         }
 
                         if ((nota_header.pedido_compra_cli != null) && (nota_header.pedido_compra_cli != string.Empty))
                         {
                             txtXML.Append("<compra>");
-                            txtXML.Append("<xPed>" + nota_header.pedido_compra_cli.Trim() + "</xPed>");
+                            txtXML.Append("<xPed>" + TextoXml(nota_header.pedido_compra_cli.Trim()) + "</xPed>");
                             txtXML.Append("</compra>");
                         }
                         #endregion dados_detalhes
@@ -1086,10 +1086,8 @@ namespace ObdeVo
                         
                         XmlDocument XmlDoc = new XmlDocument();
 
-                        // Every "&" in the assembled text is escaped once here, just before
-                        // parsing. Any field text containing "<" or ">" would still make LoadXml
-                        // throw and stop the whole batch.
-                        string conteudoArquivo = txtXML.ToString().Replace("&", "&amp;");
+                        // Free-text fields were escaped with TextoXml as they were appended.
+                        string conteudoArquivo = txtXML.ToString();
                         // Parsing the built string here validates that it is well formed before
                         // anything is written. A parse failure throws before any file is saved for
                         // this invoice.

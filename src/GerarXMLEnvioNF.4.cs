@@ -93,9 +93,8 @@ namespace ObdeVo
                         // Skips the build path below for headers that already have a receipt.
                         continue;
                     }
-                    // The XML is assembled as raw text. Values are concatenated without escaping,
-                    // and the whole string is escaped for '&' once at the end, which is why the
-                    // issuer names are not escaped again before that point.
+                    // The XML is assembled as raw text. Free-text values pass through TextoXml,
+                    // which escapes the markup characters they may hold.
                     StringBuilder builder = new StringBuilder();
                     builder.Append("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
                     builder.Append("<infNFe versao=\"2.00\" Id=\"NFe" + texto + digito + "\" >");
@@ -106,7 +105,7 @@ namespace ObdeVo
                     builder.Append("<cNF>" + header.numr_nf.ToString().PadLeft(8, '0') + "</cNF>");
                     // Only 'ç' and 'ã' are replaced here; other accented characters pass through
                     // unchanged.
-                    builder.Append("<natOp>" + header.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                    builder.Append("<natOp>" + TextoXml(header.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                     builder.Append("<indPag>" + header.indPag + "</indPag>");
                     builder.Append("<mod>55</mod>");
                     builder.Append("<serie>" + header.numr_serie + "</serie>");
@@ -127,7 +126,7 @@ namespace ObdeVo
                     builder.Append("<tpNF>" + header.tp_nf + "</tpNF>");
                     builder.Append("<cMunFG>" + header.cod_cidade_ibge.ToString() + "</cMunFG>");
                     // finNFe "2" looks up the referenced invoice using the series passed in, not
-                    // this header's series. referencedHeaders[0] throws if nothing is found.
+                    // this header's series. When nothing is found, NFref is left out.
                     if (header.finNFE.Equals("2"))
                     {
                         GNFE_NF_Header referencedFilter = new GNFE_NF_Header {
@@ -136,18 +135,21 @@ namespace ObdeVo
                             cod_empresa = header.cod_empresa
                         };
                         List<GNFE_NF_Header> referencedHeaders = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(referencedFilter);
-                        builder.Append("<NFref>");
-                        builder.Append("<refNF>");
-                        builder.Append("<cUF>" + header.cod_municio_uf.Substring(0, 2) + "</cUF>");
-                        builder.Append("<AAMM>" + referencedHeaders[0].data_emissao.ToString("yyMM") + "</AAMM>");
-                        builder.Append("<CNPJ>" + referencedHeaders[0].cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                        // The reference is always written as model 01, series 1, whatever the
-                        // referenced invoice actually has.
-                        builder.Append("<mod>01</mod>");
-                        builder.Append("<serie>1</serie>");
-                        builder.Append("<nNF>" + header.nf_referenciada.ToString() + "</nNF>");
-                        builder.Append("</refNF>");
-                        builder.Append("</NFref>");
+                        if (referencedHeaders.Count > 0)
+                        {
+                            builder.Append("<NFref>");
+                            builder.Append("<refNF>");
+                            builder.Append("<cUF>" + header.cod_municio_uf.Substring(0, 2) + "</cUF>");
+                            builder.Append("<AAMM>" + referencedHeaders[0].data_emissao.ToString("yyMM") + "</AAMM>");
+                            builder.Append("<CNPJ>" + referencedHeaders[0].cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                            // The reference is always written as model 01, series 1, whatever the
+                            // referenced invoice actually has.
+                            builder.Append("<mod>01</mod>");
+                            builder.Append("<serie>1</serie>");
+                            builder.Append("<nNF>" + header.nf_referenciada.ToString() + "</nNF>");
+                            builder.Append("</refNF>");
+                            builder.Append("</NFref>");
+                        }
                     }
                     // Layout "R" maps to tpImp 1; any other layout maps to 2. lEmpresas[0] assumes
                     // the company lookup returned at least one row, and the same assumption holds
@@ -162,14 +164,14 @@ namespace ObdeVo
                     builder.Append("</ide>");
                     builder.Append("<emit>");
                     builder.Append("<CNPJ>" + header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    builder.Append("<xNome>" + header.nome_razao_emitente + "</xNome>");
-                    builder.Append("<xFant>" + header.nome_fantasia_emitente + "</xFant>");
+                    builder.Append("<xNome>" + TextoXml(header.nome_razao_emitente) + "</xNome>");
+                    builder.Append("<xFant>" + TextoXml(header.nome_fantasia_emitente) + "</xFant>");
                     builder.Append("<enderEmit>");
-                    builder.Append("<xLgr>" + header.logradouro_emitente + "</xLgr>");
-                    builder.Append("<nro>" + header.numero_emitente + "</nro>");
-                    builder.Append("<xBairro>" + header.bairro_emitente + "</xBairro>");
+                    builder.Append("<xLgr>" + TextoXml(header.logradouro_emitente) + "</xLgr>");
+                    builder.Append("<nro>" + TextoXml(header.numero_emitente) + "</nro>");
+                    builder.Append("<xBairro>" + TextoXml(header.bairro_emitente) + "</xBairro>");
                     builder.Append("<cMun>" + header.ibge_municipio_emitente + "</cMun>");
-                    builder.Append("<xMun>" + header.nome_cida_emitente + "</xMun>");
+                    builder.Append("<xMun>" + TextoXml(header.nome_cida_emitente) + "</xMun>");
                     builder.Append("<UF>" + header.uf_emitente + "</UF>");
                     builder.Append("<CEP>" + header.cep_emitente + "</CEP>");
                     builder.Append("<cPais>1058</cPais>");
@@ -211,20 +213,20 @@ namespace ObdeVo
                     {
                         builder.Append("<CNPJ></CNPJ>");
                     }
-                    builder.Append("<xNome>" + header.nome_razao_destinatario.ToString().Replace("Ú", "U") + "</xNome>");
+                    builder.Append("<xNome>" + TextoXml(header.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
                     builder.Append("<enderDest>");
-                    builder.Append("<xLgr>" + header.logradouro_destinatario + "</xLgr>");
-                    builder.Append("<nro>" + header.numero_destinatario + "</nro>");
+                    builder.Append("<xLgr>" + TextoXml(header.logradouro_destinatario) + "</xLgr>");
+                    builder.Append("<nro>" + TextoXml(header.numero_destinatario) + "</nro>");
                     if (header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                     {
-                        builder.Append("<xBairro>" + header.bairro_destinatario + "</xBairro>");
+                        builder.Append("<xBairro>" + TextoXml(header.bairro_destinatario) + "</xBairro>");
                     }
                     else
                     {
                         builder.Append("<xBairro>EX</xBairro>");
                     }
                     builder.Append("<cMun>" + header.ibge_municipio_destinatario + "</cMun>");
-                    builder.Append("<xMun>" + header.nome_cida_destinatario + "</xMun>");
+                    builder.Append("<xMun>" + TextoXml(header.nome_cida_destinatario) + "</xMun>");
                     if (header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                     {
                         builder.Append("<UF>" + header.uf_destinatario + "</UF>");
@@ -237,7 +239,7 @@ namespace ObdeVo
                     // cPais is taken from the field named cod_pais_emitenmte while xPais comes
                     // from the recipient, so the two can disagree.
                     builder.Append("<cPais>" + header.cod_pais_emitenmte + "</cPais>");
-                    builder.Append("<xPais>" + header.nome_pais_destinatario + "</xPais>");
+                    builder.Append("<xPais>" + TextoXml(header.nome_pais_destinatario) + "</xPais>");
                     builder.Append("<fone>" + (header.telefone_destinatario.ToString() != string.Empty ? header.telefone_destinatario : ".") + "</fone>");
                     builder.Append("</enderDest>");
                     // Only tpAmb "1" writes the recipient IE, falling back to "ISENTO". Every
@@ -273,7 +275,7 @@ namespace ObdeVo
                             builder.Append("<prod>");
                             // When a line has no product code, its description is used instead,
                             // cut to 60 characters.
-                            builder.Append("<cProd>" + ((lines[i].cod_produto != string.Empty) ? lines[i].cod_produto : ((lines[i].dsc_produto.Length > 60) ? lines[i].dsc_produto.Substring(0, 60) : lines[i].dsc_produto)) + "</cProd>");
+                            builder.Append("<cProd>" + TextoXml((lines[i].cod_produto != string.Empty) ? lines[i].cod_produto : ((lines[i].dsc_produto.Length > 60) ? lines[i].dsc_produto.Substring(0, 60) : lines[i].dsc_produto)) + "</cProd>");
                             if (lEmpresas[0].envia_cean_xml == "S")
                             {
                                 if (lines[i].cean != null && lines[i].cean != string.Empty)
@@ -289,7 +291,7 @@ namespace ObdeVo
                             {
                                 builder.Append("<cEAN/>");
                             }
-                            builder.Append("<xProd>" + lines[i].dsc_produto.ToString().Trim().Replace("-", " ") + "</xProd>");
+                            builder.Append("<xProd>" + TextoXml(lines[i].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
                             // An empty NCM is written as "99".
                             builder.Append("<NCM>" + ((lines[i].cod_ncm != string.Empty) ? lines[i].cod_ncm : "99") + "</NCM>");
                             builder.Append("<CFOP>" + lines[i].cod_cfop + "</CFOP>");
@@ -367,7 +369,7 @@ namespace ObdeVo
                                 builder.Append("<DI>");
                                 builder.Append("<nDI>" + lines[i].nr_di + "</nDI>");
                                 builder.Append("<dDI>" + DateTime.Parse(lines[i].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                builder.Append("<xLocDesemb>" + lines[i].xLocDesemb + "</xLocDesemb>");
+                                builder.Append("<xLocDesemb>" + TextoXml(lines[i].xLocDesemb) + "</xLocDesemb>");
                                 builder.Append("<UFDesemb>" + lines[i].UFDesemb + "</UFDesemb>");
                                 builder.Append("<dDesemb>" + lines[i].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                 builder.Append("<cExportador>" + lines[i].cExportador + "</cExportador>");
@@ -389,7 +391,7 @@ namespace ObdeVo
                             }
                             if (lines[i].xPed != string.Empty)
                             {
-                                builder.Append("<xPed>" + lines[i].xPed + "</xPed>");
+                                builder.Append("<xPed>" + TextoXml(lines[i].xPed) + "</xPed>");
                                 builder.Append("<nItemPed>" + lines[i].nItemPed.ToString() + "</nItemPed>");
                             }
                             builder.Append("</prod>");
@@ -466,12 +468,8 @@ namespace ObdeVo
                                     builder.Append("<orig>" + icmsList[0].orig + "</orig>");
                                     builder.Append("<CST>" + icmsList[0].cst.ToString() + "</CST>");
                                     builder.Append("<modBCST>" + icmsList[0].modBCST.ToString() + "</modBCST>");
-                                    // pMVAST here is formatted without "0.00" or a dot replace, so
-                                    // it follows the current culture. The same applies to the
-                                    // unformatted values in the Part, ST and 51 branches.
-                                    builder.Append("<pMVAST>" + icmsList[0].pMVAST.ToString() + "</pMVAST>");
-                                    // pRedBCST in CST 30 is filled from percentual_icms.
-                                    builder.Append("<pRedBCST>" + icmsList[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    builder.Append("<pMVAST>" + icmsList[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    builder.Append("<pRedBCST>" + icmsList[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                     builder.Append("<vBCST>" + ((icmsList[0].vBCST.ToString() != string.Empty) ? icmsList[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
                                     builder.Append("<pICMSST>" + icmsList[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                     builder.Append("<vICMSST>" + icmsList[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -503,7 +501,7 @@ namespace ObdeVo
                                     builder.Append("<orig>" + icmsList[0].orig + "</orig>");
                                     builder.Append("<CST>" + icmsList[0].cst.ToString() + "</CST>");
                                     builder.Append("<modBC>" + icmsList[0].modBC.ToString() + "</modBC>");
-                                    builder.Append("<pRedBC>" + icmsList[0].pRedBC.ToString() + "</pRedBC>");
+                                    builder.Append("<pRedBC>" + icmsList[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                     builder.Append("<vBC>" + ((icmsList[0].vBC.ToString() != string.Empty) ? icmsList[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                     builder.Append("<pICMS>" + icmsList[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     builder.Append("<vICMS>" + icmsList[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
@@ -555,16 +553,16 @@ namespace ObdeVo
                                     builder.Append("<CST>" + icmsList[0].cst.ToString() + "</CST>");
                                     builder.Append("<modBC>" + icmsList[0].modBC.ToString() + "</modBC>");
                                     builder.Append("<vBC>" + ((icmsList[0].vBC.ToString() != string.Empty) ? icmsList[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                    builder.Append("<pRedBC>" + icmsList[0].pRedBC.ToString() + "</pRedBC>");
-                                    builder.Append("<pICMS>" + icmsList[0].percentual_icms.ToString() + "</pICMS>");
+                                    builder.Append("<pRedBC>" + icmsList[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                    builder.Append("<pICMS>" + icmsList[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     builder.Append("<vICMS>" + icmsList[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                     builder.Append("<modBCST>" + icmsList[0].modBCST.ToString() + "</modBCST>");
-                                    builder.Append("<pMVAST>" + icmsList[0].pMVAST.ToString() + "</pMVAST>");
-                                    builder.Append("<pRedBCST>" + icmsList[0].pRedBCST.ToString() + "</pRedBCST>");
-                                    builder.Append("<vBCST>" + icmsList[0].vBCST.ToString() + "</vBCST>");
-                                    builder.Append("<pICMSST>" + icmsList[0].pICMSST.ToString() + "</pICMSST>");
-                                    builder.Append("<vICMSST>" + icmsList[0].vICMSST.ToString() + "</vICMSST>");
-                                    builder.Append("<pBCOp>" + icmsList[0].pBCOp.ToString() + "</pBCOp>");
+                                    builder.Append("<pMVAST>" + icmsList[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    builder.Append("<pRedBCST>" + icmsList[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    builder.Append("<vBCST>" + icmsList[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                    builder.Append("<pICMSST>" + icmsList[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                    builder.Append("<vICMSST>" + icmsList[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                    builder.Append("<pBCOp>" + icmsList[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                     builder.Append("<UFST>" + icmsList[0].UFST.ToString() + "</UFST>");
                                     builder.Append("</ICMSPart>");
                                     builder.Append("</ICMS>");
@@ -575,10 +573,10 @@ namespace ObdeVo
                                     builder.Append("<ICMSST>");
                                     builder.Append("<orig>" + icmsList[0].orig + "</orig>");
                                     builder.Append("<CST>" + icmsList[0].cst.ToString() + "</CST>");
-                                    builder.Append("<vBCSTRet>" + icmsList[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                    builder.Append("<vICMSSTRet>" + icmsList[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
-                                    builder.Append("<vBCSTDest>" + icmsList[0].vBCSTDest.ToString() + "</vBCSTDest>");
-                                    builder.Append("<vICMSSTDest>" + icmsList[0].vICMSSTDest.ToString() + "</vICMSSTDest>");
+                                    builder.Append("<vBCSTRet>" + icmsList[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                    builder.Append("<vICMSSTRet>" + icmsList[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                    builder.Append("<vBCSTDest>" + icmsList[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                    builder.Append("<vICMSSTDest>" + icmsList[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                     builder.Append("</ICMSST>");
                                     builder.Append("</ICMS>");
                                 }
@@ -859,7 +857,7 @@ namespace ObdeVo
                             builder.Append("</imposto>");
                             if (lines[i].infAdProd != string.Empty)
                             {
-                                builder.Append("<infAdProd>" + lines[i].infAdProd + "</infAdProd>");
+                                builder.Append("<infAdProd>" + TextoXml(lines[i].infAdProd) + "</infAdProd>");
                             }
                             builder.Append("</det>");
                         }
@@ -907,20 +905,20 @@ namespace ObdeVo
                         {
                             builder.Append("<transporta>");
                             builder.Append("<CNPJ>" + header.cnpj_transp + "</CNPJ>");
-                            builder.Append("<xNome>" + header.nome_transp + "</xNome>");
+                            builder.Append("<xNome>" + TextoXml(header.nome_transp) + "</xNome>");
                             builder.Append("<IE>" + (header.inscr_est_transp != string.Empty ? header.inscr_est_transp : "ISENTO") + "</IE>");
-                            builder.Append("<xEnder>" + header.endereco_transp + "</xEnder>");
+                            builder.Append("<xEnder>" + TextoXml(header.endereco_transp) + "</xEnder>");
                             builder.Append("<UF>" + header.uf_transp + "</UF>");
                             builder.Append("</transporta>");
                         }
                         else if (header.tp_frete.ToString() == "0")
                         {
                             builder.Append("<transporta>");
-                            builder.Append("<CNPJ>" + header.cnpj_emitente + "</CNPJ>");
-                            builder.Append("<xNome>" + header.nome_razao_emitente + "</xNome>");
+                            builder.Append("<CNPJ>" + header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                            builder.Append("<xNome>" + TextoXml(header.nome_razao_emitente) + "</xNome>");
                             builder.Append("<IE>" + (header.inscr_est_emitente != string.Empty ? header.inscr_est_emitente : "ISENTO") + "</IE>");
-                            builder.Append("<xEnder>" + header.logradouro_emitente + "</xEnder>");
-                            builder.Append("<xMun>" + header.nome_cida_emitente + "</xMun>");
+                            builder.Append("<xEnder>" + TextoXml(header.logradouro_emitente) + "</xEnder>");
+                            builder.Append("<xMun>" + TextoXml(header.nome_cida_emitente) + "</xMun>");
                             builder.Append("<UF>" + header.uf_emitente + "</UF>");
                             builder.Append("</transporta>");
                         }
@@ -935,10 +933,10 @@ namespace ObdeVo
                             {
                                 builder.Append("<CPF>" + header.cpf_destinatario + "</CPF>");
                             }
-                            builder.Append("<xNome>" + header.nome_razao_destinatario + "</xNome>");
+                            builder.Append("<xNome>" + TextoXml(header.nome_razao_destinatario) + "</xNome>");
                             builder.Append("<IE>" + (header.inscr_est_destinatario != string.Empty ? header.inscr_est_destinatario : "ISENTO") + "</IE>");
-                            builder.Append("<xEnder>" + header.logradouro_destinatario + "</xEnder>");
-                            builder.Append("<xMun>" + header.nome_cida_destinatario + "</xMun>");
+                            builder.Append("<xEnder>" + TextoXml(header.logradouro_destinatario) + "</xEnder>");
+                            builder.Append("<xMun>" + TextoXml(header.nome_cida_destinatario) + "</xMun>");
                             if (header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                             {
                                 builder.Append("<UF>" + header.uf_destinatario + "</UF>");
@@ -953,17 +951,17 @@ namespace ObdeVo
                         {
                             builder.Append("<transporta>");
                             builder.Append("<CNPJ>" + header.cnpj_transp + "</CNPJ>");
-                            builder.Append("<xNome>" + header.nome_transp + "</xNome>");
+                            builder.Append("<xNome>" + TextoXml(header.nome_transp) + "</xNome>");
                             builder.Append("<IE>" + (header.inscr_est_transp != string.Empty ? header.inscr_est_transp : "ISENTO") + "</IE>");
-                            builder.Append("<xEnder>" + header.endereco_transp + "</xEnder>");
+                            builder.Append("<xEnder>" + TextoXml(header.endereco_transp) + "</xEnder>");
                             builder.Append("<UF>" + header.uf_transp + "</UF>");
                             builder.Append("</transporta>");
                         }
                         builder.Append("<vol>");
                         // nVol repeats the quantity value.
                         builder.Append("<qVol>" + header.qtde_transp.ToString() + "</qVol>");
-                        builder.Append("<esp>" + ((header.especie_transp.ToString() != string.Empty) ? header.especie_transp.ToString() : ".") + "</esp>");
-                        builder.Append("<marca>" + ((header.marca_transp.ToString() != string.Empty) ? header.marca_transp.ToString() : ".") + "</marca>");
+                        builder.Append("<esp>" + TextoXml((header.especie_transp.ToString() != string.Empty) ? header.especie_transp.ToString() : ".") + "</esp>");
+                        builder.Append("<marca>" + TextoXml((header.marca_transp.ToString() != string.Empty) ? header.marca_transp.ToString() : ".") + "</marca>");
                         builder.Append("<nVol>" + header.qtde_transp.ToString() + "</nVol>");
                         builder.Append("<pesoL>" + header.peso_liquido_transp.ToString("0.000").Replace(",", ".") + "</pesoL>");
                         builder.Append("<pesoB>" + header.peso_bruto_transp.ToString("0.000").Replace(",", ".") + "</pesoB>");
@@ -997,29 +995,26 @@ namespace ObdeVo
                             builder.Append("<infAdic>");
                             // CRLF line breaks are replaced by spaces so the text stays on one
                             // line.
-                            builder.Append("<infCpl>" + header.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                            builder.Append("<infCpl>" + TextoXml(header.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                             builder.Append("</infAdic>");
                         }
                         if (((header.uf_embarque != null) && (header.uf_embarque != string.Empty)) && ((header.local_embarque != null) && (header.local_embarque != string.Empty)))
                         {
                             builder.Append("<exporta>");
                             builder.Append("<UFEmbarq>" + header.uf_embarque.Trim() + "</UFEmbarq>");
-                            builder.Append("<xLocEmbarq>" + header.local_embarque.Trim() + "</xLocEmbarq>");
+                            builder.Append("<xLocEmbarq>" + TextoXml(header.local_embarque.Trim()) + "</xLocEmbarq>");
                             builder.Append("</exporta>");
                         }
                         if ((header.pedido_compra_cli != null) && (header.pedido_compra_cli != string.Empty))
                         {
                             builder.Append("<compra>");
-                            builder.Append("<xPed>" + header.pedido_compra_cli.Trim() + "</xPed>");
+                            builder.Append("<xPed>" + TextoXml(header.pedido_compra_cli.Trim()) + "</xPed>");
                             builder.Append("</compra>");
                         }
                         builder.Append("</infNFe>");
                         builder.Append("</NFe>");
                         XmlDocument nfeDocument = new XmlDocument();
-                        // This is the single '&' escape for all the raw text built above. Other
-                        // reserved characters in the data are not escaped and will make LoadXml
-                        // throw.
-                        nfeDocument.LoadXml(builder.ToString().Replace("&", "&amp;"));
+                        nfeDocument.LoadXml(builder.ToString());
                         try
                         {
                             if (!Directory.Exists(sCaminhoGravarXML))

@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Security.Cryptography.Xml;
+using System.Threading;
 using System.Xml;
 using ProjetoWeb.business;
 using Xunit;
@@ -318,6 +320,79 @@ namespace ObdeVo.Tests
             Assert.Equal("135240000099999", Xml.Valor(doc, "nProt"));
             Assert.Equal(0, doc.GetElementsByTagName("NFe").Count);
             Assert.False(File.Exists(_pasta + "/35240212345678000195550010000001251000001253-procNFe.xml"));
+        }
+
+        /// <summary>Layout 2.00 faults: complementary invoice whose reference is not found, CST 30 and 51 items, '&lt;' in texts, freight mode 0.</summary>
+        private static void NotaV2_0ComplementarCst30(Nota n)
+        {
+            n.Header.finNFE = "2";
+            n.Header.nf_referenciada = 999;
+            n.Header.tp_frete = "0";
+            n.Header.cnpj_transp = "";
+            n.Header.msg_complementar = "Fragil: 2 < 3 & 4 > 1";
+            n.Linhas[0].dsc_produto = "PARAFUSO <10MM> & PORCA";
+            n.Icms[0].cst = "30";
+            n.Icms[0].pMVAST = 40.5;
+            n.Icms[0].pRedBCST = 10.5;
+            n.Icms[1].cst = "51";
+            n.Icms[1].pRedBC = 33.33;
+        }
+
+        private static void ConfereNotaV2_0ComplementarCst30(XmlDocument doc)
+        {
+            Assert.Equal(0, doc.GetElementsByTagName("NFref").Count);
+            Assert.Equal("40.50", Xml.Valor(doc, "pMVAST"));
+            Assert.Equal("10.50", Xml.Valor(doc, "pRedBCST"));
+            Assert.Equal("33.33", Xml.Valor(doc, "pRedBC"));
+            Assert.Equal("PARAFUSO <10MM> & PORCA", Xml.Valor(doc, "xProd"));
+            Assert.Equal("Fragil: 2 < 3 & 4 > 1", Xml.Valor(doc, "infCpl"));
+            Assert.Equal("12345678000195", doc.GetElementsByTagName("transporta")[0]["CNPJ"].InnerText);
+        }
+
+        [Fact]
+        public void V2_0EnvioEmPtBrComReferenciaNaoAchadaCst30MenorNoTextoEFreteDoEmitente()
+        {
+            Inserir(124, "N", "1", NotaV2_0ComplementarCst30);
+            Inserir(125, "N", "1", n => { n.Header.finNFE = "2"; n.Header.nf_referenciada = 124; });
+            string arquivo124 = EmEnvio(Chave124V2), arquivo125 = EmEnvio("35240112345678000195550010000001251000001250");
+            int gerados = 0;
+            string gerado = null;
+            CultureInfo antes = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            try
+            {
+                new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V2_0(true, null, null, _pasta, 1, null, ref gerados, ref gerado, "1");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = antes;
+            }
+
+            ConfereNotaV2_0ComplementarCst30(Xml.Ler(arquivo124));
+            Assert.Equal("124", Xml.Valor(Xml.Ler(arquivo125), "nNF", 1));
+        }
+
+        [Fact]
+        public void V2_0ComReciboEmPtBrComReferenciaNaoAchadaCst30MenorNoTextoEFreteDoEmitente()
+        {
+            Certificado.Instalar();
+            Inserir(124, "N", "1", NotaV2_0ComplementarCst30);
+            int gerados = 0;
+            string gerado = null;
+            CultureInfo antes = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            try
+            {
+                new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V2_0_ComRecibo(null, null, _pasta, 1, 124, ref gerados, ref gerado, "1");
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = antes;
+            }
+
+            Assert.Equal(_pasta + @"\" + Chave124V2 + "-procNFe.xml", gerado);
+            ConfereNotaV2_0ComplementarCst30(Xml.Ler(gerado));
+            Assert.True(Xml.AssinaturaConfere(gerado));
         }
 
         [Fact]
