@@ -97,7 +97,7 @@ namespace ObdeVo
                     sNfe.Append("<ide>");
                     sNfe.Append("<cUF>" + oGNF_Header.cod_municio_uf.Substring(0, 2) + "</cUF>");
                     sNfe.Append("<cNF>" + cCodigo_Numerico + "</cNF>");
-                    sNfe.Append("<natOp>" + oGNF_Header.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                    sNfe.Append("<natOp>" + TextoXml(oGNF_Header.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                     sNfe.Append("<mod>55</mod>");
                     sNfe.Append("<serie>" + oGNF_Header.numr_serie + "</serie>");
                     sNfe.Append("<nNF>" + oGNF_Header.numr_nf.ToString() + "</nNF>");
@@ -179,8 +179,8 @@ namespace ObdeVo
                     }
 
                     // The referenced invoice is looked up by nf_referenciada using the sSerieNF
-                    // parameter, not this header's series. Indexing [0] throws when nothing is
-                    // found.
+                    // parameter, not this header's series. When nothing is found, no NFref is
+                    // written.
                     if (oGNF_Header.finNFE.Equals("2"))
                     {
                         #region Emitindo uma NF-e complementar relacionada a uma NF e
@@ -189,7 +189,7 @@ namespace ObdeVo
                         oGNFE_NF_Header.numr_serie = sSerieNF;
                         oGNFE_NF_Header.cod_empresa = oGNF_Header.cod_empresa;
                         List<GNFE_NF_Header> lstGNFE_NF_Header = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(oGNFE_NF_Header);
-                        if (!string.IsNullOrEmpty(lstGNFE_NF_Header[0].chave_acesso))
+                        if (lstGNFE_NF_Header.Count > 0 && !string.IsNullOrEmpty(lstGNFE_NF_Header[0].chave_acesso))
                         {
                             sNfe.Append(@"<NFref>");
                             sNfe.Append(@"<refNFe>" + lstGNFE_NF_Header[0].chave_acesso + "</refNFe>");
@@ -255,14 +255,14 @@ namespace ObdeVo
                     // Dots, dashes and slashes are stripped. For example, "12.345.678/0001-90"
                     // becomes "12345678000190".
                     sNfe.Append("<CNPJ>" + oGNF_Header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    sNfe.Append("<xNome>" + oGNF_Header.nome_razao_emitente + "</xNome>");
-                    sNfe.Append("<xFant>" + oGNF_Header.nome_fantasia_emitente + "</xFant>");
+                    sNfe.Append("<xNome>" + TextoXml(oGNF_Header.nome_razao_emitente) + "</xNome>");
+                    sNfe.Append("<xFant>" + TextoXml(oGNF_Header.nome_fantasia_emitente) + "</xFant>");
                     sNfe.Append("<enderEmit>");
-                    sNfe.Append("<xLgr>" + oGNF_Header.logradouro_emitente + "</xLgr>");
-                    sNfe.Append("<nro>" + oGNF_Header.numero_emitente + "</nro>");
-                    sNfe.Append("<xBairro>" + oGNF_Header.bairro_emitente + "</xBairro>");
+                    sNfe.Append("<xLgr>" + TextoXml(oGNF_Header.logradouro_emitente) + "</xLgr>");
+                    sNfe.Append("<nro>" + TextoXml(oGNF_Header.numero_emitente) + "</nro>");
+                    sNfe.Append("<xBairro>" + TextoXml(oGNF_Header.bairro_emitente) + "</xBairro>");
                     sNfe.Append("<cMun>" + oGNF_Header.ibge_municipio_emitente + "</cMun>");
-                    sNfe.Append("<xMun>" + oGNF_Header.nome_cida_emitente + "</xMun>");
+                    sNfe.Append("<xMun>" + TextoXml(oGNF_Header.nome_cida_emitente) + "</xMun>");
                     sNfe.Append("<UF>" + oGNF_Header.uf_emitente + "</UF>");
                     sNfe.Append("<CEP>" + oGNF_Header.cep_emitente + "</CEP>");
                     sNfe.Append("<cPais>1058</cPais>");
@@ -312,22 +312,22 @@ namespace ObdeVo
 
                     // Only "Ú" is replaced in the recipient name. ToString throws if the name is
                     // null.
-                    sNfe.Append("<xNome>" + oGNF_Header.nome_razao_destinatario.ToString().Replace(@"Ú", @"U") + "</xNome>");
+                    sNfe.Append("<xNome>" + TextoXml(oGNF_Header.nome_razao_destinatario.ToString().Replace(@"Ú", @"U")) + "</xNome>");
                     sNfe.Append("<enderDest>");
-                    sNfe.Append("<xLgr>" + oGNF_Header.logradouro_destinatario + "</xLgr>");
-                    sNfe.Append("<nro>" + oGNF_Header.numero_destinatario + "</nro>");
+                    sNfe.Append("<xLgr>" + TextoXml(oGNF_Header.logradouro_destinatario) + "</xLgr>");
+                    sNfe.Append("<nro>" + TextoXml(oGNF_Header.numero_destinatario) + "</nro>");
                     // Recipients in the city "EXTERIOR" get the fixed neighbourhood "EX" and the
                     // UF "EX". The same city test drives the transport block for freight mode 1.
                     if (oGNF_Header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                     {
-                        sNfe.Append("<xBairro>" + oGNF_Header.bairro_destinatario + "</xBairro>");
+                        sNfe.Append("<xBairro>" + TextoXml(oGNF_Header.bairro_destinatario) + "</xBairro>");
                     }
                     else
                     {
                         sNfe.Append("<xBairro>EX</xBairro>");
                     }
                     sNfe.Append("<cMun>" + oGNF_Header.ibge_municipio_destinatario + "</cMun>");
-                    sNfe.Append("<xMun>" + oGNF_Header.nome_cida_destinatario + "</xMun>");
+                    sNfe.Append("<xMun>" + TextoXml(oGNF_Header.nome_cida_destinatario) + "</xMun>");
                     //Se o municipio eh exterior
                     if (oGNF_Header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                     {
@@ -342,7 +342,7 @@ namespace ObdeVo
                     // cPais comes from the header field cod_pais_emitenmte, while xPais comes from
                     // the recipient's country name.
                     sNfe.Append("<cPais>" + oGNF_Header.cod_pais_emitenmte + "</cPais>");
-                    sNfe.Append("<xPais>" + oGNF_Header.nome_pais_destinatario + "</xPais>");
+                    sNfe.Append("<xPais>" + TextoXml(oGNF_Header.nome_pais_destinatario) + "</xPais>");
                     sNfe.Append("<fone>" + (oGNF_Header.telefone_destinatario.ToString() != string.Empty ? oGNF_Header.telefone_destinatario : ".") + "</fone>");
                     sNfe.Append("</enderDest>");
 
@@ -437,7 +437,7 @@ namespace ObdeVo
                             sNfe.Append("<prod>");
                             // With no product code, the description is used, cut to its first 60
                             // characters.
-                            sNfe.Append("<cProd>" + (lNf_Lines[i].cod_produto != string.Empty ? lNf_Lines[i].cod_produto : (lNf_Lines[i].dsc_produto.Length > 60 ? lNf_Lines[i].dsc_produto.Substring(0, 60) : lNf_Lines[i].dsc_produto)) + "</cProd>");
+                            sNfe.Append("<cProd>" + TextoXml(lNf_Lines[i].cod_produto != string.Empty ? lNf_Lines[i].cod_produto : (lNf_Lines[i].dsc_produto.Length > 60 ? lNf_Lines[i].dsc_produto.Substring(0, 60) : lNf_Lines[i].dsc_produto)) + "</cProd>");
 
                             // cEAN and cEANTrib apply the same rule: the GTIN is written only when
                             // the company sends GTINs and the item has one; otherwise "SEM GTIN".
@@ -458,7 +458,7 @@ namespace ObdeVo
                             {
                                 sNfe.Append("<cEAN>SEM GTIN</cEAN>");
                             }
-                            sNfe.Append("<xProd>" + lNf_Lines[i].dsc_produto.ToString().Trim().Replace("-", " ") + "</xProd>");
+                            sNfe.Append("<xProd>" + TextoXml(lNf_Lines[i].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
                             // An empty NCM is written as "99".
                             sNfe.Append("<NCM>" + (lNf_Lines[i].cod_ncm != string.Empty ? lNf_Lines[i].cod_ncm : "99") + "</NCM>");
 
@@ -469,14 +469,11 @@ namespace ObdeVo
                             oNf_Icms.item = lNf_Lines[i].item;
                             oNf_Icms.numr_serie = oGNF_Header.numr_serie;
 
-                            // lNF_Icms[0] is read here, before the Count check further down. An
-                            // item with no ICMS row throws ArgumentOutOfRangeException at this
-                            // point.
                             List<ProjetoWeb.business.GNFE_NF_Icms> lNF_Icms = ProjetoWeb.controller.GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(oNf_Icms);
 
                             //preenche o cest se o produto for da substituicao tributaria
-                            if (lNF_Icms[0].cst == "10" || lNF_Icms[0].cst == "30" || lNF_Icms[0].cst == "60" || lNF_Icms[0].cst == "70" || lNF_Icms[0].cst == "90"
-                                || lNF_Icms[0].cst == "201" || lNF_Icms[0].cst == "202" || lNF_Icms[0].cst == "203" || lNF_Icms[0].cst == "500" || (lNF_Icms[0].cst == "900" && lNF_Icms[0].vICMSST > 0))
+                            if (lNF_Icms.Count > 0 && (lNF_Icms[0].cst == "10" || lNF_Icms[0].cst == "30" || lNF_Icms[0].cst == "60" || lNF_Icms[0].cst == "70" || lNF_Icms[0].cst == "90"
+                                || lNF_Icms[0].cst == "201" || lNF_Icms[0].cst == "202" || lNF_Icms[0].cst == "203" || lNF_Icms[0].cst == "500" || (lNF_Icms[0].cst == "900" && lNF_Icms[0].vICMSST > 0)))
                             {
                                 if (!string.IsNullOrEmpty(lNF_Icms[0].cest))
                                 {
@@ -633,7 +630,7 @@ namespace ObdeVo
                                 sNfe.Append("<DI>");
                                 sNfe.Append("<nDI>" + lNf_Lines[i].nr_di + "</nDI>");
                                 sNfe.Append("<dDI>" + DateTime.Parse(lNf_Lines[i].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                sNfe.Append("<xLocDesemb>" + lNf_Lines[i].xLocDesemb + "</xLocDesemb>");
+                                sNfe.Append("<xLocDesemb>" + TextoXml(lNf_Lines[i].xLocDesemb) + "</xLocDesemb>");
                                 sNfe.Append("<UFDesemb>" + lNf_Lines[i].UFDesemb + "</UFDesemb>");
                                 sNfe.Append("<dDesemb>" + lNf_Lines[i].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                 sNfe.Append("<tpViaTransp>" + lNf_Lines[i].tpViaTransp + "</tpViaTransp>");
@@ -698,7 +695,7 @@ namespace ObdeVo
                             // xPed and nItemPed are written as a pair whenever xPed is non-empty.
                             if (lNf_Lines[i].xPed != string.Empty)
                             {
-                                sNfe.Append("<xPed>" + lNf_Lines[i].xPed + "</xPed>");
+                                sNfe.Append("<xPed>" + TextoXml(lNf_Lines[i].xPed) + "</xPed>");
                                 sNfe.Append("<nItemPed>" + lNf_Lines[i].nItemPed.ToString() + "</nItemPed>");
                             }
 
@@ -711,7 +708,7 @@ namespace ObdeVo
                                 sNfe.Append(@"<cProdANP>" + lNf_Lines[i].cod_prod_anp + "</cProdANP>");
                                 if (!string.IsNullOrEmpty(lNf_Lines[i].nome_prod_anp))
                                 {
-                                    sNfe.Append(@"<descANP>" + lNf_Lines[i].nome_prod_anp + "</descANP>");
+                                    sNfe.Append(@"<descANP>" + TextoXml(lNf_Lines[i].nome_prod_anp) + "</descANP>");
                                 }
 
                                 if (lNf_Lines[i].perc_glp > 0)
@@ -850,8 +847,8 @@ namespace ObdeVo
                                     sNfe.Append("<orig>" + lNF_Icms[0].orig + "</orig>");
                                     sNfe.Append("<CST>" + lNF_Icms[0].cst.ToString() + "</CST>");
                                     sNfe.Append("<modBCST>" + lNF_Icms[0].modBCST.ToString() + "</modBCST>");
-                                    sNfe.Append("<pMVAST>" + lNF_Icms[0].pMVAST.ToString() + "</pMVAST>");
-                                    sNfe.Append("<pRedBCST>" + (lNF_Icms[0].percentual_icms.ToString("0.00")).Replace(",", ".") + "</pRedBCST>");
+                                    sNfe.Append("<pMVAST>" + lNF_Icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    sNfe.Append("<pRedBCST>" + lNF_Icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                     sNfe.Append("<vBCST>" + (lNF_Icms[0].vBCST.ToString() != string.Empty ? lNF_Icms[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
                                     sNfe.Append("<pICMSST>" + lNF_Icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                     sNfe.Append("<vICMSST>" + lNF_Icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -897,7 +894,7 @@ namespace ObdeVo
                                     sNfe.Append("<orig>" + lNF_Icms[0].orig + "</orig>");
                                     sNfe.Append("<CST>" + lNF_Icms[0].cst.ToString() + "</CST>");
                                     sNfe.Append("<modBC>" + lNF_Icms[0].modBC.ToString() + "</modBC>");
-                                    sNfe.Append("<pRedBC>" + lNF_Icms[0].pRedBC.ToString() + "</pRedBC>");
+                                    sNfe.Append("<pRedBC>" + lNF_Icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                     sNfe.Append("<vBC>" + (lNF_Icms[0].vBC.ToString() != string.Empty ? lNF_Icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                     sNfe.Append("<pICMS>" + lNF_Icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     sNfe.Append("<vICMSOp>" + lNF_Icms[0].vICMSOp.ToString("0.00").Replace(",", ".") + "</vICMSOp>");
@@ -980,15 +977,15 @@ namespace ObdeVo
                                     sNfe.Append("<CST>" + lNF_Icms[0].cst.ToString() + "</CST>");
                                     sNfe.Append("<modBC>" + lNF_Icms[0].modBC.ToString() + "</modBC>");
                                     sNfe.Append("<vBC>" + (lNF_Icms[0].vBC.ToString() != string.Empty ? lNF_Icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                    sNfe.Append("<pRedBC>" + lNF_Icms[0].pRedBC.ToString() + "</pRedBC>");
-                                    sNfe.Append("<pICMS>" + lNF_Icms[0].percentual_icms.ToString() + "</pICMS>");
+                                    sNfe.Append("<pRedBC>" + lNF_Icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                    sNfe.Append("<pICMS>" + lNF_Icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     sNfe.Append("<vICMS>" + lNF_Icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                     sNfe.Append("<modBCST>" + lNF_Icms[0].modBCST.ToString() + "</modBCST>");
-                                    sNfe.Append("<pMVAST>" + lNF_Icms[0].pMVAST.ToString() + "</pMVAST>");
-                                    sNfe.Append("<pRedBCST>" + lNF_Icms[0].pRedBCST.ToString() + "</pRedBCST>");
-                                    sNfe.Append("<vBCST>" + lNF_Icms[0].vBCST.ToString() + "</vBCST>");
-                                    sNfe.Append("<pICMSST>" + lNF_Icms[0].pICMSST.ToString() + "</pICMSST>");
-                                    sNfe.Append("<vICMSST>" + lNF_Icms[0].vICMSST.ToString() + "</vICMSST>");
+                                    sNfe.Append("<pMVAST>" + lNF_Icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    sNfe.Append("<pRedBCST>" + lNF_Icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    sNfe.Append("<vBCST>" + lNF_Icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                    sNfe.Append("<pICMSST>" + lNF_Icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                    sNfe.Append("<vICMSST>" + lNF_Icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
 
                                     // FCP ST inside ICMSPart is written only for emitters in PR
                                     // with a positive value.
@@ -999,7 +996,7 @@ namespace ObdeVo
                                         sNfe.Append("<vFCPST>" + lNF_Icms[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                     }
 
-                                    sNfe.Append("<pBCOp>" + lNF_Icms[0].pBCOp.ToString() + "</pBCOp>");
+                                    sNfe.Append("<pBCOp>" + lNF_Icms[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                     sNfe.Append("<UFST>" + lNF_Icms[0].UFST + "</UFST>");
                                     sNfe.Append("</ICMSPart>");
                                     sNfe.Append("</ICMS>");
@@ -1010,10 +1007,10 @@ namespace ObdeVo
                                     sNfe.Append("<ICMSST>");
                                     sNfe.Append("<orig>" + lNF_Icms[0].orig + "</orig>");
                                     sNfe.Append("<CST>" + lNF_Icms[0].cst.ToString() + "</CST>");
-                                    sNfe.Append("<vBCSTRet>" + lNF_Icms[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                    sNfe.Append("<vICMSSTRet>" + lNF_Icms[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
-                                    sNfe.Append("<vBCSTDest>" + lNF_Icms[0].vBCSTDest.ToString() + "</vBCSTDest>");
-                                    sNfe.Append("<vICMSSTDest>" + lNF_Icms[0].vICMSSTDest.ToString() + "</vICMSSTDest>");
+                                    sNfe.Append("<vBCSTRet>" + lNF_Icms[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                    sNfe.Append("<vICMSSTRet>" + lNF_Icms[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                    sNfe.Append("<vBCSTDest>" + lNF_Icms[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                    sNfe.Append("<vICMSSTDest>" + lNF_Icms[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                     sNfe.Append("</ICMSST>");
                                     sNfe.Append("</ICMS>");
                                 }
@@ -1307,7 +1304,7 @@ namespace ObdeVo
                             sNfe.Append("<COFINS>");
                             // lNF_Cofins[0] is read without a count check. A CST that matches no
                             // branch leaves an empty <COFINS> element.
-                            if (lNF_Cofins[0].cst == "01" || lNF_Cofins[0].cst == "02" || lNF_Cofins[0].cst == "50")
+                            if (lNF_Cofins[0].cst == "01" || lNF_Cofins[0].cst == "02")
                             {
                                 sNfe.Append("<COFINSAliq>");
                                 sNfe.Append("<CST>" + lNF_Cofins[0].cst + "</CST>");
@@ -1342,7 +1339,7 @@ namespace ObdeVo
                                 sNfe.Append("<vCOFINS>0.00</vCOFINS>");
                                 sNfe.Append("</COFINSOutr>");
                             }
-                            else if (lNF_Cofins[0].cst == "71" || lNF_Cofins[0].cst == "49")
+                            else if (lNF_Cofins[0].cst == "71" || lNF_Cofins[0].cst == "49" || lNF_Cofins[0].cst == "50")
                             {
                                 sNfe.Append("<COFINSOutr>");
                                 sNfe.Append("<CST>" + lNF_Cofins[0].cst + "</CST>");
@@ -1375,7 +1372,7 @@ namespace ObdeVo
                             // prefixes.
                             if (oGNF_Header.consumidor_final.ToUpper().Equals("S") && oGNF_Header.uf_destinatario != oGNF_Header.uf_emitente && oGNF_Header.indIEDest == "9")
                             {
-                                if (lNf_Lines[i].cod_cfop.Substring(0, 1).ToString() == "6" || lNf_Lines[i].cod_cfop.Substring(0, 1).ToString() == "2")
+                                if (lNF_Icms.Count > 0 && (lNf_Lines[i].cod_cfop.Substring(0, 1).ToString() == "6" || lNf_Lines[i].cod_cfop.Substring(0, 1).ToString() == "2"))
                                 {
                                     sNfe.Append("<ICMSUFDest>");
                                     sNfe.Append("<vBCUFDest>" + lNF_Icms[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCUFDest>");
@@ -1568,7 +1565,7 @@ namespace ObdeVo
                             // Additional product information follows </imposto> inside <det>.
                             if (lNf_Lines[i].infAdProd != string.Empty)
                             {
-                                sNfe.Append("<infAdProd>" + lNf_Lines[i].infAdProd + "</infAdProd>");
+                                sNfe.Append("<infAdProd>" + TextoXml(lNf_Lines[i].infAdProd) + "</infAdProd>");
                             }
 
                             sNfe.Append("</det>");
@@ -1771,23 +1768,21 @@ namespace ObdeVo
                     {
                         sNfe.Append("<transporta>");
                         sNfe.Append("<CNPJ>" + oGNF_Header.cnpj_transp + "</CNPJ>");
-                        sNfe.Append("<xNome>" + oGNF_Header.nome_transp + "</xNome>");
+                        sNfe.Append("<xNome>" + TextoXml(oGNF_Header.nome_transp) + "</xNome>");
                         sNfe.Append("<IE>" + (oGNF_Header.inscr_est_transp != string.Empty ? oGNF_Header.inscr_est_transp : "ISENTO") + "</IE>");
-                        sNfe.Append("<xEnder>" + oGNF_Header.endereco_transp + "</xEnder>");
-                        sNfe.Append("<xMun>" + oGNF_Header.municipio_transp + "</xMun>");
+                        sNfe.Append("<xEnder>" + TextoXml(oGNF_Header.endereco_transp) + "</xEnder>");
+                        sNfe.Append("<xMun>" + TextoXml(oGNF_Header.municipio_transp) + "</xMun>");
                         sNfe.Append("<UF>" + oGNF_Header.uf_transp + "</UF>");
                         sNfe.Append("</transporta>");
                     }
                     else if (oGNF_Header.tp_frete.ToString() == "0")
                     {
                         sNfe.Append("<transporta>");
-                        // The emitter CNPJ is written as stored here, not stripped as it is in
-                        // <emit>.
-                        sNfe.Append("<CNPJ>" + oGNF_Header.cnpj_emitente + "</CNPJ>");
-                        sNfe.Append("<xNome>" + oGNF_Header.nome_razao_emitente + "</xNome>");
+                        sNfe.Append("<CNPJ>" + oGNF_Header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                        sNfe.Append("<xNome>" + TextoXml(oGNF_Header.nome_razao_emitente) + "</xNome>");
                         sNfe.Append("<IE>" + (oGNF_Header.inscr_est_emitente != string.Empty ? oGNF_Header.inscr_est_emitente : "ISENTO") + "</IE>");
-                        sNfe.Append("<xEnder>" + oGNF_Header.logradouro_emitente + "</xEnder>");
-                        sNfe.Append("<xMun>" + oGNF_Header.nome_cida_emitente + "</xMun>");
+                        sNfe.Append("<xEnder>" + TextoXml(oGNF_Header.logradouro_emitente) + "</xEnder>");
+                        sNfe.Append("<xMun>" + TextoXml(oGNF_Header.nome_cida_emitente) + "</xMun>");
                         sNfe.Append("<UF>" + oGNF_Header.uf_emitente + "</UF>");
                         sNfe.Append("</transporta>");
                     }
@@ -1806,10 +1801,10 @@ namespace ObdeVo
                             }
                         }
 
-                        sNfe.Append("<xNome>" + oGNF_Header.nome_razao_destinatario + "</xNome>");
+                        sNfe.Append("<xNome>" + TextoXml(oGNF_Header.nome_razao_destinatario) + "</xNome>");
                         sNfe.Append("<IE>" + (oGNF_Header.inscr_est_destinatario != string.Empty ? oGNF_Header.inscr_est_destinatario : "ISENTO") + "</IE>");
-                        sNfe.Append("<xEnder>" + oGNF_Header.logradouro_destinatario + "</xEnder>");
-                        sNfe.Append("<xMun>" + oGNF_Header.nome_cida_destinatario + "</xMun>");
+                        sNfe.Append("<xEnder>" + TextoXml(oGNF_Header.logradouro_destinatario) + "</xEnder>");
+                        sNfe.Append("<xMun>" + TextoXml(oGNF_Header.nome_cida_destinatario) + "</xMun>");
                         if (oGNF_Header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         {
                             sNfe.Append("<UF>" + oGNF_Header.uf_destinatario + "</UF>");
@@ -1829,9 +1824,9 @@ namespace ObdeVo
                         else
                             sNfe.Append("<CNPJ>" + oGNF_Header.cnpj_transp + "</CNPJ>");
 
-                        sNfe.Append("<xNome>" + oGNF_Header.nome_transp + "</xNome>");
+                        sNfe.Append("<xNome>" + TextoXml(oGNF_Header.nome_transp) + "</xNome>");
                         sNfe.Append("<IE>" + (oGNF_Header.inscr_est_transp != string.Empty ? oGNF_Header.inscr_est_transp : "ISENTO") + "</IE>");
-                        sNfe.Append("<xEnder>" + oGNF_Header.endereco_transp + "</xEnder>");
+                        sNfe.Append("<xEnder>" + TextoXml(oGNF_Header.endereco_transp) + "</xEnder>");
                         sNfe.Append("<UF>" + oGNF_Header.uf_transp + "</UF>");
 
                         sNfe.Append("</transporta>");
@@ -1839,13 +1834,11 @@ namespace ObdeVo
 
                     sNfe.Append("<vol>");
 
-                    // qVol uses plain ToString, so it keeps the culture's decimal separator
-                    // unchanged. Convert.ToInt32 rounds to even, so 2.5 gives nVol 2 and 3.5 gives
-                    // 4.
+                    // Convert.ToInt32 rounds to even, so 2.5 gives nVol 2 and 3.5 gives 4.
                     double dQtdeTransp = oGNF_Header.qtde_transp;
-                    sNfe.Append("<qVol>" + dQtdeTransp.ToString() + "</qVol>");
-                    sNfe.Append("<esp>" + (oGNF_Header.especie_transp.ToString() != string.Empty ? oGNF_Header.especie_transp.ToString() : ".") + "</esp>");
-                    sNfe.Append("<marca>" + (oGNF_Header.marca_transp.ToString() != string.Empty ? oGNF_Header.marca_transp.ToString() : ".") + "</marca>");
+                    sNfe.Append("<qVol>" + dQtdeTransp.ToString().Replace(",", ".") + "</qVol>");
+                    sNfe.Append("<esp>" + TextoXml(oGNF_Header.especie_transp.ToString() != string.Empty ? oGNF_Header.especie_transp.ToString() : ".") + "</esp>");
+                    sNfe.Append("<marca>" + TextoXml(oGNF_Header.marca_transp.ToString() != string.Empty ? oGNF_Header.marca_transp.ToString() : ".") + "</marca>");
 
                     int valDQtdeTransp = Convert.ToInt32(dQtdeTransp);
 
@@ -1953,7 +1946,7 @@ namespace ObdeVo
                             // xPag is written only for code 99.
                             if (oGNF_NF_Duplicatas_Item.codigo_sefaz.Equals("99"))
                             {
-                                sNfe.Append("<xPag>" + oGNF_NF_Duplicatas_Item.descricao_pagto + "</xPag>");
+                                sNfe.Append("<xPag>" + TextoXml(oGNF_NF_Duplicatas_Item.descricao_pagto) + "</xPag>");
                             }
 
 
@@ -1992,7 +1985,7 @@ namespace ObdeVo
                         {
                             sNfe.Append("<infIntermed>");
                             sNfe.Append("<CNPJ>" + oGNF_Header.cnpj_intermediador + "</CNPJ>");
-                            sNfe.Append("<idCadIntTran>" + oGNF_Header.nome_intermediador + "</idCadIntTran>");
+                            sNfe.Append("<idCadIntTran>" + TextoXml(oGNF_Header.nome_intermediador) + "</idCadIntTran>");
                             sNfe.Append("</infIntermed>");
                         }
                     }
@@ -2002,7 +1995,7 @@ namespace ObdeVo
                     if (oGNF_Header.msg_complementar.Trim() != string.Empty)
                     {
                         sNfe.Append("<infAdic>");
-                        sNfe.Append("<infCpl>" + oGNF_Header.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                        sNfe.Append("<infCpl>" + TextoXml(oGNF_Header.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                         sNfe.Append("</infAdic>");
                     }
 
@@ -2013,7 +2006,7 @@ namespace ObdeVo
                     {
                         sNfe.Append("<exporta>");
                         sNfe.Append("<UFSaidaPais>" + oGNF_Header.uf_embarque + "</UFSaidaPais>");
-                        sNfe.Append("<xLocExporta>" + oGNF_Header.local_embarque + "</xLocExporta>");
+                        sNfe.Append("<xLocExporta>" + TextoXml(oGNF_Header.local_embarque) + "</xLocExporta>");
                         sNfe.Append("</exporta>");
                     }
 
@@ -2021,7 +2014,7 @@ namespace ObdeVo
                     if (oGNF_Header.pedido_compra_cli != null && oGNF_Header.pedido_compra_cli != string.Empty)
                     {
                         sNfe.Append("<compra>");
-                        sNfe.Append("<xPed>" + oGNF_Header.pedido_compra_cli.Trim() + "</xPed>");
+                        sNfe.Append("<xPed>" + TextoXml(oGNF_Header.pedido_compra_cli.Trim()) + "</xPed>");
                         sNfe.Append("</compra>");
                     }
 
@@ -2030,11 +2023,7 @@ namespace ObdeVo
 
 
                     XmlDocument xNovo = new XmlDocument();
-                    // The single Replace escapes every '&' in the assembled text, so a field value
-                    // that carries a bare '&' still parses. LoadXml throws XmlException for any
-                    // other markup character in a field, such as '<'. That ends the run before
-                    // this invoice is saved, and the remaining headers are not processed.
-                    xNovo.LoadXml(sNfe.ToString().Replace("&", @"&amp;"));
+                    xNovo.LoadXml(sNfe.ToString());
 
                     // In send mode the file goes to the configured send folder, named by the key,
                     // and is neither signed nor counted. Otherwise it is saved as "-proc-NFe.xml",

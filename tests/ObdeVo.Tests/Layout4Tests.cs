@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using ProjetoWeb.business;
 using Xunit;
@@ -319,6 +321,85 @@ namespace ObdeVo.Tests
             Assert.Equal(pasta + @"\" + chave + "-procNFe.xml", arquivo);
             Assert.Equal("135240000099999", Xml.Valor(Xml.Ler(arquivo), "nProt"));
             Assert.Equal(2, gerados);
+        }
+
+        [Fact]
+        public void V4_0EmPtBRCst30Cofins50FreteDoEmitenteServicoSemIcmsETextoComMarcacao()
+        {
+            CultureInfo antes = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            try
+            {
+                Nota nota = new Nota();
+                nota.Header.tp_frete = "0"; nota.Header.cnpj_transp = ""; nota.Header.nome_transp = "";
+                nota.Header.nome_razao_destinatario = "CLIENTE <FILIAL 2>";
+                nota.Header.msg_complementar = "Entregar de 8h < 12h";
+                nota.Header.logradouro_entrega = "RUA ENTREGA"; nota.Header.nome_razao_entrega = "DEPOSITO & CIA"; nota.Header.nome_cida_entrega = "CAMPINAS";
+                nota.Linhas[0].dsc_produto = "TUBO < 3M";
+                nota.Icms[0].cst = "30"; nota.Icms[0].pRedBCST = 12.5; nota.Icms[0].pMVAST = 40.5;
+                nota.Icms.RemoveAt(1);
+                nota.Header.consumidor_final = "S"; nota.Header.indIEDest = "9"; nota.Linhas[1].cod_cfop = "6933";
+                nota.Cofins[0].cst = "50";
+                nota.Inserir();
+                int gerados = 0;
+
+                XmlDocument doc = Xml.Ler(V4_0(true, null, 123, ref gerados));
+
+                XmlElement icms = Det(doc, 0)["imposto"]["ICMS"]["ICMS30"];
+                Assert.Equal("12.50", icms["pRedBCST"].InnerText);
+                Assert.Equal("40.50", icms["pMVAST"].InnerText);
+                Assert.Equal("50", Det(doc, 0)["imposto"]["COFINS"]["COFINSOutr"]["CST"].InnerText);
+                Assert.Null(Det(doc, 1)["imposto"]["ICMS"]);
+                Assert.Null(Det(doc, 1)["imposto"]["ICMSUFDest"]);
+                Assert.Equal("5.00", Det(doc, 1)["imposto"]["ISSQN"]["vISSQN"].InnerText);
+                XmlElement transporta = (XmlElement)doc.GetElementsByTagName("transporta")[0];
+                Assert.Equal("12345678000195", transporta["CNPJ"].InnerText);
+                Assert.Equal("TUBO < 3M", Det(doc, 0)["prod"]["xProd"].InnerText);
+                Assert.Equal("CLIENTE <FILIAL 2>", ((XmlElement)doc.GetElementsByTagName("dest")[0])["xNome"].InnerText);
+                Assert.Equal("DEPOSITO & CIA", ((XmlElement)doc.GetElementsByTagName("entrega")[0])["xNome"].InnerText);
+                Assert.Equal("Entregar de 8h < 12h", Xml.Valor(doc, "infCpl"));
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = antes;
+            }
+        }
+
+        [Fact]
+        public void V4_0EmPtBRIcmsPartSt51ENotaReferenciadaAusente()
+        {
+            CultureInfo antes = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            try
+            {
+                Nota nota = new Nota();
+                GNFE_NF_Icms part = nota.Icms[0];
+                part.cst = "Part"; part.modBCST = 4; part.pRedBC = 10.5; part.percentual_icms = 12.5; part.pMVAST = 30.25; part.pRedBCST = 5.5;
+                part.vBCST = 100.5; part.pICMSST = 18.5; part.vICMSST = 7.25; part.pBCOp = 100; part.UFST = "RJ";
+                nota.Icms[1].cst = "51"; nota.Icms[1].pRedBC = 33.33;
+                Nota st = new Nota(124);
+                st.Header.finNFE = "2"; st.Header.nf_referenciada = 999;
+                st.Icms[0].cst = "ST"; st.Icms[0].vBCSTRet = 50.5; st.Icms[0].vICMSSTRet = 9.09; st.Icms[0].vBCSTDest = 60.5; st.Icms[0].vICMSSTDest = 10.89;
+                nota.Inserir();
+                InserirOutraNota(st);
+                int gerados = 0;
+
+                XmlDocument doc = Xml.Ler(V4_0(true, null, 123, ref gerados));
+                XmlElement grupo = Det(doc, 0)["imposto"]["ICMS"]["ICMSPart"];
+                Assert.Equal(new[] { "10.50", "12.50", "30.25", "5.50", "100.50", "18.50", "7.25", "100.00" },
+                    new[] { "pRedBC", "pICMS", "pMVAST", "pRedBCST", "vBCST", "pICMSST", "vICMSST", "pBCOp" }.Select(t => grupo[t].InnerText));
+                Assert.Equal("33.33", Det(doc, 1)["imposto"]["ICMS"]["ICMS51"]["pRedBC"].InnerText);
+
+                doc = Xml.Ler(V4_0(true, null, 124, ref gerados));
+                grupo = Det(doc, 0)["imposto"]["ICMS"]["ICMSST"];
+                Assert.Equal(new[] { "50.50", "9.09", "60.50", "10.89" },
+                    new[] { "vBCSTRet", "vICMSSTRet", "vBCSTDest", "vICMSSTDest" }.Select(t => grupo[t].InnerText));
+                Assert.Equal(0, doc.GetElementsByTagName("NFref").Count);
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = antes;
+            }
         }
     }
 }
