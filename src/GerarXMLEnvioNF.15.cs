@@ -42,7 +42,7 @@ namespace ObdeVo
             {
                 aXML.Append("<xCpl>" + SecurityElement.Escape(itemHeader.complemento_entrega) + "</xCpl>");
             }
-            aXML.Append("<xBairro>" + itemHeader.bairro_entrega + "</xBairro>");
+            aXML.Append("<xBairro>" + SecurityElement.Escape(itemHeader.bairro_entrega) + "</xBairro>");
             aXML.Append("<cMun>" + itemHeader.ibge_municipio_entrega + "</cMun>");
             aXML.Append("<xMun>" + SecurityElement.Escape(itemHeader.nome_cida_entrega) + "</xMun>");
             // The "EXTERIOR" test ignores case; such addresses always get UF "EX" and never an IE
@@ -58,7 +58,7 @@ namespace ObdeVo
 
             aXML.Append("<CEP>" + itemHeader.cep_entrega + "</CEP>");
             aXML.Append("<cPais>" + itemHeader.cod_pais_entrega + "</cPais>");
-            aXML.Append("<xPais>" + itemHeader.nome_pais_entrega + "</xPais>");
+            aXML.Append("<xPais>" + SecurityElement.Escape(itemHeader.nome_pais_entrega) + "</xPais>");
 
             if (!string.IsNullOrEmpty(itemHeader.telefone_entrega))
             {
@@ -74,9 +74,9 @@ namespace ObdeVo
             {
                 if (itemHeader.indIEDest == "1" || itemHeader.indIEDest == "9")
                 {
-                    // IE is written only for indIEDest "1" or "9" with a delivery CNPJ; an empty
-                    // delivery IE becomes "ISENTO".
-                    if (itemHeader.inscr_est_destinatario.ToString() != string.Empty && itemHeader.cnpj_entrega != null && !itemHeader.cnpj_entrega.Equals(string.Empty))
+                    // IE is written only for indIEDest "1" or "9" with a delivery CNPJ and a
+                    // delivery IE.
+                    if (itemHeader.inscr_est_entrega.ToString() != string.Empty && itemHeader.cnpj_entrega != null && !itemHeader.cnpj_entrega.Equals(string.Empty))
                     {
                         aXML.Append("<IE>" + (itemHeader.inscr_est_entrega.ToString() != string.Empty ? itemHeader.inscr_est_entrega.ToString() : "ISENTO") + "</IE>");
                     }

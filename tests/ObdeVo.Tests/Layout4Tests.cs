@@ -155,7 +155,7 @@ namespace ObdeVo.Tests
             Assert.Equal("22222222000122", entrega["CNPJ"].InnerText);
             Assert.Equal("RUA ENTREGA", entrega["xLgr"].InnerText);
             Assert.Equal("3509502", entrega["cMun"].InnerText);
-            Assert.Equal("ISENTO", entrega["IE"].InnerText);
+            Assert.Null(entrega["IE"]);
 
             doc = Xml.Ler(V4_0(true, null, 124, ref gerados));
             XmlElement retirada = (XmlElement)doc.GetElementsByTagName("retirada")[0];
