@@ -13,8 +13,8 @@ namespace ObdeVo
     {
         /// <summary>
         /// Writes the message to the outgoing folder and returns its full path through
-        /// sArquivoGerado. The lookup is filtered by invoice, company and series, with
-        /// listar_autoriz set to "N".
+        /// sArquivoGerado. The lookup is filtered by invoice, company, series, sequence and key,
+        /// with listar_autoriz set to "N".
         /// </summary>
         public void GerarArquivoEnvioCCe(int iNumrNF, int iCodEmp, string sSerieNF, int iSeqEvento, ref string sArquivoGerado, string sChaveAcesso)
         {
@@ -25,6 +25,8 @@ namespace ObdeVo
                 f_nf_cce.cod_empresa = iCodEmp;
                 f_nf_cce.numr_serie = sSerieNF;
                 f_nf_cce.listar_autoriz = "N";
+                f_nf_cce.seq_evento = iSeqEvento;
+                f_nf_cce.chave_acesso = sChaveAcesso;
 
                 // Only the first record returned is used; an empty list makes l_gnfe[0] throw, and
                 // any further matching records are ignored.
@@ -50,8 +52,8 @@ namespace ObdeVo
                 // the DateTime is not UTC.
                 s_sb_xml.Append("<dhEvento>" + l_gnfe[0].dt_evento.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhEvento>");
                 s_sb_xml.Append("<tpEvento>" + EscaparXml(l_gnfe[0].tp_evento) + "</tpEvento>");
-                // seq_evento comes from the record; the iSeqEvento and sChaveAcesso parameters are
-                // not read anywhere in this method.
+                // seq_evento comes from the record, which the lookup limits to iSeqEvento (and to
+                // sChaveAcesso when one is given).
                 s_sb_xml.Append("<nSeqEvento>" + l_gnfe[0].seq_evento.ToString() + "</nSeqEvento>");
                 s_sb_xml.Append("<verEvento>" + EscaparXml(l_gnfe[0].versao_evento) + "</verEvento>");
                 // The detEvento version attribute repeats the verEvento value, so both always
@@ -108,6 +110,8 @@ namespace ObdeVo
                 f_nf_cce.cod_empresa = iCodEmp;
                 f_nf_cce.numr_serie = sSerieNF;
                 f_nf_cce.listar_autoriz = "N";
+                f_nf_cce.seq_evento = iSeqEvento;
+                f_nf_cce.chave_acesso = sChaveAcesso;
                 f_nf_cce.fk_adm_cli = iFkAdmCli;
 
                 List<ProjetoWeb.business.GNFE_NF_Carta_Correcao> l_gnfe = ProjetoWeb.controller.GNFE_NF_Carta_CorrecaoFacade.Instance.ListGNFE_NF_Carta_Correcao(f_nf_cce);
@@ -171,6 +175,8 @@ namespace ObdeVo
                 f_nf_cce.cod_empresa = iCodEmp;
                 f_nf_cce.numr_serie = sSerieNF;
                 f_nf_cce.listar_autoriz = "N";
+                f_nf_cce.seq_evento = iSeqEvento;
+                f_nf_cce.chave_acesso = sChaveAcesso;
                 f_nf_cce.fk_adm_cli = iFKAdmCLi;
 
                 List<ProjetoWeb.business.GNFE_NF_Carta_Correcao> l_gnfe = ProjetoWeb.controller.GNFE_NF_Carta_CorrecaoFacade.Instance.ListGNFE_NF_Carta_Correcao(f_nf_cce);

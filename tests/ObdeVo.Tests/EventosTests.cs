@@ -61,5 +61,23 @@ namespace ObdeVo.Tests
             Banco.Executar("UPDATE gnfe_nf_carta_correcao SET autorizada = 'S' WHERE seq_evento = 1");
             Assert.Throws<ArgumentOutOfRangeException>(() => new GerarXMLCCe().GerarArquivoEnvioCCe(123, 1, "1", 1, Chave, 7));
         }
+
+        [Fact]
+        public void CartaCorrecaoDaSequenciaEChavePedidas()
+        {
+            const string outraChave = "35240112345678000195550010000001231000005678";
+            GNFE_NF_Carta_Correcao outra = Correcao(1, 7);
+            outra.chave_acesso = outraChave;
+            Banco.Inserir(Correcao(1, 7), Correcao(2, 7), outra);
+            string arquivo = null;
+
+            new GerarXMLCCe().GerarArquivoEnvioCCe(123, 1, "1", 2, ref arquivo, Chave);
+            Assert.Equal("2", Xml.Valor(Xml.Ler(arquivo), "nSeqEvento"));
+            new GerarXMLCCe().GerarArquivoEnvioCCe(123, 1, "1", 2, ref arquivo, Chave, 7);
+            Assert.Equal("2", Xml.Valor(Xml.Ler(arquivo), "nSeqEvento"));
+
+            XmlDocument doc = Xml.Texto(new GerarXMLCCe().GerarArquivoEnvioCCe(123, 1, "1", 1, outraChave, 7));
+            Assert.Equal(outraChave, Xml.Valor(doc, "chNFe"));
+        }
     }
 }
