@@ -23,7 +23,7 @@ namespace ObdeVo
         /// <summary>
         /// Writes a cancNFe for sChaveAcesso. With bGerarEnvio it goes to the send folder as
         /// "-NFe.xml"; otherwise to sCaminhoGravarXML as "-proc-NFe.xml" and iArquivosGerados is
-        /// incremented. Any exception ends the method without reaching the caller.
+        /// incremented. Any exception reaches the caller as "Erro ao criar o arquivo: ".
         /// </summary>
         public void Cancelamento(bool bGerarEnvio, int tpAmb, int? chNFe, string nProt, string xJust, int iEmpresa, string sCaminhoGravarXML, ref string sArquivoGerado, ref int iArquivosGerados, string sChaveAcesso)
         {
@@ -82,25 +82,27 @@ namespace ObdeVo
                                 {
                                     System.IO.Directory.CreateDirectory(sCaminhoGravarXML);
                                 }
-                                // A failed folder creation or save here skips only this header;
-                                // the loop continues.
+                                // A failed folder creation or save reaches the caller through the
+                                // outer catch.
                                 doc.Save(sCaminhoGravarXML + @"\" + sChaveAcesso + @"-proc-NFe.xml");
                                 iArquivosGerados += 1;
-                                sArquivoGerado = ConfiguracaoApp.vPastaXMLEnvio + @"\" + sChaveAcesso + @"-NFe.xml";
+                                sArquivoGerado = sCaminhoGravarXML + @"\" + sChaveAcesso + @"-proc-NFe.xml";
                             }
                             catch
-                            { }
+                            { throw; }
                         }
                     }
                 }
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                throw new Exception("Erro ao criar o arquivo: " + ex.Message);
+            }
         }
 
         /// <summary>
-        /// Like Cancelamento, but derives the key from each header and appends sRecibo after the
-        /// closing root tag.
+        /// Like Cancelamento, but derives the key from each header and, with a non-empty sRecibo,
+        /// writes procCancNFe holding the cancNFe and then sRecibo.
         /// </summary>
         public void GeraArqCancelamentoComRecibo(bool bGerarEnvio, int tpAmb, int? chNFe, string nProt, string xJust, int iEmpresa, string sCaminhoGravarXML, ref string sArquivoGerado, ref int iArquivosGerados, string sRecibo)
         {
@@ -126,16 +128,17 @@ namespace ObdeVo
 
                         // 43 characters: two from cod_municio_uf, emission yyMM, the 14 CNPJ
                         // digits left after removing ".", "-" and "/", the literal "55", a 3-digit
-                        // series and the 9-digit number written twice. Series 1 and number 123
-                        // give "001" + "000000123" + "000000123". A CNPJ shorter than 14 digits
-                        // throws.
+                        // series, the 9-digit number, emission type "1" and the number as the
+                        // 8-digit numeric code, as the 2.00 invoice builds it. Series 1 and number
+                        // 123 give "001" + "000000123" + "1" + "00000123". A CNPJ shorter than 14
+                        // digits throws.
                         string sChaveAcesso = _header.cod_municio_uf.Substring(0, 2) +
                                                 _header.data_emissao.ToString("yyMM") +
                                                 _header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) +
                                                 "55" +
                                                 int.Parse(_header.numr_serie.ToString()).ToString("000") +
                                                 int.Parse(_header.numr_nf.ToString()).ToString("000000000") +
-                                                int.Parse(_header.numr_nf.ToString()).ToString("000000000");
+                                                "1" + int.Parse(_header.numr_nf.ToString()).ToString("00000000");
 
                         // The digit from GerarDigito is appended to form the key used in Id, chNFe
                         // and the file name.
@@ -145,6 +148,9 @@ namespace ObdeVo
                         StringBuilder sXMLCanc = new StringBuilder();
 
                         sXMLCanc.Append("<?xml version=\"1.0\" encoding=\"UTF-8\"?>");
+                        // A receipt goes with the request inside procCancNFe, as nfeProc joins NFe
+                        // and protNFe; without one the root stays cancNFe.
+                        if (!string.IsNullOrEmpty(sRecibo)) sXMLCanc.Append("<procCancNFe versao=\"2.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
                         sXMLCanc.Append("<cancNFe versao=\"2.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
 
                         sXMLCanc.AppendFormat("<infCanc Id=\"ID{0}\">", sChaveAcesso + numr_ssw_1);
@@ -156,9 +162,8 @@ namespace ObdeVo
                         sXMLCanc.Append("</infCanc>");
 
                         sXMLCanc.Append("</cancNFe>");
-                        // LoadXml accepts this only when sRecibo adds no second root element, such
-                        // as an empty string.
                         sXMLCanc.Append(sRecibo);
+                        if (!string.IsNullOrEmpty(sRecibo)) sXMLCanc.Append("</procCancNFe>");
 
                         XmlDocument doc = new XmlDocument();
                         doc.LoadXml(sXMLCanc.ToString());
@@ -182,16 +187,18 @@ namespace ObdeVo
                                 }
                                 doc.Save(sCaminhoGravarXML + @"\" + sChaveAcesso + numr_ssw_1 + @"-proc-NFe.xml");
                                 iArquivosGerados += 1;
-                                sArquivoGerado = ConfiguracaoApp.vPastaXMLEnvio + @"\" + sChaveAcesso + numr_ssw_1 + @"-NFe.xml";
+                                sArquivoGerado = sCaminhoGravarXML + @"\" + sChaveAcesso + numr_ssw_1 + @"-proc-NFe.xml";
                             }
                             catch
-                            { }
+                            { throw; }
                         }
                     }
                 }
             }
-            catch
-            { }
+            catch (Exception ex)
+            {
+                throw new Exception("Erro ao criar o arquivo: " + ex.Message);
+            }
         }
 
         /// <summary>
@@ -232,7 +239,7 @@ namespace ObdeVo
                 sXMLCanc.Append("<cOrgao>" + _gnfe_nf_header[0].cod_cidade_ibge.Substring(0, 2) + "</cOrgao>");
                 // tpAmb comes from the stored header, not the tpAmb parameter.
                 sXMLCanc.Append("<tpAmb>" + _gnfe_nf_header[0].tipo_ambiente_nfe + "</tpAmb>");
-                sXMLCanc.Append("<CNPJ>" + _gnfe_nf_header[0].cnpj_emitente + "</CNPJ>");
+                sXMLCanc.Append("<CNPJ>" + _gnfe_nf_header[0].cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
                 sXMLCanc.Append("<chNFe>" + _gnfe_nf_header[0].chave_acesso + "</chNFe>");
                 // "zzz" writes the local offset as hours and minutes, e.g. "-03:00".
                 sXMLCanc.Append("<dhEvento>" + System.DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhEvento>");
@@ -298,7 +305,7 @@ namespace ObdeVo
                 sXMLCanc.Append("<infEvento Id=\"" + idCancelamento + "\">");
                 sXMLCanc.Append("<cOrgao>" + _gnfe_nf_header[0].cod_cidade_ibge.Substring(0, 2) + "</cOrgao>");
                 sXMLCanc.Append("<tpAmb>" + _gnfe_nf_header[0].tipo_ambiente_nfe + "</tpAmb>");
-                sXMLCanc.Append("<CNPJ>" + _gnfe_nf_header[0].cnpj_emitente + "</CNPJ>");
+                sXMLCanc.Append("<CNPJ>" + _gnfe_nf_header[0].cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
                 sXMLCanc.Append("<chNFe>" + _gnfe_nf_header[0].chave_acesso + "</chNFe>");
                 sXMLCanc.Append("<dhEvento>" + System.DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhEvento>");
                 sXMLCanc.Append("<tpEvento>110111</tpEvento>");
@@ -364,7 +371,7 @@ namespace ObdeVo
                 sXMLCanc.Append("<infEvento Id=\"" + idCancelamento + "\">");
                 sXMLCanc.Append("<cOrgao>" + _gnfe_nf_header[0].cod_cidade_ibge.Substring(0, 2) + "</cOrgao>");
                 sXMLCanc.Append("<tpAmb>" + _gnfe_nf_header[0].tipo_ambiente_nfe + "</tpAmb>");
-                sXMLCanc.Append("<CNPJ>" + _gnfe_nf_header[0].cnpj_emitente + "</CNPJ>");
+                sXMLCanc.Append("<CNPJ>" + _gnfe_nf_header[0].cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
                 sXMLCanc.Append("<chNFe>" + _gnfe_nf_header[0].chave_acesso + "</chNFe>");
                 sXMLCanc.Append("<dhEvento>" + System.DateTime.Now.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhEvento>");
                 sXMLCanc.Append("<tpEvento>110111</tpEvento>");

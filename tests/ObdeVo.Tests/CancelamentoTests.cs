@@ -56,13 +56,45 @@ namespace ObdeVo.Tests
 
             new GerarXmlEnvioNFCancelar().GeraArqCancelamentoComRecibo(false, 2, 124, "135240000001234", "Erro no pedido", 1, _pasta, ref _arquivo, ref _gerados, "");
 
-            // 35 2401 12345678000195 55 001 000000124 000000124: weighted sum 478, remainder 5, digit 6.
-            const string chave = "35240112345678000195550010000001240000001246";
-            XmlDocument doc = Xml.Ler(_pasta + @"\" + chave + "-proc-NFe.xml");
+            // 35 2401 12345678000195 55 001 000000124 1 00000124: weighted sum 480, remainder 7, digit 4.
+            const string chave = "35240112345678000195550010000001241000001244";
+            Assert.Equal(_pasta + @"\" + chave + "-proc-NFe.xml", _arquivo);
+            XmlDocument doc = Xml.Ler(_arquivo);
             Assert.Equal("ID" + chave, doc.GetElementsByTagName("infCanc")[0].Attributes["Id"].Value);
             Assert.Equal(chave, Xml.Valor(doc, "chNFe"));
             Assert.Equal("135240000001234", Xml.Valor(doc, "nProt"));
             Assert.Equal(1, _gerados);
+        }
+
+        [Fact]
+        public void CancelamentoComReciboGuardaORetornoJunto()
+        {
+            Banco.Inserir(Cabecalho(124));
+            const string recibo = "<retCancNFe versao=\"2.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\"><infCanc><tpAmb>2</tpAmb><cStat>101</cStat><xMotivo>Cancelamento de NF-e homologado</xMotivo></infCanc></retCancNFe>";
+
+            new GerarXmlEnvioNFCancelar().GeraArqCancelamentoComRecibo(false, 2, 124, "135240000001234", "Erro no pedido", 1, _pasta, ref _arquivo, ref _gerados, recibo);
+
+            XmlDocument doc = Xml.Ler(_pasta + @"\35240112345678000195550010000001241000001244-proc-NFe.xml");
+            Assert.Equal("procCancNFe", doc.DocumentElement.Name);
+            XmlNodeList filhos = doc.DocumentElement.SelectNodes("*");
+            Assert.Equal(new[] { "cancNFe", "retCancNFe" }, new[] { filhos[0].Name, filhos[1].Name });
+            Assert.Equal("101", Xml.Valor(doc, "cStat"));
+        }
+
+        [Fact]
+        public void CancelamentoQueFalhaLancaErro()
+        {
+            GNFE_NF_Header curto = Cabecalho(124);
+            curto.cnpj_emitente = "12.345.678/0001";
+            Banco.Inserir(Cabecalho(), curto);
+            string arquivo = Path.GetTempFileName();
+            GerarXmlEnvioNFCancelar gerar = new GerarXmlEnvioNFCancelar();
+
+            Exception erro = Assert.Throws<Exception>(() => gerar.Cancelamento(false, 2, 123, "1", "Erro", 1, arquivo, ref _arquivo, ref _gerados, Chave));
+            Assert.StartsWith("Erro ao criar o arquivo: ", erro.Message);
+            erro = Assert.Throws<Exception>(() => gerar.GeraArqCancelamentoComRecibo(false, 2, 124, "1", "Erro", 1, _pasta, ref _arquivo, ref _gerados, ""));
+            Assert.StartsWith("Erro ao criar o arquivo: ", erro.Message);
+            Assert.Equal(0, _gerados);
         }
 
         private static void ConfereEvento(XmlDocument doc, string chave)
@@ -72,6 +104,7 @@ namespace ObdeVo.Tests
             Assert.Equal("ID110111" + chave + "01", doc.GetElementsByTagName("infEvento")[0].Attributes["Id"].Value);
             Assert.Equal("35", Xml.Valor(doc, "cOrgao"));
             Assert.Equal("2", Xml.Valor(doc, "tpAmb"));
+            Assert.Equal("12345678000195", Xml.Valor(doc, "CNPJ"));
             Assert.Equal(chave, Xml.Valor(doc, "chNFe"));
             Assert.Equal("110111", Xml.Valor(doc, "tpEvento"));
             Assert.Equal("1", Xml.Valor(doc, "nSeqEvento"));
@@ -128,7 +161,8 @@ namespace ObdeVo.Tests
 
             gerar.Cancelamento(false, 2, 123, "1", "Erro no pedido", 1, _pasta, ref _arquivo, ref _gerados, Chave);
             Assert.Equal(1, _gerados);
-            Assert.Equal(Chave, Xml.Valor(Xml.Ler(_pasta + @"\" + Chave + "-proc-NFe.xml"), "chNFe"));
+            Assert.Equal(_pasta + @"\" + Chave + "-proc-NFe.xml", _arquivo);
+            Assert.Equal(Chave, Xml.Valor(Xml.Ler(_arquivo), "chNFe"));
         }
 
         [Fact]
