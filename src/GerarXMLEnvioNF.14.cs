@@ -307,8 +307,7 @@ namespace ObdeVo
         public string ReciboXMLNFE(string sArquivoAssinado, string sChaveAcesso)
         {
             // Builds a protNFe fragment from the stored control row for the access key and the
-            // signed file. It returns an empty string when no row exists or when any step fails,
-            // so callers cannot tell those cases apart.
+            // signed file. It returns an empty string when no row exists; a failing step throws.
             try
             {
                 StringBuilder sbXMLProt = new StringBuilder();
@@ -349,8 +348,7 @@ namespace ObdeVo
                     catch { }
 
                     // digVal is copied from the first DigestValue in the signed file. A file
-                    // without a signature throws here, and the whole method returns an empty
-                    // string.
+                    // without a signature throws here, and the exception reaches the caller.
                     sbXMLProt.Append("<nProt>" + gNfeControle[0].numr_protocolo + "</nProt><digVal>" +
                                                                   doc.GetElementsByTagName("DigestValue")[0].InnerText + "</digVal><cStat>" +
                                                                   gNfeControle[0].cod_acao + "</cStat><xMotivo>" +
@@ -359,9 +357,9 @@ namespace ObdeVo
 
                 return sbXMLProt.ToString();
             }
-            catch
+            catch (Exception ex)
             {
-                return string.Empty;
+                throw ex;
             }
         }
 
@@ -479,9 +477,9 @@ namespace ObdeVo
 
                 return sbXMLProt.ToString();
             }
-            catch
+            catch (Exception ex)
             {
-                return string.Empty;
+                throw ex;
             }
         }
 
@@ -534,9 +532,9 @@ namespace ObdeVo
 
                 return sbXMLProt.ToString();
             }
-            catch
+            catch (Exception ex)
             {
-                return string.Empty;
+                throw ex;
             }
         }
 		
@@ -592,9 +590,8 @@ namespace ObdeVo
                 strBuilder.AppendFormat("<serie>{0}</serie>", serie);
                 strBuilder.AppendFormat("<nNFIni>{0}</nNFIni>", nNFIni);
                 strBuilder.AppendFormat("<nNFFin>{0}</nNFFin>", nNFFin);
-                // xJust is inserted without escaping. A justification containing XML markup
-                // characters makes LoadXml below throw.
-                strBuilder.AppendFormat("<xJust>{0}</xJust>", xJust);
+                // xJust is escaped, so markup characters in the justification stay text.
+                strBuilder.AppendFormat("<xJust>{0}</xJust>", TextoXml(xJust));
                 strBuilder.Append("</infInut>");
                 strBuilder.Append("</inutNFe>");
 
@@ -661,7 +658,7 @@ namespace ObdeVo
                 strBuilder.AppendFormat("<serie>{0}</serie>", serie);
                 strBuilder.AppendFormat("<nNFIni>{0}</nNFIni>", nNFIni);
                 strBuilder.AppendFormat("<nNFFin>{0}</nNFFin>", nNFFin);
-                strBuilder.AppendFormat("<xJust>{0}</xJust>", xJust);
+                strBuilder.AppendFormat("<xJust>{0}</xJust>", TextoXml(xJust));
                 strBuilder.Append("</infInut>");
                 strBuilder.Append("</inutNFe>");
 
@@ -710,7 +707,7 @@ namespace ObdeVo
                 strBuilder.AppendFormat("<serie>{0}</serie>", serie);
                 strBuilder.AppendFormat("<nNFIni>{0}</nNFIni>", nNFIni);
                 strBuilder.AppendFormat("<nNFFin>{0}</nNFFin>", nNFFin);
-                strBuilder.AppendFormat("<xJust>{0}</xJust>", xJust);
+                strBuilder.AppendFormat("<xJust>{0}</xJust>", TextoXml(xJust));
                 strBuilder.Append("</infInut>");
                 strBuilder.Append("</inutNFe>");
 
@@ -767,7 +764,7 @@ namespace ObdeVo
                 strBuilder.AppendFormat("<serie>{0}</serie>", serie);
                 strBuilder.AppendFormat("<nNFIni>{0}</nNFIni>", nNFIni);
                 strBuilder.AppendFormat("<nNFFin>{0}</nNFFin>", nNFFin);
-                strBuilder.AppendFormat("<xJust>{0}</xJust>", xJust);
+                strBuilder.AppendFormat("<xJust>{0}</xJust>", TextoXml(xJust));
                 strBuilder.Append("</infInut>");
                 strBuilder.Append("</inutNFe>");
 
@@ -827,20 +824,20 @@ namespace ObdeVo
                 aXML.Append("<CNPJ></CNPJ>");
             }
 
-            // Only this field has Ú and & replaced; the other fields are appended as stored.
+            // Only this field has Ú replaced; the free-text fields are escaped.
             // nome_razao_retirada must not be null, because Replace is called on it.
-            aXML.Append("<xNome>" + itemHeader.nome_razao_retirada.Replace("Ú", "U").Replace("&", "&amp;") + "</xNome>");
-            aXML.Append("<xLgr>" + itemHeader.logradouro_retirada + "</xLgr>");
+            aXML.Append("<xNome>" + TextoXml(itemHeader.nome_razao_retirada.Replace("Ú", "U")) + "</xNome>");
+            aXML.Append("<xLgr>" + TextoXml(itemHeader.logradouro_retirada) + "</xLgr>");
             aXML.Append("<nro>" + itemHeader.numero_retirada + "</nro>");
 
             if (!string.IsNullOrEmpty(itemHeader.complemento_retirada))
             {
-                aXML.Append("<xCpl>" + itemHeader.complemento_retirada + "</xCpl>");
+                aXML.Append("<xCpl>" + TextoXml(itemHeader.complemento_retirada) + "</xCpl>");
             }
 
-            aXML.Append("<xBairro>" + itemHeader.bairro_retirada + "</xBairro>");
+            aXML.Append("<xBairro>" + TextoXml(itemHeader.bairro_retirada) + "</xBairro>");
             aXML.Append("<cMun>" + itemHeader.ibge_municipio_retirada + "</cMun>"); //CODIGO IBGE DO MUNICIPIO
-            aXML.Append("<xMun>" + itemHeader.nome_cida_retirada + "</xMun>");
+            aXML.Append("<xMun>" + TextoXml(itemHeader.nome_cida_retirada) + "</xMun>");
 
             // The city name "EXTERIOR", in any letter case, marks a foreign location. Such a
             // location gets UF "EX" and no IE element. nome_cida_retirada must not be null.
@@ -855,7 +852,7 @@ namespace ObdeVo
 
             aXML.Append("<CEP>" + itemHeader.cep_retirada + "</CEP>");
             aXML.Append("<cPais>" + itemHeader.cod_pais_retirada + "</cPais>");
-            aXML.Append("<xPais>" + itemHeader.nome_pais_retirada + "</xPais>");
+            aXML.Append("<xPais>" + TextoXml(itemHeader.nome_pais_retirada) + "</xPais>");
 
             if (!string.IsNullOrEmpty(itemHeader.telefone_retirada))
             {
@@ -864,7 +861,7 @@ namespace ObdeVo
 
             if (!string.IsNullOrEmpty(itemHeader.email_retirada))
             {
-                aXML.Append("<email>" + itemHeader.email_retirada + "</email>");
+                aXML.Append("<email>" + TextoXml(itemHeader.email_retirada) + "</email>");
             }
 
             // IE is written only for a domestic location when indIEDest is "1" or "9" and the
