@@ -21,7 +21,8 @@ namespace ObdeVo
             try
             {
                 //Criar o XML de distribuição e gravar para o cliente
-                sNomeArqEnvio = CriarXmlDistribuicao_3_1(RetornarStringXML(sArqEnvioValidado), ReciboXMLNFE(sArqEnvioValidado, sChaveAcesso, iCodEmp, iNf, sSerie, iFkAdmCli), sCaminhoGravarXML, sChaveAcesso);
+                // The receipt passed in is used; without one it is built from the web service.
+                sNomeArqEnvio = CriarXmlDistribuicao_3_1(RetornarStringXML(sArqEnvioValidado), string.IsNullOrEmpty(sXmlRecibo) ? ReciboXMLNFE(sArqEnvioValidado, sChaveAcesso, iCodEmp, iNf, sSerie, iFkAdmCli) : sXmlRecibo, sCaminhoGravarXML, sChaveAcesso);
 
                 // Reads back the file written above, so the caller gets the content as saved
                 // rather than the name.

@@ -247,5 +247,29 @@ namespace ObdeVo.Tests
             Assert.Equal("135240000012345", Xml.Valor(doc, "nProt"));
             Assert.True(Xml.AssinaturaConfere(arquivo));
         }
+
+        // Issue 17: the 3.10 ComRecibo generators (.5 without, .9 with the client filter) and the
+        // distribution from a validated send file and a receipt (.7).
+
+        [Fact]
+        public void DistribuicaoDoArquivoValidadoLevaOReciboRecebido()
+        {
+            Certificado.Instalar();
+            string chave = Chave(123);
+            string enviado = Path.Combine(_pasta, chave + "-NFe.xml");
+            Directory.CreateDirectory(_pasta);
+            File.WriteAllText(enviado, "<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\"><infNFe Id=\"NFe" + chave + "\" versao=\"3.10\"><ide><cUF>35</cUF><tpAmb>2</tpAmb></ide></infNFe></NFe>");
+            string erro = string.Empty;
+            SchemaXML.CriarListaIDXML();
+            new Auxiliar().AssinarXML(enviado, ref erro, Certificado.Cnpj);
+            string recibo = "<protNFe versao=\"3.10\" xmlns=\"http://www.portalfiscal.inf.br/nfe\"><infProt><tpAmb>2</tpAmb><chNFe>" + chave + "</chNFe><nProt>135240000077777</nProt><cStat>100</cStat></infProt></protNFe>";
+
+            string texto = new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(_pasta, enviado, recibo, chave, 1, 123, "1", 7);
+
+            XmlDocument doc = Xml.Texto(texto);
+            Assert.Equal("nfeProc", doc.DocumentElement.Name);
+            Assert.Equal(recibo, doc.GetElementsByTagName("protNFe")[0].OuterXml);
+            Assert.True(Xml.AssinaturaConfere(_pasta + @"\" + chave + "-procNFe.xml"));
+        }
     }
 }
