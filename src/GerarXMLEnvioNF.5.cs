@@ -1341,8 +1341,9 @@ namespace ObdeVo
                             }
 
                         }
-                        catch
+                        catch (Exception ex)
                         {
+                            throw new Exception("Erro ao criar o arquivo: " + ex.Message);
                         }
                     }
                 }

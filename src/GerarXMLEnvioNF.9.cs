@@ -1332,8 +1332,9 @@ namespace ObdeVo
                                 {
                                 }
                             }
-                            catch
+                            catch (Exception ex)
                             {
+                                throw new Exception("Erro ao criar o arquivo: " + ex.Message);
                             }
                         }
                     }

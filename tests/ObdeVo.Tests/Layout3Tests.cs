@@ -252,6 +252,24 @@ namespace ObdeVo.Tests
         // distribution from a validated send file and a receipt (.7).
 
         [Fact]
+        public void NFe310ComReciboSemCertificadoDaEmpresaFalha()
+        {
+            Nota nota = new Nota();
+            nota.Empresa.cnpj_emp = "99999999000199";
+            nota.Inserir();
+            GerarXMLEnvioNF gerar = new GerarXMLEnvioNF();
+            int gerados = 0;
+            string arquivo = null;
+
+            Exception erro = Assert.Throws<Exception>(() => gerar.GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1"));
+            Assert.StartsWith("Erro ao criar o arquivo: ", erro.Message);
+            Assert.Contains("99999999000199", erro.Message);
+            erro = Assert.Throws<Exception>(() => gerar.GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1", 7));
+            Assert.StartsWith("Erro ao criar o arquivo: ", erro.Message);
+            Assert.False(File.Exists(Path.Combine(_pasta, Chave(123) + "-procNFe.xml")));
+        }
+
+        [Fact]
         public void DistribuicaoDoArquivoValidadoLevaOReciboRecebido()
         {
             Certificado.Instalar();
