@@ -137,7 +137,7 @@ namespace ObdeVo
                     // cNF must equal the last 8 digits of the access key, which come from the same
                     // number padded to 8. If either side changes, the key and this tag disagree.
                     elementos.Append("<cNF>" + gnfe_nf_header.numr_nf.ToString().PadLeft(8, '0') + "</cNF>");
-                    elementos.Append("<natOp>" + gnfe_nf_header.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                    elementos.Append("<natOp>" + TextoXml(gnfe_nf_header.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                     elementos.Append("<indPag>" + gnfe_nf_header.indPag + "</indPag>");
                     elementos.Append("<mod>55</mod>");
                     elementos.Append("<serie>" + gnfe_nf_header.numr_serie + "</serie>");
@@ -200,7 +200,7 @@ namespace ObdeVo
 
                     // For finNFE "2" the referenced invoice is found by its number, the company
                     // and the sSerieNF argument, not the series of the current invoice. Only the
-                    // first match is used. An empty result throws on [0].
+                    // first match is used; when none is found, no NFref is written.
                     if (gnfe_nf_header.finNFE.Equals("2"))
                     {
                         GNFE_NF_Header gnfe_header = new GNFE_NF_Header();
@@ -209,9 +209,12 @@ namespace ObdeVo
                         gnfe_header.cod_empresa = gnfe_nf_header.cod_empresa;
                         List<GNFE_NF_Header> gnfe_nf_header_ref = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(gnfe_header);
 
-                        elementos.Append("<NFref>");
-                        elementos.Append("<refNFe>" + gnfe_nf_header_ref[0].chave_acesso + "</refNFe>");
-                        elementos.Append("</NFref>");
+                        if (gnfe_nf_header_ref.Count > 0)
+                        {
+                            elementos.Append("<NFref>");
+                            elementos.Append("<refNFe>" + gnfe_nf_header_ref[0].chave_acesso + "</refNFe>");
+                            elementos.Append("</NFref>");
+                        }
                     }
                     else if (gnfe_nf_header.finNFE.Equals("4"))
                     {
@@ -266,14 +269,14 @@ namespace ObdeVo
                     // The CNPJ loses its mask characters here, the same way as in the access key.
                     // Other places that print cnpj_emitente use it unchanged.
                     elementos.Append("<CNPJ>" + gnfe_nf_header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    elementos.Append("<xNome>" + gnfe_nf_header.nome_razao_emitente + "</xNome>");
-                    elementos.Append("<xFant>" + gnfe_nf_header.nome_fantasia_emitente + "</xFant>");
+                    elementos.Append("<xNome>" + TextoXml(gnfe_nf_header.nome_razao_emitente) + "</xNome>");
+                    elementos.Append("<xFant>" + TextoXml(gnfe_nf_header.nome_fantasia_emitente) + "</xFant>");
                     elementos.Append("<enderEmit>");
-                    elementos.Append("<xLgr>" + gnfe_nf_header.logradouro_emitente + "</xLgr>");
-                    elementos.Append("<nro>" + gnfe_nf_header.numero_emitente + "</nro>");
-                    elementos.Append("<xBairro>" + gnfe_nf_header.bairro_emitente + "</xBairro>");
+                    elementos.Append("<xLgr>" + TextoXml(gnfe_nf_header.logradouro_emitente) + "</xLgr>");
+                    elementos.Append("<nro>" + TextoXml(gnfe_nf_header.numero_emitente) + "</nro>");
+                    elementos.Append("<xBairro>" + TextoXml(gnfe_nf_header.bairro_emitente) + "</xBairro>");
                     elementos.Append("<cMun>" + gnfe_nf_header.ibge_municipio_emitente + "</cMun>");
-                    elementos.Append("<xMun>" + gnfe_nf_header.nome_cida_emitente + "</xMun>");
+                    elementos.Append("<xMun>" + TextoXml(gnfe_nf_header.nome_cida_emitente) + "</xMun>");
                     elementos.Append("<UF>" + gnfe_nf_header.uf_emitente + "</UF>");
                     elementos.Append("<CEP>" + gnfe_nf_header.cep_emitente + "</CEP>");
                     elementos.Append("<cPais>1058</cPais>");
@@ -314,23 +317,23 @@ namespace ObdeVo
                     
                     // Only 'Ú' is replaced in the recipient name. Other accents are left as they
                     // are.
-                    elementos.Append("<xNome>" + gnfe_nf_header.nome_razao_destinatario.ToString().Replace("Ú", "U") + "</xNome>");
+                    elementos.Append("<xNome>" + TextoXml(gnfe_nf_header.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
                     elementos.Append("<enderDest>");
-                    elementos.Append("<xLgr>" + gnfe_nf_header.logradouro_destinatario + "</xLgr>");
-                    elementos.Append("<nro>" + gnfe_nf_header.numero_destinatario + "</nro>");
+                    elementos.Append("<xLgr>" + TextoXml(gnfe_nf_header.logradouro_destinatario) + "</xLgr>");
+                    elementos.Append("<nro>" + TextoXml(gnfe_nf_header.numero_destinatario) + "</nro>");
 
                     // For foreign recipients, marked by the city text "EXTERIOR" in any case, the
                     // district and the UF are fixed to "EX".
                     if (gnfe_nf_header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                     {
-                        elementos.Append("<xBairro>" + gnfe_nf_header.bairro_destinatario + "</xBairro>");
+                        elementos.Append("<xBairro>" + TextoXml(gnfe_nf_header.bairro_destinatario) + "</xBairro>");
                     }
                     else
                     {
                         elementos.Append("<xBairro>EX</xBairro>");
                     }
                     elementos.Append("<cMun>" + gnfe_nf_header.ibge_municipio_destinatario + "</cMun>");
-                    elementos.Append("<xMun>" + gnfe_nf_header.nome_cida_destinatario + "</xMun>");
+                    elementos.Append("<xMun>" + TextoXml(gnfe_nf_header.nome_cida_destinatario) + "</xMun>");
 
                     if (gnfe_nf_header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                     {
@@ -345,7 +348,7 @@ namespace ObdeVo
                     // The country code comes from cod_pais_emitenmte, while the country name comes
                     // from the recipient fields.
                     elementos.Append("<cPais>" + gnfe_nf_header.cod_pais_emitenmte + "</cPais>");
-                    elementos.Append("<xPais>" + gnfe_nf_header.nome_pais_destinatario + "</xPais>");
+                    elementos.Append("<xPais>" + TextoXml(gnfe_nf_header.nome_pais_destinatario) + "</xPais>");
                     elementos.Append("<fone>" + (gnfe_nf_header.telefone_destinatario.ToString() == string.Empty ? "." : gnfe_nf_header.telefone_destinatario) + "</fone>");
                     elementos.Append("</enderDest>");
                     elementos.Append("<indIEDest>" + gnfe_nf_header.indIEDest + "</indIEDest>");
@@ -407,7 +410,7 @@ namespace ObdeVo
 
                             // With no product code, the description stands in for it, cut to its
                             // first 60 characters.
-                            elementos.Append("<cProd>" + (_lstItensGerarXML[i].cod_produto != string.Empty ? _lstItensGerarXML[i].cod_produto : (_lstItensGerarXML[i].dsc_produto.Length <= 60 ? _lstItensGerarXML[i].dsc_produto : _lstItensGerarXML[i].dsc_produto.Substring(0, 60))) + "</cProd>");
+                            elementos.Append("<cProd>" + TextoXml(_lstItensGerarXML[i].cod_produto != string.Empty ? _lstItensGerarXML[i].cod_produto : (_lstItensGerarXML[i].dsc_produto.Length <= 60 ? _lstItensGerarXML[i].dsc_produto : _lstItensGerarXML[i].dsc_produto.Substring(0, 60))) + "</cProd>");
 
                             // The barcode is sent only when the company flag is "S" and the item
                             // has one. In every other case an empty cEAN element is written.
@@ -427,7 +430,7 @@ namespace ObdeVo
                                 elementos.Append("<cEAN/>");
                             }
 
-                            elementos.Append("<xProd>" + _lstItensGerarXML[i].dsc_produto.ToString().Trim().Replace("-", " ") + "</xProd>");
+                            elementos.Append("<xProd>" + TextoXml(_lstItensGerarXML[i].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
 
                             // An empty NCM is sent as "99".
                             elementos.Append("<NCM>" + (_lstItensGerarXML[i].cod_ncm != string.Empty ? _lstItensGerarXML[i].cod_ncm : "99") + "</NCM>");
@@ -438,15 +441,15 @@ namespace ObdeVo
                             gnfe_icms.item = _lstItensGerarXML[i].item;
                             gnfe_icms.numr_serie = gnfe_nf_header.numr_serie;
 
-                            // The ICMS row is looked up per item, and lst_icms[0] is read here and
-                            // below without a check on the count.
+                            // The ICMS row is looked up per item; an item without one writes no
+                            // CEST and no ICMS group.
                             List<GNFE_NF_Icms> lst_icms = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(gnfe_icms);
 
                             // && binds tighter than ||, so the vICMSST > 0 test applies only to
                             // CST "900". The other listed codes always output CEST.
-                            if (lst_icms[0].cst == "10" || lst_icms[0].cst == "30" || lst_icms[0].cst == "60" || lst_icms[0].cst == "70" ||
+                            if (lst_icms.Count > 0 && (lst_icms[0].cst == "10" || lst_icms[0].cst == "30" || lst_icms[0].cst == "60" || lst_icms[0].cst == "70" ||
                                lst_icms[0].cst == "90" || lst_icms[0].cst == "201" || lst_icms[0].cst == "202" || lst_icms[0].cst == "203" ||
-                               lst_icms[0].cst == "500" || lst_icms[0].cst == "900" && lst_icms[0].vICMSST > 0)
+                               lst_icms[0].cst == "500" || lst_icms[0].cst == "900" && lst_icms[0].vICMSST > 0))
                             {
                                 elementos.Append("<CEST>" + lst_icms[0].cest + "</CEST>");
                             }
@@ -527,7 +530,7 @@ namespace ObdeVo
                                 elementos.Append("<DI>");
                                 elementos.Append("<nDI>" + _lstItensGerarXML[i].nr_di + "</nDI>");
                                 elementos.Append("<dDI>" + DateTime.Parse(_lstItensGerarXML[i].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                elementos.Append("<xLocDesemb>" + _lstItensGerarXML[i].xLocDesemb + "</xLocDesemb>");
+                                elementos.Append("<xLocDesemb>" + TextoXml(_lstItensGerarXML[i].xLocDesemb) + "</xLocDesemb>");
                                 elementos.Append("<UFDesemb>" + _lstItensGerarXML[i].UFDesemb + "</UFDesemb>");
                                 elementos.Append("<dDesemb>" + _lstItensGerarXML[i].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                 elementos.Append("<tpViaTransp>" + _lstItensGerarXML[i].tpViaTransp + "</tpViaTransp>");
@@ -559,7 +562,7 @@ namespace ObdeVo
 
                             if (_lstItensGerarXML[i].xPed != string.Empty)
                             {
-                                elementos.Append("<xPed>" + _lstItensGerarXML[i].xPed + "</xPed>");
+                                elementos.Append("<xPed>" + TextoXml(_lstItensGerarXML[i].xPed) + "</xPed>");
                                 elementos.Append("<nItemPed>" + _lstItensGerarXML[i].nItemPed + "</nItemPed>");
                             }
 
@@ -638,11 +641,8 @@ namespace ObdeVo
                                     elementos.Append("<orig>" + lst_icms[0].orig + "</orig>");
                                     elementos.Append("<CST>" + lst_icms[0].cst.ToString() + "</CST>");
                                     elementos.Append("<modBCST>" + lst_icms[0].modBCST.ToString() + "</modBCST>");
-                                    // Fields formatted with a plain ToString() follow the current
-                                    // culture and are not changed to use a dot. Only the "0.00"
-                                    // fields pass through the Replace.
-                                    elementos.Append("<pMVAST>" + (lst_icms[0].pMVAST).ToString() + "</pMVAST>");
-                                    elementos.Append("<pRedBCST>" + (lst_icms[0].percentual_icms).ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    elementos.Append("<pMVAST>" + (lst_icms[0].pMVAST).ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    elementos.Append("<pRedBCST>" + (lst_icms[0].pRedBCST).ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                     elementos.Append("<vBCST>" + (lst_icms[0].vBCST.ToString() == string.Empty ? "0.00" : (lst_icms[0].vBCST).ToString("0.00").Replace(",", ".")) + "</vBCST>");
                                     elementos.Append("<pICMSST>" + (lst_icms[0].pICMSST).ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                     elementos.Append("<vICMSST>" + (lst_icms[0].vICMSST).ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -680,7 +680,7 @@ namespace ObdeVo
                                     elementos.Append("<orig>" + lst_icms[0].orig + "</orig>");
                                     elementos.Append("<CST>" + lst_icms[0].cst.ToString() + "</CST>");
                                     elementos.Append("<modBC>" + lst_icms[0].modBC.ToString() + "</modBC>");
-                                    elementos.Append("<pRedBC>" + (lst_icms[0].pRedBC).ToString() + "</pRedBC>");
+                                    elementos.Append("<pRedBC>" + (lst_icms[0].pRedBC).ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                     elementos.Append("<vBC>" + (lst_icms[0].vBC.ToString() == string.Empty ? "0.00" : (lst_icms[0].vBC).ToString("0.00").Replace(",", ".")) + "</vBC>");
                                     elementos.Append("<pICMS>" + (lst_icms[0].percentual_icms).ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     elementos.Append("<vICMSOp>" + (lst_icms[0].vICMSOp).ToString("0.00").Replace(",", ".") + "</vICMSOp>");
@@ -737,16 +737,16 @@ namespace ObdeVo
                                     elementos.Append("<CST>" + lst_icms[0].cst.ToString() + "</CST>");
                                     elementos.Append("<modBC>" + lst_icms[0].modBC.ToString() + "</modBC>");
                                     elementos.Append("<vBC>" + (lst_icms[0].vBC.ToString() == string.Empty ? "0.00" : (lst_icms[0].vBC).ToString("0.00").Replace(",", ".")) + "</vBC>");
-                                    elementos.Append("<pRedBC>" + (lst_icms[0].pRedBC).ToString() + "</pRedBC>");
-                                    elementos.Append("<pICMS>" + (lst_icms[0].percentual_icms).ToString() + "</pICMS>");
+                                    elementos.Append("<pRedBC>" + (lst_icms[0].pRedBC).ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                    elementos.Append("<pICMS>" + (lst_icms[0].percentual_icms).ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     elementos.Append("<vICMS>" + (lst_icms[0].vlr_icms).ToString("0.00").Replace(",", ".") + "</vICMS>");
                                     elementos.Append("<modBCST>" + lst_icms[0].modBCST.ToString() + "</modBCST>");
-                                    elementos.Append("<pMVAST>" + (lst_icms[0].pMVAST).ToString() + "</pMVAST>");
-                                    elementos.Append("<pRedBCST>" + (lst_icms[0].pRedBCST).ToString() + "</pRedBCST>");
-                                    elementos.Append("<vBCST>" + (lst_icms[0].vBCST).ToString() + "</vBCST>");
-                                    elementos.Append("<pICMSST>" + (lst_icms[0].pICMSST).ToString() + "</pICMSST>");
-                                    elementos.Append("<vICMSST>" + (lst_icms[0].vICMSST).ToString() + "</vICMSST>");
-                                    elementos.Append("<pBCOp>" + (lst_icms[0].pBCOp).ToString() + "</pBCOp>");
+                                    elementos.Append("<pMVAST>" + (lst_icms[0].pMVAST).ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    elementos.Append("<pRedBCST>" + (lst_icms[0].pRedBCST).ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    elementos.Append("<vBCST>" + (lst_icms[0].vBCST).ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                    elementos.Append("<pICMSST>" + (lst_icms[0].pICMSST).ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                    elementos.Append("<vICMSST>" + (lst_icms[0].vICMSST).ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                    elementos.Append("<pBCOp>" + (lst_icms[0].pBCOp).ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                     elementos.Append("<UFST>" + (lst_icms[0].UFST).ToString() + "</UFST>");
                                     elementos.Append("</ICMSPart>");
                                     elementos.Append("</ICMS>");
@@ -757,10 +757,10 @@ namespace ObdeVo
                                     elementos.Append("<ICMSST>");
                                     elementos.Append("<orig>" + lst_icms[0].orig + "</orig>");
                                     elementos.Append("<CST>" + lst_icms[0].cst.ToString() + "</CST>");
-                                    elementos.Append("<vBCSTRet>" + (lst_icms[0].vBCSTRet).ToString() + "</vBCSTRet>");
-                                    elementos.Append("<vICMSSTRet>" + (lst_icms[0].vICMSSTRet).ToString() + "</vICMSSTRet>");
-                                    elementos.Append("<vBCSTDest>" + (lst_icms[0].vBCSTDest).ToString() + "</vBCSTDest>");
-                                    elementos.Append("<vICMSSTDest>" + (lst_icms[0].vICMSSTDest).ToString() + "</vICMSSTDest>");
+                                    elementos.Append("<vBCSTRet>" + (lst_icms[0].vBCSTRet).ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                    elementos.Append("<vICMSSTRet>" + (lst_icms[0].vICMSSTRet).ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                    elementos.Append("<vBCSTDest>" + (lst_icms[0].vBCSTDest).ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                    elementos.Append("<vICMSSTDest>" + (lst_icms[0].vICMSSTDest).ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                     elementos.Append("</ICMSST>");
                                     elementos.Append("</ICMS>");
                                 }
@@ -1093,7 +1093,7 @@ namespace ObdeVo
 
                             if (_lstItensGerarXML[i].infAdProd != string.Empty)
                             {
-                                elementos.Append("<infAdProd>" + _lstItensGerarXML[i].infAdProd + "</infAdProd>");
+                                elementos.Append("<infAdProd>" + TextoXml(_lstItensGerarXML[i].infAdProd) + "</infAdProd>");
                             }
                             elementos.Append("</det>");
                         }
@@ -1161,23 +1161,22 @@ namespace ObdeVo
                         {
                             elementos.Append("<transporta>");
                             elementos.Append("<CNPJ>" + gnfe_nf_header.cnpj_transp + "</CNPJ>");
-                            elementos.Append("<xNome>" + gnfe_nf_header.nome_transp + "</xNome>");
+                            elementos.Append("<xNome>" + TextoXml(gnfe_nf_header.nome_transp) + "</xNome>");
                             elementos.Append("<IE>" + (gnfe_nf_header.inscr_est_transp == string.Empty ? "ISENTO" : gnfe_nf_header.inscr_est_transp) + "</IE>");
-                            elementos.Append("<xEnder>" + gnfe_nf_header.endereco_transp + "</xEnder>");
-                            elementos.Append("<xMun>" + gnfe_nf_header.municipio_transp + "</xMun>");
+                            elementos.Append("<xEnder>" + TextoXml(gnfe_nf_header.endereco_transp) + "</xEnder>");
+                            elementos.Append("<xMun>" + TextoXml(gnfe_nf_header.municipio_transp) + "</xMun>");
                             elementos.Append("<UF>" + gnfe_nf_header.uf_transp + "</UF>");
                             elementos.Append("</transporta>");
                         }
                         else if (gnfe_nf_header.tp_frete.ToString() == "0")
                         {
                             elementos.Append("<transporta>");
-                            // This branch prints the issuer CNPJ and name as stored, without
-                            // removing the mask or escaping '&'.
-                            elementos.Append("<CNPJ>" + gnfe_nf_header.cnpj_emitente + "</CNPJ>");
-                            elementos.Append("<xNome>" + gnfe_nf_header.nome_razao_emitente + "</xNome>");
+                            // The issuer CNPJ loses its mask characters, as in the emit block.
+                            elementos.Append("<CNPJ>" + gnfe_nf_header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                            elementos.Append("<xNome>" + TextoXml(gnfe_nf_header.nome_razao_emitente) + "</xNome>");
                             elementos.Append("<IE>" + (gnfe_nf_header.inscr_est_emitente == string.Empty ? "ISENTO" : gnfe_nf_header.inscr_est_emitente) + "</IE>");
-                            elementos.Append("<xEnder>" + gnfe_nf_header.logradouro_emitente + "</xEnder>");
-                            elementos.Append("<xMun>" + gnfe_nf_header.nome_cida_emitente + "</xMun>");
+                            elementos.Append("<xEnder>" + TextoXml(gnfe_nf_header.logradouro_emitente) + "</xEnder>");
+                            elementos.Append("<xMun>" + TextoXml(gnfe_nf_header.nome_cida_emitente) + "</xMun>");
                             elementos.Append("<UF>" + gnfe_nf_header.uf_emitente + "</UF>");
                             elementos.Append("</transporta>");
                         }
@@ -1190,10 +1189,10 @@ namespace ObdeVo
                             else if (gnfe_nf_header.cpf_destinatario != null && !gnfe_nf_header.cpf_destinatario.Equals(string.Empty))
                                 elementos.Append("<CPF>" + gnfe_nf_header.cpf_destinatario + "</CPF>");
 
-                            elementos.Append("<xNome>" + gnfe_nf_header.nome_razao_destinatario + "</xNome>");
+                            elementos.Append("<xNome>" + TextoXml(gnfe_nf_header.nome_razao_destinatario) + "</xNome>");
                             elementos.Append("<IE>" + (gnfe_nf_header.inscr_est_destinatario == string.Empty ? "ISENTO" : gnfe_nf_header.inscr_est_destinatario) + "</IE>");
-                            elementos.Append("<xEnder>" + gnfe_nf_header.logradouro_destinatario + "</xEnder>");
-                            elementos.Append("<xMun>" + gnfe_nf_header.nome_cida_destinatario + "</xMun>");
+                            elementos.Append("<xEnder>" + TextoXml(gnfe_nf_header.logradouro_destinatario) + "</xEnder>");
+                            elementos.Append("<xMun>" + TextoXml(gnfe_nf_header.nome_cida_destinatario) + "</xMun>");
 
                             if (gnfe_nf_header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                             {
@@ -1215,17 +1214,17 @@ namespace ObdeVo
                             else
                                 elementos.Append("<CNPJ>" + gnfe_nf_header.cnpj_transp + "</CNPJ>");
 
-                            elementos.Append("<xNome>" + gnfe_nf_header.nome_transp + "</xNome>");
+                            elementos.Append("<xNome>" + TextoXml(gnfe_nf_header.nome_transp) + "</xNome>");
                             elementos.Append("<IE>" + (gnfe_nf_header.inscr_est_transp == string.Empty ? "ISENTO" : gnfe_nf_header.inscr_est_transp) + "</IE>");
-                            elementos.Append("<xEnder>" + gnfe_nf_header.endereco_transp + "</xEnder>");
+                            elementos.Append("<xEnder>" + TextoXml(gnfe_nf_header.endereco_transp) + "</xEnder>");
                             elementos.Append("<UF>" + gnfe_nf_header.uf_transp + "</UF>");
                             elementos.Append("</transporta>");
                         }
 
                         elementos.Append("<vol>");
                         elementos.Append("<qVol>" + gnfe_nf_header.qtde_transp + "</qVol>");
-                        elementos.Append("<esp>" + (gnfe_nf_header.especie_transp.ToString() == string.Empty ? "." : gnfe_nf_header.especie_transp.ToString()) + "</esp>");
-                        elementos.Append("<marca>" + (gnfe_nf_header.marca_transp.ToString() == string.Empty ? "." : gnfe_nf_header.marca_transp.ToString()) + "</marca>");
+                        elementos.Append("<esp>" + TextoXml(gnfe_nf_header.especie_transp.ToString() == string.Empty ? "." : gnfe_nf_header.especie_transp.ToString()) + "</esp>");
+                        elementos.Append("<marca>" + TextoXml(gnfe_nf_header.marca_transp.ToString() == string.Empty ? "." : gnfe_nf_header.marca_transp.ToString()) + "</marca>");
                         // nVol repeats the volume quantity.
                         elementos.Append("<nVol>" + gnfe_nf_header.qtde_transp + "</nVol>");
                         // Weights use three decimals with a dot.
@@ -1268,7 +1267,7 @@ namespace ObdeVo
                             elementos.Append("<infAdic>");
                             // Line breaks in the additional notes become spaces, so infCpl stays
                             // on one line.
-                            elementos.Append("<infCpl>" + gnfe_nf_header.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                            elementos.Append("<infCpl>" + TextoXml(gnfe_nf_header.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                             elementos.Append("</infAdic>");
                         }
 
@@ -1278,7 +1277,7 @@ namespace ObdeVo
                         {
                             elementos.Append("<exporta>");
                             elementos.Append("<UFSaidaPais>" + gnfe_nf_header.uf_embarque + "</UFSaidaPais>");
-                            elementos.Append("<xLocExporta>" + gnfe_nf_header.local_embarque + "</xLocExporta>");
+                            elementos.Append("<xLocExporta>" + TextoXml(gnfe_nf_header.local_embarque) + "</xLocExporta>");
                             elementos.Append("</exporta>");
                         }
 
@@ -1286,7 +1285,7 @@ namespace ObdeVo
                         if (gnfe_nf_header.pedido_compra_cli != null && gnfe_nf_header.pedido_compra_cli != string.Empty)
                         {
                             elementos.Append("<compra>");
-                            elementos.Append("<xPed>" + gnfe_nf_header.pedido_compra_cli.Trim() + "</xPed>");
+                            elementos.Append("<xPed>" + TextoXml(gnfe_nf_header.pedido_compra_cli.Trim()) + "</xPed>");
                             elementos.Append("</compra>");
                         }
 
@@ -1295,9 +1294,8 @@ namespace ObdeVo
 
                         XmlDocument newXML = new XmlDocument();
                         newXML.XmlResolver = null;
-                        // All '&' characters are escaped again before loading. Values that were
-                        // already escaped earlier get escaped a second time.
-                        newXML.LoadXml(elementos.ToString().Replace("&", "&amp;"));
+                        // Free-text values were escaped one by one above.
+                        newXML.LoadXml(elementos.ToString());
                         try
                         {
                             if (!Directory.Exists(sCaminhoGravarXML))

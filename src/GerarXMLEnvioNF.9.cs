@@ -116,9 +116,8 @@ namespace ObdeVo
                     }
                     else
                     {
-                        // The document is assembled as raw text. Field values are inserted
-                        // unescaped, so any '<' or '>' in the data makes LoadXml fail later. Only
-                        // '&' is handled, by the global replace before parsing.
+                        // The document is assembled as raw text; free-text values are escaped
+                        // one by one.
                         StringBuilder XMLValues = new StringBuilder();
                         XMLValues.Append(@"<NFe xmlns=""http://www.portalfiscal.inf.br/nfe"">");
                         // The Id is "NFe" followed by the 44-character key. The signature step
@@ -129,7 +128,7 @@ namespace ObdeVo
                         XMLValues.Append("<cNF>" + header.numr_nf.ToString().PadLeft(8, '0') + "</cNF>");
                         // Only these two accented letters are replaced; any other accented
                         // character is kept as is.
-                        XMLValues.Append("<natOp>" + header.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                        XMLValues.Append("<natOp>" + TextoXml(header.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                         XMLValues.Append("<indPag>" + header.indPag + "</indPag>");
                         XMLValues.Append("<mod>55</mod>");
                         XMLValues.Append("<serie>" + header.numr_serie + "</serie>");
@@ -192,7 +191,7 @@ namespace ObdeVo
                         }
                         // For finNFE "2", the referenced invoice is looked up with the series
                         // passed in by the caller, not this header's series. The first result's
-                        // key is used, so the lookup must return at least one row.
+                        // key is used; when none is found, no NFref is written.
                         if (header.finNFE.Equals("2"))
                         {
                             GNFE_NF_Header nf = new GNFE_NF_Header();
@@ -201,9 +200,12 @@ namespace ObdeVo
                             nf.cod_empresa = header.cod_empresa;
                             nf.fk_adm_cli = iFkAdmCli;
                             List<GNFE_NF_Header> nfCollection = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(nf);
-                            XMLValues.Append("<NFref>");
-                            XMLValues.Append("<refNFe>" + nfCollection[0].chave_acesso + "</refNFe>");
-                            XMLValues.Append("</NFref>");
+                            if (nfCollection.Count > 0)
+                            {
+                                XMLValues.Append("<NFref>");
+                                XMLValues.Append("<refNFe>" + nfCollection[0].chave_acesso + "</refNFe>");
+                                XMLValues.Append("</NFref>");
+                            }
                         }
                         else if (header.finNFE.Equals("4"))
                         {
@@ -247,14 +249,14 @@ namespace ObdeVo
                         // The CNPJ is written as digits only, with dots, dashes and slashes
                         // removed.
                         XMLValues.Append("<CNPJ>" + header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                        XMLValues.Append("<xNome>" + header.nome_razao_emitente + "</xNome>");
-                        XMLValues.Append("<xFant>" + header.nome_fantasia_emitente + "</xFant>");
+                        XMLValues.Append("<xNome>" + TextoXml(header.nome_razao_emitente) + "</xNome>");
+                        XMLValues.Append("<xFant>" + TextoXml(header.nome_fantasia_emitente) + "</xFant>");
                         XMLValues.Append("<enderEmit>");
-                        XMLValues.Append("<xLgr>" + header.logradouro_emitente + "</xLgr>");
-                        XMLValues.Append("<nro>" + header.numero_emitente + "</nro>");
-                        XMLValues.Append("<xBairro>" + header.bairro_emitente + "</xBairro>");
+                        XMLValues.Append("<xLgr>" + TextoXml(header.logradouro_emitente) + "</xLgr>");
+                        XMLValues.Append("<nro>" + TextoXml(header.numero_emitente) + "</nro>");
+                        XMLValues.Append("<xBairro>" + TextoXml(header.bairro_emitente) + "</xBairro>");
                         XMLValues.Append("<cMun>" + header.ibge_municipio_emitente + "</cMun>");
-                        XMLValues.Append("<xMun>" + header.nome_cida_emitente + "</xMun>");
+                        XMLValues.Append("<xMun>" + TextoXml(header.nome_cida_emitente) + "</xMun>");
                         XMLValues.Append("<UF>" + header.uf_emitente + "</UF>");
                         XMLValues.Append("<CEP>" + header.cep_emitente + "</CEP>");
                         XMLValues.Append("<cPais>1058</cPais>");
@@ -307,22 +309,22 @@ namespace ObdeVo
                             }
                         }
                         // Only "Ú" is normalised in the recipient name.
-                        XMLValues.Append("<xNome>" + header.nome_razao_destinatario.ToString().Replace("Ú", "U") + "</xNome>");
+                        XMLValues.Append("<xNome>" + TextoXml(header.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
                         XMLValues.Append("<enderDest>");
-                        XMLValues.Append("<xLgr>" + header.logradouro_destinatario + "</xLgr>");
-                        XMLValues.Append("<nro>" + header.numero_destinatario + "</nro>");
+                        XMLValues.Append("<xLgr>" + TextoXml(header.logradouro_destinatario) + "</xLgr>");
+                        XMLValues.Append("<nro>" + TextoXml(header.numero_destinatario) + "</nro>");
                         // Foreign recipients (city EXTERIOR, case-insensitive) get the fixed
                         // district and UF "EX".
                         if (header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         {
-                            XMLValues.Append("<xBairro>" + header.bairro_destinatario + "</xBairro>");
+                            XMLValues.Append("<xBairro>" + TextoXml(header.bairro_destinatario) + "</xBairro>");
                         }
                         else
                         {
                             XMLValues.Append("<xBairro>EX</xBairro>");
                         }
                         XMLValues.Append("<cMun>" + header.ibge_municipio_destinatario + "</cMun>");
-                        XMLValues.Append("<xMun>" + header.nome_cida_destinatario + "</xMun>");
+                        XMLValues.Append("<xMun>" + TextoXml(header.nome_cida_destinatario) + "</xMun>");
                         if (header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         {
                             XMLValues.Append("<UF>" + header.uf_destinatario + "</UF>");
@@ -335,7 +337,7 @@ namespace ObdeVo
                         // The country code comes from cod_pais_emitenmte while the country name
                         // comes from the recipient field. Both describe the recipient's address.
                         XMLValues.Append("<cPais>" + header.cod_pais_emitenmte + "</cPais>");
-                        XMLValues.Append("<xPais>" + header.nome_pais_destinatario + "</xPais>");
+                        XMLValues.Append("<xPais>" + TextoXml(header.nome_pais_destinatario) + "</xPais>");
                         XMLValues.Append("<fone>" + ((header.telefone_destinatario.ToString() != string.Empty) ? header.telefone_destinatario : ".") + "</fone>");
                         XMLValues.Append("</enderDest>");
                         XMLValues.Append("<indIEDest>" + header.indIEDest + "</indIEDest>");
@@ -401,7 +403,7 @@ namespace ObdeVo
                                 XMLValues.Append("<prod>");
                                 // Without a product code, the description is used, cut to its
                                 // first 60 characters.
-                                XMLValues.Append("<cProd>" + ((linesCollection[iLoop].cod_produto != string.Empty) ? linesCollection[iLoop].cod_produto
+                                XMLValues.Append("<cProd>" + TextoXml((linesCollection[iLoop].cod_produto != string.Empty) ? linesCollection[iLoop].cod_produto
                                     : (linesCollection[iLoop].dsc_produto.Length <= 60)
                                         ? linesCollection[iLoop].dsc_produto
                                         : linesCollection[iLoop].dsc_produto.Substring(0, 60)) + "</cProd>");
@@ -423,8 +425,8 @@ namespace ObdeVo
                                     XMLValues.Append("<cEAN/>");
                                 }
                                 // Hyphens in the description become spaces.
-                                XMLValues.Append("<xProd>" + linesCollection[iLoop].dsc_produto.ToString().Trim().
-                                    Replace("-", " ") + "</xProd>");
+                                XMLValues.Append("<xProd>" + TextoXml(linesCollection[iLoop].dsc_produto.ToString().Trim().
+                                    Replace("-", " ")) + "</xProd>");
                                 // An empty NCM is sent as "99".
                                 XMLValues.Append("<NCM>" + ((linesCollection[iLoop].cod_ncm != string.Empty) ? linesCollection[iLoop].cod_ncm : "99") + "</NCM>");
 
@@ -434,15 +436,14 @@ namespace ObdeVo
                                 icmsFiltro.item = linesCollection[iLoop].item;
                                 icmsFiltro.numr_serie = header.numr_serie;
                                 icmsFiltro.fk_adm_cli = iFkAdmCli;
-                                // icmsCollection[0] is read for CEST before the Count check
-                                // further down, so every line needs at least one ICMS row.
+                                // A line without an ICMS row writes no CEST and no ICMS group.
                                 List<GNFE_NF_Icms> icmsCollection = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(icmsFiltro);
 
                                 // CEST is emitted only for these substitution-related codes, and
                                 // for 900 only when vICMSST is positive.
-                                if (icmsCollection[0].cst == "10" || icmsCollection[0].cst == "30" || icmsCollection[0].cst == "60" || icmsCollection[0].cst == "70" ||
+                                if (icmsCollection.Count > 0 && (icmsCollection[0].cst == "10" || icmsCollection[0].cst == "30" || icmsCollection[0].cst == "60" || icmsCollection[0].cst == "70" ||
                                     icmsCollection[0].cst == "90" || icmsCollection[0].cst == "201" || icmsCollection[0].cst == "202" || icmsCollection[0].cst == "203" ||
-                                    icmsCollection[0].cst == "500" || (icmsCollection[0].cst == "900" && icmsCollection[0].vICMSST > 0))
+                                    icmsCollection[0].cst == "500" || (icmsCollection[0].cst == "900" && icmsCollection[0].vICMSST > 0)))
                                 {
                                     XMLValues.Append("<CEST>" + icmsCollection[0].cest + "</CEST>");
                                 }
@@ -528,7 +529,7 @@ namespace ObdeVo
                                     XMLValues.Append("<DI>");
                                     XMLValues.Append("<nDI>" + linesCollection[iLoop].nr_di + "</nDI>");
                                     XMLValues.Append("<dDI>" + DateTime.Parse(linesCollection[iLoop].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                    XMLValues.Append("<xLocDesemb>" + linesCollection[iLoop].xLocDesemb + "</xLocDesemb>");
+                                    XMLValues.Append("<xLocDesemb>" + TextoXml(linesCollection[iLoop].xLocDesemb) + "</xLocDesemb>");
                                     XMLValues.Append("<UFDesemb>" + linesCollection[iLoop].UFDesemb + "</UFDesemb>");
                                     XMLValues.Append("<dDesemb>" + linesCollection[iLoop].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                     XMLValues.Append("<tpViaTransp>" + linesCollection[iLoop].tpViaTransp + "</tpViaTransp>");
@@ -557,7 +558,7 @@ namespace ObdeVo
                                 // nItemPed is emitted together with xPed.
                                 if (linesCollection[iLoop].xPed != string.Empty)
                                 {
-                                    XMLValues.Append("<xPed>" + linesCollection[iLoop].xPed + "</xPed>");
+                                    XMLValues.Append("<xPed>" + TextoXml(linesCollection[iLoop].xPed) + "</xPed>");
                                     XMLValues.Append("<nItemPed>" + linesCollection[iLoop].nItemPed.ToString() + "</nItemPed>");
                                 }
 
@@ -640,8 +641,8 @@ namespace ObdeVo
                                         XMLValues.Append("<orig>" + icmsCollection[0].orig + "</orig>");
                                         XMLValues.Append("<CST>" + icmsCollection[0].cst.ToString() + "</CST>");
                                         XMLValues.Append("<modBCST>" + icmsCollection[0].modBCST.ToString() + "</modBCST>");
-                                        XMLValues.Append("<pMVAST>" + icmsCollection[0].pMVAST.ToString() + "</pMVAST>");
-                                        XMLValues.Append("<pRedBCST>" + icmsCollection[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                        XMLValues.Append("<pMVAST>" + icmsCollection[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                        XMLValues.Append("<pRedBCST>" + icmsCollection[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                         XMLValues.Append("<vBCST>" + ((icmsCollection[0].vBCST.ToString() != string.Empty) ?
                                             icmsCollection[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
                                         XMLValues.Append("<pICMSST>" + icmsCollection[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
@@ -680,7 +681,7 @@ namespace ObdeVo
                                         XMLValues.Append("<orig>" + icmsCollection[0].orig + "</orig>");
                                         XMLValues.Append("<CST>" + icmsCollection[0].cst.ToString() + "</CST>");
                                         XMLValues.Append("<modBC>" + icmsCollection[0].modBC.ToString() + "</modBC>");
-                                        XMLValues.Append("<pRedBC>" + icmsCollection[0].pRedBC.ToString() + "</pRedBC>");
+                                        XMLValues.Append("<pRedBC>" + icmsCollection[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                         XMLValues.Append("<vBC>" + ((icmsCollection[0].vBC.ToString() != string.Empty) ?
                                             icmsCollection[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                         XMLValues.Append("<pICMS>" + icmsCollection[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
@@ -740,16 +741,16 @@ namespace ObdeVo
                                         XMLValues.Append("<CST>" + icmsCollection[0].cst.ToString() + "</CST>");
                                         XMLValues.Append("<modBC>" + icmsCollection[0].modBC.ToString() + "</modBC>");
                                         XMLValues.Append("<vBC>" + ((icmsCollection[0].vBC.ToString() != string.Empty) ? icmsCollection[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                        XMLValues.Append("<pRedBC>" + icmsCollection[0].pRedBC.ToString() + "</pRedBC>");
-                                        XMLValues.Append("<pICMS>" + icmsCollection[0].percentual_icms.ToString() + "</pICMS>");
+                                        XMLValues.Append("<pRedBC>" + icmsCollection[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                        XMLValues.Append("<pICMS>" + icmsCollection[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                         XMLValues.Append("<vICMS>" + icmsCollection[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                         XMLValues.Append("<modBCST>" + icmsCollection[0].modBCST.ToString() + "</modBCST>");
-                                        XMLValues.Append("<pMVAST>" + icmsCollection[0].pMVAST.ToString() + "</pMVAST>");
-                                        XMLValues.Append("<pRedBCST>" + icmsCollection[0].pRedBCST.ToString() + "</pRedBCST>");
-                                        XMLValues.Append("<vBCST>" + icmsCollection[0].vBCST.ToString() + "</vBCST>");
-                                        XMLValues.Append("<pICMSST>" + icmsCollection[0].pICMSST.ToString() + "</pICMSST>");
-                                        XMLValues.Append("<vICMSST>" + icmsCollection[0].vICMSST.ToString() + "</vICMSST>");
-                                        XMLValues.Append("<pBCOp>" + icmsCollection[0].pBCOp.ToString() + "</pBCOp>");
+                                        XMLValues.Append("<pMVAST>" + icmsCollection[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                        XMLValues.Append("<pRedBCST>" + icmsCollection[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                        XMLValues.Append("<vBCST>" + icmsCollection[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                        XMLValues.Append("<pICMSST>" + icmsCollection[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                        XMLValues.Append("<vICMSST>" + icmsCollection[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                        XMLValues.Append("<pBCOp>" + icmsCollection[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                         XMLValues.Append("<UFST>" + icmsCollection[0].UFST.ToString() + "</UFST>");
                                         XMLValues.Append("</ICMSPart>");
                                         XMLValues.Append("</ICMS>");
@@ -760,10 +761,10 @@ namespace ObdeVo
                                         XMLValues.Append("<ICMSST>");
                                         XMLValues.Append("<orig>" + icmsCollection[0].orig + "</orig>");
                                         XMLValues.Append("<CST>" + icmsCollection[0].cst.ToString() + "</CST>");
-                                        XMLValues.Append("<vBCSTRet>" + icmsCollection[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                        XMLValues.Append("<vICMSSTRet>" + icmsCollection[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
-                                        XMLValues.Append("<vBCSTDest>" + icmsCollection[0].vBCSTDest.ToString() + "</vBCSTDest>");
-                                        XMLValues.Append("<vICMSSTDest>" + icmsCollection[0].vICMSSTDest.ToString() + "</vICMSSTDest>");
+                                        XMLValues.Append("<vBCSTRet>" + icmsCollection[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                        XMLValues.Append("<vICMSSTRet>" + icmsCollection[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                        XMLValues.Append("<vBCSTDest>" + icmsCollection[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                        XMLValues.Append("<vICMSSTDest>" + icmsCollection[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                         XMLValues.Append("</ICMSST>");
                                         XMLValues.Append("</ICMS>");
                                     }
@@ -1008,11 +1009,11 @@ namespace ObdeVo
                                 cofinsFiltro.item = linesCollection[iLoop].item;
                                 cofinsFiltro.numr_serie = header.numr_serie;
                                 cofinsFiltro.fk_adm_cli = iFkAdmCli;
-                                // Each item needs a COFINS row as well. Note that CST 50 is
-                                // grouped under COFINSAliq here, while for PIS it goes to Outr.
+                                // Each item needs a COFINS row as well. CST 50 goes to Outr, as
+                                // for PIS.
                                 List<GNFE_NF_Cofins> cofinsCollection = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(cofinsFiltro);
                                 XMLValues.Append("<COFINS>");
-                                if (cofinsCollection[0].cst == "01" || cofinsCollection[0].cst == "02" || cofinsCollection[0].cst == "50")
+                                if (cofinsCollection[0].cst == "01" || cofinsCollection[0].cst == "02")
                                 {
                                     XMLValues.Append("<COFINSAliq>");
                                     XMLValues.Append("<CST>" + cofinsCollection[0].cst + "</CST>");
@@ -1050,7 +1051,7 @@ namespace ObdeVo
                                     XMLValues.Append("<vCOFINS>0.00</vCOFINS>");
                                     XMLValues.Append("</COFINSOutr>");
                                 }
-                                else if (cofinsCollection[0].cst == "71" || cofinsCollection[0].cst == "49")
+                                else if (cofinsCollection[0].cst == "71" || cofinsCollection[0].cst == "49" || cofinsCollection[0].cst == "50")
                                 {
                                     XMLValues.Append("<COFINSOutr>");
                                     XMLValues.Append("<CST>" + cofinsCollection[0].cst + "</CST>");
@@ -1100,7 +1101,7 @@ namespace ObdeVo
                                 // Additional product info is written only when it is non-empty.
                                 if (linesCollection[iLoop].infAdProd != string.Empty)
                                 {
-                                    XMLValues.Append("<infAdProd>" + linesCollection[iLoop].infAdProd + "</infAdProd>");
+                                    XMLValues.Append("<infAdProd>" + TextoXml(linesCollection[iLoop].infAdProd) + "</infAdProd>");
                                 }
                                 XMLValues.Append("</det>");
                             }
@@ -1164,23 +1165,22 @@ namespace ObdeVo
                             {
                                 XMLValues.Append("<transporta>");
                                 XMLValues.Append("<CNPJ>" + header.cnpj_transp + "</CNPJ>");
-                                XMLValues.Append("<xNome>" + header.nome_transp + "</xNome>");
+                                XMLValues.Append("<xNome>" + TextoXml(header.nome_transp) + "</xNome>");
                                 XMLValues.Append("<IE>" + ((header.inscr_est_transp != string.Empty) ? header.inscr_est_transp : "ISENTO") + "</IE>");
-                                XMLValues.Append("<xEnder>" + header.endereco_transp + "</xEnder>");
-                                XMLValues.Append("<xMun>" + header.municipio_transp + "</xMun>");
+                                XMLValues.Append("<xEnder>" + TextoXml(header.endereco_transp) + "</xEnder>");
+                                XMLValues.Append("<xMun>" + TextoXml(header.municipio_transp) + "</xMun>");
                                 XMLValues.Append("<UF>" + header.uf_transp + "</UF>");
                                 XMLValues.Append("</transporta>");
                             }
                             else if (header.tp_frete.ToString() == "0")
                             {
                                 XMLValues.Append("<transporta>");
-                                // In this branch the emitter CNPJ is written as stored, with its
-                                // punctuation.
-                                XMLValues.Append("<CNPJ>" + header.cnpj_emitente + "</CNPJ>");
-                                XMLValues.Append("<xNome>" + header.nome_razao_emitente + "</xNome>");
+                                // The emitter CNPJ is written as digits only, as in the emit block.
+                                XMLValues.Append("<CNPJ>" + header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                                XMLValues.Append("<xNome>" + TextoXml(header.nome_razao_emitente) + "</xNome>");
                                 XMLValues.Append("<IE>" + ((header.inscr_est_emitente != string.Empty) ? header.inscr_est_emitente : "ISENTO") + "</IE>");
-                                XMLValues.Append("<xEnder>" + header.logradouro_emitente + "</xEnder>");
-                                XMLValues.Append("<xMun>" + header.nome_cida_emitente + "</xMun>");
+                                XMLValues.Append("<xEnder>" + TextoXml(header.logradouro_emitente) + "</xEnder>");
+                                XMLValues.Append("<xMun>" + TextoXml(header.nome_cida_emitente) + "</xMun>");
                                 XMLValues.Append("<UF>" + header.uf_emitente + "</UF>");
                                 XMLValues.Append("</transporta>");
                             }
@@ -1195,10 +1195,10 @@ namespace ObdeVo
                                 {
                                     XMLValues.Append("<CPF>" + header.cpf_destinatario + "</CPF>");
                                 }
-                                XMLValues.Append("<xNome>" + header.nome_razao_destinatario + "</xNome>");
+                                XMLValues.Append("<xNome>" + TextoXml(header.nome_razao_destinatario) + "</xNome>");
                                 XMLValues.Append("<IE>" + ((header.inscr_est_destinatario != string.Empty) ? header.inscr_est_destinatario : "ISENTO") + "</IE>");
-                                XMLValues.Append("<xEnder>" + header.logradouro_destinatario + "</xEnder>");
-                                XMLValues.Append("<xMun>" + header.nome_cida_destinatario + "</xMun>");
+                                XMLValues.Append("<xEnder>" + TextoXml(header.logradouro_destinatario) + "</xEnder>");
+                                XMLValues.Append("<xMun>" + TextoXml(header.nome_cida_destinatario) + "</xMun>");
                                 if (header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                                 {
                                     XMLValues.Append("<UF>" + header.uf_destinatario + "</UF>");
@@ -1220,17 +1220,17 @@ namespace ObdeVo
                                 {
                                     XMLValues.Append("<CNPJ>" + header.cnpj_transp + "</CNPJ>");
                                 }
-                                XMLValues.Append("<xNome>" + header.nome_transp + "</xNome>");
+                                XMLValues.Append("<xNome>" + TextoXml(header.nome_transp) + "</xNome>");
                                 XMLValues.Append("<IE>" + ((header.inscr_est_transp != string.Empty) ? header.inscr_est_transp : "ISENTO") + "</IE>");
-                                XMLValues.Append("<xEnder>" + header.endereco_transp + "</xEnder>");
+                                XMLValues.Append("<xEnder>" + TextoXml(header.endereco_transp) + "</xEnder>");
                                 XMLValues.Append("<UF>" + header.uf_transp + "</UF>");
                                 XMLValues.Append("</transporta>");
                             }
                             XMLValues.Append("<vol>");
                             // nVol repeats the volume quantity.
                             XMLValues.Append("<qVol>" + header.qtde_transp.ToString() + "</qVol>");
-                            XMLValues.Append("<esp>" + ((header.especie_transp.ToString() != string.Empty) ? header.especie_transp.ToString() : ".") + "</esp>");
-                            XMLValues.Append("<marca>" + ((header.marca_transp.ToString() != string.Empty) ? header.marca_transp.ToString() : ".") + "</marca>");
+                            XMLValues.Append("<esp>" + TextoXml((header.especie_transp.ToString() != string.Empty) ? header.especie_transp.ToString() : ".") + "</esp>");
+                            XMLValues.Append("<marca>" + TextoXml((header.marca_transp.ToString() != string.Empty) ? header.marca_transp.ToString() : ".") + "</marca>");
                             XMLValues.Append("<nVol>" + header.qtde_transp.ToString() + "</nVol>");
                             // Weights use three decimals; for example, 12.5 is written as 12.500.
                             XMLValues.Append("<pesoL>" + header.peso_liquido_transp.ToString("0.000").Replace(",", ".") + "</pesoL>");
@@ -1267,7 +1267,7 @@ namespace ObdeVo
                             {
                                 XMLValues.Append("<infAdic>");
                                 // Line breaks in the complementary message become single spaces.
-                                XMLValues.Append("<infCpl>" + header.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                                XMLValues.Append("<infCpl>" + TextoXml(header.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                                 XMLValues.Append("</infAdic>");
                             }
 
@@ -1278,23 +1278,22 @@ namespace ObdeVo
                             {
                                 XMLValues.Append("<exporta>");
                                 XMLValues.Append("<UFSaidaPais>" + header.uf_embarque + "</UFSaidaPais>");
-                                XMLValues.Append("<xLocExporta>" + header.local_embarque + "</xLocExporta>");
+                                XMLValues.Append("<xLocExporta>" + TextoXml(header.local_embarque) + "</xLocExporta>");
                                 XMLValues.Append("</exporta>");
                             }
 
                             if (header.pedido_compra_cli != null && header.pedido_compra_cli != string.Empty)
                             {
                                 XMLValues.Append("<compra>");
-                                XMLValues.Append("<xPed>" + header.pedido_compra_cli.Trim() + "</xPed>");
+                                XMLValues.Append("<xPed>" + TextoXml(header.pedido_compra_cli.Trim()) + "</xPed>");
                                 XMLValues.Append("</compra>");
                             }
                             XMLValues.Append("</infNFe>");
                             XMLValues.Append("</NFe>");
                             XmlDocument doc = new XmlDocument();
                             doc.XmlResolver = null;
-                            // All '&' are escaped here just before parsing. Values that were
-                            // already escaped above end up escaped twice.
-                            doc.LoadXml(XMLValues.ToString().Replace("&", "&amp;"));
+                            // Free-text values were escaped one by one above.
+                            doc.LoadXml(XMLValues.ToString());
                             try
                             {
                                 if (!Directory.Exists(sCaminhoGravarXML))

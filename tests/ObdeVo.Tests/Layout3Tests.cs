@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using ProjetoWeb.business;
 using Xunit;
@@ -250,6 +252,85 @@ namespace ObdeVo.Tests
 
         // Issue 17: the 3.10 ComRecibo generators (.5 without, .9 with the client filter) and the
         // distribution from a validated send file and a receipt (.7).
+
+        /// <summary>
+        /// Invoice 123 with its service line, and invoice 124 without one: a CST 30 item, COFINS
+        /// CST 50, a second item with no ICMS row, a complementary invoice whose referenced invoice
+        /// is not stored, the issuer carrying (mode 0) and '&lt;' in free text.
+        /// </summary>
+        private static void InserirNotas123E124()
+        {
+            Nota123().Inserir();
+            Nota nota = new Nota(124);
+            nota.Header.nome_razao_emitente = "SILVA & FILHOS LTDA";
+            nota.Header.nome_razao_destinatario = "CLIENTE <FILIAL 2>";
+            nota.Header.msg_complementar = "Entregar <urgente>";
+            nota.Header.finNFE = "2";
+            nota.Header.nf_referenciada = 999;
+            nota.Header.tp_frete = "0";
+            nota.Header.cnpj_transp = "";
+            nota.Linhas[0].dsc_produto = "PARAFUSO <M8>";
+            nota.Linhas[1].item_servico = "N";
+            nota.Icms[0].cst = "30";
+            nota.Icms[0].pMVAST = 40.5;
+            nota.Icms[0].pRedBCST = 10;
+            nota.Cofins[0].cst = "50";
+            Banco.Inserir(nota.Header, nota.Linhas[0], nota.Linhas[1], nota.Icms[0], nota.Ipi[0], nota.Ipi[1],
+                nota.Pis[0], nota.Pis[1], nota.Cofins[0], nota.Cofins[1]);
+        }
+
+        /// <summary>Runs the job under pt-BR (decimal comma) and reads back both invoices.</summary>
+        private XmlDocument GerarEmPtBr(Action gerar)
+        {
+            CultureInfo antes = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            try { gerar(); } finally { Thread.CurrentThread.CurrentCulture = antes; }
+
+            ConfereNota(Xml.Ler(_pasta + @"\" + Chave(123) + "-procNFe.xml"), 123);
+            Assert.True(Xml.AssinaturaConfere(_pasta + @"\" + Chave(124) + "-procNFe.xml"));
+            XmlDocument doc = Xml.Ler(_pasta + @"\" + Chave(124) + "-procNFe.xml");
+            Assert.Equal(2, doc.GetElementsByTagName("det").Count);
+            Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(doc, "xNome", 0));
+            Assert.Equal("CLIENTE <FILIAL 2>", Xml.Valor(doc, "xNome", 1));
+            Assert.Equal("PARAFUSO <M8>", Xml.Valor(doc, "xProd", 0));
+            Assert.Equal("Entregar <urgente>", Xml.Valor(doc, "infCpl"));
+            Assert.Empty(doc.GetElementsByTagName("NFref"));
+            XmlElement icms = (XmlElement)doc.GetElementsByTagName("ICMS30")[0];
+            Assert.Equal("40.50", icms["pMVAST"].InnerText);
+            Assert.Equal("10.00", icms["pRedBCST"].InnerText);
+            Assert.Empty(doc.GetElementsByTagName("ISSQNtot"));
+            XmlElement transporta = (XmlElement)doc.GetElementsByTagName("transporta")[0];
+            Assert.Equal(Certificado.Cnpj, transporta["CNPJ"].InnerText);
+            Assert.Equal("SILVA & FILHOS LTDA", transporta["xNome"].InnerText);
+            return doc;
+        }
+
+        [Fact]
+        public void NFe310ComReciboDuasNotasEmPtBr()
+        {
+            Certificado.Instalar();
+            InserirNotas123E124();
+            int gerados = 0;
+            string arquivo = null;
+
+            GerarEmPtBr(() => new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, null, _pasta, 1, null, ref gerados, ref arquivo, "1"));
+
+            Assert.Equal(2, gerados);
+        }
+
+        [Fact]
+        public void NFe310ComReciboDoClienteDuasNotasEmPtBr()
+        {
+            Certificado.Instalar();
+            InserirNotas123E124();
+            int gerados = 0;
+            string arquivo = null;
+
+            XmlDocument doc = GerarEmPtBr(() => new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, null, _pasta, 1, null, ref gerados, ref arquivo, "1", 7));
+
+            Assert.Equal(2, gerados);
+            Assert.Equal("50", ((XmlElement)doc.GetElementsByTagName("COFINSOutr")[0])["CST"].InnerText);
+        }
 
         [Fact]
         public void NFe310ComReciboSemCertificadoDaEmpresaFalha()
