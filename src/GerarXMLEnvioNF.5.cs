@@ -168,7 +168,7 @@ namespace ObdeVo
                     elementos.Append("<cDV>" + dDigito + "</cDV>");
                     elementos.Append("<tpAmb>" + empresa3[0].tipo_ambiente_nfe.ToString() + "</tpAmb>");
                     elementos.Append("<finNFe>" + gnfe_nf_header.finNFE + "</finNFe>");
-                    elementos.Append("<indFinal>" + (gnfe_nf_header.consumidor_final.Equals("S") ? "1" : "0") + "</indFinal>");
+                    elementos.Append("<indFinal>" + (gnfe_nf_header.consumidor_final.ToUpper().Equals("S") ? "1" : "0") + "</indFinal>");
                     elementos.Append("<indPres>" + gnfe_nf_header.indPres + "</indPres>");
                     elementos.Append("<procEmi>0</procEmi>");
                     elementos.Append("<verProc>NFE MODULOS</verProc>");

@@ -159,9 +159,8 @@ namespace ObdeVo
                         XMLValues.Append("<cDV>" + iDV + "</cDV>");
                         XMLValues.Append("<tpAmb>" + listaEmpresa[0].tipo_ambiente_nfe.ToString() + "</tpAmb>");
                         XMLValues.Append("<finNFe>" + header.finNFE + "</finNFe>");
-                        // Only an uppercase "S" marks a final consumer here. Later checks
-                        // upper-case the value first.
-                        XMLValues.Append("<indFinal>" + ((header.consumidor_final.Equals("S")) ? "1" : "0") + "</indFinal>");
+                        // "S" in either case marks a final consumer, as in the later checks.
+                        XMLValues.Append("<indFinal>" + ((header.consumidor_final.ToUpper().Equals("S")) ? "1" : "0") + "</indFinal>");
                         XMLValues.Append("<indPres>" + header.indPres + "</indPres>");
                         XMLValues.Append("<procEmi>0</procEmi>");
                         XMLValues.Append("<verProc>NFE MODULOS</verProc>");
