@@ -50,8 +50,8 @@ namespace ObdeVo
 
                 if (xNFeHeader_NF.Count > 0)
                 {
-                    // xDados is replaced at the start of each header, so when several headers
-                    // match the filter, the returned string holds only the last header's XML.
+                    // Each header's NFe is appended to xDados, so when several headers match
+                    // the filter, the returned string holds all of them in order.
                     foreach (GNFE_NF_Header xNF_Header in xNFeHeader_NF)
                     {
                         bISSQN = false;
@@ -77,7 +77,6 @@ namespace ObdeVo
 
 
 
-                        xDados = new StringBuilder();
 
                         #region DADOS DA NF-E
                         xDados.Append("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
@@ -88,7 +87,7 @@ namespace ObdeVo
                         xDados.Append("<ide>");
                         xDados.Append("<cUF>" + xNF_Header.cod_municio_uf.Substring(0, 2) + "</cUF>");
                         xDados.Append("<cNF>" + xNF_Header.numr_nf.ToString().PadLeft(8, '0') + "</cNF>");
-                        xDados.Append("<natOp>" + xNF_Header.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                        xDados.Append("<natOp>" + TextoXml(xNF_Header.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                         xDados.Append("<indPag>" + xNF_Header.indPag + "</indPag>");
                         xDados.Append("<mod>55</mod>");
                         xDados.Append("<serie>" + xNF_Header.numr_serie + "</serie>");
@@ -156,9 +155,8 @@ namespace ObdeVo
 
 
                         // For finNFE "2", the referenced invoice is looked up by nf_referenciada
-                        // but with the series passed in by the caller, not the current header's
-                        // series. The lookup's first row is used directly, so an empty result
-                        // throws.
+                        // with the series passed in by the caller (no filter when empty). When it
+                        // is not found, no NFref is written.
                         if (xNF_Header.finNFE.Equals("2"))
                         {
                             #region
@@ -170,9 +168,12 @@ namespace ObdeVo
 
                             List<GNFE_NF_Header> xNFeHeaderRefNf_NF = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(xLstChaveRefNf);
 
-                            xDados.Append("<NFref>");
-                            xDados.Append("<refNFe>" + xNFeHeaderRefNf_NF[0].chave_acesso + "</refNFe>");
-                            xDados.Append("</NFref>");
+                            if (xNFeHeaderRefNf_NF.Count > 0)
+                            {
+                                xDados.Append("<NFref>");
+                                xDados.Append("<refNFe>" + xNFeHeaderRefNf_NF[0].chave_acesso + "</refNFe>");
+                                xDados.Append("</NFref>");
+                            }
                             #endregion
                         }
                         else if (xNF_Header.finNFE.Equals("4"))
@@ -239,15 +240,15 @@ namespace ObdeVo
                         #region EMITENTE
                         xDados.Append("<emit>");
                         xDados.Append("<CNPJ>" + xNF_Header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                        xDados.Append("<xNome>" + xNF_Header.nome_razao_emitente + "</xNome>");
-                        xDados.Append("<xFant>" + xNF_Header.nome_fantasia_emitente + "</xFant>");
+                        xDados.Append("<xNome>" + TextoXml(xNF_Header.nome_razao_emitente) + "</xNome>");
+                        xDados.Append("<xFant>" + TextoXml(xNF_Header.nome_fantasia_emitente) + "</xFant>");
                         xDados.Append("<enderEmit>");
 
-                        xDados.Append("<xLgr>" + xNF_Header.logradouro_emitente + "</xLgr>");
-                        xDados.Append("<nro>" + xNF_Header.numero_emitente + "</nro>");
-                        xDados.Append("<xBairro>" + xNF_Header.bairro_emitente + "</xBairro>");
+                        xDados.Append("<xLgr>" + TextoXml(xNF_Header.logradouro_emitente) + "</xLgr>");
+                        xDados.Append("<nro>" + TextoXml(xNF_Header.numero_emitente) + "</nro>");
+                        xDados.Append("<xBairro>" + TextoXml(xNF_Header.bairro_emitente) + "</xBairro>");
                         xDados.Append("<cMun>" + xNF_Header.ibge_municipio_emitente + "</cMun>");
-                        xDados.Append("<xMun>" + xNF_Header.nome_cida_emitente + "</xMun>");
+                        xDados.Append("<xMun>" + TextoXml(xNF_Header.nome_cida_emitente) + "</xMun>");
 
                         xDados.Append("<UF>" + xNF_Header.uf_emitente + "</UF>");
                         xDados.Append("<CEP>" + xNF_Header.cep_emitente + "</CEP>");
@@ -299,22 +300,22 @@ namespace ObdeVo
                             xDados.Append("<idEstrangeiro>" + xNF_Header.inscr_est_destinatario + "</idEstrangeiro>");
                         }
 
-                        xDados.Append("<xNome>" + xNF_Header.nome_razao_destinatario.ToString().Replace("Ú","U") + "</xNome>");
+                        xDados.Append("<xNome>" + TextoXml(xNF_Header.nome_razao_destinatario.ToString().Replace("Ú","U")) + "</xNome>");
                         xDados.Append("<enderDest>");
-                        xDados.Append("<xLgr>" + xNF_Header.logradouro_destinatario + "</xLgr>");
-                        xDados.Append("<nro>" + xNF_Header.numero_destinatario + "</nro>");
+                        xDados.Append("<xLgr>" + TextoXml(xNF_Header.logradouro_destinatario) + "</xLgr>");
+                        xDados.Append("<nro>" + TextoXml(xNF_Header.numero_destinatario) + "</nro>");
                         // Foreign recipients (city "EXTERIOR", compared case-insensitively) get
                         // the fixed value "EX" for both district and state.
                         if (xNF_Header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         {
-                            xDados.Append("<xBairro>" + xNF_Header.bairro_destinatario + "</xBairro>");
+                            xDados.Append("<xBairro>" + TextoXml(xNF_Header.bairro_destinatario) + "</xBairro>");
                         }
                         else
                         {
                             xDados.Append("<xBairro>EX</xBairro>");
                         }
                         xDados.Append("<cMun>" + xNF_Header.ibge_municipio_destinatario + "</cMun>");
-                        xDados.Append("<xMun>" + xNF_Header.nome_cida_destinatario + "</xMun>");
+                        xDados.Append("<xMun>" + TextoXml(xNF_Header.nome_cida_destinatario) + "</xMun>");
                         if (xNF_Header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         {
                             xDados.Append("<UF>" + xNF_Header.uf_destinatario + "</UF>");
@@ -328,7 +329,7 @@ namespace ObdeVo
                         // The country code is taken from cod_pais_emitenmte, while the country
                         // name comes from the recipient fields.
                         xDados.Append("<cPais>" + xNF_Header.cod_pais_emitenmte + "</cPais>");
-                        xDados.Append("<xPais>" + xNF_Header.nome_pais_destinatario + "</xPais>");
+                        xDados.Append("<xPais>" + TextoXml(xNF_Header.nome_pais_destinatario) + "</xPais>");
                         xDados.Append("<fone>" + (xNF_Header.telefone_destinatario.ToString() == string.Empty ? "." : xNF_Header.telefone_destinatario) + "</fone>");
                         xDados.Append("</enderDest>");
 
@@ -399,7 +400,7 @@ namespace ObdeVo
                                 xDados.Append("<prod>");
                                 // When there is no product code, the description is used in its
                                 // place, cut to its first 60 characters.
-                                xDados.Append("<cProd>" + (xLstLinhas[i].cod_produto != string.Empty ? xLstLinhas[i].cod_produto : (xLstLinhas[i].dsc_produto.Length <= 60 ? xLstLinhas[i].dsc_produto : xLstLinhas[i].dsc_produto.Substring(0, 60))) + "</cProd>");
+                                xDados.Append("<cProd>" + TextoXml(xLstLinhas[i].cod_produto != string.Empty ? xLstLinhas[i].cod_produto : (xLstLinhas[i].dsc_produto.Length <= 60 ? xLstLinhas[i].dsc_produto : xLstLinhas[i].dsc_produto.Substring(0, 60))) + "</cProd>");
                                 // cEAN is filled only when the company opts in and the line has a
                                 // value. In every other case the element is written empty.
                                 if (xLstEmpresa[0].envia_cean_xml == "S")
@@ -419,7 +420,7 @@ namespace ObdeVo
                                 }
                                 // Hyphens in the description are turned into spaces after
                                 // trimming.
-                                xDados.Append("<xProd>" + xLstLinhas[i].dsc_produto.ToString().Trim().Replace("-", " ") + "</xProd>");
+                                xDados.Append("<xProd>" + TextoXml(xLstLinhas[i].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
                                 // An empty NCM falls back to "99", and an empty unit falls back to
                                 // "COM".
                                 xDados.Append("<NCM>" + (xLstLinhas[i].cod_ncm != string.Empty ? xLstLinhas[i].cod_ncm : "99") + "</NCM>");
@@ -436,10 +437,9 @@ namespace ObdeVo
 
                                 List<GNFE_NF_Icms> xLstIcmsCest = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(xIcmsCest);
 
-                                // CEST is written only for the listed ICMS CST/CSOSN codes. The
-                                // tax row is read with [0] and no count check, so a line without
-                                // an ICMS row throws and ends up in the outer catch.
-                                if (xLstIcmsCest[0].cst == "10" || xLstIcmsCest[0].cst == "30" || xLstIcmsCest[0].cst == "60" || xLstIcmsCest[0].cst == "70" || xLstIcmsCest[0].cst == "90" || xLstIcmsCest[0].cst == "201" || xLstIcmsCest[0].cst == "202" || xLstIcmsCest[0].cst == "203" || xLstIcmsCest[0].cst == "500" || xLstIcmsCest[0].cst == "900" && xLstIcmsCest[0].vICMSST > 0)
+                                // CEST is written only for the listed ICMS CST/CSOSN codes. A line
+                                // without an ICMS row gets no CEST and, below, no ICMS group.
+                                if (xLstIcmsCest.Count > 0 && (xLstIcmsCest[0].cst == "10" || xLstIcmsCest[0].cst == "30" || xLstIcmsCest[0].cst == "60" || xLstIcmsCest[0].cst == "70" || xLstIcmsCest[0].cst == "90" || xLstIcmsCest[0].cst == "201" || xLstIcmsCest[0].cst == "202" || xLstIcmsCest[0].cst == "203" || xLstIcmsCest[0].cst == "500" || xLstIcmsCest[0].cst == "900" && xLstIcmsCest[0].vICMSST > 0))
                                 {
                                     xDados.Append("<CEST>" + xLstIcmsCest[0].cest + "</CEST>");
                                 }
@@ -553,7 +553,7 @@ namespace ObdeVo
                                     xDados.Append("<DI>");
                                     xDados.Append("<nDI>" + xLstLinhas[i].nr_di + "</nDI>");
                                     xDados.Append("<dDI>" + DateTime.Parse(xLstLinhas[i].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                    xDados.Append("<xLocDesemb>" + xLstLinhas[i].xLocDesemb + "</xLocDesemb>");
+                                    xDados.Append("<xLocDesemb>" + TextoXml(xLstLinhas[i].xLocDesemb) + "</xLocDesemb>");
                                     xDados.Append("<UFDesemb>" + xLstLinhas[i].UFDesemb + "</UFDesemb>");
                                     xDados.Append("<dDesemb>" + xLstLinhas[i].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                     xDados.Append("<tpViaTransp>" + xLstLinhas[i].tpViaTransp + "</tpViaTransp>");
@@ -587,7 +587,7 @@ namespace ObdeVo
                                 // non-empty order number.
                                 if (xLstLinhas[i].xPed != string.Empty)
                                 {
-                                    xDados.Append("<xPed>" + xLstLinhas[i].xPed + "</xPed>");
+                                    xDados.Append("<xPed>" + TextoXml(xLstLinhas[i].xPed) + "</xPed>");
                                     xDados.Append("<nItemPed>" + xLstLinhas[i].nItemPed + "</nItemPed>");
                                 }
 
@@ -733,10 +733,8 @@ namespace ObdeVo
                                         xDados.Append("<orig>" + xLstIcms[0].orig + "</orig>");
                                         xDados.Append("<CST>" + xLstIcms[0].cst.ToString() + "</CST>");
                                         xDados.Append("<modBCST>" + xLstIcms[0].modBCST.ToString() + "</modBCST>");
-                                        xDados.Append("<pMVAST>" + xLstIcms[0].pMVAST.ToString() + "</pMVAST>");
-                                        // In the CST 30 group, pRedBCST is filled from
-                                        // percentual_icms.
-                                        xDados.Append("<pRedBCST>" + xLstIcms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                        xDados.Append("<pMVAST>" + xLstIcms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                        xDados.Append("<pRedBCST>" + xLstIcms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                         xDados.Append("<vBCST>" + (xLstIcms[0].vBCST.ToString() == string.Empty ? ("0.00") : xLstIcms[0].vBCST.ToString("0.00").Replace(",", ".")) + "</vBCST>");
                                         xDados.Append("<pICMSST>" + xLstIcms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                         xDados.Append("<vICMSST>" + xLstIcms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -778,7 +776,7 @@ namespace ObdeVo
                                         xDados.Append("<orig>" + xLstIcms[0].orig + "</orig>");
                                         xDados.Append("<CST>" + xLstIcms[0].cst.ToString() + "</CST>");
                                         xDados.Append("<modBC>" + xLstIcms[0].modBC.ToString() + "</modBC>");
-                                        xDados.Append("<pRedBC>" + xLstIcms[0].pRedBC.ToString() + "</pRedBC>");
+                                        xDados.Append("<pRedBC>" + xLstIcms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                         xDados.Append("<vBC>" + (xLstIcms[0].vBC.ToString() == string.Empty ? ("0.00") : xLstIcms[0].vBC.ToString("0.00").Replace(",", ".")) + "</vBC>");
                                         xDados.Append("<pICMS>" + (xLstIcms[0].percentual_icms.ToString("0.00").Replace(",", ".")) + "</pICMS>");
                                         xDados.Append("<vICMSOp>" + (xLstIcms[0].vICMSOp.ToString("0.00").Replace(",", ".")) + "</vICMSOp>");
@@ -838,19 +836,16 @@ namespace ObdeVo
                                         xDados.Append("<CST>" + xLstIcms[0].cst.ToString() + "</CST>");
                                         xDados.Append("<modBC>" + xLstIcms[0].modBC.ToString() + "</modBC>");
                                         xDados.Append("<vBC>" + (xLstIcms[0].vBC.ToString() == string.Empty ? ("0.00") : xLstIcms[0].vBC.ToString("0.00").Replace(",", ".")) + "</vBC>");
-                                        // In the Part and ST groups, several values use plain
-                                        // ToString() with no fixed format or comma replacement, so
-                                        // their decimal separator follows the current culture.
-                                        xDados.Append("<pRedBC>" + xLstIcms[0].pRedBC.ToString() + "</pRedBC>");
-                                        xDados.Append("<pICMS>" + xLstIcms[0].percentual_icms.ToString() + "</pICMS>");
+                                        xDados.Append("<pRedBC>" + xLstIcms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                        xDados.Append("<pICMS>" + xLstIcms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                         xDados.Append("<vICMS>" + xLstIcms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                         xDados.Append("<modBCST>" + xLstIcms[0].modBCST.ToString() + "</modBCST>");
-                                        xDados.Append("<pMVAST>" + xLstIcms[0].pMVAST.ToString() + "</pMVAST>");
-                                        xDados.Append("<pRedBCST>" + xLstIcms[0].pRedBCST.ToString() + "</pRedBCST>");
-                                        xDados.Append("<vBCST>" + xLstIcms[0].vBCST.ToString() + "</vBCST>");
-                                        xDados.Append("<pICMSST>" + xLstIcms[0].pICMSST.ToString() + "</pICMSST>");
-                                        xDados.Append("<vICMSST>" + xLstIcms[0].vICMSST.ToString() + "</vICMSST>");
-                                        xDados.Append("<pBCOp>" + xLstIcms[0].pBCOp.ToString() + "</pBCOp>");
+                                        xDados.Append("<pMVAST>" + xLstIcms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                        xDados.Append("<pRedBCST>" + xLstIcms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                        xDados.Append("<vBCST>" + xLstIcms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                        xDados.Append("<pICMSST>" + xLstIcms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                        xDados.Append("<vICMSST>" + xLstIcms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                        xDados.Append("<pBCOp>" + xLstIcms[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                         xDados.Append("<UFST>" + xLstIcms[0].UFST.ToString() + "</UFST>");
                                         xDados.Append("</ICMSPart>");
                                         xDados.Append("</ICMS>");
@@ -861,10 +856,10 @@ namespace ObdeVo
                                         xDados.Append("<ICMSST>");
                                         xDados.Append("<orig>" + xLstIcms[0].orig + "</orig>");
                                         xDados.Append("<CST>" + xLstIcms[0].cst.ToString() + "</CST>");
-                                        xDados.Append("<vBCSTRet>" + (xLstIcms[0].vBCSTRet.ToString()) + "</vBCSTRet>");
-                                        xDados.Append("<vICMSSTRet>" + (xLstIcms[0].vICMSSTRet.ToString()) + "</vICMSSTRet>");
-                                        xDados.Append("<vBCSTDest>" + (xLstIcms[0].vBCSTDest.ToString()) + "</vBCSTDest>");
-                                        xDados.Append("<vICMSSTDest>" + (xLstIcms[0].vICMSSTDest.ToString()) + "</vICMSSTDest>");
+                                        xDados.Append("<vBCSTRet>" + (xLstIcms[0].vBCSTRet.ToString("0.00").Replace(",", ".")) + "</vBCSTRet>");
+                                        xDados.Append("<vICMSSTRet>" + (xLstIcms[0].vICMSSTRet.ToString("0.00").Replace(",", ".")) + "</vICMSSTRet>");
+                                        xDados.Append("<vBCSTDest>" + (xLstIcms[0].vBCSTDest.ToString("0.00").Replace(",", ".")) + "</vBCSTDest>");
+                                        xDados.Append("<vICMSSTDest>" + (xLstIcms[0].vICMSSTDest.ToString("0.00").Replace(",", ".")) + "</vICMSSTDest>");
                                         xDados.Append("</ICMSST>");
                                         xDados.Append("</ICMS>");
                                     }
@@ -1128,9 +1123,8 @@ namespace ObdeVo
                                 List<GNFE_NF_Cofins> xLstCofins = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(xCofins);
 
                                 xDados.Append("<COFINS>");
-                                // COFINS treats 50 as a rate-based CST, while PIS puts 50 in
-                                // PISOutr.
-                                if (xLstCofins[0].cst == "01" || xLstCofins[0].cst == "02" || xLstCofins[0].cst == "50")
+                                // COFINS puts 50 in COFINSOutr, as PIS puts 50 in PISOutr.
+                                if (xLstCofins[0].cst == "01" || xLstCofins[0].cst == "02")
                                 {
                                     xDados.Append("<COFINSAliq>");
                                     xDados.Append("<CST>" + xLstCofins[0].cst + "</CST>");
@@ -1170,7 +1164,7 @@ namespace ObdeVo
                                     xDados.Append("<vCOFINS>0.00</vCOFINS>");
                                     xDados.Append("</COFINSOutr>");
                                 }
-                                else if (xLstCofins[0].cst == "71" || xLstCofins[0].cst == "49")
+                                else if (xLstCofins[0].cst == "71" || xLstCofins[0].cst == "49" || xLstCofins[0].cst == "50")
                                 {
                                     xDados.Append("<COFINSOutr>");
                                     xDados.Append("<CST>" + xLstCofins[0].cst + "</CST>");
@@ -1225,7 +1219,7 @@ namespace ObdeVo
                                 xDados.Append("</imposto>");
                                 if (xLstLinhas[i].infAdProd != string.Empty)
                                 {
-                                    xDados.Append("<infAdProd>" + xLstLinhas[i].infAdProd + "</infAdProd>");
+                                    xDados.Append("<infAdProd>" + TextoXml(xLstLinhas[i].infAdProd) + "</infAdProd>");
                                 }
                                 xDados.Append("</det>");
 
@@ -1302,21 +1296,21 @@ namespace ObdeVo
                             {
                                 xDados.Append("<transporta>");
                                 xDados.Append("<CNPJ>" + xNF_Header.cnpj_transp + "</CNPJ>");
-                                xDados.Append("<xNome>" + xNF_Header.nome_transp + "</xNome>");
+                                xDados.Append("<xNome>" + TextoXml(xNF_Header.nome_transp) + "</xNome>");
                                 xDados.Append("<IE>" + (xNF_Header.inscr_est_transp == string.Empty ? ("ISENTO") : xNF_Header.inscr_est_transp) + "</IE>");
-                                xDados.Append("<xEnder>" + xNF_Header.endereco_transp + "</xEnder>");
-                                xDados.Append("<xMun>" + xNF_Header.municipio_transp + "</xMun>");
+                                xDados.Append("<xEnder>" + TextoXml(xNF_Header.endereco_transp) + "</xEnder>");
+                                xDados.Append("<xMun>" + TextoXml(xNF_Header.municipio_transp) + "</xMun>");
                                 xDados.Append("<UF>" + xNF_Header.uf_transp + "</UF>");
                                 xDados.Append("</transporta>");
                             }
                             else if (xNF_Header.tp_frete.ToString() == "0")
                             {
                                 xDados.Append("<transporta>");
-                                xDados.Append("<CNPJ>" + xNF_Header.cnpj_emitente + "</CNPJ>");
-                                xDados.Append("<xNome>" + xNF_Header.nome_razao_emitente + "</xNome>");
+                                xDados.Append("<CNPJ>" + xNF_Header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                                xDados.Append("<xNome>" + TextoXml(xNF_Header.nome_razao_emitente) + "</xNome>");
                                 xDados.Append("<IE>" + (xNF_Header.inscr_est_emitente == string.Empty ? ("ISENTO") : xNF_Header.inscr_est_emitente) + "</IE>");
-                                xDados.Append("<xEnder>" + xNF_Header.logradouro_emitente + "</xEnder>");
-                                xDados.Append("<xMun>" + xNF_Header.nome_cida_emitente + "</xMun>");
+                                xDados.Append("<xEnder>" + TextoXml(xNF_Header.logradouro_emitente) + "</xEnder>");
+                                xDados.Append("<xMun>" + TextoXml(xNF_Header.nome_cida_emitente) + "</xMun>");
                                 xDados.Append("<UF>" + xNF_Header.uf_emitente + "</UF>");
                                 xDados.Append("</transporta>");
                             }
@@ -1331,10 +1325,10 @@ namespace ObdeVo
                                 {
                                     xDados.Append("<CPF>" + xNF_Header.cpf_destinatario + "</CPF>");
                                 }
-                                xDados.Append("<xNome>" + xNF_Header.nome_razao_destinatario + "</xNome>");
+                                xDados.Append("<xNome>" + TextoXml(xNF_Header.nome_razao_destinatario) + "</xNome>");
                                 xDados.Append("<IE>" + (xNF_Header.inscr_est_destinatario == string.Empty ? ("ISENTO") : xNF_Header.inscr_est_destinatario) + "</IE>");
-                                xDados.Append("<xEnder>" + xNF_Header.logradouro_destinatario + "</xEnder>");
-                                xDados.Append("<xMun>" + xNF_Header.nome_cida_destinatario + "</xMun>");
+                                xDados.Append("<xEnder>" + TextoXml(xNF_Header.logradouro_destinatario) + "</xEnder>");
+                                xDados.Append("<xMun>" + TextoXml(xNF_Header.nome_cida_destinatario) + "</xMun>");
                                 if (xNF_Header.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                                 {
                                     xDados.Append("<UF>" + xNF_Header.uf_destinatario + "</UF>");
@@ -1357,16 +1351,16 @@ namespace ObdeVo
                                     xDados.Append("<CNPJ>" + xNF_Header.cnpj_transp + "</CNPJ>");
                                 }
 
-                                xDados.Append("<xNome>" + xNF_Header.nome_transp + "</xNome>");
+                                xDados.Append("<xNome>" + TextoXml(xNF_Header.nome_transp) + "</xNome>");
                                 xDados.Append("<IE>" + (xNF_Header.inscr_est_transp == string.Empty ? ("ISENTO") : xNF_Header.inscr_est_transp) + "</IE>");
-                                xDados.Append("<xEnder>" + xNF_Header.endereco_transp + "</xEnder>");
+                                xDados.Append("<xEnder>" + TextoXml(xNF_Header.endereco_transp) + "</xEnder>");
                                 xDados.Append("<UF>" + xNF_Header.uf_transp + "</UF>");
                                 xDados.Append("</transporta>");
                             }
                             xDados.Append("<vol>");
                             xDados.Append("<qVol>" + xNF_Header.qtde_transp.ToString() + "</qVol>");
-                            xDados.Append("<esp>" + (xNF_Header.especie_transp.ToString() == string.Empty ? (".") : xNF_Header.especie_transp.ToString()) + "</esp>");
-                            xDados.Append("<marca>" + (xNF_Header.marca_transp.ToString() == string.Empty ? (".") : xNF_Header.marca_transp.ToString()) + "</marca>");
+                            xDados.Append("<esp>" + (xNF_Header.especie_transp.ToString() == string.Empty ? (".") : TextoXml(xNF_Header.especie_transp)) + "</esp>");
+                            xDados.Append("<marca>" + (xNF_Header.marca_transp.ToString() == string.Empty ? (".") : TextoXml(xNF_Header.marca_transp)) + "</marca>");
                             // nVol repeats the volume quantity converted to an integer.
                             // Convert.ToInt32 rounds half to even, so 2.5 gives 2.
                             xDados.Append("<nVol>" + Convert.ToInt32(xNF_Header.qtde_transp) + "</nVol>");
@@ -1412,7 +1406,7 @@ namespace ObdeVo
                             if (xNF_Header.msg_complementar.Trim() != string.Empty)
                             {
                                 xDados.Append("<infAdic>");
-                                xDados.Append("<infCpl>" + xNF_Header.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                                xDados.Append("<infCpl>" + TextoXml(xNF_Header.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                                 xDados.Append("</infAdic>");
                             }
 
@@ -1423,14 +1417,14 @@ namespace ObdeVo
                             {
                                 xDados.Append("<exporta>");
                                 xDados.Append("<UFSaidaPais>" + (xNF_Header.uf_embarque) + "</UFSaidaPais>");
-                                xDados.Append("<xLocExporta>" + (xNF_Header.local_embarque) + "</xLocExporta>");
+                                xDados.Append("<xLocExporta>" + TextoXml(xNF_Header.local_embarque) + "</xLocExporta>");
                                 xDados.Append("</exporta>");
                             }
 
                             if (xNF_Header.pedido_compra_cli != null && xNF_Header.pedido_compra_cli != string.Empty)
                             {
                                 // The customer purchase order is trimmed before it is written.
-                                xDados.Append("<compra><xPed>" + xNF_Header.pedido_compra_cli.Trim() + "</xPed></compra>");
+                                xDados.Append("<compra><xPed>" + TextoXml(xNF_Header.pedido_compra_cli.Trim()) + "</xPed></compra>");
                             }
 
                             xDados.Append("</infNFe>");
@@ -1445,9 +1439,8 @@ namespace ObdeVo
                     return "Erro ao obter dados";
                 }
 
-                // Every '&' in the finished document, the issuer names included, is escaped
-                // here before the text is returned.
-                return xDados.ToString().Replace("&", "&amp;");
+                // The free-text fields were escaped as they were written.
+                return xDados.ToString();
             }
 
             catch

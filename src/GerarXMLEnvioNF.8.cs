@@ -87,7 +87,7 @@ namespace ObdeVo
                     // The numeric code is padded to 8 digits. It must stay equal to the last 8
                     // digits of the key body built above.
                     xml.Append("<cNF>" + item.numr_nf.ToString().PadLeft(8, '0') + "</cNF>");
-                    xml.Append("<natOp>" + item.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                    xml.Append("<natOp>" + TextoXml(item.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                     xml.Append("<indPag>" + item.indPag + "</indPag>");
                     xml.Append("<mod>55</mod>");
                     xml.Append("<serie>" + item.numr_serie + "</serie>");
@@ -155,8 +155,8 @@ namespace ObdeVo
                         }
                     }
                     // Purpose "2" looks up the referenced invoice by number, using the series
-                    // passed in rather than the current header's series, and cites its stored
-                    // access key. lstNotasRef[0] throws if no such invoice is found.
+                    // passed in (no filter when empty), and cites its stored access key. When
+                    // no such invoice is found, no NFref is written.
                     if (item.finNFE.Equals("2"))
                     {
                         GNFE_NF_Header transHeaderRef = new GNFE_NF_Header();
@@ -166,9 +166,12 @@ namespace ObdeVo
                         transHeaderRef.fk_adm_cli = iFkAdmCli;
 
                         List<GNFE_NF_Header> lstNotasRef = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(transHeaderRef);
-                        xml.Append("<NFref>");
-                        xml.Append("<refNFe>" + lstNotasRef[0].chave_acesso + "</refNFe>");
-                        xml.Append("</NFref>");
+                        if (lstNotasRef.Count > 0)
+                        {
+                            xml.Append("<NFref>");
+                            xml.Append("<refNFe>" + lstNotasRef[0].chave_acesso + "</refNFe>");
+                            xml.Append("</NFref>");
+                        }
                     }
                     else
                         if (item.finNFE.Equals("4"))
@@ -222,14 +225,14 @@ namespace ObdeVo
                     // The CNPJ is written with '.', '-' and '/' removed, the same cleaning used
                     // when building the key.
                     xml.Append("<CNPJ>" + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    xml.Append("<xNome>" + item.nome_razao_emitente + "</xNome>");
-                    xml.Append("<xFant>" + item.nome_fantasia_emitente + "</xFant>");
+                    xml.Append("<xNome>" + TextoXml(item.nome_razao_emitente) + "</xNome>");
+                    xml.Append("<xFant>" + TextoXml(item.nome_fantasia_emitente) + "</xFant>");
                     xml.Append("<enderEmit>");
-                    xml.Append("<xLgr>" + item.logradouro_emitente + "</xLgr>");
-                    xml.Append("<nro>" + item.numero_emitente + "</nro>");
-                    xml.Append("<xBairro>" + item.bairro_emitente + "</xBairro>");
+                    xml.Append("<xLgr>" + TextoXml(item.logradouro_emitente) + "</xLgr>");
+                    xml.Append("<nro>" + TextoXml(item.numero_emitente) + "</nro>");
+                    xml.Append("<xBairro>" + TextoXml(item.bairro_emitente) + "</xBairro>");
                     xml.Append("<cMun>" + item.ibge_municipio_emitente + "</cMun>");
-                    xml.Append("<xMun>" + item.nome_cida_emitente + "</xMun>");
+                    xml.Append("<xMun>" + TextoXml(item.nome_cida_emitente) + "</xMun>");
                     xml.Append("<UF>" + item.uf_emitente + "</UF>");
                     xml.Append("<CEP>" + item.cep_emitente + "</CEP>");
                     xml.Append("<cPais>1058</cPais>");
@@ -261,19 +264,19 @@ namespace ObdeVo
                     else if (item.nome_cida_destinatario.ToUpper() == "EXTERIOR")
                         xml.Append("<idEstrangeiro>" + item.inscr_est_destinatario + "</idEstrangeiro>");
 
-                    xml.Append("<xNome>" + item.nome_razao_destinatario.ToString().Replace("Ú", "U") + "</xNome>");
+                    xml.Append("<xNome>" + TextoXml(item.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
                     xml.Append("<enderDest>");
-                    xml.Append("<xLgr>" + item.logradouro_destinatario + "</xLgr>");
-                    xml.Append("<nro>" + item.numero_destinatario + "</nro>");
+                    xml.Append("<xLgr>" + TextoXml(item.logradouro_destinatario) + "</xLgr>");
+                    xml.Append("<nro>" + TextoXml(item.numero_destinatario) + "</nro>");
 
                     // A foreign destination has its district and state written as "EX".
                     if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
-                        xml.Append("<xBairro>" + item.bairro_destinatario + "</xBairro>");
+                        xml.Append("<xBairro>" + TextoXml(item.bairro_destinatario) + "</xBairro>");
                     else
                         xml.Append("<xBairro>EX</xBairro>");
 
                     xml.Append("<cMun>" + item.ibge_municipio_destinatario + "</cMun>");
-                    xml.Append("<xMun>" + item.nome_cida_destinatario + "</xMun>");
+                    xml.Append("<xMun>" + TextoXml(item.nome_cida_destinatario) + "</xMun>");
 
                     if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         xml.Append("<UF>" + item.uf_destinatario + "</UF>");
@@ -285,7 +288,7 @@ namespace ObdeVo
                     // The country code is read from the field named cod_pais_emitenmte while the
                     // country name comes from the destination.
                     xml.Append("<cPais>" + item.cod_pais_emitenmte + "</cPais>");
-                    xml.Append("<xPais>" + item.nome_pais_destinatario + "</xPais>");
+                    xml.Append("<xPais>" + TextoXml(item.nome_pais_destinatario) + "</xPais>");
                     xml.Append("<fone>" + ((item.telefone_destinatario.ToString() != string.Empty) ? item.telefone_destinatario : ".") + "</fone>");
                     xml.Append("</enderDest>");
                     xml.Append("<indIEDest>" + item.indIEDest + "</indIEDest>");
@@ -335,7 +338,7 @@ namespace ObdeVo
                             xml.Append("<prod>");
                             // With no product code, the description is used, cut to its first 60
                             // characters.
-                            xml.Append("<cProd>" + ((lstLines[i].cod_produto != string.Empty) ? lstLines[i].cod_produto :
+                            xml.Append("<cProd>" + TextoXml((lstLines[i].cod_produto != string.Empty) ? lstLines[i].cod_produto :
                                                   (lstLines[i].dsc_produto.Length <= 60) ? lstLines[i].dsc_produto : lstLines[i].dsc_produto.Substring(0, 60)) + "</cProd>");
 
                             // The real EAN is sent only when the company has envia_cean_xml "S"
@@ -352,7 +355,7 @@ namespace ObdeVo
                                 xml.Append("<cEAN/>");
 
                             // Hyphens in the description become spaces.
-                            xml.Append("<xProd>" + lstLines[i].dsc_produto.ToString().Trim().Replace("-"," ") + "</xProd>");
+                            xml.Append("<xProd>" + TextoXml(lstLines[i].dsc_produto.ToString().Trim().Replace("-"," ")) + "</xProd>");
                             // An empty NCM is sent as "99".
                             xml.Append("<NCM>" + ((lstLines[i].cod_ncm != string.Empty) ? lstLines[i].cod_ncm : "99") + "</NCM>");
 
@@ -369,10 +372,9 @@ namespace ObdeVo
 
                             // && binds tighter than ||. So the vICMSST > 0 test applies only to
                             // CST "900", and every other code listed writes <CEST> whatever its ST
-                            // value. lstIcms[0] throws if a line has no ICMS record; the
-                            // lstIcms.Count check below comes too late to guard this line.
-                            if (lstIcms[0].cst == "10" || lstIcms[0].cst == "30" || lstIcms[0].cst == "60" || lstIcms[0].cst == "70" || lstIcms[0].cst == "90" ||
-                                lstIcms[0].cst =="201"|| lstIcms[0].cst == "202" || lstIcms[0].cst == "203" || lstIcms[0].cst == "500" || lstIcms[0].cst == "900" && lstIcms[0].vICMSST > 0)
+                            // value. A line with no ICMS record gets no CEST and no ICMS group.
+                            if (lstIcms.Count > 0 && (lstIcms[0].cst == "10" || lstIcms[0].cst == "30" || lstIcms[0].cst == "60" || lstIcms[0].cst == "70" || lstIcms[0].cst == "90" ||
+                                lstIcms[0].cst =="201"|| lstIcms[0].cst == "202" || lstIcms[0].cst == "203" || lstIcms[0].cst == "500" || lstIcms[0].cst == "900" && lstIcms[0].vICMSST > 0))
                                 xml.Append("<CEST>" + lstIcms[0].cest + "</CEST>");
                             #endregion
 
@@ -457,7 +459,7 @@ namespace ObdeVo
                                 // which depends on the current culture reading back its own
                                 // output.
                                 xml.Append("<dDI>" + DateTime.Parse(lstLines[i].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                xml.Append("<xLocDesemb>" + lstLines[i].xLocDesemb + "</xLocDesemb>");
+                                xml.Append("<xLocDesemb>" + TextoXml(lstLines[i].xLocDesemb) + "</xLocDesemb>");
                                 xml.Append("<UFDesemb>" + lstLines[i].UFDesemb + "</UFDesemb>");
                                 xml.Append("<dDesemb>" + lstLines[i].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                 xml.Append("<tpViaTransp>" + lstLines[i].tpViaTransp + "</tpViaTransp>");
@@ -492,7 +494,7 @@ namespace ObdeVo
                             // order number.
                             if (lstLines[i].xPed != string.Empty)
                             {
-                                xml.Append("<xPed>" + lstLines[i].xPed + "</xPed>");
+                                xml.Append("<xPed>" + TextoXml(lstLines[i].xPed) + "</xPed>");
                                 xml.Append("<nItemPed>" + lstLines[i].nItemPed.ToString() + "</nItemPed>");
                             }
                             #endregion
@@ -625,10 +627,8 @@ namespace ObdeVo
                                     xml.Append("<orig>" + lstIcms[0].orig + "</orig>");
                                     xml.Append("<CST>" + lstIcms[0].cst.ToString() + "</CST>");
                                     xml.Append("<modBCST>" + lstIcms[0].modBCST.ToString() + "</modBCST>");
-                                    xml.Append("<pMVAST>" + lstIcms[0].pMVAST.ToString() + "</pMVAST>");
-                                    // The ST base reduction under CST 30 is filled from
-                                    // percentual_icms.
-                                    xml.Append("<pRedBCST>" + lstIcms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    xml.Append("<pMVAST>" + lstIcms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    xml.Append("<pRedBCST>" + lstIcms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                     xml.Append("<vBCST>" + ((lstIcms[0].vBCST.ToString() != string.Empty) ? lstIcms[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
                                     xml.Append("<pICMSST>" + lstIcms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                     xml.Append("<vICMSST>" + lstIcms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -669,7 +669,7 @@ namespace ObdeVo
                                     xml.Append("<orig>" + lstIcms[0].orig + "</orig>");
                                     xml.Append("<CST>" + lstIcms[0].cst.ToString() + "</CST>");
                                     xml.Append("<modBC>" + lstIcms[0].modBC.ToString() + "</modBC>");
-                                    xml.Append("<pRedBC>" + lstIcms[0].pRedBC.ToString() + "</pRedBC>");
+                                    xml.Append("<pRedBC>" + lstIcms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                     xml.Append("<vBC>" + ((lstIcms[0].vBC.ToString() != string.Empty) ? lstIcms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                     xml.Append("<pICMS>" + lstIcms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     xml.Append("<vICMSOp>" + lstIcms[0].vICMSOp.ToString("0.00").Replace(",", ".") + "</vICMSOp>");
@@ -731,19 +731,17 @@ namespace ObdeVo
                                     xml.Append("<orig>" + lstIcms[0].orig + "</orig>");
                                     xml.Append("<CST>" + lstIcms[0].cst.ToString() + "</CST>");
                                     xml.Append("<modBC>" + lstIcms[0].modBC.ToString() + "</modBC>");
-                                    // Several Part and ST fields use ToString() without a format,
-                                    // so their decimals and separator follow the current culture.
                                     xml.Append("<vBC>" + ((lstIcms[0].vBC.ToString() != string.Empty) ? lstIcms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                    xml.Append("<pRedBC>" + lstIcms[0].pRedBC.ToString() + "</pRedBC>");
-                                    xml.Append("<pICMS>" + lstIcms[0].percentual_icms.ToString() + "</pICMS>");
+                                    xml.Append("<pRedBC>" + lstIcms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                    xml.Append("<pICMS>" + lstIcms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     xml.Append("<vICMS>" + lstIcms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                     xml.Append("<modBCST>" + lstIcms[0].modBCST.ToString() + "</modBCST>");
-                                    xml.Append("<pMVAST>" + lstIcms[0].pMVAST.ToString() + "</pMVAST>");
-                                    xml.Append("<pRedBCST>" + lstIcms[0].pRedBCST.ToString() + "</pRedBCST>");
-                                    xml.Append("<vBCST>" + lstIcms[0].vBCST.ToString() + "</vBCST>");
-                                    xml.Append("<pICMSST>" + lstIcms[0].pICMSST.ToString() + "</pICMSST>");
-                                    xml.Append("<vICMSST>" + lstIcms[0].vICMSST.ToString() + "</vICMSST>");
-                                    xml.Append("<pBCOp>" + lstIcms[0].pBCOp.ToString() + "</pBCOp>");
+                                    xml.Append("<pMVAST>" + lstIcms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    xml.Append("<pRedBCST>" + lstIcms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    xml.Append("<vBCST>" + lstIcms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                    xml.Append("<pICMSST>" + lstIcms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                    xml.Append("<vICMSST>" + lstIcms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                    xml.Append("<pBCOp>" + lstIcms[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                     xml.Append("<UFST>" + lstIcms[0].UFST.ToString() + "</UFST>");
                                     xml.Append("</ICMSPart>");
                                     xml.Append("</ICMS>");
@@ -757,10 +755,10 @@ namespace ObdeVo
                                     xml.Append("<ICMSST>");
                                     xml.Append("<orig>" + lstIcms[0].orig + "</orig>");
                                     xml.Append("<CST>" + lstIcms[0].cst.ToString() + "</CST>");
-                                    xml.Append("<vBCSTRet>" + lstIcms[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                    xml.Append("<vICMSSTRet>" + lstIcms[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
-                                    xml.Append("<vBCSTDest>" + lstIcms[0].vBCSTDest.ToString() + "</vBCSTDest>");
-                                    xml.Append("<vICMSSTDest>" + lstIcms[0].vICMSSTDest.ToString() + "</vICMSSTDest>");
+                                    xml.Append("<vBCSTRet>" + lstIcms[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                    xml.Append("<vICMSSTRet>" + lstIcms[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                    xml.Append("<vBCSTDest>" + lstIcms[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                    xml.Append("<vICMSSTDest>" + lstIcms[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                     xml.Append("</ICMSST>");
                                     xml.Append("</ICMS>");
                                 }
@@ -1034,9 +1032,8 @@ namespace ObdeVo
                             List<GNFE_NF_Cofins> lstCofins = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(transCofins);
 
                             xml.Append("<COFINS>");
-                            // COFINS treats CST "50" as Aliq while PIS treats it as Outr, so the
-                            // same CST can land in different groups for the two taxes.
-                            if (lstCofins[0].cst == "01" || lstCofins[0].cst == "02" || lstCofins[0].cst == "50")
+                            // COFINS puts CST "50" in Outr, as PIS does.
+                            if (lstCofins[0].cst == "01" || lstCofins[0].cst == "02")
                             {
                                 xml.Append("<COFINSAliq>");
                                 xml.Append("<CST>" + lstCofins[0].cst + "</CST>");
@@ -1069,7 +1066,7 @@ namespace ObdeVo
                                 xml.Append("<vCOFINS>0.00</vCOFINS>");
                                 xml.Append("</COFINSOutr>");
                             }
-                            else if (lstCofins[0].cst == "71" || lstCofins[0].cst == "49")
+                            else if (lstCofins[0].cst == "71" || lstCofins[0].cst == "49" || lstCofins[0].cst == "50")
                             {
                                 xml.Append("<COFINSOutr>");
                                 xml.Append("<CST>" + lstCofins[0].cst + "</CST>");
@@ -1128,7 +1125,7 @@ namespace ObdeVo
 
                             // A null infAdProd passes this test and writes an empty element.
                             if (lstLines[i].infAdProd != string.Empty)
-                                xml.Append("<infAdProd>" + lstLines[i].infAdProd + "</infAdProd>");
+                                xml.Append("<infAdProd>" + TextoXml(lstLines[i].infAdProd) + "</infAdProd>");
 
                             xml.Append("</det>");
                         }
@@ -1199,10 +1196,10 @@ namespace ObdeVo
                         {
                             xml.Append("<transporta>");
                             xml.Append("<CNPJ>" + item.cnpj_transp + "</CNPJ>");
-                            xml.Append("<xNome>" + item.nome_transp + "</xNome>");
+                            xml.Append("<xNome>" + TextoXml(item.nome_transp) + "</xNome>");
                             xml.Append("<IE>" + ((item.inscr_est_transp != string.Empty) ? item.inscr_est_transp : "ISENTO") + "</IE>");
-                            xml.Append("<xEnder>" + item.endereco_transp + "</xEnder>");
-                            xml.Append("<xMun>" + item.municipio_transp + "</xMun>");
+                            xml.Append("<xEnder>" + TextoXml(item.endereco_transp) + "</xEnder>");
+                            xml.Append("<xMun>" + TextoXml(item.municipio_transp) + "</xMun>");
                             xml.Append("<UF>" + item.uf_transp + "</UF>");
                             xml.Append("</transporta>");
                         }
@@ -1210,13 +1207,12 @@ namespace ObdeVo
                             if (item.tp_frete.ToString() == "0")
                         {
                             xml.Append("<transporta>");
-                            // The issuer CNPJ is written here as stored, without removing
-                            // punctuation.
-                            xml.Append("<CNPJ>" + item.cnpj_emitente + "</CNPJ>");
-                            xml.Append("<xNome>" + item.nome_razao_emitente + "</xNome>");
+                            // The issuer CNPJ is written without punctuation, as in <emit>.
+                            xml.Append("<CNPJ>" + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                            xml.Append("<xNome>" + TextoXml(item.nome_razao_emitente) + "</xNome>");
                             xml.Append("<IE>" + ((item.inscr_est_emitente != string.Empty) ? item.inscr_est_emitente : "ISENTO") + "</IE>");
-                            xml.Append("<xEnder>" + item.logradouro_emitente + "</xEnder>");
-                            xml.Append("<xMun>" + item.nome_cida_emitente + "</xMun>");
+                            xml.Append("<xEnder>" + TextoXml(item.logradouro_emitente) + "</xEnder>");
+                            xml.Append("<xMun>" + TextoXml(item.nome_cida_emitente) + "</xMun>");
                             xml.Append("<UF>" + item.uf_emitente + "</UF>");
                             xml.Append("</transporta>");
                         }
@@ -1230,10 +1226,10 @@ namespace ObdeVo
                             else if (item.cpf_destinatario != null && !item.cpf_destinatario.Equals(string.Empty))
                                 xml.Append("<CPF>" + item.cpf_destinatario + "</CPF>");
 
-                            xml.Append("<xNome>" + item.nome_razao_destinatario + "</xNome>");
+                            xml.Append("<xNome>" + TextoXml(item.nome_razao_destinatario) + "</xNome>");
                             xml.Append("<IE>" + ((item.inscr_est_destinatario != string.Empty) ? item.inscr_est_destinatario : "ISENTO") + "</IE>");
-                            xml.Append("<xEnder>" + item.logradouro_destinatario + "</xEnder>");
-                            xml.Append("<xMun>" + item.nome_cida_destinatario + "</xMun>");
+                            xml.Append("<xEnder>" + TextoXml(item.logradouro_destinatario) + "</xEnder>");
+                            xml.Append("<xMun>" + TextoXml(item.nome_cida_destinatario) + "</xMun>");
 
                             if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                                 xml.Append("<UF>" + item.uf_destinatario + "</UF>");
@@ -1250,9 +1246,9 @@ namespace ObdeVo
                                 xml.Append("<CPF>" + item.cpf_transp + "</CPF>");
                             else
                                 xml.Append("<CNPJ>" + item.cnpj_transp + "</CNPJ>");
-                            xml.Append("<xNome>" + item.nome_transp + "</xNome>");
+                            xml.Append("<xNome>" + TextoXml(item.nome_transp) + "</xNome>");
                             xml.Append("<IE>" + ((item.inscr_est_transp != string.Empty) ? item.inscr_est_transp : "ISENTO") + "</IE>");
-                            xml.Append("<xEnder>" + item.endereco_transp + "</xEnder>");
+                            xml.Append("<xEnder>" + TextoXml(item.endereco_transp) + "</xEnder>");
                             xml.Append("<UF>" + item.uf_transp + "</UF>");
                             xml.Append("</transporta>");
                         }
@@ -1264,8 +1260,8 @@ namespace ObdeVo
                         // an integer; Convert.ToInt32 rounds halves to even.
                         xml.Append("<qVol>" + item.qtde_transp.ToString() + "</qVol>");
                         // An empty species or brand is written as ".".
-                        xml.Append("<esp>" + ((item.especie_transp.ToString() != string.Empty) ? item.especie_transp.ToString() : ".") + "</esp>");
-                        xml.Append("<marca>" + ((item.marca_transp.ToString() != string.Empty) ? item.marca_transp.ToString() : ".") + "</marca>");
+                        xml.Append("<esp>" + ((item.especie_transp.ToString() != string.Empty) ? TextoXml(item.especie_transp) : ".") + "</esp>");
+                        xml.Append("<marca>" + ((item.marca_transp.ToString() != string.Empty) ? TextoXml(item.marca_transp) : ".") + "</marca>");
                         xml.Append("<nVol>" + (Convert.ToInt32(item.qtde_transp)).ToString() + "</nVol>");
                         // Weights use three decimals.
                         xml.Append("<pesoL>" + item.peso_liquido_transp.ToString("0.000").Replace(",", ".") + "</pesoL>");
@@ -1309,7 +1305,7 @@ namespace ObdeVo
                         if (item.msg_complementar.Trim() != String.Empty)
                         {
                             xml.Append("<infAdic>");
-                            xml.Append("<infCpl>" + item.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                            xml.Append("<infCpl>" + TextoXml(item.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                             xml.Append("</infAdic>");
                         }
                         #endregion
@@ -1321,7 +1317,7 @@ namespace ObdeVo
                         {
                             xml.Append("<exporta>");
                             xml.Append("<UFSaidaPais>" + item.uf_embarque + "</UFSaidaPais>");
-                            xml.Append("<xLocExporta>" + item.local_embarque + "</xLocExporta>");
+                            xml.Append("<xLocExporta>" + TextoXml(item.local_embarque) + "</xLocExporta>");
                             xml.Append("</exporta>");
                         }
 
@@ -1333,7 +1329,7 @@ namespace ObdeVo
                         if (item.pedido_compra_cli != null && item.pedido_compra_cli != string.Empty)
                         {
                             xml.Append("<compra>");
-                            xml.Append("<xPed>" + item.pedido_compra_cli.Trim() + "</xPed>");
+                            xml.Append("<xPed>" + TextoXml(item.pedido_compra_cli.Trim()) + "</xPed>");
                             xml.Append("</compra>");
                         }
 
@@ -1343,11 +1339,9 @@ namespace ObdeVo
                         xml.Append("</NFe>");
 
                         XmlDocument xmlEnvio = new XmlDocument();
-                        // The whole document is built as a string and parsed only here. Any
-                        // unescaped markup character in a field value, or any element left
-                        // unclosed, makes LoadXml throw. The Replace runs over the finished text,
-                        // so it also affects the entities already written for the issuer names.
-                        xmlEnvio.LoadXml(xml.ToString().Replace("&", "&amp;"));
+                        // The whole document is built as a string and parsed only here. The
+                        // free-text fields were escaped as they were written.
+                        xmlEnvio.LoadXml(xml.ToString());
 
                         if (bGerarEnvio)
                         {

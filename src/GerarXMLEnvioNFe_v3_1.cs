@@ -71,7 +71,7 @@ namespace ObdeVo
                     sbXML.Append("<cNF>" + ent.numr_nf.ToString().PadLeft(8, '0') + "</cNF>");
                     // Only "ç" and "ã" are replaced. Other accented characters pass through
                     // unchanged.
-                    sbXML.Append("<natOp>" + ent.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                    sbXML.Append("<natOp>" + TextoXml(ent.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                     sbXML.Append("<indPag>" + ent.indPag + "</indPag>");
                     sbXML.Append("<mod>55</mod>");
                     sbXML.Append("<serie>" + ent.numr_serie + "</serie>");
@@ -137,9 +137,12 @@ namespace ObdeVo
                         entNfReferenciada.numr_serie = sSerieNF;
                         entNfReferenciada.cod_empresa = ent.cod_empresa;
                         List<GNFE_NF_Header> senderNfReferenciada = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(entNfReferenciada);
-                        sbXML.Append("<NFref>");
-                        sbXML.Append("<refNFe>" + senderNfReferenciada[0].chave_acesso + "</refNFe>");
-                        sbXML.Append("</NFref>");
+                        if (senderNfReferenciada.Count > 0)
+                        {
+                            sbXML.Append("<NFref>");
+                            sbXML.Append("<refNFe>" + senderNfReferenciada[0].chave_acesso + "</refNFe>");
+                            sbXML.Append("</NFref>");
+                        }
                     }
                     //********************************* DEVOLUÇAO
                     else if (ent.finNFE.Equals("4"))
@@ -179,14 +182,14 @@ namespace ObdeVo
                     // CNPJ punctuation is stripped, so a stored "12.345.678/0001-90" is written as
                     // "12345678000190".
                     sbXML.Append("<CNPJ>" + ent.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    sbXML.Append("<xNome>" + ent.nome_razao_emitente + "</xNome>");
-                    sbXML.Append("<xFant>" + ent.nome_fantasia_emitente + "</xFant>");
+                    sbXML.Append("<xNome>" + TextoXml(ent.nome_razao_emitente) + "</xNome>");
+                    sbXML.Append("<xFant>" + TextoXml(ent.nome_fantasia_emitente) + "</xFant>");
                     sbXML.Append("<enderEmit>");
-                    sbXML.Append("<xLgr>" + ent.logradouro_emitente + "</xLgr>");
-                    sbXML.Append("<nro>" + ent.numero_emitente + "</nro>");
-                    sbXML.Append("<xBairro>" + ent.bairro_emitente + "</xBairro>");
+                    sbXML.Append("<xLgr>" + TextoXml(ent.logradouro_emitente) + "</xLgr>");
+                    sbXML.Append("<nro>" + TextoXml(ent.numero_emitente) + "</nro>");
+                    sbXML.Append("<xBairro>" + TextoXml(ent.bairro_emitente) + "</xBairro>");
                     sbXML.Append("<cMun>" + ent.ibge_municipio_emitente + "</cMun>");
-                    sbXML.Append("<xMun>" + ent.nome_cida_emitente + "</xMun>");
+                    sbXML.Append("<xMun>" + TextoXml(ent.nome_cida_emitente) + "</xMun>");
                     sbXML.Append("<UF>" + ent.uf_emitente + "</UF>");
                     sbXML.Append("<CEP>" + ent.cep_emitente + "</CEP>");
                     sbXML.Append("<cPais>1058</cPais>");
@@ -216,24 +219,24 @@ namespace ObdeVo
                         sbXML.Append("<CPF>" + ent.cpf_destinatario + "</CPF>");
                     else if (ent.nome_cida_destinatario.ToUpper() == "EXTERIOR")// exterior
                         sbXML.Append("<idEstrangeiro>" + ent.inscr_est_destinatario + "</idEstrangeiro>");
-                    sbXML.Append("<xNome>" + ent.nome_razao_destinatario.ToString().Replace("Ú", "U") + "</xNome>");
+                    sbXML.Append("<xNome>" + TextoXml(ent.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
                     sbXML.Append("<enderDest>");
-                    sbXML.Append("<xLgr>" + ent.logradouro_destinatario + "</xLgr>");
-                    sbXML.Append("<nro>" + ent.numero_destinatario + "</nro>");
+                    sbXML.Append("<xLgr>" + TextoXml(ent.logradouro_destinatario) + "</xLgr>");
+                    sbXML.Append("<nro>" + TextoXml(ent.numero_destinatario) + "</nro>");
                     // Foreign recipients get the literal "EX" as district and state.
                     if (ent.nome_cida_destinatario.ToUpper() != "EXTERIOR")
-                        sbXML.Append("<xBairro>" + ent.bairro_destinatario + "</xBairro>");
+                        sbXML.Append("<xBairro>" + TextoXml(ent.bairro_destinatario) + "</xBairro>");
                     else
                         sbXML.Append("<xBairro>EX</xBairro>");
                     sbXML.Append("<cMun>" + ent.ibge_municipio_destinatario + "</cMun>");
-                    sbXML.Append("<xMun>" + ent.nome_cida_destinatario + "</xMun>");
+                    sbXML.Append("<xMun>" + TextoXml(ent.nome_cida_destinatario) + "</xMun>");
                     if (ent.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         sbXML.Append("<UF>" + ent.uf_destinatario + "</UF>");
                     else
                         sbXML.Append("<UF>EX</UF>");
                     sbXML.Append("<CEP>" + ent.cep_destinatario + "</CEP>");
                     sbXML.Append("<cPais>" + ent.cod_pais_emitenmte + "</cPais>");
-                    sbXML.Append("<xPais>" + ent.nome_pais_destinatario + "</xPais>");
+                    sbXML.Append("<xPais>" + TextoXml(ent.nome_pais_destinatario) + "</xPais>");
                     sbXML.Append("<fone>" + ((ent.telefone_destinatario.ToString() != string.Empty) ? ent.telefone_destinatario : ".") + "</fone>");
                     sbXML.Append("</enderDest>");
                     sbXML.Append("<indIEDest>" + ent.indIEDest + "</indIEDest>");
@@ -282,7 +285,7 @@ namespace ObdeVo
                             sbXML.Append("<prod>");
                             // With no product code, the description is used, cut to its first 60
                             // characters.
-                            sbXML.Append("<cProd>" + ((senderUnicaNotaProdutos[i].cod_produto != string.Empty) ? senderUnicaNotaProdutos[i].cod_produto : ((senderUnicaNotaProdutos[i].dsc_produto.Length <= 60) ? senderUnicaNotaProdutos[i].dsc_produto : (senderUnicaNotaProdutos[i].dsc_produto.Substring(0, 60)))) + "</cProd>");
+                            sbXML.Append("<cProd>" + TextoXml((senderUnicaNotaProdutos[i].cod_produto != string.Empty) ? senderUnicaNotaProdutos[i].cod_produto : ((senderUnicaNotaProdutos[i].dsc_produto.Length <= 60) ? senderUnicaNotaProdutos[i].dsc_produto : (senderUnicaNotaProdutos[i].dsc_produto.Substring(0, 60)))) + "</cProd>");
                             // The EAN is sent only when the company enables it and the item has
                             // one. Otherwise an empty cEAN element is written.
                             if (senderEmpresa[0].envia_cean_xml == "S")
@@ -298,7 +301,7 @@ namespace ObdeVo
                             }
                             // Hyphens in the description are turned into spaces, and surrounding
                             // whitespace is trimmed.
-                            sbXML.Append("<xProd>" + senderUnicaNotaProdutos[i].dsc_produto.ToString().Trim().Replace("-", " ") + "</xProd>");
+                            sbXML.Append("<xProd>" + TextoXml(senderUnicaNotaProdutos[i].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
                             // A missing NCM is written as "99".
                             sbXML.Append("<NCM>" + ((senderUnicaNotaProdutos[i].cod_ncm != string.Empty) ? senderUnicaNotaProdutos[i].cod_ncm : "99") + "</NCM>");
                             // Pegando informações de ICMS para exportação do CEST para ser colocado no produto
@@ -308,14 +311,13 @@ namespace ObdeVo
                             entIcmsProd.item = senderUnicaNotaProdutos[i].item;
                             entIcmsProd.numr_serie = ent.numr_serie;
                             // The item's ICMS rows are read here because CEST must appear inside
-                            // prod, before the tax groups. senderIcmsCst[0] is used at this point
-                            // before any count check, so every item needs at least one ICMS row.
-                            // Only the first row is used.
+                            // prod, before the tax groups. An item with no ICMS row gets no CEST
+                            // and no ICMS group. Only the first row is used.
                             List<GNFE_NF_Icms> senderIcmsCst = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(entIcmsProd);
                             // Because && binds tighter than ||, the vICMSST > 0 condition applies
                             // only to CST 900. All the other listed codes add CEST
                             // unconditionally.
-                            if (senderIcmsCst[0].cst == "10" || senderIcmsCst[0].cst == "30" || senderIcmsCst[0].cst == "60" || senderIcmsCst[0].cst=="70" || senderIcmsCst[0].cst == "90" || senderIcmsCst[0].cst == "201" || senderIcmsCst[0].cst == "202" || senderIcmsCst[0].cst == "203" || senderIcmsCst[0].cst == "500" || senderIcmsCst[0].cst=="900" && senderIcmsCst[0].vICMSST>0)
+                            if (senderIcmsCst.Count > 0 && (senderIcmsCst[0].cst == "10" || senderIcmsCst[0].cst == "30" || senderIcmsCst[0].cst == "60" || senderIcmsCst[0].cst=="70" || senderIcmsCst[0].cst == "90" || senderIcmsCst[0].cst == "201" || senderIcmsCst[0].cst == "202" || senderIcmsCst[0].cst == "203" || senderIcmsCst[0].cst == "500" || senderIcmsCst[0].cst=="900" && senderIcmsCst[0].vICMSST>0))
                                 sbXML.Append("<CEST>" + senderIcmsCst[0].cest + "</CEST>");
                             sbXML.Append("<CFOP>" + senderUnicaNotaProdutos[i].cod_cfop + "</CFOP>");
                             sbXML.Append("<uCom>" + ((senderUnicaNotaProdutos[i].cod_unidade_medida != string.Empty) ? senderUnicaNotaProdutos[i].cod_unidade_medida : "COM") + "</uCom>");
@@ -391,7 +393,7 @@ namespace ObdeVo
                                 // therefore parse under the current culture.
                                 sbXML.Append("<dDI>" + DateTime.Parse(senderUnicaNotaProdutos[i].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
                                 // Obrigatório 
-                                sbXML.Append("<xLocDesemb>" + senderUnicaNotaProdutos[i].xLocDesemb + "</xLocDesemb>");
+                                sbXML.Append("<xLocDesemb>" + TextoXml(senderUnicaNotaProdutos[i].xLocDesemb) + "</xLocDesemb>");
                                 sbXML.Append("<UFDesemb>" + senderUnicaNotaProdutos[i].UFDesemb + "</UFDesemb>");
                                 sbXML.Append("<dDesemb>" + senderUnicaNotaProdutos[i].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                 sbXML.Append("<tpViaTransp>" + senderUnicaNotaProdutos[i].tpViaTransp + "</tpViaTransp>");
@@ -418,7 +420,7 @@ namespace ObdeVo
                             // inserindo nr de pedido de venda para amarração da nota emitida
                             if (senderUnicaNotaProdutos[i].xPed != string.Empty)
                             {
-                                sbXML.Append("<xPed>" + senderUnicaNotaProdutos[i].xPed + "</xPed>");
+                                sbXML.Append("<xPed>" + TextoXml(senderUnicaNotaProdutos[i].xPed) + "</xPed>");
                                 sbXML.Append("<nItemPed>" + senderUnicaNotaProdutos[i].nItemPed.ToString() + "</nItemPed>");
                             }
                             // Verificando se exite algumas das notas é de exportação da série 7
@@ -515,9 +517,8 @@ namespace ObdeVo
                                     sbXML.Append("<orig>" + senderIcmsCst[0].orig + "</orig>");
                                     sbXML.Append("<CST>" + senderIcmsCst[0].cst.ToString() + "</CST>");
                                     sbXML.Append("<modBCST>" + senderIcmsCst[0].modBCST.ToString() + "</modBCST>");
-                                    sbXML.Append("<pMVAST>" + senderIcmsCst[0].pMVAST.ToString() + "</pMVAST>");
-                                    // The percentual_icms field is what fills pRedBCST here.
-                                    sbXML.Append("<pRedBCST>" + senderIcmsCst[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    sbXML.Append("<pMVAST>" + senderIcmsCst[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    sbXML.Append("<pRedBCST>" + senderIcmsCst[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                     sbXML.Append("<vBCST>" + ((senderIcmsCst[0].vBCST.ToString() != string.Empty) ? senderIcmsCst[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
                                     sbXML.Append("<pICMSST>" + senderIcmsCst[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                     sbXML.Append("<vICMSST>" + senderIcmsCst[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -551,7 +552,7 @@ namespace ObdeVo
                                     sbXML.Append("<orig>" + senderIcmsCst[0].orig + "</orig>");
                                     sbXML.Append("<CST>" + senderIcmsCst[0].cst.ToString() + "</CST>");
                                     sbXML.Append("<modBC>" + senderIcmsCst[0].modBC.ToString() + "</modBC>");
-                                    sbXML.Append("<pRedBC>" + senderIcmsCst[0].pRedBC.ToString() + "</pRedBC>");
+                                    sbXML.Append("<pRedBC>" + senderIcmsCst[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                     sbXML.Append("<vBC>" + ((senderIcmsCst[0].vBC.ToString() != string.Empty) ? senderIcmsCst[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                     sbXML.Append("<pICMS>" + senderIcmsCst[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     sbXML.Append("<vICMSOp>" + senderIcmsCst[0].vICMSOp.ToString("0.00").Replace(",", ".") + "</vICMSOp>");
@@ -603,16 +604,16 @@ namespace ObdeVo
                                     sbXML.Append("<CST>" + senderIcmsCst[0].cst.ToString() + "</CST>");
                                     sbXML.Append("<modBC>" + senderIcmsCst[0].modBC.ToString() + "</modBC>");
                                     sbXML.Append("<vBC>" + ((senderIcmsCst[0].vBC.ToString() != string.Empty) ? senderIcmsCst[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                    sbXML.Append("<pRedBC>" + senderIcmsCst[0].pRedBC.ToString() + "</pRedBC>");
-                                    sbXML.Append("<pICMS>" + senderIcmsCst[0].percentual_icms.ToString() + "</pICMS>");
+                                    sbXML.Append("<pRedBC>" + senderIcmsCst[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                    sbXML.Append("<pICMS>" + senderIcmsCst[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     sbXML.Append("<vICMS>" + senderIcmsCst[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                     sbXML.Append("<modBCST>" + senderIcmsCst[0].modBCST.ToString() + "</modBCST>");
-                                    sbXML.Append("<pMVAST>" + senderIcmsCst[0].pMVAST.ToString() + "</pMVAST>");
-                                    sbXML.Append("<pRedBCST>" + senderIcmsCst[0].pRedBCST.ToString() + "</pRedBCST>");
-                                    sbXML.Append("<vBCST>" + senderIcmsCst[0].vBCST.ToString() + "</vBCST>");
-                                    sbXML.Append("<pICMSST>" + senderIcmsCst[0].pICMSST.ToString() + "</pICMSST>");
-                                    sbXML.Append("<vICMSST>" + senderIcmsCst[0].vICMSST.ToString() + "</vICMSST>");
-                                    sbXML.Append("<pBCOp>" + senderIcmsCst[0].pBCOp.ToString() + "</pBCOp>");
+                                    sbXML.Append("<pMVAST>" + senderIcmsCst[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    sbXML.Append("<pRedBCST>" + senderIcmsCst[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    sbXML.Append("<vBCST>" + senderIcmsCst[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                    sbXML.Append("<pICMSST>" + senderIcmsCst[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                    sbXML.Append("<vICMSST>" + senderIcmsCst[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                    sbXML.Append("<pBCOp>" + senderIcmsCst[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                     sbXML.Append("<UFST>" + senderIcmsCst[0].UFST.ToString() + "</UFST>");
                                     sbXML.Append("</ICMSPart>");
                                     sbXML.Append("</ICMS>");
@@ -623,10 +624,10 @@ namespace ObdeVo
                                     sbXML.Append("<ICMSST>");
                                     sbXML.Append("<orig>" + senderIcmsCst[0].orig + "</orig>");
                                     sbXML.Append("<CST>" + senderIcmsCst[0].cst.ToString() + "</CST>");
-                                    sbXML.Append("<vBCSTRet>" + senderIcmsCst[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                    sbXML.Append("<vICMSSTRet>" + senderIcmsCst[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
-                                    sbXML.Append("<vBCSTDest>" + senderIcmsCst[0].vBCSTDest.ToString() + "</vBCSTDest>");
-                                    sbXML.Append("<vICMSSTDest>" + senderIcmsCst[0].vICMSSTDest.ToString() + "</vICMSSTDest>");
+                                    sbXML.Append("<vBCSTRet>" + senderIcmsCst[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                    sbXML.Append("<vICMSSTRet>" + senderIcmsCst[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                    sbXML.Append("<vBCSTDest>" + senderIcmsCst[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                    sbXML.Append("<vICMSSTDest>" + senderIcmsCst[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                     sbXML.Append("</ICMSST>");
                                     sbXML.Append("</ICMS>");
                                 }
@@ -796,7 +797,7 @@ namespace ObdeVo
                             // element.
                             List<GNFE_NF_Pis> senderPisCst = GNFE_NF_PisFacade.Instance.ListGNFE_NF_Pis(entPisProd);
                             sbXML.Append("<PIS>");
-                            if (senderPisCst[0].cst == "01" || senderPisCst[0].cst == "02" || senderPisCst[0].cst == "50")
+                            if (senderPisCst[0].cst == "01" || senderPisCst[0].cst == "02")
                             {
                                 sbXML.Append("<PISAliq>");
                                 sbXML.Append("<CST>" + senderPisCst[0].cst + "</CST>");
@@ -830,7 +831,7 @@ namespace ObdeVo
                                 sbXML.Append("<vPIS>0.00</vPIS>");
                                 sbXML.Append("</PISOutr>");
                             }
-                            else if (senderPisCst[0].cst == "71" || senderPisCst[0].cst == "49")
+                            else if (senderPisCst[0].cst == "71" || senderPisCst[0].cst == "49" || senderPisCst[0].cst == "50")
                             {
                                 sbXML.Append("<PISOutr>");
                                 sbXML.Append("<CST>" + senderPisCst[0].cst + "</CST>");
@@ -850,7 +851,7 @@ namespace ObdeVo
                             // an unlisted CST gives an empty COFINS element.
                             List<GNFE_NF_Cofins> senderCofinsCst = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(entCofinsProd);
                             sbXML.Append("<COFINS>");
-                            if (senderCofinsCst[0].cst == "01" || senderCofinsCst[0].cst == "02" || senderCofinsCst[0].cst == "50")
+                            if (senderCofinsCst[0].cst == "01" || senderCofinsCst[0].cst == "02")
                             {
                                 sbXML.Append("<COFINSAliq>");
                                 sbXML.Append("<CST>" + senderCofinsCst[0].cst + "</CST>");
@@ -885,7 +886,7 @@ namespace ObdeVo
                                 sbXML.Append("<vCOFINS>0.00</vCOFINS>");
                                 sbXML.Append("</COFINSOutr>");
                             }
-                            else if (senderCofinsCst[0].cst == "71" || senderCofinsCst[0].cst == "49")
+                            else if (senderCofinsCst[0].cst == "71" || senderCofinsCst[0].cst == "49" || senderCofinsCst[0].cst == "50")
                             {
                                 sbXML.Append("<COFINSOutr>");
                                 sbXML.Append("<CST>" + senderCofinsCst[0].cst + "</CST>");
@@ -930,7 +931,7 @@ namespace ObdeVo
                             }
                             sbXML.Append("</imposto>");
                             if (senderUnicaNotaProdutos[i].infAdProd != string.Empty)
-                                sbXML.Append("<infAdProd>" + senderUnicaNotaProdutos[i].infAdProd + "</infAdProd>");
+                                sbXML.Append("<infAdProd>" + TextoXml(senderUnicaNotaProdutos[i].infAdProd) + "</infAdProd>");
                             sbXML.Append("</det>");
                         }
                         // Totals, transport, billing and the save all sit inside the item-count
@@ -991,10 +992,10 @@ namespace ObdeVo
                         {
                             sbXML.Append("<transporta>");
                             sbXML.Append("<CNPJ>" + ent.cnpj_transp + "</CNPJ>");
-                            sbXML.Append("<xNome>" + ent.nome_transp + "</xNome>");
+                            sbXML.Append("<xNome>" + TextoXml(ent.nome_transp) + "</xNome>");
                             sbXML.Append("<IE>" + ((ent.inscr_est_transp != string.Empty) ? ent.inscr_est_transp : "ISENTO") + "</IE>");
-                            sbXML.Append("<xEnder>" + ent.endereco_transp + "</xEnder>");
-                            sbXML.Append("<xMun>" + ent.municipio_transp + "</xMun>");
+                            sbXML.Append("<xEnder>" + TextoXml(ent.endereco_transp) + "</xEnder>");
+                            sbXML.Append("<xMun>" + TextoXml(ent.municipio_transp) + "</xMun>");
                             sbXML.Append("<UF>" + ent.uf_transp + "</UF>");
                             sbXML.Append("</transporta>");
                         }
@@ -1002,11 +1003,11 @@ namespace ObdeVo
                         else if (ent.tp_frete.ToString() == "0")
                         {
                             sbXML.Append("<transporta>");
-                            sbXML.Append("<CNPJ>" + ent.cnpj_emitente + "</CNPJ>");
-                            sbXML.Append("<xNome>" + ent.nome_razao_emitente + "</xNome>");
+                            sbXML.Append("<CNPJ>" + ent.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                            sbXML.Append("<xNome>" + TextoXml(ent.nome_razao_emitente) + "</xNome>");
                             sbXML.Append("<IE>" + ((ent.inscr_est_emitente != string.Empty) ? ent.inscr_est_emitente : "ISENTO") + "</IE>");
-                            sbXML.Append("<xEnder>" + ent.logradouro_emitente + "</xEnder>");
-                            sbXML.Append("<xMun>" + ent.nome_cida_emitente + "</xMun>");
+                            sbXML.Append("<xEnder>" + TextoXml(ent.logradouro_emitente) + "</xEnder>");
+                            sbXML.Append("<xMun>" + TextoXml(ent.nome_cida_emitente) + "</xMun>");
                             sbXML.Append("<UF>" + ent.uf_emitente + "</UF>");
                             sbXML.Append("</transporta>");
                         }
@@ -1018,10 +1019,10 @@ namespace ObdeVo
                                 sbXML.Append("<CNPJ>" + ent.cnpj_destinatario + "</CNPJ>");
                             else if (ent.cpf_destinatario != null && !ent.cpf_destinatario.Equals(string.Empty))
                                 sbXML.Append("<CPF>" + ent.cpf_destinatario + "</CPF>");
-                            sbXML.Append("<xNome>" + ent.nome_razao_destinatario + "</xNome>");
+                            sbXML.Append("<xNome>" + TextoXml(ent.nome_razao_destinatario) + "</xNome>");
                             sbXML.Append("<IE>" + ((ent.inscr_est_destinatario != string.Empty) ? ent.inscr_est_destinatario : "ISENTO") + "</IE>");
-                            sbXML.Append("<xEnder>" + ent.logradouro_destinatario + "</xEnder>");
-                            sbXML.Append("<xMun>" + ent.nome_cida_destinatario + "</xMun>");
+                            sbXML.Append("<xEnder>" + TextoXml(ent.logradouro_destinatario) + "</xEnder>");
+                            sbXML.Append("<xMun>" + TextoXml(ent.nome_cida_destinatario) + "</xMun>");
                             if (ent.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                                 sbXML.Append("<UF>" + ent.uf_destinatario + "</UF>");
                             else
@@ -1038,9 +1039,9 @@ namespace ObdeVo
                                 sbXML.Append("<CPF>" + ent.cpf_transp + "</CPF>");
                             else
                                 sbXML.Append("<CNPJ>" + ent.cnpj_transp + "</CNPJ>");
-                            sbXML.Append("<xNome>" + ent.nome_transp + "</xNome>");
+                            sbXML.Append("<xNome>" + TextoXml(ent.nome_transp) + "</xNome>");
                             sbXML.Append("<IE>" + ((ent.inscr_est_transp != string.Empty) ? ent.inscr_est_transp : "ISENTO") + "</IE>");
-                            sbXML.Append("<xEnder>" + ent.endereco_transp + "</xEnder>");
+                            sbXML.Append("<xEnder>" + TextoXml(ent.endereco_transp) + "</xEnder>");
                             sbXML.Append("<UF>" + ent.uf_transp + "</UF>");
                             sbXML.Append("</transporta>");
                         }
@@ -1049,8 +1050,8 @@ namespace ObdeVo
                         // is rounded to an integer by Convert.ToInt32. Net and gross weights use
                         // three decimals.
                         sbXML.Append("<qVol>" + ent.qtde_transp.ToString() + "</qVol>");
-                        sbXML.Append("<esp>" + ((ent.especie_transp.ToString() != string.Empty) ? ent.especie_transp.ToString() : ".") + "</esp>");
-                        sbXML.Append("<marca>" + ((ent.marca_transp.ToString() != string.Empty) ? ent.marca_transp.ToString() : ".") + "</marca>");
+                        sbXML.Append("<esp>" + ((ent.especie_transp.ToString() != string.Empty) ? TextoXml(ent.especie_transp) : ".") + "</esp>");
+                        sbXML.Append("<marca>" + ((ent.marca_transp.ToString() != string.Empty) ? TextoXml(ent.marca_transp) : ".") + "</marca>");
                         sbXML.Append("<nVol>" + Convert.ToInt32(ent.qtde_transp).ToString() + "</nVol>");
                         sbXML.Append("<pesoL>" + ent.peso_liquido_transp.ToString("0.000").Replace(",", ".") + "</pesoL>");
                         sbXML.Append("<pesoB>" + ent.peso_bruto_transp.ToString("0.000").Replace(",", ".") + "</pesoB>");
@@ -1085,7 +1086,7 @@ namespace ObdeVo
                             sbXML.Append("<infAdic>");
                             // Line breaks in the complementary message are flattened to spaces so
                             // infCpl stays on one line.
-                            sbXML.Append("<infCpl>" + ent.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                            sbXML.Append("<infCpl>" + TextoXml(ent.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                             sbXML.Append("</infAdic>");
                         }
                         // The export group needs both the shipping state and the shipping place.
@@ -1094,22 +1095,22 @@ namespace ObdeVo
                         {
                             sbXML.Append("<exporta>");
                             sbXML.Append("<UFSaidaPais>" + ent.uf_embarque + "</UFSaidaPais>");
-                            sbXML.Append("<xLocExporta>" + ent.local_embarque + "</xLocExporta>");
+                            sbXML.Append("<xLocExporta>" + TextoXml(ent.local_embarque) + "</xLocExporta>");
                             sbXML.Append("</exporta>");
                         }
                         if (ent.pedido_compra_cli != null && ent.pedido_compra_cli != string.Empty)
                         {
                             sbXML.Append("<compra>");
-                            sbXML.Append("<xPed>" + ent.pedido_compra_cli.Trim() + "</xPed>");
+                            sbXML.Append("<xPed>" + TextoXml(ent.pedido_compra_cli.Trim()) + "</xPed>");
                             sbXML.Append("</compra>");
                         }
                         sbXML.Append("</infNFe>");
                         sbXML.Append("</NFe>");
                         XmlDocument xmlV = new XmlDocument();
-                        // Every "&" in the assembled text is escaped before parsing. LoadXml
+                        // The free-text fields were escaped as they were written. LoadXml
                         // throws on any malformed text, which stops this invoice and every invoice
                         // after it in the loop.
-                        xmlV.LoadXml(sbXML.ToString().Replace("&", "&amp;"));
+                        xmlV.LoadXml(sbXML.ToString());
                         if (bGerarEnvio)
                         {
                             // The outgoing folder is created on demand. The file is named after

@@ -1,5 +1,7 @@
 using System;
+using System.Globalization;
 using System.IO;
+using System.Threading;
 using System.Xml;
 using ProjetoWeb.business;
 using Xunit;
@@ -246,6 +248,110 @@ namespace ObdeVo.Tests
             ConfereNota(doc, 123);
             Assert.Equal("135240000012345", Xml.Valor(doc, "nProt"));
             Assert.True(Xml.AssinaturaConfere(arquivo));
+        }
+
+        // Issue 16: GerarXMLEnvioNF.6.cs (text), .8.cs (client) and GerarXMLEnvioNFe_v3_1.cs.
+
+        /// <summary>
+        /// Invoice 123 as a complementary invoice whose referenced invoice is not stored, with five
+        /// lines: ICMS CST 30, 51 (the service line), Part and ST with fractional values, and a
+        /// fifth line with no ICMS row; PIS and COFINS CST 50 on line 1, '&lt;' and '&amp;' in free
+        /// text, freight mode 0 without a carrier. Invoice 124 has one line and no service.
+        /// </summary>
+        private static void Notas16()
+        {
+            Nota nota = Nota123();
+            for (int item = 3; item <= 5; item++)
+            {
+                Nota copia = new Nota();
+                copia.Icms[0].item = copia.Pis[0].item = copia.Cofins[0].item = copia.Linhas[0].item = item;
+                nota.Linhas.Add(copia.Linhas[0]);
+                if (item < 5)
+                    nota.Icms.Add(copia.Icms[0]);
+                nota.Pis.Add(copia.Pis[0]);
+                nota.Cofins.Add(copia.Cofins[0]);
+            }
+            foreach (GNFE_NF_Icms icms in nota.Icms)
+            {
+                icms.pRedBC = icms.pMVAST = icms.pRedBCST = icms.vBCST = icms.pICMSST = icms.vICMSST = icms.pBCOp = 12.5;
+                icms.vBCSTRet = icms.vICMSSTRet = icms.vBCSTDest = icms.vICMSSTDest = 12.5;
+            }
+            nota.Icms[0].cst = "30";
+            nota.Icms[1].cst = "51";
+            nota.Icms[2].cst = "Part";
+            nota.Icms[2].percentual_icms = 12.5;
+            nota.Icms[3].cst = "ST";
+            nota.Pis[0].cst = nota.Cofins[0].cst = "50";
+            nota.Header.finNFE = "2";
+            nota.Header.nf_referenciada = 99;
+            nota.Header.tp_frete = "0";
+            nota.Header.cnpj_transp = nota.Header.nome_transp = "";
+            nota.Header.nome_razao_destinatario = "CLIENTE <A> & CIA";
+            nota.Linhas[0].dsc_produto = "PARAFUSO <10MM>";
+            nota.Inserir();
+            Nota semServico = new Nota(124);
+            Banco.Inserir(semServico.Header, semServico.Linhas[0], semServico.Icms[0], semServico.Pis[0], semServico.Cofins[0]);
+        }
+
+        private static void Confere16(XmlDocument doc)
+        {
+            Assert.Empty(doc.GetElementsByTagName("refNFe"));
+            Assert.Equal(5, doc.GetElementsByTagName("det").Count);
+            Assert.Equal(4, doc.GetElementsByTagName("ICMS").Count);
+            Assert.Equal("PARAFUSO <10MM>", Xml.Valor(doc, "xProd", 0));
+            Assert.Equal("CLIENTE <A> & CIA", Xml.Valor(doc, "xNome", 1));
+            XmlDocument icms30 = Xml.Texto(doc.GetElementsByTagName("ICMS30")[0].OuterXml);
+            Assert.Equal("12.50", Xml.Valor(icms30, "pMVAST"));
+            Assert.Equal("12.50", Xml.Valor(icms30, "pRedBCST"));
+            Assert.Equal("12.50", Xml.Valor(Xml.Texto(doc.GetElementsByTagName("ICMS51")[0].OuterXml), "pRedBC"));
+            XmlDocument part = Xml.Texto(doc.GetElementsByTagName("ICMSPart")[0].OuterXml);
+            foreach (string campo in new[] { "pRedBC", "pICMS", "pMVAST", "pRedBCST", "vBCST", "pICMSST", "vICMSST", "pBCOp" })
+                Assert.Equal("12.50", Xml.Valor(part, campo));
+            XmlDocument st = Xml.Texto(doc.GetElementsByTagName("ICMSST")[0].OuterXml);
+            foreach (string campo in new[] { "vBCSTRet", "vICMSSTRet", "vBCSTDest", "vICMSSTDest" })
+                Assert.Equal("12.50", Xml.Valor(st, campo));
+            Assert.Equal("50", Xml.Valor(Xml.Texto(doc.GetElementsByTagName("PISOutr")[0].OuterXml), "CST"));
+            Assert.Equal("50", Xml.Valor(Xml.Texto(doc.GetElementsByTagName("COFINSOutr")[0].OuterXml), "CST"));
+            XmlDocument transporta = Xml.Texto(doc.GetElementsByTagName("transporta")[0].OuterXml);
+            Assert.Equal(Certificado.Cnpj, Xml.Valor(transporta, "CNPJ"));
+            Assert.Equal("SILVA & FILHOS LTDA", Xml.Valor(transporta, "xNome"));
+        }
+
+        [Fact]
+        public void NFe310DosTresGeradoresEmPtBRComTodasAsNotasDoFiltro()
+        {
+            Notas16();
+            GerarXMLEnvioNF gerar = new GerarXMLEnvioNF();
+            int gerados = 0;
+            string arquivo = null;
+            string envio123 = ConfiguracaoApp.vPastaXMLEnvio + @"\" + Chave(123) + "-NFe.xml";
+            CultureInfo antes = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            try
+            {
+                string texto = gerar.GerarArquivosEnvioNFEIndividual_V3_1(null, null, _pasta, 1, null, ref gerados, ref arquivo, "", 7);
+                XmlNodeList notas = Xml.Texto("<notas>" + texto + "</notas>").GetElementsByTagName("NFe");
+                Assert.Equal(2, notas.Count);
+                Confere16(Xml.Texto(notas[0].OuterXml));
+                Assert.Empty(Xml.Texto(notas[1].OuterXml).GetElementsByTagName("ISSQNtot"));
+
+                foreach (int? cliente in new int?[] { 7, null })
+                {
+                    if (File.Exists(envio123))
+                        File.Delete(envio123);
+                    if (cliente.HasValue)
+                        gerar.GerarArquivosEnvioNFEIndividual_V3_1(true, null, null, _pasta, 1, null, ref gerados, ref arquivo, "", cliente);
+                    else
+                        gerar.GerarArquivosEnvioNFEIndividual_V3_1(true, null, null, _pasta, 1, null, ref gerados, ref arquivo, "");
+                    Confere16(Xml.Ler(envio123));
+                    Assert.EndsWith(Chave(124) + "-NFe.xml", arquivo);
+                    Assert.Empty(Xml.Ler(arquivo).GetElementsByTagName("ISSQNtot"));
+                }
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = antes;
+            }
         }
     }
 }
