@@ -117,10 +117,9 @@ namespace ObdeVo
                         xDados.Append("<cDV>" + ULTIMO + "</cDV>");
                         xDados.Append("<tpAmb>" + xLstEmpresa[0].tipo_ambiente_nfe.ToString() + "</tpAmb>");
                         xDados.Append("<finNFe>" + xNF_Header.finNFE + "</finNFe>");
-                        // indFinal is 1 only for the exact value "S". Here the comparison is
-                        // case-sensitive, while elsewhere in the method consumidor_final is
-                        // upper-cased before it is compared.
-                        xDados.Append("<indFinal>" + (xNF_Header.consumidor_final.Equals("S") ? "1" : "0") + "</indFinal>");
+                        // indFinal is 1 for "S" in either case, as consumidor_final is compared
+                        // elsewhere in the method.
+                        xDados.Append("<indFinal>" + (xNF_Header.consumidor_final.ToUpper().Equals("S") ? "1" : "0") + "</indFinal>");
                         xDados.Append("<indPres>" + xNF_Header.indPres + "</indPres>");
                         xDados.Append("<procEmi>0</procEmi>");
                         xDados.Append("<verProc>NFE MODULOS</verProc>");
@@ -1240,10 +1239,8 @@ namespace ObdeVo
 
                             if (xNF_Header.consumidor_final.ToUpper().Equals("S") && xNF_Header.uf_destinatario != xNF_Header.uf_emitente && xNF_Header.indIEDest == "9")
                             {
-                                // The header-level check looks for a "6" or "2" anywhere in any
-                                // line's CFOP, not only in the first digit. For example, a CFOP
-                                // such as 5102 passes because it contains "2".
-                                if (xLstLinhas.Where(a => a.cod_cfop.Contains("6")).Count() > 0 || xLstLinhas.Where(a => a.cod_cfop.Contains("2")).Count() > 0)
+                                // As on the lines, only a CFOP starting with "6" or "2" counts.
+                                if (xLstLinhas.Where(a => a.cod_cfop.StartsWith("6")).Count() > 0 || xLstLinhas.Where(a => a.cod_cfop.StartsWith("2")).Count() > 0)
                                 {
                                     xDados.Append("<vFCPUFDest>" + (xNF_Header.vFCPUFDest.ToString("0.00").Replace(",", ".")) + "</vFCPUFDest>");
                                     xDados.Append("<vICMSUFDest>" + (xNF_Header.vICMSUFDest.ToString("0.00").Replace(",", ".")) + "</vICMSUFDest>");

@@ -121,9 +121,8 @@ namespace ObdeVo
                     xml.Append("<cDV>" + sChaveTempDigito + "</cDV>");
                     xml.Append("<tpAmb>" + lstEmp[0].tipo_ambiente_nfe.ToString() + "</tpAmb>");
                     xml.Append("<finNFe>" + item.finNFE + "</finNFe>");
-                    // Only "S" marks a final-consumer sale; anything else, including lowercase,
-                    // gives 0.
-                    xml.Append("<indFinal>" + ((item.consumidor_final.Equals("S")) ? "1" : "0") + "</indFinal>");
+                    // "S" in either case marks a final-consumer sale; anything else gives 0.
+                    xml.Append("<indFinal>" + ((item.consumidor_final.ToUpper().Equals("S")) ? "1" : "0") + "</indFinal>");
                     xml.Append("<indPres>" + item.indPres + "</indPres>");
                     xml.Append("<procEmi>0</procEmi>");
                     xml.Append("<verProc>NFE MODULOS</verProc>");
@@ -1138,12 +1137,12 @@ namespace ObdeVo
                         xml.Append("<vICMS>" + ((item.vlr_icms.ToString() != string.Empty) ? item.vlr_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</vICMS>");
                         xml.Append("<vICMSDeson>" + ((item.vICMSDeson > 0) ? item.vICMSDeson.ToString("0.00").Replace(",", ".") : "0.00") + "</vICMSDeson>");
                         // Same condition as the per-line ICMSUFDest group. The destination-state
-                        // totals are written when any line has a CFOP starting with 5, 2, 6 or 1.
+                        // totals are written when any line has a CFOP starting with 6 or 2.
                         if (item.consumidor_final.ToUpper().Equals("S") && item.uf_destinatario != item.uf_emitente && item.indIEDest == "9")
                         {
 
-                            if (lstLines.Count(p => p.cod_cfop.StartsWith("5") || p.cod_cfop.StartsWith("2")) > 0 ||
-                                lstLines.Count(p => p.cod_cfop.StartsWith("6") || p.cod_cfop.StartsWith("1")) > 0)
+                            if (lstLines.Count(p => p.cod_cfop.StartsWith("6")) > 0 ||
+                                lstLines.Count(p => p.cod_cfop.StartsWith("2")) > 0)
                             {
                                 xml.Append("<vFCPUFDest>" + item.vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCPUFDest>");
                                 xml.Append("<vICMSUFDest>" + item.vICMSUFDest.ToString("0.00").Replace(",", ".") + "</vICMSUFDest>");

@@ -100,9 +100,10 @@ namespace ObdeVo
                     // invoice generated in this call is therefore marked for the same environment.
                     sbXML.Append("<tpAmb>" + senderEmpresa[0].tipo_ambiente_nfe.ToString() + "</tpAmb>");
                     sbXML.Append("<finNFe>" + ent.finNFE + "</finNFe>");
-                    // Only "S" marks the buyer as final consumer (1). Everything else is 0. The
-                    // same flag later controls vTotTrib and the interstate ICMSUFDest group.
-                    sbXML.Append("<indFinal>" + ((ent.consumidor_final.Equals("S")) ? "1" : "0") + "</indFinal>");
+                    // "S" in either case marks the buyer as final consumer (1). Everything else
+                    // is 0. The same flag later controls vTotTrib and the interstate ICMSUFDest
+                    // group.
+                    sbXML.Append("<indFinal>" + ((ent.consumidor_final.ToUpper().Equals("S")) ? "1" : "0") + "</indFinal>");
                     sbXML.Append("<indPres>" + ent.indPres + "</indPres>");
                     sbXML.Append("<procEmi>0</procEmi>");
                     sbXML.Append("<verProc>NFE MODULOS</verProc>");
