@@ -204,7 +204,8 @@ namespace ObdeVo
                         }
                         // For finNFe 2, the referenced invoice is looked up by nf_referenciada
                         // together with the series passed to this method, not the header's own
-                        // series. Its access key goes into refNFe only when that key is present.
+                        // series. Its access key goes into refNFe only when the invoice is found
+                        // and its key is present.
                         if (header2.finNFE.Equals("2"))
                         {
                             GNFE_NF_Header header3 = new GNFE_NF_Header {
@@ -213,7 +214,7 @@ namespace ObdeVo
                                 cod_empresa = header2.cod_empresa
                             };
                             List<GNFE_NF_Header> list3 = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(header3);
-                            if (!string.IsNullOrEmpty(list3[0].chave_acesso))
+                            if ((list3.Count > 0) && !string.IsNullOrEmpty(list3[0].chave_acesso))
                             {
                                 builder.Append("<NFref>");
                                 builder.Append("<refNFe>" + list3[0].chave_acesso + "</refNFe>");
@@ -436,11 +437,11 @@ namespace ObdeVo
                                 };
                                 // The ICMS record is read before the prod group is closed because
                                 // CEST depends on its CST. Code below takes the first record
-                                // (list7[0]) without checking Count first.
+                                // (list7[0]) when there is one.
                                 List<GNFE_NF_Icms> list7 = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(icms1);
                                 // CEST is written only for these ST-related codes. For code 900 it
                                 // also requires vICMSST greater than zero.
-                                if (((((list7[0].cst == "10") || (list7[0].cst == "30")) || ((list7[0].cst == "60") || (list7[0].cst == "70"))) || (((list7[0].cst == "90") || (list7[0].cst == "201")) || ((list7[0].cst == "202") || (list7[0].cst == "203")))) || ((list7[0].cst == "500") || ((list7[0].cst == "900") && (list7[0].vICMSST > 0.0))))
+                                if ((list7.Count > 0) && (((((list7[0].cst == "10") || (list7[0].cst == "30")) || ((list7[0].cst == "60") || (list7[0].cst == "70"))) || (((list7[0].cst == "90") || (list7[0].cst == "201")) || ((list7[0].cst == "202") || (list7[0].cst == "203")))) || ((list7[0].cst == "500") || ((list7[0].cst == "900") && (list7[0].vICMSST > 0.0)))))
                                 {
                                     if (!string.IsNullOrEmpty(list7[0].cest))
                                     {
@@ -1265,10 +1266,11 @@ namespace ObdeVo
                                 }
                                 // The ICMSUFDest (DIFAL) group is written only for a final
                                 // consumer in another UF with indIEDest 9 and an interstate CFOP
-                                // (starting with 6 or 2). The totals check the same condition.
+                                // (starting with 6 or 2), from the line's ICMS record when it has
+                                // one. The totals check the same condition.
                                 if ((header2.consumidor_final.ToUpper().Equals("S") && (header2.uf_destinatario != header2.uf_emitente)) && (header2.indIEDest == "9"))
                                 {
-                                    if ((list6[num16].cod_cfop.Substring(0, 1).ToString() == "6") || (list6[num16].cod_cfop.Substring(0, 1).ToString() == "2"))
+                                    if ((list7.Count > 0) && ((list6[num16].cod_cfop.Substring(0, 1).ToString() == "6") || (list6[num16].cod_cfop.Substring(0, 1).ToString() == "2")))
                                     {
                                         builder.Append("<ICMSUFDest>");
                                         builder.Append("<vBCUFDest>" + list7[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCUFDest>");

@@ -146,7 +146,7 @@ namespace ObdeVo
                         gnfe.fk_adm_cli = iFkAdmCli;
                         var notaReferenciada = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(gnfe);
 
-                        if (!string.IsNullOrEmpty(notaReferenciada[0].chave_acesso))
+                        if (notaReferenciada.Count > 0 && !string.IsNullOrEmpty(notaReferenciada[0].chave_acesso))
                         {
                             linha.Append("<NFref>");
                             linha.Append("<refNFe>" + notaReferenciada[0].chave_acesso + "</refNFe>");
@@ -316,7 +316,7 @@ namespace ObdeVo
                             GNFE_NF_Icms filtroICMS = new GNFE_NF_Icms { cod_empresa = item.cod_empresa, numr_nf = int.Parse(item.numr_nf.ToString()), item = listagnfe_nf_lines[i].item, numr_serie = item.numr_serie, fk_adm_cli = iFkAdmCli };
                             var listagnfe_nf_icms = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(filtroICMS);
 
-                            if (listagnfe_nf_icms[0].cst == "10" || listagnfe_nf_icms[0].cst == "30" || listagnfe_nf_icms[0].cst == "60" || listagnfe_nf_icms[0].cst == "70" || listagnfe_nf_icms[0].cst == "90" || listagnfe_nf_icms[0].cst == "201" || listagnfe_nf_icms[0].cst == "202" || listagnfe_nf_icms[0].cst == "203" || listagnfe_nf_icms[0].cst == "500" || (listagnfe_nf_icms[0].cst == "900" && listagnfe_nf_icms[0].vICMSST > 0))
+                            if (listagnfe_nf_icms.Count > 0 && (listagnfe_nf_icms[0].cst == "10" || listagnfe_nf_icms[0].cst == "30" || listagnfe_nf_icms[0].cst == "60" || listagnfe_nf_icms[0].cst == "70" || listagnfe_nf_icms[0].cst == "90" || listagnfe_nf_icms[0].cst == "201" || listagnfe_nf_icms[0].cst == "202" || listagnfe_nf_icms[0].cst == "203" || listagnfe_nf_icms[0].cst == "500" || (listagnfe_nf_icms[0].cst == "900" && listagnfe_nf_icms[0].vICMSST > 0)))
                             {
                                 if (!string.IsNullOrEmpty(listagnfe_nf_icms[0].cest))
                                     linha.Append("<CEST>" + listagnfe_nf_icms[0].cest + "</CEST>");
@@ -1049,7 +1049,7 @@ namespace ObdeVo
                             // TAGS E CAMPOS DO IMPOSTOS DA UF DE DESTINO
                             if (item.consumidor_final.ToUpper().Equals("S") && item.uf_destinatario != item.uf_emitente && item.indIEDest == "9")
                             {
-                                if (listagnfe_nf_lines[i].cod_cfop.Substring(0, 1).ToString() == "6" || listagnfe_nf_lines[i].cod_cfop.Substring(0, 1).ToString() == "2")
+                                if (listagnfe_nf_icms.Count > 0 && (listagnfe_nf_lines[i].cod_cfop.Substring(0, 1).ToString() == "6" || listagnfe_nf_lines[i].cod_cfop.Substring(0, 1).ToString() == "2"))
                                 {
                                     linha.Append("<ICMSUFDest>");
                                     linha.Append("<vBCUFDest>" + listagnfe_nf_icms[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCUFDest>");
