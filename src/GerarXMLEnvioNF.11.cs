@@ -774,12 +774,8 @@ namespace ObdeVo
                                         builder.Append("<orig>" + list7[0].orig + "</orig>");
                                         builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
                                         builder.Append("<modBCST>" + list7[0].modBCST.ToString() + "</modBCST>");
-                                        // Unlike the other groups, these values use ToString()
-                                        // without fixed decimals, so the output depends on the
-                                        // culture and on how many decimals the value has.
-                                        builder.Append("<pMVAST>" + list7[0].pMVAST.ToString() + "</pMVAST>");
-                                        // pRedBCST in ICMS30 is taken from percentual_icms.
-                                        builder.Append("<pRedBCST>" + list7[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                        builder.Append("<pMVAST>" + list7[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                        builder.Append("<pRedBCST>" + list7[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                         builder.Append("<vBCST>" + ((list7[0].vBCST.ToString() != string.Empty) ? list7[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
                                         builder.Append("<pICMSST>" + list7[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                         builder.Append("<vICMSST>" + list7[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -821,7 +817,7 @@ namespace ObdeVo
                                         builder.Append("<orig>" + list7[0].orig + "</orig>");
                                         builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
                                         builder.Append("<modBC>" + list7[0].modBC.ToString() + "</modBC>");
-                                        builder.Append("<pRedBC>" + list7[0].pRedBC.ToString() + "</pRedBC>");
+                                        builder.Append("<pRedBC>" + list7[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                         builder.Append("<vBC>" + ((list7[0].vBC.ToString() != string.Empty) ? list7[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                         builder.Append("<pICMS>" + list7[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                         builder.Append("<vICMSOp>" + list7[0].vICMSOp.ToString("0.00").Replace(",", ".") + "</vICMSOp>");
@@ -896,15 +892,15 @@ namespace ObdeVo
                                         builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
                                         builder.Append("<modBC>" + list7[0].modBC.ToString() + "</modBC>");
                                         builder.Append("<vBC>" + ((list7[0].vBC.ToString() != string.Empty) ? list7[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                        builder.Append("<pRedBC>" + list7[0].pRedBC.ToString() + "</pRedBC>");
-                                        builder.Append("<pICMS>" + list7[0].percentual_icms.ToString() + "</pICMS>");
+                                        builder.Append("<pRedBC>" + list7[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                        builder.Append("<pICMS>" + list7[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                         builder.Append("<vICMS>" + list7[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                         builder.Append("<modBCST>" + list7[0].modBCST.ToString() + "</modBCST>");
-                                        builder.Append("<pMVAST>" + list7[0].pMVAST.ToString() + "</pMVAST>");
-                                        builder.Append("<pRedBCST>" + list7[0].pRedBCST.ToString() + "</pRedBCST>");
-                                        builder.Append("<vBCST>" + list7[0].vBCST.ToString() + "</vBCST>");
-                                        builder.Append("<pICMSST>" + list7[0].pICMSST.ToString() + "</pICMSST>");
-                                        builder.Append("<vICMSST>" + list7[0].vICMSST.ToString() + "</vICMSST>");
+                                        builder.Append("<pMVAST>" + list7[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                        builder.Append("<pRedBCST>" + list7[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                        builder.Append("<vBCST>" + list7[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                        builder.Append("<pICMSST>" + list7[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                        builder.Append("<vICMSST>" + list7[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
                                         // FCP-ST inside ICMSPart is written only for issuers in
                                         // PR.
                                         if ((header2.uf_emitente == "PR") && (list7[0].vlr_fcp_st > 0.0))
@@ -913,7 +909,7 @@ namespace ObdeVo
                                             builder.Append("<pFCPST>" + list7[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
                                             builder.Append("<vFCPST>" + list7[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                         }
-                                        builder.Append("<pBCOp>" + list7[0].pBCOp.ToString() + "</pBCOp>");
+                                        builder.Append("<pBCOp>" + list7[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                         builder.Append("<UFST>" + list7[0].UFST.ToString() + "</UFST>");
                                         builder.Append("</ICMSPart>");
                                         builder.Append("</ICMS>");
@@ -924,10 +920,10 @@ namespace ObdeVo
                                         builder.Append("<ICMSST>");
                                         builder.Append("<orig>" + list7[0].orig + "</orig>");
                                         builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
-                                        builder.Append("<vBCSTRet>" + list7[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                        builder.Append("<vICMSSTRet>" + list7[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
-                                        builder.Append("<vBCSTDest>" + list7[0].vBCSTDest.ToString() + "</vBCSTDest>");
-                                        builder.Append("<vICMSSTDest>" + list7[0].vICMSSTDest.ToString() + "</vICMSSTDest>");
+                                        builder.Append("<vBCSTRet>" + list7[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                        builder.Append("<vICMSSTRet>" + list7[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                        builder.Append("<vBCSTDest>" + list7[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                        builder.Append("<vICMSSTDest>" + list7[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                         builder.Append("</ICMSST>");
                                         builder.Append("</ICMS>");
                                     }

@@ -585,8 +585,8 @@ namespace ObdeVo
                                     linha.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
                                     linha.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
                                     linha.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST.ToString() + "</modBCST>");
-                                    linha.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString() + "</pMVAST>");
-                                    linha.Append("<pRedBCST>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    linha.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    linha.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                     linha.Append("<vBCST>" + (listagnfe_nf_icms[0].vBCST.ToString() != string.Empty ? listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
                                     linha.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                     linha.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -628,7 +628,7 @@ namespace ObdeVo
                                     linha.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
                                     linha.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
                                     linha.Append("<modBC>" + listagnfe_nf_icms[0].modBC.ToString() + "</modBC>");
-                                    linha.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString() + "</pRedBC>");
+                                    linha.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                     linha.Append("<vBC>" + (listagnfe_nf_icms[0].vBC.ToString() != string.Empty ? listagnfe_nf_icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                     linha.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     linha.Append("<vICMSOp>" + listagnfe_nf_icms[0].vICMSOp.ToString("0.00").Replace(",", ".") + "</vICMSOp>");
@@ -703,22 +703,22 @@ namespace ObdeVo
                                     linha.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
                                     linha.Append("<modBC>" + listagnfe_nf_icms[0].modBC.ToString() + "</modBC>");
                                     linha.Append("<vBC>" + (listagnfe_nf_icms[0].vBC.ToString() != string.Empty ? listagnfe_nf_icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                    linha.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString() + "</pRedBC>");
-                                    linha.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString() + "</pICMS>");
+                                    linha.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                    linha.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     linha.Append("<vICMS>" + listagnfe_nf_icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                     linha.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST.ToString() + "</modBCST>");
-                                    linha.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString() + "</pMVAST>");
-                                    linha.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString() + "</pRedBCST>");
-                                    linha.Append("<vBCST>" + listagnfe_nf_icms[0].vBCST.ToString() + "</vBCST>");
-                                    linha.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString() + "</pICMSST>");
-                                    linha.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString() + "</vICMSST>");
+                                    linha.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    linha.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    linha.Append("<vBCST>" + listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                    linha.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                    linha.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
                                     if (item.uf_emitente == "PR" && listagnfe_nf_icms[0].vlr_fcp_st > 0)
                                     {
                                         linha.Append("<vBCFCPST>" + listagnfe_nf_icms[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
                                         linha.Append("<pFCPST>" + listagnfe_nf_icms[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
                                         linha.Append("<vFCPST>" + listagnfe_nf_icms[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                     }
-                                    linha.Append("<pBCOp>" + listagnfe_nf_icms[0].pBCOp.ToString() + "</pBCOp>");
+                                    linha.Append("<pBCOp>" + listagnfe_nf_icms[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                     linha.Append("<UFST>" + listagnfe_nf_icms[0].UFST.ToString() + "</UFST>");
                                     linha.Append("</ICMSPart>");
                                     linha.Append("</ICMS>");
@@ -729,10 +729,10 @@ namespace ObdeVo
                                     linha.Append("<ICMSST>");
                                     linha.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
                                     linha.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
-                                    linha.Append("<vBCSTRet>" + listagnfe_nf_icms[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                    linha.Append("<vICMSSTRet>" + listagnfe_nf_icms[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
-                                    linha.Append("<vBCSTDest>" + listagnfe_nf_icms[0].vBCSTDest.ToString() + "</vBCSTDest>");
-                                    linha.Append("<vICMSSTDest>" + listagnfe_nf_icms[0].vICMSSTDest.ToString() + "</vICMSSTDest>");
+                                    linha.Append("<vBCSTRet>" + listagnfe_nf_icms[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                    linha.Append("<vICMSSTRet>" + listagnfe_nf_icms[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                    linha.Append("<vBCSTDest>" + listagnfe_nf_icms[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                    linha.Append("<vICMSSTDest>" + listagnfe_nf_icms[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                     linha.Append("</ICMSST>");
                                     linha.Append("</ICMS>");
                                 }
