@@ -1197,9 +1197,7 @@ namespace ObdeVo
                                 };
                                 List<GNFE_NF_Cofins> list12 = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(cofins1);
                                 builder.Append("<COFINS>");
-                                // For COFINS, CST 50 uses the Aliq group, unlike PIS, where 50
-                                // goes to PISOutr.
-                                if (((list12[0].cst == "01") || (list12[0].cst == "02")) || (list12[0].cst == "50"))
+                                if ((list12[0].cst == "01") || (list12[0].cst == "02"))
                                 {
                                     builder.Append("<COFINSAliq>");
                                     builder.Append("<CST>" + list12[0].cst + "</CST>");
@@ -1236,7 +1234,7 @@ namespace ObdeVo
                                     builder.Append("<vCOFINS>0.00</vCOFINS>");
                                     builder.Append("</COFINSOutr>");
                                 }
-                                else if ((list12[0].cst == "71") || (list12[0].cst == "49"))
+                                else if (((list12[0].cst == "71") || (list12[0].cst == "49")) || (list12[0].cst == "50"))
                                 {
                                     builder.Append("<COFINSOutr>");
                                     builder.Append("<CST>" + list12[0].cst + "</CST>");

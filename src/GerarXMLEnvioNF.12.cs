@@ -935,7 +935,7 @@ namespace ObdeVo
                             pis.fk_adm_cli = iFkAdmCli;
                             var listagnfe_nf_pis = GNFE_NF_PisFacade.Instance.ListGNFE_NF_Pis(pis);
                             linha.Append("<PIS>");
-                            if ((listagnfe_nf_pis[0].cst == "01") || (listagnfe_nf_pis[0].cst == "02") || (listagnfe_nf_pis[0].cst == "50"))
+                            if ((listagnfe_nf_pis[0].cst == "01") || (listagnfe_nf_pis[0].cst == "02"))
                             {
                                 linha.Append("<PISAliq>");
                                 linha.Append("<CST>" + listagnfe_nf_pis[0].cst + "</CST>");
@@ -968,7 +968,7 @@ namespace ObdeVo
                                 linha.Append("<vPIS>0.00</vPIS>");
                                 linha.Append("</PISOutr>");
                             }
-                            else if (listagnfe_nf_pis[0].cst == "71" || listagnfe_nf_pis[0].cst == "49")
+                            else if (listagnfe_nf_pis[0].cst == "71" || listagnfe_nf_pis[0].cst == "49" || listagnfe_nf_pis[0].cst == "50")
                             {
                                 linha.Append("<PISOutr>");
                                 linha.Append("<CST>" + listagnfe_nf_pis[0].cst + "</CST>");
@@ -988,7 +988,7 @@ namespace ObdeVo
                             co.fk_adm_cli = iFkAdmCli;
                             var listagnfe_nf_cofins = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(co);
                             linha.Append("<COFINS>");
-                            if ((listagnfe_nf_cofins[0].cst == "01") || (listagnfe_nf_cofins[0].cst == "02") || (listagnfe_nf_cofins[0].cst == "50"))
+                            if ((listagnfe_nf_cofins[0].cst == "01") || (listagnfe_nf_cofins[0].cst == "02"))
                             {
                                 linha.Append("<COFINSAliq>");
                                 linha.Append("<CST>" + listagnfe_nf_cofins[0].cst + "</CST>");
@@ -1021,7 +1021,7 @@ namespace ObdeVo
                                 linha.Append("<vCOFINS>0.00</vCOFINS>");
                                 linha.Append("</COFINSOutr>");
                             }
-                            else if ((listagnfe_nf_cofins[0].cst == "71" || listagnfe_nf_cofins[0].cst == "49"))
+                            else if ((listagnfe_nf_cofins[0].cst == "71" || listagnfe_nf_cofins[0].cst == "49" || listagnfe_nf_cofins[0].cst == "50"))
                             {
                                 linha.Append("<COFINSOutr>");
                                 linha.Append("<CST>" + listagnfe_nf_cofins[0].cst + "</CST>");
