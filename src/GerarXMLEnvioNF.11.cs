@@ -131,7 +131,7 @@ namespace ObdeVo
                         builder.Append("<cNF>" + str + "</cNF>");
                         // Only "ç" and "ã" are replaced in natOp. Other accented characters pass
                         // through unchanged.
-                        builder.Append("<natOp>" + header2.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                        builder.Append("<natOp>" + TextoXml(header2.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                         builder.Append("<mod>55</mod>");
                         builder.Append("<serie>" + header2.numr_serie + "</serie>");
                         builder.Append("<nNF>" + header2.numr_nf.ToString() + "</nNF>");
@@ -266,14 +266,14 @@ namespace ObdeVo
                         // Punctuation is removed from the CNPJ here as well, matching the 14
                         // digits used in the key.
                         builder.Append("<CNPJ>" + header2.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                        builder.Append("<xNome>" + header2.nome_razao_emitente + "</xNome>");
-                        builder.Append("<xFant>" + header2.nome_fantasia_emitente + "</xFant>");
+                        builder.Append("<xNome>" + TextoXml(header2.nome_razao_emitente) + "</xNome>");
+                        builder.Append("<xFant>" + TextoXml(header2.nome_fantasia_emitente) + "</xFant>");
                         builder.Append("<enderEmit>");
-                        builder.Append("<xLgr>" + header2.logradouro_emitente + "</xLgr>");
-                        builder.Append("<nro>" + header2.numero_emitente + "</nro>");
-                        builder.Append("<xBairro>" + header2.bairro_emitente + "</xBairro>");
+                        builder.Append("<xLgr>" + TextoXml(header2.logradouro_emitente) + "</xLgr>");
+                        builder.Append("<nro>" + TextoXml(header2.numero_emitente) + "</nro>");
+                        builder.Append("<xBairro>" + TextoXml(header2.bairro_emitente) + "</xBairro>");
                         builder.Append("<cMun>" + header2.ibge_municipio_emitente + "</cMun>");
-                        builder.Append("<xMun>" + header2.nome_cida_emitente + "</xMun>");
+                        builder.Append("<xMun>" + TextoXml(header2.nome_cida_emitente) + "</xMun>");
                         builder.Append("<UF>" + header2.uf_emitente + "</UF>");
                         builder.Append("<CEP>" + header2.cep_emitente + "</CEP>");
                         builder.Append("<cPais>1058</cPais>");
@@ -315,21 +315,21 @@ namespace ObdeVo
                             builder.Append("<idEstrangeiro>" + header2.inscr_est_destinatario + "</idEstrangeiro>");
                         }
                         // Only "Ú" is replaced in the recipient name.
-                        builder.Append("<xNome>" + header2.nome_razao_destinatario.ToString().Replace("Ú", "U") + "</xNome>");
+                        builder.Append("<xNome>" + TextoXml(header2.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
                         builder.Append("<enderDest>");
-                        builder.Append("<xLgr>" + header2.logradouro_destinatario + "</xLgr>");
-                        builder.Append("<nro>" + header2.numero_destinatario + "</nro>");
+                        builder.Append("<xLgr>" + TextoXml(header2.logradouro_destinatario) + "</xLgr>");
+                        builder.Append("<nro>" + TextoXml(header2.numero_destinatario) + "</nro>");
                         // A foreign recipient gets the fixed "EX" for both district and UF.
                         if (header2.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         {
-                            builder.Append("<xBairro>" + header2.bairro_destinatario + "</xBairro>");
+                            builder.Append("<xBairro>" + TextoXml(header2.bairro_destinatario) + "</xBairro>");
                         }
                         else
                         {
                             builder.Append("<xBairro>EX</xBairro>");
                         }
                         builder.Append("<cMun>" + header2.ibge_municipio_destinatario + "</cMun>");
-                        builder.Append("<xMun>" + header2.nome_cida_destinatario + "</xMun>");
+                        builder.Append("<xMun>" + TextoXml(header2.nome_cida_destinatario) + "</xMun>");
                         if (header2.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         {
                             builder.Append("<UF>" + header2.uf_destinatario + "</UF>");
@@ -340,7 +340,7 @@ namespace ObdeVo
                         }
                         builder.Append("<CEP>" + header2.cep_destinatario + "</CEP>");
                         builder.Append("<cPais>" + header2.cod_pais_emitenmte + "</cPais>");
-                        builder.Append("<xPais>" + header2.nome_pais_destinatario + "</xPais>");
+                        builder.Append("<xPais>" + TextoXml(header2.nome_pais_destinatario) + "</xPais>");
                         builder.Append("<fone>" + ((header2.telefone_destinatario.ToString() != string.Empty) ? header2.telefone_destinatario : ".") + "</fone>");
                         builder.Append("</enderDest>");
                         builder.Append("<indIEDest>" + header2.indIEDest + "</indIEDest>");
@@ -407,7 +407,7 @@ namespace ObdeVo
                                 builder.Append("<prod>");
                                 // Without a product code, cProd falls back to the description cut
                                 // to 60 characters.
-                                builder.Append("<cProd>" + ((list6[num16].cod_produto != string.Empty) ? list6[num16].cod_produto : ((list6[num16].dsc_produto.Length > 60) ? list6[num16].dsc_produto.Substring(0, 60) : list6[num16].dsc_produto)) + "</cProd>");
+                                builder.Append("<cProd>" + TextoXml(((list6[num16].cod_produto != string.Empty) ? list6[num16].cod_produto : ((list6[num16].dsc_produto.Length > 60) ? list6[num16].dsc_produto.Substring(0, 60) : list6[num16].dsc_produto))) + "</cProd>");
                                 // A GTIN is written only when the company enables it and the line
                                 // has one. Otherwise the literal "SEM GTIN" is sent, and the same
                                 // rule applies to cEANTrib.
@@ -426,7 +426,7 @@ namespace ObdeVo
                                 {
                                     builder.Append("<cEAN>SEM GTIN</cEAN>");
                                 }
-                                builder.Append("<xProd>" + list6[num16].dsc_produto.ToString().Trim().Replace("-", " ") + "</xProd>");
+                                builder.Append("<xProd>" + TextoXml(list6[num16].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
                                 // An empty NCM is written as "99".
                                 builder.Append("<NCM>" + ((list6[num16].cod_ncm != string.Empty) ? list6[num16].cod_ncm : "99") + "</NCM>");
                                 GNFE_NF_Icms icms1 = new GNFE_NF_Icms {
@@ -585,7 +585,7 @@ namespace ObdeVo
                                     builder.Append("<DI>");
                                     builder.Append("<nDI>" + list6[num16].nr_di + "</nDI>");
                                     builder.Append("<dDI>" + DateTime.Parse(list6[num16].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                    builder.Append("<xLocDesemb>" + list6[num16].xLocDesemb + "</xLocDesemb>");
+                                    builder.Append("<xLocDesemb>" + TextoXml(list6[num16].xLocDesemb) + "</xLocDesemb>");
                                     builder.Append("<UFDesemb>" + list6[num16].UFDesemb + "</UFDesemb>");
                                     builder.Append("<dDesemb>" + list6[num16].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                     builder.Append("<tpViaTransp>" + list6[num16].tpViaTransp + "</tpViaTransp>");
@@ -645,7 +645,7 @@ namespace ObdeVo
                                 }
                                 if (list6[num16].xPed != string.Empty)
                                 {
-                                    builder.Append("<xPed>" + list6[num16].xPed + "</xPed>");
+                                    builder.Append("<xPed>" + TextoXml(list6[num16].xPed) + "</xPed>");
                                     builder.Append("<nItemPed>" + list6[num16].nItemPed.ToString() + "</nItemPed>");
                                 }
                                 if (list6[num16].cod_prod_anp != string.Empty)
@@ -654,7 +654,7 @@ namespace ObdeVo
                                     builder.Append("<cProdANP>" + list6[num16].cod_prod_anp + "</cProdANP>");
                                     if (!string.IsNullOrEmpty(list6[num16].nome_prod_anp))
                                     {
-                                        builder.Append("<descANP>" + list6[num16].nome_prod_anp + "</descANP>");
+                                        builder.Append("<descANP>" + TextoXml(list6[num16].nome_prod_anp) + "</descANP>");
                                     }
                                     if (list6[num16].perc_glp > 0.0)
                                     {
@@ -1504,7 +1504,7 @@ namespace ObdeVo
                                 // impostoDevol and before det closes.
                                 if (list6[num16].infAdProd != string.Empty)
                                 {
-                                    builder.Append("<infAdProd>" + list6[num16].infAdProd + "</infAdProd>");
+                                    builder.Append("<infAdProd>" + TextoXml(list6[num16].infAdProd) + "</infAdProd>");
                                 }
                                 builder.Append("</det>");
                             }
@@ -1652,10 +1652,10 @@ namespace ObdeVo
                             {
                                 builder.Append("<transporta>");
                                 builder.Append("<CNPJ>" + header2.cnpj_transp + "</CNPJ>");
-                                builder.Append("<xNome>" + header2.nome_transp + "</xNome>");
+                                builder.Append("<xNome>" + TextoXml(header2.nome_transp) + "</xNome>");
                                 builder.Append("<IE>" + ((header2.inscr_est_transp != string.Empty) ? header2.inscr_est_transp : "ISENTO") + "</IE>");
-                                builder.Append("<xEnder>" + header2.endereco_transp + "</xEnder>");
-                                builder.Append("<xMun>" + header2.municipio_transp + "</xMun>");
+                                builder.Append("<xEnder>" + TextoXml(header2.endereco_transp) + "</xEnder>");
+                                builder.Append("<xMun>" + TextoXml(header2.municipio_transp) + "</xMun>");
                                 builder.Append("<UF>" + header2.uf_transp + "</UF>");
                                 builder.Append("</transporta>");
                             }
@@ -1663,10 +1663,10 @@ namespace ObdeVo
                             {
                                 builder.Append("<transporta>");
                                 builder.Append("<CNPJ>" + header2.cnpj_emitente + "</CNPJ>");
-                                builder.Append("<xNome>" + header2.nome_razao_emitente + "</xNome>");
+                                builder.Append("<xNome>" + TextoXml(header2.nome_razao_emitente) + "</xNome>");
                                 builder.Append("<IE>" + ((header2.inscr_est_emitente != string.Empty) ? header2.inscr_est_emitente : "ISENTO") + "</IE>");
-                                builder.Append("<xEnder>" + header2.logradouro_emitente + "</xEnder>");
-                                builder.Append("<xMun>" + header2.nome_cida_emitente + "</xMun>");
+                                builder.Append("<xEnder>" + TextoXml(header2.logradouro_emitente) + "</xEnder>");
+                                builder.Append("<xMun>" + TextoXml(header2.nome_cida_emitente) + "</xMun>");
                                 builder.Append("<UF>" + header2.uf_emitente + "</UF>");
                                 builder.Append("</transporta>");
                             }
@@ -1681,10 +1681,10 @@ namespace ObdeVo
                                 {
                                     builder.Append("<CPF>" + header2.cpf_destinatario + "</CPF>");
                                 }
-                                builder.Append("<xNome>" + header2.nome_razao_destinatario + "</xNome>");
+                                builder.Append("<xNome>" + TextoXml(header2.nome_razao_destinatario) + "</xNome>");
                                 builder.Append("<IE>" + ((header2.inscr_est_destinatario != string.Empty) ? header2.inscr_est_destinatario : "ISENTO") + "</IE>");
-                                builder.Append("<xEnder>" + header2.logradouro_destinatario + "</xEnder>");
-                                builder.Append("<xMun>" + header2.nome_cida_destinatario + "</xMun>");
+                                builder.Append("<xEnder>" + TextoXml(header2.logradouro_destinatario) + "</xEnder>");
+                                builder.Append("<xMun>" + TextoXml(header2.nome_cida_destinatario) + "</xMun>");
                                 if (header2.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                                 {
                                     builder.Append("<UF>" + header2.uf_destinatario + "</UF>");
@@ -1706,16 +1706,16 @@ namespace ObdeVo
                                 {
                                     builder.Append("<CNPJ>" + header2.cnpj_transp + "</CNPJ>");
                                 }
-                                builder.Append("<xNome>" + header2.nome_transp + "</xNome>");
+                                builder.Append("<xNome>" + TextoXml(header2.nome_transp) + "</xNome>");
                                 builder.Append("<IE>" + ((header2.inscr_est_transp != string.Empty) ? header2.inscr_est_transp : "ISENTO") + "</IE>");
-                                builder.Append("<xEnder>" + header2.endereco_transp + "</xEnder>");
+                                builder.Append("<xEnder>" + TextoXml(header2.endereco_transp) + "</xEnder>");
                                 builder.Append("<UF>" + header2.uf_transp + "</UF>");
                                 builder.Append("</transporta>");
                             }
                             builder.Append("<vol>");
                             builder.Append("<qVol>" + header2.qtde_transp.ToString() + "</qVol>");
-                            builder.Append("<esp>" + ((header2.especie_transp.ToString() != string.Empty) ? header2.especie_transp.ToString() : ".") + "</esp>");
-                            builder.Append("<marca>" + ((header2.marca_transp.ToString() != string.Empty) ? header2.marca_transp.ToString() : ".") + "</marca>");
+                            builder.Append("<esp>" + TextoXml(((header2.especie_transp.ToString() != string.Empty) ? header2.especie_transp.ToString() : ".")) + "</esp>");
+                            builder.Append("<marca>" + TextoXml(((header2.marca_transp.ToString() != string.Empty) ? header2.marca_transp.ToString() : ".")) + "</marca>");
                             // num16 is free again once the item loop ends. nVol is the transported
                             // quantity truncated to an integer.
                             num16 = Convert.ToInt32(header2.qtde_transp);
@@ -1819,7 +1819,7 @@ namespace ObdeVo
                                     // Code 99 also needs the description in xPag.
                                     if (duplicatas6.codigo_sefaz.Equals("99"))
                                     {
-                                        builder.Append("<xPag>" + duplicatas6.descricao_pagto + "</xPag>");
+                                        builder.Append("<xPag>" + TextoXml(duplicatas6.descricao_pagto) + "</xPag>");
                                     }
                                     builder.Append("<vPag>" + ((duplicatas6.vlr_dupl.ToString() != string.Empty) ? double.Parse(duplicatas6.vlr_dupl.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vPag>");
                                     // Codes 03 and 04 get the card group.
@@ -1849,7 +1849,7 @@ namespace ObdeVo
                                 if (!header2.cnpj_intermediador.Equals("") && !header2.nome_intermediador.Equals("")){
                                     builder.Append("<infIntermed>");
                                     builder.Append("<CNPJ>" + header2.cnpj_intermediador + "</CNPJ>");
-                                    builder.Append("<idCadIntTran>" + header2.nome_intermediador + "</idCadIntTran>");
+                                    builder.Append("<idCadIntTran>" + TextoXml(header2.nome_intermediador) + "</idCadIntTran>");
                                     builder.Append("</infIntermed>");
                                 }
                             }
@@ -1859,7 +1859,7 @@ namespace ObdeVo
                             if (header2.msg_complementar.Trim() != string.Empty)
                             {
                                 builder.Append("<infAdic>");
-                                builder.Append("<infCpl>" + header2.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                                builder.Append("<infCpl>" + TextoXml(header2.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                                 builder.Append("</infAdic>");
                             }
                             // The technical contact group follows infAdic and comes before exporta
@@ -1871,21 +1871,19 @@ namespace ObdeVo
                             if (header2.uf_embarque != null && header2.uf_embarque != string.Empty && header2.local_embarque != null && header2.local_embarque != string.Empty){
                                 builder.Append("<exporta>");
                                 builder.Append("<UFSaidaPais>" + header2.uf_embarque + "</UFSaidaPais>");
-                                builder.Append("<xLocExporta>" + header2.local_embarque + "</xLocExporta>");
+                                builder.Append("<xLocExporta>" + TextoXml(header2.local_embarque) + "</xLocExporta>");
                                 builder.Append("</exporta>");
                             }
                             if(header2.pedido_compra_cli != null && header2.pedido_compra_cli != string.Empty)
                             {
                                 builder.Append("<compra>");
-                                builder.Append("<xPed>" + header2.pedido_compra_cli.Trim() + "</xPed>");
+                                builder.Append("<xPed>" + TextoXml(header2.pedido_compra_cli.Trim()) + "</xPed>");
                                 builder.Append("</compra>");
                             }
                             builder.Append("</infNFe>");
                             builder.Append("</NFe>");
                             XmlDocument document2 = new XmlDocument { XmlResolver = null };
-                            // Every "&" in the assembled text is escaped before parsing, including
-                            // those already escaped in xNome and xFant.
-                            document2.LoadXml(builder.ToString().Replace("&", "&amp;"));
+                            document2.LoadXml(builder.ToString());
                             try
                             {
                                 if (!Directory.Exists(sCaminhoGravarXML))

@@ -84,7 +84,7 @@ namespace ObdeVo
                     linha.Append("<ide>");
                     linha.Append("<cUF>" + item.cod_municio_uf.Substring(0, 2) + "</cUF>");
                     linha.Append("<cNF>" + cCodigoNumerico + "</cNF>");
-                    linha.Append("<natOp>" + item.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                    linha.Append("<natOp>" + TextoXml(item.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                     linha.Append("<mod>55</mod>");
                     linha.Append("<serie>" + item.numr_serie + "</serie>");
                     linha.Append("<nNF>" + item.numr_nf.ToString() + "</nNF>");
@@ -193,14 +193,14 @@ namespace ObdeVo
 
                     linha.Append("<emit>");
                     linha.Append("<CNPJ>" + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    linha.Append("<xNome>" + item.nome_razao_emitente + "</xNome>");
-                    linha.Append("<xFant>" + item.nome_fantasia_emitente + "</xFant>");
+                    linha.Append("<xNome>" + TextoXml(item.nome_razao_emitente) + "</xNome>");
+                    linha.Append("<xFant>" + TextoXml(item.nome_fantasia_emitente) + "</xFant>");
                     linha.Append("<enderEmit>");
-                    linha.Append("<xLgr>" + item.logradouro_emitente + "</xLgr>");
-                    linha.Append("<nro>" + item.numero_emitente + "</nro>");
-                    linha.Append("<xBairro>" + item.bairro_emitente + "</xBairro>");
+                    linha.Append("<xLgr>" + TextoXml(item.logradouro_emitente) + "</xLgr>");
+                    linha.Append("<nro>" + TextoXml(item.numero_emitente) + "</nro>");
+                    linha.Append("<xBairro>" + TextoXml(item.bairro_emitente) + "</xBairro>");
                     linha.Append("<cMun>" + item.ibge_municipio_emitente + "</cMun>");
-                    linha.Append("<xMun>" + item.nome_cida_emitente + "</xMun>");
+                    linha.Append("<xMun>" + TextoXml(item.nome_cida_emitente) + "</xMun>");
                     linha.Append("<UF>" + item.uf_emitente + "</UF>");
                     linha.Append("<CEP>" + item.cep_emitente + "</CEP>");
                     linha.Append("<cPais>1058</cPais>");
@@ -228,18 +228,18 @@ namespace ObdeVo
                     else if (item.nome_cida_destinatario.ToUpper() == "EXTERIOR")
                         linha.Append("<idEstrangeiro>" + item.inscr_est_destinatario + "</idEstrangeiro>");
 
-                    linha.Append("<xNome>" + item.nome_razao_destinatario.ToString().Replace("Ú", "U") + "</xNome>");
+                    linha.Append("<xNome>" + TextoXml(item.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
                     linha.Append("<enderDest>");
-                    linha.Append("<xLgr>" + item.logradouro_destinatario + "</xLgr>");
-                    linha.Append("<nro>" + item.numero_destinatario + "</nro>");
+                    linha.Append("<xLgr>" + TextoXml(item.logradouro_destinatario) + "</xLgr>");
+                    linha.Append("<nro>" + TextoXml(item.numero_destinatario) + "</nro>");
 
                     if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
-                        linha.Append("<xBairro>" + item.bairro_destinatario + "</xBairro>");
+                        linha.Append("<xBairro>" + TextoXml(item.bairro_destinatario) + "</xBairro>");
                     else
                         linha.Append("<xBairro>EX</xBairro>");
                     
                     linha.Append("<cMun>" + item.ibge_municipio_destinatario + "</cMun>");
-                    linha.Append("<xMun>" + item.nome_cida_destinatario + "</xMun>");
+                    linha.Append("<xMun>" + TextoXml(item.nome_cida_destinatario) + "</xMun>");
 
                     if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         linha.Append("<UF>" + item.uf_destinatario + "</UF>");
@@ -248,7 +248,7 @@ namespace ObdeVo
 
                     linha.Append("<CEP>" + item.cep_destinatario + "</CEP>");
                     linha.Append("<cPais>" + item.cod_pais_emitenmte + "</cPais>");
-                    linha.Append("<xPais>" + item.nome_pais_destinatario + "</xPais>");
+                    linha.Append("<xPais>" + TextoXml(item.nome_pais_destinatario) + "</xPais>");
                     linha.Append("<fone>" + (item.telefone_destinatario.ToString() != string.Empty ? item.telefone_destinatario : ".") + "</fone>");
                     linha.Append("</enderDest>");
 
@@ -297,7 +297,7 @@ namespace ObdeVo
                             linha.Append("<det nItem=\"" + (i + 1).ToString() + "\">");
                             linha.Append("<prod>");
 
-                            linha.Append("<cProd>" + (listagnfe_nf_lines[i].cod_produto != string.Empty ? listagnfe_nf_lines[i].cod_produto : (listagnfe_nf_lines[i].dsc_produto.Length > 60 ? listagnfe_nf_lines[i].dsc_produto.Substring(0, 60) : listagnfe_nf_lines[i].dsc_produto)) + "</cProd>");
+                            linha.Append("<cProd>" + TextoXml((listagnfe_nf_lines[i].cod_produto != string.Empty ? listagnfe_nf_lines[i].cod_produto : (listagnfe_nf_lines[i].dsc_produto.Length > 60 ? listagnfe_nf_lines[i].dsc_produto.Substring(0, 60) : listagnfe_nf_lines[i].dsc_produto))) + "</cProd>");
 
                             if (empresaDataSet[0].envia_cean_xml == "S")
                             {
@@ -309,7 +309,7 @@ namespace ObdeVo
                             else
                                 linha.Append("<cEAN>SEM GTIN</cEAN>");
 
-                            linha.Append("<xProd>" + listagnfe_nf_lines[i].dsc_produto.ToString().Trim().Replace("-", " ") + "</xProd>");
+                            linha.Append("<xProd>" + TextoXml(listagnfe_nf_lines[i].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
 
                             linha.Append("<NCM>" + (listagnfe_nf_lines[i].cod_ncm != string.Empty ? listagnfe_nf_lines[i].cod_ncm : "99") + "</NCM>");
 
@@ -419,7 +419,7 @@ namespace ObdeVo
                                 linha.Append("<DI>");
                                 linha.Append("<nDI>" + listagnfe_nf_lines[i].nr_di + "</nDI>");
                                 linha.Append("<dDI>" + DateTime.Parse(listagnfe_nf_lines[i].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                linha.Append("<xLocDesemb>" + listagnfe_nf_lines[i].xLocDesemb + "</xLocDesemb>");
+                                linha.Append("<xLocDesemb>" + TextoXml(listagnfe_nf_lines[i].xLocDesemb) + "</xLocDesemb>");
                                 linha.Append("<UFDesemb>" + listagnfe_nf_lines[i].UFDesemb + "</UFDesemb>");
                                 linha.Append("<dDesemb>" + listagnfe_nf_lines[i].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                 linha.Append("<tpViaTransp>" + listagnfe_nf_lines[i].tpViaTransp + "</tpViaTransp>");
@@ -469,7 +469,7 @@ namespace ObdeVo
                             // TAGS E CAMPOS DA TABELA ITENS DA NOTA FISCAL
                             if (listagnfe_nf_lines[i].xPed != string.Empty)
                             {
-                                linha.Append("<xPed>" + listagnfe_nf_lines[i].xPed + "</xPed>");
+                                linha.Append("<xPed>" + TextoXml(listagnfe_nf_lines[i].xPed) + "</xPed>");
                                 linha.Append("<nItemPed>" + listagnfe_nf_lines[i].nItemPed.ToString() + "</nItemPed>");
                             }
 
@@ -479,7 +479,7 @@ namespace ObdeVo
                                 linha.Append("<comb>");
                                 linha.Append("<cProdANP>" + listagnfe_nf_lines[i].cod_prod_anp + "</cProdANP>");
                                 if (!string.IsNullOrEmpty(listagnfe_nf_lines[i].nome_prod_anp))
-                                    linha.Append("<descANP>" + listagnfe_nf_lines[i].nome_prod_anp + "</descANP>");
+                                    linha.Append("<descANP>" + TextoXml(listagnfe_nf_lines[i].nome_prod_anp) + "</descANP>");
                                 if (listagnfe_nf_lines[i].perc_glp > 0)
                                     linha.Append("<pGLP>" + listagnfe_nf_lines[i].perc_glp.ToString("0.00").Replace(",", ".") + "</pGLP>");
                                 if (listagnfe_nf_lines[i].perc_gnn > 0)
@@ -1081,7 +1081,7 @@ namespace ObdeVo
                                 }
                             }
                             if (listagnfe_nf_lines[i].infAdProd != string.Empty)
-                                linha.Append("<infAdProd>" + listagnfe_nf_lines[i].infAdProd + "</infAdProd>");
+                                linha.Append("<infAdProd>" + TextoXml(listagnfe_nf_lines[i].infAdProd) + "</infAdProd>");
 
                             linha.Append("</det>");
                         }
@@ -1145,10 +1145,10 @@ namespace ObdeVo
                         {
                             linha.Append("<transporta>");
                             linha.Append("<CNPJ>" + item.cnpj_transp + "</CNPJ>");
-                            linha.Append("<xNome>" + item.nome_transp + "</xNome>");
+                            linha.Append("<xNome>" + TextoXml(item.nome_transp) + "</xNome>");
                             linha.Append("<IE>" + (item.inscr_est_transp != string.Empty ? item.inscr_est_transp : "ISENTO") + "</IE>");
-                            linha.Append("<xEnder>" + item.endereco_transp + "</xEnder>");
-                            linha.Append("<xMun>" + item.municipio_transp + "</xMun>");
+                            linha.Append("<xEnder>" + TextoXml(item.endereco_transp) + "</xEnder>");
+                            linha.Append("<xMun>" + TextoXml(item.municipio_transp) + "</xMun>");
                             linha.Append("<UF>" + item.uf_transp + "</UF>");
                             linha.Append("</transporta>");
                         }
@@ -1158,10 +1158,10 @@ namespace ObdeVo
                         {
                             linha.Append("<transporta>");
                             linha.Append("<CNPJ>" + item.cnpj_emitente + "</CNPJ>");
-                            linha.Append("<xNome>" + item.nome_razao_emitente + "</xNome>");
+                            linha.Append("<xNome>" + TextoXml(item.nome_razao_emitente) + "</xNome>");
                             linha.Append("<IE>" + (item.inscr_est_emitente != string.Empty ? item.inscr_est_emitente : "ISENTO") + "</IE>");
-                            linha.Append("<xEnder>" + item.logradouro_emitente + "</xEnder>");
-                            linha.Append("<xMun>" + item.nome_cida_emitente + "</xMun>");
+                            linha.Append("<xEnder>" + TextoXml(item.logradouro_emitente) + "</xEnder>");
+                            linha.Append("<xMun>" + TextoXml(item.nome_cida_emitente) + "</xMun>");
                             linha.Append("<UF>" + item.uf_emitente + "</UF>");
                             linha.Append("</transporta>");
                         }
@@ -1175,10 +1175,10 @@ namespace ObdeVo
                             else if (item.cpf_destinatario != null && !item.cpf_destinatario.Equals(string.Empty))
                                 linha.Append("<CPF>" + item.cpf_destinatario + "</CPF>");
 
-                            linha.Append("<xNome>" + item.nome_razao_destinatario + "</xNome>");
+                            linha.Append("<xNome>" + TextoXml(item.nome_razao_destinatario) + "</xNome>");
                             linha.Append("<IE>" + (item.inscr_est_destinatario != string.Empty ? item.inscr_est_destinatario : "ISENTO") + "</IE>");
-                            linha.Append("<xEnder>" + item.logradouro_destinatario + "</xEnder>");
-                            linha.Append("<xMun>" + item.nome_cida_destinatario + "</xMun>");
+                            linha.Append("<xEnder>" + TextoXml(item.logradouro_destinatario) + "</xEnder>");
+                            linha.Append("<xMun>" + TextoXml(item.nome_cida_destinatario) + "</xMun>");
 
                             if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                                 linha.Append("<UF>" + item.uf_destinatario + "</UF>");
@@ -1196,16 +1196,16 @@ namespace ObdeVo
                             else
                                 linha.Append("<CNPJ>" + item.cnpj_transp + "</CNPJ>");
 
-                            linha.Append("<xNome>" + item.nome_transp + "</xNome>");
+                            linha.Append("<xNome>" + TextoXml(item.nome_transp) + "</xNome>");
                             linha.Append("<IE>" + (item.inscr_est_transp != string.Empty ? item.inscr_est_transp : "ISENTO") + "</IE>");
-                            linha.Append("<xEnder>" + item.endereco_transp + "</xEnder>");
+                            linha.Append("<xEnder>" + TextoXml(item.endereco_transp) + "</xEnder>");
                             linha.Append("<UF>" + item.uf_transp + "</UF>");
                             linha.Append("</transporta>");
                         }
                         linha.Append("<vol>");
                         linha.Append("<qVol>" + item.qtde_transp.ToString() + "</qVol>");
-                        linha.Append("<esp>" + (item.especie_transp.ToString() != string.Empty ? item.especie_transp.ToString() : ".") + "</esp>");
-                        linha.Append("<marca>" + (item.marca_transp.ToString() != string.Empty ? item.marca_transp.ToString() : ".") + "</marca>");
+                        linha.Append("<esp>" + TextoXml((item.especie_transp.ToString() != string.Empty ? item.especie_transp.ToString() : ".")) + "</esp>");
+                        linha.Append("<marca>" + TextoXml((item.marca_transp.ToString() != string.Empty ? item.marca_transp.ToString() : ".")) + "</marca>");
                         linha.Append("<nVol>" + Convert.ToInt32(item.qtde_transp).ToString() + "</nVol>");
                         linha.Append("<pesoL>" + item.peso_liquido_transp.ToString("0.000").Replace(",", ".") + "</pesoL>");
                         linha.Append("<pesoB>" + item.peso_bruto_transp.ToString("0.000").Replace(",", ".") + "</pesoB>");
@@ -1284,7 +1284,7 @@ namespace ObdeVo
                                 linha.Append("<tPag>" + d.codigo_sefaz + "</tPag>");
 
                                 if (d.codigo_sefaz.Equals("99"))
-                                    linha.Append("<xPag>" + d.descricao_pagto + "</xPag>");
+                                    linha.Append("<xPag>" + TextoXml(d.descricao_pagto) + "</xPag>");
 
                                 linha.Append("<vPag>" + (d.vlr_dupl.ToString() != string.Empty ? double.Parse(d.vlr_dupl.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vPag>");
 
@@ -1318,7 +1318,7 @@ namespace ObdeVo
                             {
                                 linha.Append("<infIntermed>");
                                 linha.Append("<CNPJ>" + item.cnpj_intermediador + "</CNPJ>");
-                                linha.Append("<idCadIntTran>" + item.nome_intermediador + "</idCadIntTran>");
+                                linha.Append("<idCadIntTran>" + TextoXml(item.nome_intermediador) + "</idCadIntTran>");
                                 linha.Append("</infIntermed>");
                             }
                         }
@@ -1327,7 +1327,7 @@ namespace ObdeVo
                         if (item.msg_complementar.Trim() != string.Empty)
                         {
                             linha.Append("<infAdic>");
-                            linha.Append("<infCpl>" + item.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                            linha.Append("<infCpl>" + TextoXml(item.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                             linha.Append("</infAdic>");
                         }
 
@@ -1339,7 +1339,7 @@ namespace ObdeVo
                         {
                             linha.Append("<exporta>");
                             linha.Append("<UFSaidaPais>" + item.uf_embarque + "</UFSaidaPais>");
-                            linha.Append("<xLocExporta>" + item.local_embarque + "</xLocExporta>");
+                            linha.Append("<xLocExporta>" + TextoXml(item.local_embarque) + "</xLocExporta>");
                             linha.Append("</exporta>");
                         }
 
@@ -1347,7 +1347,7 @@ namespace ObdeVo
                         if ((item.pedido_compra_cli != null) && (item.pedido_compra_cli != string.Empty))
                         {
                             linha.Append("<compra>");
-                            linha.Append("<xPed>" + item.pedido_compra_cli.Trim() + "</xPed>");
+                            linha.Append("<xPed>" + TextoXml(item.pedido_compra_cli.Trim()) + "</xPed>");
                             linha.Append("</compra>");
                         }
 
@@ -1356,7 +1356,7 @@ namespace ObdeVo
 
                         //Criar XML para Envio SEFAZ com arquivo conteúdo da NF_Header / NF_Lines
                         XmlDocument Doc = new XmlDocument();
-                        Doc.LoadXml(linha.ToString().Replace("&", "&amp;"));
+                        Doc.LoadXml(linha.ToString());
 
                         try
                         {
