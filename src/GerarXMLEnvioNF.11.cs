@@ -1662,7 +1662,7 @@ namespace ObdeVo
                             else if (header2.tp_frete.ToString() == "0")
                             {
                                 builder.Append("<transporta>");
-                                builder.Append("<CNPJ>" + header2.cnpj_emitente + "</CNPJ>");
+                                builder.Append("<CNPJ>" + header2.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
                                 builder.Append("<xNome>" + TextoXml(header2.nome_razao_emitente) + "</xNome>");
                                 builder.Append("<IE>" + ((header2.inscr_est_emitente != string.Empty) ? header2.inscr_est_emitente : "ISENTO") + "</IE>");
                                 builder.Append("<xEnder>" + TextoXml(header2.logradouro_emitente) + "</xEnder>");

@@ -1157,7 +1157,7 @@ namespace ObdeVo
                         else if (item.tp_frete.ToString() == "0")
                         {
                             linha.Append("<transporta>");
-                            linha.Append("<CNPJ>" + item.cnpj_emitente + "</CNPJ>");
+                            linha.Append("<CNPJ>" + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
                             linha.Append("<xNome>" + TextoXml(item.nome_razao_emitente) + "</xNome>");
                             linha.Append("<IE>" + (item.inscr_est_emitente != string.Empty ? item.inscr_est_emitente : "ISENTO") + "</IE>");
                             linha.Append("<xEnder>" + TextoXml(item.logradouro_emitente) + "</xEnder>");

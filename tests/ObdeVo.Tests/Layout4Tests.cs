@@ -1,6 +1,8 @@
 using System;
+using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Threading;
 using System.Xml;
 using ProjetoWeb.business;
 using Xunit;
@@ -319,6 +321,82 @@ namespace ObdeVo.Tests
             Assert.Equal(pasta + @"\" + chave + "-procNFe.xml", arquivo);
             Assert.Equal("135240000099999", Xml.Valor(Xml.Ler(arquivo), "nProt"));
             Assert.Equal(2, gerados);
+        }
+
+        /// <summary>A copy of an invoice row as the given item.</summary>
+        private static T ComoItem<T>(T linha, int item) where T : new()
+        {
+            T copia = new T();
+            foreach (var p in typeof(T).GetProperties())
+                p.SetValue(copia, p.Name == "item" ? item : p.GetValue(linha));
+            return copia;
+        }
+
+        [Fact]
+        public void V4_0ComReciboComESemClienteEscreveTextoNumerosEGruposCertos()
+        {
+            Certificado.Instalar();
+            Nota nota = new Nota();
+            nota.Header.nome_razao_emitente = "SILVA & FILHOS <LTDA>";
+            nota.Header.consumidor_final = "S"; nota.Header.indIEDest = "9";
+            nota.Header.tp_frete = "0"; nota.Header.cnpj_transp = "";
+            nota.Header.msg_complementar = "Pedido <55> & cia";
+            nota.Linhas[0].dsc_produto = "PARAFUSO <M10> & PORCA";
+            nota.Linhas[1].cod_cfop = "6933";
+            nota.Icms[0].cst = "30"; nota.Icms[0].pMVAST = 40.5; nota.Icms[0].pRedBCST = 10;
+            nota.Icms.RemoveAt(1);
+            nota.Pis[0].cst = "50"; nota.Cofins[0].cst = "50";
+            nota.Inserir();
+            Nota devolucao = new Nota(124);
+            devolucao.Header.finNFE = "2"; devolucao.Header.nf_referenciada = 999;
+            devolucao.Linhas.Add(ComoItem(devolucao.Linhas[0], 3)); devolucao.Pis.Add(ComoItem(devolucao.Pis[0], 3)); devolucao.Cofins.Add(ComoItem(devolucao.Cofins[0], 3));
+            devolucao.Icms.Add(new GNFE_NF_Icms { cod_empresa = 1, fk_adm_cli = 7, numr_nf = 124, numr_serie = "1", item = 3, cst = "ST", vBCSTRet = 10.5, vICMSSTRet = 1.89, vBCSTDest = 20.25, vICMSSTDest = 3.65, cest = "" });
+            devolucao.Icms[0].cst = "51"; devolucao.Icms[0].pRedBC = 33.33;
+            GNFE_NF_Icms part = devolucao.Icms[1];
+            part.cst = "Part"; part.pRedBC = 12.5; part.pMVAST = 40.5; part.pRedBCST = 10; part.vBCST = 100.5; part.pICMSST = 18; part.vICMSST = 18.09; part.pBCOp = 50.5; part.UFST = "RJ";
+            InserirOutraNota(devolucao);
+            int gerados = 0;
+            string arquivo = null;
+            Action conferir = () =>
+            {
+                XmlDocument doc = Xml.Ler(pasta + @"\" + Chave(123) + "-procNFe.xml");
+                XmlElement icms = Det(doc, 0)["imposto"]["ICMS"]["ICMS30"];
+                Assert.Equal("10.00", icms["pRedBCST"].InnerText);
+                Assert.Equal("40.50", icms["pMVAST"].InnerText);
+                Assert.Null(Det(doc, 1)["imposto"]["ICMS"]);
+                Assert.Null(Det(doc, 1)["imposto"]["ICMSUFDest"]);
+                Assert.Equal("4.95", Det(doc, 0)["imposto"]["PIS"]["PISOutr"]["vPIS"].InnerText);
+                Assert.Equal("22.80", Det(doc, 0)["imposto"]["COFINS"]["COFINSOutr"]["vCOFINS"].InnerText);
+                Assert.Equal("PARAFUSO <M10> & PORCA", Xml.Valor(doc, "xProd"));
+                Assert.Equal("Pedido <55> & cia", Xml.Valor(doc, "infCpl"));
+                Assert.Equal("SILVA & FILHOS <LTDA>", Xml.Valor(doc, "xNome"));
+                XmlElement transporta = (XmlElement)doc.GetElementsByTagName("transporta")[0];
+                Assert.Equal(Certificado.Cnpj, transporta["CNPJ"].InnerText);
+                Assert.Equal("SILVA & FILHOS <LTDA>", transporta["xNome"].InnerText);
+                Assert.True(Xml.AssinaturaConfere(pasta + @"\" + Chave(123) + "-procNFe.xml"));
+
+                doc = Xml.Ler(pasta + @"\" + Chave(124) + "-procNFe.xml");
+                Assert.Equal(0, doc.GetElementsByTagName("NFref").Count);
+                Assert.Equal("33.33", Det(doc, 0)["imposto"]["ICMS"]["ICMS51"]["pRedBC"].InnerText);
+                Assert.Equal(new[] { "12.50", "18.00", "40.50", "10.00", "100.50", "18.00", "18.09", "50.50" },
+                    new[] { "pRedBC", "pICMS", "pMVAST", "pRedBCST", "vBCST", "pICMSST", "vICMSST", "pBCOp" }.Select(e => Det(doc, 1)["imposto"]["ICMS"]["ICMSPart"][e].InnerText));
+                Assert.Equal(new[] { "10.50", "1.89", "20.25", "3.65" },
+                    new[] { "vBCSTRet", "vICMSSTRet", "vBCSTDest", "vICMSSTDest" }.Select(e => Det(doc, 2)["imposto"]["ICMS"]["ICMSST"][e].InnerText));
+            };
+            CultureInfo antes = Thread.CurrentThread.CurrentCulture;
+            Thread.CurrentThread.CurrentCulture = new CultureInfo("pt-BR");
+            try
+            {
+                new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V4_0_ComRecibo(null, null, pasta, 1, null, ref gerados, ref arquivo, "1");
+                conferir();
+                new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V4_0_ComRecibo(null, null, pasta, 1, null, ref gerados, ref arquivo, "1", 7);
+                conferir();
+            }
+            finally
+            {
+                Thread.CurrentThread.CurrentCulture = antes;
+            }
+            Assert.Equal(4, gerados);
         }
     }
 }
