@@ -84,7 +84,7 @@ namespace ObdeVo
                     linha.Append("<ide>");
                     linha.Append("<cUF>" + item.cod_municio_uf.Substring(0, 2) + "</cUF>");
                     linha.Append("<cNF>" + cCodigoNumerico + "</cNF>");
-                    linha.Append("<natOp>" + item.natureza_operacao.Replace("ç", "c").Replace("ã", "a") + "</natOp>");
+                    linha.Append("<natOp>" + TextoXml(item.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                     linha.Append("<mod>55</mod>");
                     linha.Append("<serie>" + item.numr_serie + "</serie>");
                     linha.Append("<nNF>" + item.numr_nf.ToString() + "</nNF>");
@@ -146,7 +146,7 @@ namespace ObdeVo
                         gnfe.fk_adm_cli = iFkAdmCli;
                         var notaReferenciada = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(gnfe);
 
-                        if (!string.IsNullOrEmpty(notaReferenciada[0].chave_acesso))
+                        if (notaReferenciada.Count > 0 && !string.IsNullOrEmpty(notaReferenciada[0].chave_acesso))
                         {
                             linha.Append("<NFref>");
                             linha.Append("<refNFe>" + notaReferenciada[0].chave_acesso + "</refNFe>");
@@ -193,14 +193,14 @@ namespace ObdeVo
 
                     linha.Append("<emit>");
                     linha.Append("<CNPJ>" + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                    linha.Append("<xNome>" + item.nome_razao_emitente + "</xNome>");
-                    linha.Append("<xFant>" + item.nome_fantasia_emitente + "</xFant>");
+                    linha.Append("<xNome>" + TextoXml(item.nome_razao_emitente) + "</xNome>");
+                    linha.Append("<xFant>" + TextoXml(item.nome_fantasia_emitente) + "</xFant>");
                     linha.Append("<enderEmit>");
-                    linha.Append("<xLgr>" + item.logradouro_emitente + "</xLgr>");
-                    linha.Append("<nro>" + item.numero_emitente + "</nro>");
-                    linha.Append("<xBairro>" + item.bairro_emitente + "</xBairro>");
+                    linha.Append("<xLgr>" + TextoXml(item.logradouro_emitente) + "</xLgr>");
+                    linha.Append("<nro>" + TextoXml(item.numero_emitente) + "</nro>");
+                    linha.Append("<xBairro>" + TextoXml(item.bairro_emitente) + "</xBairro>");
                     linha.Append("<cMun>" + item.ibge_municipio_emitente + "</cMun>");
-                    linha.Append("<xMun>" + item.nome_cida_emitente + "</xMun>");
+                    linha.Append("<xMun>" + TextoXml(item.nome_cida_emitente) + "</xMun>");
                     linha.Append("<UF>" + item.uf_emitente + "</UF>");
                     linha.Append("<CEP>" + item.cep_emitente + "</CEP>");
                     linha.Append("<cPais>1058</cPais>");
@@ -228,18 +228,18 @@ namespace ObdeVo
                     else if (item.nome_cida_destinatario.ToUpper() == "EXTERIOR")
                         linha.Append("<idEstrangeiro>" + item.inscr_est_destinatario + "</idEstrangeiro>");
 
-                    linha.Append("<xNome>" + item.nome_razao_destinatario.ToString().Replace("Ú", "U") + "</xNome>");
+                    linha.Append("<xNome>" + TextoXml(item.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
                     linha.Append("<enderDest>");
-                    linha.Append("<xLgr>" + item.logradouro_destinatario + "</xLgr>");
-                    linha.Append("<nro>" + item.numero_destinatario + "</nro>");
+                    linha.Append("<xLgr>" + TextoXml(item.logradouro_destinatario) + "</xLgr>");
+                    linha.Append("<nro>" + TextoXml(item.numero_destinatario) + "</nro>");
 
                     if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
-                        linha.Append("<xBairro>" + item.bairro_destinatario + "</xBairro>");
+                        linha.Append("<xBairro>" + TextoXml(item.bairro_destinatario) + "</xBairro>");
                     else
                         linha.Append("<xBairro>EX</xBairro>");
                     
                     linha.Append("<cMun>" + item.ibge_municipio_destinatario + "</cMun>");
-                    linha.Append("<xMun>" + item.nome_cida_destinatario + "</xMun>");
+                    linha.Append("<xMun>" + TextoXml(item.nome_cida_destinatario) + "</xMun>");
 
                     if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         linha.Append("<UF>" + item.uf_destinatario + "</UF>");
@@ -248,7 +248,7 @@ namespace ObdeVo
 
                     linha.Append("<CEP>" + item.cep_destinatario + "</CEP>");
                     linha.Append("<cPais>" + item.cod_pais_emitenmte + "</cPais>");
-                    linha.Append("<xPais>" + item.nome_pais_destinatario + "</xPais>");
+                    linha.Append("<xPais>" + TextoXml(item.nome_pais_destinatario) + "</xPais>");
                     linha.Append("<fone>" + (item.telefone_destinatario.ToString() != string.Empty ? item.telefone_destinatario : ".") + "</fone>");
                     linha.Append("</enderDest>");
 
@@ -297,7 +297,7 @@ namespace ObdeVo
                             linha.Append("<det nItem=\"" + (i + 1).ToString() + "\">");
                             linha.Append("<prod>");
 
-                            linha.Append("<cProd>" + (listagnfe_nf_lines[i].cod_produto != string.Empty ? listagnfe_nf_lines[i].cod_produto : (listagnfe_nf_lines[i].dsc_produto.Length > 60 ? listagnfe_nf_lines[i].dsc_produto.Substring(0, 60) : listagnfe_nf_lines[i].dsc_produto)) + "</cProd>");
+                            linha.Append("<cProd>" + TextoXml((listagnfe_nf_lines[i].cod_produto != string.Empty ? listagnfe_nf_lines[i].cod_produto : (listagnfe_nf_lines[i].dsc_produto.Length > 60 ? listagnfe_nf_lines[i].dsc_produto.Substring(0, 60) : listagnfe_nf_lines[i].dsc_produto))) + "</cProd>");
 
                             if (empresaDataSet[0].envia_cean_xml == "S")
                             {
@@ -309,14 +309,14 @@ namespace ObdeVo
                             else
                                 linha.Append("<cEAN>SEM GTIN</cEAN>");
 
-                            linha.Append("<xProd>" + listagnfe_nf_lines[i].dsc_produto.ToString().Trim().Replace("-", " ") + "</xProd>");
+                            linha.Append("<xProd>" + TextoXml(listagnfe_nf_lines[i].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
 
                             linha.Append("<NCM>" + (listagnfe_nf_lines[i].cod_ncm != string.Empty ? listagnfe_nf_lines[i].cod_ncm : "99") + "</NCM>");
 
                             GNFE_NF_Icms filtroICMS = new GNFE_NF_Icms { cod_empresa = item.cod_empresa, numr_nf = int.Parse(item.numr_nf.ToString()), item = listagnfe_nf_lines[i].item, numr_serie = item.numr_serie, fk_adm_cli = iFkAdmCli };
                             var listagnfe_nf_icms = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(filtroICMS);
 
-                            if (listagnfe_nf_icms[0].cst == "10" || listagnfe_nf_icms[0].cst == "30" || listagnfe_nf_icms[0].cst == "60" || listagnfe_nf_icms[0].cst == "70" || listagnfe_nf_icms[0].cst == "90" || listagnfe_nf_icms[0].cst == "201" || listagnfe_nf_icms[0].cst == "202" || listagnfe_nf_icms[0].cst == "203" || listagnfe_nf_icms[0].cst == "500" || (listagnfe_nf_icms[0].cst == "900" && listagnfe_nf_icms[0].vICMSST > 0))
+                            if (listagnfe_nf_icms.Count > 0 && (listagnfe_nf_icms[0].cst == "10" || listagnfe_nf_icms[0].cst == "30" || listagnfe_nf_icms[0].cst == "60" || listagnfe_nf_icms[0].cst == "70" || listagnfe_nf_icms[0].cst == "90" || listagnfe_nf_icms[0].cst == "201" || listagnfe_nf_icms[0].cst == "202" || listagnfe_nf_icms[0].cst == "203" || listagnfe_nf_icms[0].cst == "500" || (listagnfe_nf_icms[0].cst == "900" && listagnfe_nf_icms[0].vICMSST > 0)))
                             {
                                 if (!string.IsNullOrEmpty(listagnfe_nf_icms[0].cest))
                                     linha.Append("<CEST>" + listagnfe_nf_icms[0].cest + "</CEST>");
@@ -419,7 +419,7 @@ namespace ObdeVo
                                 linha.Append("<DI>");
                                 linha.Append("<nDI>" + listagnfe_nf_lines[i].nr_di + "</nDI>");
                                 linha.Append("<dDI>" + DateTime.Parse(listagnfe_nf_lines[i].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                linha.Append("<xLocDesemb>" + listagnfe_nf_lines[i].xLocDesemb + "</xLocDesemb>");
+                                linha.Append("<xLocDesemb>" + TextoXml(listagnfe_nf_lines[i].xLocDesemb) + "</xLocDesemb>");
                                 linha.Append("<UFDesemb>" + listagnfe_nf_lines[i].UFDesemb + "</UFDesemb>");
                                 linha.Append("<dDesemb>" + listagnfe_nf_lines[i].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
                                 linha.Append("<tpViaTransp>" + listagnfe_nf_lines[i].tpViaTransp + "</tpViaTransp>");
@@ -469,7 +469,7 @@ namespace ObdeVo
                             // TAGS E CAMPOS DA TABELA ITENS DA NOTA FISCAL
                             if (listagnfe_nf_lines[i].xPed != string.Empty)
                             {
-                                linha.Append("<xPed>" + listagnfe_nf_lines[i].xPed + "</xPed>");
+                                linha.Append("<xPed>" + TextoXml(listagnfe_nf_lines[i].xPed) + "</xPed>");
                                 linha.Append("<nItemPed>" + listagnfe_nf_lines[i].nItemPed.ToString() + "</nItemPed>");
                             }
 
@@ -479,7 +479,7 @@ namespace ObdeVo
                                 linha.Append("<comb>");
                                 linha.Append("<cProdANP>" + listagnfe_nf_lines[i].cod_prod_anp + "</cProdANP>");
                                 if (!string.IsNullOrEmpty(listagnfe_nf_lines[i].nome_prod_anp))
-                                    linha.Append("<descANP>" + listagnfe_nf_lines[i].nome_prod_anp + "</descANP>");
+                                    linha.Append("<descANP>" + TextoXml(listagnfe_nf_lines[i].nome_prod_anp) + "</descANP>");
                                 if (listagnfe_nf_lines[i].perc_glp > 0)
                                     linha.Append("<pGLP>" + listagnfe_nf_lines[i].perc_glp.ToString("0.00").Replace(",", ".") + "</pGLP>");
                                 if (listagnfe_nf_lines[i].perc_gnn > 0)
@@ -585,8 +585,8 @@ namespace ObdeVo
                                     linha.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
                                     linha.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
                                     linha.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST.ToString() + "</modBCST>");
-                                    linha.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString() + "</pMVAST>");
-                                    linha.Append("<pRedBCST>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    linha.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    linha.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                     linha.Append("<vBCST>" + (listagnfe_nf_icms[0].vBCST.ToString() != string.Empty ? listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
                                     linha.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
                                     linha.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
@@ -628,7 +628,7 @@ namespace ObdeVo
                                     linha.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
                                     linha.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
                                     linha.Append("<modBC>" + listagnfe_nf_icms[0].modBC.ToString() + "</modBC>");
-                                    linha.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString() + "</pRedBC>");
+                                    linha.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                     linha.Append("<vBC>" + (listagnfe_nf_icms[0].vBC.ToString() != string.Empty ? listagnfe_nf_icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
                                     linha.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     linha.Append("<vICMSOp>" + listagnfe_nf_icms[0].vICMSOp.ToString("0.00").Replace(",", ".") + "</vICMSOp>");
@@ -703,22 +703,22 @@ namespace ObdeVo
                                     linha.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
                                     linha.Append("<modBC>" + listagnfe_nf_icms[0].modBC.ToString() + "</modBC>");
                                     linha.Append("<vBC>" + (listagnfe_nf_icms[0].vBC.ToString() != string.Empty ? listagnfe_nf_icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                    linha.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString() + "</pRedBC>");
-                                    linha.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString() + "</pICMS>");
+                                    linha.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                    linha.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
                                     linha.Append("<vICMS>" + listagnfe_nf_icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
                                     linha.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST.ToString() + "</modBCST>");
-                                    linha.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString() + "</pMVAST>");
-                                    linha.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString() + "</pRedBCST>");
-                                    linha.Append("<vBCST>" + listagnfe_nf_icms[0].vBCST.ToString() + "</vBCST>");
-                                    linha.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString() + "</pICMSST>");
-                                    linha.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString() + "</vICMSST>");
+                                    linha.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                    linha.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                    linha.Append("<vBCST>" + listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                    linha.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                    linha.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
                                     if (item.uf_emitente == "PR" && listagnfe_nf_icms[0].vlr_fcp_st > 0)
                                     {
                                         linha.Append("<vBCFCPST>" + listagnfe_nf_icms[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
                                         linha.Append("<pFCPST>" + listagnfe_nf_icms[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
                                         linha.Append("<vFCPST>" + listagnfe_nf_icms[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                     }
-                                    linha.Append("<pBCOp>" + listagnfe_nf_icms[0].pBCOp.ToString() + "</pBCOp>");
+                                    linha.Append("<pBCOp>" + listagnfe_nf_icms[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
                                     linha.Append("<UFST>" + listagnfe_nf_icms[0].UFST.ToString() + "</UFST>");
                                     linha.Append("</ICMSPart>");
                                     linha.Append("</ICMS>");
@@ -729,10 +729,10 @@ namespace ObdeVo
                                     linha.Append("<ICMSST>");
                                     linha.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
                                     linha.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
-                                    linha.Append("<vBCSTRet>" + listagnfe_nf_icms[0].vBCSTRet.ToString() + "</vBCSTRet>");
-                                    linha.Append("<vICMSSTRet>" + listagnfe_nf_icms[0].vICMSSTRet.ToString() + "</vICMSSTRet>");
-                                    linha.Append("<vBCSTDest>" + listagnfe_nf_icms[0].vBCSTDest.ToString() + "</vBCSTDest>");
-                                    linha.Append("<vICMSSTDest>" + listagnfe_nf_icms[0].vICMSSTDest.ToString() + "</vICMSSTDest>");
+                                    linha.Append("<vBCSTRet>" + listagnfe_nf_icms[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                    linha.Append("<vICMSSTRet>" + listagnfe_nf_icms[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                    linha.Append("<vBCSTDest>" + listagnfe_nf_icms[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                    linha.Append("<vICMSSTDest>" + listagnfe_nf_icms[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                     linha.Append("</ICMSST>");
                                     linha.Append("</ICMS>");
                                 }
@@ -935,7 +935,7 @@ namespace ObdeVo
                             pis.fk_adm_cli = iFkAdmCli;
                             var listagnfe_nf_pis = GNFE_NF_PisFacade.Instance.ListGNFE_NF_Pis(pis);
                             linha.Append("<PIS>");
-                            if ((listagnfe_nf_pis[0].cst == "01") || (listagnfe_nf_pis[0].cst == "02") || (listagnfe_nf_pis[0].cst == "50"))
+                            if ((listagnfe_nf_pis[0].cst == "01") || (listagnfe_nf_pis[0].cst == "02"))
                             {
                                 linha.Append("<PISAliq>");
                                 linha.Append("<CST>" + listagnfe_nf_pis[0].cst + "</CST>");
@@ -968,7 +968,7 @@ namespace ObdeVo
                                 linha.Append("<vPIS>0.00</vPIS>");
                                 linha.Append("</PISOutr>");
                             }
-                            else if (listagnfe_nf_pis[0].cst == "71" || listagnfe_nf_pis[0].cst == "49")
+                            else if (listagnfe_nf_pis[0].cst == "71" || listagnfe_nf_pis[0].cst == "49" || listagnfe_nf_pis[0].cst == "50")
                             {
                                 linha.Append("<PISOutr>");
                                 linha.Append("<CST>" + listagnfe_nf_pis[0].cst + "</CST>");
@@ -988,7 +988,7 @@ namespace ObdeVo
                             co.fk_adm_cli = iFkAdmCli;
                             var listagnfe_nf_cofins = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(co);
                             linha.Append("<COFINS>");
-                            if ((listagnfe_nf_cofins[0].cst == "01") || (listagnfe_nf_cofins[0].cst == "02") || (listagnfe_nf_cofins[0].cst == "50"))
+                            if ((listagnfe_nf_cofins[0].cst == "01") || (listagnfe_nf_cofins[0].cst == "02"))
                             {
                                 linha.Append("<COFINSAliq>");
                                 linha.Append("<CST>" + listagnfe_nf_cofins[0].cst + "</CST>");
@@ -1021,7 +1021,7 @@ namespace ObdeVo
                                 linha.Append("<vCOFINS>0.00</vCOFINS>");
                                 linha.Append("</COFINSOutr>");
                             }
-                            else if ((listagnfe_nf_cofins[0].cst == "71" || listagnfe_nf_cofins[0].cst == "49"))
+                            else if ((listagnfe_nf_cofins[0].cst == "71" || listagnfe_nf_cofins[0].cst == "49" || listagnfe_nf_cofins[0].cst == "50"))
                             {
                                 linha.Append("<COFINSOutr>");
                                 linha.Append("<CST>" + listagnfe_nf_cofins[0].cst + "</CST>");
@@ -1049,7 +1049,7 @@ namespace ObdeVo
                             // TAGS E CAMPOS DO IMPOSTOS DA UF DE DESTINO
                             if (item.consumidor_final.ToUpper().Equals("S") && item.uf_destinatario != item.uf_emitente && item.indIEDest == "9")
                             {
-                                if (listagnfe_nf_lines[i].cod_cfop.Substring(0, 1).ToString() == "6" || listagnfe_nf_lines[i].cod_cfop.Substring(0, 1).ToString() == "2")
+                                if (listagnfe_nf_icms.Count > 0 && (listagnfe_nf_lines[i].cod_cfop.Substring(0, 1).ToString() == "6" || listagnfe_nf_lines[i].cod_cfop.Substring(0, 1).ToString() == "2"))
                                 {
                                     linha.Append("<ICMSUFDest>");
                                     linha.Append("<vBCUFDest>" + listagnfe_nf_icms[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCUFDest>");
@@ -1081,7 +1081,7 @@ namespace ObdeVo
                                 }
                             }
                             if (listagnfe_nf_lines[i].infAdProd != string.Empty)
-                                linha.Append("<infAdProd>" + listagnfe_nf_lines[i].infAdProd + "</infAdProd>");
+                                linha.Append("<infAdProd>" + TextoXml(listagnfe_nf_lines[i].infAdProd) + "</infAdProd>");
 
                             linha.Append("</det>");
                         }
@@ -1145,10 +1145,10 @@ namespace ObdeVo
                         {
                             linha.Append("<transporta>");
                             linha.Append("<CNPJ>" + item.cnpj_transp + "</CNPJ>");
-                            linha.Append("<xNome>" + item.nome_transp + "</xNome>");
+                            linha.Append("<xNome>" + TextoXml(item.nome_transp) + "</xNome>");
                             linha.Append("<IE>" + (item.inscr_est_transp != string.Empty ? item.inscr_est_transp : "ISENTO") + "</IE>");
-                            linha.Append("<xEnder>" + item.endereco_transp + "</xEnder>");
-                            linha.Append("<xMun>" + item.municipio_transp + "</xMun>");
+                            linha.Append("<xEnder>" + TextoXml(item.endereco_transp) + "</xEnder>");
+                            linha.Append("<xMun>" + TextoXml(item.municipio_transp) + "</xMun>");
                             linha.Append("<UF>" + item.uf_transp + "</UF>");
                             linha.Append("</transporta>");
                         }
@@ -1157,11 +1157,11 @@ namespace ObdeVo
                         else if (item.tp_frete.ToString() == "0")
                         {
                             linha.Append("<transporta>");
-                            linha.Append("<CNPJ>" + item.cnpj_emitente + "</CNPJ>");
-                            linha.Append("<xNome>" + item.nome_razao_emitente + "</xNome>");
+                            linha.Append("<CNPJ>" + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                            linha.Append("<xNome>" + TextoXml(item.nome_razao_emitente) + "</xNome>");
                             linha.Append("<IE>" + (item.inscr_est_emitente != string.Empty ? item.inscr_est_emitente : "ISENTO") + "</IE>");
-                            linha.Append("<xEnder>" + item.logradouro_emitente + "</xEnder>");
-                            linha.Append("<xMun>" + item.nome_cida_emitente + "</xMun>");
+                            linha.Append("<xEnder>" + TextoXml(item.logradouro_emitente) + "</xEnder>");
+                            linha.Append("<xMun>" + TextoXml(item.nome_cida_emitente) + "</xMun>");
                             linha.Append("<UF>" + item.uf_emitente + "</UF>");
                             linha.Append("</transporta>");
                         }
@@ -1175,10 +1175,10 @@ namespace ObdeVo
                             else if (item.cpf_destinatario != null && !item.cpf_destinatario.Equals(string.Empty))
                                 linha.Append("<CPF>" + item.cpf_destinatario + "</CPF>");
 
-                            linha.Append("<xNome>" + item.nome_razao_destinatario + "</xNome>");
+                            linha.Append("<xNome>" + TextoXml(item.nome_razao_destinatario) + "</xNome>");
                             linha.Append("<IE>" + (item.inscr_est_destinatario != string.Empty ? item.inscr_est_destinatario : "ISENTO") + "</IE>");
-                            linha.Append("<xEnder>" + item.logradouro_destinatario + "</xEnder>");
-                            linha.Append("<xMun>" + item.nome_cida_destinatario + "</xMun>");
+                            linha.Append("<xEnder>" + TextoXml(item.logradouro_destinatario) + "</xEnder>");
+                            linha.Append("<xMun>" + TextoXml(item.nome_cida_destinatario) + "</xMun>");
 
                             if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                                 linha.Append("<UF>" + item.uf_destinatario + "</UF>");
@@ -1196,16 +1196,16 @@ namespace ObdeVo
                             else
                                 linha.Append("<CNPJ>" + item.cnpj_transp + "</CNPJ>");
 
-                            linha.Append("<xNome>" + item.nome_transp + "</xNome>");
+                            linha.Append("<xNome>" + TextoXml(item.nome_transp) + "</xNome>");
                             linha.Append("<IE>" + (item.inscr_est_transp != string.Empty ? item.inscr_est_transp : "ISENTO") + "</IE>");
-                            linha.Append("<xEnder>" + item.endereco_transp + "</xEnder>");
+                            linha.Append("<xEnder>" + TextoXml(item.endereco_transp) + "</xEnder>");
                             linha.Append("<UF>" + item.uf_transp + "</UF>");
                             linha.Append("</transporta>");
                         }
                         linha.Append("<vol>");
                         linha.Append("<qVol>" + item.qtde_transp.ToString() + "</qVol>");
-                        linha.Append("<esp>" + (item.especie_transp.ToString() != string.Empty ? item.especie_transp.ToString() : ".") + "</esp>");
-                        linha.Append("<marca>" + (item.marca_transp.ToString() != string.Empty ? item.marca_transp.ToString() : ".") + "</marca>");
+                        linha.Append("<esp>" + TextoXml((item.especie_transp.ToString() != string.Empty ? item.especie_transp.ToString() : ".")) + "</esp>");
+                        linha.Append("<marca>" + TextoXml((item.marca_transp.ToString() != string.Empty ? item.marca_transp.ToString() : ".")) + "</marca>");
                         linha.Append("<nVol>" + Convert.ToInt32(item.qtde_transp).ToString() + "</nVol>");
                         linha.Append("<pesoL>" + item.peso_liquido_transp.ToString("0.000").Replace(",", ".") + "</pesoL>");
                         linha.Append("<pesoB>" + item.peso_bruto_transp.ToString("0.000").Replace(",", ".") + "</pesoB>");
@@ -1284,7 +1284,7 @@ namespace ObdeVo
                                 linha.Append("<tPag>" + d.codigo_sefaz + "</tPag>");
 
                                 if (d.codigo_sefaz.Equals("99"))
-                                    linha.Append("<xPag>" + d.descricao_pagto + "</xPag>");
+                                    linha.Append("<xPag>" + TextoXml(d.descricao_pagto) + "</xPag>");
 
                                 linha.Append("<vPag>" + (d.vlr_dupl.ToString() != string.Empty ? double.Parse(d.vlr_dupl.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vPag>");
 
@@ -1318,7 +1318,7 @@ namespace ObdeVo
                             {
                                 linha.Append("<infIntermed>");
                                 linha.Append("<CNPJ>" + item.cnpj_intermediador + "</CNPJ>");
-                                linha.Append("<idCadIntTran>" + item.nome_intermediador + "</idCadIntTran>");
+                                linha.Append("<idCadIntTran>" + TextoXml(item.nome_intermediador) + "</idCadIntTran>");
                                 linha.Append("</infIntermed>");
                             }
                         }
@@ -1327,7 +1327,7 @@ namespace ObdeVo
                         if (item.msg_complementar.Trim() != string.Empty)
                         {
                             linha.Append("<infAdic>");
-                            linha.Append("<infCpl>" + item.msg_complementar.ToString().Replace("\r\n", " ") + "</infCpl>");
+                            linha.Append("<infCpl>" + TextoXml(item.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                             linha.Append("</infAdic>");
                         }
 
@@ -1339,7 +1339,7 @@ namespace ObdeVo
                         {
                             linha.Append("<exporta>");
                             linha.Append("<UFSaidaPais>" + item.uf_embarque + "</UFSaidaPais>");
-                            linha.Append("<xLocExporta>" + item.local_embarque + "</xLocExporta>");
+                            linha.Append("<xLocExporta>" + TextoXml(item.local_embarque) + "</xLocExporta>");
                             linha.Append("</exporta>");
                         }
 
@@ -1347,7 +1347,7 @@ namespace ObdeVo
                         if ((item.pedido_compra_cli != null) && (item.pedido_compra_cli != string.Empty))
                         {
                             linha.Append("<compra>");
-                            linha.Append("<xPed>" + item.pedido_compra_cli.Trim() + "</xPed>");
+                            linha.Append("<xPed>" + TextoXml(item.pedido_compra_cli.Trim()) + "</xPed>");
                             linha.Append("</compra>");
                         }
 
@@ -1356,7 +1356,7 @@ namespace ObdeVo
 
                         //Criar XML para Envio SEFAZ com arquivo conteúdo da NF_Header / NF_Lines
                         XmlDocument Doc = new XmlDocument();
-                        Doc.LoadXml(linha.ToString().Replace("&", "&amp;"));
+                        Doc.LoadXml(linha.ToString());
 
                         try
                         {
