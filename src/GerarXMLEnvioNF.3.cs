@@ -790,9 +790,7 @@ namespace ObdeVo
 
                             txtXML.Append("<PIS>");
 
-                            // CST 50 is caught here first, so the "50" in the PISOutr test below
-                            // never applies.
-                            if (lisPis[0].cst == "01" || lisPis[0].cst == "02" || lisPis[0].cst == "50")
+                            if (lisPis[0].cst == "01" || lisPis[0].cst == "02")
                             {
                                 txtXML.Append("<PISAliq>");
                                 txtXML.Append("<CST>" + lisPis[0].cst + "</CST>");
@@ -841,7 +839,7 @@ namespace ObdeVo
 
                             txtXML.Append("<COFINS>");
 
-                            if (lisCo[0].cst == "01" || lisCo[0].cst == "02" || lisCo[0].cst == "50")
+                            if (lisCo[0].cst == "01" || lisCo[0].cst == "02")
                             {
                                 txtXML.Append("<COFINSAliq>");
                                 txtXML.Append("<CST>" + lisCo[0].cst + "</CST>");

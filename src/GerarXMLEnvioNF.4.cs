@@ -756,12 +756,10 @@ namespace ObdeVo
                                 item = lines[i].item,
                                 numr_serie = header.numr_serie
                             };
-                            // pisList[0] throws if the item has no PIS row. CST 50 is caught by
-                            // the first branch, so it never reaches PISOutr. The same holds for
-                            // COFINS.
+                            // pisList[0] throws if the item has no PIS row.
                             List<GNFE_NF_Pis> pisList = GNFE_NF_PisFacade.Instance.ListGNFE_NF_Pis(pis);
                             builder.Append("<PIS>");
-                            if (((pisList[0].cst == "01") || (pisList[0].cst == "02")) || (pisList[0].cst == "50"))
+                            if ((pisList[0].cst == "01") || (pisList[0].cst == "02"))
                             {
                                 builder.Append("<PISAliq>");
                                 builder.Append("<CST>" + pisList[0].cst + "</CST>");
@@ -805,7 +803,7 @@ namespace ObdeVo
                             // cofinsList[0] throws if the item has no COFINS row.
                             List<GNFE_NF_Cofins> cofinsList = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(cofins);
                             builder.Append("<COFINS>");
-                            if (((cofinsList[0].cst == "01") || (cofinsList[0].cst == "02")) || (cofinsList[0].cst == "50"))
+                            if ((cofinsList[0].cst == "01") || (cofinsList[0].cst == "02"))
                             {
                                 builder.Append("<COFINSAliq>");
                                 builder.Append("<CST>" + cofinsList[0].cst + "</CST>");

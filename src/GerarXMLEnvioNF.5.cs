@@ -954,7 +954,7 @@ namespace ObdeVo
                             List<GNFE_NF_Pis> lst_pis = GNFE_NF_PisFacade.Instance.ListGNFE_NF_Pis(gnfe_pis);
 
                             elementos.Append("<PIS>");
-                            if (lst_pis[0].cst == "01" || lst_pis[0].cst == "02" || lst_pis[0].cst == "50")
+                            if (lst_pis[0].cst == "01" || lst_pis[0].cst == "02")
                             {
                                 elementos.Append("<PISAliq>");
                                 elementos.Append("<CST>" + lst_pis[0].cst + "</CST>");
@@ -989,7 +989,7 @@ namespace ObdeVo
                                 elementos.Append("<vPIS>0.00</vPIS>");
                                 elementos.Append("</PISOutr>");
                             }
-                            else if (lst_pis[0].cst == "71" || lst_pis[0].cst == "49")
+                            else if (lst_pis[0].cst == "71" || lst_pis[0].cst == "49" || lst_pis[0].cst == "50")
                             {
                                 elementos.Append("<PISOutr>");
                                 elementos.Append("<CST>" + lst_pis[0].cst + "</CST>");
@@ -1008,7 +1008,7 @@ namespace ObdeVo
 
                             List<GNFE_NF_Cofins> lst_cofins = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(gnfe_cofins);
                             elementos.Append("<COFINS>");
-                            if (lst_cofins[0].cst == "01" || lst_cofins[0].cst == "02" || lst_cofins[0].cst == "50")
+                            if (lst_cofins[0].cst == "01" || lst_cofins[0].cst == "02")
                             {
                                 elementos.Append("<COFINSAliq>");
                                 elementos.Append("<CST>" + lst_cofins[0].cst + "</CST>");
@@ -1043,7 +1043,7 @@ namespace ObdeVo
                                 elementos.Append("<vCOFINS>0.00</vCOFINS>");
                                 elementos.Append("</COFINSOutr>");
                             }
-                            else if (lst_cofins[0].cst == "71" || lst_cofins[0].cst == "49")
+                            else if (lst_cofins[0].cst == "71" || lst_cofins[0].cst == "49" || lst_cofins[0].cst == "50")
                             {
                                 elementos.Append("<COFINSOutr>");
                                 elementos.Append("<CST>" + lst_cofins[0].cst + "</CST>");

@@ -416,6 +416,7 @@ namespace ObdeVo.Tests
             n.Icms[0].pRedBCST = 10.5;
             n.Icms[1].cst = "51";
             n.Icms[1].pRedBC = 33.33;
+            n.Pis[0].cst = n.Cofins[0].cst = "50";
         }
 
         private static void ConfereNotaV2_0ComplementarCst30(XmlDocument doc)
@@ -427,6 +428,8 @@ namespace ObdeVo.Tests
             Assert.Equal("PARAFUSO <10MM> & PORCA", Xml.Valor(doc, "xProd"));
             Assert.Equal("Fragil: 2 < 3 & 4 > 1", Xml.Valor(doc, "infCpl"));
             Assert.Equal("12345678000195", doc.GetElementsByTagName("transporta")[0]["CNPJ"].InnerText);
+            Assert.Equal("50", doc.GetElementsByTagName("PISOutr")[0]["CST"].InnerText);
+            Assert.Equal("50", doc.GetElementsByTagName("COFINSOutr")[0]["CST"].InnerText);
         }
 
         [Fact]

@@ -274,7 +274,7 @@ namespace ObdeVo.Tests
             nota.Icms[0].cst = "30";
             nota.Icms[0].pMVAST = 40.5;
             nota.Icms[0].pRedBCST = 10;
-            nota.Cofins[0].cst = "50";
+            nota.Pis[0].cst = nota.Cofins[0].cst = "50";
             Banco.Inserir(nota.Header, nota.Linhas[0], nota.Linhas[1], nota.Icms[0], nota.Ipi[0], nota.Ipi[1],
                 nota.Pis[0], nota.Pis[1], nota.Cofins[0], nota.Cofins[1]);
         }
@@ -302,6 +302,8 @@ namespace ObdeVo.Tests
             XmlElement transporta = (XmlElement)doc.GetElementsByTagName("transporta")[0];
             Assert.Equal(Certificado.Cnpj, transporta["CNPJ"].InnerText);
             Assert.Equal("SILVA & FILHOS LTDA", transporta["xNome"].InnerText);
+            Assert.Equal("50", ((XmlElement)doc.GetElementsByTagName("PISOutr")[0])["CST"].InnerText);
+            Assert.Equal("50", ((XmlElement)doc.GetElementsByTagName("COFINSOutr")[0])["CST"].InnerText);
             return doc;
         }
 
@@ -326,10 +328,9 @@ namespace ObdeVo.Tests
             int gerados = 0;
             string arquivo = null;
 
-            XmlDocument doc = GerarEmPtBr(() => new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, null, _pasta, 1, null, ref gerados, ref arquivo, "1", 7));
+            GerarEmPtBr(() => new GerarXMLEnvioNF().GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, null, _pasta, 1, null, ref gerados, ref arquivo, "1", 7));
 
             Assert.Equal(2, gerados);
-            Assert.Equal("50", ((XmlElement)doc.GetElementsByTagName("COFINSOutr")[0])["CST"].InnerText);
         }
 
         [Fact]
