@@ -828,7 +828,7 @@ namespace ObdeVo
             // nome_razao_retirada must not be null, because Replace is called on it.
             aXML.Append("<xNome>" + TextoXml(itemHeader.nome_razao_retirada.Replace("Ú", "U")) + "</xNome>");
             aXML.Append("<xLgr>" + TextoXml(itemHeader.logradouro_retirada) + "</xLgr>");
-            aXML.Append("<nro>" + itemHeader.numero_retirada + "</nro>");
+            aXML.Append("<nro>" + TextoXml(itemHeader.numero_retirada) + "</nro>");
 
             if (!string.IsNullOrEmpty(itemHeader.complemento_retirada))
             {

@@ -36,7 +36,7 @@ namespace ObdeVo
             // A null name throws here; "Ú" is replaced by "U" before escaping.
             aXML.Append("<xNome>" + SecurityElement.Escape(itemHeader.nome_razao_entrega.Replace("Ú", "U")) + "</xNome>");
             aXML.Append("<xLgr>" + SecurityElement.Escape(itemHeader.logradouro_entrega) + "</xLgr>");
-            aXML.Append("<nro>" + itemHeader.numero_entrega + "</nro>");
+            aXML.Append("<nro>" + SecurityElement.Escape(itemHeader.numero_entrega) + "</nro>");
             
             if (!string.IsNullOrEmpty(itemHeader.complemento_entrega))
             {

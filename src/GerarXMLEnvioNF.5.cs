@@ -1074,7 +1074,7 @@ namespace ObdeVo
                             // "6" or "2". It reads its values from the same ICMS row as above.
                             if (gnfe_nf_header.consumidor_final.ToUpper().Equals("S") && gnfe_nf_header.uf_destinatario != gnfe_nf_header.uf_emitente && gnfe_nf_header.indIEDest == "9")
                             {
-                                if (_lstItensGerarXML[i].cod_cfop.Substring(0, 1).ToString() == "6" || _lstItensGerarXML[i].cod_cfop.Substring(0, 1).ToString() == "2")
+                                if (lst_icms.Count > 0 && (_lstItensGerarXML[i].cod_cfop.Substring(0, 1).ToString() == "6" || _lstItensGerarXML[i].cod_cfop.Substring(0, 1).ToString() == "2"))
                                 {
                                     elementos.Append("<ICMSUFDest>");
                                     elementos.Append("<vBCUFDest>" + (lst_icms[0].vBCUFDest).ToString("0.00").Replace(",", ".") + "</vBCUFDest>");

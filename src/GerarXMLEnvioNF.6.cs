@@ -1197,7 +1197,7 @@ namespace ObdeVo
                                 // first ICMS row used above.
                                 if (xNF_Header.consumidor_final.ToUpper().Equals("S") && xNF_Header.uf_destinatario != xNF_Header.uf_emitente && xNF_Header.indIEDest == "9")
                                 {
-                                    if (xLstLinhas[i].cod_cfop.Substring(0, 1).ToString() == "6" || xLstLinhas[i].cod_cfop.Substring(0, 1).ToString() == "2")
+                                    if (xLstIcms.Count > 0 && (xLstLinhas[i].cod_cfop.Substring(0, 1).ToString() == "6" || xLstLinhas[i].cod_cfop.Substring(0, 1).ToString() == "2"))
                                     {
                                         xDados.Append("<ICMSUFDest>");
 

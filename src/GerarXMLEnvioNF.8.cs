@@ -1104,7 +1104,7 @@ namespace ObdeVo
                             // "6" or "2".
                             if (item.consumidor_final.ToUpper().Equals("S") && item.uf_destinatario != item.uf_emitente && item.indIEDest == "9")
                             {
-                                if (lstLines[i].cod_cfop.Substring(0, 1).ToString() == "6" || lstLines[i].cod_cfop.Substring(0, 1).ToString() == "2")
+                                if (lstIcms.Count > 0 && (lstLines[i].cod_cfop.Substring(0, 1).ToString() == "6" || lstLines[i].cod_cfop.Substring(0, 1).ToString() == "2"))
                                 {
                                     xml.Append("<ICMSUFDest>");
                                     xml.Append("<vBCUFDest>" + lstIcms[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCUFDest>");

@@ -1082,7 +1082,7 @@ namespace ObdeVo
                                 if (header.consumidor_final.ToUpper().Equals("S") && header.uf_destinatario != header.uf_emitente
                                     && header.indIEDest == "9")
                                 {
-                                    if (linesCollection[iLoop].cod_cfop.Substring(0, 1).ToString() == "6" || linesCollection[iLoop].cod_cfop.Substring(0, 1).ToString() == "2")
+                                    if (icmsCollection.Count > 0 && (linesCollection[iLoop].cod_cfop.Substring(0, 1).ToString() == "6" || linesCollection[iLoop].cod_cfop.Substring(0, 1).ToString() == "2"))
                                     {
                                         XMLValues.Append("<ICMSUFDest>");
                                         XMLValues.Append("<vBCUFDest>" + icmsCollection[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCUFDest>");

@@ -916,7 +916,7 @@ namespace ObdeVo
                             // groups 6 or 2. It uses the first ICMS row.
                             if (ent.consumidor_final.ToUpper().Equals("S") && ent.uf_destinatario != ent.uf_emitente && ent.indIEDest == "9")
                             {
-                                if (senderUnicaNotaProdutos[i].cod_cfop.Substring(0, 1).ToString() == "6" || senderUnicaNotaProdutos[i].cod_cfop.Substring(0, 1).ToString() == "2")
+                                if (senderIcmsCst.Count > 0 && (senderUnicaNotaProdutos[i].cod_cfop.Substring(0, 1).ToString() == "6" || senderUnicaNotaProdutos[i].cod_cfop.Substring(0, 1).ToString() == "2"))
                                 {
                                     sbXML.Append("<ICMSUFDest>");
                                     sbXML.Append("<vBCUFDest>" + senderIcmsCst[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCUFDest>");

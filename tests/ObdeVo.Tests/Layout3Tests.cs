@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Threading;
@@ -473,6 +474,47 @@ namespace ObdeVo.Tests
             finally
             {
                 Thread.CurrentThread.CurrentCulture = antes;
+            }
+        }
+
+        [Fact]
+        public void NFe310ConsumidorDeOutroEstadoComServicoSemIcmsNosCincoGeradores()
+        {
+            Certificado.Instalar();
+            Nota nota = Nota123();
+            nota.Header.consumidor_final = "S";
+            nota.Header.indIEDest = "9";
+            nota.Header.vICMSUFDest = 9;
+            nota.Linhas[0].cod_cfop = "6102";
+            nota.Linhas[1].cod_cfop = "6933";
+            nota.Icms[0].vBCUFDest = 300;
+            nota.Icms[0].vICMSUFDest = 9;
+            nota.Icms.RemoveAt(1);
+            nota.Inserir();
+            Controle(Chave(123));
+            GerarXMLEnvioNF gerar = new GerarXMLEnvioNF();
+            int gerados = 0;
+            string arquivo = null;
+            List<XmlDocument> docs = new List<XmlDocument>();
+
+            docs.Add(Xml.Texto(gerar.GerarArquivosEnvioNFEIndividual_V3_1(null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1", 7)));
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1(true, null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1");
+            docs.Add(Xml.Ler(arquivo));
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1(true, null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1", 7);
+            docs.Add(Xml.Ler(arquivo));
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1");
+            docs.Add(Xml.Ler(arquivo));
+            gerar.GerarArquivosEnvioNFEIndividual_V3_1_ComRecibo(null, null, _pasta, 1, 123, ref gerados, ref arquivo, "1", 7);
+            docs.Add(Xml.Ler(arquivo));
+
+            foreach (XmlDocument doc in docs)
+            {
+                XmlNodeList dest = doc.GetElementsByTagName("ICMSUFDest");
+                Assert.Equal(1, dest.Count);
+                Assert.Equal("1", ((XmlElement)dest[0].ParentNode.ParentNode).GetAttribute("nItem"));
+                Assert.Equal("300.00", ((XmlElement)dest[0])["vBCUFDest"].InnerText);
+                Assert.Equal("9.00", ((XmlElement)doc.GetElementsByTagName("ICMSTot")[0])["vICMSUFDest"].InnerText);
+                Assert.Equal("6933", Xml.Valor(doc, "CFOP", 1));
             }
         }
     }

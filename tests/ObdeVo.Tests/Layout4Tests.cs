@@ -141,11 +141,11 @@ namespace ObdeVo.Tests
         {
             Nota nota = new Nota();
             nota.Header.logradouro_entrega = "RUA ENTREGA"; nota.Header.nome_razao_entrega = "DEPOSITO"; nota.Header.cnpj_entrega = "22222222000122";
-            nota.Header.nome_cida_entrega = "CAMPINAS"; nota.Header.uf_entrega = "SP"; nota.Header.ibge_municipio_entrega = "3509502";
+            nota.Header.nome_cida_entrega = "CAMPINAS"; nota.Header.uf_entrega = "SP"; nota.Header.ibge_municipio_entrega = "3509502"; nota.Header.numero_entrega = "10 & 12";
             Nota comRetirada = new Nota(124);
             comRetirada.Header.logradouro_entrega = "RUA ENTREGA"; comRetirada.Header.nome_razao_entrega = "DEPOSITO"; comRetirada.Header.nome_cida_entrega = "CAMPINAS";
             comRetirada.Header.logradouro_retirada = "RUA RETIRADA"; comRetirada.Header.nome_razao_retirada = "FABRICA"; comRetirada.Header.cnpj_retirada = "33333333000133";
-            comRetirada.Header.nome_cida_retirada = "SANTOS"; comRetirada.Header.uf_retirada = "SP"; comRetirada.Header.inscr_est_retirada = "444555";
+            comRetirada.Header.nome_cida_retirada = "SANTOS"; comRetirada.Header.uf_retirada = "SP"; comRetirada.Header.inscr_est_retirada = "444555"; comRetirada.Header.numero_retirada = "S/N <fundos>";
             nota.Inserir();
             InserirOutraNota(comRetirada);
             int gerados = 0;
@@ -155,12 +155,14 @@ namespace ObdeVo.Tests
             Assert.Equal("22222222000122", entrega["CNPJ"].InnerText);
             Assert.Equal("RUA ENTREGA", entrega["xLgr"].InnerText);
             Assert.Equal("3509502", entrega["cMun"].InnerText);
+            Assert.Equal("10 & 12", entrega["nro"].InnerText);
             Assert.Null(entrega["IE"]);
 
             doc = Xml.Ler(V4_0(true, null, 124, ref gerados));
             XmlElement retirada = (XmlElement)doc.GetElementsByTagName("retirada")[0];
             Assert.Equal("33333333000133", retirada["CNPJ"].InnerText);
             Assert.Equal("FABRICA", retirada["xNome"].InnerText);
+            Assert.Equal("S/N <fundos>", retirada["nro"].InnerText);
             Assert.Equal("SANTOS", retirada["xMun"].InnerText);
             Assert.Equal("444555", retirada["IE"].InnerText);
             Assert.Equal(0, doc.GetElementsByTagName("entrega").Count);
