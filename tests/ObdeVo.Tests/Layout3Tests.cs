@@ -373,7 +373,7 @@ namespace ObdeVo.Tests
             Assert.True(Xml.AssinaturaConfere(_pasta + @"\" + chave + "-procNFe.xml"));
         }
 
-        // The 3.10 send generators: GerarXMLEnvioNF.6.cs (text), .8.cs (client) and GerarXMLEnvioNFe_v3_1.cs.
+        // The 3.10 send generators: GerarXMLEnvioNF.V3_1_Texto.cs, .V3_1_Cliente.cs and GerarXMLEnvioNFe_v3_1.cs.
 
         /// <summary>
         /// Invoice 123 as a complementary invoice whose referenced invoice is not stored, with five
