@@ -20,57 +20,57 @@ namespace ObdeVo
         /// </summary>
         public void GerarArquivosEnvioNFEIndividual_V4_0_ComRecibo(DateTime? dInicial, DateTime? dFinal, string sCaminhoGravarXML, int iEmpresa, int? iNumr_NF, ref int iArquivosGerados, ref string sArquivoGerado, string sSerieNF)
         {
-            int num16;
-            bool flag3 = false;
-            GNFE_NF_Header header1 = new GNFE_NF_Header();
+            int i;
+            bool preenche_issqn = false;
+            GNFE_NF_Header filtroHeader = new GNFE_NF_Header();
             Empresa empresa = new Empresa {
-                cod_emp = new int?(iEmpresa)
+                cod_emp = iEmpresa
             };
             // Company settings come from the first record returned. They drive tpImp, tpAmb, CRT
             // when the header has none, cEAN, the decimals of unit values, IPI output, autXML and
             // the signing call.
             List<Empresa> listEmpresa = EmpresaFacade.Instance.ListEmpresa(empresa);
-            header1.cod_empresa = iEmpresa;
+            filtroHeader.cod_empresa = iEmpresa;
             if (iNumr_NF.HasValue)
             {
-                header1.numr_nf = iNumr_NF;
+                filtroHeader.numr_nf = iNumr_NF;
             }
             // The series filter is applied only when a series is given. With an empty series,
             // every series of that number and company is processed.
             if (sSerieNF != string.Empty)
             {
-                header1.numr_serie = sSerieNF;
+                filtroHeader.numr_serie = sSerieNF;
             }
-            List<GNFE_NF_Header> list = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(header1);
-            if (list.Count > 0)
+            List<GNFE_NF_Header> listagnfe_nf_header = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(filtroHeader);
+            if (listagnfe_nf_header.Count > 0)
             {
-                foreach (GNFE_NF_Header header2 in list)
+                foreach (GNFE_NF_Header item in listagnfe_nf_header)
                 {
-                    flag3 = false;
-                    UnitxtTOxmlClass class2 = new UnitxtTOxmlClass();
+                    preenche_issqn = false;
+                    UnitxtTOxmlClass unitxt = new UnitxtTOxmlClass();
                     // cNF is the 8-digit numeric code placed in the access key and in the ide
                     // group. For example, a generated code of 4521 is written as "00004521".
-                    string str = class2.GerarCodigoNumerico(header2.numr_nf.Value).ToString("00000000");
+                    string cCodigoNumerico = unitxt.GerarCodigoNumerico(item.numr_nf.Value).ToString("00000000");
                     // This builds the 43-digit access key without its check digit: 2 digits of UF,
                     // 4 of yyMM, 14 of CNPJ with punctuation removed, "55" for the model, 3 of
                     // series, 9 of number, "1" for the emission type, and the 8-digit cNF. For
                     // example, series "1" becomes "001" and number 123 becomes "000000123". The
                     // series and number must parse as integers, and the CNPJ must have at least 14
                     // digits once its punctuation is removed.
-                    string s = header2.cod_municio_uf.Substring(0, 2) + header2.data_emissao.ToString("yyMM") + header2.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(header2.numr_serie.ToString()).ToString("000") + int.Parse(header2.numr_nf.ToString()).ToString("000000000") + "1" + str;
+                    string cNumeroNota = item.cod_municio_uf.Substring(0, 2) + item.data_emissao.ToString("yyMM") + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(item.numr_serie.ToString()).ToString("000") + int.Parse(item.numr_nf.ToString()).ToString("000000000") + "1" + cCodigoNumerico;
                     // The check digit is computed over the 43 characters above. Key plus digit
                     // gives the 44-character value used in the Id, in cDV and in the file names.
-                    string str3 = class2.GerarDigito(s).ToString();
+                    string sDigito = unitxt.GerarDigito(cNumeroNota).ToString();
                     // A non-empty stored protocol means the invoice was already authorized, so the
                     // stored XML is written as-is and nothing is rebuilt.
-                    if (header2.conteudo_xml_recibo != string.Empty)
+                    if (item.conteudo_xml_recibo != string.Empty)
                     {
-                        XmlDocument document = new XmlDocument { XmlResolver = null };
+                        XmlDocument Document = new XmlDocument { XmlResolver = null };
                         // Ampersands are escaped before parsing so that raw "&" in stored text
                         // does not break LoadXml. The inner XML declaration that precedes protNFe
                         // is removed, because a declaration is not allowed in the middle of a
                         // document.
-                        document.LoadXml(header2.conteudo_xml_recibo.Replace("&", "&amp;").Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?><protNFe", "<protNFe"));
+                        Document.LoadXml(item.conteudo_xml_recibo.Replace("&", "&amp;").Replace("<?xml version=\"1.0\" encoding=\"UTF-8\"?><protNFe", "<protNFe"));
                         try
                         {
                             if (!Directory.Exists(sCaminhoGravarXML))
@@ -79,11 +79,11 @@ namespace ObdeVo
                             }
                             // The file name is the 44-character key followed by the procNFe
                             // extension.
-                            sArquivoGerado = sCaminhoGravarXML + @"\" + s + str3 + ExtXmlRet.ProcNFe;
-                            using (XmlTextWriter w = new XmlTextWriter(sArquivoGerado, Encoding.UTF8))
+                            sArquivoGerado = sCaminhoGravarXML + @"\" + cNumeroNota + sDigito + ExtXmlRet.ProcNFe;
+                            using (XmlTextWriter xw = new XmlTextWriter(sArquivoGerado, Encoding.UTF8))
                             {
-                                w.Formatting = Formatting.None;
-                                document.Save(w);
+                                xw.Formatting = Formatting.None;
+                                Document.Save(xw);
                             }
 
                             // The file is read back and rewritten with the declaration in upper
@@ -92,28 +92,26 @@ namespace ObdeVo
                             // not only the one in the declaration.
                             try
                             {
-                                string str4 = string.Empty;
-                                StreamReader reader = null;
-                                reader = File.OpenText(sArquivoGerado);
-                                str4 = reader.ReadToEnd().Replace("utf-8", "UTF-8");
+                                StreamReader reader = File.OpenText(sArquivoGerado);
+                                string conteudoArquivo = reader.ReadToEnd().Replace("utf-8", "UTF-8");
                                 reader.Close();
                                 FileInfo info = new FileInfo(sArquivoGerado);
                                 info.Delete();
                                 StreamWriter writer = new StreamWriter(sArquivoGerado);
-                                writer.Write(str4);
+                                writer.Write(conteudoArquivo);
                                 writer.Close();
                             }
-                            catch (IOException exception)
+                            catch (IOException ioEx)
                             {
-                                throw exception;
+                                throw ioEx;
                             }
                             iArquivosGerados++;
                         }
-                        catch (Exception exception2)
+                        catch (Exception ex)
                         {
                             // Any failure here, including the IOException rethrown above, is
                             // reported as a plain Exception carrying only the inner message.
-                            throw new Exception("Erro ao gerar o arquivo! Detalhe: " + exception2.Message);
+                            throw new Exception("Erro ao gerar o arquivo! Detalhe: " + ex.Message);
                         }
                     }
                     else
@@ -125,50 +123,50 @@ namespace ObdeVo
                         builder.Append("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
                         // The Id is "NFe" followed by the 44-character key. The signature refers
                         // to this Id, so it must match the key used for the file names.
-                        builder.Append("<infNFe versao=\"4.00\" Id=\"NFe" + s + str3 + "\" >");
+                        builder.Append("<infNFe versao=\"4.00\" Id=\"NFe" + cNumeroNota + sDigito + "\" >");
                         builder.Append("<ide>");
-                        builder.Append("<cUF>" + header2.cod_municio_uf.Substring(0, 2) + "</cUF>");
-                        builder.Append("<cNF>" + str + "</cNF>");
+                        builder.Append("<cUF>" + item.cod_municio_uf.Substring(0, 2) + "</cUF>");
+                        builder.Append("<cNF>" + cCodigoNumerico + "</cNF>");
                         // Only "ç" and "ã" are replaced in natOp. Other accented characters pass
                         // through unchanged.
-                        builder.Append("<natOp>" + TextoXml(header2.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
+                        builder.Append("<natOp>" + TextoXml(item.natureza_operacao.Replace("ç", "c").Replace("ã", "a")) + "</natOp>");
                         builder.Append("<mod>55</mod>");
-                        builder.Append("<serie>" + header2.numr_serie + "</serie>");
-                        builder.Append("<nNF>" + header2.numr_nf.ToString() + "</nNF>");
+                        builder.Append("<serie>" + item.numr_serie + "</serie>");
+                        builder.Append("<nNF>" + item.numr_nf.ToString() + "</nNF>");
                         // The "zzz" format adds the local UTC offset, for example
                         // "2024-03-05T10:15:00-03:00".
-                        builder.Append("<dhEmi>" + header2.data_emissao.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhEmi>");
+                        builder.Append("<dhEmi>" + item.data_emissao.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhEmi>");
                         try
                         {
                             // DateTime.MinValue stands for "no exit date", in which case dhSaiEnt
                             // is omitted.
-                            if (header2.data_saida != DateTime.MinValue)
+                            if (item.data_saida != DateTime.MinValue)
                             {
-                                builder.Append("<dhSaiEnt>" + header2.data_saida.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhSaiEnt>");
+                                builder.Append("<dhSaiEnt>" + item.data_saida.ToString("yyyy-MM-ddTHH:mm:sszzz") + "</dhSaiEnt>");
                             }
                         }
                         catch
                         {
                         }
-                        builder.Append("<tpNF>" + header2.tp_nf + "</tpNF>");
-                        builder.Append("<idDest>" + header2.idDest + "</idDest>");
-                        builder.Append("<cMunFG>" + header2.cod_cidade_ibge.ToString() + "</cMunFG>");
+                        builder.Append("<tpNF>" + item.tp_nf + "</tpNF>");
+                        builder.Append("<idDest>" + item.idDest + "</idDest>");
+                        builder.Append("<cMunFG>" + item.cod_cidade_ibge.ToString() + "</cMunFG>");
                         empresa = listEmpresa[0];
                         // Company layout "R" maps to tpImp 1. Any other value maps to 2.
                         builder.Append("<tpImp>" + (empresa.layout_danfe.Equals("R") ? "1" : "2") + "</tpImp>");
                         builder.Append("<tpEmis>1</tpEmis>");
-                        builder.Append("<cDV>" + str3 + "</cDV>");
+                        builder.Append("<cDV>" + sDigito + "</cDV>");
                         builder.Append("<tpAmb>" + empresa.tipo_ambiente_nfe.ToString() + "</tpAmb>");
-                        builder.Append("<finNFe>" + header2.finNFE + "</finNFe>");
+                        builder.Append("<finNFe>" + item.finNFE + "</finNFe>");
                         // consumidor_final "S" gives indFinal 1. Anything else gives 0.
-                        builder.Append("<indFinal>" + (!header2.consumidor_final.Equals("S") ? "0" : "1") + "</indFinal>");
-                        builder.Append("<indPres>" + header2.indPres + "</indPres>");
+                        builder.Append("<indFinal>" + (!item.consumidor_final.Equals("S") ? "0" : "1") + "</indFinal>");
+                        builder.Append("<indPres>" + item.indPres + "</indPres>");
                         // indIntermed is written only for these presence codes. It is 1 only when
                         // both the intermediary CNPJ and name are filled. The same rule at the end
                         // of the document decides whether infIntermed is written.
-                        if ((((header2.indPres == "2") || (header2.indPres == "3")) || (header2.indPres == "4")) || (header2.indPres == "9"))
+                        if ((((item.indPres == "2") || (item.indPres == "3")) || (item.indPres == "4")) || (item.indPres == "9"))
                         {
-                            if (!header2.cnpj_intermediador.Equals("") && !header2.nome_intermediador.Equals(""))
+                            if (!item.cnpj_intermediador.Equals("") && !item.nome_intermediador.Equals(""))
                             {
                                 builder.Append("<indIntermed>1</indIntermed>");
                             }
@@ -181,22 +179,22 @@ namespace ObdeVo
                         builder.Append("<verProc>NFE MODULOS</verProc>");
                         // For finNFe 1, every linked fiscal-receipt record becomes its own
                         // NFref/refECF entry.
-                        if (header2.finNFE.Equals("1"))
+                        if (item.finNFE.Equals("1"))
                         {
-                            GNFE_NF_Cupom cupom = new GNFE_NF_Cupom();
-                            cupom.cod_empresa = header2.cod_empresa;
-                            cupom.numr_nf = int.Parse(header2.numr_nf.ToString());
-                            cupom.numr_serie = header2.numr_serie;
-                            List<GNFE_NF_Cupom> list2 = GNFE_NF_CupomFacade.Instance.ListGNFE_NF_Cupom(cupom);
-                            if (list2.Count > 0)
+                            GNFE_NF_Cupom filtroCupom = new GNFE_NF_Cupom();
+                            filtroCupom.cod_empresa = item.cod_empresa;
+                            filtroCupom.numr_nf = int.Parse(item.numr_nf.ToString());
+                            filtroCupom.numr_serie = item.numr_serie;
+                            List<GNFE_NF_Cupom> listagnfe_nf_cupom = GNFE_NF_CupomFacade.Instance.ListGNFE_NF_Cupom(filtroCupom);
+                            if (listagnfe_nf_cupom.Count > 0)
                             {
-                                foreach (GNFE_NF_Cupom cupom2 in list2)
+                                foreach (GNFE_NF_Cupom referencia in listagnfe_nf_cupom)
                                 {
                                     builder.Append("<NFref>");
                                     builder.Append("<refECF>");
-                                    builder.Append("<mod>" + cupom2.mod_doc_fiscal + "</mod>");
-                                    builder.Append("<nECF>" + cupom2.numr_ecf + "</nECF>");
-                                    builder.Append("<nCOO>" + cupom2.numr_coo + "</nCOO>");
+                                    builder.Append("<mod>" + referencia.mod_doc_fiscal + "</mod>");
+                                    builder.Append("<nECF>" + referencia.numr_ecf + "</nECF>");
+                                    builder.Append("<nCOO>" + referencia.numr_coo + "</nCOO>");
                                     builder.Append("</refECF>");
                                     builder.Append("</NFref>");
                                 }
@@ -206,93 +204,93 @@ namespace ObdeVo
                         // together with the series passed to this method, not the header's own
                         // series. Its access key goes into refNFe only when the invoice is found
                         // and its key is present.
-                        if (header2.finNFE.Equals("2"))
+                        if (item.finNFE.Equals("2"))
                         {
-                            GNFE_NF_Header header3 = new GNFE_NF_Header {
-                                numr_nf = header2.nf_referenciada,
+                            GNFE_NF_Header filtroNotaReferenciada = new GNFE_NF_Header {
+                                numr_nf = item.nf_referenciada,
                                 numr_serie = sSerieNF,
-                                cod_empresa = header2.cod_empresa
+                                cod_empresa = item.cod_empresa
                             };
-                            List<GNFE_NF_Header> list3 = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(header3);
-                            if ((list3.Count > 0) && !string.IsNullOrEmpty(list3[0].chave_acesso))
+                            List<GNFE_NF_Header> notaReferenciada = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(filtroNotaReferenciada);
+                            if ((notaReferenciada.Count > 0) && !string.IsNullOrEmpty(notaReferenciada[0].chave_acesso))
                             {
                                 builder.Append("<NFref>");
-                                builder.Append("<refNFe>" + list3[0].chave_acesso + "</refNFe>");
+                                builder.Append("<refNFe>" + notaReferenciada[0].chave_acesso + "</refNFe>");
                                 builder.Append("</NFref>");
                             }
                         }
-                        else if (header2.finNFE.Equals("4"))
+                        else if (item.finNFE.Equals("4"))
                         {
-                            string chave_acesso_nf_ref = header2.chave_acesso_nf_ref;
+                            string chave_acesso_nf_ref = item.chave_acesso_nf_ref;
                             char[] separator = new char[] { ',' };
-                            foreach (string str5 in chave_acesso_nf_ref.Split(separator))
+                            foreach (string chave in chave_acesso_nf_ref.Split(separator))
                             {
-                                if (!string.IsNullOrEmpty(str5))
+                                if (!string.IsNullOrEmpty(chave))
                                 {
                                     builder.Append("<NFref>");
-                                    builder.Append("<refNFe>" + str5 + "</refNFe>");
+                                    builder.Append("<refNFe>" + chave + "</refNFe>");
                                     builder.Append("</NFref>");
                                 }
                             }
                         }
-                        GNFE_NF_Lines lines1 = new GNFE_NF_Lines {
-                            cod_empresa = header2.cod_empresa,
-                            numr_nf = int.Parse(header2.numr_nf.ToString()),
-                            numr_serie = header2.numr_serie
+                        GNFE_NF_Lines filtroLines = new GNFE_NF_Lines {
+                            cod_empresa = item.cod_empresa,
+                            numr_nf = int.Parse(item.numr_nf.ToString()),
+                            numr_serie = item.numr_serie
                         };
-                        // list4 holds the export keys already referenced, so each key is written
+                        // chavesProcessadas holds the export keys already referenced, so each key is written
                         // once even when several lines carry it.
-                        List<string> list4 = new List<string>();
-                        List<GNFE_NF_Lines> list5 = GNFE_NF_LinesFacade.Instance.ListGNFE_NF_Lines(lines1);
-                        if (list5.Count > 0)
+                        List<string> chavesProcessadas = new List<string>();
+                        List<GNFE_NF_Lines> listagnfe_nf_lines_ref = GNFE_NF_LinesFacade.Instance.ListGNFE_NF_Lines(filtroLines);
+                        if (listagnfe_nf_lines_ref.Count > 0)
                         {
-                            int num = 0;
-                            while (num < list5.Count)
+                            int d = 0;
+                            while (d < listagnfe_nf_lines_ref.Count)
                             {
                                 // Only lines whose CFOP starts with "7" and whose trimmed export
                                 // key is neither empty nor "0" add a reference.
-                                if ((list5[num].cod_cfop.StartsWith("7") && !string.IsNullOrEmpty(list5[num].exportacao_chave_acesso.Trim())) && ((list5[num].exportacao_chave_acesso.Trim() != "0") && !list4.Contains(list5[num].exportacao_chave_acesso.Trim())))
+                                if ((listagnfe_nf_lines_ref[d].cod_cfop.StartsWith("7") && !string.IsNullOrEmpty(listagnfe_nf_lines_ref[d].exportacao_chave_acesso.Trim())) && ((listagnfe_nf_lines_ref[d].exportacao_chave_acesso.Trim() != "0") && !chavesProcessadas.Contains(listagnfe_nf_lines_ref[d].exportacao_chave_acesso.Trim())))
                                 {
                                     builder.Append("<NFref>");
-                                    builder.Append("<refNFe>" + list5[num].exportacao_chave_acesso.Trim() + "</refNFe>");
+                                    builder.Append("<refNFe>" + listagnfe_nf_lines_ref[d].exportacao_chave_acesso.Trim() + "</refNFe>");
                                     builder.Append("</NFref>");
-                                    list4.Add(list5[num].exportacao_chave_acesso.Trim());
+                                    chavesProcessadas.Add(listagnfe_nf_lines_ref[d].exportacao_chave_acesso.Trim());
                                 }
-                                num++;
+                                d++;
                             }
                         }
                         builder.Append("</ide>");
                         builder.Append("<emit>");
                         // Punctuation is removed from the CNPJ here as well, matching the 14
                         // digits used in the key.
-                        builder.Append("<CNPJ>" + header2.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                        builder.Append("<xNome>" + TextoXml(header2.nome_razao_emitente) + "</xNome>");
-                        builder.Append("<xFant>" + TextoXml(header2.nome_fantasia_emitente) + "</xFant>");
+                        builder.Append("<CNPJ>" + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                        builder.Append("<xNome>" + TextoXml(item.nome_razao_emitente) + "</xNome>");
+                        builder.Append("<xFant>" + TextoXml(item.nome_fantasia_emitente) + "</xFant>");
                         builder.Append("<enderEmit>");
-                        builder.Append("<xLgr>" + TextoXml(header2.logradouro_emitente) + "</xLgr>");
-                        builder.Append("<nro>" + TextoXml(header2.numero_emitente) + "</nro>");
-                        builder.Append("<xBairro>" + TextoXml(header2.bairro_emitente) + "</xBairro>");
-                        builder.Append("<cMun>" + header2.ibge_municipio_emitente + "</cMun>");
-                        builder.Append("<xMun>" + TextoXml(header2.nome_cida_emitente) + "</xMun>");
-                        builder.Append("<UF>" + header2.uf_emitente + "</UF>");
-                        builder.Append("<CEP>" + header2.cep_emitente + "</CEP>");
+                        builder.Append("<xLgr>" + TextoXml(item.logradouro_emitente) + "</xLgr>");
+                        builder.Append("<nro>" + TextoXml(item.numero_emitente) + "</nro>");
+                        builder.Append("<xBairro>" + TextoXml(item.bairro_emitente) + "</xBairro>");
+                        builder.Append("<cMun>" + item.ibge_municipio_emitente + "</cMun>");
+                        builder.Append("<xMun>" + TextoXml(item.nome_cida_emitente) + "</xMun>");
+                        builder.Append("<UF>" + item.uf_emitente + "</UF>");
+                        builder.Append("<CEP>" + item.cep_emitente + "</CEP>");
                         builder.Append("<cPais>1058</cPais>");
                         builder.Append("<xPais>BRASIL</xPais>");
                         // An empty phone number is written as "." rather than left out.
-                        builder.Append("<fone>" + ((header2.telefone_emitente.ToString() != string.Empty) ? header2.telefone_emitente : ".") + "</fone>");
+                        builder.Append("<fone>" + ((item.telefone_emitente.ToString() != string.Empty) ? item.telefone_emitente : ".") + "</fone>");
                         builder.Append("</enderEmit>");
                         // An empty state registration is written as "ISENTO".
-                        builder.Append("<IE>" + ((header2.inscr_est_emitente != string.Empty) ? header2.inscr_est_emitente : "ISENTO") + "</IE>");
-                        if (header2.iesubtribut != string.Empty)
+                        builder.Append("<IE>" + ((item.inscr_est_emitente != string.Empty) ? item.inscr_est_emitente : "ISENTO") + "</IE>");
+                        if (item.iesubtribut != string.Empty)
                         {
-                            builder.Append("<IEST>" + header2.iesubtribut + "</IEST>");
+                            builder.Append("<IEST>" + item.iesubtribut + "</IEST>");
                         }
                         // A CRT stored on the header takes precedence. Otherwise it is derived
                         // from the company: Simples without excess revenue gives 1, excess revenue
                         // gives 2, and anything else gives 3.
-                        if ((header2.crt != null) && (header2.crt != string.Empty))
+                        if ((item.crt != null) && (item.crt != string.Empty))
                         {
-                            builder.Append("<CRT>" + header2.crt + "</CRT>");
+                            builder.Append("<CRT>" + item.crt + "</CRT>");
                         }
                         else
                         {
@@ -302,77 +300,77 @@ namespace ObdeVo
                         builder.Append("<dest>");
                         // Recipient identity precedence is CNPJ, then CPF, then idEstrangeiro for
                         // a city named "EXTERIOR". When none applies, no identifier is written.
-                        if ((header2.cnpj_destinatario != null) && !header2.cnpj_destinatario.Equals(string.Empty))
+                        if ((item.cnpj_destinatario != null) && !item.cnpj_destinatario.Equals(string.Empty))
                         {
-                            builder.Append("<CNPJ>" + header2.cnpj_destinatario + "</CNPJ>");
+                            builder.Append("<CNPJ>" + item.cnpj_destinatario + "</CNPJ>");
                         }
-                        else if ((header2.cpf_destinatario != null) && !header2.cpf_destinatario.Equals(string.Empty))
+                        else if ((item.cpf_destinatario != null) && !item.cpf_destinatario.Equals(string.Empty))
                         {
-                            builder.Append("<CPF>" + header2.cpf_destinatario + "</CPF>");
+                            builder.Append("<CPF>" + item.cpf_destinatario + "</CPF>");
                         }
-                        else if (header2.nome_cida_destinatario.ToUpper() == "EXTERIOR")
+                        else if (item.nome_cida_destinatario.ToUpper() == "EXTERIOR")
                         {
-                            builder.Append("<idEstrangeiro>" + header2.inscr_est_destinatario + "</idEstrangeiro>");
+                            builder.Append("<idEstrangeiro>" + item.inscr_est_destinatario + "</idEstrangeiro>");
                         }
                         // Only "Ú" is replaced in the recipient name.
-                        builder.Append("<xNome>" + TextoXml(header2.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
+                        builder.Append("<xNome>" + TextoXml(item.nome_razao_destinatario.ToString().Replace("Ú", "U")) + "</xNome>");
                         builder.Append("<enderDest>");
-                        builder.Append("<xLgr>" + TextoXml(header2.logradouro_destinatario) + "</xLgr>");
-                        builder.Append("<nro>" + TextoXml(header2.numero_destinatario) + "</nro>");
+                        builder.Append("<xLgr>" + TextoXml(item.logradouro_destinatario) + "</xLgr>");
+                        builder.Append("<nro>" + TextoXml(item.numero_destinatario) + "</nro>");
                         // A foreign recipient gets the fixed "EX" for both district and UF.
-                        if (header2.nome_cida_destinatario.ToUpper() != "EXTERIOR")
+                        if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         {
-                            builder.Append("<xBairro>" + TextoXml(header2.bairro_destinatario) + "</xBairro>");
+                            builder.Append("<xBairro>" + TextoXml(item.bairro_destinatario) + "</xBairro>");
                         }
                         else
                         {
                             builder.Append("<xBairro>EX</xBairro>");
                         }
-                        builder.Append("<cMun>" + header2.ibge_municipio_destinatario + "</cMun>");
-                        builder.Append("<xMun>" + TextoXml(header2.nome_cida_destinatario) + "</xMun>");
-                        if (header2.nome_cida_destinatario.ToUpper() != "EXTERIOR")
+                        builder.Append("<cMun>" + item.ibge_municipio_destinatario + "</cMun>");
+                        builder.Append("<xMun>" + TextoXml(item.nome_cida_destinatario) + "</xMun>");
+                        if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                         {
-                            builder.Append("<UF>" + header2.uf_destinatario + "</UF>");
+                            builder.Append("<UF>" + item.uf_destinatario + "</UF>");
                         }
                         else
                         {
                             builder.Append("<UF>EX</UF>");
                         }
-                        builder.Append("<CEP>" + header2.cep_destinatario + "</CEP>");
-                        builder.Append("<cPais>" + header2.cod_pais_emitenmte + "</cPais>");
-                        builder.Append("<xPais>" + TextoXml(header2.nome_pais_destinatario) + "</xPais>");
-                        builder.Append("<fone>" + ((header2.telefone_destinatario.ToString() != string.Empty) ? header2.telefone_destinatario : ".") + "</fone>");
+                        builder.Append("<CEP>" + item.cep_destinatario + "</CEP>");
+                        builder.Append("<cPais>" + item.cod_pais_emitenmte + "</cPais>");
+                        builder.Append("<xPais>" + TextoXml(item.nome_pais_destinatario) + "</xPais>");
+                        builder.Append("<fone>" + ((item.telefone_destinatario.ToString() != string.Empty) ? item.telefone_destinatario : ".") + "</fone>");
                         builder.Append("</enderDest>");
-                        builder.Append("<indIEDest>" + header2.indIEDest + "</indIEDest>");
+                        builder.Append("<indIEDest>" + item.indIEDest + "</indIEDest>");
                         // The recipient IE is written only for domestic recipients with indIEDest
                         // 1 or 9 and a non-empty registration. Because of that condition, the
                         // "ISENTO" fallback inside it is never reached.
-                        if ((header2.nome_cida_destinatario.ToUpper() != "EXTERIOR") && (((header2.indIEDest == "1") || (header2.indIEDest == "9")) && (header2.inscr_est_destinatario.ToString() != string.Empty)))
+                        if ((item.nome_cida_destinatario.ToUpper() != "EXTERIOR") && (((item.indIEDest == "1") || (item.indIEDest == "9")) && (item.inscr_est_destinatario.ToString() != string.Empty)))
                         {
-                            builder.Append("<IE>" + ((header2.inscr_est_destinatario.ToString() != string.Empty) ? header2.inscr_est_destinatario.ToString() : "ISENTO") + "</IE>");
+                            builder.Append("<IE>" + ((item.inscr_est_destinatario.ToString() != string.Empty) ? item.inscr_est_destinatario.ToString() : "ISENTO") + "</IE>");
                         }
-                        if ((header2.inscricao_suframa != null) && (header2.inscricao_suframa != string.Empty))
+                        if ((item.inscricao_suframa != null) && (item.inscricao_suframa != string.Empty))
                         {
-                            builder.Append("<ISUF>" + header2.inscricao_suframa + "</ISUF>");
+                            builder.Append("<ISUF>" + item.inscricao_suframa + "</ISUF>");
                         }
                         builder.Append("</dest>");
-                        this.IdentificacaoLocalRetirada_Grupo_F(ref builder, header2);
-                        this.IdentificacaoLocalEntrega_Grupo_G(ref builder, header2);
+                        this.IdentificacaoLocalRetirada_Grupo_F(ref builder, item);
+                        this.IdentificacaoLocalEntrega_Grupo_G(ref builder, item);
                         // cpf_cnpj_download_xml is a comma-separated list. Entries of 11
                         // characters are written as CPF and all others as CNPJ. All entries go
                         // inside a single autXML element.
                         if (!string.IsNullOrEmpty(empresa.cpf_cnpj_download_xml))
                         {
                             builder.Append("<autXML>");
-                            char[] chArray2 = new char[] { ',' };
-                            foreach (string str6 in empresa.cpf_cnpj_download_xml.Split(chArray2))
+                            char[] separator = new char[] { ',' };
+                            foreach (string cnpjcpf in empresa.cpf_cnpj_download_xml.Split(separator))
                             {
-                                if (str6.Length == 11)
+                                if (cnpjcpf.Length == 11)
                                 {
-                                    builder.Append("<CPF>" + str6 + "</CPF>");
+                                    builder.Append("<CPF>" + cnpjcpf + "</CPF>");
                                     continue;
                                 }
-                                builder.Append("<CNPJ>" + str6 + "</CNPJ>");
+                                builder.Append("<CNPJ>" + cnpjcpf + "</CNPJ>");
                             }
                             builder.Append("</autXML>");
                         }
@@ -380,42 +378,42 @@ namespace ObdeVo
                         // order they hold: the base, UF deferral, UF refund, UF IBS, municipal
                         // deferral, municipal refund, municipal IBS, total IBS, CBS deferral, CBS
                         // refund, and CBS.
-                        decimal num2 = 0M;
-                        decimal num3 = 0M;
-                        decimal num4 = 0M;
-                        decimal num5 = 0M;
-                        decimal num6 = 0M;
-                        decimal num7 = 0M;
-                        decimal num8 = 0M;
-                        decimal num9 = 0M;
-                        decimal num10 = 0M;
-                        decimal num11 = 0M;
-                        decimal num12 = 0M;
-                        GNFE_NF_Lines lines2 = new GNFE_NF_Lines {
-                            cod_empresa = header2.cod_empresa,
-                            numr_nf = int.Parse(header2.numr_nf.ToString()),
-                            numr_serie = header2.numr_serie
+                        decimal dTotalBaseIBSCBS = 0M;
+                        decimal dTotalDiferimentoUF = 0M;
+                        decimal dTotalDevolvidoUF = 0M;
+                        decimal dTotalIBSUF = 0M;
+                        decimal dTotalDiferimentoMunic = 0M;
+                        decimal dTotalDevolvidoMunic = 0M;
+                        decimal dTotalIBSMunic = 0M;
+                        decimal dTotalIBS = 0M;
+                        decimal dTotalDiferimentoCBS = 0M;
+                        decimal dTotalDevolvidoCBS = 0M;
+                        decimal dTotalCBS = 0M;
+                        GNFE_NF_Lines filtroLinesItens = new GNFE_NF_Lines {
+                            cod_empresa = item.cod_empresa,
+                            numr_nf = int.Parse(item.numr_nf.ToString()),
+                            numr_serie = item.numr_serie
                         };
-                        List<GNFE_NF_Lines> list6 = GNFE_NF_LinesFacade.Instance.ListGNFE_NF_Lines(lines2);
-                        if (list6.Count > 0)
+                        List<GNFE_NF_Lines> listagnfe_nf_lines = GNFE_NF_LinesFacade.Instance.ListGNFE_NF_Lines(filtroLinesItens);
+                        if (listagnfe_nf_lines.Count > 0)
                         {
                             // nItem is 1-based and follows the order in which the lines are
                             // returned, not the stored item number.
-                            for (num16 = 0; num16 < list6.Count; num16++)
+                            for (i = 0; i < listagnfe_nf_lines.Count; i++)
                             {
-                                builder.Append("<det nItem=\"" + (num16 + 1) + "\">");
+                                builder.Append("<det nItem=\"" + (i + 1) + "\">");
                                 builder.Append("<prod>");
                                 // Without a product code, cProd falls back to the description cut
                                 // to 60 characters.
-                                builder.Append("<cProd>" + TextoXml(((list6[num16].cod_produto != string.Empty) ? list6[num16].cod_produto : ((list6[num16].dsc_produto.Length > 60) ? list6[num16].dsc_produto.Substring(0, 60) : list6[num16].dsc_produto))) + "</cProd>");
+                                builder.Append("<cProd>" + TextoXml(((listagnfe_nf_lines[i].cod_produto != string.Empty) ? listagnfe_nf_lines[i].cod_produto : ((listagnfe_nf_lines[i].dsc_produto.Length > 60) ? listagnfe_nf_lines[i].dsc_produto.Substring(0, 60) : listagnfe_nf_lines[i].dsc_produto))) + "</cProd>");
                                 // A GTIN is written only when the company enables it and the line
                                 // has one. Otherwise the literal "SEM GTIN" is sent, and the same
                                 // rule applies to cEANTrib.
                                 if (empresa.envia_cean_xml == "S")
                                 {
-                                    if ((list6[num16].cean != string.Empty) && (list6[num16].cean != null))
+                                    if ((listagnfe_nf_lines[i].cean != string.Empty) && (listagnfe_nf_lines[i].cean != null))
                                     {
-                                        builder.Append("<cEAN>" + list6[num16].cean + "</cEAN>");
+                                        builder.Append("<cEAN>" + listagnfe_nf_lines[i].cean + "</cEAN>");
                                     }
                                     else
                                     {
@@ -426,63 +424,63 @@ namespace ObdeVo
                                 {
                                     builder.Append("<cEAN>SEM GTIN</cEAN>");
                                 }
-                                builder.Append("<xProd>" + TextoXml(list6[num16].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
+                                builder.Append("<xProd>" + TextoXml(listagnfe_nf_lines[i].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
                                 // An empty NCM is written as "99".
-                                builder.Append("<NCM>" + ((list6[num16].cod_ncm != string.Empty) ? list6[num16].cod_ncm : "99") + "</NCM>");
-                                GNFE_NF_Icms icms1 = new GNFE_NF_Icms {
-                                    cod_empresa = header2.cod_empresa,
-                                    numr_nf = int.Parse(header2.numr_nf.ToString()),
-                                    item = list6[num16].item,
-                                    numr_serie = header2.numr_serie
+                                builder.Append("<NCM>" + ((listagnfe_nf_lines[i].cod_ncm != string.Empty) ? listagnfe_nf_lines[i].cod_ncm : "99") + "</NCM>");
+                                GNFE_NF_Icms filtroICMS = new GNFE_NF_Icms {
+                                    cod_empresa = item.cod_empresa,
+                                    numr_nf = int.Parse(item.numr_nf.ToString()),
+                                    item = listagnfe_nf_lines[i].item,
+                                    numr_serie = item.numr_serie
                                 };
                                 // The ICMS record is read before the prod group is closed because
                                 // CEST depends on its CST. Code below takes the first record
-                                // (list7[0]) when there is one.
-                                List<GNFE_NF_Icms> list7 = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(icms1);
+                                // (listagnfe_nf_icms[0]) when there is one.
+                                List<GNFE_NF_Icms> listagnfe_nf_icms = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(filtroICMS);
                                 // CEST is written only for these ST-related codes. For code 900 it
                                 // also requires vICMSST greater than zero.
-                                if ((list7.Count > 0) && (((((list7[0].cst == "10") || (list7[0].cst == "30")) || ((list7[0].cst == "60") || (list7[0].cst == "70"))) || (((list7[0].cst == "90") || (list7[0].cst == "201")) || ((list7[0].cst == "202") || (list7[0].cst == "203")))) || ((list7[0].cst == "500") || ((list7[0].cst == "900") && (list7[0].vICMSST > 0.0)))))
+                                if ((listagnfe_nf_icms.Count > 0) && (((((listagnfe_nf_icms[0].cst == "10") || (listagnfe_nf_icms[0].cst == "30")) || ((listagnfe_nf_icms[0].cst == "60") || (listagnfe_nf_icms[0].cst == "70"))) || (((listagnfe_nf_icms[0].cst == "90") || (listagnfe_nf_icms[0].cst == "201")) || ((listagnfe_nf_icms[0].cst == "202") || (listagnfe_nf_icms[0].cst == "203")))) || ((listagnfe_nf_icms[0].cst == "500") || ((listagnfe_nf_icms[0].cst == "900") && (listagnfe_nf_icms[0].vICMSST > 0.0)))))
                                 {
-                                    if (!string.IsNullOrEmpty(list7[0].cest))
+                                    if (!string.IsNullOrEmpty(listagnfe_nf_icms[0].cest))
                                     {
-                                        builder.Append("<CEST>" + list7[0].cest + "</CEST>");
+                                        builder.Append("<CEST>" + listagnfe_nf_icms[0].cest + "</CEST>");
                                     }
                                 }
-                                if (!string.IsNullOrEmpty(list6[num16].escala_relevante))
+                                if (!string.IsNullOrEmpty(listagnfe_nf_lines[i].escala_relevante))
                                 {
-                                    builder.Append("<indEscala>" + list6[num16].escala_relevante + "</indEscala>");
+                                    builder.Append("<indEscala>" + listagnfe_nf_lines[i].escala_relevante + "</indEscala>");
                                 }
-                                if (!string.IsNullOrEmpty(list6[num16].cnpj_fabricante))
+                                if (!string.IsNullOrEmpty(listagnfe_nf_lines[i].cnpj_fabricante))
                                 {
-                                    builder.Append("<CNPJFab>" + list6[num16].cnpj_fabricante + "</CNPJFab>");
+                                    builder.Append("<CNPJFab>" + listagnfe_nf_lines[i].cnpj_fabricante + "</CNPJFab>");
                                 }
-                                if (!string.IsNullOrEmpty(list6[num16].codigo_beneficio_fiscal))
+                                if (!string.IsNullOrEmpty(listagnfe_nf_lines[i].codigo_beneficio_fiscal))
                                 {
-                                    builder.Append("<cBenef>" + list6[num16].codigo_beneficio_fiscal + "</cBenef>");
+                                    builder.Append("<cBenef>" + listagnfe_nf_lines[i].codigo_beneficio_fiscal + "</cBenef>");
                                 }
-                                builder.Append("<CFOP>" + list6[num16].cod_cfop + "</CFOP>");
-                                builder.Append("<uCom>" + ((list6[num16].cod_unidade_medida != string.Empty) ? list6[num16].cod_unidade_medida : "COM") + "</uCom>");
+                                builder.Append("<CFOP>" + listagnfe_nf_lines[i].cod_cfop + "</CFOP>");
+                                builder.Append("<uCom>" + ((listagnfe_nf_lines[i].cod_unidade_medida != string.Empty) ? listagnfe_nf_lines[i].cod_unidade_medida : "COM") + "</uCom>");
                                 // All numbers are formatted with the current culture and then have
                                 // "," replaced by ".", so the output always uses a dot as the
                                 // decimal separator.
-                                builder.Append("<qCom>" + list6[num16].qtde.ToString("0.0000").Replace(",", ".") + "</qCom>");
+                                builder.Append("<qCom>" + listagnfe_nf_lines[i].qtde.ToString("0.0000").Replace(",", ".") + "</qCom>");
                                 // With more than 2 company decimals, vUnCom uses exactly that many
                                 // places; for example, 6 gives format "0.000000". Otherwise 4
                                 // places are used.
                                 if (empresa.casas_decimais > 2)
                                 {
-                                    builder.Append("<vUnCom>" + list6[num16].vlr_unitario.ToString("0." + new string('0', empresa.casas_decimais)).Replace(",", ".") + "</vUnCom>");
+                                    builder.Append("<vUnCom>" + listagnfe_nf_lines[i].vlr_unitario.ToString("0." + new string('0', empresa.casas_decimais)).Replace(",", ".") + "</vUnCom>");
                                 }
                                 else
                                 {
-                                    builder.Append("<vUnCom>" + list6[num16].vlr_unitario.ToString("0.0000").Replace(",", ".") + "</vUnCom>");
+                                    builder.Append("<vUnCom>" + listagnfe_nf_lines[i].vlr_unitario.ToString("0.0000").Replace(",", ".") + "</vUnCom>");
                                 }
-                                builder.Append("<vProd>" + list6[num16].total_produto.ToString("0.00").Replace(",", ".") + "</vProd>");
+                                builder.Append("<vProd>" + listagnfe_nf_lines[i].total_produto.ToString("0.00").Replace(",", ".") + "</vProd>");
                                 if (empresa.envia_cean_xml == "S")
                                 {
-                                    if ((list6[num16].cean != string.Empty) && (list6[num16].cean != null))
+                                    if ((listagnfe_nf_lines[i].cean != string.Empty) && (listagnfe_nf_lines[i].cean != null))
                                     {
-                                        builder.Append("<cEANTrib>" + list6[num16].cean + "</cEANTrib>");
+                                        builder.Append("<cEANTrib>" + listagnfe_nf_lines[i].cean + "</cEANTrib>");
                                     }
                                     else
                                     {
@@ -495,68 +493,64 @@ namespace ObdeVo
                                 }
                                 // By default vUnTrib equals the commercial unit value. It is
                                 // recalculated below only when a conversion factor exists.
-                                double num28 = list6[num16].vlr_unitario;
-                                if (string.IsNullOrEmpty(list6[num16].cod_unidade_tributaria))
+                                double vUnTrib = listagnfe_nf_lines[i].vlr_unitario;
+                                if (string.IsNullOrEmpty(listagnfe_nf_lines[i].cod_unidade_tributaria))
                                 {
-                                    builder.Append("<uTrib>" + ((list6[num16].cod_unidade_medida != string.Empty) ? list6[num16].cod_unidade_medida : "COM") + "</uTrib>");
-                                    builder.Append("<qTrib>" + list6[num16].qtde.ToString("0.0000").Replace(",", ".") + "</qTrib>");
+                                    builder.Append("<uTrib>" + ((listagnfe_nf_lines[i].cod_unidade_medida != string.Empty) ? listagnfe_nf_lines[i].cod_unidade_medida : "COM") + "</uTrib>");
+                                    builder.Append("<qTrib>" + listagnfe_nf_lines[i].qtde.ToString("0.0000").Replace(",", ".") + "</qTrib>");
                                 }
                                 else
                                 {
-                                    builder.Append("<uTrib>" + ((list6[num16].cod_unidade_tributaria != string.Empty) ? list6[num16].cod_unidade_tributaria : "COM") + "</uTrib>");
-                                    if (list6[num16].fator_conversao_unidade.HasValue)
+                                    builder.Append("<uTrib>" + ((listagnfe_nf_lines[i].cod_unidade_tributaria != string.Empty) ? listagnfe_nf_lines[i].cod_unidade_tributaria : "COM") + "</uTrib>");
+                                    if (listagnfe_nf_lines[i].fator_conversao_unidade.HasValue)
                                     {
-                                        double? fator_conversao_unidade = list6[num16].fator_conversao_unidade;
-                                        double qtde = list6[num16].qtde;
-                                        double? nullable3 = new double?(fator_conversao_unidade.GetValueOrDefault() * qtde);
-                                        fator_conversao_unidade = nullable3;
-                                        double num36 = fator_conversao_unidade.Value;
-                                        builder.Append("<qTrib>" + num36.ToString("0.0000").Replace(",", ".") + "</qTrib>");
-                                        num28 = list6[num16].total_produto / num36;
+                                        double qTrib = (double)(listagnfe_nf_lines[i].fator_conversao_unidade * listagnfe_nf_lines[i].qtde);
+                                        builder.Append("<qTrib>" + qTrib.ToString("0.0000").Replace(",", ".") + "</qTrib>");
+                                        vUnTrib = listagnfe_nf_lines[i].total_produto / qTrib;
                                     }
                                     else
                                     {
-                                        builder.Append("<qTrib>" + list6[num16].qtde.ToString("0.0000").Replace(",", ".") + "</qTrib>");
+                                        builder.Append("<qTrib>" + listagnfe_nf_lines[i].qtde.ToString("0.0000").Replace(",", ".") + "</qTrib>");
                                     }
                                 }
                                 if (empresa.casas_decimais > 2)
                                 {
-                                    builder.Append("<vUnTrib>" + num28.ToString("0." + new string('0', empresa.casas_decimais)).Replace(",", ".") + "</vUnTrib>");
+                                    builder.Append("<vUnTrib>" + vUnTrib.ToString("0." + new string('0', empresa.casas_decimais)).Replace(",", ".") + "</vUnTrib>");
                                 }
                                 else
                                 {
-                                    builder.Append("<vUnTrib>" + num28.ToString("0.0000").Replace(",", ".") + "</vUnTrib>");
+                                    builder.Append("<vUnTrib>" + vUnTrib.ToString("0.0000").Replace(",", ".") + "</vUnTrib>");
                                 }
                                 // Freight, insurance, discount and other charges are written only
                                 // when greater than zero.
-                                if (list6[num16].vFrete > 0.0)
+                                if (listagnfe_nf_lines[i].vFrete > 0.0)
                                 {
-                                    builder.Append("<vFrete>" + list6[num16].vFrete.ToString("0.00").Replace(",", ".") + "</vFrete>");
+                                    builder.Append("<vFrete>" + listagnfe_nf_lines[i].vFrete.ToString("0.00").Replace(",", ".") + "</vFrete>");
                                 }
-                                if (list6[num16].vSeguro > 0.0)
+                                if (listagnfe_nf_lines[i].vSeguro > 0.0)
                                 {
-                                    builder.Append("<vSeg>" + list6[num16].vSeguro.ToString("0.00").Replace(",", ".") + "</vSeg>");
+                                    builder.Append("<vSeg>" + listagnfe_nf_lines[i].vSeguro.ToString("0.00").Replace(",", ".") + "</vSeg>");
                                 }
-                                if (list6[num16].desconto > 0.0)
+                                if (listagnfe_nf_lines[i].desconto > 0.0)
                                 {
-                                    builder.Append("<vDesc>" + list6[num16].desconto.ToString("0.00").Replace(",", ".") + "</vDesc>");
+                                    builder.Append("<vDesc>" + listagnfe_nf_lines[i].desconto.ToString("0.00").Replace(",", ".") + "</vDesc>");
                                 }
-                                if (list6[num16].vDespAcessorias > 0.0)
+                                if (listagnfe_nf_lines[i].vDespAcessorias > 0.0)
                                 {
-                                    builder.Append("<vOutro>" + list6[num16].vDespAcessorias.ToString("0.00").Replace(",", ".") + "</vOutro>");
+                                    builder.Append("<vOutro>" + listagnfe_nf_lines[i].vDespAcessorias.ToString("0.00").Replace(",", ".") + "</vOutro>");
                                 }
                                 // indTot is 0 only when the CFOP is flagged not to be added to
                                 // products. A missing CFOP record or a lookup exception falls back
                                 // to 1.
                                 try
                                 {
-                                    CFOP cfop = new CFOP {
-                                        cod_cfop = list6[num16].cod_cfop
+                                    CFOP filtroCFOP = new CFOP {
+                                        cod_cfop = listagnfe_nf_lines[i].cod_cfop
                                     };
-                                    List<CFOP> list8 = CFOPFacade.Instance.ListCFOP(cfop);
-                                    if (list8.Count > 0)
+                                    List<CFOP> listaCFOP = CFOPFacade.Instance.ListCFOP(filtroCFOP);
+                                    if (listaCFOP.Count > 0)
                                     {
-                                        builder.Append("<indTot>" + ((!list8[0].nao_soma_em_produtos.ToUpper().Equals("S")) ? "1" : "0") + "</indTot>");
+                                        builder.Append("<indTot>" + ((!listaCFOP[0].nao_soma_em_produtos.ToUpper().Equals("S")) ? "1" : "0") + "</indTot>");
                                     }
                                     else
                                     {
@@ -567,515 +561,515 @@ namespace ObdeVo
                                 {
                                     builder.Append("<indTot>1</indTot>");
                                 }
-                                NotaFiscalItem item1 = new NotaFiscalItem {
-                                    nf = new int?(int.Parse(header2.numr_nf.ToString())),
-                                    serie_nf = header2.numr_serie,
-                                    fk_cod_emp = header2.cod_empresa,
-                                    item = new int?(list6[num16].item),
+                                NotaFiscalItem filtroNotaFiscalItem = new NotaFiscalItem {
+                                    nf = int.Parse(item.numr_nf.ToString()),
+                                    serie_nf = item.numr_serie,
+                                    fk_cod_emp = item.cod_empresa,
+                                    item = listagnfe_nf_lines[i].item,
                                     completo = "S"
                                 };
                                 // The IBS/CBS item data is read here but used only when the
                                 // imposto group is built.
-                                List<NotaFiscalItem> list9 = NotaFiscalItemFacade.Instance.ListNotaFiscalItemReformaIBSCBS(item1);
+                                List<NotaFiscalItem> listaNotaFiscalItem = NotaFiscalItemFacade.Instance.ListNotaFiscalItemReformaIBSCBS(filtroNotaFiscalItem);
                                 // The DI group is written when nr_di is neither null, empty nor
                                 // "0". All of its fields are emitted unconditionally, so each one
                                 // must be filled.
-                                if ((list6[num16].nr_di != null) && ((list6[num16].nr_di != string.Empty) && (list6[num16].nr_di != "0")))
+                                if ((listagnfe_nf_lines[i].nr_di != null) && ((listagnfe_nf_lines[i].nr_di != string.Empty) && (listagnfe_nf_lines[i].nr_di != "0")))
                                 {
                                     builder.Append("<DI>");
-                                    builder.Append("<nDI>" + list6[num16].nr_di + "</nDI>");
-                                    builder.Append("<dDI>" + DateTime.Parse(list6[num16].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                    builder.Append("<xLocDesemb>" + TextoXml(list6[num16].xLocDesemb) + "</xLocDesemb>");
-                                    builder.Append("<UFDesemb>" + list6[num16].UFDesemb + "</UFDesemb>");
-                                    builder.Append("<dDesemb>" + list6[num16].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
-                                    builder.Append("<tpViaTransp>" + list6[num16].tpViaTransp + "</tpViaTransp>");
-                                    builder.Append("<vAFRMM>" + list6[num16].vAFRMM.ToString("0.00").Replace(",", ".") + "</vAFRMM>");
-                                    builder.Append("<tpIntermedio>" + list6[num16].tpIntermedio + "</tpIntermedio>");
-                                    builder.Append("<CNPJ>" + list6[num16].cnpj_adquirente + "</CNPJ>");
-                                    builder.Append("<UFTerceiro>" + list6[num16].uf_adquirente + "</UFTerceiro>");
-                                    builder.Append("<cExportador>" + list6[num16].cExportador + "</cExportador>");
+                                    builder.Append("<nDI>" + listagnfe_nf_lines[i].nr_di + "</nDI>");
+                                    builder.Append("<dDI>" + DateTime.Parse(listagnfe_nf_lines[i].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
+                                    builder.Append("<xLocDesemb>" + TextoXml(listagnfe_nf_lines[i].xLocDesemb) + "</xLocDesemb>");
+                                    builder.Append("<UFDesemb>" + listagnfe_nf_lines[i].UFDesemb + "</UFDesemb>");
+                                    builder.Append("<dDesemb>" + listagnfe_nf_lines[i].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
+                                    builder.Append("<tpViaTransp>" + listagnfe_nf_lines[i].tpViaTransp + "</tpViaTransp>");
+                                    builder.Append("<vAFRMM>" + listagnfe_nf_lines[i].vAFRMM.ToString("0.00").Replace(",", ".") + "</vAFRMM>");
+                                    builder.Append("<tpIntermedio>" + listagnfe_nf_lines[i].tpIntermedio + "</tpIntermedio>");
+                                    builder.Append("<CNPJ>" + listagnfe_nf_lines[i].cnpj_adquirente + "</CNPJ>");
+                                    builder.Append("<UFTerceiro>" + listagnfe_nf_lines[i].uf_adquirente + "</UFTerceiro>");
+                                    builder.Append("<cExportador>" + listagnfe_nf_lines[i].cExportador + "</cExportador>");
                                     builder.Append("<adi>");
-                                    builder.Append("<nAdicao>" + list6[num16].nAdicao + "</nAdicao>");
-                                    builder.Append("<nSeqAdic>" + list6[num16].nSeqAdic.ToString() + "</nSeqAdic>");
-                                    builder.Append("<cFabricante>" + list6[num16].cFabricante + "</cFabricante>");
+                                    builder.Append("<nAdicao>" + listagnfe_nf_lines[i].nAdicao + "</nAdicao>");
+                                    builder.Append("<nSeqAdic>" + listagnfe_nf_lines[i].nSeqAdic.ToString() + "</nSeqAdic>");
+                                    builder.Append("<cFabricante>" + listagnfe_nf_lines[i].cFabricante + "</cFabricante>");
                                     builder.Append("</adi>");
                                     builder.Append("</DI>");
                                 }
                                 // detExport is written for CFOPs starting with "7" and for 3503.
-                                if ((list6[num16].cod_cfop.Substring(0, 1) == "7") || (list6[num16].cod_cfop == "3503"))
+                                if ((listagnfe_nf_lines[i].cod_cfop.Substring(0, 1) == "7") || (listagnfe_nf_lines[i].cod_cfop == "3503"))
                                 {
-                                    double num33 = list6[num16].exportacao_quantidade;
+                                    double exportacao_q = listagnfe_nf_lines[i].exportacao_quantidade;
                                     builder.Append("<detExport>");
-                                    if (!string.IsNullOrEmpty(list6[num16].exportacao_drawback) && (list6[num16].exportacao_drawback.Trim() != "0"))
+                                    if (!string.IsNullOrEmpty(listagnfe_nf_lines[i].exportacao_drawback) && (listagnfe_nf_lines[i].exportacao_drawback.Trim() != "0"))
                                     {
-                                        builder.Append("<nDraw>" + list6[num16].exportacao_drawback + "</nDraw>");
+                                        builder.Append("<nDraw>" + listagnfe_nf_lines[i].exportacao_drawback + "</nDraw>");
                                     }
                                     // exportInd is written only when the export quantity is
                                     // positive.
-                                    if (num33 > 0.0)
+                                    if (exportacao_q > 0.0)
                                     {
-                                        if (!string.IsNullOrEmpty(list6[num16].exportacao_registro) || ((!string.IsNullOrEmpty(list6[num16].exportacao_chave_acesso.Trim()) && (list6[num16].exportacao_chave_acesso.Trim() != "0")) || (num33 > 0.0)))
+                                        if (!string.IsNullOrEmpty(listagnfe_nf_lines[i].exportacao_registro) || ((!string.IsNullOrEmpty(listagnfe_nf_lines[i].exportacao_chave_acesso.Trim()) && (listagnfe_nf_lines[i].exportacao_chave_acesso.Trim() != "0")) || (exportacao_q > 0.0)))
                                         {
                                             builder.Append("<exportInd>");
-                                            if (!string.IsNullOrEmpty(list6[num16].exportacao_registro.Trim()))
+                                            if (!string.IsNullOrEmpty(listagnfe_nf_lines[i].exportacao_registro.Trim()))
                                             {
                                                 // A registration number of "0" is written as an
                                                 // empty nRE element.
-                                                if (list6[num16].exportacao_registro.Trim() == "0")
+                                                if (listagnfe_nf_lines[i].exportacao_registro.Trim() == "0")
                                                 {
                                                     builder.Append("<nRE></nRE>");
                                                 }
                                                 else
                                                 {
-                                                    builder.Append("<nRE>" + list6[num16].exportacao_registro + "</nRE>");
+                                                    builder.Append("<nRE>" + listagnfe_nf_lines[i].exportacao_registro + "</nRE>");
                                                 }
                                             }
-                                            if (!string.IsNullOrEmpty(list6[num16].exportacao_chave_acesso.Trim()) && (list6[num16].exportacao_chave_acesso != "0"))
+                                            if (!string.IsNullOrEmpty(listagnfe_nf_lines[i].exportacao_chave_acesso.Trim()) && (listagnfe_nf_lines[i].exportacao_chave_acesso != "0"))
                                             {
-                                                builder.Append("<chNFe>" + list6[num16].exportacao_chave_acesso.Trim() + "</chNFe>");
+                                                builder.Append("<chNFe>" + listagnfe_nf_lines[i].exportacao_chave_acesso.Trim() + "</chNFe>");
                                             }
-                                            if (num33 > 0.0)
+                                            if (exportacao_q > 0.0)
                                             {
-                                                builder.Append("<qExport>" + num33.ToString("0.0000").Replace(",", ".") + "</qExport>");
+                                                builder.Append("<qExport>" + exportacao_q.ToString("0.0000").Replace(",", ".") + "</qExport>");
                                             }
                                             builder.Append("</exportInd>");
                                         }
                                     }
                                     builder.Append("</detExport>");
                                 }
-                                if (list6[num16].xPed != string.Empty)
+                                if (listagnfe_nf_lines[i].xPed != string.Empty)
                                 {
-                                    builder.Append("<xPed>" + TextoXml(list6[num16].xPed) + "</xPed>");
-                                    builder.Append("<nItemPed>" + list6[num16].nItemPed.ToString() + "</nItemPed>");
+                                    builder.Append("<xPed>" + TextoXml(listagnfe_nf_lines[i].xPed) + "</xPed>");
+                                    builder.Append("<nItemPed>" + listagnfe_nf_lines[i].nItemPed.ToString() + "</nItemPed>");
                                 }
-                                if (list6[num16].cod_prod_anp != string.Empty)
+                                if (listagnfe_nf_lines[i].cod_prod_anp != string.Empty)
                                 {
                                     builder.Append("<comb>");
-                                    builder.Append("<cProdANP>" + list6[num16].cod_prod_anp + "</cProdANP>");
-                                    if (!string.IsNullOrEmpty(list6[num16].nome_prod_anp))
+                                    builder.Append("<cProdANP>" + listagnfe_nf_lines[i].cod_prod_anp + "</cProdANP>");
+                                    if (!string.IsNullOrEmpty(listagnfe_nf_lines[i].nome_prod_anp))
                                     {
-                                        builder.Append("<descANP>" + TextoXml(list6[num16].nome_prod_anp) + "</descANP>");
+                                        builder.Append("<descANP>" + TextoXml(listagnfe_nf_lines[i].nome_prod_anp) + "</descANP>");
                                     }
-                                    if (list6[num16].perc_glp > 0.0)
+                                    if (listagnfe_nf_lines[i].perc_glp > 0.0)
                                     {
-                                        builder.Append("<pGLP>" + list6[num16].perc_glp.ToString("0.00").Replace(",", ".") + "</pGLP>");
+                                        builder.Append("<pGLP>" + listagnfe_nf_lines[i].perc_glp.ToString("0.00").Replace(",", ".") + "</pGLP>");
                                     }
-                                    if (list6[num16].perc_gnn > 0.0)
+                                    if (listagnfe_nf_lines[i].perc_gnn > 0.0)
                                     {
-                                        builder.Append("<pGNn>" + list6[num16].perc_gnn.ToString("0.00").Replace(",", ".") + "</pGNn>");
+                                        builder.Append("<pGNn>" + listagnfe_nf_lines[i].perc_gnn.ToString("0.00").Replace(",", ".") + "</pGNn>");
                                     }
-                                    if (list6[num16].perc_gni > 0.0)
+                                    if (listagnfe_nf_lines[i].perc_gni > 0.0)
                                     {
-                                        builder.Append("<pGNi>" + list6[num16].perc_gni.ToString("0.00").Replace(",", ".") + "</pGNi>");
+                                        builder.Append("<pGNi>" + listagnfe_nf_lines[i].perc_gni.ToString("0.00").Replace(",", ".") + "</pGNi>");
                                     }
-                                    if (list6[num16].vlr_partida > 0.0)
+                                    if (listagnfe_nf_lines[i].vlr_partida > 0.0)
                                     {
-                                        builder.Append("<vPart>" + list6[num16].vlr_partida.ToString("0.00").Replace(",", ".") + "</vPart>");
+                                        builder.Append("<vPart>" + listagnfe_nf_lines[i].vlr_partida.ToString("0.00").Replace(",", ".") + "</vPart>");
                                     }
-                                    builder.Append("<UFCons>" + header2.uf_emitente + "</UFCons>");
+                                    builder.Append("<UFCons>" + item.uf_emitente + "</UFCons>");
                                     builder.Append("</comb>");
                                 }
                                 builder.Append("</prod>");
                                 builder.Append("<imposto>");
                                 // vTotTrib per item is sent only for final-consumer invoices. The
                                 // same applies to the total further down.
-                                if (header2.consumidor_final.ToUpper().Equals("S"))
+                                if (item.consumidor_final.ToUpper().Equals("S"))
                                 {
-                                    builder.Append("<vTotTrib>" + ((list6[num16].vlr_tot_impostos.ToString() != string.Empty) ? list6[num16].vlr_tot_impostos.ToString("0.00").Replace(",", ".") : "0.00") + "</vTotTrib>");
+                                    builder.Append("<vTotTrib>" + ((listagnfe_nf_lines[i].vlr_tot_impostos.ToString() != string.Empty) ? listagnfe_nf_lines[i].vlr_tot_impostos.ToString("0.00").Replace(",", ".") : "0.00") + "</vTotTrib>");
                                 }
                                 // Exactly one ICMS subgroup is chosen by the CST/CSOSN text. An
                                 // unlisted code writes no ICMS group at all.
-                                if (list7.Count > 0)
+                                if (listagnfe_nf_icms.Count > 0)
                                 {
-                                    if (list7[0].cst == "00")
+                                    if (listagnfe_nf_icms[0].cst == "00")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMS00>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
                                         // ICMS00 always uses modBC 3, whatever is stored.
                                         builder.Append("<modBC>3</modBC>");
-                                        builder.Append("<vBC>" + ((list7[0].base_icms.ToString() != string.Empty) ? list7[0].base_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                        builder.Append("<pICMS>" + ((list7[0].percentual_icms.ToString() != string.Empty) ? list7[0].percentual_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</pICMS>");
-                                        builder.Append("<vICMS>" + list7[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
-                                        if (list7[0].vFCPUFDest > 0.0)
+                                        builder.Append("<vBC>" + ((listagnfe_nf_icms[0].base_icms.ToString() != string.Empty) ? listagnfe_nf_icms[0].base_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                        builder.Append("<pICMS>" + ((listagnfe_nf_icms[0].percentual_icms.ToString() != string.Empty) ? listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</pICMS>");
+                                        builder.Append("<vICMS>" + listagnfe_nf_icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
+                                        if (listagnfe_nf_icms[0].vFCPUFDest > 0.0)
                                         {
                                             // FCP inside ICMS00 is skipped in the interstate
                                             // final-consumer case (non-contributor recipient in
                                             // another UF). There it goes into ICMSUFDest instead.
-                                            if (!header2.consumidor_final.ToUpper().Equals("S") || (!(header2.uf_destinatario != header2.uf_emitente) || !(header2.indIEDest == "9")))
+                                            if (!item.consumidor_final.ToUpper().Equals("S") || (!(item.uf_destinatario != item.uf_emitente) || !(item.indIEDest == "9")))
                                             {
-                                                builder.Append("<pFCP>" + list7[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
-                                                builder.Append("<vFCP>" + list7[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
+                                                builder.Append("<pFCP>" + listagnfe_nf_icms[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
+                                                builder.Append("<vFCP>" + listagnfe_nf_icms[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
                                             }
                                         }
                                         builder.Append("</ICMS00>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "10")
+                                    else if (listagnfe_nf_icms[0].cst == "10")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMS10>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
-                                        builder.Append("<modBC>" + list7[0].modBC + "</modBC>");
-                                        builder.Append("<vBC>" + ((list7[0].base_icms.ToString() != string.Empty) ? list7[0].base_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                        builder.Append("<pICMS>" + list7[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
-                                        builder.Append("<vICMS>" + list7[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
-                                        if (list7[0].vFCPUFDest > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
+                                        builder.Append("<modBC>" + listagnfe_nf_icms[0].modBC + "</modBC>");
+                                        builder.Append("<vBC>" + ((listagnfe_nf_icms[0].base_icms.ToString() != string.Empty) ? listagnfe_nf_icms[0].base_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                        builder.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
+                                        builder.Append("<vICMS>" + listagnfe_nf_icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
+                                        if (listagnfe_nf_icms[0].vFCPUFDest > 0.0)
                                         {
-                                            builder.Append("<vBCFCP>" + list7[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCFCP>");
-                                            builder.Append("<pFCP>" + list7[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
-                                            builder.Append("<vFCP>" + list7[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
+                                            builder.Append("<vBCFCP>" + listagnfe_nf_icms[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCFCP>");
+                                            builder.Append("<pFCP>" + listagnfe_nf_icms[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
+                                            builder.Append("<vFCP>" + listagnfe_nf_icms[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
                                         }
-                                        builder.Append("<modBCST>" + list7[0].modBCST.ToString() + "</modBCST>");
-                                        builder.Append("<pMVAST>" + list7[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
-                                        builder.Append("<vBCST>" + ((list7[0].vBCST.ToString() != string.Empty) ? list7[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
-                                        builder.Append("<pICMSST>" + list7[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
-                                        builder.Append("<vICMSST>" + list7[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
-                                        if (list7[0].vlr_fcp_st > 0.0)
+                                        builder.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST.ToString() + "</modBCST>");
+                                        builder.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                        builder.Append("<vBCST>" + ((listagnfe_nf_icms[0].vBCST.ToString() != string.Empty) ? listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
+                                        builder.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                        builder.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                        if (listagnfe_nf_icms[0].vlr_fcp_st > 0.0)
                                         {
-                                            builder.Append("<vBCFCPST>" + list7[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
-                                            builder.Append("<pFCPST>" + list7[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
-                                            builder.Append("<vFCPST>" + list7[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
+                                            builder.Append("<vBCFCPST>" + listagnfe_nf_icms[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
+                                            builder.Append("<pFCPST>" + listagnfe_nf_icms[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
+                                            builder.Append("<vFCPST>" + listagnfe_nf_icms[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                         }
                                         builder.Append("</ICMS10>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "20")
+                                    else if (listagnfe_nf_icms[0].cst == "20")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMS20>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
-                                        builder.Append("<modBC>" + list7[0].modBC + "</modBC>");
-                                        builder.Append("<pRedBC>" + list7[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
-                                        builder.Append("<vBC>" + ((list7[0].vBC.ToString() != string.Empty) ? list7[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                        builder.Append("<pICMS>" + list7[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
-                                        builder.Append("<vICMS>" + list7[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
-                                        if (list7[0].vFCPUFDest > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
+                                        builder.Append("<modBC>" + listagnfe_nf_icms[0].modBC + "</modBC>");
+                                        builder.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                        builder.Append("<vBC>" + ((listagnfe_nf_icms[0].vBC.ToString() != string.Empty) ? listagnfe_nf_icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                        builder.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
+                                        builder.Append("<vICMS>" + listagnfe_nf_icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
+                                        if (listagnfe_nf_icms[0].vFCPUFDest > 0.0)
                                         {
-                                            builder.Append("<vBCFCP>" + list7[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCFCP>");
-                                            builder.Append("<pFCP>" + list7[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
-                                            builder.Append("<vFCP>" + list7[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
+                                            builder.Append("<vBCFCP>" + listagnfe_nf_icms[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCFCP>");
+                                            builder.Append("<pFCP>" + listagnfe_nf_icms[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
+                                            builder.Append("<vFCP>" + listagnfe_nf_icms[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
                                         }
-                                        if (list7[0].vICMSDeson > 0.0)
+                                        if (listagnfe_nf_icms[0].vICMSDeson > 0.0)
                                         {
-                                            builder.Append("<vICMSDeson>" + list7[0].vICMSDeson.ToString("0.00").Replace(",", ".") + "</vICMSDeson>");
-                                            builder.Append("<motDesICMS>" + list7[0].motDesICMS + "</motDesICMS>");
+                                            builder.Append("<vICMSDeson>" + listagnfe_nf_icms[0].vICMSDeson.ToString("0.00").Replace(",", ".") + "</vICMSDeson>");
+                                            builder.Append("<motDesICMS>" + listagnfe_nf_icms[0].motDesICMS + "</motDesICMS>");
                                         }
                                         builder.Append("</ICMS20>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "30")
+                                    else if (listagnfe_nf_icms[0].cst == "30")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMS30>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
-                                        builder.Append("<modBCST>" + list7[0].modBCST.ToString() + "</modBCST>");
-                                        builder.Append("<pMVAST>" + list7[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
-                                        builder.Append("<pRedBCST>" + list7[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
-                                        builder.Append("<vBCST>" + ((list7[0].vBCST.ToString() != string.Empty) ? list7[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
-                                        builder.Append("<pICMSST>" + list7[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
-                                        builder.Append("<vICMSST>" + list7[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
-                                        if (list7[0].vlr_fcp_st > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
+                                        builder.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST.ToString() + "</modBCST>");
+                                        builder.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                        builder.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                        builder.Append("<vBCST>" + ((listagnfe_nf_icms[0].vBCST.ToString() != string.Empty) ? listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") : "0.00") + "</vBCST>");
+                                        builder.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                        builder.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                        if (listagnfe_nf_icms[0].vlr_fcp_st > 0.0)
                                         {
-                                            builder.Append("<vBCFCPST>" + list7[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
-                                            builder.Append("<pFCPST>" + list7[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
-                                            builder.Append("<vFCPST>" + list7[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
+                                            builder.Append("<vBCFCPST>" + listagnfe_nf_icms[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
+                                            builder.Append("<pFCPST>" + listagnfe_nf_icms[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
+                                            builder.Append("<vFCPST>" + listagnfe_nf_icms[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                         }
-                                        if (list7[0].vICMSDeson > 0.0)
+                                        if (listagnfe_nf_icms[0].vICMSDeson > 0.0)
                                         {
-                                            builder.Append("<vICMSDeson>" + list7[0].vICMSDeson.ToString("0.00").Replace(",", ".") + "</vICMSDeson>");
-                                            builder.Append("<motDesICMS>" + list7[0].motDesICMS + "</motDesICMS>");
+                                            builder.Append("<vICMSDeson>" + listagnfe_nf_icms[0].vICMSDeson.ToString("0.00").Replace(",", ".") + "</vICMSDeson>");
+                                            builder.Append("<motDesICMS>" + listagnfe_nf_icms[0].motDesICMS + "</motDesICMS>");
                                         }
                                         builder.Append("</ICMS30>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if ((list7[0].cst == "40") || ((list7[0].cst == "41") || (list7[0].cst == "50")))
+                                    else if ((listagnfe_nf_icms[0].cst == "40") || ((listagnfe_nf_icms[0].cst == "41") || (listagnfe_nf_icms[0].cst == "50")))
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMS40>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
                                         // CST 50 never carries the exonerated ICMS fields. Codes
                                         // 40 and 41 carry them only when vICMSDeson is greater
                                         // than zero.
-                                        if ((list7[0].cst != "50") && (list7[0].vICMSDeson > 0.0))
+                                        if ((listagnfe_nf_icms[0].cst != "50") && (listagnfe_nf_icms[0].vICMSDeson > 0.0))
                                         {
-                                            builder.Append("<vICMSDeson>" + list7[0].vICMSDeson.ToString("0.00").Replace(",", ".") + "</vICMSDeson>");
-                                            builder.Append("<motDesICMS>" + list7[0].motDesICMS + "</motDesICMS>");
+                                            builder.Append("<vICMSDeson>" + listagnfe_nf_icms[0].vICMSDeson.ToString("0.00").Replace(",", ".") + "</vICMSDeson>");
+                                            builder.Append("<motDesICMS>" + listagnfe_nf_icms[0].motDesICMS + "</motDesICMS>");
                                         }
                                         builder.Append("</ICMS40>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "51")
+                                    else if (listagnfe_nf_icms[0].cst == "51")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMS51>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
-                                        builder.Append("<modBC>" + list7[0].modBC.ToString() + "</modBC>");
-                                        builder.Append("<pRedBC>" + list7[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
-                                        builder.Append("<vBC>" + ((list7[0].vBC.ToString() != string.Empty) ? list7[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                        builder.Append("<pICMS>" + list7[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
-                                        builder.Append("<vICMSOp>" + list7[0].vICMSOp.ToString("0.00").Replace(",", ".") + "</vICMSOp>");
-                                        builder.Append("<pDif>" + list7[0].pDif.ToString("0.00").Replace(",", ".") + "</pDif>");
-                                        builder.Append("<vICMSDif>" + list7[0].vICMSDif.ToString("0.00").Replace(",", ".") + "</vICMSDif>");
-                                        builder.Append("<vICMS>" + list7[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
-                                        if (list7[0].vFCPUFDest > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
+                                        builder.Append("<modBC>" + listagnfe_nf_icms[0].modBC.ToString() + "</modBC>");
+                                        builder.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                        builder.Append("<vBC>" + ((listagnfe_nf_icms[0].vBC.ToString() != string.Empty) ? listagnfe_nf_icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                        builder.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
+                                        builder.Append("<vICMSOp>" + listagnfe_nf_icms[0].vICMSOp.ToString("0.00").Replace(",", ".") + "</vICMSOp>");
+                                        builder.Append("<pDif>" + listagnfe_nf_icms[0].pDif.ToString("0.00").Replace(",", ".") + "</pDif>");
+                                        builder.Append("<vICMSDif>" + listagnfe_nf_icms[0].vICMSDif.ToString("0.00").Replace(",", ".") + "</vICMSDif>");
+                                        builder.Append("<vICMS>" + listagnfe_nf_icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
+                                        if (listagnfe_nf_icms[0].vFCPUFDest > 0.0)
                                         {
-                                            builder.Append("<vBCFCP>" + list7[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCFCP>");
-                                            builder.Append("<pFCP>" + list7[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
-                                            builder.Append("<vFCP>" + list7[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
+                                            builder.Append("<vBCFCP>" + listagnfe_nf_icms[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCFCP>");
+                                            builder.Append("<pFCP>" + listagnfe_nf_icms[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
+                                            builder.Append("<vFCP>" + listagnfe_nf_icms[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
                                         }
                                         builder.Append("</ICMS51>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "60")
+                                    else if (listagnfe_nf_icms[0].cst == "60")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMS60>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
-                                        builder.Append("<vBCSTRet>" + list7[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
-                                        builder.Append("<pST>" + list7[0].pST.ToString("0.00").Replace(",", ".") + "</pST>");
-                                        builder.Append("<vICMSSubstituto>" + list7[0].vICMSSubstituto.ToString("0.00").Replace(",", ".") + "</vICMSSubstituto>");
-                                        builder.Append("<vICMSSTRet>" + list7[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
-                                        if (list7[0].vlr_fcp_ant_st > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
+                                        builder.Append("<vBCSTRet>" + listagnfe_nf_icms[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                        builder.Append("<pST>" + listagnfe_nf_icms[0].pST.ToString("0.00").Replace(",", ".") + "</pST>");
+                                        builder.Append("<vICMSSubstituto>" + listagnfe_nf_icms[0].vICMSSubstituto.ToString("0.00").Replace(",", ".") + "</vICMSSubstituto>");
+                                        builder.Append("<vICMSSTRet>" + listagnfe_nf_icms[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                        if (listagnfe_nf_icms[0].vlr_fcp_ant_st > 0.0)
                                         {
-                                            builder.Append("<vBCFCPSTRet>" + list7[0].base_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</vBCFCPSTRet>");
-                                            builder.Append("<pFCPSTRet>" + list7[0].perc_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</pFCPSTRet>");
-                                            builder.Append("<vFCPSTRet>" + list7[0].vlr_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</vFCPSTRet>");
+                                            builder.Append("<vBCFCPSTRet>" + listagnfe_nf_icms[0].base_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</vBCFCPSTRet>");
+                                            builder.Append("<pFCPSTRet>" + listagnfe_nf_icms[0].perc_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</pFCPSTRet>");
+                                            builder.Append("<vFCPSTRet>" + listagnfe_nf_icms[0].vlr_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</vFCPSTRet>");
                                         }
                                         builder.Append("</ICMS60>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "70")
+                                    else if (listagnfe_nf_icms[0].cst == "70")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMS70>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
-                                        builder.Append("<modBC>" + list7[0].modBC.ToString() + "</modBC>");
-                                        builder.Append("<pRedBC>" + list7[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
-                                        builder.Append("<vBC>" + ((list7[0].vBC.ToString() != string.Empty) ? list7[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                        builder.Append("<pICMS>" + list7[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
-                                        builder.Append("<vICMS>" + list7[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
-                                        if (list7[0].vFCPUFDest > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
+                                        builder.Append("<modBC>" + listagnfe_nf_icms[0].modBC.ToString() + "</modBC>");
+                                        builder.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                        builder.Append("<vBC>" + ((listagnfe_nf_icms[0].vBC.ToString() != string.Empty) ? listagnfe_nf_icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                        builder.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
+                                        builder.Append("<vICMS>" + listagnfe_nf_icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
+                                        if (listagnfe_nf_icms[0].vFCPUFDest > 0.0)
                                         {
-                                            builder.Append("<vBCFCP>" + list7[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCFCP>");
-                                            builder.Append("<pFCP>" + list7[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
-                                            builder.Append("<vFCP>" + list7[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
+                                            builder.Append("<vBCFCP>" + listagnfe_nf_icms[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCFCP>");
+                                            builder.Append("<pFCP>" + listagnfe_nf_icms[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
+                                            builder.Append("<vFCP>" + listagnfe_nf_icms[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
                                         }
-                                        builder.Append("<modBCST>" + list7[0].modBCST.ToString() + "</modBCST>");
-                                        builder.Append("<pMVAST>" + list7[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
-                                        builder.Append("<pRedBCST>" + list7[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
-                                        builder.Append("<vBCST>" + list7[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
-                                        builder.Append("<pICMSST>" + list7[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
-                                        builder.Append("<vICMSST>" + list7[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
-                                        if (list7[0].vlr_fcp_st > 0.0)
+                                        builder.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST.ToString() + "</modBCST>");
+                                        builder.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                        builder.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                        builder.Append("<vBCST>" + listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                        builder.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                        builder.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                        if (listagnfe_nf_icms[0].vlr_fcp_st > 0.0)
                                         {
-                                            builder.Append("<vBCFCPST>" + list7[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
-                                            builder.Append("<pFCPST>" + list7[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
-                                            builder.Append("<vFCPST>" + list7[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
+                                            builder.Append("<vBCFCPST>" + listagnfe_nf_icms[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
+                                            builder.Append("<pFCPST>" + listagnfe_nf_icms[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
+                                            builder.Append("<vFCPST>" + listagnfe_nf_icms[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                         }
                                         builder.Append("</ICMS70>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "Part")
+                                    else if (listagnfe_nf_icms[0].cst == "Part")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMSPart>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
-                                        builder.Append("<modBC>" + list7[0].modBC.ToString() + "</modBC>");
-                                        builder.Append("<vBC>" + ((list7[0].vBC.ToString() != string.Empty) ? list7[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                        builder.Append("<pRedBC>" + list7[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
-                                        builder.Append("<pICMS>" + list7[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
-                                        builder.Append("<vICMS>" + list7[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
-                                        builder.Append("<modBCST>" + list7[0].modBCST.ToString() + "</modBCST>");
-                                        builder.Append("<pMVAST>" + list7[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
-                                        builder.Append("<pRedBCST>" + list7[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
-                                        builder.Append("<vBCST>" + list7[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
-                                        builder.Append("<pICMSST>" + list7[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
-                                        builder.Append("<vICMSST>" + list7[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
+                                        builder.Append("<modBC>" + listagnfe_nf_icms[0].modBC.ToString() + "</modBC>");
+                                        builder.Append("<vBC>" + ((listagnfe_nf_icms[0].vBC.ToString() != string.Empty) ? listagnfe_nf_icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                        builder.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                        builder.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
+                                        builder.Append("<vICMS>" + listagnfe_nf_icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
+                                        builder.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST.ToString() + "</modBCST>");
+                                        builder.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                        builder.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                        builder.Append("<vBCST>" + listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                        builder.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                        builder.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
                                         // FCP-ST inside ICMSPart is written only for issuers in
                                         // PR.
-                                        if ((header2.uf_emitente == "PR") && (list7[0].vlr_fcp_st > 0.0))
+                                        if ((item.uf_emitente == "PR") && (listagnfe_nf_icms[0].vlr_fcp_st > 0.0))
                                         {
-                                            builder.Append("<vBCFCPST>" + list7[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
-                                            builder.Append("<pFCPST>" + list7[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
-                                            builder.Append("<vFCPST>" + list7[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
+                                            builder.Append("<vBCFCPST>" + listagnfe_nf_icms[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
+                                            builder.Append("<pFCPST>" + listagnfe_nf_icms[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
+                                            builder.Append("<vFCPST>" + listagnfe_nf_icms[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                         }
-                                        builder.Append("<pBCOp>" + list7[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
-                                        builder.Append("<UFST>" + list7[0].UFST.ToString() + "</UFST>");
+                                        builder.Append("<pBCOp>" + listagnfe_nf_icms[0].pBCOp.ToString("0.00").Replace(",", ".") + "</pBCOp>");
+                                        builder.Append("<UFST>" + listagnfe_nf_icms[0].UFST.ToString() + "</UFST>");
                                         builder.Append("</ICMSPart>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "ST")
+                                    else if (listagnfe_nf_icms[0].cst == "ST")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMSST>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst.ToString() + "</CST>");
-                                        builder.Append("<vBCSTRet>" + list7[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
-                                        builder.Append("<vICMSSTRet>" + list7[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
-                                        builder.Append("<vBCSTDest>" + list7[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
-                                        builder.Append("<vICMSSTDest>" + list7[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst.ToString() + "</CST>");
+                                        builder.Append("<vBCSTRet>" + listagnfe_nf_icms[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                        builder.Append("<vICMSSTRet>" + listagnfe_nf_icms[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                        builder.Append("<vBCSTDest>" + listagnfe_nf_icms[0].vBCSTDest.ToString("0.00").Replace(",", ".") + "</vBCSTDest>");
+                                        builder.Append("<vICMSSTDest>" + listagnfe_nf_icms[0].vICMSSTDest.ToString("0.00").Replace(",", ".") + "</vICMSSTDest>");
                                         builder.Append("</ICMSST>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "101")
+                                    else if (listagnfe_nf_icms[0].cst == "101")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMSSN101>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
                                         // Simples Nacional codes go in CSOSN. The value is taken
                                         // from the same cst field.
-                                        builder.Append("<CSOSN>" + list7[0].cst + "</CSOSN>");
-                                        builder.Append("<pCredSN>" + list7[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");
-                                        builder.Append("<vCredICMSSN>" + list7[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");
+                                        builder.Append("<CSOSN>" + listagnfe_nf_icms[0].cst + "</CSOSN>");
+                                        builder.Append("<pCredSN>" + listagnfe_nf_icms[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");
+                                        builder.Append("<vCredICMSSN>" + listagnfe_nf_icms[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");
                                         builder.Append("</ICMSSN101>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (((list7[0].cst == "102") || (list7[0].cst == "103")) || ((list7[0].cst == "300") || (list7[0].cst == "400")))
+                                    else if (((listagnfe_nf_icms[0].cst == "102") || (listagnfe_nf_icms[0].cst == "103")) || ((listagnfe_nf_icms[0].cst == "300") || (listagnfe_nf_icms[0].cst == "400")))
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMSSN102>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CSOSN>" + list7[0].cst + "</CSOSN>");
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CSOSN>" + listagnfe_nf_icms[0].cst + "</CSOSN>");
                                         builder.Append("</ICMSSN102>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "201")
+                                    else if (listagnfe_nf_icms[0].cst == "201")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMSSN201>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CSOSN>" + list7[0].cst + "</CSOSN>");
-                                        builder.Append("<modBCST>" + list7[0].modBCST + "</modBCST>");
-                                        if (list7[0].pMVAST > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CSOSN>" + listagnfe_nf_icms[0].cst + "</CSOSN>");
+                                        builder.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST + "</modBCST>");
+                                        if (listagnfe_nf_icms[0].pMVAST > 0.0)
                                         {
-                                            builder.Append("<pMVAST>" + list7[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                            builder.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
                                         }
-                                        if (list7[0].pRedBCST > 0.0)
+                                        if (listagnfe_nf_icms[0].pRedBCST > 0.0)
                                         {
-                                            builder.Append("<pRedBCST>" + list7[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                            builder.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                         }
-                                        builder.Append("<vBCST>" + list7[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
-                                        builder.Append("<pICMSST>" + list7[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
-                                        builder.Append("<vICMSST>" + list7[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
-                                        if (list7[0].vlr_fcp_st > 0.0)
+                                        builder.Append("<vBCST>" + listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                        builder.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                        builder.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                        if (listagnfe_nf_icms[0].vlr_fcp_st > 0.0)
                                         {
-                                            builder.Append("<vBCFCPST>" + list7[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
-                                            builder.Append("<pFCPST>" + list7[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
-                                            builder.Append("<vFCPST>" + list7[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
+                                            builder.Append("<vBCFCPST>" + listagnfe_nf_icms[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
+                                            builder.Append("<pFCPST>" + listagnfe_nf_icms[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
+                                            builder.Append("<vFCPST>" + listagnfe_nf_icms[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                         }
-                                        builder.Append("<pCredSN>" + list7[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");
-                                        builder.Append("<vCredICMSSN>" + list7[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");
+                                        builder.Append("<pCredSN>" + listagnfe_nf_icms[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");
+                                        builder.Append("<vCredICMSSN>" + listagnfe_nf_icms[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");
                                         builder.Append("</ICMSSN201>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if ((list7[0].cst == "202") || (list7[0].cst == "203"))
+                                    else if ((listagnfe_nf_icms[0].cst == "202") || (listagnfe_nf_icms[0].cst == "203"))
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMSSN202>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CSOSN>" + list7[0].cst + "</CSOSN>");
-                                        builder.Append("<modBCST>" + list7[0].modBCST + "</modBCST>");
-                                        if (list7[0].pMVAST > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CSOSN>" + listagnfe_nf_icms[0].cst + "</CSOSN>");
+                                        builder.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST + "</modBCST>");
+                                        if (listagnfe_nf_icms[0].pMVAST > 0.0)
                                         {
-                                            builder.Append("<pMVAST>" + list7[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                            builder.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
                                         }
-                                        if (list7[0].pRedBCST > 0.0)
+                                        if (listagnfe_nf_icms[0].pRedBCST > 0.0)
                                         {
-                                            builder.Append("<pRedBCST>" + list7[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                            builder.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                         }
-                                        builder.Append("<vBCST>" + list7[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
-                                        builder.Append("<pICMSST>" + list7[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
-                                        builder.Append("<vICMSST>" + list7[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
-                                        if (list7[0].vlr_fcp_st > 0.0)
+                                        builder.Append("<vBCST>" + listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                        builder.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                        builder.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                        if (listagnfe_nf_icms[0].vlr_fcp_st > 0.0)
                                         {
-                                            builder.Append("<vBCFCPST>" + list7[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
-                                            builder.Append("<pFCPST>" + list7[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
-                                            builder.Append("<vFCPST>" + list7[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
+                                            builder.Append("<vBCFCPST>" + listagnfe_nf_icms[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
+                                            builder.Append("<pFCPST>" + listagnfe_nf_icms[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
+                                            builder.Append("<vFCPST>" + listagnfe_nf_icms[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                         }
                                         builder.Append("</ICMSSN202>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "500")
+                                    else if (listagnfe_nf_icms[0].cst == "500")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMSSN500>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CSOSN>" + list7[0].cst + "</CSOSN>");
-                                        builder.Append("<vBCSTRet>" + list7[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
-                                        builder.Append("<pST>" + list7[0].pST.ToString("0.00").Replace(",", ".") + "</pST>");
-                                        builder.Append("<vICMSSubstituto>" + list7[0].vICMSSubstituto.ToString("0.00").Replace(",", ".") + "</vICMSSubstituto>");
-                                        builder.Append("<vICMSSTRet>" + list7[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
-                                        if (list7[0].vlr_fcp_ant_st > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CSOSN>" + listagnfe_nf_icms[0].cst + "</CSOSN>");
+                                        builder.Append("<vBCSTRet>" + listagnfe_nf_icms[0].vBCSTRet.ToString("0.00").Replace(",", ".") + "</vBCSTRet>");
+                                        builder.Append("<pST>" + listagnfe_nf_icms[0].pST.ToString("0.00").Replace(",", ".") + "</pST>");
+                                        builder.Append("<vICMSSubstituto>" + listagnfe_nf_icms[0].vICMSSubstituto.ToString("0.00").Replace(",", ".") + "</vICMSSubstituto>");
+                                        builder.Append("<vICMSSTRet>" + listagnfe_nf_icms[0].vICMSSTRet.ToString("0.00").Replace(",", ".") + "</vICMSSTRet>");
+                                        if (listagnfe_nf_icms[0].vlr_fcp_ant_st > 0.0)
                                         {
-                                            builder.Append("<vBCFCPSTRet>" + list7[0].base_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</vBCFCPSTRet>");
-                                            builder.Append("<pFCPSTRet>" + list7[0].perc_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</pFCPSTRet>");
-                                            builder.Append("<vFCPSTRet>" + list7[0].vlr_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</vFCPSTRet>");
+                                            builder.Append("<vBCFCPSTRet>" + listagnfe_nf_icms[0].base_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</vBCFCPSTRet>");
+                                            builder.Append("<pFCPSTRet>" + listagnfe_nf_icms[0].perc_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</pFCPSTRet>");
+                                            builder.Append("<vFCPSTRet>" + listagnfe_nf_icms[0].vlr_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</vFCPSTRet>");
                                         }
                                         builder.Append("</ICMSSN500>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if (list7[0].cst == "900")
+                                    else if (listagnfe_nf_icms[0].cst == "900")
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMSSN900>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CSOSN>" + list7[0].cst + "</CSOSN>");
-                                        builder.Append("<modBC>" + list7[0].modBC.ToString() + "</modBC>");
-                                        builder.Append("<vBC>" + list7[0].vBC.ToString("0.00").Replace(",", ".") + "</vBC>");
-                                        if (list7[0].pRedBC > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CSOSN>" + listagnfe_nf_icms[0].cst + "</CSOSN>");
+                                        builder.Append("<modBC>" + listagnfe_nf_icms[0].modBC.ToString() + "</modBC>");
+                                        builder.Append("<vBC>" + listagnfe_nf_icms[0].vBC.ToString("0.00").Replace(",", ".") + "</vBC>");
+                                        if (listagnfe_nf_icms[0].pRedBC > 0.0)
                                         {
-                                            builder.Append("<pRedBC>" + list7[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
+                                            builder.Append("<pRedBC>" + listagnfe_nf_icms[0].pRedBC.ToString("0.00").Replace(",", ".") + "</pRedBC>");
                                         }
-                                        builder.Append("<pICMS>" + list7[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
-                                        builder.Append("<vICMS>" + list7[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
-                                        builder.Append("<modBCST>" + list7[0].modBCST.ToString() + "</modBCST>");
-                                        if (list7[0].pMVAST > 0.0)
+                                        builder.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
+                                        builder.Append("<vICMS>" + listagnfe_nf_icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
+                                        builder.Append("<modBCST>" + listagnfe_nf_icms[0].modBCST.ToString() + "</modBCST>");
+                                        if (listagnfe_nf_icms[0].pMVAST > 0.0)
                                         {
-                                            builder.Append("<pMVAST>" + list7[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
+                                            builder.Append("<pMVAST>" + listagnfe_nf_icms[0].pMVAST.ToString("0.00").Replace(",", ".") + "</pMVAST>");
                                         }
-                                        if (list7[0].pRedBCST > 0.0)
+                                        if (listagnfe_nf_icms[0].pRedBCST > 0.0)
                                         {
-                                            builder.Append("<pRedBCST>" + list7[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
+                                            builder.Append("<pRedBCST>" + listagnfe_nf_icms[0].pRedBCST.ToString("0.00").Replace(",", ".") + "</pRedBCST>");
                                         }
-                                        builder.Append("<vBCST>" + list7[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
-                                        builder.Append("<pICMSST>" + list7[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
-                                        builder.Append("<vICMSST>" + list7[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
-                                        if (list7[0].vlr_fcp_st > 0.0)
+                                        builder.Append("<vBCST>" + listagnfe_nf_icms[0].vBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                                        builder.Append("<pICMSST>" + listagnfe_nf_icms[0].pICMSST.ToString("0.00").Replace(",", ".") + "</pICMSST>");
+                                        builder.Append("<vICMSST>" + listagnfe_nf_icms[0].vICMSST.ToString("0.00").Replace(",", ".") + "</vICMSST>");
+                                        if (listagnfe_nf_icms[0].vlr_fcp_st > 0.0)
                                         {
-                                            builder.Append("<vBCFCPST>" + list7[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
-                                            builder.Append("<pFCPST>" + list7[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
-                                            builder.Append("<vFCPST>" + list7[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
+                                            builder.Append("<vBCFCPST>" + listagnfe_nf_icms[0].base_fcp_st.ToString("0.00").Replace(",", ".") + "</vBCFCPST>");
+                                            builder.Append("<pFCPST>" + listagnfe_nf_icms[0].perc_fcp_st.ToString("0.00").Replace(",", ".") + "</pFCPST>");
+                                            builder.Append("<vFCPST>" + listagnfe_nf_icms[0].vlr_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
                                         }
-                                        builder.Append("<pCredSN>" + list7[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");
-                                        builder.Append("<vCredICMSSN>" + list7[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");
+                                        builder.Append("<pCredSN>" + listagnfe_nf_icms[0].pCredSN.ToString("0.00").Replace(",", ".") + "</pCredSN>");
+                                        builder.Append("<vCredICMSSN>" + listagnfe_nf_icms[0].vCredICMSSN.ToString("0.00").Replace(",", ".") + "</vCredICMSSN>");
                                         builder.Append("</ICMSSN900>");
                                         builder.Append("</ICMS>");
                                     }
-                                    else if ((list7[0].cst == "99") || (list7[0].cst == "90"))
+                                    else if ((listagnfe_nf_icms[0].cst == "99") || (listagnfe_nf_icms[0].cst == "90"))
                                     {
                                         builder.Append("<ICMS>");
                                         builder.Append("<ICMS90>");
-                                        builder.Append("<orig>" + list7[0].orig + "</orig>");
-                                        builder.Append("<CST>" + list7[0].cst + "</CST>");
-                                        builder.Append("<modBC>" + list7[0].modBC + "</modBC>");
-                                        builder.Append("<vBC>" + ((list7[0].vBC.ToString() != string.Empty) ? list7[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                        builder.Append("<pICMS>" + list7[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
-                                        builder.Append("<vICMS>" + list7[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
-                                        if (list7[0].vFCPUFDest > 0.0)
+                                        builder.Append("<orig>" + listagnfe_nf_icms[0].orig + "</orig>");
+                                        builder.Append("<CST>" + listagnfe_nf_icms[0].cst + "</CST>");
+                                        builder.Append("<modBC>" + listagnfe_nf_icms[0].modBC + "</modBC>");
+                                        builder.Append("<vBC>" + ((listagnfe_nf_icms[0].vBC.ToString() != string.Empty) ? listagnfe_nf_icms[0].vBC.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                        builder.Append("<pICMS>" + listagnfe_nf_icms[0].percentual_icms.ToString("0.00").Replace(",", ".") + "</pICMS>");
+                                        builder.Append("<vICMS>" + listagnfe_nf_icms[0].vlr_icms.ToString("0.00").Replace(",", ".") + "</vICMS>");
+                                        if (listagnfe_nf_icms[0].vFCPUFDest > 0.0)
                                         {
-                                            builder.Append("<vBCFCP>" + list7[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCFCP>");
-                                            builder.Append("<pFCP>" + list7[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
-                                            builder.Append("<vFCP>" + list7[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
+                                            builder.Append("<vBCFCP>" + listagnfe_nf_icms[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCFCP>");
+                                            builder.Append("<pFCP>" + listagnfe_nf_icms[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCP>");
+                                            builder.Append("<vFCP>" + listagnfe_nf_icms[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
                                         }
                                         builder.Append("</ICMS90>");
                                         builder.Append("</ICMS>");
@@ -1086,33 +1080,33 @@ namespace ObdeVo
                                 // base, rate and value must all have values.
                                 if (empresa.industria.ToUpper() == "S")
                                 {
-                                    GNFE_NF_Ipi ipi1 = new GNFE_NF_Ipi {
-                                        cod_empresa = header2.cod_empresa,
-                                        numr_nf = int.Parse(header2.numr_nf.ToString()),
-                                        numr_serie = header2.numr_serie,
-                                        item = list6[num16].item
+                                    GNFE_NF_Ipi filtroIPI = new GNFE_NF_Ipi {
+                                        cod_empresa = item.cod_empresa,
+                                        numr_nf = int.Parse(item.numr_nf.ToString()),
+                                        numr_serie = item.numr_serie,
+                                        item = listagnfe_nf_lines[i].item
                                     };
-                                    List<GNFE_NF_Ipi> list10 = GNFE_NF_IpiFacade.Instance.ListGNFE_NF_Ipi(ipi1);
-                                    if (list10.Count > 0)
+                                    List<GNFE_NF_Ipi> listagnfe_nf_ipi = GNFE_NF_IpiFacade.Instance.ListGNFE_NF_Ipi(filtroIPI);
+                                    if (listagnfe_nf_ipi.Count > 0)
                                     {
-                                        if (((list10[0].cst == "00") || (list10[0].cst == "49")) || ((list10[0].cst == "50") || (list10[0].cst == "99")))
+                                        if (((listagnfe_nf_ipi[0].cst == "00") || (listagnfe_nf_ipi[0].cst == "49")) || ((listagnfe_nf_ipi[0].cst == "50") || (listagnfe_nf_ipi[0].cst == "99")))
                                         {
                                             builder.Append("<IPI>");
-                                            builder.Append("<cEnq>" + list10[0].cenq + "</cEnq>");
+                                            builder.Append("<cEnq>" + listagnfe_nf_ipi[0].cenq + "</cEnq>");
                                             builder.Append("<IPITrib>");
-                                            builder.Append("<CST>" + list10[0].cst + "</CST>");
-                                            builder.Append("<vBC>" + list10[0].base_ipi.Value.ToString("0.00").Replace(",", ".") + "</vBC>");
-                                            builder.Append("<pIPI>" + list10[0].percentual_ipi.Value.ToString("0.00").Replace(",", ".") + "</pIPI>");
-                                            builder.Append("<vIPI>" + list10[0].vlr_ipi.Value.ToString("0.00").Replace(",", ".") + "</vIPI>");
+                                            builder.Append("<CST>" + listagnfe_nf_ipi[0].cst + "</CST>");
+                                            builder.Append("<vBC>" + listagnfe_nf_ipi[0].base_ipi.Value.ToString("0.00").Replace(",", ".") + "</vBC>");
+                                            builder.Append("<pIPI>" + listagnfe_nf_ipi[0].percentual_ipi.Value.ToString("0.00").Replace(",", ".") + "</pIPI>");
+                                            builder.Append("<vIPI>" + listagnfe_nf_ipi[0].vlr_ipi.Value.ToString("0.00").Replace(",", ".") + "</vIPI>");
                                             builder.Append("</IPITrib>");
                                             builder.Append("</IPI>");
                                         }
                                         else
                                         {
                                             builder.Append("<IPI>");
-                                            builder.Append("<cEnq>" + list10[0].cenq + "</cEnq>");
+                                            builder.Append("<cEnq>" + listagnfe_nf_ipi[0].cenq + "</cEnq>");
                                             builder.Append("<IPINT>");
-                                            builder.Append("<CST>" + list10[0].cst + "</CST>");
+                                            builder.Append("<CST>" + listagnfe_nf_ipi[0].cst + "</CST>");
                                             builder.Append("</IPINT>");
                                             builder.Append("</IPI>");
                                         }
@@ -1120,55 +1114,53 @@ namespace ObdeVo
                                 }
                                 // The import tax group is written for CFOPs starting with "3" or
                                 // "7".
-                                if ((list6[num16].cod_cfop.Substring(0, 1) == "3") || (list6[num16].cod_cfop.Substring(0, 1) == "7"))
+                                if ((listagnfe_nf_lines[i].cod_cfop.Substring(0, 1) == "3") || (listagnfe_nf_lines[i].cod_cfop.Substring(0, 1) == "7"))
                                 {
                                     builder.Append("<II>");
-                                    builder.Append("<vBC>" + list6[num16].vlr_bc_II.ToString("0.00").Replace(",", ".") + "</vBC>");
-                                    builder.Append("<vDespAdu>" + list6[num16].vlr_desp_aduan.ToString("0.00").Replace(",", ".") + "</vDespAdu>");
-                                    builder.Append("<vII>" + list6[num16].vlr_ii.ToString("0.00").Replace(",", ".") + "</vII>");
-                                    builder.Append("<vIOF>" + list6[num16].vlr_iof.ToString("0.00").Replace(",", ".") + "</vIOF>");
+                                    builder.Append("<vBC>" + listagnfe_nf_lines[i].vlr_bc_II.ToString("0.00").Replace(",", ".") + "</vBC>");
+                                    builder.Append("<vDespAdu>" + listagnfe_nf_lines[i].vlr_desp_aduan.ToString("0.00").Replace(",", ".") + "</vDespAdu>");
+                                    builder.Append("<vII>" + listagnfe_nf_lines[i].vlr_ii.ToString("0.00").Replace(",", ".") + "</vII>");
+                                    builder.Append("<vIOF>" + listagnfe_nf_lines[i].vlr_iof.ToString("0.00").Replace(",", ".") + "</vIOF>");
                                     builder.Append("</II>");
                                 }
-                                GNFE_NF_Pis pis1 = new GNFE_NF_Pis {
-                                    cod_empresa = header2.cod_empresa,
-                                    numr_nf = int.Parse(header2.numr_nf.ToString()),
-                                    item = list6[num16].item,
-                                    numr_serie = header2.numr_serie
+                                GNFE_NF_Pis filtroPIS = new GNFE_NF_Pis {
+                                    cod_empresa = item.cod_empresa,
+                                    numr_nf = int.Parse(item.numr_nf.ToString()),
+                                    item = listagnfe_nf_lines[i].item,
+                                    numr_serie = item.numr_serie
                                 };
                                 // The PIS record is read with [0], so a line with no PIS record
                                 // throws. Unlisted CSTs leave an empty PIS element.
-                                List<GNFE_NF_Pis> list11 = GNFE_NF_PisFacade.Instance.ListGNFE_NF_Pis(pis1);
+                                List<GNFE_NF_Pis> listagnfe_nf_pis = GNFE_NF_PisFacade.Instance.ListGNFE_NF_Pis(filtroPIS);
                                 builder.Append("<PIS>");
-                                if ((list11[0].cst == "01") || (list11[0].cst == "02"))
+                                if ((listagnfe_nf_pis[0].cst == "01") || (listagnfe_nf_pis[0].cst == "02"))
                                 {
                                     builder.Append("<PISAliq>");
-                                    builder.Append("<CST>" + list11[0].cst + "</CST>");
+                                    builder.Append("<CST>" + listagnfe_nf_pis[0].cst + "</CST>");
                                     // The ToString/double.Parse round trip formats through the
                                     // current culture, so it relies on the same culture for both
                                     // writing and parsing.
-                                    builder.Append("<vBC>" + ((list11[0].base_pis.ToString() != string.Empty) ? double.Parse(list11[0].base_pis.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                    builder.Append("<pPIS>" + double.Parse(list11[0].percentual_pis.ToString()).ToString("0.00").Replace(",", ".") + "</pPIS>");
-                                    builder.Append("<vPIS>" + double.Parse(list11[0].vlr_pis.ToString()).ToString("0.00").Replace(",", ".") + "</vPIS>");
+                                    builder.Append("<vBC>" + ((listagnfe_nf_pis[0].base_pis.ToString() != string.Empty) ? double.Parse(listagnfe_nf_pis[0].base_pis.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                    builder.Append("<pPIS>" + double.Parse(listagnfe_nf_pis[0].percentual_pis.ToString()).ToString("0.00").Replace(",", ".") + "</pPIS>");
+                                    builder.Append("<vPIS>" + double.Parse(listagnfe_nf_pis[0].vlr_pis.ToString()).ToString("0.00").Replace(",", ".") + "</vPIS>");
                                     builder.Append("</PISAliq>");
                                 }
-                                else if (list11[0].cst == "03")
+                                else if (listagnfe_nf_pis[0].cst == "03")
                                 {
                                     builder.Append("<PISQtde>");
-                                    builder.Append("<CST>" + list11[0].cst + "</CST>");
-                                    builder.Append("<qBCProd>" + list6[num16].qtde.ToString("0.0000").Replace(",", ".") + "</qBCProd>");
-                                    string str7 = list11[0].vAliqProd.ToString();
-                                    builder.Append("<vAliqProd>" + double.Parse(str7).ToString("0.0000").Replace(",", ".") + "</vAliqProd>");
-                                    str7 = list11[0].vlr_pis.ToString();
-                                    builder.Append("<vPIS>" + double.Parse(str7).ToString("0.00").Replace(",", ".") + "</vPIS>");
+                                    builder.Append("<CST>" + listagnfe_nf_pis[0].cst + "</CST>");
+                                    builder.Append("<qBCProd>" + listagnfe_nf_lines[i].qtde.ToString("0.0000").Replace(",", ".") + "</qBCProd>");
+                                    builder.Append("<vAliqProd>" + double.Parse(listagnfe_nf_pis[0].vAliqProd.ToString()).ToString("0.0000").Replace(",", ".") + "</vAliqProd>");
+                                    builder.Append("<vPIS>" + double.Parse(listagnfe_nf_pis[0].vlr_pis.ToString()).ToString("0.00").Replace(",", ".") + "</vPIS>");
                                     builder.Append("</PISQtde>");
                                 }
-                                else if ((((list11[0].cst == "04") || (list11[0].cst == "06")) || ((list11[0].cst == "07") || (list11[0].cst == "08"))) || (list11[0].cst == "09"))
+                                else if ((((listagnfe_nf_pis[0].cst == "04") || (listagnfe_nf_pis[0].cst == "06")) || ((listagnfe_nf_pis[0].cst == "07") || (listagnfe_nf_pis[0].cst == "08"))) || (listagnfe_nf_pis[0].cst == "09"))
                                 {
                                     builder.Append("<PISNT>");
-                                    builder.Append("<CST>" + list11[0].cst + "</CST>");
+                                    builder.Append("<CST>" + listagnfe_nf_pis[0].cst + "</CST>");
                                     builder.Append("</PISNT>");
                                 }
-                                else if (list11[0].cst == "99")
+                                else if (listagnfe_nf_pis[0].cst == "99")
                                 {
                                     // PIS CST 99 is always sent with a zero base, rate and value,
                                     // whatever is stored.
@@ -1179,51 +1171,49 @@ namespace ObdeVo
                                     builder.Append("<vPIS>0.00</vPIS>");
                                     builder.Append("</PISOutr>");
                                 }
-                                else if (((list11[0].cst == "71") || (list11[0].cst == "49")) || (list11[0].cst == "50"))
+                                else if (((listagnfe_nf_pis[0].cst == "71") || (listagnfe_nf_pis[0].cst == "49")) || (listagnfe_nf_pis[0].cst == "50"))
                                 {
                                     builder.Append("<PISOutr>");
-                                    builder.Append("<CST>" + list11[0].cst + "</CST>");
-                                    builder.Append("<vBC>" + ((list11[0].base_pis.ToString() != string.Empty) ? double.Parse(list11[0].base_pis.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                    builder.Append("<pPIS>" + double.Parse(list11[0].percentual_pis.ToString()).ToString("0.00").Replace(",", ".") + "</pPIS>");
-                                    builder.Append("<vPIS>" + double.Parse(list11[0].vlr_pis.ToString()).ToString("0.00").Replace(",", ".") + "</vPIS>");
+                                    builder.Append("<CST>" + listagnfe_nf_pis[0].cst + "</CST>");
+                                    builder.Append("<vBC>" + ((listagnfe_nf_pis[0].base_pis.ToString() != string.Empty) ? double.Parse(listagnfe_nf_pis[0].base_pis.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                    builder.Append("<pPIS>" + double.Parse(listagnfe_nf_pis[0].percentual_pis.ToString()).ToString("0.00").Replace(",", ".") + "</pPIS>");
+                                    builder.Append("<vPIS>" + double.Parse(listagnfe_nf_pis[0].vlr_pis.ToString()).ToString("0.00").Replace(",", ".") + "</vPIS>");
                                     builder.Append("</PISOutr>");
                                 }
                                 builder.Append("</PIS>");
-                                GNFE_NF_Cofins cofins1 = new GNFE_NF_Cofins {
-                                    cod_empresa = header2.cod_empresa,
-                                    numr_nf = int.Parse(header2.numr_nf.ToString()),
-                                    item = list6[num16].item,
-                                    numr_serie = header2.numr_serie
+                                GNFE_NF_Cofins filtroCOFINS = new GNFE_NF_Cofins {
+                                    cod_empresa = item.cod_empresa,
+                                    numr_nf = int.Parse(item.numr_nf.ToString()),
+                                    item = listagnfe_nf_lines[i].item,
+                                    numr_serie = item.numr_serie
                                 };
-                                List<GNFE_NF_Cofins> list12 = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(cofins1);
+                                List<GNFE_NF_Cofins> listagnfe_nf_cofins = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(filtroCOFINS);
                                 builder.Append("<COFINS>");
-                                if ((list12[0].cst == "01") || (list12[0].cst == "02"))
+                                if ((listagnfe_nf_cofins[0].cst == "01") || (listagnfe_nf_cofins[0].cst == "02"))
                                 {
                                     builder.Append("<COFINSAliq>");
-                                    builder.Append("<CST>" + list12[0].cst + "</CST>");
-                                    builder.Append("<vBC>" + ((list12[0].base_cofins.ToString() != string.Empty) ? list12[0].base_cofins.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                    builder.Append("<pCOFINS>" + list12[0].percentual_cofins.ToString("0.00").Replace(",", ".") + "</pCOFINS>");
-                                    builder.Append("<vCOFINS>" + list12[0].vlr_cofins.ToString("0.00").Replace(",", ".") + "</vCOFINS>");
+                                    builder.Append("<CST>" + listagnfe_nf_cofins[0].cst + "</CST>");
+                                    builder.Append("<vBC>" + ((listagnfe_nf_cofins[0].base_cofins.ToString() != string.Empty) ? listagnfe_nf_cofins[0].base_cofins.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                    builder.Append("<pCOFINS>" + listagnfe_nf_cofins[0].percentual_cofins.ToString("0.00").Replace(",", ".") + "</pCOFINS>");
+                                    builder.Append("<vCOFINS>" + listagnfe_nf_cofins[0].vlr_cofins.ToString("0.00").Replace(",", ".") + "</vCOFINS>");
                                     builder.Append("</COFINSAliq>");
                                 }
-                                else if (list12[0].cst == "03")
+                                else if (listagnfe_nf_cofins[0].cst == "03")
                                 {
                                     builder.Append("<COFINSQtde>");
-                                    builder.Append("<CST>" + list12[0].cst + "</CST>");
-                                    builder.Append("<qBCProd>" + list6[num16].qtde.ToString("0.0000").Replace(",", ".") + "</qBCProd>");
-                                    string str2 = list12[0].vAliqProd.ToString();
-                                    builder.Append("<vAliqProd>" + double.Parse(str2).ToString("0.0000").Replace(",", ".") + "</vAliqProd>");
-                                    str2 = list12[0].vlr_cofins.ToString();
-                                    builder.Append("<vCOFINS>" + double.Parse(str2).ToString("0.00").Replace(",", ".") + "</vCOFINS>");
+                                    builder.Append("<CST>" + listagnfe_nf_cofins[0].cst + "</CST>");
+                                    builder.Append("<qBCProd>" + listagnfe_nf_lines[i].qtde.ToString("0.0000").Replace(",", ".") + "</qBCProd>");
+                                    builder.Append("<vAliqProd>" + double.Parse(listagnfe_nf_cofins[0].vAliqProd.ToString()).ToString("0.0000").Replace(",", ".") + "</vAliqProd>");
+                                    builder.Append("<vCOFINS>" + double.Parse(listagnfe_nf_cofins[0].vlr_cofins.ToString()).ToString("0.00").Replace(",", ".") + "</vCOFINS>");
                                     builder.Append("</COFINSQtde>");
                                 }
-                                else if ((((list12[0].cst == "04") || (list12[0].cst == "06")) || ((list12[0].cst == "07") || (list12[0].cst == "08"))) || (list12[0].cst == "09"))
+                                else if ((((listagnfe_nf_cofins[0].cst == "04") || (listagnfe_nf_cofins[0].cst == "06")) || ((listagnfe_nf_cofins[0].cst == "07") || (listagnfe_nf_cofins[0].cst == "08"))) || (listagnfe_nf_cofins[0].cst == "09"))
                                 {
                                     builder.Append("<COFINSNT>");
-                                    builder.Append("<CST>" + list12[0].cst + "</CST>");
+                                    builder.Append("<CST>" + listagnfe_nf_cofins[0].cst + "</CST>");
                                     builder.Append("</COFINSNT>");
                                 }
-                                else if (list12[0].cst == "99")
+                                else if (listagnfe_nf_cofins[0].cst == "99")
                                 {
                                     // COFINS CST 99 is sent in the quantity form with zeros,
                                     // whatever is stored.
@@ -1234,227 +1224,227 @@ namespace ObdeVo
                                     builder.Append("<vCOFINS>0.00</vCOFINS>");
                                     builder.Append("</COFINSOutr>");
                                 }
-                                else if (((list12[0].cst == "71") || (list12[0].cst == "49")) || (list12[0].cst == "50"))
+                                else if (((listagnfe_nf_cofins[0].cst == "71") || (listagnfe_nf_cofins[0].cst == "49")) || (listagnfe_nf_cofins[0].cst == "50"))
                                 {
                                     builder.Append("<COFINSOutr>");
-                                    builder.Append("<CST>" + list12[0].cst + "</CST>");
-                                    builder.Append("<vBC>" + ((list12[0].base_cofins.ToString() != string.Empty) ? list12[0].base_cofins.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                                    builder.Append("<pCOFINS>" + list12[0].percentual_cofins.ToString("0.00").Replace(",", ".") + "</pCOFINS>");
-                                    builder.Append("<vCOFINS>" + list12[0].vlr_cofins.ToString("0.00").Replace(",", ".") + "</vCOFINS>");
+                                    builder.Append("<CST>" + listagnfe_nf_cofins[0].cst + "</CST>");
+                                    builder.Append("<vBC>" + ((listagnfe_nf_cofins[0].base_cofins.ToString() != string.Empty) ? listagnfe_nf_cofins[0].base_cofins.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                                    builder.Append("<pCOFINS>" + listagnfe_nf_cofins[0].percentual_cofins.ToString("0.00").Replace(",", ".") + "</pCOFINS>");
+                                    builder.Append("<vCOFINS>" + listagnfe_nf_cofins[0].vlr_cofins.ToString("0.00").Replace(",", ".") + "</vCOFINS>");
                                     builder.Append("</COFINSOutr>");
                                 }
                                 builder.Append("</COFINS>");
-                                // Any service line sets flag3, which later adds the ISSQNtot group
+                                // Any service line sets preenche_issqn, which later adds the ISSQNtot group
                                 // to the totals.
-                                if ((list6[num16].item_servico != null) && (list6[num16].item_servico.ToString().ToUpper() == "S"))
+                                if ((listagnfe_nf_lines[i].item_servico != null) && (listagnfe_nf_lines[i].item_servico.ToString().ToUpper() == "S"))
                                 {
-                                    flag3 = true;
+                                    preenche_issqn = true;
                                     builder.Append("<ISSQN>");
-                                    builder.Append("<vBC>" + list6[num16].vBaseISSQN.ToString("0.00").Replace(",", ".") + "</vBC>");
-                                    builder.Append("<vAliq>" + list6[num16].vAliqISSQN.ToString("0.00").Replace(",", ".") + "</vAliq>");
-                                    builder.Append("<vISSQN>" + list6[num16].vISSQN.ToString("0.00").Replace(",", ".") + "</vISSQN>");
-                                    builder.Append("<cMunFG>" + list6[num16].cMunFG + "</cMunFG>");
-                                    builder.Append("<cListServ>" + list6[num16].cListServ + "</cListServ>");
-                                    builder.Append("<cSitTrib>" + list6[num16].cSitTributISSQN + "</cSitTrib>");
+                                    builder.Append("<vBC>" + listagnfe_nf_lines[i].vBaseISSQN.ToString("0.00").Replace(",", ".") + "</vBC>");
+                                    builder.Append("<vAliq>" + listagnfe_nf_lines[i].vAliqISSQN.ToString("0.00").Replace(",", ".") + "</vAliq>");
+                                    builder.Append("<vISSQN>" + listagnfe_nf_lines[i].vISSQN.ToString("0.00").Replace(",", ".") + "</vISSQN>");
+                                    builder.Append("<cMunFG>" + listagnfe_nf_lines[i].cMunFG + "</cMunFG>");
+                                    builder.Append("<cListServ>" + listagnfe_nf_lines[i].cListServ + "</cListServ>");
+                                    builder.Append("<cSitTrib>" + listagnfe_nf_lines[i].cSitTributISSQN + "</cSitTrib>");
                                     builder.Append("</ISSQN>");
                                 }
                                 // The ICMSUFDest (DIFAL) group is written only for a final
                                 // consumer in another UF with indIEDest 9 and an interstate CFOP
                                 // (starting with 6 or 2), from the line's ICMS record when it has
                                 // one. The totals check the same condition.
-                                if ((header2.consumidor_final.ToUpper().Equals("S") && (header2.uf_destinatario != header2.uf_emitente)) && (header2.indIEDest == "9"))
+                                if ((item.consumidor_final.ToUpper().Equals("S") && (item.uf_destinatario != item.uf_emitente)) && (item.indIEDest == "9"))
                                 {
-                                    if ((list7.Count > 0) && ((list6[num16].cod_cfop.Substring(0, 1).ToString() == "6") || (list6[num16].cod_cfop.Substring(0, 1).ToString() == "2")))
+                                    if ((listagnfe_nf_icms.Count > 0) && ((listagnfe_nf_lines[i].cod_cfop.Substring(0, 1).ToString() == "6") || (listagnfe_nf_lines[i].cod_cfop.Substring(0, 1).ToString() == "2")))
                                     {
                                         builder.Append("<ICMSUFDest>");
-                                        builder.Append("<vBCUFDest>" + list7[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCUFDest>");
-                                        builder.Append("<pFCPUFDest>" + list7[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCPUFDest>");
-                                        builder.Append("<pICMSUFDest>" + list7[0].pICMSUFDest.ToString("0.00").Replace(",", ".") + "</pICMSUFDest>");
-                                        builder.Append("<pICMSInter>" + list7[0].pICMSInter.ToString("0.00").Replace(",", ".") + "</pICMSInter>");
-                                        builder.Append("<pICMSInterPart>" + list7[0].pICMSInterPart.ToString("0.00").Replace(",", ".") + "</pICMSInterPart>");
-                                        builder.Append("<vFCPUFDest>" + list7[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCPUFDest>");
-                                        builder.Append("<vICMSUFDest>" + list7[0].vICMSUFDest.ToString("0.00").Replace(",", ".") + "</vICMSUFDest>");
-                                        builder.Append("<vICMSUFRemet>" + list7[0].vICMSUFRemet.ToString("0.00").Replace(",", ".") + "</vICMSUFRemet>");
+                                        builder.Append("<vBCUFDest>" + listagnfe_nf_icms[0].vBCUFDest.ToString("0.00").Replace(",", ".") + "</vBCUFDest>");
+                                        builder.Append("<pFCPUFDest>" + listagnfe_nf_icms[0].pFCPUFDest.ToString("0.00").Replace(",", ".") + "</pFCPUFDest>");
+                                        builder.Append("<pICMSUFDest>" + listagnfe_nf_icms[0].pICMSUFDest.ToString("0.00").Replace(",", ".") + "</pICMSUFDest>");
+                                        builder.Append("<pICMSInter>" + listagnfe_nf_icms[0].pICMSInter.ToString("0.00").Replace(",", ".") + "</pICMSInter>");
+                                        builder.Append("<pICMSInterPart>" + listagnfe_nf_icms[0].pICMSInterPart.ToString("0.00").Replace(",", ".") + "</pICMSInterPart>");
+                                        builder.Append("<vFCPUFDest>" + listagnfe_nf_icms[0].vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCPUFDest>");
+                                        builder.Append("<vICMSUFDest>" + listagnfe_nf_icms[0].vICMSUFDest.ToString("0.00").Replace(",", ".") + "</vICMSUFDest>");
+                                        builder.Append("<vICMSUFRemet>" + listagnfe_nf_icms[0].vICMSUFRemet.ToString("0.00").Replace(",", ".") + "</vICMSUFRemet>");
                                         builder.Append("</ICMSUFDest>");
                                     }
                                 }
-                                if (list9.Count > 0)
+                                if (listaNotaFiscalItem.Count > 0)
                                 {
-                                    NotaFiscalItem item2 = list9[0];
+                                    NotaFiscalItem itemIBSCBS = listaNotaFiscalItem[0];
                                     // The IBSCBS group and the accumulation into the totals happen
                                     // only when the item has IBS/CBS data. Items without it add
                                     // nothing.
-                                    if (this.TemDadosReformaIBSCBS(item2))
+                                    if (this.TemDadosReformaIBSCBS(itemIBSCBS))
                                     {
                                         builder.Append("<IBSCBS>");
-                                        if (!string.IsNullOrWhiteSpace(item2.cst_ibscbs))
+                                        if (!string.IsNullOrWhiteSpace(itemIBSCBS.cst_ibscbs))
                                         {
-                                            builder.Append("<CST>" + item2.cst_ibscbs + "</CST>");
+                                            builder.Append("<CST>" + itemIBSCBS.cst_ibscbs + "</CST>");
                                         }
-                                        if (!string.IsNullOrWhiteSpace(item2.cclasstrib_ibscbs))
+                                        if (!string.IsNullOrWhiteSpace(itemIBSCBS.cclasstrib_ibscbs))
                                         {
-                                            builder.Append("<cClassTrib>" + item2.cclasstrib_ibscbs + "</cClassTrib>");
+                                            builder.Append("<cClassTrib>" + itemIBSCBS.cclasstrib_ibscbs + "</cClassTrib>");
                                         }
                                         // gIBSCBS is opened only when at least one IBS/CBS amount
                                         // or rate is positive, or the donation flag is "1".
                                         // Otherwise IBSCBS holds only CST and cClassTrib.
-                                        if (((((item2.base_ibscbs != null) && (item2.base_ibscbs.Value > 0.0)) || ((item2.vlr_total_ibs != null) && (item2.vlr_total_ibs.Value > 0.0))) || (((item2.vlr_total_cbs != null) && (item2.vlr_total_cbs.Value > 0.0)) || ((item2.perc_ibs_uf != null) && (item2.perc_ibs_uf.Value > 0.0)))) || ((((item2.vlr_ibs_uf != null) && (item2.vlr_ibs_uf.Value > 0.0)) || ((item2.perc_ibs_munic != null) && (item2.perc_ibs_munic.Value > 0.0))) || (((item2.vlr_ibs_munic != null) && (item2.vlr_ibs_munic.Value > 0.0)) || ((item2.perc_cbs != null) && (item2.perc_cbs.Value > 0.0)))) || (((item2.vlr_cbs != null) && (item2.vlr_cbs.Value > 0.0)) || string.Equals(item2.ind_doacao_ibscbs, "1")))
+                                        if (((((itemIBSCBS.base_ibscbs != null) && (itemIBSCBS.base_ibscbs.Value > 0.0)) || ((itemIBSCBS.vlr_total_ibs != null) && (itemIBSCBS.vlr_total_ibs.Value > 0.0))) || (((itemIBSCBS.vlr_total_cbs != null) && (itemIBSCBS.vlr_total_cbs.Value > 0.0)) || ((itemIBSCBS.perc_ibs_uf != null) && (itemIBSCBS.perc_ibs_uf.Value > 0.0)))) || ((((itemIBSCBS.vlr_ibs_uf != null) && (itemIBSCBS.vlr_ibs_uf.Value > 0.0)) || ((itemIBSCBS.perc_ibs_munic != null) && (itemIBSCBS.perc_ibs_munic.Value > 0.0))) || (((itemIBSCBS.vlr_ibs_munic != null) && (itemIBSCBS.vlr_ibs_munic.Value > 0.0)) || ((itemIBSCBS.perc_cbs != null) && (itemIBSCBS.perc_cbs.Value > 0.0)))) || (((itemIBSCBS.vlr_cbs != null) && (itemIBSCBS.vlr_cbs.Value > 0.0)) || string.Equals(itemIBSCBS.ind_doacao_ibscbs, "1")))
                                         {
                                             builder.Append("<gIBSCBS>");
-                                            if (item2.base_ibscbs.GetValueOrDefault() > 0.0)
+                                            if (itemIBSCBS.base_ibscbs.GetValueOrDefault() > 0.0)
                                             {
-                                                builder.Append("<vBC>" + this.F2(item2.base_ibscbs) + "</vBC>");
+                                                builder.Append("<vBC>" + this.F2(itemIBSCBS.base_ibscbs) + "</vBC>");
                                             }
                                             // gIBSUF is written when any UF rate, value, deferral,
                                             // refund, reduction or effective rate is positive.
                                             // Each child element appears only when its own value
                                             // is positive.
-                                            if (((((item2.perc_ibs_uf != null) && (item2.perc_ibs_uf.Value > 0.0)) || ((item2.vlr_ibs_uf != null) && (item2.vlr_ibs_uf.Value > 0.0))) || (((item2.perc_diferimento_uf != null) && (item2.perc_diferimento_uf.Value > 0.0)) || ((item2.vlr_diferimento_uf != null) && (item2.vlr_diferimento_uf.Value > 0.0)))) || ((((item2.vlr_devolvido_uf != null) && (item2.vlr_devolvido_uf.Value > 0.0)) || ((item2.perc_reducao_uf != null) && (item2.perc_reducao_uf.Value > 0.0))) || ((item2.perc_efetivo_uf != null) && (item2.perc_efetivo_uf.Value > 0.0))))
+                                            if (((((itemIBSCBS.perc_ibs_uf != null) && (itemIBSCBS.perc_ibs_uf.Value > 0.0)) || ((itemIBSCBS.vlr_ibs_uf != null) && (itemIBSCBS.vlr_ibs_uf.Value > 0.0))) || (((itemIBSCBS.perc_diferimento_uf != null) && (itemIBSCBS.perc_diferimento_uf.Value > 0.0)) || ((itemIBSCBS.vlr_diferimento_uf != null) && (itemIBSCBS.vlr_diferimento_uf.Value > 0.0)))) || ((((itemIBSCBS.vlr_devolvido_uf != null) && (itemIBSCBS.vlr_devolvido_uf.Value > 0.0)) || ((itemIBSCBS.perc_reducao_uf != null) && (itemIBSCBS.perc_reducao_uf.Value > 0.0))) || ((itemIBSCBS.perc_efetivo_uf != null) && (itemIBSCBS.perc_efetivo_uf.Value > 0.0))))
                                             {
                                                 builder.Append("<gIBSUF>");
-                                                if (item2.perc_ibs_uf.GetValueOrDefault() > 0.0)
+                                                if (itemIBSCBS.perc_ibs_uf.GetValueOrDefault() > 0.0)
                                                 {
-                                                    builder.Append("<pIBSUF>" + this.F2(item2.perc_ibs_uf) + "</pIBSUF>");
+                                                    builder.Append("<pIBSUF>" + this.F2(itemIBSCBS.perc_ibs_uf) + "</pIBSUF>");
                                                 }
-                                                if (((item2.perc_diferimento_uf != null) && (item2.perc_diferimento_uf.Value > 0.0)) || ((item2.vlr_diferimento_uf != null) && (item2.vlr_diferimento_uf.Value > 0.0)))
+                                                if (((itemIBSCBS.perc_diferimento_uf != null) && (itemIBSCBS.perc_diferimento_uf.Value > 0.0)) || ((itemIBSCBS.vlr_diferimento_uf != null) && (itemIBSCBS.vlr_diferimento_uf.Value > 0.0)))
                                                 {
                                                     builder.Append("<gDif>");
-                                                    if (item2.perc_diferimento_uf.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.perc_diferimento_uf.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<pDif>" + this.F2(item2.perc_diferimento_uf) + "</pDif>");
+                                                        builder.Append("<pDif>" + this.F2(itemIBSCBS.perc_diferimento_uf) + "</pDif>");
                                                     }
-                                                    if (item2.vlr_diferimento_uf.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.vlr_diferimento_uf.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<vDif>" + this.F2(item2.vlr_diferimento_uf) + "</vDif>");
+                                                        builder.Append("<vDif>" + this.F2(itemIBSCBS.vlr_diferimento_uf) + "</vDif>");
                                                     }
                                                     builder.Append("</gDif>");
                                                 }
-                                                if (item2.vlr_devolvido_uf.GetValueOrDefault() > 0.0)
+                                                if (itemIBSCBS.vlr_devolvido_uf.GetValueOrDefault() > 0.0)
                                                 {
                                                     builder.Append("<gDevTrib>");
-                                                    builder.Append("<vDevTrib>" + this.F2(item2.vlr_devolvido_uf) + "</vDevTrib>");
+                                                    builder.Append("<vDevTrib>" + this.F2(itemIBSCBS.vlr_devolvido_uf) + "</vDevTrib>");
                                                     builder.Append("</gDevTrib>");
                                                 }
                                                 // gRed is written when either the reduction rate or
                                                 // the effective rate is positive.
-                                                if (!((item2.perc_reducao_uf.GetValueOrDefault() <= 0.0) && (item2.perc_efetivo_uf.GetValueOrDefault() <= 0.0)))
+                                                if (!((itemIBSCBS.perc_reducao_uf.GetValueOrDefault() <= 0.0) && (itemIBSCBS.perc_efetivo_uf.GetValueOrDefault() <= 0.0)))
                                                 {
                                                     builder.Append("<gRed>");
-                                                    if (item2.perc_reducao_uf.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.perc_reducao_uf.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<pRedAliq>" + this.F2(item2.perc_reducao_uf) + "</pRedAliq>");
+                                                        builder.Append("<pRedAliq>" + this.F2(itemIBSCBS.perc_reducao_uf) + "</pRedAliq>");
                                                     }
-                                                    if (item2.perc_efetivo_uf.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.perc_efetivo_uf.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<pAliqEfet>" + this.F2(item2.perc_efetivo_uf) + "</pAliqEfet>");
+                                                        builder.Append("<pAliqEfet>" + this.F2(itemIBSCBS.perc_efetivo_uf) + "</pAliqEfet>");
                                                     }
                                                     builder.Append("</gRed>");
                                                 }
-                                                if (item2.vlr_ibs_uf.GetValueOrDefault() > 0.0)
+                                                if (itemIBSCBS.vlr_ibs_uf.GetValueOrDefault() > 0.0)
                                                 {
-                                                    builder.Append("<vIBSUF>" + this.F2(item2.vlr_ibs_uf) + "</vIBSUF>");
+                                                    builder.Append("<vIBSUF>" + this.F2(itemIBSCBS.vlr_ibs_uf) + "</vIBSUF>");
                                                 }
                                                 builder.Append("</gIBSUF>");
                                             }
-                                            if (((((item2.perc_ibs_munic != null) && (item2.perc_ibs_munic.Value > 0.0)) || ((item2.vlr_ibs_munic != null) && (item2.vlr_ibs_munic.Value > 0.0))) || (((item2.perc_diferimento_munic != null) && (item2.perc_diferimento_munic.Value > 0.0)) || ((item2.vlr_diferimento_munic != null) && (item2.vlr_diferimento_munic.Value > 0.0)))) || ((((item2.vlr_devolvido_munic != null) && (item2.vlr_devolvido_munic.Value > 0.0)) || ((item2.perc_reducao_munic != null) && (item2.perc_reducao_munic.Value > 0.0))) || ((item2.perc_efetivo_munic != null) && (item2.perc_efetivo_munic.Value > 0.0))))
+                                            if (((((itemIBSCBS.perc_ibs_munic != null) && (itemIBSCBS.perc_ibs_munic.Value > 0.0)) || ((itemIBSCBS.vlr_ibs_munic != null) && (itemIBSCBS.vlr_ibs_munic.Value > 0.0))) || (((itemIBSCBS.perc_diferimento_munic != null) && (itemIBSCBS.perc_diferimento_munic.Value > 0.0)) || ((itemIBSCBS.vlr_diferimento_munic != null) && (itemIBSCBS.vlr_diferimento_munic.Value > 0.0)))) || ((((itemIBSCBS.vlr_devolvido_munic != null) && (itemIBSCBS.vlr_devolvido_munic.Value > 0.0)) || ((itemIBSCBS.perc_reducao_munic != null) && (itemIBSCBS.perc_reducao_munic.Value > 0.0))) || ((itemIBSCBS.perc_efetivo_munic != null) && (itemIBSCBS.perc_efetivo_munic.Value > 0.0))))
                                             {
                                                 builder.Append("<gIBSMun>");
-                                                if (item2.perc_ibs_munic.GetValueOrDefault() > 0.0)
+                                                if (itemIBSCBS.perc_ibs_munic.GetValueOrDefault() > 0.0)
                                                 {
-                                                    builder.Append("<pIBSMun>" + this.F2(item2.perc_ibs_munic) + "</pIBSMun>");
+                                                    builder.Append("<pIBSMun>" + this.F2(itemIBSCBS.perc_ibs_munic) + "</pIBSMun>");
                                                 }
-                                                if (((item2.perc_diferimento_munic != null) && (item2.perc_diferimento_munic.Value > 0.0)) || ((item2.vlr_diferimento_munic != null) && (item2.vlr_diferimento_munic.Value > 0.0)))
+                                                if (((itemIBSCBS.perc_diferimento_munic != null) && (itemIBSCBS.perc_diferimento_munic.Value > 0.0)) || ((itemIBSCBS.vlr_diferimento_munic != null) && (itemIBSCBS.vlr_diferimento_munic.Value > 0.0)))
                                                 {
                                                     builder.Append("<gDif>");
-                                                    if (item2.perc_diferimento_munic.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.perc_diferimento_munic.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<pDif>" + this.F2(item2.perc_diferimento_munic) + "</pDif>");
+                                                        builder.Append("<pDif>" + this.F2(itemIBSCBS.perc_diferimento_munic) + "</pDif>");
                                                     }
-                                                    if (item2.vlr_diferimento_munic.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.vlr_diferimento_munic.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<vDif>" + this.F2(item2.vlr_diferimento_munic) + "</vDif>");
+                                                        builder.Append("<vDif>" + this.F2(itemIBSCBS.vlr_diferimento_munic) + "</vDif>");
                                                     }
                                                     builder.Append("</gDif>");
                                                 }
-                                                if (item2.vlr_devolvido_munic.GetValueOrDefault() > 0.0)
+                                                if (itemIBSCBS.vlr_devolvido_munic.GetValueOrDefault() > 0.0)
                                                 {
                                                     builder.Append("<gDevTrib>");
-                                                    builder.Append("<vDevTrib>" + this.F2(item2.vlr_devolvido_munic) + "</vDevTrib>");
+                                                    builder.Append("<vDevTrib>" + this.F2(itemIBSCBS.vlr_devolvido_munic) + "</vDevTrib>");
                                                     builder.Append("</gDevTrib>");
                                                 }
-                                                if (!((item2.perc_reducao_munic.GetValueOrDefault() <= 0.0) && (item2.perc_efetivo_munic.GetValueOrDefault() <= 0.0)))
+                                                if (!((itemIBSCBS.perc_reducao_munic.GetValueOrDefault() <= 0.0) && (itemIBSCBS.perc_efetivo_munic.GetValueOrDefault() <= 0.0)))
                                                 {
                                                     builder.Append("<gRed>");
-                                                    if (item2.perc_reducao_munic.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.perc_reducao_munic.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<pRedAliq>" + this.F2(item2.perc_reducao_munic) + "</pRedAliq>");
+                                                        builder.Append("<pRedAliq>" + this.F2(itemIBSCBS.perc_reducao_munic) + "</pRedAliq>");
                                                     }
-                                                    if (item2.perc_efetivo_munic.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.perc_efetivo_munic.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<pAliqEfet>" + this.F2(item2.perc_efetivo_munic) + "</pAliqEfet>");
+                                                        builder.Append("<pAliqEfet>" + this.F2(itemIBSCBS.perc_efetivo_munic) + "</pAliqEfet>");
                                                     }
                                                     builder.Append("</gRed>");
                                                 }
-                                                if (item2.vlr_ibs_munic.GetValueOrDefault() > 0.0)
+                                                if (itemIBSCBS.vlr_ibs_munic.GetValueOrDefault() > 0.0)
                                                 {
-                                                    builder.Append("<vIBSMun>" + this.F2(item2.vlr_ibs_munic) + "</vIBSMun>");
+                                                    builder.Append("<vIBSMun>" + this.F2(itemIBSCBS.vlr_ibs_munic) + "</vIBSMun>");
                                                 }
                                                 builder.Append("</gIBSMun>");
                                             }
                                             // When no total IBS is stored, vIBS is the sum of its
                                             // UF and municipal parts. For example, 1.20 + 0.30
                                             // gives 1.50.
-                                            double num31 = item2.vlr_total_ibs.GetValueOrDefault();
-                                            if (num31 <= 0.0)
+                                            double vIBSItem = itemIBSCBS.vlr_total_ibs.GetValueOrDefault();
+                                            if (vIBSItem <= 0.0)
                                             {
-                                                num31 = item2.vlr_ibs_uf.GetValueOrDefault() + item2.vlr_ibs_munic.GetValueOrDefault();
+                                                vIBSItem = itemIBSCBS.vlr_ibs_uf.GetValueOrDefault() + itemIBSCBS.vlr_ibs_munic.GetValueOrDefault();
                                             }
-                                            if (num31 > 0.0)
+                                            if (vIBSItem > 0.0)
                                             {
-                                                builder.Append("<vIBS>" + num31.ToString("0.00").Replace(",", ".") + "</vIBS>");
+                                                builder.Append("<vIBS>" + vIBSItem.ToString("0.00").Replace(",", ".") + "</vIBS>");
                                             }
-                                            if (((((item2.perc_cbs != null) && (item2.perc_cbs.Value > 0.0)) || ((item2.vlr_cbs != null) && (item2.vlr_cbs.Value > 0.0))) || (((item2.perc_diferimento_cbs != null) && (item2.perc_diferimento_cbs.Value > 0.0)) || ((item2.vlr_diferimento_cbs != null) && (item2.vlr_diferimento_cbs.Value > 0.0)))) || (((item2.vlr_devolvido_cbs != null) && (item2.vlr_devolvido_cbs.Value > 0.0)) || ((item2.perc_reducao_cbs != null) && (item2.perc_reducao_cbs.Value > 0.0))) || ((item2.perc_efetivo_cbs != null) && (item2.perc_efetivo_cbs.Value > 0.0)))
+                                            if (((((itemIBSCBS.perc_cbs != null) && (itemIBSCBS.perc_cbs.Value > 0.0)) || ((itemIBSCBS.vlr_cbs != null) && (itemIBSCBS.vlr_cbs.Value > 0.0))) || (((itemIBSCBS.perc_diferimento_cbs != null) && (itemIBSCBS.perc_diferimento_cbs.Value > 0.0)) || ((itemIBSCBS.vlr_diferimento_cbs != null) && (itemIBSCBS.vlr_diferimento_cbs.Value > 0.0)))) || (((itemIBSCBS.vlr_devolvido_cbs != null) && (itemIBSCBS.vlr_devolvido_cbs.Value > 0.0)) || ((itemIBSCBS.perc_reducao_cbs != null) && (itemIBSCBS.perc_reducao_cbs.Value > 0.0))) || ((itemIBSCBS.perc_efetivo_cbs != null) && (itemIBSCBS.perc_efetivo_cbs.Value > 0.0)))
                                             {
                                                 builder.Append("<gCBS>");
-                                                if (item2.perc_cbs.GetValueOrDefault() > 0.0)
+                                                if (itemIBSCBS.perc_cbs.GetValueOrDefault() > 0.0)
                                                 {
-                                                    builder.Append("<pCBS>" + this.F2(item2.perc_cbs) + "</pCBS>");
+                                                    builder.Append("<pCBS>" + this.F2(itemIBSCBS.perc_cbs) + "</pCBS>");
                                                 }
-                                                if (((item2.perc_diferimento_cbs != null) && (item2.perc_diferimento_cbs.Value > 0.0)) || ((item2.vlr_diferimento_cbs != null) && (item2.vlr_diferimento_cbs.Value > 0.0)))
+                                                if (((itemIBSCBS.perc_diferimento_cbs != null) && (itemIBSCBS.perc_diferimento_cbs.Value > 0.0)) || ((itemIBSCBS.vlr_diferimento_cbs != null) && (itemIBSCBS.vlr_diferimento_cbs.Value > 0.0)))
                                                 {
                                                     builder.Append("<gDif>");
-                                                    if (item2.perc_diferimento_cbs.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.perc_diferimento_cbs.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<pDif>" + this.F2(item2.perc_diferimento_cbs) + "</pDif>");
+                                                        builder.Append("<pDif>" + this.F2(itemIBSCBS.perc_diferimento_cbs) + "</pDif>");
                                                     }
-                                                    if (item2.vlr_diferimento_cbs.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.vlr_diferimento_cbs.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<vDif>" + this.F2(item2.vlr_diferimento_cbs) + "</vDif>");
+                                                        builder.Append("<vDif>" + this.F2(itemIBSCBS.vlr_diferimento_cbs) + "</vDif>");
                                                     }
                                                     builder.Append("</gDif>");
                                                 }
-                                                if (item2.vlr_devolvido_cbs.GetValueOrDefault() > 0.0)
+                                                if (itemIBSCBS.vlr_devolvido_cbs.GetValueOrDefault() > 0.0)
                                                 {
                                                     builder.Append("<gDevTrib>");
-                                                    builder.Append("<vDevTrib>" + this.F2(item2.vlr_devolvido_cbs) + "</vDevTrib>");
+                                                    builder.Append("<vDevTrib>" + this.F2(itemIBSCBS.vlr_devolvido_cbs) + "</vDevTrib>");
                                                     builder.Append("</gDevTrib>");
                                                 }
-                                                if (!((item2.perc_reducao_cbs.GetValueOrDefault() <= 0.0) && (item2.perc_efetivo_cbs.GetValueOrDefault() <= 0.0)))
+                                                if (!((itemIBSCBS.perc_reducao_cbs.GetValueOrDefault() <= 0.0) && (itemIBSCBS.perc_efetivo_cbs.GetValueOrDefault() <= 0.0)))
                                                 {
                                                     builder.Append("<gRed>");
-                                                    if (item2.perc_reducao_cbs.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.perc_reducao_cbs.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<pRedAliq>" + this.F2(item2.perc_reducao_cbs) + "</pRedAliq>");
+                                                        builder.Append("<pRedAliq>" + this.F2(itemIBSCBS.perc_reducao_cbs) + "</pRedAliq>");
                                                     }
-                                                    if (item2.perc_efetivo_cbs.GetValueOrDefault() > 0.0)
+                                                    if (itemIBSCBS.perc_efetivo_cbs.GetValueOrDefault() > 0.0)
                                                     {
-                                                        builder.Append("<pAliqEfet>" + this.F2(item2.perc_efetivo_cbs) + "</pAliqEfet>");
+                                                        builder.Append("<pAliqEfet>" + this.F2(itemIBSCBS.perc_efetivo_cbs) + "</pAliqEfet>");
                                                     }
                                                     builder.Append("</gRed>");
                                                 }
-                                                if (item2.vlr_cbs.GetValueOrDefault() > 0.0)
+                                                if (itemIBSCBS.vlr_cbs.GetValueOrDefault() > 0.0)
                                                 {
-                                                    builder.Append("<vCBS>" + this.F2(item2.vlr_cbs) + "</vCBS>");
+                                                    builder.Append("<vCBS>" + this.F2(itemIBSCBS.vlr_cbs) + "</vCBS>");
                                                 }
                                                 builder.Append("</gCBS>");
                                             }
@@ -1464,22 +1454,22 @@ namespace ObdeVo
                                         // The document totals use the same rules as the item. In
                                         // particular, the IBS total gets the same UF + municipal
                                         // fallback, so the summary matches the sum of the items.
-                                        num2 += this.D(item2.base_ibscbs);
-                                        num3 += this.D(item2.vlr_diferimento_uf);
-                                        num4 += this.D(item2.vlr_devolvido_uf);
-                                        num5 += this.D(item2.vlr_ibs_uf);
-                                        num6 += this.D(item2.vlr_diferimento_munic);
-                                        num7 += this.D(item2.vlr_devolvido_munic);
-                                        num8 += this.D(item2.vlr_ibs_munic);
-                                        decimal num38 = this.D(item2.vlr_total_ibs);
-                                        if (num38 <= 0M)
+                                        dTotalBaseIBSCBS += this.D(itemIBSCBS.base_ibscbs);
+                                        dTotalDiferimentoUF += this.D(itemIBSCBS.vlr_diferimento_uf);
+                                        dTotalDevolvidoUF += this.D(itemIBSCBS.vlr_devolvido_uf);
+                                        dTotalIBSUF += this.D(itemIBSCBS.vlr_ibs_uf);
+                                        dTotalDiferimentoMunic += this.D(itemIBSCBS.vlr_diferimento_munic);
+                                        dTotalDevolvidoMunic += this.D(itemIBSCBS.vlr_devolvido_munic);
+                                        dTotalIBSMunic += this.D(itemIBSCBS.vlr_ibs_munic);
+                                        decimal dIBSItem = this.D(itemIBSCBS.vlr_total_ibs);
+                                        if (dIBSItem <= 0M)
                                         {
-                                            num38 = this.D(item2.vlr_ibs_uf) + this.D(item2.vlr_ibs_munic);
+                                            dIBSItem = this.D(itemIBSCBS.vlr_ibs_uf) + this.D(itemIBSCBS.vlr_ibs_munic);
                                         }
-                                        num9 += num38;
-                                        num10 += this.D(item2.vlr_diferimento_cbs);
-                                        num11 += this.D(item2.vlr_devolvido_cbs);
-                                        num12 += this.D(item2.vlr_cbs);
+                                        dTotalIBS += dIBSItem;
+                                        dTotalDiferimentoCBS += this.D(itemIBSCBS.vlr_diferimento_cbs);
+                                        dTotalDevolvidoCBS += this.D(itemIBSCBS.vlr_devolvido_cbs);
+                                        dTotalCBS += this.D(itemIBSCBS.vlr_cbs);
                                     }
                                 }
                                 builder.Append("</imposto>");
@@ -1488,23 +1478,23 @@ namespace ObdeVo
                                 // IPI record.
                                 if (empresa.industria.ToUpper() == "S")
                                 {
-                                    GNFE_NF_Ipi ipi2 = new GNFE_NF_Ipi {
-                                        cod_empresa = header2.cod_empresa,
-                                        numr_nf = int.Parse(header2.numr_nf.ToString()),
-                                        numr_serie = header2.numr_serie,
-                                        item = list6[num16].item
+                                    GNFE_NF_Ipi filtroIPIDevol = new GNFE_NF_Ipi {
+                                        cod_empresa = item.cod_empresa,
+                                        numr_nf = int.Parse(item.numr_nf.ToString()),
+                                        numr_serie = item.numr_serie,
+                                        item = listagnfe_nf_lines[i].item
                                     };
-                                    List<GNFE_NF_Ipi> list13 = GNFE_NF_IpiFacade.Instance.ListGNFE_NF_Ipi(ipi2);
-                                    if (list13.Count > 0)
+                                    List<GNFE_NF_Ipi> listagnfe_nf_ipid = GNFE_NF_IpiFacade.Instance.ListGNFE_NF_Ipi(filtroIPIDevol);
+                                    if (listagnfe_nf_ipid.Count > 0)
                                     {
-                                        this.ImpostoDevolvido(ref builder, list13[0]);
+                                        this.ImpostoDevolvido(ref builder, listagnfe_nf_ipid[0]);
                                     }
                                 }
                                 // infAdProd is written only when non-empty. It must come after
                                 // impostoDevol and before det closes.
-                                if (list6[num16].infAdProd != string.Empty)
+                                if (listagnfe_nf_lines[i].infAdProd != string.Empty)
                                 {
-                                    builder.Append("<infAdProd>" + TextoXml(list6[num16].infAdProd) + "</infAdProd>");
+                                    builder.Append("<infAdProd>" + TextoXml(listagnfe_nf_lines[i].infAdProd) + "</infAdProd>");
                                 }
                                 builder.Append("</det>");
                             }
@@ -1512,130 +1502,130 @@ namespace ObdeVo
                             builder.Append("<ICMSTot>");
                             // ICMS totals come from the stored header, not from summing the items.
                             // The header must already agree with the item values.
-                            builder.Append("<vBC>" + ((header2.base_calc_icms.ToString() != string.Empty) ? header2.base_calc_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
-                            builder.Append("<vICMS>" + ((header2.vlr_icms.ToString() != string.Empty) ? header2.vlr_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</vICMS>");
-                            builder.Append("<vICMSDeson>" + ((header2.vICMSDeson > 0.0) ? header2.vICMSDeson.ToString("0.00").Replace(",", ".") : "0.00") + "</vICMSDeson>");
+                            builder.Append("<vBC>" + ((item.base_calc_icms.ToString() != string.Empty) ? item.base_calc_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</vBC>");
+                            builder.Append("<vICMS>" + ((item.vlr_icms.ToString() != string.Empty) ? item.vlr_icms.ToString("0.00").Replace(",", ".") : "0.00") + "</vICMS>");
+                            builder.Append("<vICMSDeson>" + ((item.vICMSDeson > 0.0) ? item.vICMSDeson.ToString("0.00").Replace(",", ".") : "0.00") + "</vICMSDeson>");
                             // The DIFAL totals are written only when the interstate final-consumer
                             // condition holds and at least one line has a CFOP starting with 2 or
                             // 6. In that case vFCP repeats vFCPUFDest.
-                            if ((header2.consumidor_final.ToUpper().Equals("S") && (header2.uf_destinatario != header2.uf_emitente) && (header2.indIEDest == "9"))
-                                && ((from p in list6
+                            if ((item.consumidor_final.ToUpper().Equals("S") && (item.uf_destinatario != item.uf_emitente) && (item.indIEDest == "9"))
+                                && ((from p in listagnfe_nf_lines
                                     where p.cod_cfop.Substring(0, 1).ToString() == "2"
-                                    select p).Count<GNFE_NF_Lines>() > 0 || (from p in list6
+                                    select p).Count<GNFE_NF_Lines>() > 0 || (from p in listagnfe_nf_lines
                                     where p.cod_cfop.Substring(0, 1).ToString() == "6"
                                     select p).Count<GNFE_NF_Lines>() > 0))
                             {
-                                builder.Append("<vFCPUFDest>" + header2.vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCPUFDest>");
-                                builder.Append("<vICMSUFDest>" + header2.vICMSUFDest.ToString("0.00").Replace(",", ".") + "</vICMSUFDest>");
-                                builder.Append("<vICMSUFRemet>" + header2.vICMSUFRemet.ToString("0.00").Replace(",", ".") + "</vICMSUFRemet>");
-                                builder.Append("<vFCP>" + header2.vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
+                                builder.Append("<vFCPUFDest>" + item.vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCPUFDest>");
+                                builder.Append("<vICMSUFDest>" + item.vICMSUFDest.ToString("0.00").Replace(",", ".") + "</vICMSUFDest>");
+                                builder.Append("<vICMSUFRemet>" + item.vICMSUFRemet.ToString("0.00").Replace(",", ".") + "</vICMSUFRemet>");
+                                builder.Append("<vFCP>" + item.vFCPUFDest.ToString("0.00").Replace(",", ".") + "</vFCP>");
                             }
                             else
                             {
-                                builder.Append("<vFCP>" + ((header2.vFCPUFDest > 0.0) ? header2.vFCPUFDest.ToString("0.00").Replace(",", ".") : "0.00") + "</vFCP>");
+                                builder.Append("<vFCP>" + ((item.vFCPUFDest > 0.0) ? item.vFCPUFDest.ToString("0.00").Replace(",", ".") : "0.00") + "</vFCP>");
                             }
-                            builder.Append("<vBCST>" + header2.VBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
-                            builder.Append("<vST>" + header2.VST.ToString("0.00").Replace(",", ".") + "</vST>");
-                            builder.Append("<vFCPST>" + header2.total_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
-                            builder.Append("<vFCPSTRet>" + header2.total_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</vFCPSTRet>");
-                            builder.Append("<vProd>" + header2.tot_produtos.ToString("0.00").Replace(",", ".") + "</vProd>");
-                            builder.Append("<vFrete>" + ((header2.tot_frete.ToString() != string.Empty) ? header2.tot_frete.ToString("0.00").Replace(",", ".") : "0.00") + "</vFrete>");
-                            builder.Append("<vSeg>" + ((header2.tot_seguro.ToString() != string.Empty) ? header2.tot_seguro.ToString("0.00").Replace(",", ".") : "0.00") + "</vSeg>");
-                            builder.Append("<vDesc>" + ((header2.tot_desconto.ToString() != string.Empty) ? header2.tot_desconto.ToString("0.00").Replace(",", ".") : "0.00") + "</vDesc>");
-                            builder.Append("<vII>" + header2.VII.ToString("0.00").Replace(",", ".") + "</vII>");
-                            builder.Append("<vIPI>" + ((header2.vlr_ipi.ToString() != string.Empty) ? header2.vlr_ipi.ToString("0.00").Replace(",", ".") : "0.00") + "</vIPI>");
-                            builder.Append("<vIPIDevol>" + header2.vlr_ipi_devolvido.ToString("0.00").Replace(",", ".") + "</vIPIDevol>");
-                            builder.Append("<vPIS>" + ((header2.tot_pis.ToString() != string.Empty) ? header2.tot_pis.ToString("0.00").Replace(",", ".") : "0.00") + "</vPIS>");
-                            builder.Append("<vCOFINS>" + ((header2.tot_cofins.ToString() != string.Empty) ? header2.tot_cofins.ToString("0.00").Replace(",", ".") : "0.00") + "</vCOFINS>");
-                            builder.Append("<vOutro>" + ((header2.tot_outros.ToString() != string.Empty) ? header2.tot_outros.ToString("0.00").Replace(",", ".") : "0.00") + "</vOutro>");
-                            builder.Append("<vNF>" + ((header2.tot_nf.ToString() != string.Empty) ? header2.tot_nf.ToString("0.00").Replace(",", ".") : "0.00") + "</vNF>");
-                            if (header2.consumidor_final.ToUpper().Equals("S"))
+                            builder.Append("<vBCST>" + item.VBCST.ToString("0.00").Replace(",", ".") + "</vBCST>");
+                            builder.Append("<vST>" + item.VST.ToString("0.00").Replace(",", ".") + "</vST>");
+                            builder.Append("<vFCPST>" + item.total_fcp_st.ToString("0.00").Replace(",", ".") + "</vFCPST>");
+                            builder.Append("<vFCPSTRet>" + item.total_fcp_ant_st.ToString("0.00").Replace(",", ".") + "</vFCPSTRet>");
+                            builder.Append("<vProd>" + item.tot_produtos.ToString("0.00").Replace(",", ".") + "</vProd>");
+                            builder.Append("<vFrete>" + ((item.tot_frete.ToString() != string.Empty) ? item.tot_frete.ToString("0.00").Replace(",", ".") : "0.00") + "</vFrete>");
+                            builder.Append("<vSeg>" + ((item.tot_seguro.ToString() != string.Empty) ? item.tot_seguro.ToString("0.00").Replace(",", ".") : "0.00") + "</vSeg>");
+                            builder.Append("<vDesc>" + ((item.tot_desconto.ToString() != string.Empty) ? item.tot_desconto.ToString("0.00").Replace(",", ".") : "0.00") + "</vDesc>");
+                            builder.Append("<vII>" + item.VII.ToString("0.00").Replace(",", ".") + "</vII>");
+                            builder.Append("<vIPI>" + ((item.vlr_ipi.ToString() != string.Empty) ? item.vlr_ipi.ToString("0.00").Replace(",", ".") : "0.00") + "</vIPI>");
+                            builder.Append("<vIPIDevol>" + item.vlr_ipi_devolvido.ToString("0.00").Replace(",", ".") + "</vIPIDevol>");
+                            builder.Append("<vPIS>" + ((item.tot_pis.ToString() != string.Empty) ? item.tot_pis.ToString("0.00").Replace(",", ".") : "0.00") + "</vPIS>");
+                            builder.Append("<vCOFINS>" + ((item.tot_cofins.ToString() != string.Empty) ? item.tot_cofins.ToString("0.00").Replace(",", ".") : "0.00") + "</vCOFINS>");
+                            builder.Append("<vOutro>" + ((item.tot_outros.ToString() != string.Empty) ? item.tot_outros.ToString("0.00").Replace(",", ".") : "0.00") + "</vOutro>");
+                            builder.Append("<vNF>" + ((item.tot_nf.ToString() != string.Empty) ? item.tot_nf.ToString("0.00").Replace(",", ".") : "0.00") + "</vNF>");
+                            if (item.consumidor_final.ToUpper().Equals("S"))
                             {
-                                builder.Append("<vTotTrib>" + ((header2.tot_impostos.ToString() != string.Empty) ? header2.tot_impostos.ToString("0.00").Replace(",", ".") : "0.00") + "</vTotTrib>");
+                                builder.Append("<vTotTrib>" + ((item.tot_impostos.ToString() != string.Empty) ? item.tot_impostos.ToString("0.00").Replace(",", ".") : "0.00") + "</vTotTrib>");
                             }
                             builder.Append("</ICMSTot>");
-                            if (flag3)
+                            if (preenche_issqn)
                             {
                                 builder.Append("<ISSQNtot>");
-                                builder.Append("<vServ>" + header2.tot_servicos.ToString("0.00").Replace(",", ".") + "</vServ>");
-                                builder.Append("<vBC>" + header2.bc_servicos.ToString("0.00").Replace(",", ".") + "</vBC>");
-                                builder.Append("<vISS>" + header2.tot_iss.ToString("0.00").Replace(",", ".") + "</vISS>");
-                                builder.Append("<vPIS>" + header2.tot_pis_ss.ToString("0.00").Replace(",", ".") + "</vPIS>");
-                                builder.Append("<vCOFINS>" + header2.tot_cofins_ss.ToString("0.00").Replace(",", ".") + "</vCOFINS>");
+                                builder.Append("<vServ>" + item.tot_servicos.ToString("0.00").Replace(",", ".") + "</vServ>");
+                                builder.Append("<vBC>" + item.bc_servicos.ToString("0.00").Replace(",", ".") + "</vBC>");
+                                builder.Append("<vISS>" + item.tot_iss.ToString("0.00").Replace(",", ".") + "</vISS>");
+                                builder.Append("<vPIS>" + item.tot_pis_ss.ToString("0.00").Replace(",", ".") + "</vPIS>");
+                                builder.Append("<vCOFINS>" + item.tot_cofins_ss.ToString("0.00").Replace(",", ".") + "</vCOFINS>");
                                 builder.Append("</ISSQNtot>");
                             }
                             // IBSCBSTot is written only when at least one accumulated amount is
                             // positive. The gIBS, gIBSUF, gIBSMun and gCBS subgroups follow the
                             // same rule for their own amounts.
-                            bool flag5 = (((num2 > 0M) || (num3 > 0M)) || ((num4 > 0M) || (num5 > 0M))) || (((num6 > 0M) || (num7 > 0M)) || ((num8 > 0M) || (num9 > 0M))) || (((num10 > 0M) || (num11 > 0M)) || (num12 > 0M));
-                            if (flag5)
+                            bool hasIBSCBS = (((dTotalBaseIBSCBS > 0M) || (dTotalDiferimentoUF > 0M)) || ((dTotalDevolvidoUF > 0M) || (dTotalIBSUF > 0M))) || (((dTotalDiferimentoMunic > 0M) || (dTotalDevolvidoMunic > 0M)) || ((dTotalIBSMunic > 0M) || (dTotalIBS > 0M))) || (((dTotalDiferimentoCBS > 0M) || (dTotalDevolvidoCBS > 0M)) || (dTotalCBS > 0M));
+                            if (hasIBSCBS)
                             {
                                 builder.Append("<IBSCBSTot>");
-                                if (num2 > 0M)
+                                if (dTotalBaseIBSCBS > 0M)
                                 {
-                                    builder.Append("<vBCIBSCBS>" + this.F2(num2) + "</vBCIBSCBS>");
+                                    builder.Append("<vBCIBSCBS>" + this.F2(dTotalBaseIBSCBS) + "</vBCIBSCBS>");
                                 }
-                                bool flag6 = (((num3 > 0M) || (num4 > 0M)) || ((num5 > 0M) || (num6 > 0M))) || (((num7 > 0M) || (num8 > 0M)) || (num9 > 0M));
-                                if (flag6)
+                                bool hasGIBS = (((dTotalDiferimentoUF > 0M) || (dTotalDevolvidoUF > 0M)) || ((dTotalIBSUF > 0M) || (dTotalDiferimentoMunic > 0M))) || (((dTotalDevolvidoMunic > 0M) || (dTotalIBSMunic > 0M)) || (dTotalIBS > 0M));
+                                if (hasGIBS)
                                 {
                                     builder.Append("<gIBS>");
-                                    bool flag7 = (num3 > 0M) || (num4 > 0M) || (num5 > 0M);
-                                    if (flag7)
+                                    bool hasGIBSUF = (dTotalDiferimentoUF > 0M) || (dTotalDevolvidoUF > 0M) || (dTotalIBSUF > 0M);
+                                    if (hasGIBSUF)
                                     {
                                         builder.Append("<gIBSUF>");
-                                        if (num3 > 0M)
+                                        if (dTotalDiferimentoUF > 0M)
                                         {
-                                            builder.Append("<vDif>" + this.F2(num3) + "</vDif>");
+                                            builder.Append("<vDif>" + this.F2(dTotalDiferimentoUF) + "</vDif>");
                                         }
-                                        if (num4 > 0M)
+                                        if (dTotalDevolvidoUF > 0M)
                                         {
-                                            builder.Append("<vDevTrib>" + this.F2(num4) + "</vDevTrib>");
+                                            builder.Append("<vDevTrib>" + this.F2(dTotalDevolvidoUF) + "</vDevTrib>");
                                         }
-                                        if (num5 > 0M)
+                                        if (dTotalIBSUF > 0M)
                                         {
-                                            builder.Append("<vIBSUF>" + this.F2(num5) + "</vIBSUF>");
+                                            builder.Append("<vIBSUF>" + this.F2(dTotalIBSUF) + "</vIBSUF>");
                                         }
                                         builder.Append("</gIBSUF>");
                                     }
-                                    bool flag8 = (num6 > 0M) || (num7 > 0M) || (num8 > 0M);
-                                    if (flag8)
+                                    bool hasGIBSMun = (dTotalDiferimentoMunic > 0M) || (dTotalDevolvidoMunic > 0M) || (dTotalIBSMunic > 0M);
+                                    if (hasGIBSMun)
                                     {
                                         builder.Append("<gIBSMun>");
-                                        if (num6 > 0M)
+                                        if (dTotalDiferimentoMunic > 0M)
                                         {
-                                            builder.Append("<vDif>" + this.F2(num6) + "</vDif>");
+                                            builder.Append("<vDif>" + this.F2(dTotalDiferimentoMunic) + "</vDif>");
                                         }
-                                        if (num7 > 0M)
+                                        if (dTotalDevolvidoMunic > 0M)
                                         {
-                                            builder.Append("<vDevTrib>" + this.F2(num7) + "</vDevTrib>");
+                                            builder.Append("<vDevTrib>" + this.F2(dTotalDevolvidoMunic) + "</vDevTrib>");
                                         }
-                                        if (num8 > 0M)
+                                        if (dTotalIBSMunic > 0M)
                                         {
-                                            builder.Append("<vIBSMun>" + this.F2(num8) + "</vIBSMun>");
+                                            builder.Append("<vIBSMun>" + this.F2(dTotalIBSMunic) + "</vIBSMun>");
                                         }
                                         builder.Append("</gIBSMun>");
                                     }
-                                    if (num9 > 0M)
+                                    if (dTotalIBS > 0M)
                                     {
-                                        builder.Append("<vIBS>" + this.F2(num9) + "</vIBS>");
+                                        builder.Append("<vIBS>" + this.F2(dTotalIBS) + "</vIBS>");
                                     }
                                     builder.Append("</gIBS>");
                                 }
-                                bool flag9 = (num10 > 0M) || (num11 > 0M) || (num12 > 0M);
-                                if (flag9)
+                                bool hasGCBS = (dTotalDiferimentoCBS > 0M) || (dTotalDevolvidoCBS > 0M) || (dTotalCBS > 0M);
+                                if (hasGCBS)
                                 {
                                     builder.Append("<gCBS>");
-                                    if (num10 > 0M)
+                                    if (dTotalDiferimentoCBS > 0M)
                                     {
-                                        builder.Append("<vDif>" + this.F2(num10) + "</vDif>");
+                                        builder.Append("<vDif>" + this.F2(dTotalDiferimentoCBS) + "</vDif>");
                                     }
-                                    if (num11 > 0M)
+                                    if (dTotalDevolvidoCBS > 0M)
                                     {
-                                        builder.Append("<vDevTrib>" + this.F2(num11) + "</vDevTrib>");
+                                        builder.Append("<vDevTrib>" + this.F2(dTotalDevolvidoCBS) + "</vDevTrib>");
                                     }
-                                    if (num12 > 0M)
+                                    if (dTotalCBS > 0M)
                                     {
-                                        builder.Append("<vCBS>" + this.F2(num12) + "</vCBS>");
+                                        builder.Append("<vCBS>" + this.F2(dTotalCBS) + "</vCBS>");
                                     }
                                     builder.Append("</gCBS>");
                                 }
@@ -1644,50 +1634,50 @@ namespace ObdeVo
                             builder.Append("</total>");
                             builder.Append("<transp>");
                             // An empty freight mode is written as 9.
-                            builder.Append("<modFrete>" + ((header2.tp_frete.ToString() != string.Empty) ? header2.tp_frete.ToString() : "9") + "</modFrete>");
+                            builder.Append("<modFrete>" + ((item.tp_frete.ToString() != string.Empty) ? item.tp_frete.ToString() : "9") + "</modFrete>");
                             // A carrier with both CNPJ and name is always written first. Without
                             // one, mode 0 writes the issuer as carrier, mode 1 writes the
                             // recipient, and mode 2 writes the carrier's CPF or CNPJ.
-                            if ((header2.cnpj_transp != string.Empty) && (header2.nome_transp != string.Empty))
+                            if ((item.cnpj_transp != string.Empty) && (item.nome_transp != string.Empty))
                             {
                                 builder.Append("<transporta>");
-                                builder.Append("<CNPJ>" + header2.cnpj_transp + "</CNPJ>");
-                                builder.Append("<xNome>" + TextoXml(header2.nome_transp) + "</xNome>");
-                                builder.Append("<IE>" + ((header2.inscr_est_transp != string.Empty) ? header2.inscr_est_transp : "ISENTO") + "</IE>");
-                                builder.Append("<xEnder>" + TextoXml(header2.endereco_transp) + "</xEnder>");
-                                builder.Append("<xMun>" + TextoXml(header2.municipio_transp) + "</xMun>");
-                                builder.Append("<UF>" + header2.uf_transp + "</UF>");
+                                builder.Append("<CNPJ>" + item.cnpj_transp + "</CNPJ>");
+                                builder.Append("<xNome>" + TextoXml(item.nome_transp) + "</xNome>");
+                                builder.Append("<IE>" + ((item.inscr_est_transp != string.Empty) ? item.inscr_est_transp : "ISENTO") + "</IE>");
+                                builder.Append("<xEnder>" + TextoXml(item.endereco_transp) + "</xEnder>");
+                                builder.Append("<xMun>" + TextoXml(item.municipio_transp) + "</xMun>");
+                                builder.Append("<UF>" + item.uf_transp + "</UF>");
                                 builder.Append("</transporta>");
                             }
-                            else if (header2.tp_frete.ToString() == "0")
+                            else if (item.tp_frete.ToString() == "0")
                             {
                                 builder.Append("<transporta>");
-                                builder.Append("<CNPJ>" + header2.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
-                                builder.Append("<xNome>" + TextoXml(header2.nome_razao_emitente) + "</xNome>");
-                                builder.Append("<IE>" + ((header2.inscr_est_emitente != string.Empty) ? header2.inscr_est_emitente : "ISENTO") + "</IE>");
-                                builder.Append("<xEnder>" + TextoXml(header2.logradouro_emitente) + "</xEnder>");
-                                builder.Append("<xMun>" + TextoXml(header2.nome_cida_emitente) + "</xMun>");
-                                builder.Append("<UF>" + header2.uf_emitente + "</UF>");
+                                builder.Append("<CNPJ>" + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "") + "</CNPJ>");
+                                builder.Append("<xNome>" + TextoXml(item.nome_razao_emitente) + "</xNome>");
+                                builder.Append("<IE>" + ((item.inscr_est_emitente != string.Empty) ? item.inscr_est_emitente : "ISENTO") + "</IE>");
+                                builder.Append("<xEnder>" + TextoXml(item.logradouro_emitente) + "</xEnder>");
+                                builder.Append("<xMun>" + TextoXml(item.nome_cida_emitente) + "</xMun>");
+                                builder.Append("<UF>" + item.uf_emitente + "</UF>");
                                 builder.Append("</transporta>");
                             }
-                            else if (header2.tp_frete.ToString() == "1")
+                            else if (item.tp_frete.ToString() == "1")
                             {
                                 builder.Append("<transporta>");
-                                if ((header2.cnpj_destinatario != null) && !header2.cnpj_destinatario.Equals(string.Empty))
+                                if ((item.cnpj_destinatario != null) && !item.cnpj_destinatario.Equals(string.Empty))
                                 {
-                                    builder.Append("<CNPJ>" + header2.cnpj_destinatario + "</CNPJ>");
+                                    builder.Append("<CNPJ>" + item.cnpj_destinatario + "</CNPJ>");
                                 }
-                                else if ((header2.cpf_destinatario != null) && !header2.cpf_destinatario.Equals(string.Empty))
+                                else if ((item.cpf_destinatario != null) && !item.cpf_destinatario.Equals(string.Empty))
                                 {
-                                    builder.Append("<CPF>" + header2.cpf_destinatario + "</CPF>");
+                                    builder.Append("<CPF>" + item.cpf_destinatario + "</CPF>");
                                 }
-                                builder.Append("<xNome>" + TextoXml(header2.nome_razao_destinatario) + "</xNome>");
-                                builder.Append("<IE>" + ((header2.inscr_est_destinatario != string.Empty) ? header2.inscr_est_destinatario : "ISENTO") + "</IE>");
-                                builder.Append("<xEnder>" + TextoXml(header2.logradouro_destinatario) + "</xEnder>");
-                                builder.Append("<xMun>" + TextoXml(header2.nome_cida_destinatario) + "</xMun>");
-                                if (header2.nome_cida_destinatario.ToUpper() != "EXTERIOR")
+                                builder.Append("<xNome>" + TextoXml(item.nome_razao_destinatario) + "</xNome>");
+                                builder.Append("<IE>" + ((item.inscr_est_destinatario != string.Empty) ? item.inscr_est_destinatario : "ISENTO") + "</IE>");
+                                builder.Append("<xEnder>" + TextoXml(item.logradouro_destinatario) + "</xEnder>");
+                                builder.Append("<xMun>" + TextoXml(item.nome_cida_destinatario) + "</xMun>");
+                                if (item.nome_cida_destinatario.ToUpper() != "EXTERIOR")
                                 {
-                                    builder.Append("<UF>" + header2.uf_destinatario + "</UF>");
+                                    builder.Append("<UF>" + item.uf_destinatario + "</UF>");
                                 }
                                 else
                                 {
@@ -1695,92 +1685,92 @@ namespace ObdeVo
                                 }
                                 builder.Append("</transporta>");
                             }
-                            else if (header2.tp_frete.ToString() == "2")
+                            else if (item.tp_frete.ToString() == "2")
                             {
                                 builder.Append("<transporta>");
-                                if (!string.IsNullOrEmpty(header2.cpf_transp))
+                                if (!string.IsNullOrEmpty(item.cpf_transp))
                                 {
-                                    builder.Append("<CPF>" + header2.cpf_transp + "</CPF>");
+                                    builder.Append("<CPF>" + item.cpf_transp + "</CPF>");
                                 }
                                 else
                                 {
-                                    builder.Append("<CNPJ>" + header2.cnpj_transp + "</CNPJ>");
+                                    builder.Append("<CNPJ>" + item.cnpj_transp + "</CNPJ>");
                                 }
-                                builder.Append("<xNome>" + TextoXml(header2.nome_transp) + "</xNome>");
-                                builder.Append("<IE>" + ((header2.inscr_est_transp != string.Empty) ? header2.inscr_est_transp : "ISENTO") + "</IE>");
-                                builder.Append("<xEnder>" + TextoXml(header2.endereco_transp) + "</xEnder>");
-                                builder.Append("<UF>" + header2.uf_transp + "</UF>");
+                                builder.Append("<xNome>" + TextoXml(item.nome_transp) + "</xNome>");
+                                builder.Append("<IE>" + ((item.inscr_est_transp != string.Empty) ? item.inscr_est_transp : "ISENTO") + "</IE>");
+                                builder.Append("<xEnder>" + TextoXml(item.endereco_transp) + "</xEnder>");
+                                builder.Append("<UF>" + item.uf_transp + "</UF>");
                                 builder.Append("</transporta>");
                             }
                             builder.Append("<vol>");
-                            builder.Append("<qVol>" + header2.qtde_transp.ToString() + "</qVol>");
-                            builder.Append("<esp>" + TextoXml(((header2.especie_transp.ToString() != string.Empty) ? header2.especie_transp.ToString() : ".")) + "</esp>");
-                            builder.Append("<marca>" + TextoXml(((header2.marca_transp.ToString() != string.Empty) ? header2.marca_transp.ToString() : ".")) + "</marca>");
-                            // num16 is free again once the item loop ends. nVol is the transported
+                            builder.Append("<qVol>" + item.qtde_transp.ToString() + "</qVol>");
+                            builder.Append("<esp>" + TextoXml(((item.especie_transp.ToString() != string.Empty) ? item.especie_transp.ToString() : ".")) + "</esp>");
+                            builder.Append("<marca>" + TextoXml(((item.marca_transp.ToString() != string.Empty) ? item.marca_transp.ToString() : ".")) + "</marca>");
+                            // i is free again once the item loop ends. nVol is the transported
                             // quantity truncated to an integer.
-                            num16 = Convert.ToInt32(header2.qtde_transp);
-                            builder.Append("<nVol>" + num16.ToString() + "</nVol>");
-                            builder.Append("<pesoL>" + header2.peso_liquido_transp.ToString("0.000").Replace(",", ".") + "</pesoL>");
-                            builder.Append("<pesoB>" + header2.peso_bruto_transp.ToString("0.000").Replace(",", ".") + "</pesoB>");
+                            i = Convert.ToInt32(item.qtde_transp);
+                            builder.Append("<nVol>" + i.ToString() + "</nVol>");
+                            builder.Append("<pesoL>" + item.peso_liquido_transp.ToString("0.000").Replace(",", ".") + "</pesoL>");
+                            builder.Append("<pesoB>" + item.peso_bruto_transp.ToString("0.000").Replace(",", ".") + "</pesoB>");
                             builder.Append("</vol>");
                             builder.Append("</transp>");
                             // Billing (cobr) applies only to normal invoices (finNFe 1). It is
                             // written only if at least one installment has payment code 15 or 99.
-                            if (header2.finNFE == "1")
+                            if (item.finNFE == "1")
                             {
-                                GNFE_NF_Duplicatas duplicatas1 = new GNFE_NF_Duplicatas {
-                                    cod_empresa = header2.cod_empresa,
-                                    numr_nf = int.Parse(header2.numr_nf.ToString()),
-                                    numr_serie = header2.numr_serie
+                                GNFE_NF_Duplicatas filtroGduplic = new GNFE_NF_Duplicatas {
+                                    cod_empresa = item.cod_empresa,
+                                    numr_nf = int.Parse(item.numr_nf.ToString()),
+                                    numr_serie = item.numr_serie
                                 };
-                                List<GNFE_NF_Duplicatas> list14 = GNFE_NF_DuplicatasFacade.Instance.ListGNFE_NF_Lines(duplicatas1);
-                                if (list14.Count > 0)
+                                List<GNFE_NF_Duplicatas> listagnfe_nf_duplic = GNFE_NF_DuplicatasFacade.Instance.ListGNFE_NF_Lines(filtroGduplic);
+                                if (listagnfe_nf_duplic.Count > 0)
                                 {
-                                    bool flag11 = false;
-                                    foreach (GNFE_NF_Duplicatas duplicatas2 in list14)
+                                    bool tem_cobranca = false;
+                                    foreach (GNFE_NF_Duplicatas dup in listagnfe_nf_duplic)
                                     {
-                                        if ((duplicatas2.codigo_sefaz == "15") || (duplicatas2.codigo_sefaz == "99"))
+                                        if ((dup.codigo_sefaz == "15") || (dup.codigo_sefaz == "99"))
                                         {
-                                            flag11 = true;
+                                            tem_cobranca = true;
                                         }
                                     }
-                                    if (flag11)
+                                    if (tem_cobranca)
                                     {
                                         builder.Append("<cobr>");
                                         // vOrig and vLiq add up every installment, including those
                                         // whose code is not 15 or 99. vDesc is always 0.
-                                        double num39 = 0.0;
-                                        foreach (GNFE_NF_Duplicatas duplicatas3 in list14)
+                                        double vl_total_fatura = 0.0;
+                                        foreach (GNFE_NF_Duplicatas dup in listagnfe_nf_duplic)
                                         {
-                                            if (duplicatas3.vlr_dupl.ToString() != string.Empty)
+                                            if (dup.vlr_dupl.ToString() != string.Empty)
                                             {
-                                                num39 += duplicatas3.vlr_dupl;
+                                                vl_total_fatura += dup.vlr_dupl;
                                             }
                                         }
                                         // nFat is the first installment's number up to the first
                                         // "/"; for example, "1234/2" gives "1234".
-                                        string str8 = list14[0].numr_dupl;
-                                        if (str8.Contains("/"))
+                                        string fatura = listagnfe_nf_duplic[0].numr_dupl;
+                                        if (fatura.Contains("/"))
                                         {
                                             char[] separator = new char[] { '/' };
-                                            str8 = str8.Split(separator)[0];
+                                            fatura = fatura.Split(separator)[0];
                                         }
                                         builder.Append("<fat>");
-                                        builder.Append("<nFat>" + str8 + "</nFat>");
-                                        builder.Append("<vOrig>" + double.Parse(num39.ToString()).ToString("0.00").Replace(",", ".") + "</vOrig>");
+                                        builder.Append("<nFat>" + fatura + "</nFat>");
+                                        builder.Append("<vOrig>" + double.Parse(vl_total_fatura.ToString()).ToString("0.00").Replace(",", ".") + "</vOrig>");
                                         builder.Append("<vDesc>0</vDesc>");
-                                        builder.Append("<vLiq>" + double.Parse(num39.ToString()).ToString("0.00").Replace(",", ".") + "</vLiq>");
+                                        builder.Append("<vLiq>" + double.Parse(vl_total_fatura.ToString()).ToString("0.00").Replace(",", ".") + "</vLiq>");
                                         builder.Append("</fat>");
-                                        foreach (GNFE_NF_Duplicatas duplicatas4 in list14)
+                                        foreach (GNFE_NF_Duplicatas dup in listagnfe_nf_duplic)
                                         {
-                                            if ((duplicatas4.codigo_sefaz == "15") || (duplicatas4.codigo_sefaz == "99"))
+                                            if ((dup.codigo_sefaz == "15") || (dup.codigo_sefaz == "99"))
                                             {
                                                 builder.Append("<dup>");
                                                 // nDup is the installment item padded to 3 digits,
                                                 // for example "001".
-                                                builder.Append("<nDup>" + duplicatas4.item.ToString("000") + "</nDup>");
-                                                builder.Append("<dVenc>" + DateTime.Parse(duplicatas4.dt_vencimento.ToString()).ToString("yyyy-MM-dd") + "</dVenc>");
-                                                builder.Append("<vDup>" + ((duplicatas4.vlr_dupl.ToString() != string.Empty) ? double.Parse(duplicatas4.vlr_dupl.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vDup>");
+                                                builder.Append("<nDup>" + dup.item.ToString("000") + "</nDup>");
+                                                builder.Append("<dVenc>" + DateTime.Parse(dup.dt_vencimento.ToString()).ToString("yyyy-MM-dd") + "</dVenc>");
+                                                builder.Append("<vDup>" + ((dup.vlr_dupl.ToString() != string.Empty) ? double.Parse(dup.vlr_dupl.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vDup>");
                                                 builder.Append("</dup>");
                                             }
                                         }
@@ -1788,48 +1778,42 @@ namespace ObdeVo
                                     }
                                 }
                             }
-                            GNFE_NF_Duplicatas duplicatas5 = new GNFE_NF_Duplicatas {
-                                cod_empresa = header2.cod_empresa,
-                                numr_nf = int.Parse(header2.numr_nf.ToString()),
-                                numr_serie = header2.numr_serie
+                            GNFE_NF_Duplicatas filtroGformapgto = new GNFE_NF_Duplicatas {
+                                cod_empresa = item.cod_empresa,
+                                numr_nf = int.Parse(item.numr_nf.ToString()),
+                                numr_serie = item.numr_serie
                             };
                             // Every installment becomes a detPag, for any finNFe. With no
                             // installments, a single detPag with tPag 90 and a value of 0.00 is
                             // written.
-                            List<GNFE_NF_Duplicatas> list15 = GNFE_NF_DuplicatasFacade.Instance.ListGNFE_NF_Lines(duplicatas5);
-                            if (list15.Count > 0)
+                            List<GNFE_NF_Duplicatas> listagnfeformapgto = GNFE_NF_DuplicatasFacade.Instance.ListGNFE_NF_Lines(filtroGformapgto);
+                            if (listagnfeformapgto.Count > 0)
                             {
                                 builder.Append("<pag>");
-                                foreach (GNFE_NF_Duplicatas duplicatas6 in list15)
+                                foreach (GNFE_NF_Duplicatas dup in listagnfeformapgto)
                                 {
                                     builder.Append("<detPag>");
-                                    DateTime? dt_vencimento = duplicatas6.dt_vencimento;
-                                    DateTime now;
                                     // indPag is 1 when the due date is after today and 0
                                     // otherwise. It is omitted when there is no due date.
-                                    if (dt_vencimento != null)
+                                    if (dup.dt_vencimento != null)
                                     {
-                                        dt_vencimento = duplicatas6.dt_vencimento;
-                                        now = dt_vencimento.Value;
-                                        DateTime date = now.Date;
-                                        now = DateTime.Now;
-                                        builder.Append("<indPag>" + ((date > now.Date) ? "1" : "0") + "</indPag>");
+                                        builder.Append("<indPag>" + ((dup.dt_vencimento.Value.Date > DateTime.Now.Date) ? "1" : "0") + "</indPag>");
                                     }
-                                    builder.Append("<tPag>" + duplicatas6.codigo_sefaz + "</tPag>");
+                                    builder.Append("<tPag>" + dup.codigo_sefaz + "</tPag>");
                                     // Code 99 also needs the description in xPag.
-                                    if (duplicatas6.codigo_sefaz.Equals("99"))
+                                    if (dup.codigo_sefaz.Equals("99"))
                                     {
-                                        builder.Append("<xPag>" + TextoXml(duplicatas6.descricao_pagto) + "</xPag>");
+                                        builder.Append("<xPag>" + TextoXml(dup.descricao_pagto) + "</xPag>");
                                     }
-                                    builder.Append("<vPag>" + ((duplicatas6.vlr_dupl.ToString() != string.Empty) ? double.Parse(duplicatas6.vlr_dupl.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vPag>");
+                                    builder.Append("<vPag>" + ((dup.vlr_dupl.ToString() != string.Empty) ? double.Parse(dup.vlr_dupl.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vPag>");
                                     // Codes 03 and 04 get the card group.
-                                    if (duplicatas6.codigo_sefaz.Equals("03") || duplicatas6.codigo_sefaz.Equals("04"))
+                                    if (dup.codigo_sefaz.Equals("03") || dup.codigo_sefaz.Equals("04"))
                                     {
                                         builder.Append("<card>");
-                                        builder.Append("<tpIntegra>" + duplicatas6.tpintegra_card + "</tpIntegra>");
-                                        builder.Append("<CNPJ>" + duplicatas6.cnpj_card + "</CNPJ>");
-                                        builder.Append("<tBand>" + duplicatas6.tband_card + "</tBand>");
-                                        builder.Append("<cAut>" + duplicatas6.autorizacao_card + "</cAut>");
+                                        builder.Append("<tpIntegra>" + dup.tpintegra_card + "</tpIntegra>");
+                                        builder.Append("<CNPJ>" + dup.cnpj_card + "</CNPJ>");
+                                        builder.Append("<tBand>" + dup.tband_card + "</tBand>");
+                                        builder.Append("<cAut>" + dup.autorizacao_card + "</cAut>");
                                         builder.Append("</card>");
                                     }
                                     builder.Append("</detPag>");
@@ -1845,45 +1829,45 @@ namespace ObdeVo
                                 builder.Append("</detPag>");
                                 builder.Append("</pag>");
                             }
-                            if((header2.indPres == "2") || (header2.indPres == "3") || (header2.indPres == "4") || (header2.indPres == "9")){
-                                if (!header2.cnpj_intermediador.Equals("") && !header2.nome_intermediador.Equals("")){
+                            if((item.indPres == "2") || (item.indPres == "3") || (item.indPres == "4") || (item.indPres == "9")){
+                                if (!item.cnpj_intermediador.Equals("") && !item.nome_intermediador.Equals("")){
                                     builder.Append("<infIntermed>");
-                                    builder.Append("<CNPJ>" + header2.cnpj_intermediador + "</CNPJ>");
-                                    builder.Append("<idCadIntTran>" + TextoXml(header2.nome_intermediador) + "</idCadIntTran>");
+                                    builder.Append("<CNPJ>" + item.cnpj_intermediador + "</CNPJ>");
+                                    builder.Append("<idCadIntTran>" + TextoXml(item.nome_intermediador) + "</idCadIntTran>");
                                     builder.Append("</infIntermed>");
                                 }
                             }
 
                             // infAdic is written only when the complementary message is not blank.
                             // Line breaks become spaces.
-                            if (header2.msg_complementar.Trim() != string.Empty)
+                            if (item.msg_complementar.Trim() != string.Empty)
                             {
                                 builder.Append("<infAdic>");
-                                builder.Append("<infCpl>" + TextoXml(header2.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
+                                builder.Append("<infCpl>" + TextoXml(item.msg_complementar.ToString().Replace("\r\n", " ")) + "</infCpl>");
                                 builder.Append("</infAdic>");
                             }
                             // The technical contact group follows infAdic and comes before exporta
                             // and compra, as the layout order requires.
-                            this.InformacoesDoResponsavelTecnico(ref builder, header2.uf_emitente);
+                            this.InformacoesDoResponsavelTecnico(ref builder, item.uf_emitente);
 
                             // exporta is written only when both the shipping UF and the shipping
                             // location are filled.
-                            if (header2.uf_embarque != null && header2.uf_embarque != string.Empty && header2.local_embarque != null && header2.local_embarque != string.Empty){
+                            if (item.uf_embarque != null && item.uf_embarque != string.Empty && item.local_embarque != null && item.local_embarque != string.Empty){
                                 builder.Append("<exporta>");
-                                builder.Append("<UFSaidaPais>" + header2.uf_embarque + "</UFSaidaPais>");
-                                builder.Append("<xLocExporta>" + TextoXml(header2.local_embarque) + "</xLocExporta>");
+                                builder.Append("<UFSaidaPais>" + item.uf_embarque + "</UFSaidaPais>");
+                                builder.Append("<xLocExporta>" + TextoXml(item.local_embarque) + "</xLocExporta>");
                                 builder.Append("</exporta>");
                             }
-                            if(header2.pedido_compra_cli != null && header2.pedido_compra_cli != string.Empty)
+                            if(item.pedido_compra_cli != null && item.pedido_compra_cli != string.Empty)
                             {
                                 builder.Append("<compra>");
-                                builder.Append("<xPed>" + TextoXml(header2.pedido_compra_cli.Trim()) + "</xPed>");
+                                builder.Append("<xPed>" + TextoXml(item.pedido_compra_cli.Trim()) + "</xPed>");
                                 builder.Append("</compra>");
                             }
                             builder.Append("</infNFe>");
                             builder.Append("</NFe>");
-                            XmlDocument document2 = new XmlDocument { XmlResolver = null };
-                            document2.LoadXml(builder.ToString());
+                            XmlDocument Doc = new XmlDocument { XmlResolver = null };
+                            Doc.LoadXml(builder.ToString());
                             try
                             {
                                 if (!Directory.Exists(sCaminhoGravarXML))
@@ -1893,7 +1877,7 @@ namespace ObdeVo
                                 // A fixed temp.xml is used as the working file. Two calls sharing
                                 // the same folder at the same time would overwrite each other's
                                 // file.
-                                document2.Save(sCaminhoGravarXML + @"\temp.xml");
+                                Doc.Save(sCaminhoGravarXML + @"\temp.xml");
                                 iArquivosGerados++;
                                 sArquivoGerado = sCaminhoGravarXML + @"\temp.xml";
                                 // The ID list is prepared before signing, and signing happens on
@@ -1905,8 +1889,8 @@ namespace ObdeVo
                                 // Order matters: the file must be signed before the receipt step
                                 // reads it, and the distribution file is built from the signed XML
                                 // and the receipt file. Its path replaces sArquivoGerado.
-                                string sNomeArquivoRecibo = this.ReciboXMLNFE_4_0(sArquivoGerado, s + str3);
-                                sArquivoGerado = this.CriarXmlDistribuicao_4_0(this.RetornarStringXML(sArquivoGerado), sNomeArquivoRecibo, sCaminhoGravarXML, s + str3);
+                                string sNomeArquivoRecibo = this.ReciboXMLNFE_4_0(sArquivoGerado, cNumeroNota + sDigito);
+                                sArquivoGerado = this.CriarXmlDistribuicao_4_0(this.RetornarStringXML(sArquivoGerado), sNomeArquivoRecibo, sCaminhoGravarXML, cNumeroNota + sDigito);
                                 try
                                 {
                                     // Failure to delete the temp file is ignored. The distribution
@@ -1917,11 +1901,11 @@ namespace ObdeVo
                                 {
                                 }
                             }
-                            catch (Exception exception3)
+                            catch (Exception ex)
                             {
                                 // Errors from saving, signing or building the distribution file
                                 // are wrapped with only the inner message.
-                                throw new Exception("Erro ao criar o arquivo: " + exception3.Message);
+                                throw new Exception("Erro ao criar o arquivo: " + ex.Message);
                             }
                         }
                     }
