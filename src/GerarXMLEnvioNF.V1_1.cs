@@ -81,18 +81,18 @@ namespace ObdeVo
                 foreach (GNFE_NF_Header nf in oListGNFE_NF_Header)
                 {
                     //v3p11
-                    String cDigito = nf.cod_municio_uf.Substring(0, 2).ToString() + nf.data_emissao.ToString("yyMM") + nf.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(nf.numr_serie.ToString()).ToString("000") + int.Parse(nf.numr_nf.ToString()).ToString("000000000") + int.Parse(nf.numr_nf.ToString()).ToString("000000000");
+                    String strChaveAcesso = nf.cod_municio_uf.Substring(0, 2).ToString() + nf.data_emissao.ToString("yyMM") + nf.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(nf.numr_serie.ToString()).ToString("000") + int.Parse(nf.numr_nf.ToString()).ToString("000000000") + int.Parse(nf.numr_nf.ToString()).ToString("000000000");
                     // GerarDigito's result is appended to the Id and to the file name, and is
                     // written as cDV. All three carry the same digit as long as this one value is
                     // reused.
-                    String tmpchave = uni.GerarDigito(cDigito).ToString();
+                    String sDigito = uni.GerarDigito(strChaveAcesso).ToString();
                     // Each note gets a fresh builder, so no text carries over from one document to
                     // the next.
                     StringBuilder sBuilder = new StringBuilder();
                     sBuilder.Append("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
                     // Id is "NFe" followed by the 43-character body and the digit, 44 characters
                     // of key in all. The saved file names below use the same key.
-                    sBuilder.Append("<infNFe versao=\"1.10\" Id=\"NFe" + cDigito + tmpchave + "\" >");
+                    sBuilder.Append("<infNFe versao=\"1.10\" Id=\"NFe" + strChaveAcesso + sDigito + "\" >");
                     sBuilder.Append("<ide>");
                     sBuilder.Append("<cUF>" + nf.cod_municio_uf.Substring(0, 2) + "</cUF>");
                     // cNF is numr_nf padded to nine digits, the same text used in the key.
@@ -128,8 +128,8 @@ namespace ObdeVo
                     sBuilder.Append("<tpImp>" + (oListEmpresa[0].layout_danfe.Equals("R") ? "1" : "2") + "</tpImp>");
                     sBuilder.Append("<tpEmis>1</tpEmis>");
                     // This must equal the last character of the Id, and it does because both come
-                    // from tmpchave.
-                    sBuilder.Append("<cDV>" + tmpchave + "</cDV>");
+                    // from sDigito.
+                    sBuilder.Append("<cDV>" + sDigito + "</cDV>");
                     sBuilder.Append("<tpAmb>" + oListEmpresa[0].tipo_ambiente_nfe.ToString() + "</tpAmb>");
                     //NNN  finNFe= Finalidade da Emissﾃ｣o da NF-e (NT2011/004)
                     //1 ?- Normal;
@@ -992,14 +992,14 @@ namespace ObdeVo
                         {
                             sBuilder.Append("<cobr>");
 
-                            foreach (GNFE_NF_Duplicatas odN in oListGNFE_NF_Duplicatas)
+                            foreach (GNFE_NF_Duplicatas oItemDup in oListGNFE_NF_Duplicatas)
                             {
                                 sBuilder.Append("<dup>");
-                                sBuilder.Append("<nDup>" + odN.numr_dupl + "</nDup>");								//TAG: nDup. Numerar fatura ou duplicata. sendo exibido quando for [Sim]. (Buscar na tabela VTableClientTitulo (Campo Docto_Cobr).
+                                sBuilder.Append("<nDup>" + oItemDup.numr_dupl + "</nDup>");								//TAG: nDup. Numerar fatura ou duplicata. sendo exibido quando for [Sim]. (Buscar na tabela VTableClientTitulo (Campo Docto_Cobr).
                                 // The date goes to text and back in the current culture before
                                 // being written as yyyy-MM-dd.
-                                sBuilder.Append("<dVenc>" + DateTime.Parse(odN.dt_vencimento.ToString()).ToString("yyyy-MM-dd") + "</dVenc>");					//Buscar na tabela VTableClientTitulo (Campo Vencimento)
-                                sBuilder.Append("<vDup>" + (odN.vlr_dupl.ToString() != string.Empty ? double.Parse(odN.vlr_dupl.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vDup>");							//TAG: vDup. Informar o valor da Fatura ou Duplicata.
+                                sBuilder.Append("<dVenc>" + DateTime.Parse(oItemDup.dt_vencimento.ToString()).ToString("yyyy-MM-dd") + "</dVenc>");					//Buscar na tabela VTableClientTitulo (Campo Vencimento)
+                                sBuilder.Append("<vDup>" + (oItemDup.vlr_dupl.ToString() != string.Empty ? double.Parse(oItemDup.vlr_dupl.ToString()).ToString("0.00").Replace(",", ".") : "0.00") + "</vDup>");							//TAG: vDup. Informar o valor da Fatura ou Duplicata.
                                 sBuilder.Append("</dup>");
                             }
                             sBuilder.Append("</cobr>");
@@ -1033,12 +1033,12 @@ namespace ObdeVo
                         // CreateDirectory also creates any missing parent folders.
                         if (!Directory.Exists(ConfiguracaoApp.vPastaXMLEnvio))
                         {
-                            DirectoryInfo di = Directory.CreateDirectory(ConfiguracaoApp.vPastaXMLEnvio);
+                            Directory.CreateDirectory(ConfiguracaoApp.vPastaXMLEnvio);
                         }
                         // Save replaces an existing file of the same name, so running again for
                         // the same note overwrites it.
-                        XmlNFeCreated.Save(ConfiguracaoApp.vPastaXMLEnvio + @"\" + cDigito + tmpchave + ExtXml.Nfe);
-                        sArquivoGerado = ConfiguracaoApp.vPastaXMLEnvio + @"\" + cDigito + tmpchave + ExtXml.Nfe;
+                        XmlNFeCreated.Save(ConfiguracaoApp.vPastaXMLEnvio + @"\" + strChaveAcesso + sDigito + ExtXml.Nfe);
+                        sArquivoGerado = ConfiguracaoApp.vPastaXMLEnvio + @"\" + strChaveAcesso + sDigito + ExtXml.Nfe;
                     }
                     #endregion
                     #region Se for Gravar a NF na Pasta de Aguardando Assinatura
@@ -1048,17 +1048,17 @@ namespace ObdeVo
                         {
                             if (!Directory.Exists(sCaminhoGravarXML))
                             {
-                                DirectoryInfo di = Directory.CreateDirectory(sCaminhoGravarXML);
+                                Directory.CreateDirectory(sCaminhoGravarXML);
                             }
                             // The name is the 44-character key followed by "-proc-NFe.xml".
                             // Running again for the same note overwrites the file.
-                            XmlNFeCreated.Save(sCaminhoGravarXML +"\\" + cDigito + tmpchave + "-proc-NFe.xml");
+                            XmlNFeCreated.Save(sCaminhoGravarXML +"\\" + strChaveAcesso + sDigito + "-proc-NFe.xml");
 
                             // The count and sArquivoGerado are set after Save succeeds but before
                             // signing. When AssinarXML throws, the caller still holds the count
                             // and path of the unsigned file that was written.
                             iArquivosGerados += 1;
-                            sArquivoGerado = sCaminhoGravarXML + @"\" + cDigito + tmpchave + "-proc-NFe.xml";
+                            sArquivoGerado = sCaminhoGravarXML + @"\" + strChaveAcesso + sDigito + "-proc-NFe.xml";
 
                             // This is called once per document, always ahead of AssinarXML.
                             SchemaXML.CriarListaIDXML();

@@ -172,57 +172,57 @@ namespace ObdeVo
                 oSbBuffer.Append("<IE>" + TextoXml(oItem.inscr_est_destinatario.ToString() != string.Empty ? oItem.inscr_est_destinatario.ToString() : "ISENTO") + "</IE>");
                 oSbBuffer.Append("</dest>");
 
-                GNFE_NF_Lines oNota = new GNFE_NF_Lines();
-                oNota.cod_empresa = oItem.cod_empresa;
+                GNFE_NF_Lines oGNFE_NF_Lines = new GNFE_NF_Lines();
+                oGNFE_NF_Lines.cod_empresa = oItem.cod_empresa;
                 // Lines and all per-item tax rows are looked up by company, number and series. The
                 // number is round-tripped through a string to get a plain int.
-                oNota.numr_nf = int.Parse(oItem.numr_nf.ToString());
-                oNota.numr_serie = oItem.numr_serie;
-                List<GNFE_NF_Lines> oRCFe = GNFE_NF_LinesFacade.Instance.ListGNFE_NF_Lines(oNota);
+                oGNFE_NF_Lines.numr_nf = int.Parse(oItem.numr_nf.ToString());
+                oGNFE_NF_Lines.numr_serie = oItem.numr_serie;
+                List<GNFE_NF_Lines> oListGNFE_NF_Lines = GNFE_NF_LinesFacade.Instance.ListGNFE_NF_Lines(oGNFE_NF_Lines);
 
-                if (oRCFe.Count > 0)
+                if (oListGNFE_NF_Lines.Count > 0)
                 {
                     // nItem is numbered from 1 in query order rather than taken from the stored
                     // item number. The stored item is used only to fetch the item's taxes.
-                    for (int xx = 0; xx < oRCFe.Count; xx++)
+                    for (int xx = 0; xx < oListGNFE_NF_Lines.Count; xx++)
                     {
                         oSbBuffer.Append("<det nItem=\"" + (xx+1).ToString() + "\">");
                         oSbBuffer.Append("<prod>");
                         // With no product code, the description truncated to 60 characters is used
                         // as cProd.
-                        oSbBuffer.Append("<cProd>" + TextoXml(oRCFe[xx].cod_produto != string.Empty ? oRCFe[xx].cod_produto : oRCFe[xx].dsc_produto.Length > 60 ? oRCFe[xx].dsc_produto.Substring(0, 60) : oRCFe[xx].dsc_produto) + "</cProd>");
+                        oSbBuffer.Append("<cProd>" + TextoXml(oListGNFE_NF_Lines[xx].cod_produto != string.Empty ? oListGNFE_NF_Lines[xx].cod_produto : oListGNFE_NF_Lines[xx].dsc_produto.Length > 60 ? oListGNFE_NF_Lines[xx].dsc_produto.Substring(0, 60) : oListGNFE_NF_Lines[xx].dsc_produto) + "</cProd>");
                         // The empty-string test runs before the null test, so a null cean reaches
                         // the else branch, which writes an empty cEAN element.
-                        if (oRCFe[xx].cean != string.Empty && oRCFe[xx].cean != null)
+                        if (oListGNFE_NF_Lines[xx].cean != string.Empty && oListGNFE_NF_Lines[xx].cean != null)
                         {
-                            oSbBuffer.Append("<cEAN>" + TextoXml(oRCFe[xx].cean) + "</cEAN>");
+                            oSbBuffer.Append("<cEAN>" + TextoXml(oListGNFE_NF_Lines[xx].cean) + "</cEAN>");
                         }
                         else
                         {
                             oSbBuffer.Append("<cEAN/>");
                         }
                         // Dashes in the description become spaces and the text is trimmed.
-                        oSbBuffer.Append("<xProd>" + TextoXml(oRCFe[xx].dsc_produto.ToString().Trim().Replace("-"," ")) + "</xProd>");
+                        oSbBuffer.Append("<xProd>" + TextoXml(oListGNFE_NF_Lines[xx].dsc_produto.ToString().Trim().Replace("-"," ")) + "</xProd>");
                         // NCM is written only when finNFE is "1", and an empty NCM falls back to
                         // "99".
                         if (oItem.finNFE == "1")
                         {
-                            oSbBuffer.Append("<NCM>" + TextoXml(oRCFe[xx].cod_ncm != string.Empty ? oRCFe[xx].cod_ncm : "99") + "</NCM>");
+                            oSbBuffer.Append("<NCM>" + TextoXml(oListGNFE_NF_Lines[xx].cod_ncm != string.Empty ? oListGNFE_NF_Lines[xx].cod_ncm : "99") + "</NCM>");
                         }
-                        oSbBuffer.Append("<CFOP>" + TextoXml(oRCFe[xx].cod_cfop) + "</CFOP>");
-                        oSbBuffer.Append("<uCom>" + TextoXml(oRCFe[xx].cod_unidade_medida) + "</uCom>");
+                        oSbBuffer.Append("<CFOP>" + TextoXml(oListGNFE_NF_Lines[xx].cod_cfop) + "</CFOP>");
+                        oSbBuffer.Append("<uCom>" + TextoXml(oListGNFE_NF_Lines[xx].cod_unidade_medida) + "</uCom>");
                         // Number formats follow the current culture, so the decimal comma is
                         // swapped for the dot the XML expects. For example, 2.5 becomes "2,5000"
                         // under a comma-decimal culture and is then written as "2.5000". Group
                         // separators are never produced by these formats, so no other commas
                         // appear.
-                        oSbBuffer.Append("<qCom>" + oRCFe[xx].qtde.ToString("0.0000").Replace(",", ".") + "</qCom>");
-                        oSbBuffer.Append("<vUnCom>" + oRCFe[xx].vlr_unitario.ToString("0.0000").Replace(",", ".") + "</vUnCom>");
-                        oSbBuffer.Append("<vProd>" + oRCFe[xx].total_produto.ToString("0.00").Replace(",", ".") + "</vProd>");
+                        oSbBuffer.Append("<qCom>" + oListGNFE_NF_Lines[xx].qtde.ToString("0.0000").Replace(",", ".") + "</qCom>");
+                        oSbBuffer.Append("<vUnCom>" + oListGNFE_NF_Lines[xx].vlr_unitario.ToString("0.0000").Replace(",", ".") + "</vUnCom>");
+                        oSbBuffer.Append("<vProd>" + oListGNFE_NF_Lines[xx].total_produto.ToString("0.00").Replace(",", ".") + "</vProd>");
                         oSbBuffer.Append("<cEANTrib/>");
-                        oSbBuffer.Append("<uTrib>" + TextoXml(oRCFe[xx].cod_unidade_medida) + "</uTrib>");
-                        oSbBuffer.Append("<qTrib>" + oRCFe[xx].qtde.ToString("0.0000").Replace(",", ".") + "</qTrib>");
-                        oSbBuffer.Append("<vUnTrib>" + oRCFe[xx].vlr_unitario.ToString("0.0000").Replace(",", ".") + "</vUnTrib>");
+                        oSbBuffer.Append("<uTrib>" + TextoXml(oListGNFE_NF_Lines[xx].cod_unidade_medida) + "</uTrib>");
+                        oSbBuffer.Append("<qTrib>" + oListGNFE_NF_Lines[xx].qtde.ToString("0.0000").Replace(",", ".") + "</qTrib>");
+                        oSbBuffer.Append("<vUnTrib>" + oListGNFE_NF_Lines[xx].vlr_unitario.ToString("0.0000").Replace(",", ".") + "</vUnTrib>");
                         oSbBuffer.Append("</prod>");
 
                         oSbBuffer.Append("<imposto>");
@@ -230,7 +230,7 @@ namespace ObdeVo
                         GNFE_NF_Icms oIcms = new GNFE_NF_Icms();
                         oIcms.cod_empresa = oItem.cod_empresa;
                         oIcms.numr_nf = int.Parse(oItem.numr_nf.ToString());
-                        oIcms.item = oRCFe[xx].item;
+                        oIcms.item = oListGNFE_NF_Lines[xx].item;
                         oIcms.numr_serie = oItem.numr_serie;
                         List<GNFE_NF_Icms> oIc = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(oIcms);
                         // Only the first ICMS row is used. A CST not in the list below writes no
@@ -503,7 +503,7 @@ namespace ObdeVo
                             oIp.cod_empresa = oItem.cod_empresa;
                             oIp.numr_nf = int.Parse(oItem.numr_nf.ToString());
                             oIp.numr_serie = oItem.numr_serie;
-                            oIp.item = oRCFe[xx].item;
+                            oIp.item = oListGNFE_NF_Lines[xx].item;
                             List<GNFE_NF_Ipi> oIpi = GNFE_NF_IpiFacade.Instance.ListGNFE_NF_Ipi(oIp);
                             if (oIpi.Count > 0)
                             {
@@ -516,7 +516,7 @@ namespace ObdeVo
                                     oSbBuffer.Append("<cEnq>999</cEnq>");
                                     oSbBuffer.Append("<IPITrib>");
                                     oSbBuffer.Append("<CST>" + oIpi[0].cst + "</CST>");
-                                    oSbBuffer.Append("<vBC>" + oRCFe[xx].total_produto.ToString("0.00").Replace(",", ".") + "</vBC>");
+                                    oSbBuffer.Append("<vBC>" + oListGNFE_NF_Lines[xx].total_produto.ToString("0.00").Replace(",", ".") + "</vBC>");
                                     oSbBuffer.Append("<pIPI>" + double.Parse(oIpi[0].percentual_ipi.ToString()).ToString("0.00").Replace(",", ".") + "</pIPI>");
                                     oSbBuffer.Append("<vIPI>" + double.Parse(oIpi[0].vlr_ipi.ToString()).ToString("0.00").Replace(",", ".") + "</vIPI>");
                                     oSbBuffer.Append("</IPITrib>");
@@ -535,13 +535,13 @@ namespace ObdeVo
                         }
 
                         //VlrII
-                        if (oRCFe[xx].vlr_ii > 0)
+                        if (oListGNFE_NF_Lines[xx].vlr_ii > 0)
                         {
                             oSbBuffer.Append("<II>");
-                            oSbBuffer.Append("<vBC>" + oRCFe[xx].vlr_bc_II.ToString("0.00").Replace(",", ".") + "</vBC>");
-                            oSbBuffer.Append("<vDespAdu>" + oRCFe[xx].vlr_desp_aduan.ToString("0.00").Replace(",", ".") + "</vDespAdu>");
-                            oSbBuffer.Append("<vII>" + oRCFe[xx].vlr_ii.ToString("0.00").Replace(",", ".") + "</vII>");
-                            oSbBuffer.Append("<vIOF>" + oRCFe[xx].vlr_iof.ToString("0.00").Replace(",", ".") + "</vIOF>");
+                            oSbBuffer.Append("<vBC>" + oListGNFE_NF_Lines[xx].vlr_bc_II.ToString("0.00").Replace(",", ".") + "</vBC>");
+                            oSbBuffer.Append("<vDespAdu>" + oListGNFE_NF_Lines[xx].vlr_desp_aduan.ToString("0.00").Replace(",", ".") + "</vDespAdu>");
+                            oSbBuffer.Append("<vII>" + oListGNFE_NF_Lines[xx].vlr_ii.ToString("0.00").Replace(",", ".") + "</vII>");
+                            oSbBuffer.Append("<vIOF>" + oListGNFE_NF_Lines[xx].vlr_iof.ToString("0.00").Replace(",", ".") + "</vIOF>");
                             oSbBuffer.Append("</II>");
                         }
 
@@ -549,7 +549,7 @@ namespace ObdeVo
                         GNFE_NF_Pis oPs = new GNFE_NF_Pis();
                         oPs.cod_empresa = oItem.cod_empresa;
                         oPs.numr_nf = int.Parse(oItem.numr_nf.ToString());
-                        oPs.item = oRCFe[xx].item;
+                        oPs.item = oListGNFE_NF_Lines[xx].item;
                         oPs.numr_serie = oItem.numr_serie;
                         List<GNFE_NF_Pis> oPis = GNFE_NF_PisFacade.Instance.ListGNFE_NF_Pis(oPs);
                         // The PIS and COFINS wrappers are always written. The row lists are
@@ -590,7 +590,7 @@ namespace ObdeVo
                         GNFE_NF_Cofins oCo = new GNFE_NF_Cofins();
                         oCo.cod_empresa = oItem.cod_empresa;
                         oCo.numr_nf = int.Parse(oItem.numr_nf.ToString());
-                        oCo.item = oRCFe[xx].item;
+                        oCo.item = oListGNFE_NF_Lines[xx].item;
                         oCo.numr_serie = oItem.numr_serie;
                         List<GNFE_NF_Cofins> oCof = GNFE_NF_CofinsFacade.Instance.ListGNFE_NF_Cofins(oCo);
                         oSbBuffer.Append("<COFINS>");

@@ -73,14 +73,14 @@ namespace ObdeVo
                     // cDV. All three must use this same value.
                     int digito = tellaVia.GerarDigito(conteudo);
 
-                    string d = digito.ToString();
+                    string sDigito = digito.ToString();
                     
                     StringBuilder txtXML = new StringBuilder();
 
                     txtXML.Append("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
                     // The Id is "NFe" followed by the 44-digit key. The signing step run later on
                     // the file references this attribute, so its format must not change.
-                    txtXML.Append("<infNFe versao=\"2.00\" Id=\"NFe" + conteudo + d + "\" >");
+                    txtXML.Append("<infNFe versao=\"2.00\" Id=\"NFe" + conteudo + sDigito + "\" >");
 
 
                     #region dados_nota
@@ -155,8 +155,8 @@ namespace ObdeVo
 
                     txtXML.Append("<tpEmis>1</tpEmis>");
                     // This is the same digit that ends the Id attribute. If the key parts above
-                    // change, this tag follows automatically because both use d.
-                    txtXML.Append("<cDV>" + d + "</cDV>");
+                    // change, this tag follows automatically because both use sDigito.
+                    txtXML.Append("<cDV>" + sDigito + "</cDV>");
                     // tpAmb comes from the company settings. The value "1" also decides further
                     // down whether the recipient IE is written or left empty.
                     txtXML.Append("<tpAmb>" + empresaLis[0].tipo_ambiente_nfe.ToString() + "</tpAmb>");
@@ -275,14 +275,14 @@ namespace ObdeVo
                     itens_notas.numr_nf = int.Parse(nota_header.numr_nf.ToString());
                     itens_notas.numr_serie = nota_header.numr_serie;
 
-                    List<GNFE_NF_Lines> lisNotaFiscal = GNFE_NF_LinesFacade.Instance.ListGNFE_NF_Lines(itens_notas);
+                    List<GNFE_NF_Lines> lisItens = GNFE_NF_LinesFacade.Instance.ListGNFE_NF_Lines(itens_notas);
 
                     // With no lines, nothing after the recipient is written: no det, total,
                     // transp, cobr or infAdic. The XML is then not parsed or saved for this
                     // invoice.
-                    if (lisNotaFiscal.Count > 0)
+                    if (lisItens.Count > 0)
                     {
-                        for (int intLoop = 0; intLoop < lisNotaFiscal.Count; intLoop++)
+                        for (int intLoop = 0; intLoop < lisItens.Count; intLoop++)
                         {
                             // nItem numbers the items 1, 2, 3… in list order. It is not the stored
                             // item field, which is used only to fetch the taxes.
@@ -291,14 +291,14 @@ namespace ObdeVo
                             // When there is no product code, the description is used instead, cut
                             // to at most 60 characters. For example, an 80-character description
                             // keeps its first 60.
-                            txtXML.Append("<cProd>" + TextoXml((lisNotaFiscal[intLoop].cod_produto != String.Empty) ? lisNotaFiscal[intLoop].cod_produto : ((lisNotaFiscal[intLoop].dsc_produto.Length <= 60) ? lisNotaFiscal[intLoop].dsc_produto : lisNotaFiscal[intLoop].dsc_produto.Substring(0, 60))) + "</cProd>");
+                            txtXML.Append("<cProd>" + TextoXml((lisItens[intLoop].cod_produto != String.Empty) ? lisItens[intLoop].cod_produto : ((lisItens[intLoop].dsc_produto.Length <= 60) ? lisItens[intLoop].dsc_produto : lisItens[intLoop].dsc_produto.Substring(0, 60))) + "</cProd>");
 
                             // The EAN is sent only when the company enables it and the line has
                             // one. Otherwise an empty cEAN element is sent.
                             if (empresaLis[0].envia_cean_xml == "S")
                             {
-                                if ((lisNotaFiscal[intLoop].cean != String.Empty) && (lisNotaFiscal[intLoop].cean != null))
-                                    txtXML.Append("<cEAN>" + lisNotaFiscal[intLoop].cean + "</cEAN>");
+                                if ((lisItens[intLoop].cean != String.Empty) && (lisItens[intLoop].cean != null))
+                                    txtXML.Append("<cEAN>" + lisItens[intLoop].cean + "</cEAN>");
                                 else
                                     txtXML.Append("<cEAN/>");
                             }
@@ -307,57 +307,57 @@ namespace ObdeVo
 
                             // Hyphens in the description become spaces, and surrounding whitespace
                             // is trimmed.
-                            txtXML.Append("<xProd>" + TextoXml(lisNotaFiscal[intLoop].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
+                            txtXML.Append("<xProd>" + TextoXml(lisItens[intLoop].dsc_produto.ToString().Trim().Replace("-", " ")) + "</xProd>");
 
                             // An empty NCM is replaced with "99".
-                            txtXML.Append("<NCM>" + ((lisNotaFiscal[intLoop].cod_ncm != String.Empty) ? lisNotaFiscal[intLoop].cod_ncm : "99") + "</NCM>");
+                            txtXML.Append("<NCM>" + ((lisItens[intLoop].cod_ncm != String.Empty) ? lisItens[intLoop].cod_ncm : "99") + "</NCM>");
 
-                            txtXML.Append("<CFOP>" + lisNotaFiscal[intLoop].cod_cfop + "</CFOP>");
+                            txtXML.Append("<CFOP>" + lisItens[intLoop].cod_cfop + "</CFOP>");
 
                             // An empty unit is replaced with "COM". The same fallback is used for
                             // uTrib below.
-                            txtXML.Append("<uCom>" + ((lisNotaFiscal[intLoop].cod_unidade_medida != String.Empty) ? lisNotaFiscal[intLoop].cod_unidade_medida : "COM") + "</uCom>");
+                            txtXML.Append("<uCom>" + ((lisItens[intLoop].cod_unidade_medida != String.Empty) ? lisItens[intLoop].cod_unidade_medida : "COM") + "</uCom>");
 
                             // Numbers are formatted with the current culture and then any comma is
                             // turned into a dot. This assumes a culture whose decimal separator is
                             // a comma and which adds no group separator under these patterns.
-                            txtXML.Append("<qCom>" + lisNotaFiscal[intLoop].qtde.ToString("0.0000").Replace(",", ".") + "</qCom>");
+                            txtXML.Append("<qCom>" + lisItens[intLoop].qtde.ToString("0.0000").Replace(",", ".") + "</qCom>");
 
                             // With more than 2 configured decimals, the unit price uses exactly
                             // that many places. For example, 6 gives the pattern "0.000000". Two
                             // or fewer always gives 4 places.
                             if (empresaLis[0].casas_decimais > 2)
-                                txtXML.Append("<vUnCom>" + lisNotaFiscal[intLoop].vlr_unitario.ToString("0." + new string('0', empresaLis[0].casas_decimais)).Replace(",", ".") + "</vUnCom>");
+                                txtXML.Append("<vUnCom>" + lisItens[intLoop].vlr_unitario.ToString("0." + new string('0', empresaLis[0].casas_decimais)).Replace(",", ".") + "</vUnCom>");
                             else
-                                txtXML.Append("<vUnCom>" + lisNotaFiscal[intLoop].vlr_unitario.ToString("0.0000").Replace(",", ".") + "</vUnCom>");
+                                txtXML.Append("<vUnCom>" + lisItens[intLoop].vlr_unitario.ToString("0.0000").Replace(",", ".") + "</vUnCom>");
 
-                            txtXML.Append("<vProd>" + lisNotaFiscal[intLoop].total_produto.ToString("0.00").Replace(",", ".") + "</vProd>");
+                            txtXML.Append("<vProd>" + lisItens[intLoop].total_produto.ToString("0.00").Replace(",", ".") + "</vProd>");
                             txtXML.Append("<cEANTrib/>");
 
-                            txtXML.Append("<uTrib>" + ((lisNotaFiscal[intLoop].cod_unidade_medida != String.Empty) ? lisNotaFiscal[intLoop].cod_unidade_medida : "COM") + "</uTrib>");
+                            txtXML.Append("<uTrib>" + ((lisItens[intLoop].cod_unidade_medida != String.Empty) ? lisItens[intLoop].cod_unidade_medida : "COM") + "</uTrib>");
 
-                            txtXML.Append("<qTrib>" + lisNotaFiscal[intLoop].qtde.ToString("0.0000").Replace(",", ".") + "</qTrib>");
+                            txtXML.Append("<qTrib>" + lisItens[intLoop].qtde.ToString("0.0000").Replace(",", ".") + "</qTrib>");
 
                             // The taxable unit price must stay formatted the same way as vUnCom.
                             if (empresaLis[0].casas_decimais > 2)
-                                txtXML.Append("<vUnTrib>" + lisNotaFiscal[intLoop].vlr_unitario.ToString("0." + new string('0', empresaLis[0].casas_decimais)).Replace(",", ".") + "</vUnTrib>");
+                                txtXML.Append("<vUnTrib>" + lisItens[intLoop].vlr_unitario.ToString("0." + new string('0', empresaLis[0].casas_decimais)).Replace(",", ".") + "</vUnTrib>");
                             else
-                                txtXML.Append("<vUnTrib>" + lisNotaFiscal[intLoop].vlr_unitario.ToString("0.0000").Replace(",", ".") + "</vUnTrib>");
+                                txtXML.Append("<vUnTrib>" + lisItens[intLoop].vlr_unitario.ToString("0.0000").Replace(",", ".") + "</vUnTrib>");
 
                             // Freight, insurance, discount and other charges are emitted per item
                             // only when they are strictly positive. Zero or negative values omit
                             // the tag.
-                            if (lisNotaFiscal[intLoop].vFrete > 0)
-                                txtXML.Append("<vFrete>" + lisNotaFiscal[intLoop].vFrete.ToString("0.00").Replace(",", ".") + "</vFrete>");
+                            if (lisItens[intLoop].vFrete > 0)
+                                txtXML.Append("<vFrete>" + lisItens[intLoop].vFrete.ToString("0.00").Replace(",", ".") + "</vFrete>");
 
-                            if (lisNotaFiscal[intLoop].vSeguro > 0)
-                                txtXML.Append("<vSeg>" + lisNotaFiscal[intLoop].vSeguro.ToString("0.00").Replace(",", ".") + "</vSeg>");
+                            if (lisItens[intLoop].vSeguro > 0)
+                                txtXML.Append("<vSeg>" + lisItens[intLoop].vSeguro.ToString("0.00").Replace(",", ".") + "</vSeg>");
 
-                            if (lisNotaFiscal[intLoop].desconto > 0)
-                                txtXML.Append("<vDesc>" + lisNotaFiscal[intLoop].desconto.ToString("0.00").Replace(",", ".") + "</vDesc>");
+                            if (lisItens[intLoop].desconto > 0)
+                                txtXML.Append("<vDesc>" + lisItens[intLoop].desconto.ToString("0.00").Replace(",", ".") + "</vDesc>");
 
-                            if (lisNotaFiscal[intLoop].vDespAcessorias > 0)
-                                txtXML.Append("<vOutro>" + lisNotaFiscal[intLoop].vDespAcessorias.ToString("0.00").Replace(",", ".") + "</vOutro>");
+                            if (lisItens[intLoop].vDespAcessorias > 0)
+                                txtXML.Append("<vOutro>" + lisItens[intLoop].vDespAcessorias.ToString("0.00").Replace(",", ".") + "</vOutro>");
 
                             // indTot is 0 only when the line's CFOP is marked not to add into the
                             // product total. A missing CFOP row, or any error during the lookup,
@@ -365,7 +365,7 @@ namespace ObdeVo
                             try
                             {
                                 CFOP cfop_item = new CFOP();
-                                cfop_item.cod_cfop = lisNotaFiscal[intLoop].cod_cfop;
+                                cfop_item.cod_cfop = lisItens[intLoop].cod_cfop;
 
                                 List<CFOP> lisCFOP = CFOPFacade.Instance.ListCFOP(cfop_item);
 
@@ -386,21 +386,21 @@ namespace ObdeVo
                             // The import declaration block is written only for a DI number that is
                             // non-empty and not "0". It reads only the first addition, from fields
                             // on the line itself.
-                            if (lisNotaFiscal[intLoop].nr_di != null && lisNotaFiscal[intLoop].nr_di != string.Empty && lisNotaFiscal[intLoop].nr_di != "0")
+                            if (lisItens[intLoop].nr_di != null && lisItens[intLoop].nr_di != string.Empty && lisItens[intLoop].nr_di != "0")
                             {
                                 txtXML.Append("<DI>");
-                                txtXML.Append("<nDI>" + lisNotaFiscal[intLoop].nr_di + "</nDI>");
+                                txtXML.Append("<nDI>" + lisItens[intLoop].nr_di + "</nDI>");
                                 // data_di goes through ToString and Parse, so its text must be
                                 // parseable in the current culture.
-                                txtXML.Append("<dDI>" + DateTime.Parse(lisNotaFiscal[intLoop].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
-                                txtXML.Append("<xLocDesemb>" + TextoXml(lisNotaFiscal[intLoop].xLocDesemb) + "</xLocDesemb>");
-                                txtXML.Append("<UFDesemb>" + lisNotaFiscal[intLoop].UFDesemb + "</UFDesemb>");
-                                txtXML.Append("<dDesemb>" + lisNotaFiscal[intLoop].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
-                                txtXML.Append("<cExportador>" + lisNotaFiscal[intLoop].cExportador + "</cExportador>");
+                                txtXML.Append("<dDI>" + DateTime.Parse(lisItens[intLoop].data_di.ToString()).ToString("yyyy-MM-dd") + "</dDI>");
+                                txtXML.Append("<xLocDesemb>" + TextoXml(lisItens[intLoop].xLocDesemb) + "</xLocDesemb>");
+                                txtXML.Append("<UFDesemb>" + lisItens[intLoop].UFDesemb + "</UFDesemb>");
+                                txtXML.Append("<dDesemb>" + lisItens[intLoop].dDesemb.ToString("yyyy-MM-dd") + "</dDesemb>");
+                                txtXML.Append("<cExportador>" + lisItens[intLoop].cExportador + "</cExportador>");
                                 txtXML.Append("<adi>");
-                                txtXML.Append("<nAdicao>" + lisNotaFiscal[intLoop].nAdicao + "</nAdicao>");
-                                txtXML.Append("<nSeqAdic>" + lisNotaFiscal[intLoop].nSeqAdic.ToString() + "</nSeqAdic>");
-                                txtXML.Append("<cFabricante>" + lisNotaFiscal[intLoop].cFabricante + "</cFabricante>");
+                                txtXML.Append("<nAdicao>" + lisItens[intLoop].nAdicao + "</nAdicao>");
+                                txtXML.Append("<nSeqAdic>" + lisItens[intLoop].nSeqAdic.ToString() + "</nSeqAdic>");
+                                txtXML.Append("<cFabricante>" + lisItens[intLoop].cFabricante + "</cFabricante>");
                                 txtXML.Append("</adi>");
                                 txtXML.Append("</DI>");
                             }
@@ -409,19 +409,19 @@ namespace ObdeVo
                             // The fuel block is written for any non-empty ANP code. The
                             // consumption UF is always the issuer's UF. A null code also passes
                             // this test.
-                            if (lisNotaFiscal[intLoop].cod_prod_anp != string.Empty)
+                            if (lisItens[intLoop].cod_prod_anp != string.Empty)
                             {
                                 txtXML.Append("<comb>");
-                                txtXML.Append("<cProdANP>" + lisNotaFiscal[intLoop].cod_prod_anp + "</cProdANP>");
+                                txtXML.Append("<cProdANP>" + lisItens[intLoop].cod_prod_anp + "</cProdANP>");
                                 txtXML.Append("<UFCons>" + nota_header.uf_emitente + "</UFCons>");
                                 txtXML.Append("</comb>");
                             }
                             // The customer order number and item are written together, whenever
                             // xPed is not empty.
-                            if (lisNotaFiscal[intLoop].xPed != string.Empty)
+                            if (lisItens[intLoop].xPed != string.Empty)
                             {
-                                txtXML.Append("<xPed>" + TextoXml(lisNotaFiscal[intLoop].xPed) + "</xPed>");
-                                txtXML.Append("<nItemPed>" + lisNotaFiscal[intLoop].nItemPed.ToString() + "</nItemPed>");
+                                txtXML.Append("<xPed>" + TextoXml(lisItens[intLoop].xPed) + "</xPed>");
+                                txtXML.Append("<nItemPed>" + lisItens[intLoop].nItemPed.ToString() + "</nItemPed>");
                             }
                             txtXML.Append("</prod>");
 
@@ -430,13 +430,13 @@ namespace ObdeVo
                             ///OBS: Esta tag será obrigatória a partir da TAG D pelo governo: VERCAP:1.0 (novembro 2013).
                             //Neste momento ela será fixa em opcional no lay-out da NF-e até o contribuinte trabalhar em produção e decidir se informa os Tributos Total Incidente.
                             if (nota_header.consumidor_final.ToUpper().Equals("S"))
-                               txtXML.Append("<vTotTrib>" + ((lisNotaFiscal[intLoop].vlr_tot_impostos.ToString() == string.Empty) ? "0.00" : lisNotaFiscal[intLoop].vlr_tot_impostos.ToString("0.00").Replace(",", ".")) + "</vTotTrib>");
+                               txtXML.Append("<vTotTrib>" + ((lisItens[intLoop].vlr_tot_impostos.ToString() == string.Empty) ? "0.00" : lisItens[intLoop].vlr_tot_impostos.ToString("0.00").Replace(",", ".")) + "</vTotTrib>");
                          
 
                             GNFE_NF_Icms objIcms = new GNFE_NF_Icms();
                             objIcms.cod_empresa = nota_header.cod_empresa;
                             objIcms.numr_nf = int.Parse(nota_header.numr_nf.ToString());
-                            objIcms.item = lisNotaFiscal[intLoop].item;
+                            objIcms.item = lisItens[intLoop].item;
                             objIcms.numr_serie = nota_header.numr_serie;
 
                             List<GNFE_NF_Icms> lisIcms = GNFE_NF_IcmsFacade.Instance.ListGNFE_NF_Icms(objIcms);
@@ -731,7 +731,7 @@ namespace ObdeVo
                                 objIpi.cod_empresa = nota_header.cod_empresa;
                                 objIpi.numr_nf = int.Parse(nota_header.numr_nf.ToString());
                                 objIpi.numr_serie = nota_header.numr_serie;
-                                objIpi.item = lisNotaFiscal[intLoop].item;
+                                objIpi.item = lisItens[intLoop].item;
 
                                 List<GNFE_NF_Ipi> lisIpi = GNFE_NF_IpiFacade.Instance.ListGNFE_NF_Ipi(objIpi);
 
@@ -746,7 +746,7 @@ namespace ObdeVo
                                         txtXML.Append("<cEnq>999</cEnq>");
                                         txtXML.Append("<IPITrib>");
                                         txtXML.Append("<CST>" + lisIpi[0].cst + "</CST>");
-                                        txtXML.Append("<vBC>" + lisNotaFiscal[intLoop].total_produto.ToString("0.00").Replace(",", ".") + "</vBC>");
+                                        txtXML.Append("<vBC>" + lisItens[intLoop].total_produto.ToString("0.00").Replace(",", ".") + "</vBC>");
                                         txtXML.Append("<pIPI>" + double.Parse(lisIpi[0].percentual_ipi.ToString()).ToString("0.00").Replace(",", ".") + "</pIPI>");
                                         txtXML.Append("<vIPI>" + double.Parse(lisIpi[0].vlr_ipi.ToString()).ToString("0.00").Replace(",", ".") + "</vIPI>");
                                         txtXML.Append("</IPITrib>");
@@ -766,21 +766,21 @@ namespace ObdeVo
 
                             // A CFOP starting with 3 or 7 marks import, so the II group is added.
                             // cod_cfop must have at least one character, or Substring throws.
-                            if (lisNotaFiscal[intLoop].cod_cfop.Substring(0, 1) == "3" || lisNotaFiscal[intLoop].cod_cfop.Substring(0, 1) == "7")
+                            if (lisItens[intLoop].cod_cfop.Substring(0, 1) == "3" || lisItens[intLoop].cod_cfop.Substring(0, 1) == "7")
                             {
                                 //Importacao
                                 txtXML.Append("<II>");
-                                txtXML.Append("<vBC>" + lisNotaFiscal[intLoop].vlr_bc_II.ToString("0.00").Replace(",", ".") + "</vBC>");
-                                txtXML.Append("<vDespAdu>" + lisNotaFiscal[intLoop].vlr_desp_aduan.ToString("0.00").Replace(",", ".") + "</vDespAdu>");
-                                txtXML.Append("<vII>" + lisNotaFiscal[intLoop].vlr_ii.ToString("0.00").Replace(",", ".") + "</vII>");
-                                txtXML.Append("<vIOF>" + lisNotaFiscal[intLoop].vlr_iof.ToString("0.00").Replace(",", ".") + "</vIOF>");
+                                txtXML.Append("<vBC>" + lisItens[intLoop].vlr_bc_II.ToString("0.00").Replace(",", ".") + "</vBC>");
+                                txtXML.Append("<vDespAdu>" + lisItens[intLoop].vlr_desp_aduan.ToString("0.00").Replace(",", ".") + "</vDespAdu>");
+                                txtXML.Append("<vII>" + lisItens[intLoop].vlr_ii.ToString("0.00").Replace(",", ".") + "</vII>");
+                                txtXML.Append("<vIOF>" + lisItens[intLoop].vlr_iof.ToString("0.00").Replace(",", ".") + "</vIOF>");
                                 txtXML.Append("</II>");
                             }
 
                             GNFE_NF_Pis objPis = new GNFE_NF_Pis();
                             objPis.cod_empresa = nota_header.cod_empresa;
                             objPis.numr_nf = int.Parse(nota_header.numr_nf.ToString());
-                            objPis.item = lisNotaFiscal[intLoop].item;
+                            objPis.item = lisItens[intLoop].item;
                             objPis.numr_serie = nota_header.numr_serie;
 
                             // The method assumes there is a PIS row for every item, since
@@ -803,7 +803,7 @@ namespace ObdeVo
                             {
                                 txtXML.Append("<PISQtde>");
                                 txtXML.Append("<CST>" + lisPis[0].cst + "</CST>");
-                                txtXML.Append("<qBCProd>" + lisNotaFiscal[intLoop].qtde.ToString("0.0000").Replace(",", ".") + "</qBCProd>");
+                                txtXML.Append("<qBCProd>" + lisItens[intLoop].qtde.ToString("0.0000").Replace(",", ".") + "</qBCProd>");
                                 txtXML.Append("<vAliqProd>" + double.Parse(lisPis[0].vAliqProd.ToString()).ToString("0.0000").Replace(",", ".") + "</vAliqProd>");
                                 txtXML.Append("<vPIS>" + double.Parse(lisPis[0].vlr_pis.ToString()).ToString("0.00").Replace(",", ".") + "</vPIS>");
                                 txtXML.Append("</PISQtde>");
@@ -829,7 +829,7 @@ namespace ObdeVo
                             GNFE_NF_Cofins objCo = new GNFE_NF_Cofins();
                             objCo.cod_empresa = nota_header.cod_empresa;
                             objCo.numr_nf = int.Parse(nota_header.numr_nf.ToString());
-                            objCo.item = lisNotaFiscal[intLoop].item;
+                            objCo.item = lisItens[intLoop].item;
                             objCo.numr_serie = nota_header.numr_serie;
 
                             // The method assumes there is a COFINS row for every item. It follows
@@ -852,7 +852,7 @@ namespace ObdeVo
                             {
                                 txtXML.Append("<COFINSQtde>");
                                 txtXML.Append("<CST>" + lisCo[0].cst + "</CST>");
-                                txtXML.Append("<qBCProd>" + lisNotaFiscal[intLoop].qtde.ToString("0.0000").Replace(",", ".") + "</qBCProd>");
+                                txtXML.Append("<qBCProd>" + lisItens[intLoop].qtde.ToString("0.0000").Replace(",", ".") + "</qBCProd>");
                                 txtXML.Append("<vAliqProd>" + double.Parse(lisCo[0].vAliqProd.ToString()).ToString("0.0000").Replace(",", ".") + "</vAliqProd>");
                                 txtXML.Append("<vCOFINS>" + double.Parse(lisCo[0].vlr_cofins.ToString()).ToString("0.00").Replace(",", ".") + "</vCOFINS>");
                                 txtXML.Append("</COFINSQtde>");
@@ -877,17 +877,17 @@ namespace ObdeVo
 
                             // Service or rental items add an ISSQN group. Any such item also
                             // switches on the ISSQN totals for the whole invoice.
-                            if ((lisNotaFiscal[intLoop].item_servico != null) && (lisNotaFiscal[intLoop].item_servico.ToUpper() == "S"))
+                            if ((lisItens[intLoop].item_servico != null) && (lisItens[intLoop].item_servico.ToUpper() == "S"))
                             {
                                 bTemISSQN = true;
                                 //Quando o item for do tipo prestacao de servico ou locacao devera ser utilizada a tag ISSQN.
                                 txtXML.Append("<ISSQN>");
-                                txtXML.Append("<vBC>" + lisNotaFiscal[intLoop].vBaseISSQN.ToString("0.00").Replace(",", ".") + "</vBC>");
-                                txtXML.Append("<vAliq>" + lisNotaFiscal[intLoop].vAliqISSQN.ToString("0.00").Replace(",", ".") + "</vAliq>");
-                                txtXML.Append("<vISSQN>" + lisNotaFiscal[intLoop].vISSQN.ToString("0.00").Replace(",", ".") + "</vISSQN>");
-                                txtXML.Append("<cMunFG>" + lisNotaFiscal[intLoop].cMunFG + "</cMunFG>");
-                                txtXML.Append("<cListServ>" + lisNotaFiscal[intLoop].cListServ + "</cListServ>");
-                                txtXML.Append("<cSitTrib>" + lisNotaFiscal[intLoop].cSitTributISSQN + "</cSitTrib>");
+                                txtXML.Append("<vBC>" + lisItens[intLoop].vBaseISSQN.ToString("0.00").Replace(",", ".") + "</vBC>");
+                                txtXML.Append("<vAliq>" + lisItens[intLoop].vAliqISSQN.ToString("0.00").Replace(",", ".") + "</vAliq>");
+                                txtXML.Append("<vISSQN>" + lisItens[intLoop].vISSQN.ToString("0.00").Replace(",", ".") + "</vISSQN>");
+                                txtXML.Append("<cMunFG>" + lisItens[intLoop].cMunFG + "</cMunFG>");
+                                txtXML.Append("<cListServ>" + lisItens[intLoop].cListServ + "</cListServ>");
+                                txtXML.Append("<cSitTrib>" + lisItens[intLoop].cSitTributISSQN + "</cSitTrib>");
                                 txtXML.Append("</ISSQN>");
                             }
 
@@ -896,8 +896,8 @@ namespace ObdeVo
                             #endregion
 
                             // Additional item info is written only when it is non-empty.
-                            if (lisNotaFiscal[intLoop].infAdProd != string.Empty)
-                                txtXML.Append("<infAdProd>" + TextoXml(lisNotaFiscal[intLoop].infAdProd) + "</infAdProd>");
+                            if (lisItens[intLoop].infAdProd != string.Empty)
+                                txtXML.Append("<infAdProd>" + TextoXml(lisItens[intLoop].infAdProd) + "</infAdProd>");
 
                             txtXML.Append("</det>");
                         }
@@ -1100,10 +1100,10 @@ namespace ObdeVo
                             if (!Directory.Exists(ConfiguracaoApp.vPastaXMLEnvio))
                                 Directory.CreateDirectory(ConfiguracaoApp.vPastaXMLEnvio);
                             
-                            XmlDoc.Save(ConfiguracaoApp.vPastaXMLEnvio + "\\" + conteudo + d + ExtXml.Nfe);
+                            XmlDoc.Save(ConfiguracaoApp.vPastaXMLEnvio + "\\" + conteudo + sDigito + ExtXml.Nfe);
                             
                             //Guarda o caminho do arquivo
-                            sArquivoGerado = ConfiguracaoApp.vPastaXMLEnvio + "\\" + conteudo + d + ExtXml.Nfe;
+                            sArquivoGerado = ConfiguracaoApp.vPastaXMLEnvio + "\\" + conteudo + sDigito + ExtXml.Nfe;
                         }
                         else
                         {
@@ -1116,11 +1116,11 @@ namespace ObdeVo
                                 if (!Directory.Exists(sCaminhoGravarXML))
                                     Directory.CreateDirectory(sCaminhoGravarXML);
 
-                                XmlDoc.Save(sCaminhoGravarXML + "\\" + conteudo + d + "-proc-NFe.xml");
+                                XmlDoc.Save(sCaminhoGravarXML + "\\" + conteudo + sDigito + "-proc-NFe.xml");
                                 iArquivosGerados++;
 
                                 //Guarda o caminho do arquivo
-                                sArquivoGerado = sCaminhoGravarXML + "\\" + conteudo + d + "-proc-NFe.xml";
+                                sArquivoGerado = sCaminhoGravarXML + "\\" + conteudo + sDigito + "-proc-NFe.xml";
 
                                 //Assina a NFe
                                 SchemaXML.CriarListaIDXML();

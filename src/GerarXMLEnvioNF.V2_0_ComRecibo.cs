@@ -35,7 +35,7 @@ namespace ObdeVo
                 headerFilter.numr_nf = iNumr_NF;
             }
             Empresa empresa = new Empresa();
-            empresa.cod_emp = new int?(iEmpresa);
+            empresa.cod_emp = iEmpresa;
             List<Empresa> lEmpresas = EmpresaFacade.Instance.ListEmpresa(empresa);
             List<GNFE_NF_Header> headers = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(headerFilter);
             if (headers.Count > 0)
@@ -51,11 +51,11 @@ namespace ObdeVo
                     // code reused from the invoice number. For example, series 1 and invoice 123
                     // give "001", "000000123", "1" and "00000123". Substring(0, 14) throws if the
                     // stripped CNPJ is shorter than 14 characters.
-                    string texto = header.cod_municio_uf.Substring(0, 2) + header.data_emissao.ToString("yyMM") + header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(header.numr_serie.ToString()).ToString("000") + int.Parse(header.numr_nf.ToString()).ToString("000000000") + "1" + int.Parse(header.numr_nf.ToString()).ToString("00000000");
+                    string chave = header.cod_municio_uf.Substring(0, 2) + header.data_emissao.ToString("yyMM") + header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(header.numr_serie.ToString()).ToString("000") + int.Parse(header.numr_nf.ToString()).ToString("000000000") + "1" + int.Parse(header.numr_nf.ToString()).ToString("00000000");
                     // The check digit is computed over the 43 characters and appended to make the
                     // 44-character key. The key is used in the Id attribute, in cDV and in the
                     // output file names.
-                    string digito = converter.GerarDigito(texto).ToString();
+                    string digito = converter.GerarDigito(chave).ToString();
                     // A non-empty stored receipt short-circuits the whole build for this header.
                     // The receipt is saved as is and the loop moves to the next header.
                     if (header.conteudo_xml_recibo != string.Empty)
@@ -74,7 +74,7 @@ namespace ObdeVo
                             }
                             // The file name is the 44-character key followed by the ProcNFe
                             // extension, so the file for a given key is overwritten on each run.
-                            sArquivoGerado = sCaminhoGravarXML + @"\" + texto + digito + ExtXmlRet.ProcNFe;
+                            sArquivoGerado = sCaminhoGravarXML + @"\" + chave + digito + ExtXmlRet.ProcNFe;
                             using (XmlTextWriter writer = new XmlTextWriter(sArquivoGerado, Encoding.UTF8))
                             {
                                 // Formatting.None keeps the stored receipt byte-compact, with no
@@ -97,7 +97,7 @@ namespace ObdeVo
                     // which escapes the markup characters they may hold.
                     StringBuilder builder = new StringBuilder();
                     builder.Append("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
-                    builder.Append("<infNFe versao=\"2.00\" Id=\"NFe" + texto + digito + "\" >");
+                    builder.Append("<infNFe versao=\"2.00\" Id=\"NFe" + chave + digito + "\" >");
                     builder.Append("<ide>");
                     builder.Append("<cUF>" + header.cod_municio_uf.Substring(0, 2) + "</cUF>");
                     // cNF uses the invoice number padded to 8 digits, matching the last 8
@@ -1032,8 +1032,8 @@ namespace ObdeVo
                             // The receipt is fetched by access key and merged with the signed XML
                             // into the distribution file. sArquivoGerado ends up holding the path
                             // that method returns.
-                            string recibo = this.ReciboXMLNFE_2_0(sArquivoGerado, texto + digito);
-                            sArquivoGerado = this.CriarXmlDistribuicao_2_0(this.RetornarStringXML(sArquivoGerado), recibo, sCaminhoGravarXML, texto + digito);
+                            string recibo = this.ReciboXMLNFE_2_0(sArquivoGerado, chave + digito);
+                            sArquivoGerado = this.CriarXmlDistribuicao_2_0(this.RetornarStringXML(sArquivoGerado), recibo, sCaminhoGravarXML, chave + digito);
                             try
                             {
                                 // Failure to delete the temp file is ignored.
