@@ -25,7 +25,7 @@ namespace ObdeVo
         public void GerarArquivosEnvioNFEIndividual_V3_1(bool bGerarEnvio, DateTime? dInicial, DateTime? dFinal,
                 string sCaminhoGravarXML, int iEmpresa, int? iNumr_NF, ref int iArquivosGerados, ref string sArquivoGerado, string sSerieNF, int? iFkAdmCli)
         {
-            Boolean bIndTOT = false;
+            Boolean bISSQN = false;
             GNFE_NF_Header transHeader = new GNFE_NF_Header();
             // A null flag leaves headers of every send status in the filter; "N" limits it to
             // those not yet sent.
@@ -50,7 +50,7 @@ namespace ObdeVo
             {
                 foreach (GNFE_NF_Header item in lstNotas)
                 {
-                    bIndTOT = false;
+                    bISSQN = false;
                     // A fresh helper per invoice; only its check-digit routine is used.
                     UnitxtTOxmlClass funcoes = new UnitxtTOxmlClass();
 
@@ -501,7 +501,7 @@ namespace ObdeVo
                             #region IMPORTACAO - EXPORTACAO
                             // An export quantity greater than zero alone is enough to open
                             // detExport/exportInd.
-                            double dQtdeExp = (double)lstLines[i].exportacao_quantidade;
+                            double dQtdeExp = lstLines[i].exportacao_quantidade;
                             // Substring(0, 1) throws on an empty CFOP.
                             if (lstLines[i].cod_cfop.Substring(0, 1) == "7")
                             {
@@ -1085,7 +1085,7 @@ namespace ObdeVo
                             {
                                 // Marks that at least one service line exists, so the ISSQNtot
                                 // block is written after ICMSTot.
-                                bIndTOT = true;
+                                bISSQN = true;
                                 xml.Append("<ISSQN>");
                                 xml.Append("<vBC>" + lstLines[i].vBaseISSQN.ToString("0.00").Replace(",", ".") + "</vBC>");
                                 xml.Append("<vAliq>" + lstLines[i].vAliqISSQN.ToString("0.00").Replace(",", ".") + "</vAliq>");
@@ -1167,9 +1167,9 @@ namespace ObdeVo
                         }
                         xml.Append("</ICMSTot>");
 
-                        // bIndTOT is reset for each invoice, so only an invoice with a service
+                        // bISSQN is reset for each invoice, so only an invoice with a service
                         // line writes <ISSQNtot>.
-                        if (bIndTOT)
+                        if (bISSQN)
                         {
                             xml.Append("<ISSQNtot>");
                             xml.Append("<vServ>" + item.tot_servicos.ToString("0.00").Replace(",", ".") + "</vServ>");
@@ -1380,8 +1380,8 @@ namespace ObdeVo
                                 // company's CNPJ.
                                 SchemaXML.CriarListaIDXML();
                                 Auxiliar auxiliar = new Auxiliar();
-                                String sConteudoXML = String.Empty, vMsgResposta = String.Empty;
-                                auxiliar.AssinarXML(sArquivoGerado, ref sConteudoXML, lstEmp[0].cnpj_emp);
+                                String sMsgErro = String.Empty;
+                                auxiliar.AssinarXML(sArquivoGerado, ref sMsgErro, lstEmp[0].cnpj_emp);
 
                                 #endregion
                             }

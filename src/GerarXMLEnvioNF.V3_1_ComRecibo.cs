@@ -45,11 +45,11 @@ namespace ObdeVo
             }
 
             /********* PARA GERAÇÃO DO XML COM A ASSINATURA - INÍCIO *********/
-            string entityID = "";
+            string errorOut = "";
 
             Empresa empresa = new Empresa();
             empresa.cod_emp = iEmpresa;
-            List<Empresa> empresa3 = EmpresaFacade.Instance.ListEmpresa(empresa);
+            List<Empresa> listaEmpresa = EmpresaFacade.Instance.ListEmpresa(empresa);
             List<GNFE_NF_Header> lstHeaderEnvio = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(cabecalho);
 
             // An empty result produces no files and leaves both ref arguments unchanged.
@@ -128,8 +128,7 @@ namespace ObdeVo
                     StringBuilder elementos = new StringBuilder();
                     elementos.Append("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
 
-                    // The Id attribute is "NFe" followed by the 44-digit key, and entityID is
-                    // filled in later from this same Id when the file is signed.
+                    // The Id attribute is "NFe" followed by the 44-digit key.
                     elementos.Append("<infNFe versao=\"3.10\" Id=\"NFe" + Chave + dDigito + "\" >");
 
                     elementos.Append("<ide>");
@@ -161,12 +160,12 @@ namespace ObdeVo
                     elementos.Append("<tpNF>" + gnfe_nf_header.tp_nf + "</tpNF>");
                     elementos.Append("<idDest>" + gnfe_nf_header.idDest + "</idDest>");
                     elementos.Append("<cMunFG>" + gnfe_nf_header.cod_cidade_ibge.ToString() + "</cMunFG>");
-                    // empresa3[0] assumes the company lookup returned at least one row. An empty
+                    // listaEmpresa[0] assumes the company lookup returned at least one row. An empty
                     // list throws here. Layout "R" maps to print type 1 and anything else to 2.
-                    elementos.Append("<tpImp>" + (empresa3[0].layout_danfe.Equals("R") ? "1" : "2") + "</tpImp>");
+                    elementos.Append("<tpImp>" + (listaEmpresa[0].layout_danfe.Equals("R") ? "1" : "2") + "</tpImp>");
                     elementos.Append("<tpEmis>1</tpEmis>");
                     elementos.Append("<cDV>" + dDigito + "</cDV>");
-                    elementos.Append("<tpAmb>" + empresa3[0].tipo_ambiente_nfe.ToString() + "</tpAmb>");
+                    elementos.Append("<tpAmb>" + listaEmpresa[0].tipo_ambiente_nfe.ToString() + "</tpAmb>");
                     elementos.Append("<finNFe>" + gnfe_nf_header.finNFE + "</finNFe>");
                     elementos.Append("<indFinal>" + (gnfe_nf_header.consumidor_final.ToUpper().Equals("S") ? "1" : "0") + "</indFinal>");
                     elementos.Append("<indPres>" + gnfe_nf_header.indPres + "</indPres>");
@@ -302,7 +301,7 @@ namespace ObdeVo
                         elementos.Append("<CRT>" + gnfe_nf_header.crt + "</CRT>");
                     }
                     else
-                    { elementos.Append("<CRT>" + ((empresa3[0].simples == "S") && (empresa3[0].simples_exced_fat != "S") ? "1" : (empresa3[0].simples_exced_fat == "S" ? "2" : "3")) + "</CRT>"); }
+                    { elementos.Append("<CRT>" + ((listaEmpresa[0].simples == "S") && (listaEmpresa[0].simples_exced_fat != "S") ? "1" : (listaEmpresa[0].simples_exced_fat == "S" ? "2" : "3")) + "</CRT>"); }
                     elementos.Append("</emit>");
                     elementos.Append("<dest>");
 
@@ -376,10 +375,10 @@ namespace ObdeVo
                     // CPF when it is exactly 11 characters long, otherwise as a CNPJ. Spaces count
                     // towards the length, so " 12345678901" becomes a CNPJ. All of them go inside
                     // one autXML element.
-                    if (!string.IsNullOrEmpty(empresa3[0].cpf_cnpj_download_xml))
+                    if (!string.IsNullOrEmpty(listaEmpresa[0].cpf_cnpj_download_xml))
                     {
                         elementos.Append("<autXML>");
-                        foreach (string cpf_cnpj in empresa3[0].cpf_cnpj_download_xml.Split(','))
+                        foreach (string cpf_cnpj in listaEmpresa[0].cpf_cnpj_download_xml.Split(','))
                         {
                             if (cpf_cnpj.Length == 11)
                             {
@@ -414,7 +413,7 @@ namespace ObdeVo
 
                             // The barcode is sent only when the company flag is "S" and the item
                             // has one. In every other case an empty cEAN element is written.
-                            if (empresa3[0].envia_cean_xml == "S")
+                            if (listaEmpresa[0].envia_cean_xml == "S")
                             {
                                 if (_lstItensGerarXML[i].cean != string.Empty && _lstItensGerarXML[i].cean != null)
                                 {
@@ -462,9 +461,9 @@ namespace ObdeVo
                             elementos.Append("<qCom>" + (_lstItensGerarXML[i].qtde).ToString("0.0000").Replace(",", ".") + "</qCom>");
                             // Se a empresa utiliza o campo casas_decimais podemos utilizar ele para definir a quantidade de decimais a ser apresentada no vUnCom
                             // caso não esteja preenchido, o padrão de 4 casas decimais será mantido.
-                            if (empresa3[0].casas_decimais > 2) // Neste caso somente 3 casas para cima o restante é mantido sem formatar.
+                            if (listaEmpresa[0].casas_decimais > 2) // Neste caso somente 3 casas para cima o restante é mantido sem formatar.
                                 // Exemplos: casas_decimais = 3; 1 decimal = 0.000; casas_decimais = 4; 1 decimal = 0.0000
-                                elementos.Append("<vUnCom>" + (_lstItensGerarXML[i].vlr_unitario).ToString("0." + new string('0', empresa3[0].casas_decimais)).Replace(",", ".") + "</vUnCom>");
+                                elementos.Append("<vUnCom>" + (_lstItensGerarXML[i].vlr_unitario).ToString("0." + new string('0', listaEmpresa[0].casas_decimais)).Replace(",", ".") + "</vUnCom>");
                             else
                                 elementos.Append("<vUnCom>" + (_lstItensGerarXML[i].vlr_unitario).ToString("0.0000").Replace(",", ".") + "</vUnCom>");
                             elementos.Append("<vProd>" + (_lstItensGerarXML[i].total_produto).ToString("0.00").Replace(",", ".") + "</vProd>");
@@ -474,8 +473,8 @@ namespace ObdeVo
                             elementos.Append("<qTrib>" + (_lstItensGerarXML[i].qtde).ToString("0.0000").Replace(",", ".") + "</qTrib>");
                             // The tax unit price follows the same decimal rule as vUnCom, so the
                             // two always agree.
-                            if (empresa3[0].casas_decimais > 2)
-                                elementos.Append("<vUnTrib>" + (_lstItensGerarXML[i].vlr_unitario).ToString("0." + new string('0', empresa3[0].casas_decimais)).Replace(",", ".") + "</vUnTrib>");
+                            if (listaEmpresa[0].casas_decimais > 2)
+                                elementos.Append("<vUnTrib>" + (_lstItensGerarXML[i].vlr_unitario).ToString("0." + new string('0', listaEmpresa[0].casas_decimais)).Replace(",", ".") + "</vUnTrib>");
                             else
                                 elementos.Append("<vUnTrib>" + (_lstItensGerarXML[i].vlr_unitario).ToString("0.0000").Replace(",", ".") + "</vUnTrib>");
 
@@ -892,7 +891,7 @@ namespace ObdeVo
                             // IPI is handled only for companies flagged as industry, and only when
                             // an IPI row exists. CST 00, 49, 50 and 99 go to IPITrib; every other
                             // CST goes to IPINT.
-                            if (empresa3[0].industria.ToUpper() == "S")
+                            if (listaEmpresa[0].industria.ToUpper() == "S")
                             {
                                 GNFE_NF_Ipi gnfe_ipi = new GNFE_NF_Ipi();
                                 gnfe_ipi.cod_empresa = gnfe_nf_header.cod_empresa;
@@ -1314,19 +1313,20 @@ namespace ObdeVo
                             /********* PARA GERAÇÃO DO XML COM A ASSINATURA - INÍCIO *********/
                             SchemaXML.CriarListaIDXML();
                             Auxiliar auxiliar = new Auxiliar();
-                            // entityID is cleared for each invoice so that AssinarXML fills it in
-                            // fresh. The file is signed in place with the company's CNPJ.
-                            entityID = "";
-                            auxiliar.AssinarXML(sArquivoGerado, ref entityID, empresa3[0].cnpj_emp);
+                            // errorOut is cleared for each invoice so that AssinarXML writes a
+                            // failure's message in it fresh. The file is signed in place with the
+                            // company's CNPJ.
+                            errorOut = "";
+                            auxiliar.AssinarXML(sArquivoGerado, ref errorOut, listaEmpresa[0].cnpj_emp);
 
                             //Retorna recibo das notas de saída após autorizadas
-                            string retAssinarXML = ReciboXMLNFE_2_0(sArquivoGerado, Chave + dDigito);
+                            string recibo = ReciboXMLNFE_2_0(sArquivoGerado, Chave + dDigito);
 
                             //***********************************************
                             //Gera XML de distribuição
                             //***********************************************
 
-                            sArquivoGerado = CriarXmlDistribuicao_3_1(RetornarStringXML(sArquivoGerado), retAssinarXML, sCaminhoGravarXML, Chave + dDigito);
+                            sArquivoGerado = CriarXmlDistribuicao_3_1(RetornarStringXML(sArquivoGerado), recibo, sCaminhoGravarXML, Chave + dDigito);
 
                             // Failing to delete the temporary file is ignored. It will be
                             // overwritten by the next invoice.

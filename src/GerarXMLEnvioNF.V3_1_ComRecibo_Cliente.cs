@@ -75,9 +75,9 @@ namespace ObdeVo
                         Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(header.numr_serie.ToString()).ToString("000") + int.Parse(header.numr_nf.ToString()).
                         ToString("000000000") + "1" + int.Parse(header.numr_nf.ToString()).ToString("00000000");
                     // The check digit is appended after the 43 digits, so sChaveAcesso +
-                    // sValorRetorno is the full 44-character key used as the Id and as file names.
+                    // sDigito is the full 44-character key used as the Id and as file names.
                     int iDV = classe.GerarDigito(sChaveAcesso);
-                    string sValorRetorno = iDV.ToString();
+                    string sDigito = iDV.ToString();
                     // A non-empty stored receipt means the invoice already has its protocol, so
                     // only that XML is saved and nothing is rebuilt or signed.
                     if (header.conteudo_xml_recibo != string.Empty)
@@ -97,7 +97,7 @@ namespace ObdeVo
                             }
                             // The file name is the 44-character key plus the ProcNFe extension, so
                             // saving the same invoice again overwrites its earlier file.
-                            sArquivoGerado = sCaminhoGravarXML + @"\" + sChaveAcesso + sValorRetorno + ExtXmlRet.ProcNFe;
+                            sArquivoGerado = sCaminhoGravarXML + @"\" + sChaveAcesso + sDigito + ExtXmlRet.ProcNFe;
                             // Formatting.None keeps the receipt on one line, with no whitespace
                             // added between elements.
                             using (XmlTextWriter writer = new XmlTextWriter(sArquivoGerado, Encoding.UTF8))
@@ -122,7 +122,7 @@ namespace ObdeVo
                         XMLValues.Append(@"<NFe xmlns=""http://www.portalfiscal.inf.br/nfe"">");
                         // The Id is "NFe" followed by the 44-character key. The signature step
                         // refers to this attribute.
-                        XMLValues.Append(@"<infNFe versao=""3.10"" Id=""NFe" + sChaveAcesso + sValorRetorno + @""" >");
+                        XMLValues.Append(@"<infNFe versao=""3.10"" Id=""NFe" + sChaveAcesso + sDigito + @""" >");
                         XMLValues.Append("<ide>");
                         XMLValues.Append("<cUF>" + header.cod_municio_uf.Substring(0, 2) + "</cUF>");
                         XMLValues.Append("<cNF>" + header.numr_nf.ToString().PadLeft(8, '0') + "</cNF>");
@@ -208,8 +208,8 @@ namespace ObdeVo
                         }
                         else if (header.finNFE.Equals("4"))
                         {
-                            string[] chavesTeste = header.chave_acesso_nf_ref.Split(',');
-                            foreach (string sChave in chavesTeste)
+                            string[] referenciasNotas = header.chave_acesso_nf_ref.Split(',');
+                            foreach (string sChave in referenciasNotas)
                             {
                                 XMLValues.Append("<NFref>");
                                 XMLValues.Append("<refNFe>" + sChave + "</refNFe>");
@@ -1314,12 +1314,12 @@ namespace ObdeVo
                                 c.AssinarXML(sArquivoGerado, ref sRetorno, listaEmpresa[0].cnpj_emp);
                                 // The protocol is taken from the signed file, using the
                                 // 44-character key.
-                                string sProtocolo = ReciboXMLNFE_2_0(sArquivoGerado, sChaveAcesso + sValorRetorno);
+                                string sProtocolo = ReciboXMLNFE_2_0(sArquivoGerado, sChaveAcesso + sDigito);
 
                                 // The distribution file replaces temp.xml as the reported output
                                 // path.
                                 sArquivoGerado = CriarXmlDistribuicao_3_1(RetornarStringXML(sArquivoGerado), sProtocolo, sCaminhoGravarXML,
-                                    sChaveAcesso + sValorRetorno);
+                                    sChaveAcesso + sDigito);
                                 // A failure while deleting temp.xml is ignored; the next invoice
                                 // overwrites the file anyway.
                                 try

@@ -55,10 +55,10 @@ namespace ObdeVo
                     foreach (GNFE_NF_Header xNF_Header in xNFeHeader_NF)
                     {
                         bISSQN = false;
-                        UnitxtTOxmlClass outt = new UnitxtTOxmlClass();
+                        UnitxtTOxmlClass funcoes = new UnitxtTOxmlClass();
                         
                         //geração da chave de acesso
-                        string nota = string.Concat(
+                        string sChaveTemp = string.Concat(
                             xNF_Header.cod_municio_uf.Substring(0, 2),
                             xNF_Header.data_emissao.ToString("yyMM"),
                             xNF_Header.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14),
@@ -72,8 +72,8 @@ namespace ObdeVo
                         // The check digit is computed over the 43-digit key. Together they form
                         // the 44-digit key used in the Id attribute and, separately, in cDV, so
                         // both must come from the same string.
-                        int OK = outt.GerarDigito(nota);
-                        string ULTIMO = OK.ToString();
+                        int iDigito = funcoes.GerarDigito(sChaveTemp);
+                        string sDigito = iDigito.ToString();
 
 
 
@@ -83,7 +83,7 @@ namespace ObdeVo
                         // The Id is "NFe" followed by the 44-digit key. cNF below is padded to 8
                         // digits from the same invoice number used in the key's last 8 positions,
                         // so the two have to stay in step.
-                        xDados.Append("<infNFe versao=\"3.10\" Id=\"NFe" + nota + ULTIMO + "\" >");
+                        xDados.Append("<infNFe versao=\"3.10\" Id=\"NFe" + sChaveTemp + sDigito + "\" >");
                         xDados.Append("<ide>");
                         xDados.Append("<cUF>" + xNF_Header.cod_municio_uf.Substring(0, 2) + "</cUF>");
                         xDados.Append("<cNF>" + xNF_Header.numr_nf.ToString().PadLeft(8, '0') + "</cNF>");
@@ -114,7 +114,7 @@ namespace ObdeVo
                         xDados.Append("<tpImp>" + (!xLstEmpresa[0].layout_danfe.Equals("R") ? "2" : "1") + "</tpImp>");
 
                         xDados.Append("<tpEmis>1</tpEmis>");
-                        xDados.Append("<cDV>" + ULTIMO + "</cDV>");
+                        xDados.Append("<cDV>" + sDigito + "</cDV>");
                         xDados.Append("<tpAmb>" + xLstEmpresa[0].tipo_ambiente_nfe.ToString() + "</tpAmb>");
                         xDados.Append("<finNFe>" + xNF_Header.finNFE + "</finNFe>");
                         // indFinal is 1 for "S" in either case, as consumidor_final is compared
@@ -159,13 +159,13 @@ namespace ObdeVo
                         if (xNF_Header.finNFE.Equals("2"))
                         {
                             #region
-                            GNFE_NF_Header xLstChaveRefNf = new GNFE_NF_Header();
-                            xLstChaveRefNf.numr_nf = xNF_Header.nf_referenciada;
-                            xLstChaveRefNf.numr_serie = sSerieNF;
-                            xLstChaveRefNf.cod_empresa = xNF_Header.cod_empresa;
-                            xLstChaveRefNf.fk_adm_cli = iFkAdmCli;
+                            GNFE_NF_Header xProcura_HeaderRef = new GNFE_NF_Header();
+                            xProcura_HeaderRef.numr_nf = xNF_Header.nf_referenciada;
+                            xProcura_HeaderRef.numr_serie = sSerieNF;
+                            xProcura_HeaderRef.cod_empresa = xNF_Header.cod_empresa;
+                            xProcura_HeaderRef.fk_adm_cli = iFkAdmCli;
 
-                            List<GNFE_NF_Header> xNFeHeaderRefNf_NF = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(xLstChaveRefNf);
+                            List<GNFE_NF_Header> xNFeHeaderRefNf_NF = GNFE_NF_HeaderFacade.Instance.ListGNFE_NF_Header(xProcura_HeaderRef);
 
                             if (xNFeHeaderRefNf_NF.Count > 0)
                             {
@@ -364,15 +364,15 @@ namespace ObdeVo
                             xDados.Append("<autXML>");
                             string[] lstArray = xLstEmpresa[0].cpf_cnpj_download_xml.Split(',');
 
-                            foreach (string chave in lstArray)
+                            foreach (string sDownload in lstArray)
                             {
-                                if (chave.Length == 11)
+                                if (sDownload.Length == 11)
                                 {
-                                    xDados.Append("<CPF>" + chave + "</CPF>");
+                                    xDados.Append("<CPF>" + sDownload + "</CPF>");
                                 }
                                 else
                                 {
-                                    xDados.Append("<CNPJ>" + chave + "</CNPJ>");
+                                    xDados.Append("<CNPJ>" + sDownload + "</CNPJ>");
                                 }
                             }
 
@@ -591,7 +591,7 @@ namespace ObdeVo
                                 }
 
 
-                                double exportacao_quantidade = (double)xLstLinhas[i].exportacao_quantidade;
+                                double exportacao_quantidade = xLstLinhas[i].exportacao_quantidade;
 
                                 // Only export CFOPs (first digit "7") can carry detExport. The
                                 // block is opened only when there is at least one of: drawback,

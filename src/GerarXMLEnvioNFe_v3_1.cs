@@ -262,12 +262,12 @@ namespace ObdeVo
                     if (!string.IsNullOrEmpty(senderEmpresa[0].cpf_cnpj_download_xml))
                     {
                         sbXML.Append("<autXML>");
-                        foreach (string strVais in senderEmpresa[0].cpf_cnpj_download_xml.Split(','))
+                        foreach (string sDownload in senderEmpresa[0].cpf_cnpj_download_xml.Split(','))
                         {
-                            if (strVais.Length == 11)
-                                sbXML.Append("<CPF>" + strVais + "</CPF>");
+                            if (sDownload.Length == 11)
+                                sbXML.Append("<CPF>" + sDownload + "</CPF>");
                             else
-                                sbXML.Append("<CNPJ>" + strVais + "</CNPJ>");
+                                sbXML.Append("<CNPJ>" + sDownload + "</CNPJ>");
                         }
                         sbXML.Append("</autXML>");
                     }
@@ -425,7 +425,7 @@ namespace ObdeVo
                                 sbXML.Append("<nItemPed>" + senderUnicaNotaProdutos[i].nItemPed.ToString() + "</nItemPed>");
                             }
                             // Verificando se exite algumas das notas é de exportação da série 7
-                            Double dQtdExportacao = (Double)senderUnicaNotaProdutos[i].exportacao_quantidade; if (senderUnicaNotaProdutos[i].cod_cfop.Substring(0, 1) == "7" && ((!string.IsNullOrEmpty(senderUnicaNotaProdutos[i].exportacao_drawback.Trim()) && senderUnicaNotaProdutos[i].exportacao_drawback.Trim() != "0") || (!string.IsNullOrEmpty(senderUnicaNotaProdutos[i].exportacao_registro.Trim()) && senderUnicaNotaProdutos[i].exportacao_registro.Trim() != "0") || (!string.IsNullOrEmpty(senderUnicaNotaProdutos[i].exportacao_chave_acesso.Trim()) && senderUnicaNotaProdutos[i].exportacao_chave_acesso.Trim() != "0") || dQtdExportacao > 0))
+                            Double dQtdExportacao = senderUnicaNotaProdutos[i].exportacao_quantidade; if (senderUnicaNotaProdutos[i].cod_cfop.Substring(0, 1) == "7" && ((!string.IsNullOrEmpty(senderUnicaNotaProdutos[i].exportacao_drawback.Trim()) && senderUnicaNotaProdutos[i].exportacao_drawback.Trim() != "0") || (!string.IsNullOrEmpty(senderUnicaNotaProdutos[i].exportacao_registro.Trim()) && senderUnicaNotaProdutos[i].exportacao_registro.Trim() != "0") || (!string.IsNullOrEmpty(senderUnicaNotaProdutos[i].exportacao_chave_acesso.Trim()) && senderUnicaNotaProdutos[i].exportacao_chave_acesso.Trim() != "0") || dQtdExportacao > 0))
                             {
                                 sbXML.Append("<detExport>");
                                 if (!string.IsNullOrEmpty(senderUnicaNotaProdutos[i].exportacao_drawback.Trim()) && senderUnicaNotaProdutos[i].exportacao_drawback.Trim() != "0")
@@ -1142,9 +1142,8 @@ namespace ObdeVo
                                 // signer CNPJ comes from the company record.
                                 SchemaXML.CriarListaIDXML();
                                 Auxiliar assinaturaNfe = new Auxiliar();
-                                string sCNPJEmpresa = string.Empty;
-                                string strCodigoInterno = string.Empty;
-                                assinaturaNfe.AssinarXML(sArquivoGerado, ref sCNPJEmpresa, senderEmpresa[0].cnpj_emp);
+                                string sMsgErro = string.Empty;
+                                assinaturaNfe.AssinarXML(sArquivoGerado, ref sMsgErro, senderEmpresa[0].cnpj_emp);
                             }
                             catch (Exception exc)
                             {
