@@ -21,7 +21,7 @@ namespace ObdeVo
         /// </summary>
         public void GerarArquivosEnvioNFEIndividual_V4_0(Boolean bGerarEnvio, DateTime? dInicial, DateTime? dFinal, string sCaminhoGravarXML, int iEmpresa, int? iNumr_NF, ref int iArquivosGerados, ref string sArquivoGerado, string sSerieNF)
         {
-            bool flagGrupoAuxiliar = false;
+            bool bISSQN = false;
 
             //instancia os filtros
             GNFE_NF_Header oNF_Header = new GNFE_NF_Header();
@@ -56,7 +56,7 @@ namespace ObdeVo
                 // whole loop.
                 foreach (GNFE_NF_Header oGNF_Header in lstNF)
                 {
-                    flagGrupoAuxiliar = false;
+                    bISSQN = false;
                     UnitxtTOxmlClass oFunc = new UnitxtTOxmlClass();
 
                     string cCodigo_Numerico;
@@ -405,7 +405,7 @@ namespace ObdeVo
                     decimal dTotalValorTributosIBSIBSCBS = 0;
                     decimal dTotalValorDiferimentoTributoCBS = 0;
                     decimal dTotalValorDevolvidoTributoCBS = 0;
-                    decimal dTotalValorDiferidoCBS = 0;
+                    decimal dTotalCBS = 0;
                     decimal dTotalValorCreditosPresumidosIBSIBSCBS = 0;
                     decimal dTotalValorCreditosPresumidosCondicaoSuspensivaIBSIBSCBS = 0;
                     decimal dTotalValorCreditosPresumidosCBS = 0;
@@ -650,7 +650,7 @@ namespace ObdeVo
                             // detExport is written for CFOPs starting with "7" and for 3503.
                             if (lNf_Lines[i].cod_cfop.Substring(0, 1) == "7" || lNf_Lines[i].cod_cfop == "3503")
                             {
-                                double exportacao_quantidade = (double)lNf_Lines[i].exportacao_quantidade;
+                                double exportacao_quantidade = lNf_Lines[i].exportacao_quantidade;
 
                                 sNfe.Append("<detExport>");
 
@@ -1351,11 +1351,11 @@ namespace ObdeVo
 
                             sNfe.Append("</COFINS>");
 
-                            // flagGrupoAuxiliar is reset for each header, so only an invoice
+                            // bISSQN is reset for each header, so only an invoice
                             // with a service item gets an <ISSQNtot> group.
                             if (lNf_Lines[i].item_servico != null && lNf_Lines[i].item_servico.ToString().ToUpper() == "S")
                             {
-                                flagGrupoAuxiliar = true;
+                                bISSQN = true;
                                 sNfe.Append(@"<ISSQN>");
                                 sNfe.Append(@"<vBC>" + lNf_Lines[i].vBaseISSQN.ToString("0.00").Replace(",", ".") + @"</vBC>");
                                 sNfe.Append(@"<vAliq>" + lNf_Lines[i].vAliqISSQN.ToString("0.00").Replace(",", ".") + @"</vAliq>");
@@ -1533,10 +1533,9 @@ namespace ObdeVo
 
                                     dTotalValorDiferimentoTributoCBS += D(itemIBSCBS.vlr_diferimento_cbs);
                                     dTotalValorDevolvidoTributoCBS += D(itemIBSCBS.vlr_devolvido_cbs);
-                                    // Despite its name, dTotalValorDiferidoCBS accumulates the
-                                    // item CBS value (vlr_cbs), not a deferred amount. It is
+                                    // dTotalCBS accumulates the item CBS value (vlr_cbs). It is
                                     // written as <vCBS> in the CBS totals.
-                                    dTotalValorDiferidoCBS += D(itemIBSCBS.vlr_cbs); // somatório final de CBS
+                                    dTotalCBS += D(itemIBSCBS.vlr_cbs); // somatório final de CBS
                                 }
                             }
 
@@ -1629,8 +1628,8 @@ namespace ObdeVo
                     sNfe.Append("</ICMSTot>");
 
                     // The service totals come from header fields and appear whenever
-                    // flagGrupoAuxiliar is set.
-                    if (flagGrupoAuxiliar)
+                    // bISSQN is set.
+                    if (bISSQN)
                     {
                         sNfe.Append("<ISSQNtot>");
                         sNfe.Append("<vServ>" + (oGNF_Header.tot_servicos.ToString("0.00").Replace(",", ".")) + "</vServ>");
@@ -1660,7 +1659,7 @@ namespace ObdeVo
                         dTotalValorTributosIBSIBSCBS > 0 ||
                         dTotalValorDiferimentoTributoCBS > 0 ||
                         dTotalValorDevolvidoTributoCBS > 0 ||
-                        dTotalValorDiferidoCBS > 0 ||
+                        dTotalCBS > 0 ||
                         dTotalValorCreditosPresumidosIBSIBSCBS > 0 ||
                         dTotalValorCreditosPresumidosCondicaoSuspensivaIBSIBSCBS > 0 ||
                         dTotalValorCreditosPresumidosCBS > 0 ||
@@ -1719,7 +1718,7 @@ namespace ObdeVo
                         bool hasGCBS =
                             dTotalValorDiferimentoTributoCBS > 0 ||
                             dTotalValorDevolvidoTributoCBS > 0 ||
-                            dTotalValorDiferidoCBS > 0 ||
+                            dTotalCBS > 0 ||
                             (dTotalValorCreditosPresumidosCBS > 0 || dTotalValorCreditosPresumidosCondicaoSuspensivaCBS > 0);
                         // gCBS writes all five values once any of its sums is positive.
                         if (hasGCBS)
@@ -1727,7 +1726,7 @@ namespace ObdeVo
                             sNfe.Append("<gCBS>");
                             sNfe.Append("<vDif>" + F2(dTotalValorDiferimentoTributoCBS) + "</vDif>");
                             sNfe.Append("<vDevTrib>" + F2(dTotalValorDevolvidoTributoCBS) + "</vDevTrib>");
-                            sNfe.Append("<vCBS>" + F2(dTotalValorDiferidoCBS) + "</vCBS>");
+                            sNfe.Append("<vCBS>" + F2(dTotalCBS) + "</vCBS>");
                             sNfe.Append("<vCredPres>" + F2(dTotalValorCreditosPresumidosCBS) + "</vCredPres>");
                             sNfe.Append("<vCredPresCondSus>" + F2(dTotalValorCreditosPresumidosCondicaoSuspensivaCBS) + "</vCredPresCondSus>");
                             sNfe.Append("</gCBS>");

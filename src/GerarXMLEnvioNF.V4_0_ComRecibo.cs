@@ -57,10 +57,10 @@ namespace ObdeVo
                     // example, series "1" becomes "001" and number 123 becomes "000000123". The
                     // series and number must parse as integers, and the CNPJ must have at least 14
                     // digits once its punctuation is removed.
-                    string cNumeroNota = item.cod_municio_uf.Substring(0, 2) + item.data_emissao.ToString("yyMM") + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(item.numr_serie.ToString()).ToString("000") + int.Parse(item.numr_nf.ToString()).ToString("000000000") + "1" + cCodigoNumerico;
+                    string cChaveGerada = item.cod_municio_uf.Substring(0, 2) + item.data_emissao.ToString("yyMM") + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(item.numr_serie.ToString()).ToString("000") + int.Parse(item.numr_nf.ToString()).ToString("000000000") + "1" + cCodigoNumerico;
                     // The check digit is computed over the 43 characters above. Key plus digit
                     // gives the 44-character value used in the Id, in cDV and in the file names.
-                    string sDigito = unitxt.GerarDigito(cNumeroNota).ToString();
+                    string sDigito = unitxt.GerarDigito(cChaveGerada).ToString();
                     // A non-empty stored protocol means the invoice was already authorized, so the
                     // stored XML is written as-is and nothing is rebuilt.
                     if (item.conteudo_xml_recibo != string.Empty)
@@ -79,7 +79,7 @@ namespace ObdeVo
                             }
                             // The file name is the 44-character key followed by the procNFe
                             // extension.
-                            sArquivoGerado = sCaminhoGravarXML + @"\" + cNumeroNota + sDigito + ExtXmlRet.ProcNFe;
+                            sArquivoGerado = sCaminhoGravarXML + @"\" + cChaveGerada + sDigito + ExtXmlRet.ProcNFe;
                             using (XmlTextWriter xw = new XmlTextWriter(sArquivoGerado, Encoding.UTF8))
                             {
                                 xw.Formatting = Formatting.None;
@@ -123,7 +123,7 @@ namespace ObdeVo
                         builder.Append("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
                         // The Id is "NFe" followed by the 44-character key. The signature refers
                         // to this Id, so it must match the key used for the file names.
-                        builder.Append("<infNFe versao=\"4.00\" Id=\"NFe" + cNumeroNota + sDigito + "\" >");
+                        builder.Append("<infNFe versao=\"4.00\" Id=\"NFe" + cChaveGerada + sDigito + "\" >");
                         builder.Append("<ide>");
                         builder.Append("<cUF>" + item.cod_municio_uf.Substring(0, 2) + "</cUF>");
                         builder.Append("<cNF>" + cCodigoNumerico + "</cNF>");
@@ -1889,8 +1889,8 @@ namespace ObdeVo
                                 // Order matters: the file must be signed before the receipt step
                                 // reads it, and the distribution file is built from the signed XML
                                 // and the receipt file. Its path replaces sArquivoGerado.
-                                string sNomeArquivoRecibo = this.ReciboXMLNFE_4_0(sArquivoGerado, cNumeroNota + sDigito);
-                                sArquivoGerado = this.CriarXmlDistribuicao_4_0(this.RetornarStringXML(sArquivoGerado), sNomeArquivoRecibo, sCaminhoGravarXML, cNumeroNota + sDigito);
+                                string sProtocolo = this.ReciboXMLNFE_4_0(sArquivoGerado, cChaveGerada + sDigito);
+                                sArquivoGerado = this.CriarXmlDistribuicao_4_0(this.RetornarStringXML(sArquivoGerado), sProtocolo, sCaminhoGravarXML, cChaveGerada + sDigito);
                                 try
                                 {
                                     // Failure to delete the temp file is ignored. The distribution

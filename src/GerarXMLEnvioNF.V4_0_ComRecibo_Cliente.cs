@@ -44,8 +44,8 @@ namespace ObdeVo
                     UnitxtTOxmlClass unitxt = new UnitxtTOxmlClass();
 
                     string cCodigoNumerico = unitxt.GerarCodigoNumerico((int)item.numr_nf).ToString("00000000");
-                    string cNumeroNota = item.cod_municio_uf.Substring(0, 2) + item.data_emissao.ToString("yyMM") + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(item.numr_serie.ToString()).ToString("000") + int.Parse(item.numr_nf.ToString()).ToString("000000000") + "1" + cCodigoNumerico;
-                    int iDigito = unitxt.GerarDigito(cNumeroNota);
+                    string cChaveGerada = item.cod_municio_uf.Substring(0, 2) + item.data_emissao.ToString("yyMM") + item.cnpj_emitente.Replace(".", "").Replace("-", "").Replace("/", "").Substring(0, 14) + "55" + int.Parse(item.numr_serie.ToString()).ToString("000") + int.Parse(item.numr_nf.ToString()).ToString("000000000") + "1" + cCodigoNumerico;
+                    int iDigito = unitxt.GerarDigito(cChaveGerada);
                     string sDigito = iDigito.ToString();
                     
                     if (item.conteudo_xml_recibo != String.Empty)
@@ -60,7 +60,7 @@ namespace ObdeVo
                             if (!Directory.Exists(sCaminhoGravarXML))
                                 Directory.CreateDirectory(sCaminhoGravarXML);
 
-                            sArquivoGerado = sCaminhoGravarXML + "\\" + cNumeroNota + sDigito + ExtXmlRet.ProcNFe;
+                            sArquivoGerado = sCaminhoGravarXML + "\\" + cChaveGerada + sDigito + ExtXmlRet.ProcNFe;
                             using (var xw = new XmlTextWriter(sArquivoGerado, Encoding.UTF8))
                             {
                                 xw.Formatting = Formatting.None;
@@ -78,7 +78,7 @@ namespace ObdeVo
 
                     System.Text.StringBuilder linha = new System.Text.StringBuilder();
                     linha.Append("<NFe xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
-                    linha.Append("<infNFe versao=\"4.00\" Id=\"NFe" + cNumeroNota + sDigito +  "\" >");
+                    linha.Append("<infNFe versao=\"4.00\" Id=\"NFe" + cChaveGerada + sDigito +  "\" >");
 
                     // VEM DA TABELA DE NOTAS FISCAIS DE SAIDA
                     linha.Append("<ide>");
@@ -170,21 +170,21 @@ namespace ObdeVo
 
                     GNFE_NF_Lines filtroLines = new GNFE_NF_Lines { cod_empresa = item.cod_empresa, numr_nf = int.Parse(item.numr_nf.ToString()), numr_serie = item.numr_serie, fk_adm_cli = iFkAdmCli };
                     List<string> chavesProcessadas = new List<string>();
-                    var listagnfe_nf_lines1 = GNFE_NF_LinesFacade.Instance.ListGNFE_NF_Lines(filtroLines);
-                    if (listagnfe_nf_lines1.Count > 0)
+                    var listagnfe_nf_lines_ref = GNFE_NF_LinesFacade.Instance.ListGNFE_NF_Lines(filtroLines);
+                    if (listagnfe_nf_lines_ref.Count > 0)
                     {
-                        for (int d = 0; d < listagnfe_nf_lines1.Count; d++)
+                        for (int d = 0; d < listagnfe_nf_lines_ref.Count; d++)
                         {
-                            if ((listagnfe_nf_lines1[d].cod_cfop.StartsWith("7"))
-                                && (!string.IsNullOrEmpty(listagnfe_nf_lines1[d].exportacao_chave_acesso.Trim()))
-                                && (listagnfe_nf_lines1[d].exportacao_chave_acesso.Trim() != "0")
-                                && (!chavesProcessadas.Contains(listagnfe_nf_lines1[d].exportacao_chave_acesso.Trim()))
+                            if ((listagnfe_nf_lines_ref[d].cod_cfop.StartsWith("7"))
+                                && (!string.IsNullOrEmpty(listagnfe_nf_lines_ref[d].exportacao_chave_acesso.Trim()))
+                                && (listagnfe_nf_lines_ref[d].exportacao_chave_acesso.Trim() != "0")
+                                && (!chavesProcessadas.Contains(listagnfe_nf_lines_ref[d].exportacao_chave_acesso.Trim()))
                                 )
                             {
                                 linha.Append("<NFref>");
-                                linha.Append("<refNFe>" + listagnfe_nf_lines1[d].exportacao_chave_acesso.Trim() + "</refNFe>");
+                                linha.Append("<refNFe>" + listagnfe_nf_lines_ref[d].exportacao_chave_acesso.Trim() + "</refNFe>");
                                 linha.Append("</NFref>");
-                                chavesProcessadas.Add(listagnfe_nf_lines1[d].exportacao_chave_acesso.Trim());
+                                chavesProcessadas.Add(listagnfe_nf_lines_ref[d].exportacao_chave_acesso.Trim());
                             }
                         }
                     }
@@ -369,9 +369,7 @@ namespace ObdeVo
                                 }
                                 else
                                 {
-                                    double? qTrib = 0;
-                                    qTrib = listagnfe_nf_lines[i].fator_conversao_unidade * listagnfe_nf_lines[i].qtde;
-                                    double valor = (Double)qTrib;
+                                    double valor = (double)(listagnfe_nf_lines[i].fator_conversao_unidade * listagnfe_nf_lines[i].qtde);
 
                                     linha.Append("<qTrib>" + valor.ToString("0.0000").Replace(",", ".") + "</qTrib>");
 
@@ -440,7 +438,7 @@ namespace ObdeVo
                             //TAGS E CAMPOS DA TABELA ITENS DE EXPORTAÇÃO 
                             if (listagnfe_nf_lines[i].cod_cfop.Substring(0, 1) == "7" || listagnfe_nf_lines[i].cod_cfop == "3503")
                             {
-                                double exportacao_q = (Double)listagnfe_nf_lines[i].exportacao_quantidade;
+                                double exportacao_q = listagnfe_nf_lines[i].exportacao_quantidade;
                                 linha.Append("<detExport>");
                                 if ((!String.IsNullOrEmpty(listagnfe_nf_lines[i].exportacao_drawback)) && (listagnfe_nf_lines[i].exportacao_drawback.Trim() != "0"))
                                     linha.Append("<nDraw>" + listagnfe_nf_lines[i].exportacao_drawback + "</nDraw>");
@@ -1371,12 +1369,12 @@ namespace ObdeVo
 
                             //Assinar o XML
                             Auxiliar aux = new Auxiliar();
-                            string assinado = string.Empty;
-                            aux.AssinarXML(sArquivoGerado, ref assinado, empresaDataSet[0].cnpj_emp);
+                            string error = string.Empty;
+                            aux.AssinarXML(sArquivoGerado, ref error, empresaDataSet[0].cnpj_emp);
 
                             //Temp Para Distribuicao            
-                            string ReciboVersao = ReciboXMLNFE_4_0(sArquivoGerado, cNumeroNota + sDigito);
-                            sArquivoGerado = CriarXmlDistribuicao_4_0(RetornarStringXML(sArquivoGerado), ReciboVersao, sCaminhoGravarXML, cNumeroNota + sDigito);
+                            string sProtocolo = ReciboXMLNFE_4_0(sArquivoGerado, cChaveGerada + sDigito);
+                            sArquivoGerado = CriarXmlDistribuicao_4_0(RetornarStringXML(sArquivoGerado), sProtocolo, sCaminhoGravarXML, cChaveGerada + sDigito);
 
                             try
                             {
