@@ -68,7 +68,7 @@ namespace ObdeVo
 
                 // File.CreateText writes UTF-8, which matches the encoding named in the
                 // declaration above.
-                sw = File.CreateText(@sCaminhoCompleto);
+                sw = File.CreateText(sCaminhoCompleto);
 
                 #endregion            
 
@@ -133,7 +133,7 @@ namespace ObdeVo
 
                 sCaminhoCompleto = sCaminhoGravarXML + @"\" + sChaveAcesso + ExtXmlRet.ProcNFe;
 
-                sw = File.CreateText(@sCaminhoCompleto);
+                sw = File.CreateText(sCaminhoCompleto);
 
                 #endregion                
 
@@ -195,7 +195,7 @@ namespace ObdeVo
 
                 sCaminhoCompleto = sCaminhoGravarXML + @"\" + sChaveAcesso + ExtXmlRet.ProcNFe;
 
-                sw = File.CreateText(@sCaminhoCompleto);
+                sw = File.CreateText(sCaminhoCompleto);
 
                 #endregion
 
@@ -258,7 +258,7 @@ namespace ObdeVo
 
                 sCaminhoCompleto = sCaminhoGravarXML + @"\" + sChaveAcesso + ExtXmlRet.ProcNFe;
 
-                sw = File.CreateText(@sCaminhoCompleto);
+                sw = File.CreateText(sCaminhoCompleto);
 
                 #endregion
 

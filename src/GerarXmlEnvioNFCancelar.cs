@@ -71,8 +71,8 @@ namespace ObdeVo
                         doc.LoadXml(sXMLCanc.ToString());
                         if (bGerarEnvio)
                         {
-                            doc.Save(ConfiguracaoApp.vPastaXMLEnvio + @"\" + sChaveAcesso + @"-NFe.xml");
-                            sArquivoGerado = ConfiguracaoApp.vPastaXMLEnvio + @"\" + sChaveAcesso + @"-NFe.xml";
+                            doc.Save(ConfiguracaoApp.vPastaXMLEnvio + @"\" + sChaveAcesso + ExtXml.Nfe);
+                            sArquivoGerado = ConfiguracaoApp.vPastaXMLEnvio + @"\" + sChaveAcesso + ExtXml.Nfe;
                         }
                         else
                         {
@@ -142,7 +142,7 @@ namespace ObdeVo
 
                         // The digit from GerarDigito is appended to form the key used in Id, chNFe
                         // and the file name.
-                        string numr_ssw_1 = _myLib.GerarDigito(sChaveAcesso).ToString();
+                        string sDigito = _myLib.GerarDigito(sChaveAcesso).ToString();
 
 
                         StringBuilder sXMLCanc = new StringBuilder();
@@ -153,10 +153,10 @@ namespace ObdeVo
                         if (!string.IsNullOrEmpty(sRecibo)) sXMLCanc.Append("<procCancNFe versao=\"2.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
                         sXMLCanc.Append("<cancNFe versao=\"2.00\" xmlns=\"http://www.portalfiscal.inf.br/nfe\">");
 
-                        sXMLCanc.AppendFormat("<infCanc Id=\"ID{0}\">", sChaveAcesso + numr_ssw_1);
+                        sXMLCanc.AppendFormat("<infCanc Id=\"ID{0}\">", sChaveAcesso + sDigito);
                         sXMLCanc.AppendFormat("<tpAmb>{0}</tpAmb>", tpAmb);
                         sXMLCanc.Append("<xServ>CANCELAR</xServ>");
-                        sXMLCanc.AppendFormat("<chNFe>{0}</chNFe>", sChaveAcesso + numr_ssw_1);
+                        sXMLCanc.AppendFormat("<chNFe>{0}</chNFe>", sChaveAcesso + sDigito);
                         sXMLCanc.AppendFormat("<nProt>{0}</nProt>", SecurityElement.Escape(nProt));
                         sXMLCanc.AppendFormat("<xJust>{0}</xJust>", SecurityElement.Escape(xJust));
                         sXMLCanc.Append("</infCanc>");
@@ -174,8 +174,8 @@ namespace ObdeVo
                             {
                                 System.IO.Directory.CreateDirectory(ConfiguracaoApp.vPastaXMLEnvio + @"\Canceladas");
                             }
-                            doc.Save(ConfiguracaoApp.vPastaXMLEnvio + @"\" + sChaveAcesso + numr_ssw_1 + @"-NFe.xml");
-                            sArquivoGerado = ConfiguracaoApp.vPastaXMLEnvio + @"\" + sChaveAcesso + numr_ssw_1 + @"-NFe.xml";
+                            doc.Save(ConfiguracaoApp.vPastaXMLEnvio + @"\" + sChaveAcesso + sDigito + ExtXml.Nfe);
+                            sArquivoGerado = ConfiguracaoApp.vPastaXMLEnvio + @"\" + sChaveAcesso + sDigito + ExtXml.Nfe;
                         }
                         else
                         {
@@ -185,9 +185,9 @@ namespace ObdeVo
                                 {
                                     System.IO.Directory.CreateDirectory(sCaminhoGravarXML);
                                 }
-                                doc.Save(sCaminhoGravarXML + @"\" + sChaveAcesso + numr_ssw_1 + @"-proc-NFe.xml");
+                                doc.Save(sCaminhoGravarXML + @"\" + sChaveAcesso + sDigito + @"-proc-NFe.xml");
                                 iArquivosGerados += 1;
-                                sArquivoGerado = sCaminhoGravarXML + @"\" + sChaveAcesso + numr_ssw_1 + @"-proc-NFe.xml";
+                                sArquivoGerado = sCaminhoGravarXML + @"\" + sChaveAcesso + sDigito + @"-proc-NFe.xml";
                             }
                             catch
                             { throw; }
