@@ -251,8 +251,9 @@ namespace ObdeVo.Tests
             Assert.True(Xml.AssinaturaConfere(arquivo));
         }
 
-        // The 3.10 ComRecibo generators (.5 without, .9 with the client filter) and the
-        // distribution from a validated send file and a receipt (.7).
+        // The 3.10 ComRecibo generators (GerarXMLEnvioNF.V3_1_ComRecibo.cs without,
+        // .V3_1_ComRecibo_Cliente.cs with the client filter) and the distribution from a
+        // validated send file and a receipt (.V3_1_ComRecibo_ArquivoValidado.cs).
 
         /// <summary>
         /// Invoice 123 with its service line, and invoice 124 without one: a CST 30 item, COFINS
@@ -381,7 +382,7 @@ namespace ObdeVo.Tests
         /// fifth line with no ICMS row; PIS and COFINS CST 50 on line 1, '&lt;' and '&amp;' in free
         /// text, freight mode 0 without a carrier. Invoice 124 has one line and no service.
         /// </summary>
-        private static void Notas16()
+        private static void InserirNota123CincoLinhasE124()
         {
             Nota nota = Nota123();
             for (int item = 3; item <= 5; item++)
@@ -416,7 +417,7 @@ namespace ObdeVo.Tests
             Banco.Inserir(semServico.Header, semServico.Linhas[0], semServico.Icms[0], semServico.Pis[0], semServico.Cofins[0]);
         }
 
-        private static void Confere16(XmlDocument doc)
+        private static void ConfereNota123CincoLinhas(XmlDocument doc)
         {
             Assert.Empty(doc.GetElementsByTagName("refNFe"));
             Assert.Equal(5, doc.GetElementsByTagName("det").Count);
@@ -443,7 +444,7 @@ namespace ObdeVo.Tests
         [Fact]
         public void NFe310DosTresGeradoresEmPtBRComTodasAsNotasDoFiltro()
         {
-            Notas16();
+            InserirNota123CincoLinhasE124();
             GerarXMLEnvioNF gerar = new GerarXMLEnvioNF();
             int gerados = 0;
             string arquivo = null;
@@ -455,7 +456,7 @@ namespace ObdeVo.Tests
                 string texto = gerar.GerarArquivosEnvioNFEIndividual_V3_1(null, null, _pasta, 1, null, ref gerados, ref arquivo, "", 7);
                 XmlNodeList notas = Xml.Texto("<notas>" + texto + "</notas>").GetElementsByTagName("NFe");
                 Assert.Equal(2, notas.Count);
-                Confere16(Xml.Texto(notas[0].OuterXml));
+                ConfereNota123CincoLinhas(Xml.Texto(notas[0].OuterXml));
                 Assert.Empty(Xml.Texto(notas[1].OuterXml).GetElementsByTagName("ISSQNtot"));
 
                 foreach (int? cliente in new int?[] { 7, null })
@@ -466,7 +467,7 @@ namespace ObdeVo.Tests
                         gerar.GerarArquivosEnvioNFEIndividual_V3_1(true, null, null, _pasta, 1, null, ref gerados, ref arquivo, "", cliente);
                     else
                         gerar.GerarArquivosEnvioNFEIndividual_V3_1(true, null, null, _pasta, 1, null, ref gerados, ref arquivo, "");
-                    Confere16(Xml.Ler(envio123));
+                    ConfereNota123CincoLinhas(Xml.Ler(envio123));
                     Assert.EndsWith(Chave(124) + "-NFe.xml", arquivo);
                     Assert.Empty(Xml.Ler(arquivo).GetElementsByTagName("ISSQNtot"));
                 }
